@@ -1,0 +1,761 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Text;
+using System.Threading;
+using fi.zenleren.EMVLumoCore;
+using fi.zenleren.EMVLumoCore.Terminal;
+using fi.zenleren.EMVLumoDevice;
+using fi.zenleren.EMVLumoErrors;
+using fi.zenleren.EMVLumoUtil;
+using fi.zenleren.EMVLumoUtil.Storage;
+
+internal sealed partial class ApplicationSelector
+{
+	private void PrintReceipt()
+	{
+		string receipt = string.Empty;
+		string extraReceipt = string.Empty;
+		string datetime = string.Empty;
+		string sHeaderText = string.Empty;
+		string receiptBody = string.Empty;
+		string strPan = string.Empty;
+		int maxWidth = 8;
+
+		transactionState = TransactionState.PrintingReceipts;
+		OnTransactionState();
+		BuildReceiptLines(true, maxWidth, ref sHeaderText, ref receiptBody);
+		string text = string.Empty;
+		string text2 = string.Empty;
+		if (transaction.ll() == StringResolver.nf(1586954931))
+		{
+			text = LocalizeMessage(true, "acquirer_receipt", "Asiakaskuitti");
+			text2 = LocalizeMessage(false, "acquirer_receipt", "Asiakaskuitti");
+		}
+		else if (transaction.ll() == StringResolver.nf(1586954881))
+		{
+			text = LocalizeMessage(true, "cardholder_receipt", "Kauppiaskuitti");
+			text2 = LocalizeMessage(false, "cardholder_receipt", "Kauppiaskuitti");
+		}
+		else
+		{
+			text = transaction.ll();
+			text2 = transaction.ll();
+		}
+		// ToString("00") already pads to two digits, so PadLeft changes nothing. The year takes
+		// its first two digits from the clock and the last two from xi()[0].
+		datetime = transaction.xi()[2].ToString("00").PadLeft(2, '0') + "/" + transaction.xi()[1].ToString("00").PadLeft(2, '0') + "/";
+		DateTime now = DateTime.Now;
+		datetime = datetime + now.Year.ToString().Substring(0, 2) + transaction.xi()[0].ToString("00").PadLeft(2, '0');
+		datetime = datetime + " " + transaction.xo()[0].ToString("00").PadLeft(2, '0') + ":" + transaction.xo()[1].ToString("00").PadLeft(2, '0') + ":" + transaction.xo()[2].ToString("00").PadLeft(2, '0');
+		if (isChipEnabled)
+		{
+			StringBuilder stringBuilder = new StringBuilder("".PadLeft(40, ' '), 40);
+			// Centres the text in a 40-column line. A 9-character name goes in at 20 - 4 = 16, and
+			// Remove trims the padding pushed past column 40.
+			stringBuilder.Insert(20 - configuration.MerchantName.Trim().Length / 2, configuration.MerchantName.Trim());
+			stringBuilder.Remove(40, stringBuilder.Length - 40);
+			receipt = receipt + stringBuilder + "\r\n";
+			stringBuilder = new StringBuilder("".PadLeft(40, ' '), 40);
+			stringBuilder.Insert(20 - configuration.MerchantAddress.Trim().Length / 2, configuration.MerchantAddress.Trim());
+			stringBuilder.Remove(40, stringBuilder.Length - 40);
+			receipt = receipt + stringBuilder + "\r\n";
+			stringBuilder = new StringBuilder("".PadLeft(40, ' '), 40);
+			stringBuilder.Insert(20 - configuration.MerchantCity.Trim().Length / 2, configuration.MerchantCity.Trim());
+			stringBuilder.Remove(40, stringBuilder.Length - 40);
+			receipt = receipt + stringBuilder + "\r\n";
+		}
+		receipt += "\r\n";
+		receipt = receipt + sHeaderText + "\r\n";
+		receipt = receipt + (LocalizeMessage(true, "app_id", "Sovellusversio") + ":").PadRight(maxWidth) + transaction.xh() + "\r\n";
+		receipt = receipt + (LocalizeMessage(true, "transaction_type", "Maksutapa") + ":").PadRight(maxWidth) + text + "\r\n";
+		if (transaction.la() != string.Empty)
+		{
+			receipt = receipt + (LocalizeMessage(true, "registration", "Rekisteri") + ":").PadRight(maxWidth) + transaction.la() + "\r\n";
+		}
+		strPan = string.Empty;
+		strPan = (LocalizeMessage(true, "pan", "Kortti nro") + ":").PadRight(maxWidth) + transaction.yc(false);
+		formattedAmount = transaction.yc(false);
+		// Pushes me() to end at column 40. With a 30-character label and PAN, me() is padded to 10
+		// characters.
+		strPan += transaction.me().PadLeft(40 - strPan.Length);
+		receipt = receipt + strPan + "\r\n";
+		receipt = receipt + (LocalizeMessage(true, "app_name", "Sovellus") + ":").PadRight(maxWidth) + sessionId + "\r\n";
+		if (transaction.kx() == TransactionData.AgreementSelection.Chip && transactionType != TransactionTypes.Refund_Cancel)
+		{
+			receipt = receipt + (LocalizeMessage(true, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.lb() + " " + LocalizeMessage(true, StringResolver.nf(1586955195), StringResolver.nf(1586955195)) + "|" + transaction.lc() + " " + LocalizeMessage(true, StringResolver.nf(1586959113), StringResolver.nf(1586959113)) + "|" + transaction.ld() + "\r\n";
+		}
+		receipt = receipt + (LocalizeMessage(true, "merchant_id", "Kauppiastunnus") + ":").PadRight(maxWidth) + configuration.MerchantID + " " + LocalizeMessage(true, "terminal_id", "Pääteyksikkö - tunniste") + "|" + configuration.POS_ID + " " + LocalizeMessage(true, "terminal_mcc", "Luokittelu") + "|" + configuration.MerchantCategoryCode + "\r\n";
+		if (transaction.lq() != string.Empty && transaction.lq() != "NOT AVAILABLE")
+		{
+			receipt = receipt + (LocalizeMessage(true, "transaction_appCrypt", "AppCrypt") + ":").PadRight(maxWidth) + transaction.lq();
+			if (transaction.xd() == TransactionData.CardAction.Offline)
+			{
+				receipt += " (OFFLINE)";
+			}
+			receipt += "\r\n";
+		}
+		receipt = receipt + "".PadLeft(40, '-') + "\r\n";
+		receipt = receipt + receiptBody + "\r\n";
+		receipt = receipt + "".PadLeft(40, '-') + "\r\n";
+		// Reset on every receipt. Only signature modes set it, and it alone raises
+		// OnCheckSignature below.
+		hasErrorBanner = false;
+		if (transaction.xc() == TransactionData.TerminalMode.Signature || transaction.xc() == TransactionData.TerminalMode.PinAndSignature)
+		{
+			hasErrorBanner = true;
+			receipt += "\r\n";
+			receipt = receipt + "".PadLeft(40, '_') + "\r\n";
+			receipt = receipt + LocalizeMessage(true, "cardholder_agreement", "Asiakas hyväksyy") + "\r\n";
+		}
+		if (transaction.xt() && transactionType == TransactionTypes.Sale)
+		{
+			receipt += "\r\n";
+			string text3 = receipt;
+			// PadRight never truncates, so the whole underscored text is printed.
+			receipt = text3 + LocalizeMessage(true, "payee_name", "Kauppias").PadRight(14) + " " + LocalizeMessage(true, "signature", "Allekirjoitus").PadRight(15) + " " + "_based on PayPass reader verification results, signature is not required_".PadRight(9, '_') + "\r\n";
+			string text4 = receipt;
+			receipt = text4 + LocalizeMessage(true, "cardholder_reply", "Asiakkaan vastine") + " " + LocalizeMessage(true, "I_agree", "Hyväksyn") + " " + LocalizeMessage(true, StringResolver.nf(1586957644), StringResolver.nf(1586957622)) + " ** **" + "\r\n";
+		}
+		receipt = receipt + LocalizeMessage(true, "datetime", "Päiväys aika").PadRight(21) + datetime + "\r\n";
+		if (hasErrorBanner)
+		{
+			OnCheckSignature();
+		}
+		if (transaction.xt() && transactionType == TransactionTypes.Sale)
+		{
+			OnSignatureNotRequired();
+		}
+		// The merchant copy is sent before the cardholder copy is built. The cardholder copy has
+		// no signature or agreement lines.
+		OnTransactionReceipt(ReceiptPart.Merchant, receipt);
+		if (isChipEnabled)
+		{
+			StringBuilder stringBuilder2 = new StringBuilder("".PadLeft(40, ' '), 40);
+			stringBuilder2.Insert(20 - configuration.MerchantName.Trim().Length / 2, configuration.MerchantName.Trim());
+			stringBuilder2.Remove(40, stringBuilder2.Length - 40);
+			extraReceipt = extraReceipt + stringBuilder2 + "\r\n";
+			stringBuilder2 = new StringBuilder("".PadLeft(40, ' '), 40);
+			stringBuilder2.Insert(20 - configuration.MerchantAddress.Trim().Length / 2, configuration.MerchantAddress.Trim());
+			stringBuilder2.Remove(40, stringBuilder2.Length - 40);
+			extraReceipt = extraReceipt + stringBuilder2 + "\r\n";
+			stringBuilder2 = new StringBuilder("".PadLeft(40, ' '), 40);
+			stringBuilder2.Insert(20 - configuration.MerchantCity.Trim().Length / 2, configuration.MerchantCity.Trim());
+			stringBuilder2.Remove(40, stringBuilder2.Length - 40);
+			extraReceipt = extraReceipt + stringBuilder2 + "\r\n";
+		}
+		extraReceipt += "\r\n";
+		// Cleared so the second build starts from empty strings, as the first did.
+		sHeaderText = string.Empty;
+		receiptBody = string.Empty;
+		BuildReceiptLines(false, maxWidth, ref sHeaderText, ref receiptBody);
+		extraReceipt = extraReceipt + sHeaderText + "\r\n";
+		extraReceipt = extraReceipt + (LocalizeMessage(false, "app_id", "Sovellusversio") + ":").PadRight(maxWidth) + transaction.xh() + "\r\n";
+		extraReceipt = extraReceipt + (LocalizeMessage(false, "transaction_type", "Maksutapa") + ":").PadRight(maxWidth) + text2 + "\r\n";
+		if (transaction.la() != string.Empty)
+		{
+			extraReceipt = extraReceipt + (LocalizeMessage(false, "registration", "Rekisteri") + ":").PadRight(maxWidth) + transaction.la() + "\r\n";
+		}
+		strPan = string.Empty;
+		strPan = (LocalizeMessage(false, "pan", "Kortti nro") + ":").PadRight(maxWidth) + transaction.yc(true);
+		strPan += transaction.me().PadLeft(40 - strPan.Length);
+		extraReceipt = extraReceipt + strPan + "\r\n";
+		extraReceipt = extraReceipt + (LocalizeMessage(false, "app_name", "Sovellus") + ":").PadRight(maxWidth) + sessionId + "\r\n";
+		if (transaction.kx() == TransactionData.AgreementSelection.Chip && transactionType != TransactionTypes.Refund_Cancel)
+		{
+			extraReceipt = extraReceipt + (LocalizeMessage(false, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.lb() + " " + LocalizeMessage(false, StringResolver.nf(1586955195), StringResolver.nf(1586955195)) + "|" + transaction.lc() + " " + LocalizeMessage(false, StringResolver.nf(1586959113), StringResolver.nf(1586959113)) + "|" + transaction.ld() + "\r\n";
+		}
+		extraReceipt = extraReceipt + (LocalizeMessage(false, "merchant_id", "Kauppiastunnus") + ":").PadRight(maxWidth) + configuration.MerchantID + " " + LocalizeMessage(false, "terminal_id", "Pääteyksikkö - tunniste") + "|" + configuration.POS_ID + " " + LocalizeMessage(false, "terminal_mcc", "Luokittelu") + "|" + configuration.MerchantCategoryCode + "\r\n";
+		if (transaction.lq() != string.Empty && transaction.lq() != "NOT AVAILABLE")
+		{
+			extraReceipt = extraReceipt + (LocalizeMessage(false, "transaction_appCrypt", "AppCrypt") + ":").PadRight(maxWidth) + transaction.lq();
+			if (transaction.xd() == TransactionData.CardAction.Offline)
+			{
+				extraReceipt += " (OFFLINE)";
+			}
+			extraReceipt += "\r\n";
+		}
+		extraReceipt = extraReceipt + "".PadLeft(40, '-') + "\r\n";
+		extraReceipt = extraReceipt + receiptBody + "\r\n";
+		extraReceipt = extraReceipt + "".PadLeft(40, '-') + "\r\n";
+		extraReceipt = extraReceipt + LocalizeMessage(false, "datetime", "Päiväys aika").PadRight(21) + datetime + "\r\n";
+		OnTransactionReceipt(ReceiptPart.Cardholder, extraReceipt);
+	}
+
+	private string Translate(string LanguageCode, string text_id, string defaultValue)
+	{
+		string translation = translator.GetTranslation(LanguageCode, "emvlumomerchant", text_id, defaultValue);
+		// A "|" in a translation becomes a display line feed.
+		translation = translation.Replace("|", device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF));
+		return translation;
+	}
+
+	private void ShowMessage(bool merchant, string sHeaderText)
+	{
+		// A non-empty header clears the display first (form feed), and the animation then gets
+		// different size arguments than with no text.
+		if (sHeaderText.Length > 0)
+		{
+			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_FF) + sHeaderText);
+			device.PlayAnimation(merchant, Itos.ItosAnimations.ANIM_TYPE_3, 96, 16, true);
+		}
+		else
+		{
+			device.PlayAnimation(merchant, Itos.ItosAnimations.ANIM_TYPE_3, 48, 16, true);
+		}
+	}
+
+	private void ShowAlert(bool merchant, string sHeaderText)
+	{
+		if (sHeaderText.Length > 0)
+		{
+			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_FF) + sHeaderText);
+			device.PlayAnimation(merchant, Itos.ItosAnimations.ANIM_TYPE_4, 96, 16, true);
+		}
+		else
+		{
+			device.PlayAnimation(merchant, Itos.ItosAnimations.ANIM_TYPE_4, 48, 16, true);
+		}
+	}
+
+	private void ListenForKeys()
+	{
+		try
+		{
+			Itos.ItosKeyCode itosKeyCode = default(Itos.ItosKeyCode);
+			do
+			{
+				// Only Enter ends this wait; timeouts return the default key and reading simply
+				// resumes.
+				itosKeyCode = ReadKeyWithTimeout(150, 0);
+			}
+			while (itosKeyCode != Itos.ItosKeyCode.KEY_ENTER);
+		}
+		catch (Exception ex)
+		{
+			ReportError("ERROR", ex.Message);
+			logger.Log(TxtLogger.LogLevel.Notsure, TxtLogger.LogType.app_log, "Nayttonapin painallus. Virhe " + ex.Message + " " + ex.StackTrace);
+		}
+	}
+
+	private Itos.ItosKeyCode ReadKeyWithTimeout(int delayTime, int timeout)
+	{
+		Itos.ItosKeyCode itosKeyCode = default(Itos.ItosKeyCode);
+		Itos.ItosStatus itosStatus;
+		TimeOuts timeOuts = new TimeOuts();
+		// A zero timeout means 60 seconds and a zero delay means 100 ms.
+		if (timeout == 0)
+		{
+			timeout = 60;
+		}
+		timeOuts.SetMilliSeconds(timeout * 1000);
+		if (delayTime == 0)
+		{
+			delayTime = 100;
+		}
+		itosStatus = device.ReadKeyStroke();
+		// Only a key press, an abort request, device status -4 or -2, or the timeout ends this
+		// loop. The timeout is tested after each read, so one more read follows expiry.
+		while (itosStatus != Itos.ItosStatus.ITOS_STATUS_SUCCESS && !isAbortRequested)
+		{
+			if ((int)itosStatus == -4 || (int)itosStatus == -2)
+			{
+				transactionAborted = true;
+				break;
+			}
+			Thread.Sleep(delayTime);
+			itosStatus = device.ReadKeyStroke();
+			if (timeOuts.HasTimedOut())
+			{
+				break;
+			}
+		}
+		if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
+		{
+			itosKeyCode = device.KeyStrokeCode;
+			OnStatusUpdate(2900, StringResolver.nf(1586957702) + itosKeyCode.ToString());
+		}
+		else
+		{
+			// No key and an abort both return the default key code, so callers cannot tell these
+			// apart from a key whose code is the default.
+			itosKeyCode = default(Itos.ItosKeyCode);
+		}
+		return itosKeyCode;
+	}
+
+	private void WaitForCard()
+	{
+		if (cardWaitSeconds == 0)
+		{
+			return;
+		}
+		// The card must be removed within cardWaitSeconds: the first half passes silently, then
+		// one beep per second. With 10 that is 5 s quiet then five beeps; with 1, num is 0 and the
+		// loop ends at the first check with no beep. Removing the card ends the wait at once.
+		int num = cardWaitSeconds / 2;
+		TimeOuts timeOuts = new TimeOuts(num * 1000);
+		while (device.SCRCheckForCard() == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
+		{
+			if (timeOuts.HasTimedOut())
+			{
+				if (num-- <= 0)
+				{
+					break;
+				}
+				timeOuts.SetMilliSeconds(1000);
+				device.Beep(500, 150, 1);
+			}
+			Thread.Sleep(100);
+		}
+	}
+
+	private void ShowTransactionPrompt(bool TimerEnabled)
+	{
+		byte decAnimationTimerVal = 105;
+		string text = device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_FF);
+		// A duplicate shows no insert-card text, only the amount line.
+		if (isDuplicate)
+		{
+			ShowMessage(false, string.Empty);
+		}
+		if (!isDuplicate)
+		{
+			if (transactionType == TransactionTypes.Refund_Cancel)
+			{
+				if (transaction.xf() == TransactionData.DecisionCode.FullCancel)
+				{
+					text += Translate(configuration.DefaultLanguage, "insert_or_wave_card_refund", "Työnnä tai läpivie kortti pääteyksikköön");
+				}
+				else
+				{
+					text += Translate(configuration.DefaultLanguage, "wave_card_refund", "Läpivie kortti pääteyksikköön");
+				}
+			}
+			else
+			{
+				text += Translate(configuration.DefaultLanguage, "insert_or_wave_card_sale", "Työnnä tai läpivie kortti");
+			}
+			text += device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF);
+		}
+		text += FormatSequenceNumber(Amount);
+		text += "|";
+		device.DisplayMessage(text);
+		// Without the timer the cancel hint and animation are shown and the method returns without
+		// reading keys.
+		if (!TimerEnabled)
+		{
+			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + Translate(transaction.ln(), "cancel_transaction", "Paina keltaista painiketta perumaan tapahtuma"));
+			device.PlayAnimation(true, Itos.ItosAnimations.ANIM_DIRECTION_RIGHT_TO_LEFT, decAnimationTimerVal, 1, true);
+			return;
+		}
+		device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + Translate(configuration.DefaultLanguage, "cancel_transaction", "Paina keltaista painiketta perumaan tapahtuma"));
+		// Each pass may wait up to 1 s for a key plus 100 ms, so the 20 s timer or 40 passes ends
+		// the wait. Enter ends it early without aborting; Cancel aborts.
+		TimeOuts timeOuts = new TimeOuts(20000);
+		for (int i = 0; i < 40; i++)
+		{
+			Itos.ItosKeyCode itosKeyCode = default(Itos.ItosKeyCode);
+			itosKeyCode = ReadKeyWithTimeout(10, 1);
+			if (itosKeyCode == Itos.ItosKeyCode.KEY_ENTER)
+			{
+				break;
+			}
+			if (timeOuts.HasTimedOut())
+			{
+				break;
+			}
+			if (itosKeyCode == Itos.ItosKeyCode.KEY_CANCEL)
+			{
+				transactionAborted = true;
+			}
+			if (transactionAborted)
+			{
+				break;
+			}
+			Thread.Sleep(100);
+		}
+	}
+
+	private void ShowCardPrompt(bool TimerEnabled)
+	{
+		byte decAnimationTimerVal = 105;
+		string text = string.Empty;
+		if (TimerEnabled)
+		{
+			text = text + Convert.ToChar(1) + Translate(configuration.DefaultLanguage, "accept_transaction", "Paina sinistä painiketta hyväksyäksesi tapahtuman");
+			device.DisplayMessage(text);
+			device.PlayAnimation(true, Itos.ItosAnimations.ANIM_DIRECTION_LEFT_TO_RIGHT, decAnimationTimerVal, 1, true);
+		}
+	}
+
+	private int DetectCardInsertion()
+	{
+		// Returns 0 when no card was taken or the wait was aborted, 1 when the chip was powered,
+		// and 2 when the stripe was swiped after falling back from the chip.
+		int result = 0;
+		Itos.ItosStatus itosStatus = Itos.ItosStatus.ITOS_STATUS_INVALID_STATE;
+		byte decAnimationTimerVal = 105;
+		bool flag = true;
+		// If the chip reader fails to initialise, the wait loop never runs and 0 is returned, but
+		// the remove-card message is still shown.
+		if (flag && device.SCRInitialize(true) != Itos.ItosStatus.ITOS_STATUS_SUCCESS)
+		{
+			flag = false;
+		}
+		device.MSRInitialize(true);
+		if (flag && GetDisplayDevice().SCRCheckForCard() != Itos.ItosStatus.ITOS_STATUS_SUCCESS)
+		{
+			ShowTransactionPrompt(false);
+		}
+		while (flag)
+		{
+			if (transactionAborted)
+			{
+				break;
+			}
+			itosStatus = device.ReadKeyStroke();
+			if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS && device.KeyStrokeCode == Itos.ItosKeyCode.KEY_CANCEL)
+			{
+				OnStatusUpdate(1, StringResolver.nf(1586957835) + Debugging.DebugPrintTrace());
+				RecordFailure(FailureCodes.CANCEL_ON_TERMINAL);
+				transactionAborted = true;
+				break;
+			}
+			itosStatus = device.SCRCheckForCard();
+			if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
+			{
+				OnStatusUpdate(1504, StringResolver.nf(1586958064));
+				// Stripe data read during the insertion is stored before the chip is powered, so
+				// it is already held if the chip path fails.
+				if (device.MSRCheckForCardRead() == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
+				{
+					transaction.lj(ReadMagstripeData());
+				}
+				Thread.Sleep(200);
+				itosStatus = device.SCR_ICCPower(true);
+				// With ICC disabled, every insertion takes the stripe fallback path.
+				if (isIccDisabled)
+				{
+					itosStatus = Itos.ItosStatus.ITOS_STATUS_NO_IC_CARD;
+				}
+				if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
+				{
+					OnStatusUpdate(1511, StringResolver.nf(1586958022));
+					flag = false;
+					transaction.kx(TransactionData.AgreementSelection.Chip);
+					result = 1;
+					// flag is already false, so this ends the outer loop with result 1.
+					continue;
+				}
+				itosStatus = device.PlayAnimation(false, Itos.ItosAnimations.ANIM_DIRECTION_RIGHT_TO_LEFT, decAnimationTimerVal, 1, true);
+				itosStatus = device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_FF));
+				OnStatusUpdate(1512, StringResolver.nf(1586957979));
+				transaction.kx(TransactionData.AgreementSelection.MagStripe);
+				transactionState = TransactionState.FallbackToMagStripe;
+				OnTransactionState();
+				ShowCardPrompt(true);
+				itosStatus = device.MSRInitialize(true);
+				if (itosStatus != Itos.ItosStatus.ITOS_STATUS_SUCCESS)
+				{
+					flag = false;
+					OnStatusUpdate(1513, StringResolver.nf(1586958207));
+				}
+				int num = 0;
+				// The fallback wait ends on a swipe or after three polls with no card in the chip
+				// reader. Either way flag is false, so the outer loop ends too.
+				while (flag)
+				{
+					Thread.Sleep(500);
+					if (device.MSRCheckForCardRead() == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
+					{
+						result = 2;
+						flag = false;
+					}
+					itosStatus = device.SCRCheckForCard();
+					if (itosStatus == Itos.ItosStatus.ITOS_STATUS_NO_IC_CARD)
+					{
+						Thread.Sleep(300);
+						num++;
+						if (num == 3)
+						{
+							flag = false;
+						}
+					}
+				}
+				Thread.Sleep(500);
+			}
+			else if (itosStatus == Itos.ItosStatus.ITOS_STATUS_NO_IC_CARD)
+			{
+				Thread.Sleep(500);
+			}
+			else if ((int)itosStatus == -4)
+			{
+				transactionAborted = true;
+			}
+			else if ((int)itosStatus == -2)
+			{
+				OnStatusUpdate(1, StringResolver.nf(1586958184) + Debugging.DebugPrintTrace());
+				RecordFailure(FailureCodes.NO_CONNECTION_TO_DEVICE);
+				transactionAborted = true;
+				break;
+			}
+			else if ((int)itosStatus != -3)
+			{
+				flag = false;
+			}
+		}
+		device.PlayAnimation(false, Itos.ItosAnimations.ANIM_DIRECTION_RIGHT_TO_LEFT, decAnimationTimerVal, 1, true);
+		device.PlayAnimation(false, Itos.ItosAnimations.ANIM_DIRECTION_LEFT_TO_RIGHT, decAnimationTimerVal, 1, true);
+		ShowMessage(true, device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + Translate(configuration.DefaultLanguage, "remove_card", "Ota kortti pois, jos kortti on asetettu pääteyksikköön"));
+		return result;
+	}
+
+	public void SendOnlineRequest()
+	{
+		if (!onlineEnabled)
+		{
+			return;
+		}
+		NetPakHTTP netPakHTTP = new NetPakHTTP();
+		// The handler is detached after the send, so the request object keeps no reference to this
+		// instance.
+		netPakHTTP.HasErrorMessage += ReportFault;
+		string pszData = GetServerUrl(EndpointKind.ErrorReport, "{\"staseErrors\":[");
+		netPakHTTP.SendHTTPOnlineRequest(pszData, "netpakpal", "sasupitotoken", "PosRegisterErrors", BuildDeviceSerialKey(), string.Empty, ParseBuildNumber());
+		netPakHTTP.HasErrorMessage -= ReportFault;
+		netPakHTTP = null;
+	}
+
+	private void RecordFailure(FailureCodes nError)
+	{
+		// Keys run 0, 1, 2 … in the order recorded. Failure codes and raw error numbers share one
+		// sequence.
+		failureCodes.Add(failureCodes.Count, nError);
+	}
+
+	private void RecordErrorCode(int nError)
+	{
+		failureCodes.Add(failureCodes.Count, nError);
+	}
+
+	private void MarkInterrupted()
+	{
+		transactionAborted = true;
+		transactionState = TransactionState.TransactionInterrupted;
+		OnTransactionState();
+	}
+
+	public bool RequestAbort()
+	{
+		// Only sets the flag; the key-reading loop checks it between reads.
+		isAbortRequested = true;
+		return true;
+	}
+
+	public bool WaitForTransactionEnd()
+	{
+		// Blocks with no timeout until another thread moves the state on: Completed waits for
+		// CompletedCardRemoved, and states below 64 wait for TransactionInterrupted. Other states
+		// return at once.
+		if (transactionState == TransactionState.Completed)
+		{
+			transactionAborted = true;
+			do
+			{
+				Thread.Sleep(20);
+			}
+			while (transactionState != TransactionState.CompletedCardRemoved);
+		}
+		else if ((int)transactionState < 64)
+		{
+			transactionAborted = true;
+			do
+			{
+				Thread.Sleep(20);
+			}
+			while (transactionState != TransactionState.TransactionInterrupted);
+		}
+		// True whenever either wait ran, since both set transactionAborted first.
+		return transactionAborted;
+	}
+
+	public void StartTransaction()
+	{
+		// Per-transaction flags are reset before anything in this run reads them.
+		logFooter = string.Empty;
+		logBody = string.Empty;
+		lastMessage = string.Empty;
+		batchRequested = false;
+		transactionAborted = false;
+		isAbortRequested = false;
+		awaitingSplit = false;
+		if (storage != null)
+		{
+			string item = string.Empty;
+			storage.GetSettingString("EMVLumoMerDevice_EmvTagHistoryEnabled", ref item);
+			// Only an exact "Y" enables tag logging. With no storage, the previous setting is
+			// kept.
+			if (item != null && item == "Y")
+			{
+				isLoggingEnabled = true;
+			}
+			else
+			{
+				isLoggingEnabled = false;
+			}
+		}
+		// The batch path sends pending data and writes no tag log.
+		if (transactionType == TransactionTypes.SendTransactions)
+		{
+			SendPendingBatches(0);
+			if (configuration.MasterTerminal && SendLockBatches())
+			{
+				GetReport();
+			}
+		}
+		else
+		{
+			RunTransaction();
+			WriteLog();
+		}
+	}
+
+	private string BuildEmvTagDump()
+	{
+		if (device == null || !isLoggingEnabled)
+		{
+			return string.Empty;
+		}
+		string text = string.Empty;
+		// Each tag the device returns adds "XXXX Name|hex-bytes|". An enum value of 0x5A gives
+		// "005A". Returns empty when logging is off.
+		foreach (Itos.EMVTag value2 in Enum.GetValues(typeof(Itos.EMVTag)))
+		{
+			Itos.ItosStatus itosStatus = Itos.ItosStatus.ITOS_STATUS_INVALID_STATE;
+			itosStatus = device.EMVGetTagData(value2, false);
+			if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
+			{
+				byte[] tagValueBinary = device.TagValueBinary;
+				int num = (int)value2;
+				string newValue = num.ToString("X4").PadLeft(4, '0');
+				string text2 = text;
+				text = text2 + newValue + " " + value2.ToString() + "|" + BitConverter.ToString(device.TagValueBinary) + "|";
+			}
+		}
+		return text;
+	}
+
+	private void WriteLog()
+	{
+		if (device != null && isLoggingEnabled)
+		{
+			string text = lastMessage;
+			text = text + "|" + logBody + "\r\n";
+			text = text + "Tags: " + logFooter;
+			// The file name carries a 14-digit stamp, so runs within the same second append to one
+			// file.
+			File.AppendAllText(StringResolver.nf(1586956365) + BuildTimestamp(0) + StringResolver.nf(1586959659), text);
+		}
+	}
+
+	private string BuildTimestamp(int pType)
+	{
+		string text = string.Empty;
+		text += DateTime.Now.Year.ToString();
+		text += DateTime.Now.Month.ToString().PadLeft(2, '0');
+		text += DateTime.Now.Day.ToString().PadLeft(2, '0');
+		// pType 0 gives 14 digits (yyyyMMddHHmmss); any other value gives the 8-digit date only.
+		if (pType == 0)
+		{
+			text += DateTime.Now.Hour.ToString().PadLeft(2, '0');
+			text += DateTime.Now.Minute.ToString().PadLeft(2, '0');
+			text += DateTime.Now.Second.ToString().PadLeft(2, '0');
+		}
+		return text;
+	}
+
+	private void ApplyCardholderChoice()
+	{
+		// Stays false unless a handler sets it through the ref argument.
+		bool enableSameBin = false;
+		OnIsCardPresent(ref enableSameBin);
+		transaction.lb(enableSameBin);
+	}
+
+	private bool LoadCancellationTarget()
+	{
+		bool result = false;
+		currentMessage = null;
+		if (sessionId != null && sessionId != string.Empty)
+		{
+			DataTable dataTable;
+			string message = string.Empty;
+			dataTable = storage.TransactionMessageForCancellation(sessionId);
+			int num = 0;
+			// No stored rows falls back to CheckTransaction. Several rows are rejected as
+			// ambiguous. A single row counts only when it was approved.
+			if (dataTable == null || dataTable.Rows.Count == 0)
+			{
+				result = CheckTransaction(ref message);
+			}
+			else if (dataTable.Rows.Count > 1)
+			{
+				transaction.kx(TransactionData.DecisionCode.Rejected);
+				result = false;
+			}
+			else if (dataTable.Rows.Count == 1 && dataTable.Rows[0]["bApproved"].ToString() == "Y")
+			{
+				message = dataTable.Rows[0]["msgToHost"].ToString();
+				DecryptResponse(dataTable.Rows[0]["paymentstatus"].ToString(), ref message, dataTable.Rows[0]["PaymentStatusReason"].ToString());
+				result = true;
+			}
+			else
+			{
+				transaction.kx(TransactionData.DecisionCode.Rejected);
+				result = false;
+			}
+			if (result)
+			{
+				currentMessage = new IsoMessage(IsoMessage.MessageFormat.Cancellation);
+				currentMessage.au(message);
+				currentMessage.ta();
+				num = Convert.ToInt32(currentMessage.tc("3B53"));
+				string text = ApplyResponseFields(currentMessage.tc("3C35"));
+				// The cancel amount may not exceed the original. With an original of 1000, 400
+				// gives a partial cancel and 1000 a full cancel.
+				if (Amount <= num && text != string.Empty)
+				{
+					result = true;
+					if (Amount < num)
+					{
+						transaction.kx(TransactionData.DecisionCode.PartialCancel);
+					}
+					else
+					{
+						transaction.kx(TransactionData.DecisionCode.FullCancel);
+					}
+					currentAid = (AidEntry)configuration.AIDItems[text];
+					// An AID missing from the configuration fails the lookup even when the amounts
+					// match.
+					if (currentAid == null)
+					{
+						result = false;
+					}
+					else
+					{
+						result = true;
+						transaction.la(currentAid.cq());
+						transaction.ky(currentAid.cr());
+					}
+				}
+			}
+			else
+			{
+				message = string.Empty;
+				currentMessage = null;
+			}
+		}
+		return result;
+	}
+}

@@ -1,0 +1,569 @@
+using System.Windows;
+using System.Windows.Media.Imaging;
+using Maestro.CashRegister.Configuration;
+using Maestro.CashRegister.PointProtocol.Commands;
+using Maestro.CashRegister.PointProtocol.Configuration;
+using Maestro.CashRegister.PointProtocol.PointProtocol;
+using Maestro.CashRegister.PointProtocol.ViewControls.Views;
+using Maestro.CashRegister.PointProtocol.ViewModels;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Reflection;
+using System.Windows.Input;
+
+namespace Maestro.CashRegister.PointProtocol
+{
+  /// <summary>
+  /// Adapts the Point terminal's serial protocol to the till's TransactionProtocol. One
+  /// UserInteractionDialog is reused for every status, authorisation, confirmation and error view,
+  /// and each view replaces the previous Content.
+  /// </summary>
+  internal class TransactionProtocolPointImpl : TransactionProtocol
+  {
+    /// <summary>
+    /// Maps the terminal's payee receipt flag to the till's enum. Values missing from this table
+    /// stay at the -1 sentinel set in HandleTransactionEnd.
+    /// </summary>
+    private static readonly Dictionary<TransactionResultExMessage.PrintPayeeReceiptType, TransactionResult.PrintPayeeReceiptType> printPayeeReceiptTypeMapper = new Dictionary<TransactionResultExMessage.PrintPayeeReceiptType, TransactionResult.PrintPayeeReceiptType>()
+    {
+      {
+        TransactionResultExMessage.PrintPayeeReceiptType.PRINT_NONE,
+        TransactionResult.PrintPayeeReceiptType.None
+      },
+      {
+        TransactionResultExMessage.PrintPayeeReceiptType.PRINT_RECEIPT,
+        TransactionResult.PrintPayeeReceiptType.Attached
+      },
+      {
+        TransactionResultExMessage.PrintPayeeReceiptType.PRINT_RECEIPT_FALLBACK,
+        TransactionResult.PrintPayeeReceiptType.AttachedFallback
+      },
+      {
+        TransactionResultExMessage.PrintPayeeReceiptType.PRINT_RECEIPT_EXT,
+        TransactionResult.PrintPayeeReceiptType.AttachedAlways
+      }
+    };
+    /// <summary>
+    /// Only debit, credit and petrol cards are mapped. Any other payment method reaches the till as
+    /// -1.
+    /// </summary>
+    private static readonly Dictionary<TransactionResultExMessage.PaymentMethodType, TransactionResult.PaymentMethodType> paymentMethodMapper = new Dictionary<TransactionResultExMessage.PaymentMethodType, TransactionResult.PaymentMethodType>()
+    {
+      {
+        TransactionResultExMessage.PaymentMethodType.DEBIT_CARD,
+        TransactionResult.PaymentMethodType.DebitCard
+      },
+      {
+        TransactionResultExMessage.PaymentMethodType.CREDIT_CARD,
+        TransactionResult.PaymentMethodType.CreditCard
+      },
+      {
+        TransactionResultExMessage.PaymentMethodType.PETROL_CARD,
+        TransactionResult.PaymentMethodType.PetrolCard
+      }
+    };
+    /// <summary>
+    /// Usage types not listed here reach the till as -1.
+    /// </summary>
+    private static readonly Dictionary<TransactionResultExMessage.TransactionUsageTypes, TransactionResult.TransactionUsageType> transactionUsageMapper = new Dictionary<TransactionResultExMessage.TransactionUsageTypes, TransactionResult.TransactionUsageType>()
+    {
+      {
+        TransactionResultExMessage.TransactionUsageTypes.PURCHASE_TRANSACTION,
+        TransactionResult.TransactionUsageType.PurchaseTransaction
+      },
+      {
+        TransactionResultExMessage.TransactionUsageTypes.RETURN_TRANSACTION,
+        TransactionResult.TransactionUsageType.ReturnTransaction
+      },
+      {
+        TransactionResultExMessage.TransactionUsageTypes.TOP_UP_TRANSACTION,
+        TransactionResult.TransactionUsageType.TopUpTransaction
+      },
+      {
+        TransactionResultExMessage.TransactionUsageTypes.BALANCE_INQUIRY,
+        TransactionResult.TransactionUsageType.BalanceInquiry
+      },
+      {
+        TransactionResultExMessage.TransactionUsageTypes.OPERATING_RECEIPT,
+        TransactionResult.TransactionUsageType.OperatingReceipt
+      },
+      {
+        TransactionResultExMessage.TransactionUsageTypes.DETAIL_REQUEST,
+        TransactionResult.TransactionUsageType.DetailRequest
+      }
+    };
+    private PointTransaction pointTransaction;
+    /// <summary>
+    /// Read from configuration in the constructor and copied into every TransactionResult as
+    /// MerchantId.
+    /// </summary>
+    private string MerchantIdNumber = "";
+    private UserInteractionDialog messageBox = new UserInteractionDialog();
+    private Localization localizationHelper = new Localization("Maestro.CashRegister.PointProtocol.ViewControls.Resources.Translations");
+    /// <summary>
+    /// Set only by PurchaseTransactionAsync. The authorisation and confirmation views bind their
+    /// Continue button to it, so it holds the last purchase, or null if no purchase has been
+    /// started yet.
+    /// </summary>
+    private ICommand continueTransaction;
+
+    /// <summary>
+    /// The caller's config is filled in from PointSection before PointTransaction is built. Any
+    /// config value set beforehand is overwritten. A non-numeric baud rate, data bits, timeout or
+    /// register number makes int.Parse or uint.Parse throw here.
+    /// </summary>
+    public TransactionProtocolPointImpl(IPointConfiguration config)
+    {
+      messageBox.Title = "Maestro - Point maksupääte rajapinta";
+      messageBox.SizeToContent = System.Windows.SizeToContent.WidthAndHeight;
+      messageBox.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
+      messageBox.WindowStyle = System.Windows.WindowStyle.None;
+      // Topmost with no window chrome keeps the terminal prompts above the till window.
+      messageBox.Topmost = true;
+
+      // InstallPath is joined to the icon name with no separator, so it has to end with one.
+      var uriSource = new Uri((Maestro.CashRegister.Configuration.UpdateSection.GetConfig().InstallPath + "Maestro_Ohjelmistokuvake_32x32px_1.ico"), UriKind.Absolute);
+      messageBox.Icon = BitmapFrame.Create(uriSource);
+
+      PointSection pointSection = PointSection.GetConfig();
+      config.SerialPortBaudRate = int.Parse(pointSection.GetSerialPortBaudRate());
+      config.SerialPortDataBits = int.Parse(pointSection.GetSerialPortDataBits());
+      config.SerialPortName = pointSection.SerialPortName;
+      config.SerialPortParity = pointSection.GetSerialPortParity();
+      config.SerialPortStopBits = pointSection.GetSerialPortStopBits();
+      config.SerialPortReadTimeout = int.Parse(pointSection.SerialPortReadTimeout);
+      config.SerialPortWriteTimeout = int.Parse(pointSection.SerialPortWriteTimeout);
+      config.CashRegisterNumber = uint.Parse(pointSection.CashRegisterNumber);
+      MerchantIdNumber = pointSection.MerchantIdNumber;
+      
+      LogWriter.Instance.maxLogLevel = pointSection.GetLogLevel();
+      
+      // PointTransaction takes the config only after every field above is set.
+      this.pointTransaction = new PointTransaction(config);
+      this.CashRegisterNumber = config.CashRegisterNumber;
+      this.pointTransaction.TransactionCompleted += new PointTransactionCompletedEventHandler(this.PointTransactionCompleted);
+    }
+
+    /// <summary>
+    /// No event is wired to this handler in this class. The same hide-instead-of-close logic lives
+    /// in UserInteractionDialog.
+    /// </summary>
+    private void Window_Closing(object sender, CancelEventArgs e)
+    {
+      typeof (Window).GetField("_isClosing", BindingFlags.Instance | BindingFlags.NonPublic).SetValue((object) this, (object) false);
+      e.Cancel = true;
+      this.messageBox.Hide();
+    }
+
+    public override event TransactionCompletedEventHandler TransactionCompleted;
+
+    public override void CancelTransaction()
+    {
+      this.pointTransaction.CancelTransaction();
+    }
+
+    public override bool IsActive()
+    {
+      return this.pointTransaction.IsActive();
+    }
+
+    /// <summary>
+    /// Starts a purchase on the terminal. The command keeps the amount, options and restrictions so
+    /// the purchase can be sent again with an authorisation code after the terminal pauses it for
+    /// manual authorisation or a confirmation.
+    /// </summary>
+    public override void PurchaseTransactionAsync(ulong amount, Transaction.TransactionOptions options, Transaction.PaymentMethodRestrictions restrictions)
+    {
+      try
+      {
+        ContinuePurchaseTransaction purchaseCommand = new ContinuePurchaseTransaction();
+        purchaseCommand.Amount = amount;
+        purchaseCommand.TransactionOptions = options;
+        purchaseCommand.PaymentMethodRestrictions = restrictions;
+        purchaseCommand.ContinueTransactionAction = new Action<ulong, Transaction.TransactionOptions, Transaction.PaymentMethodRestrictions, string>(this.ContinuePurchaseTransaction);
+
+        Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ShowStatusView()));
+
+        // The last argument marks this as the first send. ContinuePurchaseTransaction sends false
+        // instead.
+        this.pointTransaction.PurchaseTransactionAsync(amount, options, restrictions, (string) null, this.CashRegisterNumber, true);
+        // Assigned after the call has started. If the terminal call throws, continueTransaction
+        // keeps the previous command.
+        this.continueTransaction = (ICommand) purchaseCommand;        
+      }
+      catch (Exception ex)
+      {
+        LogWriter.Instance.WriteToLog("ERROR: Virhe maksutapahtumassa (Async)! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        Telemetry.Instance.TrackException(ex, null, null);
+        Telemetry.Instance.Flush();
+      }
+    }
+
+    public override void ReversalTransactionAsync(DateTime timestamp, string transactionId, ulong amount)
+    {
+      LogWriter.Instance.WriteToLog("ReversalTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
+      try
+      {
+        Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ShowStatusView()));
+
+        this.pointTransaction.ReversalTransactionAsync(timestamp, transactionId, this.CashRegisterNumber);
+      }
+      catch (Exception ex)
+      {
+        LogWriter.Instance.WriteToLog("ERROR: Virhe peruutuksessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        Telemetry.Instance.TrackException(ex, null, null);
+        Telemetry.Instance.Flush();
+      }
+    }
+
+    /// <summary>
+    /// transactionId and bonus are accepted but not passed on. The terminal receives only the
+    /// amount and the register number.
+    /// </summary>
+    public override void RefundTransactionAsync(ulong amount, string transactionId, bool bonus)
+    {
+      LogWriter.Instance.WriteToLog("RefundTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
+      try
+      {
+        Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ShowStatusView()));
+
+        this.pointTransaction.RefundTransactionAsync(amount, this.CashRegisterNumber);
+      }
+      catch (Exception ex)
+      {
+        LogWriter.Instance.WriteToLog("ERROR: Virhe hyvityksessä! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        Telemetry.Instance.TrackException(ex, null, null);
+        Telemetry.Instance.Flush();
+      }
+    }
+
+    public override void RetrieveTransactionAsync(DateTime timestamp, string transactionId)
+    {
+      LogWriter.Instance.WriteToLog("RetrieveTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
+      try
+      {
+        Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ShowStatusView()));
+
+        this.pointTransaction.RetrieveTransactionAsync(timestamp, transactionId, this.CashRegisterNumber);
+      }
+      catch (Exception ex)
+      {
+        LogWriter.Instance.WriteToLog("ERROR: Virhe viimeisimmän tapahtuman hakemisessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        Telemetry.Instance.TrackException(ex, null, null);
+        Telemetry.Instance.Flush();
+      }
+    }
+
+    /// <summary>
+    /// Sends the same purchase again with the code from the authorisation view, and shows the
+    /// status view again because PointTransactionCompleted closed the dialog.
+    /// </summary>
+    private void ContinuePurchaseTransaction(ulong amount, Transaction.TransactionOptions options, Transaction.PaymentMethodRestrictions restrictions, string authorizationCode)
+    {
+      Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ShowStatusView()));
+
+      this.pointTransaction.PurchaseTransactionAsync(amount, options, restrictions, authorizationCode, this.CashRegisterNumber, false);
+    }
+
+    /// <summary>
+    /// Must run on the UI thread, so callers marshal it through the Dispatcher. A new model
+    /// subscribes to TransactionStateChanged on every call, and earlier models are never
+    /// unsubscribed.
+    /// </summary>
+    private void ShowStatusView()
+    {
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView", LogWriter.LogLevelType.DEBUG, false);
+      MaestroPaymentStatusView cashRegisterWindow = new MaestroPaymentStatusView();
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView - View initialized", LogWriter.LogLevelType.DEBUG, false);
+      PaymentStatusModel model = new PaymentStatusModel();
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Model initialized", LogWriter.LogLevelType.DEBUG, false);
+      this.pointTransaction.TransactionStateChanged += new PointTransactionStateEventHandler(model.PointTransactionStateChanged);
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Perform cancel transaction", LogWriter.LogLevelType.DEBUG, false);
+      model.CancelCommand = (ICommand) new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
+      {
+        CancelTransactionAction = new Action(this.pointTransaction.CancelTransaction)
+      };
+      cashRegisterWindow.DataContext = model;
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Set datacontext for the view", LogWriter.LogLevelType.DEBUG, false);
+      messageBox.Content = cashRegisterWindow;
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Set view as content", LogWriter.LogLevelType.DEBUG, false);
+      messageBox.Show();
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Show the window", LogWriter.LogLevelType.DEBUG, false);
+    }
+
+    /// <summary>
+    /// Runs on the UI thread. Continue resumes the stored purchase, and Cancel aborts the
+    /// transaction on the terminal.
+    /// </summary>
+    private void AuthorizationView(string authorizerPhoneNumber)
+    {
+      MaestroAuthorizationView window = null;
+      LogWriter.Instance.WriteToLog("AuthorizationView", LogWriter.LogLevelType.DEBUG, false);
+      try
+      {
+        window = new MaestroAuthorizationView();
+        AuthorizationModel model = new AuthorizationModel();
+        model.CancelCommand = (ICommand) new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
+        {
+          CancelTransactionAction = new Action(this.pointTransaction.CancelTransaction)
+        };
+        model.ContinueCommand = this.continueTransaction;
+        model.PhoneNumber = authorizerPhoneNumber;
+        window.DataContext = model;
+        messageBox.Content = window;
+        messageBox.Show();
+      }
+      catch (Exception ex)
+      {
+        LogWriter.Instance.WriteToLog("ERROR: Virhe hyväksymisnäkymässä! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        Telemetry.Instance.TrackException(ex, null, null);
+        Telemetry.Instance.Flush();
+      }
+    }
+
+    /// <summary>
+    /// Shows a yes/no prompt whose text is looked up by translation key. The buttons work as in
+    /// AuthorizationView.
+    /// </summary>
+    private void ConfirmRequestView(string translationKey)
+    {
+      MaestroConfirmRequestView window = null;
+      LogWriter.Instance.WriteToLog("ConfirmRequestView", LogWriter.LogLevelType.DEBUG, false);
+      try
+      {
+        window = new MaestroConfirmRequestView();
+        ConfirmRequestModel model = new ConfirmRequestModel();
+        model.CancelCommand = (ICommand) new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
+        {
+          CancelTransactionAction = new Action(this.pointTransaction.CancelTransaction)
+        };
+        model.ContinueCommand = this.continueTransaction;
+        model.RequestText = localizationHelper.Translate(translationKey);
+        
+        window.DataContext = model;
+        messageBox.Content = (window);
+        messageBox.Show();
+      }
+      catch (Exception ex)
+      {
+        LogWriter.Instance.WriteToLog("ERROR: Virhe varmistusnäkymässä! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        Telemetry.Instance.TrackException(ex, null, null);
+        Telemetry.Instance.Flush();
+      }
+    }
+
+    /// <summary>
+    /// A suspended status means the terminal waits for a decision from the till. Known codes open a
+    /// dialog and return without raising TransactionCompleted. A null or unknown code cancels the
+    /// terminal transaction and reports a NotSupportedException instead.
+    /// </summary>
+    private void HandleSuspendedMessage(TransactionStatusMessage status)
+    {
+      LogWriter.Instance.WriteToLog("HandleSuspendedMessage", LogWriter.LogLevelType.DEBUG, false);
+      string resultCode = status.ResultCode;
+      if (resultCode != null)
+      {
+        switch (resultCode)
+        {
+          case "2003":
+            LogWriter.Instance.WriteToLog("PerformManualAuthorization", LogWriter.LogLevelType.DEBUG, false);
+            // ExtraInfo carries the authoriser's phone number shown in the view.
+            Application.Current.Dispatcher.BeginInvoke(new Action(() => this.AuthorizationView(status.ExtraInfo)));
+            return;
+          case "2004":
+            LogWriter.Instance.WriteToLog("PinBypass", LogWriter.LogLevelType.DEBUG, false);
+            Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ConfirmRequestView("PointCashRegisterPINBypass")));
+            return;
+          case "2006":
+            LogWriter.Instance.WriteToLog("MagStripeFallback", LogWriter.LogLevelType.DEBUG, false);
+            Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ConfirmRequestView("PointCashRegisterMagStripeFallback")));
+            return;
+          case "2005":
+            LogWriter.Instance.WriteToLog("IdCheck", LogWriter.LogLevelType.DEBUG, false);
+            Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ConfirmRequestView("PointCashRegisterIDCheck")));
+            return;
+          case "2012":
+            LogWriter.Instance.WriteToLog("VerifyId", LogWriter.LogLevelType.DEBUG, false);
+            Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ConfirmRequestView("PointCashRegisterVerifyId")));
+            return;
+        }
+      }
+      LogWriter.Instance.WriteToLog("HandleSuspendedMessage: NotSupportedException", LogWriter.LogLevelType.ERROR, true);
+      this.CancelTransaction();
+      TransactionCompletedEventArgs args = new TransactionCompletedEventArgs((Exception) new NotSupportedException("Point terminal send unsupported suspended code:" + status.ResultCode), false, (object) null);
+      args.CashRegisterNumber = this.CashRegisterNumber.ToString();
+      // Raised with no null check, unlike in HandleTransactionEnd, so it throws if nobody is
+      // subscribed. PointTransactionCompleted then catches and logs that exception.
+      this.TransactionCompleted((object) this, args);
+    }
+
+    /// <summary>
+    /// TransactionCompleted waits until the user closes the error view, so the till does not go on
+    /// while the error is still on screen.
+    /// </summary>
+    private void HandleTransactionErrorMessage(TransactionStatusMessage status)
+    {
+      LogWriter.Instance.WriteToLog("HandleTransactionErrorMessage", LogWriter.LogLevelType.DEBUG, false);
+      Application.Current.Dispatcher.BeginInvoke(new Action(() => {
+        MaestroTransactionErrorView window = new MaestroTransactionErrorView();
+        TransactionErrorModel model = new TransactionErrorModel();
+        // The first character of ResultCode is dropped. For example, "X123" becomes "123". An
+        // empty ResultCode would throw here.
+        TransactionCompletedEventArgs args = new TransactionCompletedEventArgs((Exception) null, false, (object) null)
+        {
+          DeclinedAuthorizationResultCode = status.IsAuthorisationDeclined ? status.ResultCode.Remove(0, 1) : (string) null,
+          TransactionErrorCode = status.IsInterrupted ? status.ResultCode.Remove(0, 1) : (string) null,
+          CashRegisterNumber= this.CashRegisterNumber.ToString()
+        };
+        model.TransactionStatus = status;
+        model.CloseCommand = (ICommand) new CloseCommand()
+        {
+          CloseCommandAction = new Action<TransactionCompletedEventArgs>((obj => {
+            // Overwrites the interrupt code set above with the text of the status object.
+            obj.TransactionErrorCode = model.TransactionStatus.ToString();
+            LogWriter.Instance.WriteToLog("HandleTransactionErrorMessage: " + obj.TransactionErrorCode.ToString(), LogWriter.LogLevelType.INFO, false);
+            this.TransactionCompleted((object)this, obj);
+            // Close() only hides the dialog, because UserInteractionDialog cancels the close
+            // unless shutdown has begun.
+            this.messageBox.Close();
+          })),
+          CloseArguments = args
+        };
+        
+        window.DataContext = model;
+        messageBox.Content = (window);
+        messageBox.Show();
+      }));
+    }
+
+    /// <summary>
+    /// Converts the terminal's end results into a TransactionResult. When EndResults is null,
+    /// Results stays null and only the error, cancel flag and user state are passed on.
+    /// </summary>
+    private void HandleTransactionEnd(PointTransactionCompletedEventArgs e)
+    {
+      int index = 0;
+      int num = 0;
+      TransactionResult results = (TransactionResult) null;
+      string transactionError = (string) null;
+      LogWriter.Instance.WriteToLog("HandleTransactionEnd", LogWriter.LogLevelType.DEBUG, true);
+      TransactionResultExMessage endResults = e.EndResults;
+      if (endResults != null)
+      {
+        LogWriter.Instance.WriteToLog("HandleTransactionEnd, endResult != null", LogWriter.LogLevelType.DEBUG, true);
+        // -1 is the "no mapping" value. TryGetValue never throws KeyNotFoundException, and on a
+        // miss it writes default, which is 0, so the catch blocks below do not run.
+        TransactionResult.PrintPayeeReceiptType mapper1 = (TransactionResult.PrintPayeeReceiptType)(-1);
+        TransactionResult.PaymentMethodType mapper2 = (TransactionResult.PaymentMethodType)(-1);
+        TransactionResult.TransactionUsageType mapper3 = (TransactionResult.TransactionUsageType)(-1);
+        try
+        {
+          TransactionProtocolPointImpl.printPayeeReceiptTypeMapper.TryGetValue(endResults.PrintPayeeReceipt, out mapper1);
+        }
+        catch (KeyNotFoundException ex)
+        {
+          LogWriter.Instance.WriteToLog("PrintPayeeReceiptType " + (object) endResults.PrintPayeeReceipt + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
+          mapper1 = (TransactionResult.PrintPayeeReceiptType)(-1);
+        }
+        try
+        {
+          TransactionProtocolPointImpl.paymentMethodMapper.TryGetValue(endResults.PaymentMethod, out mapper2);
+        }
+        catch (KeyNotFoundException ex)
+        {
+          LogWriter.Instance.WriteToLog("PaymentMethodType " + (object) endResults.PaymentMethod + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
+          mapper2 = (TransactionResult.PaymentMethodType)(-1);
+        }
+        try
+        {
+          TransactionProtocolPointImpl.transactionUsageMapper.TryGetValue(endResults.TransactionUsage, out mapper3);
+        }
+        catch (KeyNotFoundException ex)
+        {
+          LogWriter.Instance.WriteToLog("TransactionUsageType " + (object) endResults.TransactionUsage + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
+          mapper3 = (TransactionResult.TransactionUsageType)(-1);
+        }
+        LogWriter.Instance.WriteToLog("HandleTransactionEnd, result = new", LogWriter.LogLevelType.DEBUG, true);
+        results = new TransactionResult()
+        {
+          PrintPayeeReceipt = mapper1
+        };
+        results.PayersReceipt = endResults.PayersReceiptText != null ? endResults.PayersReceiptText : string.Empty;
+        // The payee receipt is attached only when the mapped type is Attached or higher in enum
+        // order, so both None and an unmapped value leave it empty.
+        results.PayeesReceipt = endResults.PayeesReceiptText != null && mapper1 >= TransactionResult.PrintPayeeReceiptType.Attached ? endResults.PayeesReceiptText : string.Empty;
+        // Without a terminal timestamp, the local time is used.
+        results.TimeStamp = !endResults.TimeStamp.HasValue ? new DateTime?(DateTime.Now) : endResults.TimeStamp;
+        results.TransactionId = endResults.TransactionID.ToString();
+        results.TransactionReference = endResults.FilingCode != null ? endResults.FilingCode : string.Empty;
+        results.SettlementId = endResults.SettlementID != null ? endResults.SettlementID : string.Empty;
+        results.PaymentMethod = mapper2;
+        results.TerminalSerialNumber = endResults.ReaderSerialNumber != null ? endResults.ReaderSerialNumber : string.Empty;
+        results.TransactionUsage = mapper3;
+        results.ConfirmationId = endResults.TerminalVerificationResult != null ? endResults.TerminalVerificationResult : string.Empty;
+        // The reader serial number fills both TerminalSerialNumber and TerminalId.
+        results.TerminalId = endResults.ReaderSerialNumber != null ? endResults.ReaderSerialNumber : string.Empty;
+        results.MerchantId = this.MerchantIdNumber != null ? this.MerchantIdNumber.ToString() : string.Empty;
+        // Amount is cast to int, so values above int.MaxValue wrap.
+        results.ChargedAmount = (int) endResults.Amount;
+        results.PosId = this.CashRegisterNumber.ToString();
+        LogWriter.Instance.WriteToLog("HandleTransactionEnd, startIndex", LogWriter.LogLevelType.DEBUG, true);
+        // The card name is the text after "Kortti:" up to the end of that line. IndexOf returns -1
+        // when the label is missing, so index is 6, and the test index > 7 rejects it.
+        index = results.PayersReceipt.IndexOf("Kortti:") + 7;
+        if (index > 7)
+          num = results.PayersReceipt.IndexOf("\n", index);
+        if (index > 7 && num > index)
+          results.CardName = results.PayersReceipt.Substring(index, num - index).Trim();
+        else
+          results.CardName = "";
+      }
+      LogWriter.Instance.WriteToLog("HandleTransactionEnd, args = new", LogWriter.LogLevelType.DEBUG, true);
+      TransactionCompletedEventArgs args = new TransactionCompletedEventArgs(e.Error, e.Cancelled, e.UserState);
+      args.Results = results;
+      args.TransactionErrorCode = transactionError;
+      args.CashRegisterNumber = this.CashRegisterNumber.ToString();
+      LogWriter.Instance.WriteToLog("HandleTransactionEnd, transactionCompleted", LogWriter.LogLevelType.DEBUG, true);
+      if (this.TransactionCompleted != null)
+      {
+        LogWriter.Instance.WriteToLog("HandleTransactionEnd, transactionCompleted != null", LogWriter.LogLevelType.DEBUG, true);
+        this.TransactionCompleted((object) this, args);
+      }
+    }
+
+    private void CloseCashregisterWindow()
+    {
+      LogWriter.Instance.WriteToLog("CloseCashregisterWindow", LogWriter.LogLevelType.DEBUG, false);
+      messageBox.Close();
+    }
+
+    private void PointTransactionCompleted(object sender, PointTransactionCompletedEventArgs e)
+    {
+      LogWriter.Instance.WriteToLog("PointTransactionCompleted", LogWriter.LogLevelType.DEBUG, true);
+      try
+      {
+        // The current dialog is closed, which here means hidden, before any follow-up view is
+        // opened. Both steps are queued on the Dispatcher, so they run in that order.
+        Application.Current.Dispatcher.BeginInvoke(new Action<Window>((window) => (window as Window).Close()), this.messageBox);
+
+        TransactionStatusMessage endStatus = e.EndStatus;
+        // Order matters: a suspended status waits for the till, a declined or interrupted status
+        // shows the error view, and anything else, including a null status, finishes the
+        // transaction.
+        if (endStatus != null && endStatus.IsSuspended)
+          this.HandleSuspendedMessage(endStatus);
+        else if (endStatus != null && (endStatus.IsAuthorisationDeclined || endStatus.IsInterrupted))
+          this.HandleTransactionErrorMessage(endStatus);
+        else
+          this.HandleTransactionEnd(e);
+      }
+      catch (Exception ex)
+      {
+        LogWriter.Instance.WriteToLog("ERROR: Virhe tapahtuman lopetuksessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        Telemetry.Instance.TrackException(ex, null, null);
+        Telemetry.Instance.Flush();
+      }
+    }
+  }
+}
