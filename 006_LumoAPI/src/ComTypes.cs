@@ -286,7 +286,9 @@ namespace LumoAPI {
     [ComVisible(true)]
     public enum CardEntryModes {
         CombinedReader,
-        ManualEntry
+        ManualEntry,
+        Tap,
+        Manual = ManualEntry
     }
 
     /// <summary>
@@ -300,12 +302,14 @@ namespace LumoAPI {
         CashWithdrawal,
         Cashback,
         Bonus = 6,
-        SendTransactions = 8
+        SendTransactions = 8,
+        Refund = CancelOrRefund
     }
 
     [ComVisible(true)]
     public enum TransactionBatchMethods {
-        NONE
+        NONE,
+        ToBatch
     }
 
     /// <summary>

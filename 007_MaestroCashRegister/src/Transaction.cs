@@ -14,7 +14,11 @@ namespace Maestro.CashRegister
 			/// <summary>Maksupääte suorittaa pakollisen verkkokeskustelun</summary>
 			ForceAuthorization = 1,
 			/// <summary>Korttinumero syötetään käsin</summary>
-			ManualCardNumber = (1 << 1)
+			ManualCardNumber = (1 << 1),
+			/// <summary>Tapahtuma aloitetaan ilman PIN-koodia (esim. lähimaksu)</summary>
+			ManualTransaction = (1 << 2),
+			/// <summary>Maksupääte pyytää käsin vahvistuksen</summary>
+			ManualConfirmationEnabled = (1 << 3)
 		}
 
 		/// <summary>Maksutapahtumaan liittyvät rajaukset.</summary>
@@ -30,7 +34,8 @@ namespace Maestro.CashRegister
 			/// <summary>Ateriakortit</summary>
 			LunchCard = (1 << 2),
 			/// <summary>Tankkauskortit</summary>
-			FleetCard = (1 << 3)
+			FleetCard = (1 << 3),
+			OnlyDebit = Debit
 		}
         
 		#region Protocol operations

@@ -14,7 +14,7 @@ namespace Maestro.CashRegister
 		/// </param>
 		/// <param name="cancelled">Asettaa onnistuiko komennon peruminen.</param>
 		/// <param name="userState">Kutsujan määrittelemä data, jonka kutsu asettaa itse.</param>
-		public TransactionCompletedEventArgs(Exception error, bool cancelled, object userState)
+		public TransactionCompletedEventArgs(Exception error, bool cancelled, object userState = null)
 			: base(error, cancelled, userState)
 		{
 			// Every result field starts as null, and the protocol fills in only the fields that

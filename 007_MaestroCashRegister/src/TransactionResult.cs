@@ -18,7 +18,12 @@ namespace Maestro.CashRegister
 			/// <summary> Muun yhtiön luottokortti</summary>
 			CreditCard = 2,
 			/// <summary>Bonuskortti</summary>
-			BonusCard = 3
+			BonusCard = 3,
+			/// <summary>Käteisnosto</summary>
+			CashWithdrawal = 4,
+			/// <summary>Hyvitys</summary>
+			Refund = 5,
+			Unknown = UnknownCard, Debit = BankCard, Credit = CreditCard, Bonus = BonusCard
 		}
 
 		/// <summary>Maksupäätteen tunnistama transaktion käyttötapa.</summary>
@@ -57,7 +62,8 @@ namespace Maestro.CashRegister
 			/// </summary>
 			YesSigning,
 			YesSigningCheckIdentity,
-			YesCashbackSigningCheckIdentity
+			YesCashbackSigningCheckIdentity,
+			ReceiptPrinted = No, ReceiptAndSignatureCheckPrinted = YesSigning, ReceiptAndIdPrinted = YesSigningCheckIdentity, PrintPayeeReceiptYes = YesSigning
 		}
 
 		/// <summary>Tapahtuman päättäneen kortin nimi, muodossa (esim.) VISA.</summary>

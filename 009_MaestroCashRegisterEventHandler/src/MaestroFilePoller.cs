@@ -54,7 +54,7 @@ namespace Maestro.CashRegister.EventHandler
             ehSection = EventHandlerSection.GetConfig();
 
             string requestFilename = "";
-            if (GlobalVariables.ProtocolType == ProtocolTypes.EMVLumo)
+            if (GlobalVariables.ProtocolType == ProtocolTypes.EmvLumo)
             {
                 emvLumoSection = EMVLumoSection.GetConfig();
                 requestFilename = emvLumoSection.RequestFile;
@@ -298,7 +298,7 @@ namespace Maestro.CashRegister.EventHandler
                     #endregion
 
                     Transaction transaction = new Transaction();
-                    transaction.TransactionCompleted += new Maestro.CashRegister.EventHandler.TransactionCompletedEventHandler(transaction_TransactionCompleted);
+                    transaction.TransactionCompleted += new Maestro.CashRegister.TransactionCompletedEventHandler(transaction_TransactionCompleted);
 
                     #region Set company id key
                     if (!string.IsNullOrEmpty(companyId))
@@ -453,7 +453,7 @@ namespace Maestro.CashRegister.EventHandler
             Transaction transaction = new Transaction();
             if (GlobalVariables.ProtocolType == ProtocolTypes.Point)
             {
-                transaction.TransactionCompleted += new Maestro.CashRegister.EventHandler.TransactionCompletedEventHandler(transaction_GetTransactionReceiptCompleted);
+                transaction.TransactionCompleted += new Maestro.CashRegister.TransactionCompletedEventHandler(transaction_GetTransactionReceiptCompleted);
                 // The Point protocol fetches the receipt asynchronously and shows it through the
                 // receipt handler; the other protocol handles the request by itself.
                 transaction.RetrieveTransactionAsync(DateTime.Now, "0");
@@ -650,7 +650,7 @@ namespace Maestro.CashRegister.EventHandler
         /// <summary>
         /// Hanlder for transaction complete
         /// </summary>
-        private void transaction_TransactionCompleted(object sender, Maestro.CashRegister.EventHandler.TransactionCompletedEventArgs e)
+        private void transaction_TransactionCompleted(object sender, Maestro.CashRegister.TransactionCompletedEventArgs e)
         {
             string paymentMethod = "";
             string cardName = "";
@@ -663,7 +663,7 @@ namespace Maestro.CashRegister.EventHandler
             string path_maestro_temp_resp = Path.Combine(ehSection.MaestroFilePath, "TempResponse.xml");
             string path_maestro_resp = "";
 
-            if (GlobalVariables.ProtocolType == ProtocolTypes.EMVLumo)
+            if (GlobalVariables.ProtocolType == ProtocolTypes.EmvLumo)
             {
                 path_maestro_resp = Path.Combine(ehSection.MaestroFilePath, emvLumoSection.ResponseFile);
             }
