@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using fi.zenleren.EMVLumoCore;
-using fi.zenleren.EMVLumoCore.Terminal;
+using static fi.zenleren.EMVLumoCore.Terminal;
 using fi.zenleren.EMVLumoDevice;
 using fi.zenleren.EMVLumoErrors;
 using fi.zenleren.EMVLumoUtil;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Text;
-using fi.zenleren.EMVLumoCore.Terminal;
+using static fi.zenleren.EMVLumoCore.Terminal;
 using fi.zenleren.EMVLumoDevice;
 using fi.zenleren.EMVLumoErrors;
 using fi.zenleren.EMVLumoUtil;

@@ -1,5 +1,5 @@
 using fi.zenleren.EMVLumoCore;
-using fi.zenleren.EMVLumoCore.Terminal;
+using static fi.zenleren.EMVLumoCore.Terminal;
 using fi.zenleren.EMVLumoUtil;
 using System;
 using System.Collections;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections;
-using fi.zenleren.EMVLumoCore.Terminal;
+using static fi.zenleren.EMVLumoCore.Terminal;
 using fi.zenleren.EMVLumoErrors;
 using fi.zenleren.EMVLumoUtil;
 using DisplayMessageControlChars = fi.zenleren.EMVLumoDevice.Itos.DisplayMessageControlChars;

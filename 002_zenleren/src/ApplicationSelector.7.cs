@@ -4,7 +4,7 @@ using System.Collections;
 using System.Security.Cryptography;
 
 using fi.zenleren.EMVLumoCore;
-using fi.zenleren.EMVLumoCore.Terminal;
+using static fi.zenleren.EMVLumoCore.Terminal;
 using fi.zenleren.EMVLumoDevice;
 using fi.zenleren.EMVLumoUtil;
 

@@ -4,7 +4,7 @@ using System.Data;
 using System.Runtime.CompilerServices;
 
 using fi.zenleren.EMVLumoCore;
-using fi.zenleren.EMVLumoCore.Terminal;
+using static fi.zenleren.EMVLumoCore.Terminal;
 using fi.zenleren.EMVLumoDevice;
 using fi.zenleren.EMVLumoUtil;
 using fi.zenleren.EMVLumoUtil.Storage;

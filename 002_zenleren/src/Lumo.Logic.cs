@@ -7,7 +7,7 @@ using fi.zenleren.EMVLumoDevice;
 using fi.zenleren.EMVLumoUtil;
 using fi.zenleren.EMVLumoErrors;
 
-using fi.zenleren.EMVLumoCore.Terminal;
+using static fi.zenleren.EMVLumoCore.Terminal;
 
 internal sealed partial class ApplicationSelector
 {

@@ -2,7 +2,7 @@ using System;
 using fi.zenleren.EMVLumoDevice;
 using fi.zenleren.EMVLumoErrors;
 using fi.zenleren.EMVLumoUtil;
-using fi.zenleren.EMVLumoCore.Terminal;
+using static fi.zenleren.EMVLumoCore.Terminal;
 
 namespace fi.zenleren.EMVLumoCore
 {
