@@ -289,7 +289,7 @@ namespace fi.zenleren.EMVLumoDevice
             Status = (Itos.ItosStatus)m_Data[0];
 
             //Workaround Kernel StatusCodes doesn't work with real Itos toopouch
-            if (Status == Itos.ItosStatus.ITTP_STATUS_OK && Command == 0x37)
+            if (Status == Itos.ItosStatus.SUCCESS && Command == 0x37)
             {
                 // The kernel result is read from data bytes 3 (low) and 4 (high), with the upper
                 // two bytes left zero. For example, 0x05 then 0x01 gives 0x0105. This needs at

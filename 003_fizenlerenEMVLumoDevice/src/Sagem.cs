@@ -254,7 +254,6 @@ namespace fi.zenleren.EMVLumoDevice
             set
             {
                 m_Port = value;
-                m_Port.ReceivedBytesThreshold = 1;
             }
         }
 

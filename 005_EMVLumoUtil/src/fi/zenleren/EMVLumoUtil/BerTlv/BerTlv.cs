@@ -1,5 +1,4 @@
 using System;
-using FPOS;
 using System.Text;
 namespace fi.zenleren.EMVLumoUtil.BerTlv
 {
