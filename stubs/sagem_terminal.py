@@ -23,7 +23,7 @@ import tty
 ACK, EOT, CAN = 0x06, 0x04, 0x18
 REQUEST, RESPONSE_OK_LAST, RESPONSE_ASYNC_OK = 1, 2, 4
 MAKE_TRANSACTION, RECEIPT, PROPERTIES, STATE, CANCEL, IDLE, FRAMED_HTTP = 0x05, 0x03, 0x0E, 0x10, 0x12, 0x23, 0x26
-TYPE_NAMES = {0: "OSTO", 1: "OSTO + NOSTO", 2: "PALAUTUS"}
+TYPE_NAMES = {0: "OSTO", 1: "PALAUTUS", 2: "NOSTO", 3: "OSTO + NOSTO"}
 
 
 def crc16(data):
@@ -159,9 +159,9 @@ class Terminal:
 
     def start(self, tags):
         self.txn = {"type": int.from_bytes(tags.get(0, b"\0" * 4), "big"),
-                    "amount": int.from_bytes(tags.get(1, b"\0" * 4), "big"),
+                    "amount": int.from_bytes(tags.get(1, b"\0" * 4)[:4], "big"),  # multi-currency: amount, currency
                     "archive": tags.get(2, b"").decode("latin-1"), "online": False}
-        self.state(0x20)                                     # waiting for the card
+        self.state(0x00)                                     # waiting for the card
         self.after(self.card_delay, self.card_read)
 
     def card_read(self):

@@ -95,7 +95,7 @@ public class SagemTests
         {
             run.Purchase(1250, "A123");
             Assert.True(run.WaitFor(0x80));
-            Assert.Equal(new byte[] { 0x20, 0x40, 0x60, 0x80 }, run.States.ToArray());
+            Assert.Equal(new byte[] { 0x00, 0x40, 0x60, 0x80 }, run.States.ToArray());
             Assert.Equal(0, run.Result);
             Assert.Equal(0, run.Sagem.TransactionResult);
             Assert.Equal(1250, run.Sum);
@@ -124,10 +124,10 @@ public class SagemTests
         using (Run run = new Run("--card-delay 5"))
         {
             run.Purchase(990, "C1");
-            Assert.True(run.WaitFor(0x20));
+            Assert.True(run.WaitFor(0x00));
             Assert.True(run.Sagem.CancelTransaction());
             Assert.True(run.WaitFor(0xF0));
-            Assert.Equal(new byte[] { 0x20, 0xF0 }, run.States.ToArray());
+            Assert.Equal(new byte[] { 0x00, 0xF0 }, run.States.ToArray());
             Assert.Equal(1, run.Result);
             Assert.Equal(-1, run.Sagem.TransactionResult);
             Assert.Empty(run.Receipts);

@@ -118,6 +118,9 @@ namespace fi.zenleren
 			term = t;
 			
 			InitializeComponent();
+			// The hidden log box gets its handle now: without one Mono's InvokeRequired is false, the
+			// terminal thread writes the final text directly and a queued state text overwrites it.
+			IntPtr statusBoxHandle = statusBox.Handle;
 			if (m_RFP)
 				this.WindowState = System.Windows.Forms.FormWindowState.Minimized;
 
