@@ -322,8 +322,12 @@ namespace fi.zenleren
 				if (m_ArchiveID == "" || m_ArchiveID == null)
 				{
 					// Archive ID need must be done via local task, external RFP caller should provide ArchiveID
+					// Asked once the window is on screen: under Mono a form is mapped only after Load returns.
 					if (!m_RFP)
-						GetArchiveID();
+					{
+						BeginInvoke(new MethodInvoker(delegate { GetArchiveID(); RestartPayment(); }));
+						return;
+					}
 				}
 			}
 			RestartPayment();
