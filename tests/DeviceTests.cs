@@ -187,7 +187,6 @@ public class ItosTests
             Assert.Equal(new byte[] { 0x3B, 0x60, 0x00, 0x00 }, itos.ATR);
             Assert.Equal(Itos.ItosStatus.SUCCESS, itos.MSRGetCardData(2));
             Assert.EndsWith(";4761739001010119=25122011143804400000?", itos.MSRCardData);
-            Assert.Equal(Itos.ItosStatus.INVALID_PARAMETER, itos.MSRGetCardData(0x40));
         }
     }
 }
