@@ -6,10 +6,10 @@ line of output, and speaks the terminal's "SW" protocol on the master side:
   frame = 'S' 'W' 02 | N (4 bytes BE) | body (N bytes) | CRC-16/CCITT (init FFFF, poly 1021) of all before
   body  = command (2) | 00 01 00 01 | kind (01 request, 02 last response, 04 async) | length (4) | TLVs
   TLV   = tag (4) | length (4 BE) | value;  link layer: ACK 06 after each 1024 bytes, EOT 04 / CAN 18 at the end.
-It answers GetTerminalState, GetTerminalProperties and CancelTransaction, and runs StartTransaction:
-state changes (waiting for card, card read, PIN), an authorization request through the PC (Framed HTTP
-request, whose reply it reads), both receipts and the final state built from the request's type,
-amount and archive id. It declines an amount above its offline limit (--limit, in cents) unless the
+It answers GetTerminalState, GetTerminalProperties, GetDeviceDate and CancelTransaction, and runs
+StartTransaction(H): state changes (waiting for card, card read, PIN), an authorization request
+through the PC (Framed HTTP request, whose reply it reads), both receipts and the final state built
+from the request's type, amount(s) and archive id. It declines an amount above its offline limit (--limit, in cents) unless the
 reply to the authorization request approves it ("00" in the reply's body). Other commands get an
 empty OK response. Usage: sagem_terminal.py [--card-delay SECONDS] [--limit CENTS]
 """
@@ -22,7 +22,7 @@ import tty
 
 ACK, EOT, CAN = 0x06, 0x04, 0x18
 REQUEST, RESPONSE_OK_LAST, RESPONSE_ASYNC_OK = 1, 2, 4
-MAKE_TRANSACTION, RECEIPT, PROPERTIES, STATE, CANCEL, IDLE, FRAMED_HTTP = 0x05, 0x03, 0x0E, 0x10, 0x12, 0x23, 0x26
+MAKE_TRANSACTION, RECEIPT, TIME, PROPERTIES, STATE, CANCEL, IDLE, FRAMED_HTTP = 0x05, 0x03, 0x09, 0x0E, 0x10, 0x12, 0x23, 0x26
 TYPE_NAMES = {0: "OSTO", 1: "OSTO + NOSTO", 2: "PALAUTUS"}
 
 
@@ -51,10 +51,11 @@ def frame(command, kind, tlvs=b""):
 
 
 def parse_tlvs(data):
+    """The values of each tag, in order (a tag can repeat)."""
     tags, pos = {}, 0
     while pos + 8 <= len(data):
         length = int.from_bytes(data[pos + 4:pos + 8], "big")
-        tags[data[pos + 3]] = data[pos + 8:pos + 8 + length]
+        tags.setdefault(data[pos + 3], []).append(data[pos + 8:pos + 8 + length])
         pos += 8 + length
     return tags
 
@@ -144,6 +145,9 @@ class Terminal:
             self.send(frame(PROPERTIES, RESPONSE_OK_LAST, tlv(0, "0000000000STAND-IN01") + tlv(1, "1.00")
                             + tlv(2, "ML30") + tlv(3, "MID123") + tlv(4, "POS1") + tlv(5, "TID0001")
                             + tlv(6, "") + tlv(7, "") + tlv(8, "0110") + tlv(9, "7")))
+        elif cmd == TIME:
+            t = time.localtime()
+            self.send(frame(TIME, RESPONSE_OK_LAST, b"".join(tlv(i, v) for i, v in enumerate(t[:6]))))
         elif cmd == MAKE_TRANSACTION and kind == REQUEST:
             self.start(tags)
         elif cmd == CANCEL:
@@ -153,14 +157,15 @@ class Terminal:
                 self.state(0xF0, 1)
                 self.finish()
         elif cmd == FRAMED_HTTP and kind == RESPONSE_OK_LAST and self.txn and 4 in tags:
-            self.decide(tags[4])
+            self.decide(tags[4][0])
         elif kind == REQUEST:
             self.send(frame(cmd, RESPONSE_OK_LAST))
 
     def start(self, tags):
-        self.txn = {"type": int.from_bytes(tags.get(0, b"\0" * 4), "big"),
-                    "amount": int.from_bytes(tags.get(1, b"\0" * 4), "big"),
-                    "archive": tags.get(2, b"").decode("latin-1"), "online": False}
+        # StartTransactionH sends one amount tag per account: amount (4 bytes) then the account (4).
+        self.txn = {"type": int.from_bytes(tags.get(0, [b"\0" * 4])[0], "big"),
+                    "amount": sum(int.from_bytes(v[:4], "big") for v in tags.get(1, [])),
+                    "archive": tags.get(2, [b""])[0].decode("latin-1"), "online": False}
         self.state(0x20)                                     # waiting for the card
         self.after(self.card_delay, self.card_read)
 
