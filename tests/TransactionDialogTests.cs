@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using System.IO.Ports;
 using System.Reflection;
 using System.Threading;
@@ -63,7 +65,7 @@ public class TransactionDialogTests
         }
     }
 
-    /// <summary>Acts on the dialog's control as an operator would, once the control is on screen.</summary>
+    /// <summary>Acts on the dialog's control as an operator would, a moment after the control is on screen.</summary>
     static void WhenShown(string control, Action<Control> action)
     {
         new Thread(() =>
@@ -71,14 +73,12 @@ public class TransactionDialogTests
             for (int i = 0; i < 100; i++, Thread.Sleep(100))
             {
                 Form form = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
-                bool done = false;
-                if (form != null && form.IsHandleCreated)
-                    form.Invoke((MethodInvoker)delegate
-                    {
-                        Control c = form.Controls.Find(control, true)[0];
-                        if (c.Visible) { action(c); done = true; }
-                    });
-                if (done) return;
+                if (form != null && form.IsHandleCreated && (bool)form.Invoke((Func<bool>)(() => form.Controls.Find(control, true)[0].Visible)))
+                {
+                    Thread.Sleep(300);
+                    form.Invoke((MethodInvoker)(() => action(form.Controls.Find(control, true)[0])));
+                    return;
+                }
             }
         }) { IsBackground = true }.Start();
     }
@@ -124,6 +124,28 @@ public class TransactionDialogTests
             Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(8));
             Assert.Equal(new byte[] { 0x00, 0xF0 }, run.States.ToArray());
             Assert.Equal(new[] { "F0 1" }, run.Finishes);
+        }
+    }
+
+    [Fact]
+    public void APaymentTheTerminalNeverAnswersEndsAsNotAccepted()
+    {
+        FieldInfo watchdog = typeof(EMVLumoDialog).Assembly.GetType("fi.zenleren.TransactionDialog")
+            .GetField("EVENTCHANGETICKS", BindingFlags.NonPublic | BindingFlags.Static);
+        using (Run run = new Run(""))
+        {
+            Process.Start("kill", "-STOP " + run.Device.Process.Id).WaitForExit();   // the terminal hangs
+            watchdog.SetValue(null, 1000);
+            try
+            {
+                Assert.False(run.Pay(Terminal.TransactionTypes.Purchase, 1250, "D4"));
+                Assert.Empty(run.States);
+                Assert.Contains((int)Terminal.FailureCodes.EMVLUMO_COMMUNICATION_ERROR, run.Terminal.FailureReasonInfo.Values.Cast<int>());
+            }
+            finally
+            {
+                watchdog.SetValue(null, 20000);
+            }
         }
     }
 
