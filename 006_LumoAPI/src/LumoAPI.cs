@@ -516,6 +516,8 @@ namespace LumoAPI
 
             if (_connection != null)
             {
+                // A close left signalled by an earlier failed connect must not end this wait.
+                _connectionClosed.Reset();
                 if (_connection.SendMessage(XmlFormatter.GetMethodMessage(LumoMethod.Disconnect, null)))
                 {
                     // Requires _waitingForMessage to be false when the close arrives. Otherwise
@@ -683,7 +685,7 @@ namespace LumoAPI
                 xML.LoadXml(message);
                 // Only elements in this namespace are processed. A message under any other root
                 // element is ignored.
-                XmlNodeList rootNodes = xML.GetElementsByTagName("EMVLumo", "http://www.zenleren.fi/EMVLumo");
+                XmlNodeList rootNodes = xML.GetElementsByTagName("EMVLumo", Constant.NameSpace);
 
                 foreach (XmlNode rootNode in rootNodes)
                 {

@@ -30,6 +30,11 @@ namespace LumoAPI
         private byte[] _buffer = new byte[1024];
 
         /// <summary>
+        /// Keeps the bytes of a UTF-8 character split between two reads until the rest arrives.
+        /// </summary>
+        private Decoder _decoder = Encoding.UTF8.GetDecoder();
+
+        /// <summary>
         /// Contains all incoming messages from Lumo.
         /// </summary>
         /// <param name="message">Message sent from Lumo</param>
@@ -144,12 +149,11 @@ namespace LumoAPI
                         // Handles received data
                         if (byteCount > 0)
                         {
-                            // Copies buffer to another buffer of read length, for UTF-8 decoding
-                            byte[] messageBuffer = new byte[byteCount];
                             // Only the bytes actually read are decoded, so stale data from an
                             // earlier read is never appended.
-                            Array.Copy(_buffer, messageBuffer, byteCount);
-                            _message += Encoding.UTF8.GetString(messageBuffer);
+                            char[] chars = new char[_decoder.GetCharCount(_buffer, 0, byteCount)];
+                            _decoder.GetChars(_buffer, 0, byteCount, chars, 0);
+                            _message += new string(chars);
 
                             // Handles all messages in message queue
                             while (_message.IndexOf("\0") > -1)

@@ -10,7 +10,7 @@ namespace LumoAPI
     static class XmlFormatter
     {
         const string EMVLUMO_TAG_NAME = "EMVLumo";
-        const string EMVLUMO_XMLNS = "http://www.cardnetwork.example/EMVLumo";
+        const string EMVLUMO_XMLNS = Constant.NameSpace;
 
         public static string GetSetPropertyMessage(LumoProperty property, object value)
         {

@@ -419,10 +419,9 @@ namespace Maestro.CashRegister.EventHandler
                 Telemetry.Instance.Flush();
 
                 TransactionCompletedEventArgs ev = new TransactionCompletedEventArgs(null, true, null);
-                // ex.Message is appended to a string that is later parsed as XML; a message
-                // containing XML special characters can make that parse fail in the completion
-                // handler, where the error is only logged.
-                ev.TransactionErrorCode = "<FailureInfo><Description>Maestron luoman tiedoston lukeminen epäonnistui! Ole hyvä ja käynnistä Maestro Emv Poller sekä pääte uudelleen!\n" + ex.Message + "</Description></FailureInfo>";
+                // ex.Message is escaped, since the string is later parsed as XML in the completion
+                // handler.
+                ev.TransactionErrorCode = "<FailureInfo><Description>Maestron luoman tiedoston lukeminen epäonnistui! Ole hyvä ja käynnistä Maestro Emv Poller sekä pääte uudelleen!\n" + System.Security.SecurityElement.Escape(ex.Message) + "</Description></FailureInfo>";
                 ev.Results = null;
                 transaction_TransactionCompleted(this, ev);
 
@@ -944,7 +943,8 @@ namespace Maestro.CashRegister.EventHandler
                         if (e.Error != null)
                         {
                             //Get a substring to make sure that there are no errors wit too long strings
-                            response += (e.Error.ToString().Length > 1000) ? e.Error.ToString().Substring(0, 1000) : e.Error.ToString();
+                            // The text is escaped, since the response is parsed as XML below.
+                            response += System.Security.SecurityElement.Escape((e.Error.ToString().Length > 1000) ? e.Error.ToString().Substring(0, 1000) : e.Error.ToString());
                             errorCode = (e.Error.ToString().Length > 1000) ? e.Error.ToString().Substring(0, 1000) : e.Error.ToString();
                         }
                         else
