@@ -1,0 +1,128 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Maestro.CashRegister;
+using Xunit;
+
+/// <summary>
+/// The library calls on the EMVLumo protocol that the poller does not make, and the start when
+/// the agent comes up after the program.
+/// </summary>
+public class EMVLumoLibraryTests
+{
+    [Fact]
+    public void StartWaitsForAnAgentThatComesUpLater()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartPoller(false);
+            Thread.Sleep(1000);
+            run.StartAgent();
+            EMVLumoRun.Wait(run.PollerOutput, 0, "started", 1, 15000);
+            Assert.Equal("Success", run.Request("1", 990).Element("Result").Value);
+        }
+    }
+
+    [Fact]
+    public void CashbackTransactionPaysThePurchaseAndTheCash()
+    {
+        string directory = Environment.CurrentDirectory;
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent();
+            // LumoAPI's log is written into the working folder.
+            Environment.CurrentDirectory = run.Dir;
+            try
+            {
+                // LumoAPI waits for the agent's answers without a timeout; the test does not.
+                Assert.True(Task.Run(() => Configurate.Instance = new Maestro.CashRegister.EMVLumoProtocol.ConfigurationEMVLumoImpl()).Wait(15000));
+                TransactionCompletedEventArgs completed = null;
+                var done = new ManualResetEvent(false);
+                var transaction = new Transaction();
+                transaction.TransactionCompleted += (sender, e) => { completed = e; done.Set(); };
+                transaction.CashbackTransactionAsync(2000);
+                Assert.True(done.WaitOne(10000));
+                Assert.False(completed.Cancelled);
+                Assert.Equal(2000, completed.Results.ChargedAmount);
+                Assert.Contains("KÄTEISNOSTO", completed.Results.PayeesReceipt);
+                Assert.Contains("<- MakeTransaction TransactionType=3", run.AgentOutput.ToString());
+                Assert.True(Task.Run(() => Configurate.Instance.Protocol.Dispose()).Wait(5000));
+            }
+            finally
+            {
+                Configurate.Instance = null;
+                Environment.CurrentDirectory = directory;
+            }
+        }
+    }
+
+    [Fact]
+    public void LumoAPICallsAndEventsAgainstTheAgent()
+    {
+        // A long description puts multi-byte characters across LumoAPI's 1024-byte reads.
+        string description = new string('Ä', 700);
+        string directory = Environment.CurrentDirectory;
+        using (var run = new EMVLumoRun(EMVLumoRun.Cards.Replace("Visa Electron", description)))
+        {
+            run.StartAgent();
+            Environment.CurrentDirectory = run.Dir;
+            try
+            {
+                // LumoAPI waits for the agent's answers without a timeout; the test does not.
+                Assert.True(Task.Run(() => CallTheAgent(description)).Wait(20000));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = directory;
+            }
+        }
+    }
+
+    static void CallTheAgent(string description)
+    {
+        var api = new LumoAPI.LumoAPI();
+        var finished = new AutoResetEvent(false);
+        var idle = new AutoResetEvent(false);
+        var alive = new ManualResetEvent(false);
+        string merchantReceipt = null, bonusPan = null, report = null;
+        api.OnTransactionFinished += (status, result, receiver) => finished.Set();
+        api.OnTerminalStateChanged += state => { if (state == 4) idle.Set(); };
+        api.OnStatusUpdateReceived += (code, info) => { if (code == 1000) alive.Set(); };
+        api.OnPrintTransactionReceipt += (type, data) => { if (type == 0) merchantReceipt = data; };
+        api.OnBonusInformationReaden += (pan, type, settlement, segment, validity) => bonusPan = pan;
+        api.OnPrintTransmissionReceipt += data => report = data;
+        Assert.True(api.Initialize("127.0.0.1", 1234, false));
+        Assert.True(api.Connect());
+        Assert.Contains("<Merchant>123456789</Merchant>", api.DeviceInfo);
+
+        api.Amount = 1500;
+        api.TransactionType = LumoAPI.TransactionTypes.Purchase;
+        Assert.True(api.MakeTransaction(LumoAPI.TransactionTypes.Purchase));
+        Assert.True(finished.WaitOne(5000) && idle.WaitOne(5000));
+        Assert.Equal(0, api.TransactionResult);
+        Assert.Equal(1500, api.Amount);
+        Assert.Contains("SELITE:     " + description + "\r\n", merchantReceipt);
+        Assert.Equal(merchantReceipt, api.ReceiptMerchant);
+        string archiveId = api.ArchiveID;
+        Assert.Contains(description, api.GetPreviousReceipts(archiveId, true));
+
+        Assert.True(api.ReadBonusInformation());
+        Assert.True(idle.WaitOne(5000));
+        Assert.Equal("6001234567890123", bonusPan);
+        api.BonusTransactionType = LumoAPI.TransactionTypes.Purchase;
+        Assert.True(api.CreateBonusTransaction(bonusPan, 1, 250, "2512"));
+        Assert.True(finished.WaitOne(5000) && idle.WaitOne(5000));
+        Assert.NotEqual(archiveId, api.ArchiveID);
+
+        Assert.True(api.GetTransactionReceipt());
+        Assert.True(idle.WaitOne(5000));
+        Assert.Contains("BONUSOSTO", api.ReceiptMerchant);
+
+        Assert.True(api.SendTransactionsBatch(LumoAPI.TransactionBatchMethods.ToBatch));
+        Assert.True(idle.WaitOne(5000));
+        Assert.Contains("BONUSOSTOT        1 KPL      2,50 EUR", report);
+        Assert.Equal(report, api.ReceiptTransmission);
+        Assert.True(alive.WaitOne(5000));
+        api.Disconnect();
+    }
+}
