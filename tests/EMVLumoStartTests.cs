@@ -143,14 +143,22 @@ public class EMVLumoStartTests : IClassFixture<EMVLumoStartTests.Started>
         int mark = run.Mark(run.PollerOutput);
         run.Drop("4", 700, "1111111111");
         EMVLumoRun.Wait(run.PollerOutput, mark, "(yes/no)", 1);
-        XElement refused = run.Request("1", 100);
+        XElement refused = null, response;
+        try
+        {
+            refused = run.Request("1", 100);
+        }
+        finally
+        {
+            // The running refund is answered whatever came of the second request.
+            run.Type("yes");
+            EMVLumoRun.Wait(run.PollerOutput, mark, "(yes/no)", 2);
+            run.Type("yes");
+            response = run.TakeResponse();
+        }
         Assert.Equal("Failed", Value(refused, "Result"));
         Assert.Equal("9999", refused.Element("Info").Element("FailureInfo").Element("Code").Value);
         Assert.Contains("InvalidOperationException", refused.Element("Info").Element("FailureInfo").Element("Description").Value);
-        run.Type("yes");
-        EMVLumoRun.Wait(run.PollerOutput, mark, "(yes/no)", 2);
-        run.Type("yes");
-        XElement response = run.TakeResponse();
         Assert.Equal("Success", Value(response, "Result"));
         Assert.Equal("700", Value(response, "Amount"));
     }
