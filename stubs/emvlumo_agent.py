@@ -23,7 +23,9 @@ Run: python3 stubs/emvlumo_agent.py --cards cards.json [--decline-amount 666] [-
 import argparse
 import datetime
 import json
+import os
 import socket
+import sys
 import threading
 import time
 from xml.etree import ElementTree
@@ -369,4 +371,8 @@ if __name__ == "__main__":
     parser.add_argument("--merchant-name", default="KAUPPA OY")
     parser.add_argument("--terminal", default="70001234")
     parser.add_argument("--pos", default="1")
-    Agent(parser.parse_args()).serve()
+    parser.add_argument("--stdin-lifetime", action="store_true", help="exit when standard input closes (tests)")
+    arguments = parser.parse_args()
+    if arguments.stdin_lifetime:
+        threading.Thread(target=lambda: (sys.stdin.read(), os._exit(0)), daemon=True).start()
+    Agent(arguments).serve()

@@ -33,7 +33,7 @@ public sealed class EMVLumoRun : IDisposable
 
     public void StartAgent()
     {
-        agent = Start("python3", Path.Combine(Repo, "stubs", "emvlumo_agent.py") + " --cards cards.json --decline-amount 666 --card-time 0.1 --keepalive 0.5", AgentOutput);
+        agent = Start("python3", Path.Combine(Repo, "stubs", "emvlumo_agent.py") + " --cards cards.json --decline-amount 666 --card-time 0.1 --keepalive 0.5 --stdin-lifetime", AgentOutput);
         Wait(AgentOutput, 0, "listening", 1, 5000);
     }
 
