@@ -1,4 +1,4 @@
-using Maestro.CashRegister.PointProtocol.Communication.SerialPort;
+using static Maestro.CashRegister.PointProtocol.Communication.SerialPort;
 
 namespace Maestro.CashRegister.PointProtocol
 {

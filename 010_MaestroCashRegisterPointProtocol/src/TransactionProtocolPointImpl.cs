@@ -4,6 +4,7 @@ using Maestro.CashRegister.Configuration;
 using Maestro.CashRegister.PointProtocol.Commands;
 using Maestro.CashRegister.PointProtocol.Configuration;
 using Maestro.CashRegister.PointProtocol.PointProtocol;
+using Maestro.CashRegister.PointProtocol.ViewControls.Converters;
 using Maestro.CashRegister.PointProtocol.ViewControls.Views;
 using Maestro.CashRegister.PointProtocol.ViewModels;
 using System;
@@ -28,20 +29,20 @@ namespace Maestro.CashRegister.PointProtocol
     private static readonly Dictionary<TransactionResultExMessage.PrintPayeeReceiptType, TransactionResult.PrintPayeeReceiptType> printPayeeReceiptTypeMapper = new Dictionary<TransactionResultExMessage.PrintPayeeReceiptType, TransactionResult.PrintPayeeReceiptType>()
     {
       {
-        TransactionResultExMessage.PrintPayeeReceiptType.PRINT_NONE,
-        TransactionResult.PrintPayeeReceiptType.None
+        TransactionResultExMessage.PrintPayeeReceiptType.No,
+        TransactionResult.PrintPayeeReceiptType.No
       },
       {
-        TransactionResultExMessage.PrintPayeeReceiptType.PRINT_RECEIPT,
-        TransactionResult.PrintPayeeReceiptType.Attached
+        TransactionResultExMessage.PrintPayeeReceiptType.Yes,
+        TransactionResult.PrintPayeeReceiptType.YesSigning
       },
       {
-        TransactionResultExMessage.PrintPayeeReceiptType.PRINT_RECEIPT_FALLBACK,
-        TransactionResult.PrintPayeeReceiptType.AttachedFallback
+        TransactionResultExMessage.PrintPayeeReceiptType.YesAndCheckIdentity,
+        TransactionResult.PrintPayeeReceiptType.YesSigningCheckIdentity
       },
       {
-        TransactionResultExMessage.PrintPayeeReceiptType.PRINT_RECEIPT_EXT,
-        TransactionResult.PrintPayeeReceiptType.AttachedAlways
+        TransactionResultExMessage.PrintPayeeReceiptType.YesCashback,
+        TransactionResult.PrintPayeeReceiptType.YesCashbackSigningCheckIdentity
       }
     };
     /// <summary>
@@ -51,16 +52,16 @@ namespace Maestro.CashRegister.PointProtocol
     private static readonly Dictionary<TransactionResultExMessage.PaymentMethodType, TransactionResult.PaymentMethodType> paymentMethodMapper = new Dictionary<TransactionResultExMessage.PaymentMethodType, TransactionResult.PaymentMethodType>()
     {
       {
-        TransactionResultExMessage.PaymentMethodType.DEBIT_CARD,
-        TransactionResult.PaymentMethodType.DebitCard
+        TransactionResultExMessage.PaymentMethodType.BankCard,
+        TransactionResult.PaymentMethodType.BankCard
       },
       {
-        TransactionResultExMessage.PaymentMethodType.CREDIT_CARD,
+        TransactionResultExMessage.PaymentMethodType.BanksCredit,
+        TransactionResult.PaymentMethodType.BanksCredit
+      },
+      {
+        TransactionResultExMessage.PaymentMethodType.CreditCard,
         TransactionResult.PaymentMethodType.CreditCard
-      },
-      {
-        TransactionResultExMessage.PaymentMethodType.PETROL_CARD,
-        TransactionResult.PaymentMethodType.PetrolCard
       }
     };
     /// <summary>
@@ -69,28 +70,28 @@ namespace Maestro.CashRegister.PointProtocol
     private static readonly Dictionary<TransactionResultExMessage.TransactionUsageTypes, TransactionResult.TransactionUsageType> transactionUsageMapper = new Dictionary<TransactionResultExMessage.TransactionUsageTypes, TransactionResult.TransactionUsageType>()
     {
       {
-        TransactionResultExMessage.TransactionUsageTypes.PURCHASE_TRANSACTION,
-        TransactionResult.TransactionUsageType.PurchaseTransaction
+        TransactionResultExMessage.TransactionUsageTypes.ChipAndPin,
+        TransactionResult.TransactionUsageType.ChipAndPin
       },
       {
-        TransactionResultExMessage.TransactionUsageTypes.RETURN_TRANSACTION,
-        TransactionResult.TransactionUsageType.ReturnTransaction
+        TransactionResultExMessage.TransactionUsageTypes.MagneticStripe,
+        TransactionResult.TransactionUsageType.MagneticStripe
       },
       {
-        TransactionResultExMessage.TransactionUsageTypes.TOP_UP_TRANSACTION,
-        TransactionResult.TransactionUsageType.TopUpTransaction
+        TransactionResultExMessage.TransactionUsageTypes.ManuallyKeyed,
+        TransactionResult.TransactionUsageType.ManuallyKeyed
       },
       {
-        TransactionResultExMessage.TransactionUsageTypes.BALANCE_INQUIRY,
-        TransactionResult.TransactionUsageType.BalanceInquiry
+        TransactionResultExMessage.TransactionUsageTypes.ChipWithPINBypass,
+        TransactionResult.TransactionUsageType.ChipWithPINBypass
       },
       {
-        TransactionResultExMessage.TransactionUsageTypes.OPERATING_RECEIPT,
-        TransactionResult.TransactionUsageType.OperatingReceipt
+        TransactionResultExMessage.TransactionUsageTypes.ChipNoCVM,
+        TransactionResult.TransactionUsageType.ChipNoCVM
       },
       {
-        TransactionResultExMessage.TransactionUsageTypes.DETAIL_REQUEST,
-        TransactionResult.TransactionUsageType.DetailRequest
+        TransactionResultExMessage.TransactionUsageTypes.NFC,
+        TransactionResult.TransactionUsageType.NFC
       }
     };
     private PointTransaction pointTransaction;
@@ -421,7 +422,7 @@ namespace Maestro.CashRegister.PointProtocol
         {
           CloseCommandAction = new Action<TransactionCompletedEventArgs>((obj => {
             // Overwrites the interrupt code set above with the text of the status object.
-            obj.TransactionErrorCode = model.TransactionStatus.ToString();
+            obj.TransactionErrorCode = (string) new TransactionErrorConverter().Convert(model.TransactionStatus, typeof (string), null, null);
             LogWriter.Instance.WriteToLog("HandleTransactionErrorMessage: " + obj.TransactionErrorCode.ToString(), LogWriter.LogLevelType.INFO, false);
             this.TransactionCompleted((object)this, obj);
             // Close() only hides the dialog, because UserInteractionDialog cancels the close
@@ -453,13 +454,14 @@ namespace Maestro.CashRegister.PointProtocol
       {
         LogWriter.Instance.WriteToLog("HandleTransactionEnd, endResult != null", LogWriter.LogLevelType.DEBUG, true);
         // -1 is the "no mapping" value. TryGetValue never throws KeyNotFoundException, and on a
-        // miss it writes default, which is 0, so the catch blocks below do not run.
+        // miss it writes default, so -1 is set again when it returns false.
         TransactionResult.PrintPayeeReceiptType mapper1 = (TransactionResult.PrintPayeeReceiptType)(-1);
         TransactionResult.PaymentMethodType mapper2 = (TransactionResult.PaymentMethodType)(-1);
         TransactionResult.TransactionUsageType mapper3 = (TransactionResult.TransactionUsageType)(-1);
         try
         {
-          TransactionProtocolPointImpl.printPayeeReceiptTypeMapper.TryGetValue(endResults.PrintPayeeReceipt, out mapper1);
+          if (!TransactionProtocolPointImpl.printPayeeReceiptTypeMapper.TryGetValue(endResults.PrintPayeeReceipt, out mapper1))
+            mapper1 = (TransactionResult.PrintPayeeReceiptType)(-1);
         }
         catch (KeyNotFoundException ex)
         {
@@ -468,7 +470,8 @@ namespace Maestro.CashRegister.PointProtocol
         }
         try
         {
-          TransactionProtocolPointImpl.paymentMethodMapper.TryGetValue(endResults.PaymentMethod, out mapper2);
+          if (!TransactionProtocolPointImpl.paymentMethodMapper.TryGetValue(endResults.PaymentMethod, out mapper2))
+            mapper2 = (TransactionResult.PaymentMethodType)(-1);
         }
         catch (KeyNotFoundException ex)
         {
@@ -477,7 +480,8 @@ namespace Maestro.CashRegister.PointProtocol
         }
         try
         {
-          TransactionProtocolPointImpl.transactionUsageMapper.TryGetValue(endResults.TransactionUsage, out mapper3);
+          if (!TransactionProtocolPointImpl.transactionUsageMapper.TryGetValue(endResults.TransactionUsage, out mapper3))
+            mapper3 = (TransactionResult.TransactionUsageType)(-1);
         }
         catch (KeyNotFoundException ex)
         {
@@ -492,7 +496,7 @@ namespace Maestro.CashRegister.PointProtocol
         results.PayersReceipt = endResults.PayersReceiptText != null ? endResults.PayersReceiptText : string.Empty;
         // The payee receipt is attached only when the mapped type is Attached or higher in enum
         // order, so both None and an unmapped value leave it empty.
-        results.PayeesReceipt = endResults.PayeesReceiptText != null && mapper1 >= TransactionResult.PrintPayeeReceiptType.Attached ? endResults.PayeesReceiptText : string.Empty;
+        results.PayeesReceipt = endResults.PayeesReceiptText != null && mapper1 >= TransactionResult.PrintPayeeReceiptType.YesSigning ? endResults.PayeesReceiptText : string.Empty;
         // Without a terminal timestamp, the local time is used.
         results.TimeStamp = !endResults.TimeStamp.HasValue ? new DateTime?(DateTime.Now) : endResults.TimeStamp;
         results.TransactionId = endResults.TransactionID.ToString();
@@ -510,11 +514,11 @@ namespace Maestro.CashRegister.PointProtocol
         results.PosId = this.CashRegisterNumber.ToString();
         LogWriter.Instance.WriteToLog("HandleTransactionEnd, startIndex", LogWriter.LogLevelType.DEBUG, true);
         // The card name is the text after "Kortti:" up to the end of that line. IndexOf returns -1
-        // when the label is missing, so index is 6, and the test index > 7 rejects it.
+        // when the label is missing, so index is 6, and the test index >= 7 rejects it.
         index = results.PayersReceipt.IndexOf("Kortti:") + 7;
-        if (index > 7)
+        if (index >= 7)
           num = results.PayersReceipt.IndexOf("\n", index);
-        if (index > 7 && num > index)
+        if (index >= 7 && num > index)
           results.CardName = results.PayersReceipt.Substring(index, num - index).Trim();
         else
           results.CardName = "";

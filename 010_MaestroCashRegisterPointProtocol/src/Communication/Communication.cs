@@ -31,7 +31,7 @@ namespace Maestro.CashRegister.PointProtocol.Communication {
         };
         private static readonly Dictionary<StopBit, string> stopBitMapper = new Dictionary<StopBit, string> {
             { StopBit.One, "1"},
-            { StopBit.OnePointFive, "1,5"},
+            { StopBit.OnePointFive, "1.5"},
             { StopBit.Two, "2"},
         };
         private static readonly List<int> supportedDataBits = new List<int> { 5, 6, 7, 8 };
