@@ -38,6 +38,7 @@ namespace Maestro.EMVPoller
                 {
                     GlobalVariables.ProtocolType = ProtocolTypes.Point;
                     LogWriter.Instance.maxLogLevel = PointSection.GetConfig().GetLogLevel();
+                    Configurate.Instance = new Maestro.CashRegister.PointProtocol.ConfigurationPointImpl();
                 }
                 else
                 {

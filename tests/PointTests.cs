@@ -178,6 +178,47 @@ public class PointTests : IDisposable
         Assert.Null(e.EndStatus);
     }
 
+    // Runs a copy of the start program (EMVPoller) in Point mode with the serial port set to the
+    // stand-in's path, types the given commands and returns what it printed.
+    private string RunStart(string commands)
+    {
+        string build = AppDomain.CurrentDomain.BaseDirectory.Replace("/tests/bin/", "/EMVPoller/bin/");
+        string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        foreach (string file in Directory.GetFiles(build))
+            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+        string config = Path.Combine(dir, "Maestro.EMVPoller.exe.config");
+        File.WriteAllText(config, File.ReadAllText(config).Replace("<protocol current=\"EMVLumo\" />", "<protocol current=\"Point\" />")
+            .Replace("C:\\EMVPOLLER\\MAESTRO", dir).Replace("serialPortName=\"COM1\"", "serialPortName=\"" + port + "\""));
+        var info = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "Maestro.EMVPoller.exe") + "\"")
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            WorkingDirectory = dir
+        };
+        using (Process start = Process.Start(info))
+        {
+            start.StandardInput.Write(commands);
+            start.StandardInput.Close();
+            var output = start.StandardOutput.ReadToEndAsync();
+            start.StandardError.ReadToEndAsync();
+            if (!start.WaitForExit(15000))
+                start.Kill();
+            Directory.Delete(dir, true);
+            return output.Wait(2000) ? output.Result : "";
+        }
+    }
+
+    [Fact]
+    public void ConnectionTestFromTheStartSeesTheTerminalUpAndDown()
+    {
+        Assert.Contains("[Yhteystesti] Yhteys maksupäätteeseen ei onnistu!", RunStart("test\nquit\n"));
+        terminal = StartTerminal(port);
+        Assert.Contains("[Yhteystesti] Yhteys maksupäätteeseen on kunnossa", RunStart("test\nquit\n"));
+    }
+
     [Fact]
     public void PointSectionMapsLabelsToValues()
     {
