@@ -184,12 +184,12 @@ public class PointTests : IDisposable
     {
         string build = AppDomain.CurrentDomain.BaseDirectory.Replace("/tests/bin/", "/EMVPoller/bin/");
         string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        Directory.CreateDirectory(dir);
+        Directory.CreateDirectory(Path.Combine(dir, "MAESTRO"));
         foreach (string file in Directory.GetFiles(build))
             File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
         string config = Path.Combine(dir, "Maestro.EMVPoller.exe.config");
         File.WriteAllText(config, File.ReadAllText(config).Replace("<protocol current=\"EMVLumo\" />", "<protocol current=\"Point\" />")
-            .Replace("C:\\EMVPOLLER\\MAESTRO", dir).Replace("serialPortName=\"COM1\"", "serialPortName=\"" + port + "\""));
+            .Replace("serialPortName=\"COM1\"", "serialPortName=\"" + port + "\""));
         var info = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "Maestro.EMVPoller.exe") + "\"")
         {
             UseShellExecute = false,
