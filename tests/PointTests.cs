@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Maestro.CashRegister;
 using Maestro.CashRegister.PointProtocol;
@@ -188,8 +189,8 @@ public class PointTests : IDisposable
         foreach (string file in Directory.GetFiles(build))
             File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
         string config = Path.Combine(dir, "Maestro.EMVPoller.exe.config");
-        File.WriteAllText(config, File.ReadAllText(config).Replace("<protocol current=\"EMVLumo\" />", "<protocol current=\"Point\" />")
-            .Replace("serialPortName=\"COM1\"", "serialPortName=\"" + port + "\""));
+        string text = Regex.Replace(File.ReadAllText(config), "protocol current=\"[^\"]*\"", "protocol current=\"Point\"");
+        File.WriteAllText(config, Regex.Replace(text, "serialPortName=\"[^\"]*\"", "serialPortName=\"" + port + "\""));
         var info = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "Maestro.EMVPoller.exe") + "\"")
         {
             UseShellExecute = false,
