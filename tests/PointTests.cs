@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Maestro.CashRegister;
 using Maestro.CashRegister.PointProtocol;
+using Maestro.CashRegister.PointProtocol.Communication;
 using Maestro.CashRegister.PointProtocol.Configuration;
 using Maestro.CashRegister.PointProtocol.PointProtocol;
 using Xunit;
@@ -218,6 +219,20 @@ public class PointTests : IDisposable
         Assert.Contains("[Yhteystesti] Yhteys maksupäätteeseen ei onnistu!", RunStart("test\nquit\n"));
         terminal = StartTerminal(port);
         Assert.Contains("[Yhteystesti] Yhteys maksupäätteeseen on kunnossa", RunStart("test\nquit\n"));
+    }
+
+    [Fact]
+    public void SerialPortOpensWithOnePointFiveStopBits()
+    {
+        terminal = StartTerminal(port);
+        using (var serialPort = new SerialPort(port) { BaudRate = 19200, StopBits = StopBit.OnePointFive, ReadTimeout = 300, WriteTimeout = 300 })
+        {
+            serialPort.Open();
+            serialPort.Write(PointMessages.ENQ, PointMessages.ENQ.Length);
+            var answer = new byte[1];
+            Assert.Equal(1, serialPort.Read(answer, answer.Length));
+            Assert.Equal(PointMessages.ACK, answer);
+        }
     }
 
     [Fact]
