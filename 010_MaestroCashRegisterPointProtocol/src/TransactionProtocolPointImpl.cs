@@ -57,7 +57,7 @@ namespace Maestro.CashRegister.PointProtocol
       },
       {
         TransactionResultExMessage.PaymentMethodType.BanksCredit,
-        TransactionResult.PaymentMethodType.BanksCredit
+        TransactionResult.PaymentMethodType.CreditCard
       },
       {
         TransactionResultExMessage.PaymentMethodType.CreditCard,
