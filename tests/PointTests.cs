@@ -45,6 +45,7 @@ public class PointTests : IDisposable
             terminal.Kill();
             terminal.WaitForExit(2000);
         }
+        File.Delete(port);
     }
 
     private PointTransaction Start(string options = "")
