@@ -4,8 +4,6 @@ using fi.zenleren.EMVLumoErrors;
 using fi.zenleren.EMVLumoUtil;
 using fi.zenleren.EMVLumoCore.Terminal;
 
-namespace fi.zenleren.EMVLumoCore
-{
 	internal sealed partial class ApplicationSelector
 	{
 		private void RunTransaction2()
@@ -775,4 +773,3 @@ namespace fi.zenleren.EMVLumoCore
 			}
 		}
 	}
-}
