@@ -123,7 +123,7 @@ sealed partial class ApplicationSelector
 						if (!LoadAgreement())
 						{
 							status = ItosStatus.DataProcessingErrors;
-							if (failureCodes.Contains(FailureCodes.AGREEMENT_NOT_FOUND))
+							if (failureCodes.ContainsValue(FailureCodes.AGREEMENT_NOT_FOUND))
 							{
 								returnCode = ItosKernelReturnCode.Declined;
 							}

@@ -47,7 +47,7 @@ using fi.zenleren.EMVLumoCore.Terminal;
 					{
 						if (array.Length == 0)
 						{
-							if (this.failureCodes.Contains(FailureCodes.AGREEMENT_NOT_FOUND))
+							if (this.failureCodes.ContainsValue(FailureCodes.AGREEMENT_NOT_FOUND))
 							{
 								status = Itos.ItosStatus.NOT_FOUND;
 								this.outcome = ApplicationSelector.Outcome.WAIT_FOR_CARD_REMOVAL_SOFT_ERROR;
@@ -607,7 +607,7 @@ using fi.zenleren.EMVLumoCore.Terminal;
 						{
 							if (array.Length == 0)
 							{
-								if (this.failureCodes.Contains(FailureCodes.AGREEMENT_NOT_FOUND))
+								if (this.failureCodes.ContainsValue(FailureCodes.AGREEMENT_NOT_FOUND))
 								{
 									status = Itos.ItosStatus.NOT_FOUND;
 									this.outcome = ApplicationSelector.Outcome.WAIT_FOR_CARD_REMOVAL_SOFT_ERROR;
