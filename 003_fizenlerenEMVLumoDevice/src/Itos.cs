@@ -28,7 +28,12 @@ namespace fi.zenleren.EMVLumoDevice
 			NextLine = 10,
 			MoveToBeginning = 13,
 			TurnOnInverse = 11,
-			TurnOffInverse = 12
+			TurnOffInverse = 12,
+			// The names 002 uses for these values.
+			CHAR_FF = ClearDisplay, ASCII_FF = ClearDisplay, ITOS_FORMAT_MESSAGE_CLEAR_DISPLAY = ClearDisplay,
+			CHAR_LF = NextLine, LineFeed = NextLine, NewLine2 = NextLine, CarriageReturn = MoveToBeginning,
+			ITOS_FORMAT_ITEM_SELECTED_NORMAL_POSITION = TurnOnInverse, ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION = TurnOffInverse,
+			EnableMessageDisplaying = 14, ITOS_FORMAT_POSITION_4th_ROW = 15, ITOS_FORMAT_SELECT_FONT = 16, ITOS_FORMAT_ADD_EMPTY_CHAR = 17
 		}
 
 		public enum ItosKernelReturnCode : int
@@ -81,6 +86,19 @@ namespace fi.zenleren.EMVLumoDevice
 			INVALID_FORMAT = 83,	//  0x53 01010011
 			INVALID_CERTIFICATE = 84,// 0x54 01010100   format with no error
 			INVALID_SIGNATURE = 85,	// 0x55 01010101   signature with no error
+			// The names 002 uses for these values.
+			Normal = SUCCESS, EMVKernel_Success = SUCCESS, NO_ERROR = SUCCESS, RC_OK = SUCCESS, RC_NOT_SET = NONE,
+			Approved = TRANSACTION_APPROVED, Declined = TRANSACTION_DENIED, GoOnline = TRANSACTION_ONLINE,
+			EMVKernel_Prompt_For_PIN = OFFLINE_PIN_PLAIN, EMVKernel_Prompt_For_Enciphered_PIN = OFFLINE_PIN_CIPHERED,
+			EMVKernel_Offline_Request_Online = INVALID_PIN, EMVKernel_Offline_Request_Online_PIN_OK = INVALID_PIN_LAST_ATTEMPT,
+			EMVKernel_Online_Approved = AUTH_COMPLETED, RC_CARD_BLOCKED = CARD_BLOCKED, CardBlockedTryLater = CARD_BLOCKED,
+			RC_APPLICATION_BLOCKED = BLOCKED_APPLICATION, AIDMissmatch = APPLICATION_NOT_FOUND, ExternalApplicationError = ABORT_TRANSACTION,
+			AID2Card = 100, LuhnNotOk = 101, Error = 102, ExternalAMError = 103, EndApplication = 104, ExternalCommunicationError = 105,
+			ExternalApplicationErrorNoDataFromRestarting = 106, ReadApplicationData = 107, SDAFailedReadCAPublicKeyNotFound = 108,
+			EMVKernel_CVM_NONE = 109, EMVKernel_Dual_Error_End_Application = 110, EMVKernel_PIN_Verification_Not_Supported = 111,
+			EMVKernel_Waiting_Card_Setting_Selected_AID = 112, RC_KERNEL_BUSY = 113, RC_RESET_TIMEOUT = 114, RC_NO_CONTACTLESS_HARDWARE = 115,
+			RC_NOT_SUPPORTED = 116, RC_IO_ERROR = 117, RC_RESET_FAILED = 118, RC_PARAMETER_ERROR = 119, RC_INTERNAL_ERROR = 120,
+			RC_REMOVE_CARD_FAILED = 121
 		}
 		#endregion
 
@@ -220,7 +238,27 @@ namespace fi.zenleren.EMVLumoDevice
 			TAG_NON_EMV_FLOOR_LIMIT_CURRENCY = 0xDF19,
 			TAG_NON_EMV_OFF_AUTH_DAT = 0xDF23,
 			TAG_NON_EMV_ISSUER_SCRIPTS = 0xDF24,
-			TAG_NON_EMV_ISSUER_SCRIPTS_RESULT = 0xDF25
+			TAG_NON_EMV_ISSUER_SCRIPTS_RESULT = 0xDF25,
+			// The names 002 uses for these values.
+			TagPAN = TAG_PAN, TagAIP = TAG_AIP, TagAID = TAG_ICC_AID, TagATC = TAG_ATC, TagTVR = TAG_TVR, TagTSI = TAG_TSI,
+			TagCVMResults = TAG_CH_VERIF_METHOD_RESULT, TagApplicationCryptogram = TAG_APP_CRYPTOGRAM, TagCryptogramInformationData = TAG_CRYPT_INFO_DATA,
+			TagIssuerApplicationData = TAG_ISSUER_APP_DAT, TagUnpredictableNumber = TAG_UNPREDICTABLE_NUMBER, TagPINTryCounter = TAG_PIN_TRY_COUNTER,
+			TagLanguagePreference = TAG_LANGUAGE_PREFERENCE, TagIssuerCodeTableIndex = TAG_ISSUER_CODE_INDEX, TagApplicationEffectiveDate = TAG_EFFECTIVE_DATE,
+			TagApplicationExpirationDate = TAG_EXPIRY_DATE, TagPANSequenceNumber = TAG_PAN_SEQUENCE_NUMBER, TagTrack2EquivalentData = TAG_TRACK2_DAT,
+			TagIssuerCountryCode = TAG_ISSUER_COUNTRY_CODE, TagApplicationUsageControl = TAG_APP_USAGE_CONTROL, TagApplicationVersionNumber = TAG_APP_VERSION_NUMBER,
+			TagTerminalCapabilities = TAG_TERMINAL_CAPABILITIES, TagAdditionalTerminalCapabilities = TAG_ADD_TERM_CAPABILITIES, TagIFDSerialNumber = TAG_SERIAL_NUMBER,
+			TagTerminalCountryCode = TAG_TERMINAL_COUNTRY_CODE, TagTransactionCurrencyCode = TAG_TRANSACTION_CURR_CODE, TagTerminalCurrencyCode = TAG_TRANSACTION_CURR_CODE,
+			TagPOSEntryMode = TAG_POS_ENTRY_MODE, TagTerminalType = TAG_TERMINAL_TYPE, TagTerminalID = TAG_TERMINAL_ID,
+			TagTransactionCategoryCode = TAG_TRANSACTION_CATEGORY_CODE, TransactionCategoryCode = TAG_TRANSACTION_CATEGORY_CODE,
+			TagMerchantCategoryCode = TAG_MERCHANT_CATEGORY_CODE, TagMerchantID = TAG_MERCHANT_IDENTIFIER, TagTransactionTime = TAG_TRANSACTION_TIME,
+			TagTransactionDate = TAG_TRANSACTION_DATE, TagTransactionType = TAG_TRANSACTION_TYPE, TagTransactionSequenceCounter = TAG_TRANSACTION_SEQ_COUNTER,
+			TagAmountAuthorized = TAG_AMOUNT_AUTHORISED_NUM, TagAmountOther = TAG_AMOUNT_OTHER_NUM, TagAmountAuthorizedBinary = TAG_AMOUNT_AUTHORISED_BINARY,
+			TagTerminalFloorLimit = TAG_TERMINAL_FLOOR_LIMIT, TagTerminalActionCodeDefault = TAG_NON_EMV_TERM_ACTION_DEFAULT,
+			TagTerminalActionCodeDenial = TAG_NON_EMV_TERM_ACTION_DENIAL, TagTerminalActionCodeOnline = TAG_NON_EMV_TERM_ACTION_ONLINE,
+			TagDefaultDDOL = TAG_NON_EMV_DEFAULT_DDOL, TagDefaultTDOL = TAG_NON_EMV_DEFAULT_TDOL, TagThresholdValue = TAG_NON_EMV_THRESHOLD_VALUE,
+			TagTargetPercentage = TAG_NON_EMV_TARGET_PERCENTAGE, TagMaxTargetPercentage = TAG_NON_EMV_MAX_TARGET_PERCENTAGE, TagTotalAmount = TAG_NON_EMV_RISK_AMOUNT,
+			EMVResponseCode = TAG_AUTH_RESP_CODE, IssuerAuthenticationData = TAG_ISSUER_AUTH_DAT, IssuerScriptData = TAG_NON_EMV_ISSUER_SCRIPTS,
+			IssuerScriptResults = TAG_NON_EMV_ISSUER_SCRIPTS_RESULT
 		}
 		#endregion
 
@@ -230,7 +268,9 @@ namespace fi.zenleren.EMVLumoDevice
 			InsertCard = 0,
 			RemoveCard = 1,
 			SandClock = 2,
-			FallingDrop = 3
+			FallingDrop = 3,
+			// The names 002 uses for these values.
+			ANIM_TYPE_3 = FallingDrop, ANIM_TYPE_4 = 4, RedLed = 5, YellowLed = 6, ANIM_DIRECTION_LEFT_TO_RIGHT = 7, ANIM_DIRECTION_RIGHT_TO_LEFT = 8
 		}
 		#endregion
 
@@ -253,7 +293,11 @@ namespace fi.zenleren.EMVLumoDevice
 			NUM_KEY_6 = 0x36,  // '6'
 			NUM_KEY_7 = 0x37,  // '7'
 			NUM_KEY_8 = 0x38,  // '8'
-			NUM_KEY_9 = 0x39, // '9'
+			NUM_KEY_9 = 0x39, // '9',
+			// The names 002 uses for these values.
+			ITOS_KEY_NONE = NONE, KEY_ENTER = NUM_KEY_OK, ITOS_KEY_ENTER = NUM_KEY_OK, CONFIRM = NUM_KEY_OK,
+			KEY_CANCEL = NUM_KEY_CANCEL, ITOS_KEY_CANCEL = NUM_KEY_CANCEL, CANCEL = NUM_KEY_CANCEL, DIGIT_0 = NUM_KEY_0,
+			MINUS = 0x3A, BACKSPACE = 0x08, ITOS_KEY_UP = NUM_KEY_F1, ITOS_KEY_DOWN = NUM_KEY_F2
 		}
 
 		public enum ItosLanguage : int
@@ -265,7 +309,9 @@ namespace fi.zenleren.EMVLumoDevice
 			Romanian = 4,
 			French = 5,
 			Finnish = 6,
-			Swedish = 7
+			Swedish = 7,
+			// The names 002 uses for these values.
+			ENGLISH = English
 		}
 
 		public enum ItosSecureMessage : int
@@ -346,13 +392,17 @@ namespace fi.zenleren.EMVLumoDevice
 			AAC = 0x00,			//	0x41	‘A’	CH Declined the transaction, challenges the issuer
 			TC = 0x01,			//	0x54	‘T’	CH Transaction approved locally
 			ARQC = 0x02,		//	0x52	‘R’	CH Sent a request to the Issuer
-			NONE = 0xff
+			NONE = 0xff,
+			// The names 002 uses for these values.
+			None = NONE, CERTIFICATE_TYPE_TC = TC, CERTIFICATE_TYPE_ARQC = ARQC
 		}
 
 		public enum EMVCDOLType : int
 		{
 			CDOL_1 = 0x01,
-			CDOL_2 = 0x02
+			CDOL_2 = 0x02,
+			// The names 002 uses for these values.
+			CDOL1 = CDOL_1, CDOL2 = CDOL_2
 		}
 
 		public enum ItosLED : int
@@ -399,7 +449,14 @@ namespace fi.zenleren.EMVLumoDevice
 			INVALID_CA_KEY = 25,
 			NO_PIN_DATA = 26,
 			CommNoData = -3,
-			UNKNOWN_ERR = -255
+			UNKNOWN_ERR = -255,
+			// The names 002 uses for these values.
+			OK = SUCCESS, Success = SUCCESS, ITOS_STATUS_SUCCESS = SUCCESS, ITOS_SUCCESS = SUCCESS, ACCEPTED = SUCCESS,
+			Failure = ERROR, ERR_OTHER = ERROR, ERROR_SYSTEM = UNKNOWN_ERR, ITOS_STATUS_COMMAND_FAILED = FAILURE_COMMAND,
+			PIN_CANCELED = PIN_ENTRY_CANCELLED, ERR_TRNS_CANCELED = PIN_ENTRY_CANCELLED, ExecutionTimeOut = USER_ENTRY_TIMEOUT,
+			CommunicationError = CommDataError, DeviceNotConnected = CommPortNotOpen, ITOS_STATUS_COMM_ERROR_CONNECTION = CommPortNotOpen,
+			NOT_FOUND = 0x100, ITOS_STATUS_NO_IC_CARD = 0x101, ITOS_STATUS_CARD_REMOVED = 0x102, ITOS_STATUS_INVALID_STATE = 0x103,
+			PIN_INCORRECT = 0x104, DataProcessingErrors = 0x105, ExternalApplicationErrors = 0x106
 		}
 
 		#endregion
