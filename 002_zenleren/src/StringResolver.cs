@@ -1,13 +1,14 @@
+using System;
+
 /// <summary>
-/// The kernel's own texts are kept as numeric ids of a hidden text table that is not part of this
-/// code. The table isn't available, so no text is resolved: each call answers with a marker that
-/// says which id was asked for and that its text is not available.
+/// The kernel's own texts are numeric ids into a text table that is not in this source, so no id
+/// can be resolved: every call says so, as 005's StringDecoder does.
 /// </summary>
 internal static class StringResolver
 {
 	public static string Get(int id)
 	{
-		return "[text " + id + " not available]";
+		throw new NotSupportedException("The text table is not available (id " + id + ").");
 	}
 
 	public static string nf(int id) { return Get(id); }

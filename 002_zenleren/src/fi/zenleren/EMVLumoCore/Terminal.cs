@@ -60,6 +60,10 @@ namespace fi.zenleren.EMVLumoCore
         public delegate void HotCardActionHandler(int ActionCode, string Instructions, string Question, ref int Result);
         public delegate void IsCardPresentHandler(ref bool Result);
         public delegate void TerminalStateChangedHandler(TerminalState State);
+        // The kernel's (ApplicationSelector) other listeners.
+        public delegate void StatusUpdateEventHandler(int StatusCode, string StatusInfo);
+        public delegate void CheckSignatureHandler();
+        public delegate void RawReceiptHandler(byte[] ReceiptData);
 
         public event TransactionStateEventHandler OnTransactionStateChanged;
         public event TransactionReceiptHandler OnPrintTransactionReceipt;

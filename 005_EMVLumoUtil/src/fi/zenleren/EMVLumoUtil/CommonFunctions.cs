@@ -50,5 +50,82 @@ namespace fi.zenleren.EMVLumoUtil
         {
             return (char)Convert.ToByte(new string(new char[] { (char)buffer[offset], (char)buffer[offset + 1] }), 16);
         }
+
+        /// <summary>
+        /// Reads text entries of a tag (tagSize characters), a decimal length (lengthSize digits) and
+        /// the value, e.g. "X780" + "12" + twelve characters. Line breaks between entries are
+        /// skipped; only tags that start with prefix are kept.
+        /// </summary>
+        public static SortedList TLVTags(string data, string prefix, int lengthSize, int tagSize)
+        {
+            SortedList tags = new SortedList();
+            int pos = 0;
+            while (pos < data.Length)
+            {
+                if (char.IsWhiteSpace(data[pos])) { pos++; continue; }
+                string tag = data.Substring(pos, tagSize);
+                int length = Convert.ToInt32(data.Substring(pos + tagSize, lengthSize));
+                if (tag.StartsWith(prefix))
+                    tags[tag] = data.Substring(pos + tagSize + lengthSize, length);
+                pos += tagSize + lengthSize + length;
+            }
+            return tags;
+        }
+
+        /// <summary>The entries of a parameter file's line: 4-character tags (PX01...) with 4-digit lengths.</summary>
+        public static SortedList PresentFieldValues(string line)
+        {
+            return TLVTags(line, string.Empty, 4, 4);
+        }
+
+        /// <summary>
+        /// The value of a tag in hex TLV text whose tags are as long as the one asked for and whose
+        /// length is one hex byte counting value bytes, e.g. "80" or "AQ01"; empty when absent.
+        /// </summary>
+        public static string BerTLVTag(string tag, string data)
+        {
+            int pos = 0;
+            while (pos + tag.Length + 2 <= data.Length)
+            {
+                int length = Convert.ToInt32(data.Substring(pos + tag.Length, 2), 16) * 2;
+                if (data.Substring(pos, tag.Length) == tag)
+                    return data.Substring(pos + tag.Length + 2, length);
+                pos += tag.Length + 2 + length;
+            }
+            return string.Empty;
+        }
+
+        /// <summary>BER-TLV in hex ("8A023030") as a list of tag to value, both hex.</summary>
+        public static SortedList BerTLVTags(string data)
+        {
+            SortedList tags = new SortedList();
+            int pos = 0;
+            while (pos + 4 <= data.Length)
+            {
+                int tagLength = (Convert.ToByte(data.Substring(pos, 2), 16) & 0x1F) == 0x1F ? 4 : 2;
+                string tag = data.Substring(pos, tagLength);
+                pos += tagLength;
+                int length = Convert.ToByte(data.Substring(pos, 2), 16);
+                pos += 2;
+                if (length > 0x80)
+                {
+                    int size = length - 0x80;
+                    length = Convert.ToInt32(data.Substring(pos, size * 2), 16);
+                    pos += size * 2;
+                }
+                tags[tag] = data.Substring(pos, length * 2);
+                pos += length * 2;
+            }
+            return tags;
+        }
+
+        /// <summary>"414243" gives "ABC".</summary>
+        public static string HexCharToString(string hex)
+        {
+            char[] chars = new char[hex.Length / 2];
+            for (int i = 0; i < chars.Length; i++)
+                chars[i] = (char)Convert.ToByte(hex.Substring(i * 2, 2), 16);
+            return new string(chars);
+        }
     }
 }

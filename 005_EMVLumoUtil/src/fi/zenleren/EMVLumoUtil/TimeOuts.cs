@@ -9,6 +9,11 @@ namespace fi.zenleren.EMVLumoUtil
     {
         private DateTime m_Deadline;
 
+        /// <summary>Timed out at once until SetMilliSeconds gives it a deadline.</summary>
+        public TimeOuts()
+        {
+        }
+
         public TimeOuts(int milliSeconds)
         {
             SetMilliSeconds(milliSeconds);
