@@ -1,5 +1,7 @@
 using fi.zenleren.EMVLumoErrors;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Maestro.Tests")]
+
 /// <summary>
 /// The kernel's own small types and the raisers its other pieces call. Names that the pieces set
 /// under one name and read under another stand for one value.

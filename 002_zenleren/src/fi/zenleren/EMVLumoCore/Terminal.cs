@@ -80,6 +80,8 @@ namespace fi.zenleren.EMVLumoCore
         public event TerminalStateChangedHandler OnTerminalStateChanged;
 
         private Sagem m_Sagem;
+        private ApplicationSelector m_Selector;
+        private Configuration m_Configuration;
         private int m_State = -1;
         private bool m_Running;
 
@@ -100,21 +102,79 @@ namespace fi.zenleren.EMVLumoCore
             Device.OnTerminalStateChanged += s => OnTerminalStateChanged?.Invoke((TerminalState)s);
         }
 
+        /// <summary>
+        /// Over the Itos PIN pad the payment runs in 002's EMV kernel: it gets the configuration
+        /// (loaded from the storage's parameter files), the storage, the log and the device, and
+        /// its listeners are relayed as this terminal's events.
+        /// </summary>
+        public Terminal(Itos Device, DataStorage Storage)
+        {
+            DataStorage = Storage;
+            TxtLogger logger = TxtLogger.Instance;
+            m_Selector = new ApplicationSelector(ref Storage, ref logger);
+            m_Configuration = new Configuration(ref Storage);
+            m_Configuration.InitConfiguration(false);
+            m_Selector.SetConfiguration(m_Configuration);
+            m_Selector.SetDisplayDevice(Device);
+            m_Selector.SetTranslator(Translator);
+            m_Selector.AddTransactionStateListener(SagemTransactionStateChanged);
+            m_Selector.AddTransactionReceiptListener((t, d) => OnPrintTransactionReceipt?.Invoke(t, d));
+            m_Selector.AddRawReceiptListener(d => OnPrintTransmissionReceipt?.Invoke(System.Text.Encoding.GetEncoding(28605).GetString(d)));
+            m_Selector.AddGenericPrintListener(d => OnPrintGenericReceipt?.Invoke(d));
+            m_Selector.AddPinBypassListener((ref bool a) => OnBypassPINRequest?.Invoke(ref a));
+            m_Selector.AddRefundRequestListener((ref bool a, ref bool f) => OnRefundRequest?.Invoke(ref a, ref f));
+            m_Selector.AddCheckIdentityListener(() => OnCheckIdentity?.Invoke());
+            m_Selector.AddManualAuthorizationListener((string m, string p, string a, string n, ref string c) => OnManualAuthorization?.Invoke(m, p, a, n, ref c));
+            m_Selector.AddVisualIdentificationListener((string n, ref bool a) => OnVisualIdentificationRequest?.Invoke(n, ref a));
+            m_Selector.AddHotCardActionListener((int c, string i, string q, ref int r) => OnHotCardAction?.Invoke(c, i, q, ref r));
+            m_Selector.AddIsCardPresentListener((ref bool r) => OnIsCardPresent?.Invoke(ref r));
+        }
+
+        /// <summary>
+        /// Runs the kernel's transaction on its own thread, as Sagem runs its own. A transaction that
+        /// ends without a final state, or by an error, finishes as interrupted.
+        /// </summary>
+        private bool StartKernelPayment(TransactionTypes PaymentType, int Amount, string ArchiveID)
+        {
+            if (m_Running || m_Selector.IsBusy())
+                return false;
+            m_Running = true;
+            m_Selector.SetTransactionType(PaymentType);
+            m_Selector.SetAmount(Amount);
+            m_Selector.SetMerchantReference(ArchiveID);
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    m_Selector.StartTransaction();
+                }
+                catch (System.Exception ex)
+                {
+                    ApplicationSelector.ReportFault("ERROR", "Terminal.StartPayment", ex.Message);
+                }
+                if (m_Running)
+                    SagemTransactionStateChanged((int)PaymentType, Amount, ArchiveID, 0, 0, string.Empty, string.Empty, (byte)TransactionState.TransactionInterrupted, string.Empty, false, 0, string.Empty);
+            }) { IsBackground = true }.Start();
+            return true;
+        }
+
         public DataStorage DataStorage { get; private set; }
 
         public Translator Translator { get; } = new Translator();
 
-        public bool TerminalDeviceInSlowMode { get { return m_Sagem.SlowSendMode; } }
+        public bool TerminalDeviceInSlowMode { get { return m_Sagem != null && m_Sagem.SlowSendMode; } }
 
         // The last transaction state byte, -1 before the first one.
         public int State { get { return m_State; } }
 
-        public Hashtable FailureReasonInfo { get { return m_Sagem.FailureReasonInfo; } }
+        public Hashtable FailureReasonInfo { get { return m_Sagem != null ? m_Sagem.FailureReasonInfo : m_Configuration.FailureReasonInfo; } }
 
         public bool StartPayment(TransactionTypes PaymentType, int Amount, string ArchiveID, int AmountOther, bool Bonus, bool ManualInput,
             bool ReadBonus, bool PrepareTransaction, bool DebitPurchaseOnly, bool ForceOnlineAuthorization,
             ref ChangeableTexts ct, ref Hashtable TransactionHT)
         {
+            if (m_Selector != null)
+                return StartKernelPayment(PaymentType, Amount, ArchiveID);
             m_Running = true;
             bool started = m_Sagem.StartTransaction((int)PaymentType, Amount, ArchiveID, AmountOther, Bonus, ManualInput,
                 ReadBonus ? ReadBonusState.TryToRead : ReadBonusState.DontRead, PrepareTransaction, DebitPurchaseOnly,
@@ -126,6 +186,8 @@ namespace fi.zenleren.EMVLumoCore
         public bool StartPaymentH(TransactionTypes PaymentType, Hashtable Amount, string ArchiveID, Hashtable AmountOther, bool Bonus,
             bool ManualInput, bool DebitPurchaseOnly, bool ForceOnlineAuthorization)
         {
+            if (m_Selector != null)
+                return false; // the kernel takes one amount in one currency
             ChangeableTexts ct = new ChangeableTexts();
             m_Running = true;
             bool started = m_Sagem.StartTransactionH((int)PaymentType, Amount, ArchiveID, AmountOther, Bonus, ManualInput,
@@ -136,6 +198,8 @@ namespace fi.zenleren.EMVLumoCore
 
         public bool CancelTransaction()
         {
+            if (m_Selector != null)
+                return m_Selector.RequestAbort();
             return m_Sagem.CancelTransaction();
         }
 
