@@ -193,12 +193,14 @@ public class KernelTests
             Terminal terminal = new Terminal(itos, new DataStorage(folder));
             ManualResetEvent finished = new ManualResetEvent(false);
             byte state = 0;
-            terminal.OnTransactionFinished += (s, r, a) => { state = s; finished.Set(); };
+            int result = 0;
+            terminal.OnTransactionFinished += (s, r, a) => { state = s; result = r; finished.Set(); };
             ChangeableTexts texts = new ChangeableTexts();
             Hashtable results = new Hashtable();
             Assert.True(terminal.StartPayment(Terminal.TransactionTypes.Purchase, 1000, "A1", 0, false, false, false, false, false, false, ref texts, ref results));
             Assert.True(finished.WaitOne(5000));
             Assert.Equal((byte)Terminal.TransactionState.TransactionInterrupted, state);
+            Assert.NotEqual(0, result);
 
             // The kernel's first text (RunTransaction's first status) has no text table to come from.
             using (SQLiteConnection db = new SQLiteConnection("Data Source=" + Path.Combine(folder, "DataStorage.sqlite")))

@@ -36,7 +36,7 @@ internal sealed partial class ApplicationSelector
 
 	internal enum ReceiptPart
 	{
-		Merchant = 1, Customer = 2,
+		Merchant = 0, Customer = 1,
 		Cardholder = Customer
 	}
 

@@ -153,7 +153,7 @@ namespace fi.zenleren.EMVLumoCore
                     ApplicationSelector.ReportFault("ERROR", "Terminal.StartPayment", ex.Message);
                 }
                 if (m_Running)
-                    SagemTransactionStateChanged((int)PaymentType, Amount, ArchiveID, 0, 0, string.Empty, string.Empty, (byte)TransactionState.TransactionInterrupted, string.Empty, false, 0, string.Empty);
+                    SagemTransactionStateChanged((int)PaymentType, Amount, ArchiveID, 1, 0, string.Empty, string.Empty, (byte)TransactionState.TransactionInterrupted, string.Empty, false, 0, string.Empty);
             }) { IsBackground = true }.Start();
             return true;
         }
