@@ -136,7 +136,7 @@ namespace fi.zenleren.EMVLumoCore
         /// </summary>
         private bool StartKernelPayment(TransactionTypes PaymentType, int Amount, string ArchiveID)
         {
-            if (m_Running || m_Selector.IsBusy())
+            if (m_Running)
                 return false;
             m_Running = true;
             m_Selector.SetTransactionType(PaymentType);
