@@ -4,8 +4,6 @@ using fi.zenleren.EMVLumoErrors;
 using fi.zenleren.EMVLumoUtil;
 using static fi.zenleren.EMVLumoCore.Terminal;
 
-namespace fi.zenleren.EMVLumoCore
-{
 	internal sealed partial class ApplicationSelector
 	{
 		private void RunTransaction2()
@@ -49,7 +47,7 @@ namespace fi.zenleren.EMVLumoCore
 					{
 						if (array.Length == 0)
 						{
-							if (this.failureCodes.Contains(FailureCodes.AGREEMENT_NOT_FOUND))
+							if (this.failureCodes.ContainsValue(FailureCodes.AGREEMENT_NOT_FOUND))
 							{
 								status = Itos.ItosStatus.NOT_FOUND;
 								this.outcome = ApplicationSelector.Outcome.WAIT_FOR_CARD_REMOVAL_SOFT_ERROR;
@@ -609,7 +607,7 @@ namespace fi.zenleren.EMVLumoCore
 						{
 							if (array.Length == 0)
 							{
-								if (this.failureCodes.Contains(FailureCodes.AGREEMENT_NOT_FOUND))
+								if (this.failureCodes.ContainsValue(FailureCodes.AGREEMENT_NOT_FOUND))
 								{
 									status = Itos.ItosStatus.NOT_FOUND;
 									this.outcome = ApplicationSelector.Outcome.WAIT_FOR_CARD_REMOVAL_SOFT_ERROR;
@@ -775,4 +773,3 @@ namespace fi.zenleren.EMVLumoCore
 			}
 		}
 	}
-}
