@@ -46,8 +46,8 @@ namespace Maestro.CashRegister.PointProtocol
       }
     };
     /// <summary>
-    /// Only debit, credit and petrol cards are mapped. Any other payment method reaches the till as
-    /// -1.
+    /// Only bank cards, banks' credit cards and credit cards are mapped. Any other payment method
+    /// reaches the till as -1.
     /// </summary>
     private static readonly Dictionary<TransactionResultExMessage.PaymentMethodType, TransactionResult.PaymentMethodType> paymentMethodMapper = new Dictionary<TransactionResultExMessage.PaymentMethodType, TransactionResult.PaymentMethodType>()
     {
@@ -494,8 +494,8 @@ namespace Maestro.CashRegister.PointProtocol
           PrintPayeeReceipt = mapper1
         };
         results.PayersReceipt = endResults.PayersReceiptText != null ? endResults.PayersReceiptText : string.Empty;
-        // The payee receipt is attached only when the mapped type is Attached or higher in enum
-        // order, so both None and an unmapped value leave it empty.
+        // The payee receipt is attached only when the mapped type is YesSigning or higher in enum
+        // order, so both No and an unmapped value leave it empty.
         results.PayeesReceipt = endResults.PayeesReceiptText != null && mapper1 >= TransactionResult.PrintPayeeReceiptType.YesSigning ? endResults.PayeesReceiptText : string.Empty;
         // Without a terminal timestamp, the local time is used.
         results.TimeStamp = !endResults.TimeStamp.HasValue ? new DateTime?(DateTime.Now) : endResults.TimeStamp;
