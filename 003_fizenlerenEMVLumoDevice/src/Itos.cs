@@ -293,7 +293,7 @@ namespace fi.zenleren.EMVLumoDevice
 			NUM_KEY_6 = 0x36,  // '6'
 			NUM_KEY_7 = 0x37,  // '7'
 			NUM_KEY_8 = 0x38,  // '8'
-			NUM_KEY_9 = 0x39, // '9',
+			NUM_KEY_9 = 0x39, // '9'
 			// The names 002 uses for these values.
 			ITOS_KEY_NONE = NONE, KEY_ENTER = NUM_KEY_OK, ITOS_KEY_ENTER = NUM_KEY_OK, CONFIRM = NUM_KEY_OK,
 			KEY_CANCEL = NUM_KEY_CANCEL, ITOS_KEY_CANCEL = NUM_KEY_CANCEL, CANCEL = NUM_KEY_CANCEL, DIGIT_0 = NUM_KEY_0,
