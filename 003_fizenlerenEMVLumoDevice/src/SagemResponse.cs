@@ -18,12 +18,6 @@ namespace fi.zenleren.EMVLumoDevice
         public byte[] CommandID { get; private set; }
         public byte[] TransactionID { get; private set; }
 
-        public SagemResponse()
-        {
-            CommandID = new byte[0];
-            TransactionID = new byte[0];
-        }
-
         public void ParseMessage()
         {
             CommandType = (SagemMessage.SagemCommands)((Data[0] << 8) | Data[1]);
