@@ -16,8 +16,6 @@ namespace fi.zenleren.EMVLumoUtil
             while (pos + 8 <= data.Length)
             {
                 int length = (data[pos + 4] << 24) | (data[pos + 5] << 16) | (data[pos + 6] << 8) | data[pos + 7];
-                if (length < 0 || pos + 8 + length > data.Length)
-                    throw new ArgumentException("TLV length exceeds data");
                 byte[] value = new byte[length];
                 Array.Copy(data, pos + 8, value, 0, length);
                 tags[BitConverter.ToString(data, pos, 4)] = value;
@@ -122,10 +120,7 @@ namespace fi.zenleren.EMVLumoUtil
         /// <summary>"414243" gives "ABC".</summary>
         public static string HexCharToString(string hex)
         {
-            char[] chars = new char[hex.Length / 2];
-            for (int i = 0; i < chars.Length; i++)
-                chars[i] = (char)Convert.ToByte(hex.Substring(i * 2, 2), 16);
-            return new string(chars);
+            return new string(Array.ConvertAll(HexStringToByteArray(hex), b => (char)b));
         }
     }
 }
