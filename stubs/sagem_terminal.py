@@ -16,7 +16,6 @@ empty OK response. Usage: sagem_terminal.py [--card-delay SECONDS] [--limit CENT
 import argparse
 import os
 import select
-import sys
 import time
 import tty
 
