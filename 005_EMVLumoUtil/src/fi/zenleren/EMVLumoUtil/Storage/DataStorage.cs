@@ -13,7 +13,6 @@ namespace fi.zenleren.EMVLumoUtil.Storage
     /// </remarks>
     public class DataStorage
     {
-        private readonly string m_Path;
         private readonly string m_ConnectionString;
         private DataTable m_SplitSale;
 
@@ -30,10 +29,10 @@ namespace fi.zenleren.EMVLumoUtil.Storage
 
         public DataStorage(string path)
         {
-            m_Path = path ?? string.Empty;
-            if (m_Path != string.Empty)
-                Directory.CreateDirectory(m_Path);
-            m_ConnectionString = "Data Source=" + Path.Combine(m_Path, "DataStorage.sqlite") + ";Version=3;";
+            path = path ?? string.Empty;
+            if (path != string.Empty)
+                Directory.CreateDirectory(path);
+            m_ConnectionString = "Data Source=" + Path.Combine(path, "DataStorage.sqlite") + ";Version=3;";
             RunScript(Schema);
         }
 
