@@ -67,7 +67,6 @@ internal sealed class TransactionData
 	private static byte Bcd(int value) { return (byte)(((value / 10) << 4) | (value % 10)); }
 
 	// Getters
-	public string GetAccountType() { return accountType; }
 	public string GetAdditionalData() { return additionalData; }
 	public string GetAgreementNumber() { return agreementNumber; }
 	public string GetAip() { return aip; }
@@ -94,7 +93,6 @@ internal sealed class TransactionData
 	public string GetTrack2() { return trackData; }
 	public string GetTrackData() { return trackData; }
 	public string GetTvr() { return tvr; }
-	public string GetTsi() { return tsi; }
 	public string GetUnpredictableNumber() { return unpredictableNumber; }
 	public string GetPan() { return pan; }
 
@@ -167,7 +165,6 @@ internal sealed class TransactionData
 	public void SetIssuerCodeTableIndex(string v) { issuerCodeTableIndex = v; }
 	public void SetIssuerCountryCode(string v) { issuerCountryCode = v; }
 	public void SetLanguagePreference(string v) { languagePreference = v; }
-	public void SetLanguage(string v) { language = v; }
 	public void SetMessageType(string v) { messageType = v; }
 	public void SetPan(string v) { pan = v ?? string.Empty; }
 	public void SetPanSequenceNumber(byte v) { panSequenceNumber = v; }
@@ -209,7 +206,7 @@ internal sealed class TransactionData
 	public void la(string v) { SetAid(v); }
 	public string lb() { return GetTvr(); }
 	public void lb(bool v) { sameBin = v; }
-	public string lc() { return GetTsi(); }
+	public string lc() { return tsi; }
 	public string ld() { return GetCvmResults(); }
 	public string lf() { return GetCardNumber(); }
 	public void lf(string v) { SetCardNumber(v); }
@@ -218,7 +215,7 @@ internal sealed class TransactionData
 	public void lj(string v) { SetTrackData(v); }
 	public string ll() { return GetEntryMode(); }
 	public string ln() { return GetLanguage(); }
-	public void ln(string v) { SetLanguage(v); }
+	public void ln(string v) { language = v; }
 	public string lp() { return GetReferenceData(); }
 	public string lq() { return GetApprovalCode(); }
 	public void lq(string v) { SetAuthorizationCode(v); }
