@@ -66,7 +66,6 @@ public class KernelTests
         IsoMessage received = new IsoMessage((IsoMessage.MessageFormat)Convert.ToInt32(hex.Substring(0, 4)));
         received.LoadHex(hex);
         received.Unpack();
-        Assert.Equal(IsoMessage.MessageFormat.AuthorizationRequest, received.Format);
         Assert.Equal("4761739001010119", received.GetField(2));
         Assert.Equal("000000001250", received.GetField("4"));
         Assert.Equal("012007", received.tc("11"));
@@ -77,6 +76,8 @@ public class KernelTests
         Assert.Equal("1980", tags["82"]);
         Assert.Equal("000000001250", tags["9F02"]);
         Assert.Equal("534E31", tags["9F1E"]);
+        received.Pack();
+        Assert.Equal(hex, received.ToHexString());
         Assert.Throws<ArgumentException>(() => request.SetField("PAN", "1"));
     }
 

@@ -1,4 +1,5 @@
 using System;
+using fi.zenleren.EMVLumoUtil;
 
 /// <summary>
 /// One row of the BIN parameter file: a card range and the agreement it is paid under. The row's
@@ -42,7 +43,7 @@ internal sealed class Agreement
 	public string GetAgreementNumber() { return fields[16]; }
 	public string GetCardProduct() { return fields[17]; }
 	public string GetServiceCode() { return fields[18]; }
-	public byte[] GetCurrencyCode() { return new byte[] { Convert.ToByte(fields[19].Substring(0, 2), 16), Convert.ToByte(fields[19].Substring(2, 2), 16) }; }
+	public byte[] GetCurrencyCode() { return CommonFunctions.HexStringToByteArray(fields[19]); }
 	public string GetTransactionCode() { return fields[20]; }
 	public string GetSociety() { return fields[21]; }
 	public string GetApplicationId() { return fields[22]; }

@@ -1,4 +1,5 @@
 using System;
+using fi.zenleren.EMVLumoUtil;
 
 /// <summary>
 /// One row of the AID parameter file: a chip application, the transactions it allows and the
@@ -30,18 +31,12 @@ internal sealed class AidEntry
 	private bool Flag(int index) { return fields[6][index] == 'Y'; }
 	private bool HasLimit(int index) { return fields[index] != string.Empty; }
 	private int Limit(int index) { return HasLimit(index) ? Convert.ToInt32(fields[index]) : 0; }
-	private static byte[] Hex(string hex)
-	{
-		byte[] data = new byte[hex.Length / 2];
-		for (int i = 0; i < data.Length; i++) data[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-		return data;
-	}
 
 	public string GetClass() { return fields[0]; }
 	public string GetAid() { return fields[1]; }
 	public string GetName() { return fields[2]; }
 	public string GetScheme() { return fields[3]; }
-	public byte[] GetVersionNumber() { return Hex(fields[4]); }
+	public byte[] GetVersionNumber() { return CommonFunctions.HexStringToByteArray(fields[4]); }
 	public string GetMinimumVersion() { return fields[5]; }
 	public bool IsCashWithdrawalAllowed() { return Flag(0); }
 	public bool IsCancellationAllowed() { return Flag(1); }
@@ -68,11 +63,11 @@ internal sealed class AidEntry
 	public int getMaxTargetPercentage() { return Limit(14); }
 	public int GetRandomSelectionMaxPercentage() { return Limit(14); }
 	public int getVelocity_Checking_Threshold() { return Limit(15); }
-	public byte[] getTAC_Default() { return Hex(fields[16]); }
-	public byte[] getTAC_Denial() { return Hex(fields[17]); }
-	public byte[] getTAC_Online() { return Hex(fields[18]); }
-	public byte[] getDDOL() { return Hex(fields[19]); }
-	public byte[] getTDOL() { return Hex(fields[20]); }
+	public byte[] getTAC_Default() { return CommonFunctions.HexStringToByteArray(fields[16]); }
+	public byte[] getTAC_Denial() { return CommonFunctions.HexStringToByteArray(fields[17]); }
+	public byte[] getTAC_Online() { return CommonFunctions.HexStringToByteArray(fields[18]); }
+	public byte[] getDDOL() { return CommonFunctions.HexStringToByteArray(fields[19]); }
+	public byte[] getTDOL() { return CommonFunctions.HexStringToByteArray(fields[20]); }
 
 	/// <summary>Counts the transactions run under this entry since the table was loaded.</summary>
 	public void MarkUsed() { useCount++; }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using fi.zenleren.EMVLumoUtil;
 
 /// <summary>
 /// An ISO 8583 message as the host takes it: the type (MTI) in two BCD bytes, the binary bitmap
@@ -32,8 +33,6 @@ internal sealed class IsoMessage
 	{
 		this.format = format;
 	}
-
-	public MessageFormat Format { get { return format; } }
 
 	private static int FieldNumber(string name)
 	{
@@ -141,7 +140,7 @@ internal sealed class IsoMessage
 		}
 		else if (f[0] == "b")
 		{
-			data = FromHex(value);
+			data = CommonFunctions.HexStringToByteArray(value);
 			length = data.Length;
 		}
 		else
@@ -195,21 +194,14 @@ internal sealed class IsoMessage
 		}
 	}
 
-	public void LoadHex(string hex) { packed = FromHex(hex); }
+	public void LoadHex(string hex) { packed = CommonFunctions.HexStringToByteArray(hex); }
 	public string ToHexString() { return ToHex(packed, 0, packed.Length); }
 
 	private static bool IsDigits(string s) { foreach (char c in s) if (c < '0' || c > '9') return false; return true; }
 	private static bool IsHex(string s) { foreach (char c in s) if (Uri.IsHexDigit(c) == false) return false; return true; }
-	private static byte[] Bcd(string digits) { return FromHex(digits); }
+	private static byte[] Bcd(string digits) { return CommonFunctions.HexStringToByteArray(digits); }
 	private static string ToHex(byte[] data) { return ToHex(data, 0, data.Length); }
 	private static string ToHex(byte[] data, int offset, int count) { return BitConverter.ToString(data, offset, count).Replace("-", string.Empty); }
-
-	private static byte[] FromHex(string hex)
-	{
-		byte[] data = new byte[hex.Length / 2];
-		for (int i = 0; i < data.Length; i++) data[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-		return data;
-	}
 
 	// The same members under their other names.
 	public void au(string hex) { LoadHex(hex); }
