@@ -81,7 +81,6 @@ namespace fi.zenleren.EMVLumoCore
 
         private Sagem m_Sagem;
         private ApplicationSelector m_Selector;
-        private Configuration m_Configuration;
         private int m_State = -1;
         private bool m_Running;
 
@@ -104,17 +103,19 @@ namespace fi.zenleren.EMVLumoCore
 
         /// <summary>
         /// Over the Itos PIN pad the payment runs in 002's EMV kernel: it gets the configuration
-        /// (loaded from the storage's parameter files), the storage, the log and the device, and
-        /// its listeners are relayed as this terminal's events.
+        /// (loaded from the storage's parameter files) and records its failures in the configuration's
+        /// failure table; it gets the storage, the log and the device, and its listeners are relayed
+        /// as this terminal's events.
         /// </summary>
         public Terminal(Itos Device, DataStorage Storage)
         {
             DataStorage = Storage;
             TxtLogger logger = TxtLogger.Instance;
             m_Selector = new ApplicationSelector(ref Storage, ref logger);
-            m_Configuration = new Configuration(ref Storage);
-            m_Configuration.InitConfiguration(false);
-            m_Selector.SetConfiguration(m_Configuration);
+            Configuration configuration = new Configuration(ref Storage);
+            configuration.InitConfiguration(false);
+            m_Selector.SetConfiguration(configuration);
+            m_Selector.SetParameters(configuration.FailureReasonInfo);
             m_Selector.SetDisplayDevice(Device);
             m_Selector.SetTranslator(Translator);
             m_Selector.AddTransactionStateListener(SagemTransactionStateChanged);
@@ -167,7 +168,7 @@ namespace fi.zenleren.EMVLumoCore
         // The last transaction state byte, -1 before the first one.
         public int State { get { return m_State; } }
 
-        public Hashtable FailureReasonInfo { get { return m_Sagem != null ? m_Sagem.FailureReasonInfo : m_Configuration.FailureReasonInfo; } }
+        public Hashtable FailureReasonInfo { get { return m_Sagem != null ? m_Sagem.FailureReasonInfo : m_Selector.GetParameters(); } }
 
         public bool StartPayment(TransactionTypes PaymentType, int Amount, string ArchiveID, int AmountOther, bool Bonus, bool ManualInput,
             bool ReadBonus, bool PrepareTransaction, bool DebitPurchaseOnly, bool ForceOnlineAuthorization,
