@@ -33,8 +33,7 @@ namespace Maestro.EMVPoller
             MaestroFilePoller poller = new MaestroFilePoller();
             try
             {
-                string protocolName = ProtocolSection.GetConfig().GetProtocolName();
-                if (protocolName == "Point")
+                if (ProtocolSection.GetConfig().GetProtocolName() == "Point")
                 {
                     GlobalVariables.ProtocolType = ProtocolTypes.Point;
                     LogWriter.Instance.maxLogLevel = PointSection.GetConfig().GetLogLevel();
@@ -45,11 +44,6 @@ namespace Maestro.EMVPoller
                     GlobalVariables.ProtocolType = ProtocolTypes.EmvLumo;
                     LogWriter.Instance.maxLogLevel = EMVLumoSection.GetConfig().GetLogLevel();
                     Configurate.Instance = new Maestro.CashRegister.EMVLumoProtocol.ConfigurationEMVLumoImpl();
-                }
-                if (Configurate.Instance == null)
-                {
-                    Console.WriteLine("Protocol " + protocolName + " is not available yet.");
-                    return 1;
                 }
 
                 foreach (string file in poller.PollTransactionFiles())
