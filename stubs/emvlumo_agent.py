@@ -144,17 +144,17 @@ class Agent:
         threading.Thread(target=run, daemon=True).start()
 
     # ----- payments ---------------------------------------------------------------------------
-    def call_MakeTransaction(self, conn, params):
+    def call_MakeTransaction(self, conn, params, name="MakeTransaction"):
         kind = int(params.get("TransactionType", self.props["TransactionType"]))
         amount = int(self.props["Amount"])
         if amount <= 0:
             self.props.update(TransactionResult="1", FailureInfo=failure("13", "Virheellinen summa"))
-            self.reply(conn, "MakeTransaction", "False")
+            self.reply(conn, name, "False")
             return
-        self.operation(conn, "MakeTransaction", self.payment, kind, amount)
+        self.operation(conn, name, self.payment, kind, amount)
 
     def call_StartTransaction(self, conn, params):
-        self.call_MakeTransaction(conn, {})
+        self.call_MakeTransaction(conn, {}, "StartTransaction")
 
     def payment(self, conn, kind, amount):
         conn.send(element("TerminalStateChanged", TerminalState=PROCESSING))
@@ -266,13 +266,13 @@ class Agent:
         self.reply(conn, "CancelReadMagStripe", "True")
 
     # ----- receipts and batch -----------------------------------------------------------------
-    def call_GetTransactionReceipt(self, conn, params):
+    def call_GetTransactionReceipt(self, conn, params, name="GetTransactionReceipt"):
         last = self.transactions[-1] if self.transactions else None
-        self.operation(conn, "GetTransactionReceipt", self.print_receipts, last) if last else \
-            self.failed_utility(conn, "GetTransactionReceipt", "Ei edellistä tapahtumaa")
+        self.operation(conn, name, self.print_receipts, last) if last else \
+            self.failed_utility(conn, name, "Ei edellistä tapahtumaa")
 
     def call_PrintPreviousReceipt(self, conn, params):
-        self.call_GetTransactionReceipt(conn, params)
+        self.call_GetTransactionReceipt(conn, params, "PrintPreviousReceipt")
 
     def print_receipts(self, conn, transaction):
         self.props.update(ReceiptMerchant=transaction["receipts"][0], ReceiptCustomer=transaction["receipts"][1])
