@@ -31,9 +31,9 @@ namespace Maestro.CashRegister
 	public class NotificationMessageService : Singleton<NotificationMessageService>
 	{
 		/// <summary>Ilmoitusten kuvakkeet: 0 neutraali, 1 onnistui, 2 virhe.</summary>
-		public static class ToolTipIconType { public const int None = 0, Info = 1, Error = 2; }
+		public static class ToolTipIconType { public const int Info = 1, Error = 2; }
 
-		public static class MessageBoxIconType { public const int None = 0, Info = 1, Error = 2; }
+		public static class MessageBoxIconType { public const int Info = 1, Error = 2; }
 
 		public event EventHandler<NotificationMessageEventArgs> ShowMessageBoxEvent;
 

@@ -22,7 +22,6 @@ namespace Maestro.CashRegister.Configuration
         public string Name
         {
             get { return (string)base["name"]; }
-            set { base["name"] = value; }
         }
     }
 }
