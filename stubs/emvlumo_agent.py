@@ -294,8 +294,9 @@ class Agent:
             "PrintGenericReceipt", ReceiptData="%s\r\nKAUPPIAS: %s\r\nPÄÄTE: %s\r\n" % (self.args.merchant_name, self.args.merchant, self.args.terminal))])
 
     def call_SendTransactionsBatch(self, conn, params):
-        if self.busy:
-            return self.operation(conn, "SendTransactionsBatch", None)
+        self.operation(conn, "SendTransactionsBatch", self.close_batch)
+
+    def close_batch(self, conn):
         batch = self.transactions[self.closed:]
         self.closed = len(self.transactions)
         rows = [self.args.merchant_name, "ERÄRAPORTTI", "PÄÄTE:      " + self.args.terminal,
@@ -309,7 +310,7 @@ class Agent:
         rows.append("%-16s%3d KPL%14s" % ("YHTEENSÄ", len(batch), ("-" if total < 0 else "") + euros(total).strip()))
         report = "\r\n".join(rows) + "\r\n"
         self.props.update(ReceiptTransmission=report, FailureInfo="")
-        self.operation(conn, "SendTransactionsBatch", lambda c: [element("PrintTransmissionReceipt", ReceiptData=report)])
+        return [element("PrintTransmissionReceipt", ReceiptData=report)]
 
     def cards(self):
         with open(self.args.cards, encoding="utf-8") as f:
