@@ -36,26 +36,42 @@ public sealed class StandIn : IDisposable
     }
 }
 
+/// <summary>A Sagem, as a caller creates it, on the Sagem stand-in's port; all closed when disposed.</summary>
+public class SagemOnStandIn : IDisposable
+{
+    public readonly StandIn Device;
+    public readonly SerialPort Port;
+    public readonly Sagem Sagem;
+
+    public SagemOnStandIn(string arguments)
+    {
+        Device = new StandIn("sagem_terminal.py", arguments);
+        Port = new SerialPort(Device.FirstLine, 115200);
+        Port.Open();
+        EldLogger logger = new EldLogger();
+        Sagem = new Sagem(ref Port, ref logger);
+        Sagem.OnlineAvailable = false;
+    }
+
+    public void Dispose()
+    {
+        Sagem.Dispose();
+        Port.Close();
+        Device.Dispose();
+    }
+}
+
 public class SagemTests
 {
-    class Run : IDisposable
+    class Run : SagemOnStandIn
     {
-        public readonly StandIn Terminal;
-        public readonly SerialPort Port;
-        public readonly Sagem Sagem;
         public readonly List<byte> States = new List<byte>();
         public readonly Dictionary<int, string> Receipts = new Dictionary<int, string>();
         public int Sum, Result = -1;
         public string ArchiveID;
 
-        public Run(string arguments)
+        public Run(string arguments) : base(arguments)
         {
-            Terminal = new StandIn("sagem_terminal.py", arguments);
-            Port = new SerialPort(Terminal.FirstLine, 115200);
-            Port.Open();
-            EldLogger logger = new EldLogger();
-            Sagem = new Sagem(ref Port, ref logger);
-            Sagem.OnlineAvailable = false;
             Sagem.OnTransactionStateChanged += (type, sum, archiveID, result, inputType, tvr, tsi, state, an, checkIdentity, country, syncID) =>
             {
                 lock (States) { States.Add(state); Sum = sum; ArchiveID = archiveID; Result = result; }
@@ -78,13 +94,6 @@ public class SagemTests
                 Thread.Sleep(100);
             }
             return false;
-        }
-
-        public void Dispose()
-        {
-            Sagem.Dispose();
-            Port.Close();
-            Terminal.Dispose();
         }
     }
 

@@ -3,13 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.IO.Ports;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using fi.zenleren;
 using fi.zenleren.EMVLumoCore;
-using fi.zenleren.EMVLumoDevice;
 using Xunit;
 
 /// <summary>The WinForms transaction dialog (004) on a Terminal over a Sagem on its stand-in; needs an X display.</summary>
@@ -22,11 +20,8 @@ public class TransactionDialogTests
             .GetField("CLOSEWINDOWTIMEOUT", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 100);
     }
 
-    class Run : IDisposable
+    class Run : SagemOnStandIn
     {
-        public readonly StandIn Device;
-        public readonly SerialPort Port;
-        public readonly Sagem Sagem;
         public Terminal Terminal;
         public readonly List<byte> States = new List<byte>();
         public readonly List<string> Finishes = new List<string>();
@@ -34,14 +29,8 @@ public class TransactionDialogTests
         public int Type, Sum;
         public string ArchiveID;
 
-        public Run(string arguments)
+        public Run(string arguments) : base(arguments)
         {
-            Device = new StandIn("sagem_terminal.py", arguments);
-            Port = new SerialPort(Device.FirstLine, 115200);
-            Port.Open();
-            EldLogger logger = new EldLogger();
-            Sagem = new Sagem(ref Port, ref logger);
-            Sagem.OnlineAvailable = false;
             Terminal = new Terminal(Sagem);
             Terminal.OnTransactionStateChanged += (type, sum, archiveID, result, inputType, tvr, tsi, state, an, checkIdentity, country, syncID) =>
             {
@@ -55,13 +44,6 @@ public class TransactionDialogTests
         {
             Hashtable results = new Hashtable();
             return new EMVLumoDialog().TransactionDialog(ref Terminal, type, amount, archiveID, 0, false, false, "fi", false, ref results);
-        }
-
-        public void Dispose()
-        {
-            Sagem.Dispose();
-            Port.Close();
-            Device.Dispose();
         }
     }
 
