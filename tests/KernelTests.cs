@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Data;
 using System.Data.SQLite;
-using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Reflection;
@@ -183,10 +182,9 @@ public class KernelTests
     public void PurchaseOverTheItosPinPadStopsAtTheHiddenTexts()
     {
         string folder = NewFolder();
-        Process pad = Process.Start(new ProcessStartInfo("python3", Path.Combine(Path.GetDirectoryName(typeof(KernelTests).Assembly.Location), "../../../../stubs/itos_pinpad.py") + " 0") { RedirectStandardOutput = true, UseShellExecute = false });
-        try
+        using (StandIn pad = new StandIn("itos_pinpad.py", "0"))
         {
-            int port = int.Parse(pad.StandardOutput.ReadLine());
+            int port = int.Parse(pad.FirstLine);
             Itos itos = new Itos(true);
             itos.CommStream = new TcpClient("127.0.0.1", port).GetStream();
             Assert.Equal(Itos.ItosStatus.SUCCESS, itos.GetDeviceVersionInfo());
@@ -210,11 +208,6 @@ public class KernelTests
                 string error = (string)new SQLiteCommand("SELECT message FROM errors WHERE source = 'Terminal.StartPayment'", db).ExecuteScalar();
                 Assert.Equal("The text table is not available (id 1586956493).", error);
             }
-        }
-        finally
-        {
-            if (!pad.HasExited)
-                pad.Kill();
         }
     }
 }
