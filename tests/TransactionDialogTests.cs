@@ -132,6 +132,30 @@ public class TransactionDialogTests
     }
 
     [Fact]
+    public void ATerminalSilentAfterAReaderModeSwitchEndsThePaymentOnce()
+    {
+        FieldInfo watchdog = typeof(EMVLumoDialog).Assembly.GetType("fi.zenleren.TransactionDialog")
+            .GetField("EVENTCHANGETICKS", BindingFlags.NonPublic | BindingFlags.Static);
+        using (Run run = new Run("--card-delay 30"))
+        {
+            // The terminal confirms the cancel of the switch and then hangs.
+            run.Terminal.OnTransactionFinished += (status, result, an) => Process.Start("kill", "-STOP " + run.Device.Process.Id).WaitForExit();
+            WhenShown("radioButtonManual", c => ((RadioButton)c).Checked = true);
+            watchdog.SetValue(null, 1500);
+            try
+            {
+                Assert.False(run.Pay(Terminal.TransactionTypes.Purchase, 1250, "E5"));
+                Assert.Equal(new[] { "F0 1" }, run.Finishes);
+                Assert.Single(run.Terminal.FailureReasonInfo.Values.Cast<int>(), c => c == (int)Terminal.FailureCodes.EMVLUMO_COMMUNICATION_ERROR);
+            }
+            finally
+            {
+                watchdog.SetValue(null, 20000);
+            }
+        }
+    }
+
+    [Fact]
     public void ARefundWithoutArchiveIDAsksForIt()
     {
         using (Run run = new Run("--card-delay 0.3"))

@@ -363,6 +363,7 @@ namespace fi.zenleren
 				this.m_State = -1;
 				if (m_EventChangeWindowTimer.Enabled)
 					m_EventChangeWindowTimer.Stop();
+				m_EventChangeWindowTimer.Tick -= new EventHandler(this.EventChangeWindowTimer);
 				m_EventChangeWindowTimer.Tick += new EventHandler(this.EventChangeWindowTimer);
 				m_EventChangeWindowTimer.Interval = TransactionDialog.EVENTCHANGETICKS;
 				m_EventChangeWindowTimer.Start();
