@@ -11,7 +11,9 @@ StartTransaction(H): state changes (waiting for card, card read, PIN), an author
 through the PC (Framed HTTP request, whose reply it reads), both receipts and the final state built
 from the request's type, amount(s) and archive id. It declines an amount above its offline limit (--limit, in cents) unless the
 reply to the authorization request approves it ("00" in the reply's body). Other commands get an
-empty OK response. Usage: sagem_terminal.py [--card-delay SECONDS] [--limit CENTS]
+empty OK response. With --hot-card the card read is on the hot list: the terminal asks the PC its hot card
+action (HotCardAction) instead, prints the answer ("hot card action accepted" or "refused") and declines.
+Usage: sagem_terminal.py [--card-delay SECONDS] [--limit CENTS] [--hot-card]
 """
 import argparse
 import os
@@ -22,6 +24,7 @@ import tty
 ACK, EOT, CAN = 0x06, 0x04, 0x18
 REQUEST, RESPONSE_OK_LAST, RESPONSE_ASYNC_OK = 1, 2, 4
 MAKE_TRANSACTION, RECEIPT, TIME, PROPERTIES, STATE, CANCEL, IDLE, FRAMED_HTTP = 0x05, 0x03, 0x09, 0x0E, 0x10, 0x12, 0x23, 0x26
+HOT_CARD = 0x1B
 TYPE_NAMES = {0: "OSTO", 1: "PALAUTUS", 2: "NOSTO", 3: "OSTO + NOSTO"}
 
 
@@ -72,8 +75,8 @@ def receipt(kind, req, accepted):
 
 
 class Terminal:
-    def __init__(self, fd, card_delay, limit):
-        self.fd, self.card_delay, self.limit = fd, card_delay, limit
+    def __init__(self, fd, card_delay, limit, hot_card):
+        self.fd, self.card_delay, self.limit, self.hot_card = fd, card_delay, limit, hot_card
         self.inbuf = b""
         self.outq = []          # frames waiting to be sent
         self.sending = None     # [frame, position, deadline] of the frame on the line
@@ -157,6 +160,10 @@ class Terminal:
                 self.finish()
         elif cmd == FRAMED_HTTP and kind == RESPONSE_OK_LAST and self.txn and 4 in tags:
             self.decide(tags[4][0])
+        elif cmd == HOT_CARD and kind == RESPONSE_OK_LAST and self.txn and 3 in tags:
+            print("hot card action " + ("refused" if int.from_bytes(tags[3][0], "big") else "accepted"), flush=True)
+            self.state(0x80, 1)
+            self.finish()
         elif kind == REQUEST:
             self.send(frame(cmd, RESPONSE_OK_LAST))
 
@@ -170,6 +177,9 @@ class Terminal:
 
     def card_read(self):
         self.state(0x40)                                     # card read
+        if self.hot_card:
+            self.send(frame(HOT_CARD, REQUEST, tlv(1, "OTA KORTTI TALTEEN") + tlv(2, "OTITTEKO KORTIN?")))
+            return
         self.state(0x60)                                     # PIN entered
         self.txn["online"] = True
         request = "POST /authorize HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: %d\r\n\r\n" % len(self.txn["archive"])
@@ -217,12 +227,13 @@ def main():
     parser = argparse.ArgumentParser()
     parser.add_argument("--card-delay", type=float, default=1.0)
     parser.add_argument("--limit", type=int, default=50000)
+    parser.add_argument("--hot-card", action="store_true")
     args = parser.parse_args()
     master, slave = os.openpty()
     tty.setraw(master)
     tty.setraw(slave)
     print(os.ttyname(slave), flush=True)
-    Terminal(master, args.card_delay, args.limit).run()
+    Terminal(master, args.card_delay, args.limit, args.hot_card).run()
 
 
 if __name__ == "__main__":
