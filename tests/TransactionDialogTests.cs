@@ -156,6 +156,17 @@ public class TransactionDialogTests
     }
 
     [Fact]
+    public void TheOperatorsAnswerToAHotCardActionReachesTheTerminal()
+    {
+        using (Run run = new Run("--card-delay 0.3 --hot-card"))
+        {
+            WhenShown("noButton", Press);
+            Assert.False(run.Pay(Terminal.TransactionTypes.Purchase, 1250, "F6"));
+            Assert.Equal("hot card action refused", run.Device.Process.StandardOutput.ReadLine());
+        }
+    }
+
+    [Fact]
     public void ARefundWithoutArchiveIDAsksForIt()
     {
         using (Run run = new Run("--card-delay 0.3"))

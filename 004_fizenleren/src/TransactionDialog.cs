@@ -712,7 +712,8 @@ namespace fi.zenleren
 			this.Invoke(lbldelegate2, new object[] { Instructions + "\n" + Question });
 
 			waitForInput();
-			this.Accepted = this.m_Result;
+			// 0 answers yes: the terminal takes 0 as the action accepted and any other value as refused.
+			Result = this.m_Result ? 0 : 1;
 
 			hideElementsCallback hideElements = new hideElementsCallback(this.hideElements);
 			this.Invoke(hideElements);
