@@ -1462,6 +1462,7 @@ namespace fi.zenleren
 				this.btnCancel_Click(null, e);
 				e.Cancel = true;
 			}
+			base.OnFormClosing(e);
 		}
 
 		private void TransactionDialog_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e)
