@@ -210,4 +210,50 @@ public class KernelTests
             }
         }
     }
+
+    // The configuration as the terminal loads it: the parameter files kept in the storage, offline.
+    static Configuration StoredConfiguration(DataStorage storage, string agreementsAndServers)
+    {
+        Configuration configuration = new Configuration(ref storage);
+        configuration.OnlineAvailable = false;
+        string name = configuration.GetConfigFilename();
+        Func<string, string, string> tag = (t, v) => t + v.Length.ToString("D2") + v;
+        string config = tag("T802", "aid.ldt") + tag("T803", "bin.ldt") + tag("T804", "hot.ldt") + tag("T805", "keys.ldt") + agreementsAndServers;
+        storage.UpdateParameterStore(name, string.Empty, System.Text.Encoding.ASCII.GetBytes(config));
+        storage.UpdateParameterStore(name, "aid", System.Text.Encoding.ASCII.GetBytes("AQ030101AQ020101AQ0117" + new string('3', 46)));
+        storage.UpdateParameterStore(name, "bin", System.Text.Encoding.ASCII.GetBytes("000000PRODCT"));
+        storage.UpdateParameterStore(name, "hot", System.Text.Encoding.ASCII.GetBytes("476173 02\n"));
+        storage.UpdateParameterStore(name, "keys", System.Text.Encoding.ASCII.GetBytes("PX0100011"));
+        storage.UpdateParameterStore(name, "EMVLumo_Local_Translation.LDT", System.Text.Encoding.ASCII.GetBytes("DROP TABLE IF EXISTS translation\nCREATE TABLE translation (id TEXT, text TEXT)\nINSERT INTO translation VALUES ('APPROVED', 'HYVAKSYTTY')"));
+        storage.UpdateParameterStore(name, "ip30_install.exe", new byte[] { 0x4D, 0x5A, 0x90 });
+        return configuration;
+    }
+
+    static void Init(Configuration configuration)
+    {
+        System.Threading.Tasks.Task<int> init = System.Threading.Tasks.Task.Run(() => configuration.InitConfiguration(false));
+        Assert.True(init.Wait(10000), "InitConfiguration did not return");
+    }
+
+    [Fact]
+    public void ConfigurationLoadsEachStoredFileUnderItsOwnName()
+    {
+        string folder = NewFolder();
+        DataStorage storage = new DataStorage(folder);
+        Configuration configuration = StoredConfiguration(storage, string.Empty);
+        Init(configuration);
+        Assert.True(configuration.Initialized);
+        Assert.Equal(new byte[] { 0x4D, 0x5A, 0x90 }, configuration.GetFirmwareFile());
+        using (SQLiteConnection db = new SQLiteConnection("Data Source=" + Path.Combine(folder, "DataStorage.sqlite")))
+        {
+            db.Open();
+            Assert.Equal("HYVAKSYTTY", new SQLiteCommand("SELECT text FROM translation WHERE id = 'APPROVED'", db).ExecuteScalar());
+        }
+
+        // A translation stored five days ago is out of date, whatever the age of the configuration.
+        storage.SetParameterStoreParamDate(DateTime.Now.AddDays(-5), configuration.GetConfigFilename(), "EMVLumo_Local_Translation.LDT");
+        Init(configuration);
+        Assert.True(configuration.FailureReasonInfo.ContainsValue(Terminal.FailureCodes.TRANSLATION_OUTDATED));
+    }
+
 }

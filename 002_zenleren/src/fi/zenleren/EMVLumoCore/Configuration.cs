@@ -699,7 +699,7 @@ namespace fi.zenleren.EMVLumoCore
             foreach (DictionaryEntry de in configTHash)
             {
                 ParameterEntry debs = (ParameterEntry) de.Value;
-                string parName = string.Empty;
+                string parName = debs.MasterFileName;
                 if (debs.MasterFileName.EndsWith(".ldt"))
                 {
                     parName = debs.MasterFileName.Substring(0, debs.MasterFileName.Length - 4);
@@ -1287,7 +1287,7 @@ namespace fi.zenleren.EMVLumoCore
 
             //Request file from server
             ParameterEntry debs = (ParameterEntry)configTHash[PT];
-            String dlfString = String.Empty;
+            String dlfString = debs.MasterFileName;
             
             //Strip away the file tail if it still remains.
             if (debs.MasterFileName.EndsWith(".ldt"))
