@@ -256,4 +256,15 @@ public class KernelTests
         Assert.True(configuration.FailureReasonInfo.ContainsValue(Terminal.FailureCodes.TRANSLATION_OUTDATED));
     }
 
+    [Fact]
+    public void ConfigurationTagListsEndAtATagThatDoesNotParse()
+    {
+        // An agreement without its terminal and AID keys, and an empty authorization server slot.
+        DataStorage storage = new DataStorage(NewFolder());
+        Configuration configuration = StoredConfiguration(storage, "X78012123456;T1;A1X78106123457X70024https://auth.example/emvX70100");
+        Init(configuration);
+        Assert.Single(configuration.AgreementInfoItems);
+        Assert.Equal("123456", ((AgreementInfo)configuration.AgreementInfoItems[0]).GetAgreementNumber());
+        Assert.Single(configuration.ServerInfoItemsAuthorization);
+    }
 }

@@ -803,6 +803,8 @@ namespace fi.zenleren.EMVLumoCore
                         agreementInfoItems.Add(idIndex, agreementInfo);
                         idIndex++;
                     }
+                    else
+                        break;
                     agreementInfo = null;
                 }
                 catch (NullReferenceException)
@@ -827,6 +829,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsAuthorization.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -848,6 +852,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsBatch.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -869,6 +875,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsDLF.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -890,6 +898,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsDeviceConfig.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -911,6 +921,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsCheckTransaction.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -932,6 +944,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsGetReport.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -953,6 +967,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsLockBatches.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
