@@ -694,9 +694,8 @@ internal sealed partial class ApplicationSelector
         result += System.DateTime.Now.Day.ToString().PadLeft(2, '0');
 
         // Six digits keep the id at twelve characters. The counter 12007 becomes "012007". A
-        // counter of more than six digits keeps its first six, and the next Substring then changes
-        // nothing.
-        String batch = systemTraceCounter.ToString().PadLeft(6, '0').Substring(0, 6);
+        // counter of more than six digits keeps its last six, so the batch counter's digits stay.
+        String batch = systemTraceCounter.ToString().PadLeft(6, '0');
         result += batch.Substring(batch.Length - 6);
         return result;
     }
