@@ -445,8 +445,8 @@ internal sealed partial class ApplicationSelector
 
 	/// <summary>
 	/// Keeps at most ten rows. New rows get an index equal to the row count before the add (0 to
-	/// 9). Once the table is full, the row at position 0 of the table is overwritten. recordTable
-	/// must already be loaded by ResetOrShowIdle(1).
+	/// 9). Once the table is full, the oldest row (the first of the view sorted by time) is
+	/// overwritten. recordTable must already be loaded by ResetOrShowIdle(1).
 	/// </summary>
 	private void SaveSplitSale()
 	{
@@ -459,7 +459,7 @@ internal sealed partial class ApplicationSelector
 		}
 		else
 		{
-			drSplitSale = recordTable.Rows[0];
+			drSplitSale = recordTable.DefaultView[0].Row;
 		}
 		drSplitSale[StringResolver.Get(1586958892)] = Amount;
 		drSplitSale[StringResolver.Get(1586957307)] = transaction.GetCardReference(false);
