@@ -410,7 +410,7 @@ internal sealed partial class ApplicationSelector
 				Agreement[] aAgreements = FindAgreements(TransactionData.AgreementSelection.Credit, sCardType);
 				// If several agreements match both the agreement number and the card product, the
 				// last one sets the account type.
-				foreach (Agreement tAgreement in aAgreements)
+				foreach (Agreement tAgreement in aAgreements ?? new Agreement[0])
 				{
 					if (tAgreement.GetAgreementNumber() == transaction.GetAgreementNumber() && tAgreement.GetCardProduct() == transaction.GetCardProduct())
 					{
