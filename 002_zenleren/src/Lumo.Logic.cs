@@ -518,6 +518,7 @@ internal sealed partial class ApplicationSelector
 		{
 			bFound = false;
 		}
+		tRequest.Dispose();
 		return bFound;
 	}
 
