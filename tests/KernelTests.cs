@@ -257,6 +257,17 @@ public class KernelTests
     }
 
     [Fact]
+    public void ConfigurationOfAnEarlierDayLoadsOfflineWithoutAFileNeverStored()
+    {
+        DataStorage storage = new DataStorage(NewFolder());
+        Configuration configuration = StoredConfiguration(storage, string.Empty);
+        storage.UpdateParameterStore(configuration.GetConfigFilename(), "ip30_install.exe", null);
+        storage.SetParameterStoreParamDate(DateTime.Now.AddDays(-1), configuration.GetConfigFilename(), string.Empty);
+        Init(configuration);
+        Assert.Null(configuration.GetFirmwareFile());
+    }
+
+    [Fact]
     public void ConfigurationTagListsEndAtATagThatDoesNotParse()
     {
         // An agreement without its terminal and AID keys, and an empty authorization server slot.

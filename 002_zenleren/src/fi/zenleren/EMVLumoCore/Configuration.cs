@@ -1423,7 +1423,7 @@ namespace fi.zenleren.EMVLumoCore
                 debs.ParamData = currentParam;
 
                 if (resp == NetPakHTTP.NetPakGetDLFResponse.NoResponse
-                    && debs.ParamData.Length > 0)
+                    && debs.ParamData != null && debs.ParamData.Length > 0)
                 {
                     returnValue++;
                 }
