@@ -699,7 +699,7 @@ namespace fi.zenleren.EMVLumoCore
             foreach (DictionaryEntry de in configTHash)
             {
                 ParameterEntry debs = (ParameterEntry) de.Value;
-                string parName = string.Empty;
+                string parName = debs.MasterFileName;
                 if (debs.MasterFileName.EndsWith(".ldt"))
                 {
                     parName = debs.MasterFileName.Substring(0, debs.MasterFileName.Length - 4);
@@ -803,6 +803,8 @@ namespace fi.zenleren.EMVLumoCore
                         agreementInfoItems.Add(idIndex, agreementInfo);
                         idIndex++;
                     }
+                    else
+                        break;
                     agreementInfo = null;
                 }
                 catch (NullReferenceException)
@@ -827,6 +829,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsAuthorization.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -848,6 +852,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsBatch.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -869,6 +875,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsDLF.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -890,6 +898,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsDeviceConfig.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -911,6 +921,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsCheckTransaction.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -932,6 +944,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsGetReport.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -953,6 +967,8 @@ namespace fi.zenleren.EMVLumoCore
                         serverInfoItemsLockBatches.Add(idIndex, netPakDLFParams);
                         idIndex++;
                     }
+                    else
+                        break;
                     netPakDLFParams = null;
                 }
                 catch (NullReferenceException)
@@ -1287,7 +1303,7 @@ namespace fi.zenleren.EMVLumoCore
 
             //Request file from server
             ParameterEntry debs = (ParameterEntry)configTHash[PT];
-            String dlfString = String.Empty;
+            String dlfString = debs.MasterFileName;
             
             //Strip away the file tail if it still remains.
             if (debs.MasterFileName.EndsWith(".ldt"))
@@ -1407,7 +1423,7 @@ namespace fi.zenleren.EMVLumoCore
                 debs.ParamData = currentParam;
 
                 if (resp == NetPakHTTP.NetPakGetDLFResponse.NoResponse
-                    && debs.ParamData.Length > 0)
+                    && debs.ParamData != null && debs.ParamData.Length > 0)
                 {
                     returnValue++;
                 }
