@@ -237,6 +237,17 @@ public class PointTests : IDisposable
     }
 
     [Fact]
+    public void SerialPortThatFailedToOpenStaysClosed()
+    {
+        using (var serialPort = new SerialPort(port) { BaudRate = 19200 })
+        {
+            Assert.Throws<SerialPortException>(() => serialPort.Open());
+            serialPort.ReadTimeout = 300;
+            Assert.Throws<SerialPortException>(() => serialPort.Open());
+        }
+    }
+
+    [Fact]
     public void PointSectionMapsLabelsToValues()
     {
         string path = SettingsTests.WriteConfig("<PointSection serialPortName=\"/dev/ttyS0\" serialPortBaudRate=\"19 200\" serialPortParity=\"Even\" serialPortDataBits=\"7\" serialPortStopBits=\"1.5\" waitingTime=\"1 min 30 s\" logLevel=\"Normaali loki\" />");

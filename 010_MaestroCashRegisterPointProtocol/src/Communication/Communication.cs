@@ -145,14 +145,16 @@ namespace Maestro.CashRegister.PointProtocol.Communication {
             ThrowExceptionIfOpen();
             // The "\\.\" device prefix also lets names like COM10 and above open. Share mode 0
             // gives this handle exclusive use of the port.
-            serialPortHandle = Win32SerialPort.CreateFile("\\\\.\\" + PortName,
-                                                          Win32SerialPort.GENERIC_READ |
-                                                          Win32SerialPort.GENERIC_WRITE, 0, IntPtr.Zero,
-                                                          Win32SerialPort.OPEN_EXISTING, 0, IntPtr.Zero);
+            IntPtr handle = Win32SerialPort.CreateFile("\\\\.\\" + PortName,
+                                                       Win32SerialPort.GENERIC_READ |
+                                                       Win32SerialPort.GENERIC_WRITE, 0, IntPtr.Zero,
+                                                       Win32SerialPort.OPEN_EXISTING, 0, IntPtr.Zero);
             // CreateFile signals failure with INVALID_HANDLE_VALUE (-1), not with a zero handle.
-            if (serialPortHandle == new IntPtr(-1))
+            // That value is not kept, so the port stays closed.
+            if (handle == new IntPtr(-1))
                 throw new SerialPortException(String.Format("Can't open serial port Error:{0}",
                                                             Marshal.GetLastWin32Error()));
+            serialPortHandle = handle;
 
             var dcb = new Win32SerialPort.DCB();
             // Builds a mode string such as "baud=9600 parity=n data=8 stop=1", which
