@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Maestro.CashRegister;
@@ -245,6 +246,22 @@ public class PointTests : IDisposable
             serialPort.ReadTimeout = 300;
             Assert.Throws<SerialPortException>(() => serialPort.Open());
         }
+    }
+
+    // A frame as the terminal sends it: STX, the data, ETX and the LRC of the data and ETX.
+    private static byte[] Frame(string data)
+    {
+        byte[] frame = Encoding.GetEncoding("ISO-8859-1").GetBytes("\u0002" + data + "\u0003\u0000");
+        for (int i = 1; i < frame.Length - 1; i++)
+            frame[frame.Length - 1] ^= frame[i];
+        return frame;
+    }
+
+    [Fact]
+    public void StatusTextWithLatin1LettersIsReadAsSent()
+    {
+        byte[] frame = Frame("2Q2003" + "Jääskeläinen".PadRight(20) + new string(' ', 6));
+        Assert.Equal("Jääskeläinen", TransactionStatusMessage.CreateMessage(frame, frame.Length).ExtraInfo);
     }
 
     [Fact]

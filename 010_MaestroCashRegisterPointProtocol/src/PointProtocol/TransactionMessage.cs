@@ -195,8 +195,7 @@ namespace Maestro.CashRegister.PointProtocol.PointProtocol
     /// <returns>Bytes in will be in future field</returns>
     protected static byte[] CreatePointDataField(string data)
     {
-      // Fields are written as ISO-8859-1 bytes but read back as UTF-8. Characters above 0x7F do
-      // not round-trip.
+      // Fields are written and read (GetString) as ISO-8859-1 bytes.
       return IsoLatin1Encoding.Instance.GetBytes(data);
     }
 
@@ -235,7 +234,7 @@ namespace Maestro.CashRegister.PointProtocol.PointProtocol
     }
 
     /// <summary>
-    /// Returns a trimmed string at <paramref name="offset"/> with the <paramref name="length"/> from internal buffer by calling an UTF-8 encoder.
+    /// Returns a trimmed string at <paramref name="offset"/> with the <paramref name="length"/> from internal buffer by calling an ISO-8859-1 encoder.
     /// </summary>
     /// <param name="offset">Offset</param>
     /// <param name="length">Length</param>
@@ -244,7 +243,7 @@ namespace Maestro.CashRegister.PointProtocol.PointProtocol
     {
       // Only trailing padding spaces are removed. Leading spaces, and any other filler such as
       // zeros, are kept.
-      return Encoding.UTF8.GetString(this.InternalData, offset, length).
+      return IsoLatin1Encoding.Instance.GetString(this.InternalData, offset, length).
         TrimEnd(StringPaddingChar);
     }
 
