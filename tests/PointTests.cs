@@ -265,6 +265,16 @@ public class PointTests : IDisposable
     }
 
     [Fact]
+    public void ShortResultWithoutReceiptSeparatorGivesThePayerReceipt()
+    {
+        byte[] frame = Frame("50" + new string(' ', 141) + "Kortti: VISA\nOSTO 12,50 EUR\n");
+        var result = new TransactionResultExMessage();
+        Assert.False(result.AddData(frame, frame.Length));
+        Assert.Equal("Kortti: VISA\nOSTO 12,50 EUR\n", result.PayersReceiptText);
+        Assert.Equal("", result.PayeesReceiptText);
+    }
+
+    [Fact]
     public void PointSectionMapsLabelsToValues()
     {
         string path = SettingsTests.WriteConfig("<PointSection serialPortName=\"/dev/ttyS0\" serialPortBaudRate=\"19 200\" serialPortParity=\"Even\" serialPortDataBits=\"7\" serialPortStopBits=\"1.5\" waitingTime=\"1 min 30 s\" logLevel=\"Normaali loki\" />");

@@ -397,9 +397,8 @@ namespace Maestro.CashRegister.PointProtocol.PointProtocol
         // IndexOf returns an absolute index, which is made relative to the text offset below.
         int payersDataSize = Array.IndexOf(this.InternalData, ReceiptTerminator, PayersReceiptTextOffset, payersDataMaxSize);
 
-        // Without a terminator, the size becomes the maximum of 361. That can reach past the end
-        // of a shorter buffer.
-        return payersDataSize < 0 ? ReceiptMaxSize : payersDataSize - PayersReceiptTextOffset;
+        // Without a terminator, the payer text fills the scanned range.
+        return payersDataSize < 0 ? payersDataMaxSize : payersDataSize - PayersReceiptTextOffset;
       }
     }
 
@@ -408,9 +407,8 @@ namespace Maestro.CashRegister.PointProtocol.PointProtocol
       get
       {
         int payeesReceiptTextOffset = PayersReceiptTextOffset + PayersReceiptTextSize;
-        // Skips the 0x1E separator when present. If the payer text ends the buffer, this index is
-        // out of range.
-        if ( this.InternalData[payeesReceiptTextOffset] == ReceiptTerminator )
+        // Skips the 0x1E separator when present. If the payer text ends the buffer, there is none.
+        if ( payeesReceiptTextOffset < this.InternalData.Length && this.InternalData[payeesReceiptTextOffset] == ReceiptTerminator )
         {
           payeesReceiptTextOffset += 1;
         }
