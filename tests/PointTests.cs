@@ -9,6 +9,7 @@ using Maestro.CashRegister.PointProtocol;
 using Maestro.CashRegister.PointProtocol.Communication;
 using Maestro.CashRegister.PointProtocol.Configuration;
 using Maestro.CashRegister.PointProtocol.PointProtocol;
+using Maestro.CashRegister.PointProtocol.ViewModels;
 using Xunit;
 using static Maestro.CashRegister.PointProtocol.Communication.SerialPort;
 
@@ -272,6 +273,15 @@ public class PointTests : IDisposable
         Assert.False(result.AddData(frame, frame.Length));
         Assert.Equal("Kortti: VISA\nOSTO 12,50 EUR\n", result.PayersReceiptText);
         Assert.Equal("", result.PayeesReceiptText);
+    }
+
+    [Fact]
+    public void AuthorizationModelHasErrorsOnlyWhileTheCodeIsInvalid()
+    {
+        var model = new AuthorizationModel();
+        Assert.True(model.HasErrors);
+        model.AuthorizationCode = "1234";
+        Assert.False(model.HasErrors);
     }
 
     [Fact]

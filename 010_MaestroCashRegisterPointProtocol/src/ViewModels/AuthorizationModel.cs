@@ -120,11 +120,11 @@ namespace Maestro.CashRegister.PointProtocol.ViewModels
         }
 
         /// <summary>
-        /// Get que indica se a lista de erros da authorizationModel está vazia.
+        /// Get que indica se a lista de erros da authorizationModel tem erros.
         /// </summary>
         public Boolean HasErrors
         {
-            get { return this.errors.Count <= 0; }
+            get { return this.errors.Count > 0; }
         }
 
         /// <summary>
