@@ -193,8 +193,9 @@ namespace Maestro.CashRegister.PointProtocol.ViewModels
                 String strErro = null;
 
                 // Same 4 to 6 character rule as the AuthorizationCode setter. Keep both in step if
-                // the limits change.
-                if (!String.IsNullOrWhiteSpace(this.authorizationCode) && (this.authorizationCode.Length >= AuthorizationCodeMinLenght && this.authorizationCode.Length <= AuthorizationCodeMaxLenght))
+                // the limits change. Only AuthorizationCode is validated; other properties have no
+                // error.
+                if (columnName != "AuthorizationCode" || !String.IsNullOrWhiteSpace(this.authorizationCode) && (this.authorizationCode.Length >= AuthorizationCodeMinLenght && this.authorizationCode.Length <= AuthorizationCodeMaxLenght))
                 {
                     strErro = null;
                 }
