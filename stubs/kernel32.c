@@ -4,6 +4,8 @@
  * Communication.cs stays Win32 as written. A handle is a file descriptor of a tty, never 0-2
  * (Communication.cs treats handle 0 as closed). ReadFile keeps the Win32 timeout rules: the
  * interval timeout counts after the first byte, the total timeout is multiplier * count + constant.
+ * WriteFile keeps the total write timeout the same way: when it runs out, the call succeeds with
+ * fewer bytes written.
  * Built by the target BuildKernel32Stub in 010's project: gcc -shared -fPIC -o libkernel32.so.
  */
 #include <errno.h>
@@ -43,7 +45,7 @@ intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, void *sec
                     uint32_t disposition, uint32_t flags, void *templ) {
     if (strncmp(name, "\\\\.\\", 4) == 0)
         name += 4;
-    int fd = open(name, O_RDWR | O_NOCTTY | O_CLOEXEC);
+    int fd = open(name, O_RDWR | O_NOCTTY | O_CLOEXEC | O_NONBLOCK);
     if (fd < 0)
         return -1;
     if (fd <= 2) {
@@ -160,9 +162,23 @@ int ReadFile(intptr_t h, uint8_t *buffer, uint32_t count, uint32_t *read_count, 
 int WriteFile(intptr_t h, const uint8_t *buffer, uint32_t count, uint32_t *written, void *overlapped) {
     *written = 0;
     if (!valid(h)) { errno = EBADF; return 0; }
+    COMMTIMEOUTS *t = &timeouts[h];
+    long long total = (long long)t->WriteTotalTimeoutMultiplier * count + t->WriteTotalTimeoutConstant;
+    long long deadline = total > 0 ? now_ms() + total : -1;
     while (*written < count) {
+        long long wait = deadline < 0 ? -1 : deadline - now_ms();
+        if (deadline >= 0 && wait <= 0)
+            return 1;
+        struct pollfd pfd = {(int)h, POLLOUT, 0};
+        int r = poll(&pfd, 1, (int)wait);
+        if (r < 0 && errno == EINTR)
+            continue;
+        if (r < 0)
+            return 0;
+        if (r == 0)
+            return 1;
         ssize_t n = write((int)h, buffer + *written, count - *written);
-        if (n < 0 && errno == EINTR)
+        if (n < 0 && (errno == EAGAIN || errno == EINTR))
             continue;
         if (n < 0)
             return 0;

@@ -249,6 +249,20 @@ public class PointTests : IDisposable
         }
     }
 
+    [Fact]
+    public void SerialPortWriteThatTimesOutThrows()
+    {
+        terminal = StartTerminal(port);
+        using (var serialPort = new SerialPort(port) { BaudRate = 19200, ReadTimeout = 300, WriteTimeout = 300 })
+        {
+            serialPort.Open();
+            // The stopped terminal reads nothing, so the write fills the line and times out.
+            Process.Start("kill", "-STOP " + terminal.Id).WaitForExit();
+            var data = new byte[1 << 20];
+            Assert.Throws<SerialPortException>(() => serialPort.Write(data, data.Length));
+        }
+    }
+
     // A frame as the terminal sends it: STX, the data, ETX and the LRC of the data and ETX.
     private static byte[] Frame(string data)
     {

@@ -241,6 +241,9 @@ namespace Maestro.CashRegister.PointProtocol.Communication {
             uint bytesWrote = 0;
             if (!Win32SerialPort.WriteFile(serialPortHandle, buffer, (uint)count, out bytesWrote, IntPtr.Zero))
                 throw new SerialPortException(String.Format("Writing Error:{0}", Marshal.GetLastWin32Error()));
+            // A write timeout is no Win32 error: WriteFile succeeds with fewer bytes written.
+            if (bytesWrote != count)
+                throw new SerialPortException(String.Format("Writing timeout: {0} of {1} bytes written", bytesWrote, count));
         }
 
         private void ThrowExceptionIfNotOpen() {
