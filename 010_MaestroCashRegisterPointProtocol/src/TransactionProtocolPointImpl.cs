@@ -198,6 +198,9 @@ namespace Maestro.CashRegister.PointProtocol
         LogWriter.Instance.WriteToLog("ERROR: Virhe maksutapahtumassa (Async)! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
+        // The till gets the failure as the end of the transaction, and the status view is closed.
+        Application.Current?.Dispatcher.BeginInvoke(new Action(this.CloseCashregisterWindow));
+        this.HandleTransactionEnd(new PointTransactionCompletedEventArgs(ex, false, null));
       }
     }
 
@@ -215,6 +218,8 @@ namespace Maestro.CashRegister.PointProtocol
         LogWriter.Instance.WriteToLog("ERROR: Virhe peruutuksessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
+        Application.Current?.Dispatcher.BeginInvoke(new Action(this.CloseCashregisterWindow));
+        this.HandleTransactionEnd(new PointTransactionCompletedEventArgs(ex, false, null));
       }
     }
 
@@ -236,6 +241,8 @@ namespace Maestro.CashRegister.PointProtocol
         LogWriter.Instance.WriteToLog("ERROR: Virhe hyvityksessä! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
+        Application.Current?.Dispatcher.BeginInvoke(new Action(this.CloseCashregisterWindow));
+        this.HandleTransactionEnd(new PointTransactionCompletedEventArgs(ex, false, null));
       }
     }
 
@@ -253,6 +260,8 @@ namespace Maestro.CashRegister.PointProtocol
         LogWriter.Instance.WriteToLog("ERROR: Virhe viimeisimmän tapahtuman hakemisessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
+        Application.Current?.Dispatcher.BeginInvoke(new Action(this.CloseCashregisterWindow));
+        this.HandleTransactionEnd(new PointTransactionCompletedEventArgs(ex, false, null));
       }
     }
 
