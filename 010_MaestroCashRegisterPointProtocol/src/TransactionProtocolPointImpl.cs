@@ -103,9 +103,9 @@ namespace Maestro.CashRegister.PointProtocol
     private UserInteractionDialog messageBox = new UserInteractionDialog();
     private Localization localizationHelper = new Localization("Maestro.CashRegister.PointProtocol.ViewControls.Resources.Translations");
     /// <summary>
-    /// Set only by PurchaseTransactionAsync. The authorisation and confirmation views bind their
-    /// Continue button to it, so it holds the last purchase, or null if no purchase has been
-    /// started yet.
+    /// Set by PurchaseTransactionAsync, RefundTransactionAsync and ReversalTransactionAsync. The
+    /// authorisation and confirmation views bind their Continue button to it, so it sends the last
+    /// of these again, or is null if none has been started yet.
     /// </summary>
     private ICommand continueTransaction;
 
@@ -209,6 +209,10 @@ namespace Maestro.CashRegister.PointProtocol
       LogWriter.Instance.WriteToLog("ReversalTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
       try
       {
+        this.continueTransaction = (ICommand) new ContinuePurchaseTransaction()
+        {
+          ContinueTransactionAction = (a, o, r, code) => this.ReversalTransactionAsync(timestamp, transactionId, amount)
+        };
         Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ShowStatusView()));
 
         this.pointTransaction.ReversalTransactionAsync(timestamp, transactionId, this.CashRegisterNumber);
@@ -232,6 +236,10 @@ namespace Maestro.CashRegister.PointProtocol
       LogWriter.Instance.WriteToLog("RefundTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
       try
       {
+        this.continueTransaction = (ICommand) new ContinuePurchaseTransaction()
+        {
+          ContinueTransactionAction = (a, o, r, code) => this.RefundTransactionAsync(amount, transactionId, bonus)
+        };
         Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ShowStatusView()));
 
         this.pointTransaction.RefundTransactionAsync(amount, this.CashRegisterNumber);
