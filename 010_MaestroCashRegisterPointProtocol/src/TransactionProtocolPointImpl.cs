@@ -108,6 +108,10 @@ namespace Maestro.CashRegister.PointProtocol
     /// of these again, or is null if none has been started yet.
     /// </summary>
     private ICommand continueTransaction;
+    /// <summary>
+    /// The state handler of the status view's model now shown.
+    /// </summary>
+    private PointTransactionStateEventHandler statusViewStateHandler;
 
     /// <summary>
     /// The caller's config is filled in from PointSection before PointTransaction is built. Any
@@ -286,8 +290,7 @@ namespace Maestro.CashRegister.PointProtocol
 
     /// <summary>
     /// Must run on the UI thread, so callers marshal it through the Dispatcher. A new model
-    /// subscribes to TransactionStateChanged on every call, and earlier models are never
-    /// unsubscribed.
+    /// subscribes to TransactionStateChanged on every call, in place of the previous one.
     /// </summary>
     private void ShowStatusView()
     {
@@ -296,7 +299,9 @@ namespace Maestro.CashRegister.PointProtocol
       LogWriter.Instance.WriteToLog("CreateCashRegisterView - View initialized", LogWriter.LogLevelType.DEBUG, false);
       PaymentStatusModel model = new PaymentStatusModel();
       LogWriter.Instance.WriteToLog("CreateCashRegisterView - Model initialized", LogWriter.LogLevelType.DEBUG, false);
-      this.pointTransaction.TransactionStateChanged += new PointTransactionStateEventHandler(model.PointTransactionStateChanged);
+      this.pointTransaction.TransactionStateChanged -= this.statusViewStateHandler;
+      this.statusViewStateHandler = new PointTransactionStateEventHandler(model.PointTransactionStateChanged);
+      this.pointTransaction.TransactionStateChanged += this.statusViewStateHandler;
       LogWriter.Instance.WriteToLog("CreateCashRegisterView - Perform cancel transaction", LogWriter.LogLevelType.DEBUG, false);
       model.CancelCommand = (ICommand) new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
       {
