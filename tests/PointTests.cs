@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Maestro.CashRegister;
@@ -8,6 +9,7 @@ using Maestro.CashRegister.PointProtocol;
 using Maestro.CashRegister.PointProtocol.Communication;
 using Maestro.CashRegister.PointProtocol.Configuration;
 using Maestro.CashRegister.PointProtocol.PointProtocol;
+using Maestro.CashRegister.PointProtocol.ViewModels;
 using Xunit;
 using static Maestro.CashRegister.PointProtocol.Communication.SerialPort;
 
@@ -234,6 +236,66 @@ public class PointTests : IDisposable
             Assert.Equal(1, serialPort.Read(answer, answer.Length));
             Assert.Equal(PointMessages.ACK, answer);
         }
+    }
+
+    [Fact]
+    public void SerialPortThatFailedToOpenStaysClosed()
+    {
+        using (var serialPort = new SerialPort(port) { BaudRate = 19200 })
+        {
+            Assert.Throws<SerialPortException>(() => serialPort.Open());
+            serialPort.ReadTimeout = 300;
+            Assert.Throws<SerialPortException>(() => serialPort.Open());
+        }
+    }
+
+    [Fact]
+    public void SerialPortWriteThatTimesOutThrows()
+    {
+        terminal = StartTerminal(port);
+        using (var serialPort = new SerialPort(port) { BaudRate = 19200, ReadTimeout = 300, WriteTimeout = 300 })
+        {
+            serialPort.Open();
+            // The stopped terminal reads nothing, so the write fills the line and times out.
+            Process.Start("kill", "-STOP " + terminal.Id).WaitForExit();
+            var data = new byte[1 << 20];
+            Assert.Throws<SerialPortException>(() => serialPort.Write(data, data.Length));
+        }
+    }
+
+    // A frame as the terminal sends it: STX, the data, ETX and the LRC of the data and ETX.
+    private static byte[] Frame(string data)
+    {
+        byte[] frame = Encoding.GetEncoding("ISO-8859-1").GetBytes("\u0002" + data + "\u0003\u0000");
+        for (int i = 1; i < frame.Length - 1; i++)
+            frame[frame.Length - 1] ^= frame[i];
+        return frame;
+    }
+
+    [Fact]
+    public void StatusTextWithLatin1LettersIsReadAsSent()
+    {
+        byte[] frame = Frame("2Q2003" + "Jääskeläinen".PadRight(20) + new string(' ', 6));
+        Assert.Equal("Jääskeläinen", TransactionStatusMessage.CreateMessage(frame, frame.Length).ExtraInfo);
+    }
+
+    [Fact]
+    public void ShortResultWithoutReceiptSeparatorGivesThePayerReceipt()
+    {
+        byte[] frame = Frame("50" + new string(' ', 141) + "Kortti: VISA\nOSTO 12,50 EUR\n");
+        var result = new TransactionResultExMessage();
+        Assert.False(result.AddData(frame, frame.Length));
+        Assert.Equal("Kortti: VISA\nOSTO 12,50 EUR\n", result.PayersReceiptText);
+        Assert.Equal("", result.PayeesReceiptText);
+    }
+
+    [Fact]
+    public void AuthorizationModelHasErrorsOnlyWhileTheCodeIsInvalid()
+    {
+        var model = new AuthorizationModel();
+        Assert.True(model.HasErrors);
+        model.AuthorizationCode = "1234";
+        Assert.False(model.HasErrors);
     }
 
     [Fact]

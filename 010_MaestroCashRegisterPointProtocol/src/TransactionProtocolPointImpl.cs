@@ -103,11 +103,15 @@ namespace Maestro.CashRegister.PointProtocol
     private UserInteractionDialog messageBox = new UserInteractionDialog();
     private Localization localizationHelper = new Localization("Maestro.CashRegister.PointProtocol.ViewControls.Resources.Translations");
     /// <summary>
-    /// Set only by PurchaseTransactionAsync. The authorisation and confirmation views bind their
-    /// Continue button to it, so it holds the last purchase, or null if no purchase has been
-    /// started yet.
+    /// Set by PurchaseTransactionAsync, RefundTransactionAsync and ReversalTransactionAsync. The
+    /// authorisation and confirmation views bind their Continue button to it, so it sends the last
+    /// of these again, or is null if none has been started yet.
     /// </summary>
     private ICommand continueTransaction;
+    /// <summary>
+    /// The state handler of the status view's model now shown.
+    /// </summary>
+    private PointTransactionStateEventHandler statusViewStateHandler;
 
     /// <summary>
     /// The caller's config is filled in from PointSection before PointTransaction is built. Any
@@ -198,6 +202,9 @@ namespace Maestro.CashRegister.PointProtocol
         LogWriter.Instance.WriteToLog("ERROR: Virhe maksutapahtumassa (Async)! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
+        // The till gets the failure as the end of the transaction, and the status view is closed.
+        Application.Current?.Dispatcher.BeginInvoke(new Action(this.CloseCashregisterWindow));
+        this.HandleTransactionEnd(new PointTransactionCompletedEventArgs(ex, false, null));
       }
     }
 
@@ -206,6 +213,10 @@ namespace Maestro.CashRegister.PointProtocol
       LogWriter.Instance.WriteToLog("ReversalTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
       try
       {
+        this.continueTransaction = (ICommand) new ContinuePurchaseTransaction()
+        {
+          ContinueTransactionAction = (a, o, r, code) => this.ReversalTransactionAsync(timestamp, transactionId, amount)
+        };
         Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ShowStatusView()));
 
         this.pointTransaction.ReversalTransactionAsync(timestamp, transactionId, this.CashRegisterNumber);
@@ -215,6 +226,8 @@ namespace Maestro.CashRegister.PointProtocol
         LogWriter.Instance.WriteToLog("ERROR: Virhe peruutuksessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
+        Application.Current?.Dispatcher.BeginInvoke(new Action(this.CloseCashregisterWindow));
+        this.HandleTransactionEnd(new PointTransactionCompletedEventArgs(ex, false, null));
       }
     }
 
@@ -227,6 +240,10 @@ namespace Maestro.CashRegister.PointProtocol
       LogWriter.Instance.WriteToLog("RefundTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
       try
       {
+        this.continueTransaction = (ICommand) new ContinuePurchaseTransaction()
+        {
+          ContinueTransactionAction = (a, o, r, code) => this.RefundTransactionAsync(amount, transactionId, bonus)
+        };
         Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ShowStatusView()));
 
         this.pointTransaction.RefundTransactionAsync(amount, this.CashRegisterNumber);
@@ -236,6 +253,8 @@ namespace Maestro.CashRegister.PointProtocol
         LogWriter.Instance.WriteToLog("ERROR: Virhe hyvityksessä! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
+        Application.Current?.Dispatcher.BeginInvoke(new Action(this.CloseCashregisterWindow));
+        this.HandleTransactionEnd(new PointTransactionCompletedEventArgs(ex, false, null));
       }
     }
 
@@ -253,6 +272,8 @@ namespace Maestro.CashRegister.PointProtocol
         LogWriter.Instance.WriteToLog("ERROR: Virhe viimeisimmän tapahtuman hakemisessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
+        Application.Current?.Dispatcher.BeginInvoke(new Action(this.CloseCashregisterWindow));
+        this.HandleTransactionEnd(new PointTransactionCompletedEventArgs(ex, false, null));
       }
     }
 
@@ -269,8 +290,7 @@ namespace Maestro.CashRegister.PointProtocol
 
     /// <summary>
     /// Must run on the UI thread, so callers marshal it through the Dispatcher. A new model
-    /// subscribes to TransactionStateChanged on every call, and earlier models are never
-    /// unsubscribed.
+    /// subscribes to TransactionStateChanged on every call, in place of the previous one.
     /// </summary>
     private void ShowStatusView()
     {
@@ -279,7 +299,9 @@ namespace Maestro.CashRegister.PointProtocol
       LogWriter.Instance.WriteToLog("CreateCashRegisterView - View initialized", LogWriter.LogLevelType.DEBUG, false);
       PaymentStatusModel model = new PaymentStatusModel();
       LogWriter.Instance.WriteToLog("CreateCashRegisterView - Model initialized", LogWriter.LogLevelType.DEBUG, false);
-      this.pointTransaction.TransactionStateChanged += new PointTransactionStateEventHandler(model.PointTransactionStateChanged);
+      this.pointTransaction.TransactionStateChanged -= this.statusViewStateHandler;
+      this.statusViewStateHandler = new PointTransactionStateEventHandler(model.PointTransactionStateChanged);
+      this.pointTransaction.TransactionStateChanged += this.statusViewStateHandler;
       LogWriter.Instance.WriteToLog("CreateCashRegisterView - Perform cancel transaction", LogWriter.LogLevelType.DEBUG, false);
       model.CancelCommand = (ICommand) new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
       {
