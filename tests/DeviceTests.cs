@@ -144,6 +144,14 @@ public class SagemTests
     }
 
     [Fact]
+    public void ASagemWithoutAPortIsDisposed()
+    {
+        new Sagem().Dispose();
+        string port;
+        new Sagem(out port).Dispose();
+    }
+
+    [Fact]
     public void GetTerminalStateReadsTheTerminalsState()
     {
         using (Run run = new Run(""))

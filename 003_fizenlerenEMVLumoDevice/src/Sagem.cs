@@ -72,9 +72,12 @@ namespace fi.zenleren.EMVLumoDevice
 
         public void Dispose()
         {
-            RemovePortConnectionEvent();
+            if (m_PortConnectionHandler != null)
+            {
+                RemovePortConnectionEvent();
 
-            m_PortConnectionHandler.Stop();
+                m_PortConnectionHandler.Stop();
+            }
             
             if (m_ListenThread != null)
             {
