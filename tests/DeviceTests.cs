@@ -144,6 +144,17 @@ public class SagemTests
     }
 
     [Fact]
+    public void ABonusTransactionIsMadeWithoutAKnownPan()
+    {
+        using (Run run = new Run(""))
+        {
+            Assert.True(run.Sagem.CreateBonusTransaction(6, 0, "E5", null, 1, 250, "2512"));
+            Assert.True(run.WaitFor(0x80));
+            Assert.True(run.Sagem.CreateBonusTransaction(6, null, 1, new Hashtable { { 1, 250 } }, "2512"));
+        }
+    }
+
+    [Fact]
     public void ASagemWithoutAPortIsDisposed()
     {
         new Sagem().Dispose();

@@ -1699,8 +1699,8 @@ namespace fi.zenleren.EMVLumoDevice
 					m_Message[6] = 0x01;
 					m_CmdStatus = fi.zenleren.EMVLumoDevice.Sagem.SagemStatus.REQUEST;
 
-					// PAN
-					char[] PANbytes = PAN.ToCharArray();
+					// PAN, empty when not known
+					char[] PANbytes = (PAN ?? "").ToCharArray();
 					byte[] TagPan = new byte[PANbytes.Length];
 					for (int i = 0; i < TagPan.Length; i++)
 					{
@@ -1815,8 +1815,8 @@ namespace fi.zenleren.EMVLumoDevice
 					m_Message[6] = 0x01;
 					m_CmdStatus = fi.zenleren.EMVLumoDevice.Sagem.SagemStatus.REQUEST;
 
-					// PAN
-					char[] PANbytes = PAN.ToCharArray();
+					// PAN, empty when not known
+					char[] PANbytes = (PAN ?? "").ToCharArray();
 					byte[] TagPan = new byte[PANbytes.Length];
 					for (int i = 0; i < TagPan.Length; i++)
 					{
