@@ -67,6 +67,7 @@ public class SagemTests
     {
         public readonly List<byte> States = new List<byte>();
         public readonly Dictionary<int, string> Receipts = new Dictionary<int, string>();
+        public readonly List<Hashtable> Responses = new List<Hashtable>();
         public int Sum, Result = -1;
         public string ArchiveID;
 
@@ -77,6 +78,7 @@ public class SagemTests
                 lock (States) { States.Add(state); Sum = sum; ArchiveID = archiveID; Result = result; }
             };
             Sagem.OnPrintTransactionReceipt += (receiptType, data) => { lock (States) Receipts[receiptType] = data; };
+            Sagem.OnResponseToAPI += data => { lock (States) Responses.Add(data); };
         }
 
         public void Purchase(int amount, string archiveID)
@@ -140,6 +142,20 @@ public class SagemTests
             Assert.Equal(1, run.Result);
             Assert.Equal(-1, run.Sagem.TransactionResult);
             Assert.Empty(run.Receipts);
+        }
+    }
+
+    [Fact]
+    public void ThePreviousReceiptIsAnsweredEvenWhenTheTerminalHasNone()
+    {
+        using (Run run = new Run(""))
+        {
+            Assert.True(run.Sagem.GetTransactionReceipt());
+            for (int i = 0; i < 50 && run.Responses.Count == 0; i++)
+                Thread.Sleep(100);
+            Assert.Single(run.Responses);
+            Assert.Equal("RESPONSE_PREVIOUS_PAYMENT_RECEIPT", run.Responses[0]["ResponseType"]);
+            Assert.Equal("No Receipts Available!", run.Responses[0]["ReceiptData"]);
         }
     }
 

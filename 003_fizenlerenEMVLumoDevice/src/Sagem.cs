@@ -1343,10 +1343,7 @@ namespace fi.zenleren.EMVLumoDevice
                     }
                 case SagemMessage.SagemCommands.PrintPreviousPaymentReceipt:
                     {
-                        if (responseMsg.CommandData.Length > 0)
-                        {
-                            ParseTransactionReceipt(responseMsg.CommandData);
-                        }
+                        retval = ParsePreviousPaymentReceipt(responseMsg.CommandData);
                         break;
                     }
                 case SagemMessage.SagemCommands.GetPreviousPaymentParameters:
