@@ -7,7 +7,7 @@ line of output, and speaks the terminal's "SW" protocol on the master side:
   body  = command (2) | 00 01 00 01 | kind (01 request, 02 last response, 04 async) | length (4) | TLVs
   TLV   = tag (4) | length (4 BE) | value;  link layer: ACK 06 after each 1024 bytes, EOT 04 / CAN 18 at the end.
 It answers GetTerminalState, GetTerminalProperties, GetDeviceDate and CancelTransaction, and runs
-StartTransaction(H): state changes (waiting for card, card read, PIN), an authorization request
+StartTransaction(H): state changes (waiting for card, card read, PIN; issuer country 246), an authorization request
 through the PC (Framed HTTP request, whose reply it reads), both receipts and the final state built
 from the request's type, amount(s) and archive id. It declines an amount above its offline limit (--limit, in cents) unless the
 reply to the authorization request approves it ("00" in the reply's body). Other commands get an
@@ -186,7 +186,7 @@ class Terminal:
     def state(self, state, result=0):
         t = self.txn
         tlvs = (tlv(0, t["type"]) + tlv(1, t["amount"]) + tlv(2, t["archive"]) + tlv(3, result) + tlv(4, 1)
-                + tlv(5, "0000008000") + tlv(6, "E800") + tlv(7, state) + tlv(0x14, "EUR"))
+                + tlv(5, "0000008000") + tlv(6, "E800") + tlv(7, state) + tlv(0x11, 246) + tlv(0x14, "EUR"))
         self.send(frame(MAKE_TRANSACTION, RESPONSE_OK_LAST if state in (0x80, 0xF0) else RESPONSE_ASYNC_OK, tlvs))
 
     def finish(self):

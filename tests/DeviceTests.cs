@@ -68,14 +68,14 @@ public class SagemTests
         public readonly List<byte> States = new List<byte>();
         public readonly Dictionary<int, string> Receipts = new Dictionary<int, string>();
         public readonly List<Hashtable> Responses = new List<Hashtable>();
-        public int Sum, Result = -1;
+        public int Sum, Result = -1, Country;
         public string ArchiveID;
 
         public Run(string arguments) : base(arguments)
         {
             Sagem.OnTransactionStateChanged += (type, sum, archiveID, result, inputType, tvr, tsi, state, an, checkIdentity, country, syncID) =>
             {
-                lock (States) { States.Add(state); Sum = sum; ArchiveID = archiveID; Result = result; }
+                lock (States) { States.Add(state); Sum = sum; ArchiveID = archiveID; Result = result; Country = country; }
             };
             Sagem.OnPrintTransactionReceipt += (receiptType, data) => { lock (States) Receipts[receiptType] = data; };
             Sagem.OnResponseToAPI += data => { lock (States) Responses.Add(data); };
@@ -111,6 +111,7 @@ public class SagemTests
             Assert.Equal(0, run.Sagem.TransactionResult);
             Assert.Equal(1250, run.Sum);
             Assert.Equal("A123", run.ArchiveID);
+            Assert.Equal(246, run.Country);
             Assert.Contains("12,50 EUR", run.Receipts[0]);
             Assert.Contains("ARKISTO:A123", run.Receipts[1]);
             Assert.Equal(run.Receipts[1], run.Sagem.ReceiptDataCustomer);

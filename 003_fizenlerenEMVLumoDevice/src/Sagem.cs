@@ -2438,6 +2438,7 @@ namespace fi.zenleren.EMVLumoDevice
                         MakeBonusBeforePayment = true;
                         break;
                     case "00-00-00-11":
+                        Array.Reverse((Byte[])de.Value);
                         CountryCode = BitConverter.ToInt32((Byte[])de.Value, 0);
                         break;
                     case "00-00-00-12":
