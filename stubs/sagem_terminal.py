@@ -10,8 +10,9 @@ It answers GetTerminalState, GetTerminalProperties, GetDeviceDate and CancelTran
 StartTransaction(H): state changes (waiting for card, card read, PIN; issuer country 246), an authorization request
 through the PC (Framed HTTP request, whose reply it reads), both receipts and the final state built
 from the request's type, amount(s) and archive id. It declines an amount above its offline limit (--limit, in cents) unless the
-reply to the authorization request approves it ("00" in the reply's body). Other commands get an
-empty OK response. Usage: sagem_terminal.py [--card-delay SECONDS] [--limit CENTS]
+reply to the authorization request approves it ("00" in the reply's body); with --short-receipt the
+merchant's receipt comes cut short (its last 3 bytes missing). Other commands get an empty OK response.
+Usage: sagem_terminal.py [--card-delay SECONDS] [--limit CENTS] [--short-receipt]
 """
 import argparse
 import os
@@ -72,8 +73,8 @@ def receipt(kind, req, accepted):
 
 
 class Terminal:
-    def __init__(self, fd, card_delay, limit):
-        self.fd, self.card_delay, self.limit = fd, card_delay, limit
+    def __init__(self, fd, card_delay, limit, short_receipt):
+        self.fd, self.card_delay, self.limit, self.short_receipt = fd, card_delay, limit, short_receipt
         self.inbuf = b""
         self.outq = []          # frames waiting to be sent
         self.sending = None     # [frame, position, deadline] of the frame on the line
@@ -179,7 +180,8 @@ class Terminal:
         body = http_reply.split(b"\r\n\r\n", 1)[-1].strip()
         accepted = body.startswith(b"00") or self.txn["amount"] <= self.limit
         for kind in (0, 1):                                  # merchant's and customer's receipt
-            self.send(frame(RECEIPT, REQUEST, receipt(kind, self.txn, accepted)))
+            data = receipt(kind, self.txn, accepted)
+            self.send(frame(RECEIPT, REQUEST, data[:-3] if kind == 0 and self.short_receipt else data))
         self.state(0x80, 0 if accepted else 1)
         self.finish()
 
@@ -217,12 +219,13 @@ def main():
     parser = argparse.ArgumentParser()
     parser.add_argument("--card-delay", type=float, default=1.0)
     parser.add_argument("--limit", type=int, default=50000)
+    parser.add_argument("--short-receipt", action="store_true")
     args = parser.parse_args()
     master, slave = os.openpty()
     tty.setraw(master)
     tty.setraw(slave)
     print(os.ttyname(slave), flush=True)
-    Terminal(master, args.card_delay, args.limit).run()
+    Terminal(master, args.card_delay, args.limit, args.short_receipt).run()
 
 
 if __name__ == "__main__":

@@ -147,6 +147,19 @@ public class SagemTests
     }
 
     [Fact]
+    public void AReceiptCutShortLosesOnlyThatReceipt()
+    {
+        using (Run run = new Run("--card-delay 0.2 --short-receipt"))
+        {
+            run.Purchase(1250, "D4");
+            Assert.True(run.WaitFor(0x80));
+            Assert.False(run.Receipts.ContainsKey(0));
+            Assert.Contains("ARKISTO:D4", run.Receipts[1]);
+            Assert.Equal(0, run.Sagem.TransactionResult);
+        }
+    }
+
+    [Fact]
     public void ThePreviousReceiptIsAnsweredEvenWhenTheTerminalHasNone()
     {
         using (Run run = new Run(""))

@@ -743,7 +743,14 @@ namespace fi.zenleren.EMVLumoDevice
             {
                 if (m_ReceivedMessages > 0)
                 {
-                    ParseReply(m_ReceivedArray[0]);
+                    try
+                    {
+                        ParseReply(m_ReceivedArray[0]);
+                    }
+                    catch (Exception ex)
+                    {
+                        OnErrors("ResponseParser", ex.Message);
+                    }
                     int i;
                     //Shift all possible messages in the list
                     Monitor.Enter(this);
