@@ -222,6 +222,27 @@ public class ItosTests
     }
 
     [Fact]
+    public void AReplyCutShortAfterItsHeaderIsNoSuccess()
+    {
+        TcpListener listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        using (TcpClient client = new TcpClient("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port))
+        using (TcpClient pad = listener.AcceptTcpClient())
+        {
+            Thread device = new Thread(() =>
+            {
+                pad.GetStream().Read(new byte[64], 0, 64);
+                pad.GetStream().Write(new byte[] { 0x3E, 0x01, 0x00, 0x00, 0x2D, 0x01, 0x04 }, 0, 7);   // 45 bytes announced, 2 sent
+            });
+            device.Start();
+            Itos itos = new Itos(true) { CommStream = client.GetStream() };
+            Assert.Equal(Itos.ItosStatus.DATA_NOT_READ, itos.GetDeviceVersionInfo());
+            device.Join();
+        }
+        listener.Stop();
+    }
+
+    [Fact]
     public void ATextIsShownOnThePad()
     {
         using (StandIn pad = new StandIn("itos_pinpad.py", "0"))

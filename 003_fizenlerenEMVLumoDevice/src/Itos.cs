@@ -1396,8 +1396,9 @@ namespace fi.zenleren.EMVLumoDevice
 				else  // parse what you can from error
 				{
 					// GetItosResponse always creates the response object first, so after a read
-					// failure this takes whatever status byte was already stored.
-					if (itosResponse != null)
+					// failure this takes the status it stored when that is an error (DATA_NOT_READ
+					// after a timeout); a SUCCESS byte from a reply not read in full is no success.
+					if (itosResponse != null && itosResponse.Status != ItosStatus.SUCCESS)
 					{
 						itosStatus = itosResponse.Status;
 					}
