@@ -1747,6 +1747,12 @@ namespace fi.zenleren.EMVLumoDevice
 			}
 			else if (m_btSocket != IntPtr.Zero)
 			{
+				// recv blocks until data comes, so the socket is polled first; with nothing to
+				// read this returns 0 and the caller checks its own timeout.
+				if (!CommDataAvailable())
+				{
+					return 0;
+				}
 				// The whole requested count is copied back from unmanaged memory, even when recv
 				// returned fewer bytes.
 				System.IntPtr unmanagedPointer = System.Runtime.InteropServices.Marshal.AllocHGlobal(count);
