@@ -2045,7 +2045,7 @@ namespace fi.zenleren.EMVLumoDevice
 						// throws here.
 						for (x = 41; x < 45; x++)
 						{
-							m_RSA_PKversion += returnedData[45-x].ToString();
+							m_RSA_PKversion += returnedData[85-x].ToString();
 							if (x < 44)
 							{
 								m_RSA_PKversion += ".";
