@@ -64,7 +64,7 @@ namespace fi.zenleren.EMVLumoDevice
             CommPort = CommunicationPort;
 
             m_PortConnectionHandler = new PortConnectionHandler();
-            m_PortConnectionHandler.HasErrorMessage += HasErrorMessage;
+            m_PortConnectionHandler.HasErrorMessage += (className, functionName, errorMessage) => { if (HasErrorMessage != null) HasErrorMessage(className, functionName, errorMessage); };
             m_PortConnectionHandler.PortStateChangeReceived += new PortConnectionHandler.PortStateChangedHandler(pch_PortStateChangeReceived);
             m_PortConnectionHandler.PortName = m_Port.PortName;
             m_PortConnectionHandler.Start();
