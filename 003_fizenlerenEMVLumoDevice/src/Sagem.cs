@@ -2928,7 +2928,7 @@ namespace fi.zenleren.EMVLumoDevice
                                 string RowText = Enc.GetString(Content, i + 3, DataLen);
                                 Result += "Row " + Row + " Bitmask " + BitMask + " \"" + RowText + "\" ";
                                 i += DataLen + 3;
-                            } while (i < rows);
+                            } while (i < Content.Length);
                         }
                         break;
 
