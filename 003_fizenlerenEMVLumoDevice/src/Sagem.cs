@@ -1376,7 +1376,7 @@ namespace fi.zenleren.EMVLumoDevice
                             ReplyMessage = SendHTTPRequest(Host, Port, Body);
                             StatusUpdateReceived(3820, "FRAMED_HTTP_REQUEST REPLY RECEIVED (" + ReplyMessage.Length + ")");
                             m_FramedHttpRequestKeepAliveThread.Abort();
-                            SendFramedHttpResponse(ReplyMessage);
+                            ErrorNumber = SendFramedHttpResponse(ReplyMessage) ? 0 : -1;
             
                             if (ErrorNumber != 0)
                             {
