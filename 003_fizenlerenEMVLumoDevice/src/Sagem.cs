@@ -2648,7 +2648,7 @@ namespace fi.zenleren.EMVLumoDevice
                             if ((Key == "0000" && Tags.Contains("0065")) ||
                                 (Key == "0001" && Tags.Contains("0067")) ||
                                 (Key == "0002" && Tags.Contains("0069")) ||
-                                (Key == "0002" && Tags.Contains("006A")) ||
+                                (Key == "0003" && Tags.Contains("006A")) ||
                                 (Key == "0004" && Tags.Contains("006B")) ||
                                 (ReceiptType != 0x00) || !m_MerchantInformationOnReceipt)
                             {
