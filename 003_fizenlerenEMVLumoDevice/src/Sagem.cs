@@ -3457,6 +3457,7 @@ namespace fi.zenleren.EMVLumoDevice
                             if (FrameReceived)
                             {
                                 spcnt = 0;
+                                m_rxIndex = 0;  //the header is complete; whatever follows, the next frame starts at its first byte
                                 if (BitConverter.IsLittleEndian)
                                 {
                                     byte[] intBytes = new byte[4];
