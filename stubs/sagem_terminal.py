@@ -7,13 +7,14 @@ line of output, and speaks the terminal's "SW" protocol on the master side:
   body  = command (2) | 00 01 00 01 | kind (01 request, 02 last response, 04 async) | length (4) | TLVs
   TLV   = tag (4) | length (4 BE) | value;  link layer: ACK 06 after each 1024 bytes, EOT 04 / CAN 18 at the end.
 It answers GetTerminalState, GetTerminalProperties, GetDeviceDate and CancelTransaction, and runs
-StartTransaction(H): state changes (waiting for card, card read, PIN), an authorization request
+StartTransaction(H): state changes (waiting for card, card read, PIN; issuer country 246), an authorization request
 through the PC (Framed HTTP request, whose reply it reads), both receipts and the final state built
 from the request's type, amount(s) and archive id. It declines an amount above its offline limit (--limit, in cents) unless the
-reply to the authorization request approves it ("00" in the reply's body). Other commands get an
-empty OK response. With --hot-card the card read is on the hot list: the terminal asks the PC its hot card
+reply to the authorization request approves it ("00" in the reply's body); with --short-receipt the
+merchant's receipt comes cut short (its last 3 bytes missing). Other commands get an empty OK response.
+With --hot-card the card read is on the hot list: the terminal asks the PC its hot card
 action (HotCardAction) instead, prints the answer ("hot card action accepted" or "refused") and declines.
-Usage: sagem_terminal.py [--card-delay SECONDS] [--limit CENTS] [--hot-card]
+Usage: sagem_terminal.py [--card-delay SECONDS] [--limit CENTS] [--hot-card] [--short-receipt]
 """
 import argparse
 import os
@@ -75,8 +76,9 @@ def receipt(kind, req, accepted):
 
 
 class Terminal:
-    def __init__(self, fd, card_delay, limit, hot_card):
-        self.fd, self.card_delay, self.limit, self.hot_card = fd, card_delay, limit, hot_card
+    def __init__(self, fd, card_delay, limit, hot_card, short_receipt):
+        self.fd, self.card_delay, self.limit = fd, card_delay, limit
+        self.hot_card, self.short_receipt = hot_card, short_receipt
         self.inbuf = b""
         self.outq = []          # frames waiting to be sent
         self.sending = None     # [frame, position, deadline] of the frame on the line
@@ -189,14 +191,15 @@ class Terminal:
         body = http_reply.split(b"\r\n\r\n", 1)[-1].strip()
         accepted = body.startswith(b"00") or self.txn["amount"] <= self.limit
         for kind in (0, 1):                                  # merchant's and customer's receipt
-            self.send(frame(RECEIPT, REQUEST, receipt(kind, self.txn, accepted)))
+            data = receipt(kind, self.txn, accepted)
+            self.send(frame(RECEIPT, REQUEST, data[:-3] if kind == 0 and self.short_receipt else data))
         self.state(0x80, 0 if accepted else 1)
         self.finish()
 
     def state(self, state, result=0):
         t = self.txn
         tlvs = (tlv(0, t["type"]) + tlv(1, t["amount"]) + tlv(2, t["archive"]) + tlv(3, result) + tlv(4, 1)
-                + tlv(5, "0000008000") + tlv(6, "E800") + tlv(7, state) + tlv(0x14, "EUR"))
+                + tlv(5, "0000008000") + tlv(6, "E800") + tlv(7, state) + tlv(0x11, 246) + tlv(0x14, "EUR"))
         self.send(frame(MAKE_TRANSACTION, RESPONSE_OK_LAST if state in (0x80, 0xF0) else RESPONSE_ASYNC_OK, tlvs))
 
     def finish(self):
@@ -228,12 +231,13 @@ def main():
     parser.add_argument("--card-delay", type=float, default=1.0)
     parser.add_argument("--limit", type=int, default=50000)
     parser.add_argument("--hot-card", action="store_true")
+    parser.add_argument("--short-receipt", action="store_true")
     args = parser.parse_args()
     master, slave = os.openpty()
     tty.setraw(master)
     tty.setraw(slave)
     print(os.ttyname(slave), flush=True)
-    Terminal(master, args.card_delay, args.limit, args.hot_card).run()
+    Terminal(master, args.card_delay, args.limit, args.hot_card, args.short_receipt).run()
 
 
 if __name__ == "__main__":

@@ -67,16 +67,18 @@ public class SagemTests
     {
         public readonly List<byte> States = new List<byte>();
         public readonly Dictionary<int, string> Receipts = new Dictionary<int, string>();
-        public int Sum, Result = -1;
+        public readonly List<Hashtable> Responses = new List<Hashtable>();
+        public int Sum, Result = -1, Country;
         public string ArchiveID;
 
         public Run(string arguments) : base(arguments)
         {
             Sagem.OnTransactionStateChanged += (type, sum, archiveID, result, inputType, tvr, tsi, state, an, checkIdentity, country, syncID) =>
             {
-                lock (States) { States.Add(state); Sum = sum; ArchiveID = archiveID; Result = result; }
+                lock (States) { States.Add(state); Sum = sum; ArchiveID = archiveID; Result = result; Country = country; }
             };
             Sagem.OnPrintTransactionReceipt += (receiptType, data) => { lock (States) Receipts[receiptType] = data; };
+            Sagem.OnResponseToAPI += data => { lock (States) Responses.Add(data); };
         }
 
         public void Purchase(int amount, string archiveID)
@@ -109,6 +111,7 @@ public class SagemTests
             Assert.Equal(0, run.Sagem.TransactionResult);
             Assert.Equal(1250, run.Sum);
             Assert.Equal("A123", run.ArchiveID);
+            Assert.Equal(246, run.Country);
             Assert.Contains("12,50 EUR", run.Receipts[0]);
             Assert.Contains("ARKISTO:A123", run.Receipts[1]);
             Assert.Equal(run.Receipts[1], run.Sagem.ReceiptDataCustomer);
@@ -144,6 +147,52 @@ public class SagemTests
     }
 
     [Fact]
+    public void AReceiptCutShortLosesOnlyThatReceipt()
+    {
+        using (Run run = new Run("--card-delay 0.2 --short-receipt"))
+        {
+            run.Purchase(1250, "D4");
+            Assert.True(run.WaitFor(0x80));
+            Assert.False(run.Receipts.ContainsKey(0));
+            Assert.Contains("ARKISTO:D4", run.Receipts[1]);
+            Assert.Equal(0, run.Sagem.TransactionResult);
+        }
+    }
+
+    [Fact]
+    public void ThePreviousReceiptIsAnsweredEvenWhenTheTerminalHasNone()
+    {
+        using (Run run = new Run(""))
+        {
+            Assert.True(run.Sagem.GetTransactionReceipt());
+            for (int i = 0; i < 50 && run.Responses.Count == 0; i++)
+                Thread.Sleep(100);
+            Assert.Single(run.Responses);
+            Assert.Equal("RESPONSE_PREVIOUS_PAYMENT_RECEIPT", run.Responses[0]["ResponseType"]);
+            Assert.Equal("No Receipts Available!", run.Responses[0]["ReceiptData"]);
+        }
+    }
+
+    [Fact]
+    public void ABonusTransactionIsMadeWithoutAKnownPan()
+    {
+        using (Run run = new Run(""))
+        {
+            Assert.True(run.Sagem.CreateBonusTransaction(6, 0, "E5", null, 1, 250, "2512"));
+            Assert.True(run.WaitFor(0x80));
+            Assert.True(run.Sagem.CreateBonusTransaction(6, null, 1, new Hashtable { { 1, 250 } }, "2512"));
+        }
+    }
+
+    [Fact]
+    public void ASagemWithoutAPortIsDisposed()
+    {
+        new Sagem().Dispose();
+        string port;
+        new Sagem(out port).Dispose();
+    }
+
+    [Fact]
     public void GetTerminalStateReadsTheTerminalsState()
     {
         using (Run run = new Run(""))
@@ -170,6 +219,27 @@ public class ItosTests
             Assert.Equal("1.2.3.4", itos.DeviceVersion);
             Assert.Equal("40001234", itos.DeviceSerialNumber);
         }
+    }
+
+    [Fact]
+    public void AReplyCutShortAfterItsHeaderIsNoSuccess()
+    {
+        TcpListener listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        using (TcpClient client = new TcpClient("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port))
+        using (TcpClient pad = listener.AcceptTcpClient())
+        {
+            Thread device = new Thread(() =>
+            {
+                pad.GetStream().Read(new byte[64], 0, 64);
+                pad.GetStream().Write(new byte[] { 0x3E, 0x01, 0x00, 0x00, 0x2D, 0x01, 0x04 }, 0, 7);   // 45 bytes announced, 2 sent
+            });
+            device.Start();
+            Itos itos = new Itos(true) { CommStream = client.GetStream() };
+            Assert.Equal(Itos.ItosStatus.DATA_NOT_READ, itos.GetDeviceVersionInfo());
+            device.Join();
+        }
+        listener.Stop();
     }
 
     [Fact]

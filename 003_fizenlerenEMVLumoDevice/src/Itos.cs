@@ -1396,8 +1396,9 @@ namespace fi.zenleren.EMVLumoDevice
 				else  // parse what you can from error
 				{
 					// GetItosResponse always creates the response object first, so after a read
-					// failure this takes whatever status byte was already stored.
-					if (itosResponse != null)
+					// failure this takes the status it stored when that is an error (DATA_NOT_READ
+					// after a timeout); a SUCCESS byte from a reply not read in full is no success.
+					if (itosResponse != null && itosResponse.Status != ItosStatus.SUCCESS)
 					{
 						itosStatus = itosResponse.Status;
 					}
@@ -1746,6 +1747,12 @@ namespace fi.zenleren.EMVLumoDevice
 			}
 			else if (m_btSocket != IntPtr.Zero)
 			{
+				// recv blocks until data comes, so the socket is polled first; with nothing to
+				// read this returns 0 and the caller checks its own timeout.
+				if (!CommDataAvailable())
+				{
+					return 0;
+				}
 				// The whole requested count is copied back from unmanaged memory, even when recv
 				// returned fewer bytes.
 				System.IntPtr unmanagedPointer = System.Runtime.InteropServices.Marshal.AllocHGlobal(count);
@@ -2038,7 +2045,7 @@ namespace fi.zenleren.EMVLumoDevice
 						// throws here.
 						for (x = 41; x < 45; x++)
 						{
-							m_RSA_PKversion += returnedData[45-x].ToString();
+							m_RSA_PKversion += returnedData[85-x].ToString();
 							if (x < 44)
 							{
 								m_RSA_PKversion += ".";

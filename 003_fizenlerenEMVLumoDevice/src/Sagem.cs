@@ -64,7 +64,7 @@ namespace fi.zenleren.EMVLumoDevice
             CommPort = CommunicationPort;
 
             m_PortConnectionHandler = new PortConnectionHandler();
-            m_PortConnectionHandler.HasErrorMessage += HasErrorMessage;
+            m_PortConnectionHandler.HasErrorMessage += (className, functionName, errorMessage) => { if (HasErrorMessage != null) HasErrorMessage(className, functionName, errorMessage); };
             m_PortConnectionHandler.PortStateChangeReceived += new PortConnectionHandler.PortStateChangedHandler(pch_PortStateChangeReceived);
             m_PortConnectionHandler.PortName = m_Port.PortName;
             m_PortConnectionHandler.Start();
@@ -72,9 +72,12 @@ namespace fi.zenleren.EMVLumoDevice
 
         public void Dispose()
         {
-            RemovePortConnectionEvent();
+            if (m_PortConnectionHandler != null)
+            {
+                RemovePortConnectionEvent();
 
-            m_PortConnectionHandler.Stop();
+                m_PortConnectionHandler.Stop();
+            }
             
             if (m_ListenThread != null)
             {
@@ -740,7 +743,14 @@ namespace fi.zenleren.EMVLumoDevice
             {
                 if (m_ReceivedMessages > 0)
                 {
-                    ParseReply(m_ReceivedArray[0]);
+                    try
+                    {
+                        ParseReply(m_ReceivedArray[0]);
+                    }
+                    catch (Exception ex)
+                    {
+                        OnErrors("ResponseParser", ex.Message);
+                    }
                     int i;
                     //Shift all possible messages in the list
                     Monitor.Enter(this);
@@ -1340,10 +1350,7 @@ namespace fi.zenleren.EMVLumoDevice
                     }
                 case SagemMessage.SagemCommands.PrintPreviousPaymentReceipt:
                     {
-                        if (responseMsg.CommandData.Length > 0)
-                        {
-                            ParseTransactionReceipt(responseMsg.CommandData);
-                        }
+                        retval = ParsePreviousPaymentReceipt(responseMsg.CommandData);
                         break;
                     }
                 case SagemMessage.SagemCommands.GetPreviousPaymentParameters:
@@ -1369,7 +1376,7 @@ namespace fi.zenleren.EMVLumoDevice
                             ReplyMessage = SendHTTPRequest(Host, Port, Body);
                             StatusUpdateReceived(3820, "FRAMED_HTTP_REQUEST REPLY RECEIVED (" + ReplyMessage.Length + ")");
                             m_FramedHttpRequestKeepAliveThread.Abort();
-                            SendFramedHttpResponse(ReplyMessage);
+                            ErrorNumber = SendFramedHttpResponse(ReplyMessage) ? 0 : -1;
             
                             if (ErrorNumber != 0)
                             {
@@ -2438,6 +2445,7 @@ namespace fi.zenleren.EMVLumoDevice
                         MakeBonusBeforePayment = true;
                         break;
                     case "00-00-00-11":
+                        Array.Reverse((Byte[])de.Value);
                         CountryCode = BitConverter.ToInt32((Byte[])de.Value, 0);
                         break;
                     case "00-00-00-12":
@@ -2640,7 +2648,7 @@ namespace fi.zenleren.EMVLumoDevice
                             if ((Key == "0000" && Tags.Contains("0065")) ||
                                 (Key == "0001" && Tags.Contains("0067")) ||
                                 (Key == "0002" && Tags.Contains("0069")) ||
-                                (Key == "0002" && Tags.Contains("006A")) ||
+                                (Key == "0003" && Tags.Contains("006A")) ||
                                 (Key == "0004" && Tags.Contains("006B")) ||
                                 (ReceiptType != 0x00) || !m_MerchantInformationOnReceipt)
                             {
@@ -2920,7 +2928,7 @@ namespace fi.zenleren.EMVLumoDevice
                                 string RowText = Enc.GetString(Content, i + 3, DataLen);
                                 Result += "Row " + Row + " Bitmask " + BitMask + " \"" + RowText + "\" ";
                                 i += DataLen + 3;
-                            } while (i < rows);
+                            } while (i < Content.Length);
                         }
                         break;
 
@@ -3449,6 +3457,7 @@ namespace fi.zenleren.EMVLumoDevice
                             if (FrameReceived)
                             {
                                 spcnt = 0;
+                                m_rxIndex = 0;  //the header is complete; whatever follows, the next frame starts at its first byte
                                 if (BitConverter.IsLittleEndian)
                                 {
                                     byte[] intBytes = new byte[4];
