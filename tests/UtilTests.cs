@@ -87,6 +87,7 @@ public class UtilTests
         parser.HasErrorMessage += (className, functionName, message) => errors.Add(className + "." + functionName);
         Assert.False(parser.Validate("<DoDisplay><RowText></DoDisplay>"));
         Assert.Equal(new[] { "DoDisplayParser.Validate(B)" }, errors);
+        Assert.True(parser.Validate("<DoDisplay><Clear>True</Clear></DoDisplay>"));
 
         parser = new DoDisplayParser();
         parser.HasErrorMessage += (className, functionName, message) => errors.Add(className + "." + functionName);

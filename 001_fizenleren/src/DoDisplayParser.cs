@@ -26,6 +26,7 @@ namespace fi.zenleren
 
 		public bool Validate(string message)
 		{
+			m_IsValid = true;
 			try
 			{
 				XmlReaderSettings settings = new XmlReaderSettings();
@@ -45,8 +46,6 @@ namespace fi.zenleren
 				m_XMLDocument = new XmlDocument();
 				m_XMLDocument.Load(readerOperation);
 
-				// m_IsValid is never reset to true, so after one failure every later call returns
-				// false even for well-formed input.
 				if(m_IsValid)
 					return true;
 				else
