@@ -23,6 +23,11 @@ public class UtilTests
         Assert.Equal("OK", parser.FindBerTlvItemFromChainAndReturnData(inner.child, 0xDFA349));
         Assert.Null(parser.FindItemFromBerTlvChain(chain, 0x9F02));
 
+        // 6F (FCI) { 84 DF name, A5 { 50 label "VISA", 5F2D language "fi" } }
+        chain = parser.ParseBerTlvBuffer(new byte[] { 0x6F, 0x16, 0x84, 0x07, 0xA0, 0x00, 0x00, 0x00, 0x03, 0x10, 0x10,
+            0xA5, 0x0B, 0x50, 0x04, 0x56, 0x49, 0x53, 0x41, 0x5F, 0x2D, 0x02, 0x66, 0x69 });
+        Assert.Equal("6F{84A0000000031010A5{50564953415F2D6669}}", parser.ReturnBerTlvItemsToBuffer(chain));
+
         Assert.Throws<ArgumentException>(() => parser.ParseBerTlvBuffer(new byte[] { 0x5A, 0x05, 0x47 }));
     }
 

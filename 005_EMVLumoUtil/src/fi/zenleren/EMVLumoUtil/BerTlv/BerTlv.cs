@@ -60,15 +60,18 @@ namespace fi.zenleren.EMVLumoUtil.BerTlv
 
 				//PARSE TAG
 				item.tag = buffer[offset];
-				// Each tag byte with bit 0x80 set is followed by another tag byte, which is
-				// shifted in. For example, DF A3 49 gives 0xDFA349, and 9F 02 gives 0x9F02.
-				while((buffer[offset] & 0x80) == 0x80)
+				// A first tag byte with its low five bits all set is followed by another tag byte,
+				// and so is each later one with bit 0x80 set; each is shifted in. For example,
+				// DF A3 49 gives 0xDFA349, 9F 02 gives 0x9F02, and 84 stays 0x84.
+				bool more = (buffer[offset] & 0x1F) == 0x1F;
+				while(more)
 				{
 					offset++;
 					if(offset >= length)
 						throw new ArgumentException("BER-TLV tag exceeds buffer");
 					item.tag = item.tag << 8;
 					item.tag += buffer[offset];
+					more = (buffer[offset] & 0x80) == 0x80;
 				}
 				offset++;
 				
