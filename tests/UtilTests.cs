@@ -40,6 +40,9 @@ public class UtilTests
         Assert.Equal("AB", parser.ReturnDataFromBerTlvItem(chain));
         ber_tlv_item container = parser.FindItemFromBerTlvChain(chain, 0x3E);
         Assert.Equal("1", parser.FindBerTlvItemFromChainAndReturnData(container.child, 0x62));
+
+        chain = parser.ParseTonyTlvBuffer(Encoding.ASCII.GetBytes("0102" + "0001" + "A" + "0201" + "0001" + "B"));
+        Assert.Equal("B", parser.FindBerTlvItemFromChainAndReturnData(chain, 0x0201));
     }
 
     [Fact]

@@ -230,6 +230,7 @@ namespace fi.zenleren.EMVLumoUtil.BerTlv
 					throw new ArgumentException("TLV header exceeds buffer");
 				item.tag = (uint)CommonFunctions.HexPairToChar(buffer, offset);
 				offset += 2;
+				item.tag <<= 8;
 				item.tag += (uint)CommonFunctions.HexPairToChar(buffer, offset);
 				offset += 2;
 				
