@@ -87,17 +87,18 @@ namespace Maestro.CashRegister
         {
             while (logQueue.Count > 0)
             {
-                Log log = logQueue.Dequeue();
+                Log log = logQueue.Peek();
 
                 // Each entry goes to the file of its own date, for example "2-digit
                 // date_MaestroLumoLog.txt" under logDir, so the queue can span two days' files.
                 string logFilePath = logDir + log.LogDate + "_" + logFile;
-                // If the directory does not exist, the loop stops and the rest of the queue stays
-                // queued until a later flush.
+                // If the directory does not exist, the loop stops and the queue, this entry
+                // included, stays queued until a later flush.
                 if (!System.IO.Directory.Exists(logDir))
                 {                    
                     return;
                 }
+                logQueue.Dequeue();
                 // The file is opened and closed once per entry in append mode, so earlier content
                 // is kept.
                 using (FileStream fs = File.Open(logFilePath, FileMode.Append, FileAccess.Write))
