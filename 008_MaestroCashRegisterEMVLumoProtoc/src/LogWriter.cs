@@ -94,16 +94,17 @@ namespace Maestro.CashRegister.EMVLumoProtocol
         {
             while (logQueue.Count > 0)
             {
-                Log temp = logQueue.Dequeue();
+                Log temp = logQueue.Peek();
                 // One file per LogDate, e.g. "<LogDate>_MaestroLumoLog.txt" under logDir.
                 String fileName = logDir + temp.LogDate + "_" + logFile;
 
                 if(!Directory.Exists(logDir))
                 {
-                    // A missing folder discards the message just dequeued but leaves the rest
-                    // queued for a later flush.
+                    // A missing folder leaves the whole queue, this message included, queued
+                    // for a later flush.
                     return;//fail silent
                 }
+                logQueue.Dequeue();
 
                 using (FileStream fs = File.Open(fileName, FileMode.Append, FileAccess.Write))
                 using (StreamWriter sw = new StreamWriter(fs))
