@@ -7,8 +7,8 @@ terminal's work from the requests:
 - keeps the properties LumoAPI sets and answers every Get and method call once;
 - makes purchases, cashbacks, refunds and bonus transactions, keeps them with their archive ids
   and builds the receipts from the request's amount and type (the merchant receipt holds the
-  lines KORTTI:, VARM:, KAYTTOTAPA:, TOSITE: dd.MM.yyyy HH:mm:ss and SELITE: that 008 and 009
-  read);
+  lines KORTTI:, VARM:, KAYTTOTAPA:, TOSITE: dd.MM.yyyy HH:mm:ss (--receipt-time) and SELITE: that
+  008 and 009 read);
 - "reads" the payment card and the bonus card from the card data file given with --cards (read
   anew for each operation; a file without "bonus" means no bonus card is presented);
 - declines the amount given with --decline-amount with a FailureInfo;
@@ -225,7 +225,7 @@ class Agent:
         archive = now.strftime("%y%m%d") + "%04d" % sequence
         receiver = "%s%06d" % (self.args.terminal, sequence)
         approval = "%06d" % ((sequence * 7919 + amount * 31) % 1000000)
-        body = [("VARM:", approval), ("TOSITE:", now.strftime("%d.%m.%Y %H:%M:%S")),
+        body = [("VARM:", approval), ("TOSITE:", now.strftime(self.args.receipt_time)),
                 ("ARK.TUNNUS:", archive)]
         receipts = {}
         for receipt_type, title in ((1, "ASIAKKAAN KUITTI"), (0, "KAUPPIAAN KUITTI")):
@@ -368,6 +368,7 @@ if __name__ == "__main__":
     parser.add_argument("--decline-amount", type=int, default=-1, help="amount in cents to decline")
     parser.add_argument("--card-time", type=float, default=0.3, help="seconds the card takes")
     parser.add_argument("--keepalive", type=float, default=30, help="seconds between StatusUpdate 1000")
+    parser.add_argument("--receipt-time", default="%d.%m.%Y %H:%M:%S", help="strftime format of the receipt's TOSITE:")
     parser.add_argument("--merchant", default="123456789")
     parser.add_argument("--merchant-name", default="KAUPPA OY")
     parser.add_argument("--terminal", default="70001234")

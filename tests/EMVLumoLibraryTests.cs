@@ -1,12 +1,13 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Maestro.CashRegister;
 using Xunit;
 
 /// <summary>
-/// The library calls on the EMVLumo protocol that the poller does not make, and the start when
-/// the agent comes up after the program.
+/// The library calls on the EMVLumo protocol that the poller does not make, and the start with an
+/// agent that differs from the start tests' one.
 /// </summary>
 public class EMVLumoLibraryTests
 {
@@ -53,6 +54,20 @@ public class EMVLumoLibraryTests
                 Configurate.Instance = null;
                 Environment.CurrentDirectory = directory;
             }
+        }
+    }
+
+    [Fact]
+    public void PurchaseWithAnotherReceiptTimeIsPaid()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent("--receipt-time \"%d.%m.%Y %H:%M\"");
+            run.StartPoller();
+            XElement response = run.Request("1", 1250);
+            Assert.Equal("Success", response.Element("Result").Value);
+            Assert.Equal("1250", response.Element("Amount").Value);
+            Assert.Equal("VISA", response.Element("CardName").Value);
         }
     }
 

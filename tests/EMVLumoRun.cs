@@ -31,10 +31,12 @@ public sealed class EMVLumoRun : IDisposable
     public string Response => Path.Combine(Dir, "MAESTRO", "Response.xml");
     public string RequestFile => Path.Combine(Dir, "MAESTRO", "Transaction.xml");
 
-    public void StartAgent()
+    /// <summary>Starts the agent; options are added to (and so override) the tests' defaults.</summary>
+    public void StartAgent(string options = "")
     {
-        agent = Start("python3", Path.Combine(Repo, "stubs", "emvlumo_agent.py") + " --cards cards.json --decline-amount 666 --card-time 0.1 --keepalive 0.5 --stdin-lifetime", AgentOutput);
-        Wait(AgentOutput, 0, "listening", 1, 5000);
+        int mark = Mark(AgentOutput);
+        agent = Start("python3", Path.Combine(Repo, "stubs", "emvlumo_agent.py") + " --cards cards.json --decline-amount 666 --card-time 0.1 --keepalive 0.5 --stdin-lifetime " + options, AgentOutput);
+        Wait(AgentOutput, mark, "listening", 1, 5000);
     }
 
     public void StartPoller(bool waitForStart = true)

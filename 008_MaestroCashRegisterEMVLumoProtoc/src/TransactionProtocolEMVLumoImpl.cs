@@ -1016,13 +1016,13 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                         {
                             endIndex = resultData.PayeesReceipt.IndexOf("\r\n", startIndex);
                         }
-                        if (startIndex > 7 && endIndex > startIndex)
+                        // The receipt timestamp is read as "dd.MM.yyyy HH:mm:ss", for example
+                        // "05.03.2024 14:07:09". A missing one, or one in any other format, gives the
+                        // current time.
+                        DateTime receiptTime;
+                        if (startIndex > 7 && endIndex > startIndex && DateTime.TryParseExact(resultData.PayeesReceipt.Substring(startIndex, endIndex - startIndex).Trim(), "dd.MM.yyyy HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out receiptTime))
                         {
-                            // The receipt timestamp must match "dd.MM.yyyy HH:mm:ss" exactly. For
-                            // example, "05.03.2024 14:07:09" parses, but any other format throws.
-                            // The catch below then returns transactionArgs with its previous
-                            // values, and this result is lost.
-                            resultData.TimeStamp = DateTime.ParseExact(resultData.PayeesReceipt.Substring(startIndex, endIndex - startIndex).Trim(), "dd.MM.yyyy HH:mm:ss", null);
+                            resultData.TimeStamp = receiptTime;
                         }
                         else
                         {
