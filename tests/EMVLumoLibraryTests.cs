@@ -27,33 +27,17 @@ public class EMVLumoLibraryTests
     [Fact]
     public void CashbackTransactionPaysThePurchaseAndTheCash()
     {
-        string directory = Environment.CurrentDirectory;
         using (var run = new EMVLumoRun())
         {
             run.StartAgent();
-            // LumoAPI's log is written into the working folder.
-            Environment.CurrentDirectory = run.Dir;
-            try
+            OnProtocol(run, () =>
             {
-                // LumoAPI waits for the agent's answers without a timeout; the test does not.
-                Assert.True(Task.Run(() => Configurate.Instance = new Maestro.CashRegister.EMVLumoProtocol.ConfigurationEMVLumoImpl()).Wait(15000));
-                TransactionCompletedEventArgs completed = null;
-                var done = new ManualResetEvent(false);
-                var transaction = new Transaction();
-                transaction.TransactionCompleted += (sender, e) => { completed = e; done.Set(); };
-                transaction.CashbackTransactionAsync(2000);
-                Assert.True(done.WaitOne(10000));
+                TransactionCompletedEventArgs completed = Complete(t => t.CashbackTransactionAsync(2000));
                 Assert.False(completed.Cancelled);
                 Assert.Equal(2000, completed.Results.ChargedAmount);
                 Assert.Contains("KÄTEISNOSTO", completed.Results.PayeesReceipt);
                 Assert.Contains("<- MakeTransaction TransactionType=3", run.AgentOutput.ToString());
-                Assert.True(Task.Run(() => Configurate.Instance.Protocol.Dispose()).Wait(5000));
-            }
-            finally
-            {
-                Configurate.Instance = null;
-                Environment.CurrentDirectory = directory;
-            }
+            });
         }
     }
 
@@ -69,6 +53,60 @@ public class EMVLumoLibraryTests
             Assert.Equal("1250", response.Element("Amount").Value);
             Assert.Equal("VISA", response.Element("CardName").Value);
         }
+    }
+
+    [Fact]
+    public void CancelTransactionCancelsThePurchaseOnTheTerminal()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent("--card-time 2");
+            OnProtocol(run, () =>
+            {
+                TransactionCompletedEventArgs completed = Complete(t => t.PurchaseTransactionAsync(1500), t =>
+                {
+                    EMVLumoRun.Wait(run.AgentOutput, 0, "<TerminalState>7<", 1);
+                    t.CancelTransaction();
+                });
+                Assert.True(completed.Cancelled);
+                Assert.Equal(0, completed.Results.ChargedAmount);
+                Assert.Contains("Tapahtuma keskeytetty", completed.TransactionErrorCode);
+            });
+        }
+    }
+
+    /// <summary>
+    /// Makes the protocol as the start does, in the run's folder (LumoAPI's log is written there), runs
+    /// body and disposes the protocol. LumoAPI waits for the agent's answers without a timeout; the test does not.
+    /// </summary>
+    static void OnProtocol(EMVLumoRun run, Action body)
+    {
+        string directory = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = run.Dir;
+        try
+        {
+            Assert.True(Task.Run(() => Configurate.Instance = new Maestro.CashRegister.EMVLumoProtocol.ConfigurationEMVLumoImpl()).Wait(15000));
+            body();
+            Assert.True(Task.Run(() => Configurate.Instance.Protocol.Dispose()).Wait(5000));
+        }
+        finally
+        {
+            Configurate.Instance = null;
+            Environment.CurrentDirectory = directory;
+        }
+    }
+
+    /// <summary>Starts an operation on a new Transaction, runs meanwhile and waits for the completion.</summary>
+    static TransactionCompletedEventArgs Complete(Action<Transaction> start, Action<Transaction> meanwhile = null)
+    {
+        TransactionCompletedEventArgs completed = null;
+        var done = new ManualResetEvent(false);
+        var transaction = new Transaction();
+        transaction.TransactionCompleted += (sender, e) => { completed = e; done.Set(); };
+        start(transaction);
+        meanwhile?.Invoke(transaction);
+        Assert.True(done.WaitOne(10000));
+        return completed;
     }
 
     [Fact]

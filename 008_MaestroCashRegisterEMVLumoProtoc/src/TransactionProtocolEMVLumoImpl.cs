@@ -27,6 +27,8 @@ namespace Maestro.CashRegister.EMVLumoProtocol
         public override void CancelTransaction()
         {
             this.bgWorker.CancelAsync();
+            // A transaction already waiting on the terminal is cancelled there, and ends as failed.
+            this.emvLumo.CancelTransaction();
         }
 
         /// <summary>
@@ -756,6 +758,10 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                     // error result sent to the register.
                     throw new Exception("RunTransactionAsync " + ex.ToString());
                 }
+            }
+            else
+            {
+                eventArgs.Cancel = true;
             }
         }
 
