@@ -75,6 +75,24 @@ public class EMVLumoLibraryTests
         }
     }
 
+    [Fact]
+    public void DebitOnlyAndTapEntryHoldForTheirPurchaseAlone()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent();
+            OnProtocol(run, () =>
+            {
+                Complete(t => t.PurchaseTransactionAsync(1500, Transaction.TransactionOptions.ManualTransaction, Transaction.PaymentMethodRestrictions.OnlyDebit));
+                int mark = run.Mark(run.AgentOutput);
+                Assert.False(Complete(t => t.PurchaseTransactionAsync(1600)).Cancelled);
+                string second = run.AgentOutput.ToString(mark, run.AgentOutput.Length - mark);
+                Assert.Contains("<- SetDebitPurchaseOnly Value=False", second);
+                Assert.Contains("<- SetCardEntryMode Value=0", second);
+            });
+        }
+    }
+
     /// <summary>
     /// Makes the protocol as the start does, in the run's folder (LumoAPI's log is written there), runs
     /// body and disposes the protocol. LumoAPI waits for the agent's answers without a timeout; the test does not.

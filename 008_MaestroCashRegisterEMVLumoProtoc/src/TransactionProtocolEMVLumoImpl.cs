@@ -61,21 +61,13 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             // writes.
             System.Threading.Thread.Sleep(10);
 
-            // Restrict only debit cards for this transaction.
-            if (restrictions.HasFlag(Transaction.PaymentMethodRestrictions.OnlyDebit))
-            {
-                // DebitPurchaseOnly and CardEntryMode are only ever set to true or Tap here and
-                // are never reset in this class. Once set, they stay on the emvLumo object for
-                // later purchases.
-                emvLumo.DebitPurchaseOnly = true;
-            }
+            // Restrict only debit cards for this transaction. DebitPurchaseOnly and CardEntryMode
+            // stay on the emvLumo object, so both are set on every purchase.
+            emvLumo.DebitPurchaseOnly = restrictions.HasFlag(Transaction.PaymentMethodRestrictions.OnlyDebit);
             System.Threading.Thread.Sleep(10);
 
             // Start transaction manually without PIN-code (eg. Contactless card).
-            if (options.HasFlag(Transaction.TransactionOptions.ManualTransaction))
-            {
-                emvLumo.CardEntryMode = LumoAPI.CardEntryModes.Tap;
-            }
+            emvLumo.CardEntryMode = options.HasFlag(Transaction.TransactionOptions.ManualTransaction) ? LumoAPI.CardEntryModes.Tap : LumoAPI.CardEntryModes.CombinedReader;
             System.Threading.Thread.Sleep(10);
 
             emvLumo.TransactionType = LumoAPI.TransactionTypes.Purchase;
