@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -6,8 +7,8 @@ using Maestro.CashRegister;
 using Xunit;
 
 /// <summary>
-/// The library calls on the EMVLumo protocol that the poller does not make, and the start with an
-/// agent that differs from the start tests' one.
+/// The library calls on the EMVLumo protocol that the poller does not make, the keep-alive, and the
+/// start with an agent that differs from the start tests' one.
 /// </summary>
 public class EMVLumoLibraryTests
 {
@@ -93,6 +94,48 @@ public class EMVLumoLibraryTests
         }
     }
 
+    [Fact]
+    public void KeepAliveMissedDuringAPurchaseReconnectsAfterIt()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent("--keepalive 1000 --card-time 2");
+            OnProtocol(run, () =>
+            {
+                System.Timers.Timer keepAlive = KeepAlive();
+                TransactionCompletedEventArgs completed = Complete(t => t.PurchaseTransactionAsync(1500), t =>
+                {
+                    EMVLumoRun.Wait(run.AgentOutput, 0, "<TerminalState>7<", 1);
+                    keepAlive.Interval = 500;
+                });
+                Assert.False(completed.Cancelled);
+                Assert.Equal(1500, completed.Results.ChargedAmount);
+                Assert.True(SpinWait.SpinUntil(() => KeepAlive() != keepAlive, 10000));
+                Assert.False(Complete(t => t.PurchaseTransactionAsync(1600)).Cancelled);
+            });
+        }
+    }
+
+    [Fact]
+    public void KeepAliveReconnectIsTriedAgainUntilTheAgentIsBack()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent("--keepalive 1000");
+            OnProtocol(run, () =>
+            {
+                System.Timers.Timer keepAlive = KeepAlive();
+                run.StopAgent();
+                keepAlive.Interval = 500;
+                // The first reconnect gives up after the configured waiting time, 30 s.
+                Thread.Sleep(32000);
+                run.StartAgent("--keepalive 1000");
+                Assert.True(SpinWait.SpinUntil(() => KeepAlive() != keepAlive, 10000));
+                Assert.False(Complete(t => t.PurchaseTransactionAsync(1600)).Cancelled);
+            });
+        }
+    }
+
     /// <summary>
     /// Makes the protocol as the start does, in the run's folder (LumoAPI's log is written there), runs
     /// body and disposes the protocol. LumoAPI waits for the agent's answers without a timeout; the test does not.
@@ -125,6 +168,13 @@ public class EMVLumoLibraryTests
         meanwhile?.Invoke(transaction);
         Assert.True(done.WaitOne(10000));
         return completed;
+    }
+
+    /// <summary>The protocol's keep-alive timer: a test shortens it instead of waiting 90 s for it.</summary>
+    static System.Timers.Timer KeepAlive()
+    {
+        TransactionProtocol protocol = Configurate.Instance.Protocol;
+        return (System.Timers.Timer)protocol.GetType().GetField("isAliveTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(protocol);
     }
 
     [Fact]

@@ -39,6 +39,12 @@ public sealed class EMVLumoRun : IDisposable
         Wait(AgentOutput, mark, "listening", 1, 5000);
     }
 
+    public void StopAgent()
+    {
+        agent.Kill();
+        agent.WaitForExit(5000);
+    }
+
     public void StartPoller(bool waitForStart = true)
     {
         string config = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;

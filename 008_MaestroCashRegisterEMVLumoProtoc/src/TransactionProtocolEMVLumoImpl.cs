@@ -1308,15 +1308,28 @@ namespace Maestro.CashRegister.EMVLumoProtocol
         private void isAliveTimer_Elapsed(object sender,
                                           ElapsedEventArgs e)
         {
+            // A running transaction keeps its agent object. The timer repeats, so the reconnect is
+            // tried again after it.
+            if (bgWorker.IsBusy)
+            {
+                return;
+            }
             bIsAliveTimerElapsed = true;
             Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("IsAlive viestiä ei ole saatu ajoissa. Katkaistaan yhteys LumoAgenttiin ja yritetään muodostaa yhteyttä uudestan", LogWriter.LogLevelType.OnlyExceptions);
             Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Yhteys LumoAgenttiin kadonnut", "Yhteys LumoAgenttiin kadonnut, yritetään muodostaa yhteys uudestaan.");
             Telemetry.Instance.TrackEvent("Yhteys LumoAgenttiin kadonnut");
             // The timer is stopped before reconnecting. InitializeEmvLumo creates a new
-            // isAliveTimer, and the one stopped here is not restarted.
+            // isAliveTimer; if it cannot connect, the one stopped here is started again to retry.
             isAliveTimer.Stop();
             emvLumo.Disconnect();
-            InitializeEmvLumo();
+            try
+            {
+                InitializeEmvLumo();
+            }
+            catch (ApplicationException)
+            {
+                isAliveTimer.Start();
+            }
         }
 
         private void emvLumo_OnStatusUpdateReceived(int StatusCode,
