@@ -136,6 +136,19 @@ public class EMVLumoLibraryTests
         }
     }
 
+    [Fact]
+    public void DisposedProtocolStaysDisconnected()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent("--keepalive 1000");
+            OnProtocol(run, () => KeepAlive().Interval = 500);
+            int mark = run.Mark(run.AgentOutput);
+            Thread.Sleep(1500);
+            Assert.DoesNotContain("<- SetTCPDisconnect", run.AgentOutput.ToString(mark, run.AgentOutput.Length - mark));
+        }
+    }
+
     /// <summary>
     /// Makes the protocol as the start does, in the run's folder (LumoAPI's log is written there), runs
     /// body and disposes the protocol. LumoAPI waits for the agent's answers without a timeout; the test does not.

@@ -1477,6 +1477,11 @@ namespace Maestro.CashRegister.EMVLumoProtocol
         /// </summary>
         public override void Dispose()
         {
+            if (isAliveTimer != null)
+            {
+                isAliveTimer.Dispose();
+            }
+
             // The worker is disposed only when it is busy. An idle worker is left as it is.
             if (this.bgWorker != null && this.bgWorker.IsBusy)
             {
