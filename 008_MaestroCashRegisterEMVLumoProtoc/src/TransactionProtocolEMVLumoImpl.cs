@@ -514,21 +514,21 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                 // are appended to one file.
                 string filePath = batchDir + DateTime.Now.ToString("yyyy-MM-dd").ToString() + "_" + batchFile;
                 Singleton<NotificationMessageService>.Instance.ShowMessageBox(0, "Eräraportti", emvLumo.ReceiptTransmission);
-                // If the batch directory is missing, the method returns early. The report has
-                // already been shown, but transactionArgs is left at its initial error value and
-                // bShowReceipt stays true.
+                // If the batch directory is missing, the report has been shown but is not saved.
                 if (!Directory.Exists(batchDir))
                 {
                     bReceiptRead = true;
-                    return;
                 }
-                // FileMode.Append creates the file if it is missing and adds each report after
-                // earlier ones, followed by a blank line as a separator.
-                using (System.IO.FileStream fs = System.IO.File.Open(filePath, System.IO.FileMode.Append, System.IO.FileAccess.Write))
-                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fs))
+                else
                 {
-                    sw.WriteLine(string.Format("{0}\t{1}", DateTime.Now.ToString("HH:mm:ss.fff").ToString(), emvLumo.ReceiptTransmission));
-                    sw.WriteLine("");
+                    // FileMode.Append creates the file if it is missing and adds each report after
+                    // earlier ones, followed by a blank line as a separator.
+                    using (System.IO.FileStream fs = System.IO.File.Open(filePath, System.IO.FileMode.Append, System.IO.FileAccess.Write))
+                    using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fs))
+                    {
+                        sw.WriteLine(string.Format("{0}\t{1}", DateTime.Now.ToString("HH:mm:ss.fff").ToString(), emvLumo.ReceiptTransmission));
+                        sw.WriteLine("");
+                    }
                 }
             }
             else if (retValue)
