@@ -531,13 +531,6 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                     }
                 }
             }
-            else if (retValue)
-            {
-                // The batch call succeeded but returned no report in the property. A report
-                // delivered earlier through the callback is discarded here, so the "no report"
-                // branch runs.
-                bReceiptRead = false;
-            }
 
             if (!string.IsNullOrEmpty(emvLumo.FailureInfo))
             {
