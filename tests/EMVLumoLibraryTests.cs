@@ -1,12 +1,14 @@
 using System;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Maestro.CashRegister;
 using Xunit;
 
 /// <summary>
-/// The library calls on the EMVLumo protocol that the poller does not make, and the start when
-/// the agent comes up after the program.
+/// The library calls on the EMVLumo protocol that the poller does not make, the keep-alive, and the
+/// start with an agent that differs from the start tests' one.
 /// </summary>
 public class EMVLumoLibraryTests
 {
@@ -26,34 +28,166 @@ public class EMVLumoLibraryTests
     [Fact]
     public void CashbackTransactionPaysThePurchaseAndTheCash()
     {
-        string directory = Environment.CurrentDirectory;
         using (var run = new EMVLumoRun())
         {
             run.StartAgent();
-            // LumoAPI's log is written into the working folder.
-            Environment.CurrentDirectory = run.Dir;
-            try
+            OnProtocol(run, () =>
             {
-                // LumoAPI waits for the agent's answers without a timeout; the test does not.
-                Assert.True(Task.Run(() => Configurate.Instance = new Maestro.CashRegister.EMVLumoProtocol.ConfigurationEMVLumoImpl()).Wait(15000));
-                TransactionCompletedEventArgs completed = null;
-                var done = new ManualResetEvent(false);
-                var transaction = new Transaction();
-                transaction.TransactionCompleted += (sender, e) => { completed = e; done.Set(); };
-                transaction.CashbackTransactionAsync(2000);
-                Assert.True(done.WaitOne(10000));
+                TransactionCompletedEventArgs completed = Complete(t => t.CashbackTransactionAsync(2000));
                 Assert.False(completed.Cancelled);
                 Assert.Equal(2000, completed.Results.ChargedAmount);
                 Assert.Contains("KÄTEISNOSTO", completed.Results.PayeesReceipt);
                 Assert.Contains("<- MakeTransaction TransactionType=3", run.AgentOutput.ToString());
-                Assert.True(Task.Run(() => Configurate.Instance.Protocol.Dispose()).Wait(5000));
-            }
-            finally
-            {
-                Configurate.Instance = null;
-                Environment.CurrentDirectory = directory;
-            }
+            });
         }
+    }
+
+    [Fact]
+    public void PurchaseWithAnotherReceiptTimeIsPaid()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent("--receipt-time \"%d.%m.%Y %H:%M\"");
+            run.StartPoller();
+            XElement response = run.Request("1", 1250);
+            Assert.Equal("Success", response.Element("Result").Value);
+            Assert.Equal("1250", response.Element("Amount").Value);
+            Assert.Equal("VISA", response.Element("CardName").Value);
+        }
+    }
+
+    [Fact]
+    public void CancelTransactionCancelsThePurchaseOnTheTerminal()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent("--card-time 2");
+            OnProtocol(run, () =>
+            {
+                TransactionCompletedEventArgs completed = Complete(t => t.PurchaseTransactionAsync(1500), t =>
+                {
+                    EMVLumoRun.Wait(run.AgentOutput, 0, "<TerminalState>7<", 1);
+                    t.CancelTransaction();
+                });
+                Assert.True(completed.Cancelled);
+                Assert.Equal(0, completed.Results.ChargedAmount);
+                Assert.Contains("Tapahtuma keskeytetty", completed.TransactionErrorCode);
+            });
+        }
+    }
+
+    [Fact]
+    public void DebitOnlyAndTapEntryHoldForTheirPurchaseAlone()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent();
+            OnProtocol(run, () =>
+            {
+                Complete(t => t.PurchaseTransactionAsync(1500, Transaction.TransactionOptions.ManualTransaction, Transaction.PaymentMethodRestrictions.OnlyDebit));
+                int mark = run.Mark(run.AgentOutput);
+                Assert.False(Complete(t => t.PurchaseTransactionAsync(1600)).Cancelled);
+                string second = run.AgentOutput.ToString(mark, run.AgentOutput.Length - mark);
+                Assert.Contains("<- SetDebitPurchaseOnly Value=False", second);
+                Assert.Contains("<- SetCardEntryMode Value=0", second);
+            });
+        }
+    }
+
+    [Fact]
+    public void KeepAliveMissedDuringAPurchaseReconnectsAfterIt()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent("--keepalive 1000 --card-time 2");
+            OnProtocol(run, () =>
+            {
+                System.Timers.Timer keepAlive = KeepAlive();
+                TransactionCompletedEventArgs completed = Complete(t => t.PurchaseTransactionAsync(1500), t =>
+                {
+                    EMVLumoRun.Wait(run.AgentOutput, 0, "<TerminalState>7<", 1);
+                    keepAlive.Interval = 500;
+                });
+                Assert.False(completed.Cancelled);
+                Assert.Equal(1500, completed.Results.ChargedAmount);
+                Assert.True(SpinWait.SpinUntil(() => KeepAlive() != keepAlive, 10000));
+                Assert.False(Complete(t => t.PurchaseTransactionAsync(1600)).Cancelled);
+            });
+        }
+    }
+
+    [Fact]
+    public void KeepAliveReconnectIsTriedAgainUntilTheAgentIsBack()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent("--keepalive 1000");
+            OnProtocol(run, () =>
+            {
+                System.Timers.Timer keepAlive = KeepAlive();
+                run.StopAgent();
+                keepAlive.Interval = 500;
+                // The first reconnect gives up after the configured waiting time, 30 s.
+                Thread.Sleep(32000);
+                run.StartAgent("--keepalive 1000");
+                Assert.True(SpinWait.SpinUntil(() => KeepAlive() != keepAlive, 10000));
+                Assert.False(Complete(t => t.PurchaseTransactionAsync(1600)).Cancelled);
+            });
+        }
+    }
+
+    [Fact]
+    public void DisposedProtocolStaysDisconnected()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent("--keepalive 1000");
+            OnProtocol(run, () => KeepAlive().Interval = 500);
+            int mark = run.Mark(run.AgentOutput);
+            Thread.Sleep(1500);
+            Assert.DoesNotContain("<- SetTCPDisconnect", run.AgentOutput.ToString(mark, run.AgentOutput.Length - mark));
+        }
+    }
+
+    /// <summary>
+    /// Makes the protocol as the start does, in the run's folder (LumoAPI's log is written there), runs
+    /// body and disposes the protocol. LumoAPI waits for the agent's answers without a timeout; the test does not.
+    /// </summary>
+    static void OnProtocol(EMVLumoRun run, Action body)
+    {
+        string directory = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = run.Dir;
+        try
+        {
+            Assert.True(Task.Run(() => Configurate.Instance = new Maestro.CashRegister.EMVLumoProtocol.ConfigurationEMVLumoImpl()).Wait(15000));
+            body();
+            Assert.True(Task.Run(() => Configurate.Instance.Protocol.Dispose()).Wait(5000));
+        }
+        finally
+        {
+            Configurate.Instance = null;
+            Environment.CurrentDirectory = directory;
+        }
+    }
+
+    /// <summary>Starts an operation on a new Transaction, runs meanwhile and waits for the completion.</summary>
+    static TransactionCompletedEventArgs Complete(Action<Transaction> start, Action<Transaction> meanwhile = null)
+    {
+        TransactionCompletedEventArgs completed = null;
+        var done = new ManualResetEvent(false);
+        var transaction = new Transaction();
+        transaction.TransactionCompleted += (sender, e) => { completed = e; done.Set(); };
+        start(transaction);
+        meanwhile?.Invoke(transaction);
+        Assert.True(done.WaitOne(10000));
+        return completed;
+    }
+
+    /// <summary>The protocol's keep-alive timer: a test shortens it instead of waiting 90 s for it.</summary>
+    static System.Timers.Timer KeepAlive()
+    {
+        TransactionProtocol protocol = Configurate.Instance.Protocol;
+        return (System.Timers.Timer)protocol.GetType().GetField("isAliveTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(protocol);
     }
 
     [Fact]

@@ -27,6 +27,8 @@ namespace Maestro.CashRegister.EMVLumoProtocol
         public override void CancelTransaction()
         {
             this.bgWorker.CancelAsync();
+            // A transaction already waiting on the terminal is cancelled there, and ends as failed.
+            this.emvLumo.CancelTransaction();
         }
 
         /// <summary>
@@ -59,21 +61,13 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             // writes.
             System.Threading.Thread.Sleep(10);
 
-            // Restrict only debit cards for this transaction.
-            if (restrictions.HasFlag(Transaction.PaymentMethodRestrictions.OnlyDebit))
-            {
-                // DebitPurchaseOnly and CardEntryMode are only ever set to true or Tap here and
-                // are never reset in this class. Once set, they stay on the emvLumo object for
-                // later purchases.
-                emvLumo.DebitPurchaseOnly = true;
-            }
+            // Restrict only debit cards for this transaction. DebitPurchaseOnly and CardEntryMode
+            // stay on the emvLumo object, so both are set on every purchase.
+            emvLumo.DebitPurchaseOnly = restrictions.HasFlag(Transaction.PaymentMethodRestrictions.OnlyDebit);
             System.Threading.Thread.Sleep(10);
 
             // Start transaction manually without PIN-code (eg. Contactless card).
-            if (options.HasFlag(Transaction.TransactionOptions.ManualTransaction))
-            {
-                emvLumo.CardEntryMode = LumoAPI.CardEntryModes.Tap;
-            }
+            emvLumo.CardEntryMode = options.HasFlag(Transaction.TransactionOptions.ManualTransaction) ? LumoAPI.CardEntryModes.Tap : LumoAPI.CardEntryModes.CombinedReader;
             System.Threading.Thread.Sleep(10);
 
             emvLumo.TransactionType = LumoAPI.TransactionTypes.Purchase;
@@ -520,29 +514,22 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                 // are appended to one file.
                 string filePath = batchDir + DateTime.Now.ToString("yyyy-MM-dd").ToString() + "_" + batchFile;
                 Singleton<NotificationMessageService>.Instance.ShowMessageBox(0, "Eräraportti", emvLumo.ReceiptTransmission);
-                // If the batch directory is missing, the method returns early. The report has
-                // already been shown, but transactionArgs is left at its initial error value and
-                // bShowReceipt stays true.
+                // If the batch directory is missing, the report has been shown but is not saved.
                 if (!Directory.Exists(batchDir))
                 {
                     bReceiptRead = true;
-                    return;
                 }
-                // FileMode.Append creates the file if it is missing and adds each report after
-                // earlier ones, followed by a blank line as a separator.
-                using (System.IO.FileStream fs = System.IO.File.Open(filePath, System.IO.FileMode.Append, System.IO.FileAccess.Write))
-                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fs))
+                else
                 {
-                    sw.WriteLine(string.Format("{0}\t{1}", DateTime.Now.ToString("HH:mm:ss.fff").ToString(), emvLumo.ReceiptTransmission));
-                    sw.WriteLine("");
+                    // FileMode.Append creates the file if it is missing and adds each report after
+                    // earlier ones, followed by a blank line as a separator.
+                    using (System.IO.FileStream fs = System.IO.File.Open(filePath, System.IO.FileMode.Append, System.IO.FileAccess.Write))
+                    using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fs))
+                    {
+                        sw.WriteLine(string.Format("{0}\t{1}", DateTime.Now.ToString("HH:mm:ss.fff").ToString(), emvLumo.ReceiptTransmission));
+                        sw.WriteLine("");
+                    }
                 }
-            }
-            else if (retValue)
-            {
-                // The batch call succeeded but returned no report in the property. A report
-                // delivered earlier through the callback is discarded here, so the "no report"
-                // branch runs.
-                bReceiptRead = false;
             }
 
             if (!string.IsNullOrEmpty(emvLumo.FailureInfo))
@@ -756,6 +743,10 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                     // error result sent to the register.
                     throw new Exception("RunTransactionAsync " + ex.ToString());
                 }
+            }
+            else
+            {
+                eventArgs.Cancel = true;
             }
         }
 
@@ -1016,13 +1007,13 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                         {
                             endIndex = resultData.PayeesReceipt.IndexOf("\r\n", startIndex);
                         }
-                        if (startIndex > 7 && endIndex > startIndex)
+                        // The receipt timestamp is read as "dd.MM.yyyy HH:mm:ss", for example
+                        // "05.03.2024 14:07:09". A missing one, or one in any other format, gives the
+                        // current time.
+                        DateTime receiptTime;
+                        if (startIndex > 7 && endIndex > startIndex && DateTime.TryParseExact(resultData.PayeesReceipt.Substring(startIndex, endIndex - startIndex).Trim(), "dd.MM.yyyy HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out receiptTime))
                         {
-                            // The receipt timestamp must match "dd.MM.yyyy HH:mm:ss" exactly. For
-                            // example, "05.03.2024 14:07:09" parses, but any other format throws.
-                            // The catch below then returns transactionArgs with its previous
-                            // values, and this result is lost.
-                            resultData.TimeStamp = DateTime.ParseExact(resultData.PayeesReceipt.Substring(startIndex, endIndex - startIndex).Trim(), "dd.MM.yyyy HH:mm:ss", null);
+                            resultData.TimeStamp = receiptTime;
                         }
                         else
                         {
@@ -1310,15 +1301,28 @@ namespace Maestro.CashRegister.EMVLumoProtocol
         private void isAliveTimer_Elapsed(object sender,
                                           ElapsedEventArgs e)
         {
+            // A running transaction keeps its agent object. The timer repeats, so the reconnect is
+            // tried again after it.
+            if (bgWorker.IsBusy)
+            {
+                return;
+            }
             bIsAliveTimerElapsed = true;
             Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("IsAlive viestiä ei ole saatu ajoissa. Katkaistaan yhteys LumoAgenttiin ja yritetään muodostaa yhteyttä uudestan", LogWriter.LogLevelType.OnlyExceptions);
             Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Yhteys LumoAgenttiin kadonnut", "Yhteys LumoAgenttiin kadonnut, yritetään muodostaa yhteys uudestaan.");
             Telemetry.Instance.TrackEvent("Yhteys LumoAgenttiin kadonnut");
             // The timer is stopped before reconnecting. InitializeEmvLumo creates a new
-            // isAliveTimer, and the one stopped here is not restarted.
+            // isAliveTimer; if it cannot connect, the one stopped here is started again to retry.
             isAliveTimer.Stop();
             emvLumo.Disconnect();
-            InitializeEmvLumo();
+            try
+            {
+                InitializeEmvLumo();
+            }
+            catch (ApplicationException)
+            {
+                isAliveTimer.Start();
+            }
         }
 
         private void emvLumo_OnStatusUpdateReceived(int StatusCode,
@@ -1466,6 +1470,11 @@ namespace Maestro.CashRegister.EMVLumoProtocol
         /// </summary>
         public override void Dispose()
         {
+            if (isAliveTimer != null)
+            {
+                isAliveTimer.Dispose();
+            }
+
             // The worker is disposed only when it is busy. An idle worker is left as it is.
             if (this.bgWorker != null && this.bgWorker.IsBusy)
             {
