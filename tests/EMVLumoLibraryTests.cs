@@ -1,4 +1,7 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Maestro.CashRegister;
@@ -76,6 +79,71 @@ public class EMVLumoLibraryTests
                 Environment.CurrentDirectory = directory;
             }
         }
+    }
+
+    [Fact]
+    public void RepliesAfterJunkOrAnEmptyMessageReachTheCaller()
+    {
+        const string reply = "<EMVLumo xmlns=\"http://www.cardservices.example/EMVLumo\"><GetDeviceInfo><Result>{0}</Result></GetDeviceInfo></EMVLumo>\0";
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        // A peer that takes Initialize's connection, then answers two GetDeviceInfo: after two junk
+        // characters, and after an empty message with the reply's end in a later read.
+        Task peer = Task.Run(() =>
+        {
+            using (TcpClient first = listener.AcceptTcpClient())
+            {
+                Read(first.GetStream());
+                Read(first.GetStream());
+            }
+            using (TcpClient second = listener.AcceptTcpClient())
+            {
+                NetworkStream stream = second.GetStream();
+                Read(stream);
+                Write(stream, "xx" + string.Format(reply, "one"));
+                Read(stream);
+                Write(stream, "\0<EMVLumo");
+                Thread.Sleep(300);
+                Write(stream, string.Format(reply, "two").Substring(8));
+                Read(stream);
+            }
+        });
+        string directory = Environment.CurrentDirectory;
+        using (var run = new EMVLumoRun())
+        {
+            Environment.CurrentDirectory = run.Dir;
+            try
+            {
+                var api = new LumoAPI.LumoAPI();
+                Assert.True(Task.Run(() =>
+                {
+                    Assert.True(api.Initialize("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, false));
+                    Assert.True(api.Connect());
+                    Assert.Equal("one", api.DeviceInfo);
+                    Assert.Equal("two", api.DeviceInfo);
+                    api.Disconnect();
+                }).Wait(10000));
+                Assert.True(peer.Wait(5000));
+            }
+            finally
+            {
+                listener.Stop();
+                Environment.CurrentDirectory = directory;
+            }
+        }
+    }
+
+    static void Read(NetworkStream stream)
+    {
+        for (int b = stream.ReadByte(); b > 0; b = stream.ReadByte())
+        {
+        }
+    }
+
+    static void Write(NetworkStream stream, string text)
+    {
+        byte[] bytes = Encoding.UTF8.GetBytes(text);
+        stream.Write(bytes, 0, bytes.Length);
     }
 
     static void CallTheAgent(string description)

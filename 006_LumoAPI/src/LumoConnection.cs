@@ -158,12 +158,11 @@ namespace LumoAPI
                             // Handles all messages in message queue
                             while (_message.IndexOf("\0") > -1)
                             {
-                                // Removes any unwanted characters before the start of XML
-                                if (_message.IndexOf("<") > 0)
+                                // Removes any unwanted characters before the start of XML,
+                                // within this message only.
+                                if (_message.IndexOf("<") > 0 && _message.IndexOf("<") < _message.IndexOf("\0"))
                                 {
-                                    // Drops only one leading character per loop pass; any
-                                    // remaining junk is handled on later passes.
-                                    _message = _message.Substring(1);
+                                    _message = _message.Substring(_message.IndexOf("<"));
                                 }
 
                                 if (MessageReceived != null)
