@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -77,6 +79,40 @@ public class EMVLumoLibraryTests
             finally
             {
                 Environment.CurrentDirectory = directory;
+            }
+        }
+    }
+
+    [Fact]
+    public void InitializeWhileAnEventIsHandledKeepsTheProgramAndTheConnection()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent();
+            // Run in a Mono process of its own: there an exception on a thread-pool thread ends the
+            // program, as in the start; the test host ignores it.
+            File.WriteAllText(Path.Combine(run.Dir, "reinitialize.csx"), string.Join("\n",
+                "var api = new LumoAPI.LumoAPI();",
+                "var handling = new System.Threading.ManualResetEvent(false);",
+                "var release = new System.Threading.ManualResetEvent(false);",
+                "api.OnStatusUpdateReceived += (code, info) => { handling.Set(); release.WaitOne(); };",
+                "// The agent's keep-alive is being handled while the connection is replaced.",
+                "if (api.Initialize(\"127.0.0.1\", 1234, false) && api.Connect() && handling.WaitOne(5000) && api.Initialize(\"127.0.0.1\", 1234, false)) {",
+                "    release.Set(); System.Threading.Thread.Sleep(500);",
+                "    if (api.Connect() && api.DeviceInfo.Contains(\"123456789\")) Console.WriteLine(\"still connected\"); }",
+                "api.Disconnect();"));
+            var start = new ProcessStartInfo("csharp", "-r:" + typeof(LumoAPI.LumoAPI).Assembly.Location + " reinitialize.csx")
+            {
+                WorkingDirectory = run.Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            using (Process script = Process.Start(start))
+            {
+                Task<string> output = script.StandardOutput.ReadToEndAsync();
+                script.StandardError.ReadToEndAsync();
+                if (!script.WaitForExit(20000))
+                    script.Kill();
+                Assert.Contains("still connected", output.Result);
+                Assert.Equal(0, script.ExitCode);
             }
         }
     }

@@ -165,11 +165,16 @@ namespace LumoAPI
                                     _message = _message.Substring(_message.IndexOf("<"));
                                 }
 
-                                if (MessageReceived != null)
+                                MessageReceivedEventHandler messageReceived = MessageReceived;
+                                if (messageReceived != null)
                                 {
                                     // Handlers run asynchronously on the thread pool, so messages
-                                    // may be processed out of order and outside the lock.
-                                    MessageReceived.BeginInvoke(_message.Substring(0, _message.IndexOf("\0")), OnMessageHandled, null);
+                                    // may be processed out of order and outside the lock. Each
+                                    // handler is invoked alone, since BeginInvoke takes one target.
+                                    foreach (MessageReceivedEventHandler handler in messageReceived.GetInvocationList())
+                                    {
+                                        handler.BeginInvoke(_message.Substring(0, _message.IndexOf("\0")), OnMessageHandled, handler);
+                                    }
                                 }
                                 _message = _message.Substring(_message.IndexOf("\0") + 1);
                             }
@@ -194,9 +199,10 @@ namespace LumoAPI
 
         private void OnMessageHandled(IAsyncResult result)
         {
-            // Pairs each BeginInvoke with EndInvoke so exceptions from the handler surface here,
-            // on the thread-pool callback.
-            MessageReceived.EndInvoke(result);
+            // Pairs each BeginInvoke with EndInvoke on the handler it was begun on, which may
+            // since have been removed, so exceptions from the handler surface here, on the
+            // thread-pool callback.
+            ((MessageReceivedEventHandler)result.AsyncState).EndInvoke(result);
         }
 
         /// <summary>
