@@ -75,6 +75,7 @@ public class EMVLumoLibraryTests
             {
                 // LumoAPI waits for the agent's answers without a timeout; the test does not.
                 Assert.True(Task.Run(() => CallTheAgent(description)).Wait(20000));
+                Assert.Contains("<- SendTransactionsBatch BatchMethod=1", run.AgentOutput.ToString());
             }
             finally
             {

@@ -643,12 +643,12 @@ namespace LumoAPI
             return _readMagStripeResult;
         }
 
-        /// <summary>
-        /// BatchMethod is not sent. The call goes out without parameters.
-        /// </summary>
         public bool SendTransactionsBatch(TransactionBatchMethods BatchMethod)
         {
-            CallMethod(LumoMethod.SendTransactionsBatch);
+            Dictionary<LumoParameter, string> parameters = new Dictionary<LumoParameter, string>();
+            parameters.Add(LumoParameter.BatchMethod, ((int)BatchMethod).ToString());
+
+            CallMethod(LumoMethod.SendTransactionsBatch, parameters);
 
             return _sendTransactionsBatchResult;
         }

@@ -134,6 +134,7 @@ namespace LumoAPI
         BonusValidity,
         GetReceiptInfo,
         Message,
-        TerminalState
+        TerminalState,
+        BatchMethod
     }
 }
