@@ -506,7 +506,7 @@ namespace LumoAPI
         /// <summary>
         /// Sends Disconnect and waits, with no timeout, until the connection-closed handler
         /// signals. If a call is still waiting for a reply when the close arrives, that handler
-        /// reconnects instead, and this wait does not end. The return value is false on every path.
+        /// reconnects instead, and this wait does not end. Returns true once the close is reported.
         /// </summary>
         public bool Disconnect()
         {
@@ -523,6 +523,7 @@ namespace LumoAPI
                     // Requires _waitingForMessage to be false when the close arrives. Otherwise
                     // the handler reconnects and does not signal.
                     _connectionClosed.WaitOne();
+                    result = true;
 
                     Logger.Instance.WriteLog("Disconnected from Lumo.");
 
