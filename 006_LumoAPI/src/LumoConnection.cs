@@ -82,6 +82,9 @@ namespace LumoAPI
                         if (_networkStream != null)
                         {
                             _connected = true;
+                            // Text left from an earlier connection is no part of this one's messages.
+                            _message = null;
+                            _decoder.Reset();
                             // Starts the read loop; each completed read in OnDataRead queues the
                             // next one.
                             _networkStream.BeginRead(_buffer, 0, _buffer.Length, OnDataRead, _networkStream);
