@@ -164,6 +164,16 @@ public class EMVLumoStartTests : IClassFixture<EMVLumoStartTests.Started>
     }
 
     [Fact]
+    public void MalformedRequestIsAnsweredWithAFailure()
+    {
+        File.WriteAllText(run.RequestFile, "<Transaction><TransactionType>1</TransactionType><Amount>12");
+        XElement response = run.TakeResponse();
+        Assert.Equal("Failed", Value(response, "Result"));
+        Assert.Contains("tiedoston lukeminen", response.Element("Info").Element("FailureInfo").Element("Description").Value);
+        Assert.False(File.Exists(run.RequestFile));
+    }
+
+    [Fact]
     public void UnknownTypeIsTakenWithoutAResponse()
     {
         run.Drop("9", 100);

@@ -226,9 +226,8 @@ namespace Maestro.CashRegister.EventHandler
                     LogWriter.Instance.WriteToLog("FileWatcher created: Tiedoston " + e.FullPath + " ajastin ei mennyt umpeen.", LogWriter.LogLevelType.Verbose, false);
 
                     XDocument xml = new XDocument();
-                    // A load failure is only logged: xml stays an empty document, the loop below
-                    // finds no Transaction elements and the request is still deleted and handled
-                    // with the default values.
+                    // A load failure is logged and thrown on to the handler below, which answers
+                    // with a failure response and deletes the request.
                     try
                     {
                         xml = XDocument.Load(e.FullPath);
@@ -239,6 +238,7 @@ namespace Maestro.CashRegister.EventHandler
 
                         Telemetry.Instance.TrackException(ex, null, null);
                         Telemetry.Instance.Flush();
+                        throw;
                     }
                     LogWriter.Instance.WriteToLog("FileWatcher created: XDocument.Load() ok.", LogWriter.LogLevelType.Verbose, false);
 
