@@ -1,5 +1,10 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -204,12 +209,112 @@ public class EMVLumoLibraryTests
             {
                 // LumoAPI waits for the agent's answers without a timeout; the test does not.
                 Assert.True(Task.Run(() => CallTheAgent(description)).Wait(20000));
+                Assert.Contains("<- SendTransactionsBatch BatchMethod=1", run.AgentOutput.ToString());
             }
             finally
             {
                 Environment.CurrentDirectory = directory;
             }
         }
+    }
+
+    [Fact]
+    public void InitializeWhileAnEventIsHandledKeepsTheProgramAndTheConnection()
+    {
+        using (var run = new EMVLumoRun())
+        {
+            run.StartAgent();
+            // Run in a Mono process of its own: there an exception on a thread-pool thread ends the
+            // program, as in the start; the test host ignores it.
+            File.WriteAllText(Path.Combine(run.Dir, "reinitialize.csx"), string.Join("\n",
+                "var api = new LumoAPI.LumoAPI();",
+                "var handling = new System.Threading.ManualResetEvent(false);",
+                "var release = new System.Threading.ManualResetEvent(false);",
+                "api.OnStatusUpdateReceived += (code, info) => { handling.Set(); release.WaitOne(); };",
+                "// The agent's keep-alive is being handled while the connection is replaced.",
+                "if (api.Initialize(\"127.0.0.1\", 1234, false) && api.Connect() && handling.WaitOne(5000) && api.Initialize(\"127.0.0.1\", 1234, false)) {",
+                "    release.Set(); System.Threading.Thread.Sleep(500);",
+                "    if (api.Connect() && api.DeviceInfo.Contains(\"123456789\")) Console.WriteLine(\"still connected\"); }",
+                "api.Disconnect();"));
+            var start = new ProcessStartInfo("csharp", "-r:" + typeof(LumoAPI.LumoAPI).Assembly.Location + " reinitialize.csx")
+            {
+                WorkingDirectory = run.Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            using (Process script = Process.Start(start))
+            {
+                Task<string> output = script.StandardOutput.ReadToEndAsync();
+                script.StandardError.ReadToEndAsync();
+                if (!script.WaitForExit(20000))
+                    script.Kill();
+                Assert.Contains("still connected", output.Result);
+                Assert.Equal(0, script.ExitCode);
+            }
+        }
+    }
+
+    [Fact]
+    public void RepliesAfterJunkOrAnEmptyMessageReachTheCaller()
+    {
+        const string reply = "<EMVLumo xmlns=\"http://www.cardservices.example/EMVLumo\"><GetDeviceInfo><Result>{0}</Result></GetDeviceInfo></EMVLumo>\0";
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        // A peer that takes Initialize's connection, then answers two GetDeviceInfo: after two junk
+        // characters, and after an empty message with the reply's end in a later read.
+        Task peer = Task.Run(() =>
+        {
+            using (TcpClient first = listener.AcceptTcpClient())
+            {
+                Read(first.GetStream());
+                Read(first.GetStream());
+            }
+            using (TcpClient second = listener.AcceptTcpClient())
+            {
+                NetworkStream stream = second.GetStream();
+                Read(stream);
+                Write(stream, "xx" + string.Format(reply, "one"));
+                Read(stream);
+                Write(stream, "\0<EMVLumo");
+                Thread.Sleep(300);
+                Write(stream, string.Format(reply, "two").Substring(8));
+                Read(stream);
+            }
+        });
+        string directory = Environment.CurrentDirectory;
+        using (var run = new EMVLumoRun())
+        {
+            Environment.CurrentDirectory = run.Dir;
+            try
+            {
+                var api = new LumoAPI.LumoAPI();
+                Assert.True(Task.Run(() =>
+                {
+                    Assert.True(api.Initialize("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, false));
+                    Assert.True(api.Connect());
+                    Assert.Equal("one", api.DeviceInfo);
+                    Assert.Equal("two", api.DeviceInfo);
+                    api.Disconnect();
+                }).Wait(10000));
+                Assert.True(peer.Wait(5000));
+            }
+            finally
+            {
+                listener.Stop();
+                Environment.CurrentDirectory = directory;
+            }
+        }
+    }
+
+    static void Read(NetworkStream stream)
+    {
+        for (int b = stream.ReadByte(); b > 0; b = stream.ReadByte())
+        {
+        }
+    }
+
+    static void Write(NetworkStream stream, string text)
+    {
+        byte[] bytes = Encoding.UTF8.GetBytes(text);
+        stream.Write(bytes, 0, bytes.Length);
     }
 
     static void CallTheAgent(string description)

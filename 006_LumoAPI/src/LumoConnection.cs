@@ -82,6 +82,9 @@ namespace LumoAPI
                         if (_networkStream != null)
                         {
                             _connected = true;
+                            // Text left from an earlier connection is no part of this one's messages.
+                            _message = null;
+                            _decoder.Reset();
                             // Starts the read loop; each completed read in OnDataRead queues the
                             // next one.
                             _networkStream.BeginRead(_buffer, 0, _buffer.Length, OnDataRead, _networkStream);
@@ -158,19 +161,23 @@ namespace LumoAPI
                             // Handles all messages in message queue
                             while (_message.IndexOf("\0") > -1)
                             {
-                                // Removes any unwanted characters before the start of XML
-                                if (_message.IndexOf("<") > 0)
+                                // Removes any unwanted characters before the start of XML,
+                                // within this message only.
+                                if (_message.IndexOf("<") > 0 && _message.IndexOf("<") < _message.IndexOf("\0"))
                                 {
-                                    // Drops only one leading character per loop pass; any
-                                    // remaining junk is handled on later passes.
-                                    _message = _message.Substring(1);
+                                    _message = _message.Substring(_message.IndexOf("<"));
                                 }
 
-                                if (MessageReceived != null)
+                                MessageReceivedEventHandler messageReceived = MessageReceived;
+                                if (messageReceived != null)
                                 {
                                     // Handlers run asynchronously on the thread pool, so messages
-                                    // may be processed out of order and outside the lock.
-                                    MessageReceived.BeginInvoke(_message.Substring(0, _message.IndexOf("\0")), OnMessageHandled, null);
+                                    // may be processed out of order and outside the lock. Each
+                                    // handler is invoked alone, since BeginInvoke takes one target.
+                                    foreach (MessageReceivedEventHandler handler in messageReceived.GetInvocationList())
+                                    {
+                                        handler.BeginInvoke(_message.Substring(0, _message.IndexOf("\0")), OnMessageHandled, handler);
+                                    }
                                 }
                                 _message = _message.Substring(_message.IndexOf("\0") + 1);
                             }
@@ -195,9 +202,10 @@ namespace LumoAPI
 
         private void OnMessageHandled(IAsyncResult result)
         {
-            // Pairs each BeginInvoke with EndInvoke so exceptions from the handler surface here,
-            // on the thread-pool callback.
-            MessageReceived.EndInvoke(result);
+            // Pairs each BeginInvoke with EndInvoke on the handler it was begun on, which may
+            // since have been removed, so exceptions from the handler surface here, on the
+            // thread-pool callback.
+            ((MessageReceivedEventHandler)result.AsyncState).EndInvoke(result);
         }
 
         /// <summary>
