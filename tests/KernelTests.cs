@@ -44,6 +44,23 @@ public class KernelTests
         return (bool)m.Invoke(kernel, args);
     }
 
+    static void Run(object kernel, string method, params object[] args)
+    {
+        Array.Find(kernel.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic), x => x.Name == method && x.GetParameters().Length == args.Length).Invoke(kernel, args);
+    }
+
+    // The kernel on the Itos stand-in (its card's tags less those given), reading into a new transaction.
+    static object KernelOnPad(StandIn pad, out TransactionData transaction)
+    {
+        object kernel = NewKernel(out DataStorage storage);
+        Itos itos = new Itos(true);
+        itos.CommStream = new TcpClient("127.0.0.1", int.Parse(pad.FirstLine)).GetStream();
+        Set(kernel, "device", itos);
+        transaction = new TransactionData();
+        Set(kernel, "transaction", transaction);
+        return kernel;
+    }
+
     [Fact]
     public void IsoMessageKeepsItsFieldsAndEmvTagsThroughPackAndUnpack()
     {
@@ -176,6 +193,25 @@ public class KernelTests
         Assert.Equal("13", hotcards.Rows[0]["code"]);
         Assert.Equal("476173", storage.GetHotcards("4761730000000000000").Rows[0]["pan"]);
         Assert.Empty(storage.GetHotcards("4111111111111111000").Rows);
+    }
+
+    [Fact]
+    public void CardTagTheCardLacksLeavesTheTransactionsValue()
+    {
+        using (StandIn pad = new StandIn("itos_pinpad.py", "0 --without 9F27"))
+        {
+            object kernel = KernelOnPad(pad, out TransactionData transaction);
+            Run(kernel, "ReadCardholderData");
+            Assert.Equal("A0000000031010", transaction.la());
+            Assert.Equal("1122334455667788", transaction.GetApplicationCryptogram());
+            Assert.Equal(string.Empty, transaction.GetCryptogramInformation());
+            Assert.Equal("0001", transaction.GetAtc());
+
+            // Without cryptogram information the card's answer is of no known type.
+            object[] type = { Itos.EMVCertificateType.TC };
+            Run(kernel, "ResolveCertificateType", type);
+            Assert.Equal(Itos.EMVCertificateType.NONE, type[0]);
+        }
     }
 
     [Fact]

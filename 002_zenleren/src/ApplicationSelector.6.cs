@@ -256,26 +256,31 @@ internal sealed partial class ApplicationSelector
 			transaction.SetAid(device.TagValueString);
 		}
 		device.EMVGetTagData(EMVTag.TagIssuerApplicationData, true);
+		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
 		{
 			transaction.SetIssuerApplicationData(device.TagValueString ?? string.Empty);
 		}
 		device.EMVGetTagData(EMVTag.TagApplicationCryptogram, true);
+		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
 		{
 			transaction.SetApplicationCryptogram(device.TagValueString ?? string.Empty);
 		}
 		device.EMVGetTagData(EMVTag.TagCryptogramInformationData, true);
+		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
 		{
 			transaction.SetCryptogramInformationData(device.TagValueString);
 		}
 		device.EMVGetTagData(EMVTag.TagATC, true);
+		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
 		{
 			transaction.SetAtc(device.TagValueString);
 		}
 		device.EMVGetTagData(EMVTag.TagUnpredictableNumber, true);
+		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
 		{
 			transaction.SetUnpredictableNumber(device.TagValueString);
@@ -285,10 +290,10 @@ internal sealed partial class ApplicationSelector
 	private EMVCertificateType ParseCertificateType(byte[] data)
 	{
 		EMVCertificateType result = (EMVCertificateType)255;
-		if (data.Length == 1)
+		if (data != null && data.Length == 1)
 		{
 			// Only the top two bits of the single byte are kept. For example, 0xC5 gives
-			// "11000101", then "11", then 3. Any length other than 1 gives 255.
+			// "11000101", then "11", then 3. No data or any length other than 1 gives 255.
 			result = (EMVCertificateType)Convert.ToByte(Convert.ToString(data[0], 2).PadLeft(8, '0').Substring(0, 2), 2);
 		}
 		return result;
