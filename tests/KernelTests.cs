@@ -215,6 +215,18 @@ public class KernelTests
     }
 
     [Fact]
+    public void CardWithoutPinTryCounterIsNotTakenAsPinLocked()
+    {
+        using (StandIn pad = new StandIn("itos_pinpad.py", "0 --without 9F17"))
+        {
+            object kernel = KernelOnPad(pad, out TransactionData transaction);
+            // The run stops at the kernel's first hidden text, after the PIN try counter is judged.
+            Assert.Throws<TargetInvocationException>(() => Run(kernel, "RunCardholderVerification"));
+            Assert.NotEqual(Terminal.TransactionState.PinLocked, Get<Terminal.TransactionState>(kernel, "transactionState"));
+        }
+    }
+
+    [Fact]
     public void PurchaseOverTheItosPinPadStopsAtTheHiddenTexts()
     {
         string folder = NewFolder();

@@ -530,9 +530,8 @@ internal sealed partial class ApplicationSelector
 		itosKernelReturnCode = device.KernelResponseCode;
 		ReadTransactionFlags(true, false);
 		int num = ReadPinTryCounter();
-		// The try counter reads 0 both when the card reports no tries left and when the tag is
-		// absent or empty. Either way, the cardholder gets the locked prompt and must accept
-		// bypass or the transaction aborts.
+		// With no tries left the cardholder gets the locked prompt and must accept bypass or the
+		// transaction aborts. An absent or empty try counter tag (-1) is no lock.
 		if (num == 0)
 		{
 			DisplayPinPrompt(2);
@@ -731,9 +730,9 @@ internal sealed partial class ApplicationSelector
 			{
 				break;
 			}
-			// An unreadable or empty counter tag also returns 0, so it starts the last-try pass
-			// just as a real 0 does.
-			if (ReadPinTryCounter() == 0)
+			// An unreadable or empty counter tag (-1) starts the last-try pass just as a real 0
+			// does.
+			if (ReadPinTryCounter() <= 0)
 			{
 				flag = true;
 			}
@@ -822,13 +821,12 @@ internal sealed partial class ApplicationSelector
 
 	private int ReadPinTryCounter()
 	{
-		int result = 0;
+		int result = -1;
 		device.EMVGetTagData(EMVTag.TagPINTryCounter, false);
 		byte[] tagValueBinary = device.TagValueBinary;
 		if (tagValueBinary != null && tagValueBinary.Length > 0)
 		{
-			// Only the first byte counts. A missing or empty tag gives 0, the same as a locked
-			// PIN.
+			// Only the first byte counts. A missing or empty tag gives -1.
 			result = (int)tagValueBinary[0];
 		}
 		return result;
