@@ -227,6 +227,28 @@ public class KernelTests
     }
 
     [Fact]
+    public void ThresholdGoesToTheKernelBigEndianAsTheFloorLimit()
+    {
+        using (StandIn pad = new StandIn("itos_pinpad.py", "0"))
+        {
+            object kernel = KernelOnPad(pad, out TransactionData transaction);
+            DataStorage storage = new DataStorage(NewFolder());
+            Configuration configuration = new Configuration(ref storage);
+            AidEntry aid = new AidEntry();
+            aid.SetAIDDataString("A1;A0000000031010;VISA;V;008C;0001;YNYNYNYYNN;100000;5000;100;0;2000;5000;10;50;0;0000000000;0000000000;0000000000;9F3704;9F0802;00");
+            Assert.True(aid.ParseAIDDataString());
+            configuration.GetType().GetField("m_AIDItems", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(configuration, new SortedList { { "A1", aid } });
+            Set(kernel, "configuration", configuration);
+            Run(kernel, "ConfigureAid", "A0000000031010");
+            Itos itos = Get<Itos>(kernel, "device");
+            itos.EMVGetTagData(Itos.EMVTag.TagTerminalFloorLimit, false);
+            Assert.Equal(new byte[] { 0, 0, 0x07, 0xD0 }, itos.TagValueBinary);
+            itos.EMVGetTagData(Itos.EMVTag.TagThresholdValue, false);
+            Assert.Equal(new byte[] { 0, 0, 0x13, 0x88 }, itos.TagValueBinary);
+        }
+    }
+
+    [Fact]
     public void PurchaseOverTheItosPinPadStopsAtTheHiddenTexts()
     {
         string folder = NewFolder();

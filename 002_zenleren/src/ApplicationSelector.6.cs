@@ -125,6 +125,7 @@ internal sealed partial class ApplicationSelector
 		Array.Reverse(data);
 		device.EMVSetTagData(EMVTag.TagTerminalFloorLimit, data);
 		data = BitConverter.GetBytes(currentAid.getThresholdValue());
+		Array.Reverse(data);
 		device.EMVSetTagData(EMVTag.TagThresholdValue, data);
 		data = new byte[]
 		{
