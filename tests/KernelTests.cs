@@ -249,6 +249,20 @@ public class KernelTests
     }
 
     [Fact]
+    public void KeyWaitEndsWhenThePadIsDisconnected()
+    {
+        using (StandIn pad = new StandIn("itos_pinpad.py", "0"))
+        {
+            object kernel = KernelOnPad(pad, out TransactionData transaction);
+            Get<Itos>(kernel, "device").CommStream.Close();
+            Thread wait = new Thread(() => Run(kernel, "ListenForKeys")) { IsBackground = true };
+            wait.Start();
+            Assert.True(wait.Join(5000));
+            Assert.True(Get<bool>(kernel, "transactionAborted"));
+        }
+    }
+
+    [Fact]
     public void PurchaseOverTheItosPinPadStopsAtTheHiddenTexts()
     {
         string folder = NewFolder();

@@ -225,11 +225,11 @@ internal sealed partial class ApplicationSelector
 			Itos.ItosKeyCode itosKeyCode = default(Itos.ItosKeyCode);
 			do
 			{
-				// Only Enter ends this wait; timeouts return the default key and reading simply
-				// resumes.
+				// Enter, an abort request or a lost device ends this wait; timeouts return the
+				// default key and reading simply resumes.
 				itosKeyCode = ReadKeyWithTimeout(150, 0);
 			}
-			while (itosKeyCode != Itos.ItosKeyCode.KEY_ENTER);
+			while (itosKeyCode != Itos.ItosKeyCode.KEY_ENTER && !isAbortRequested && !transactionAborted);
 		}
 		catch (Exception ex)
 		{
