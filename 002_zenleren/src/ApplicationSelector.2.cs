@@ -723,7 +723,7 @@ internal sealed partial class ApplicationSelector
 				num = Convert.ToInt32(currentMessage.tc("3B53"));
 				string text = ApplyResponseFields(currentMessage.tc("3C35"));
 				// The cancel amount may not exceed the original. With an original of 1000, 400
-				// gives a partial cancel and 1000 a full cancel.
+				// gives a partial cancel, 1000 a full cancel and 1200 a rejection.
 				if (Amount <= num && text != string.Empty)
 				{
 					result = true;
@@ -748,6 +748,12 @@ internal sealed partial class ApplicationSelector
 						transaction.la(currentAid.cq());
 						transaction.ky(currentAid.cr());
 					}
+				}
+				else
+				{
+					transaction.kx(TransactionData.DecisionCode.Rejected);
+					result = false;
+					currentMessage = null;
 				}
 			}
 			else
