@@ -463,10 +463,18 @@ internal sealed partial class ApplicationSelector
 				}
 				int num = 0;
 				// The fallback wait ends on a swipe or after three polls with no card in the chip
-				// reader. Either way flag is false, so the outer loop ends too.
-				while (flag)
+				// reader, with flag false, so the outer loop ends too. The Cancel key or an abort
+				// ends it as well, and the outer loop then stops on transactionAborted.
+				while (flag && !transactionAborted)
 				{
 					Thread.Sleep(500);
+					if (device.ReadKeyStroke() == Itos.ItosStatus.ITOS_STATUS_SUCCESS && device.KeyStrokeCode == Itos.ItosKeyCode.KEY_CANCEL)
+					{
+						OnStatusUpdate(1, StringResolver.nf(1586957835) + Debugging.DebugPrintTrace());
+						RecordFailure(FailureCodes.CANCEL_ON_TERMINAL);
+						transactionAborted = true;
+						break;
+					}
 					if (device.MSRCheckForCardRead() == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 					{
 						result = 2;
