@@ -736,6 +736,10 @@ sealed partial class ApplicationSelector
 			this.SetTerminalDefaults();
 			this.UploadPublicKeys(string.Empty);
 			int numOfMatchingApplications = this.SelectApplication(false);
+			if (numOfMatchingApplications == -1)
+			{
+				transactionAborted = true;
+			}
 			if (!transactionAborted)
 			{
 				//=> select matching application
