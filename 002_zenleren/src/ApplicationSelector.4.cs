@@ -314,7 +314,13 @@ internal sealed partial class ApplicationSelector
 			{
 				rowIds[index] = Convert.ToInt32(row[StringResolver.nf(1586957060)]);
 				string messageData = row[StringResolver.nf(1586956320)].ToString();
-				DecryptResponse(row[StringResolver.nf(1586970298)].ToString(), ref messageData, row[StringResolver.nf(1586958892)].ToString());
+				// A row whose card number does not decrypt stays out of the batch and pending (id
+				// 0 marks nothing), so the masked form is never delivered in its place.
+				if (!DecryptResponse(row[StringResolver.nf(1586970298)].ToString(), ref messageData, row[StringResolver.nf(1586958892)].ToString()))
+				{
+					rowIds[index] = 0;
+					continue;
+				}
 				batch = batch + messageData + StringResolver.nf(1586954477);
 			}
 			else if (Convert.ToDateTime(row[StringResolver.nf(1586970284)]).AddMinutes(intervalMinutes) <= DateTime.Now)
