@@ -125,6 +125,7 @@ internal sealed partial class ApplicationSelector
 				outcome = Outcome.EmvTransaction;
 				OnStatusUpdate(1, "getcommonapplist: " + Debugging.DebugPrintTrace());
 				RecordFailure(FailureCodes.NO_MATCHING_APPLICATIONS_ON_CHIP);
+				return -1;
 			}				
 
 			Itos.ItosKeyCode KeyCode = Itos.ItosKeyCode.ITOS_KEY_NONE;
@@ -500,7 +501,7 @@ internal sealed partial class ApplicationSelector
 	private string FormatSequenceNumber(int ATestNumber)
 	{
 		string TransactionCounter1 = String.Empty;
-		string TransNroDecimal = Amount.ToString().PadLeft(3, '0');
+		string TransNroDecimal = ATestNumber.ToString().PadLeft(3, '0');
 		TransactionCounter1 += TransNroDecimal.Substring(0, TransNroDecimal.Length - 2) + ".";
 		TransactionCounter1 += TransNroDecimal.Substring(TransNroDecimal.Length - 2);
 		return TransactionCounter1;
