@@ -44,23 +44,6 @@ public class KernelTests
         return (bool)m.Invoke(kernel, args);
     }
 
-    static void Run(object kernel, string method, params object[] args)
-    {
-        Array.Find(kernel.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic), x => x.Name == method && x.GetParameters().Length == args.Length).Invoke(kernel, args);
-    }
-
-    // The kernel on the Itos stand-in (its card's tags less those given), reading into a new transaction.
-    static object KernelOnPad(StandIn pad, out TransactionData transaction)
-    {
-        object kernel = NewKernel(out DataStorage storage);
-        Itos itos = new Itos(true);
-        itos.CommStream = new TcpClient("127.0.0.1", int.Parse(pad.FirstLine)).GetStream();
-        Set(kernel, "device", itos);
-        transaction = new TransactionData();
-        Set(kernel, "transaction", transaction);
-        return kernel;
-    }
-
     [Fact]
     public void IsoMessageKeepsItsFieldsAndEmvTagsThroughPackAndUnpack()
     {
@@ -195,13 +178,32 @@ public class KernelTests
         Assert.Empty(storage.GetHotcards("4111111111111111000").Rows);
     }
 
+    // The kernel reading the card on the Itos stand-in: lacking tags, the PIN try counter, the AID's
+    // amounts, and the wait for a key.
+    static void RunOnKernel(object kernel, string method, params object[] args)
+    {
+        Array.Find(kernel.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic), x => x.Name == method && x.GetParameters().Length == args.Length).Invoke(kernel, args);
+    }
+
+    // The kernel on the Itos stand-in (its card's tags less those given), reading into a new transaction.
+    static object KernelOnPad(StandIn pad, out TransactionData transaction)
+    {
+        object kernel = NewKernel(out DataStorage storage);
+        Itos itos = new Itos(true);
+        itos.CommStream = new TcpClient("127.0.0.1", int.Parse(pad.FirstLine)).GetStream();
+        Set(kernel, "device", itos);
+        transaction = new TransactionData();
+        Set(kernel, "transaction", transaction);
+        return kernel;
+    }
+
     [Fact]
     public void CardTagTheCardLacksLeavesTheTransactionsValue()
     {
         using (StandIn pad = new StandIn("itos_pinpad.py", "0 --without 9F27"))
         {
             object kernel = KernelOnPad(pad, out TransactionData transaction);
-            Run(kernel, "ReadCardholderData");
+            RunOnKernel(kernel, "ReadCardholderData");
             Assert.Equal("A0000000031010", transaction.la());
             Assert.Equal("1122334455667788", transaction.GetApplicationCryptogram());
             Assert.Equal(string.Empty, transaction.GetCryptogramInformation());
@@ -209,7 +211,7 @@ public class KernelTests
 
             // Without cryptogram information the card's answer is of no known type.
             object[] type = { Itos.EMVCertificateType.TC };
-            Run(kernel, "ResolveCertificateType", type);
+            RunOnKernel(kernel, "ResolveCertificateType", type);
             Assert.Equal(Itos.EMVCertificateType.NONE, type[0]);
         }
     }
@@ -221,7 +223,7 @@ public class KernelTests
         {
             object kernel = KernelOnPad(pad, out TransactionData transaction);
             // The run stops at the kernel's first hidden text, after the PIN try counter is judged.
-            Assert.Throws<TargetInvocationException>(() => Run(kernel, "RunCardholderVerification"));
+            Assert.Throws<TargetInvocationException>(() => RunOnKernel(kernel, "RunCardholderVerification"));
             Assert.NotEqual(Terminal.TransactionState.PinLocked, Get<Terminal.TransactionState>(kernel, "transactionState"));
         }
     }
@@ -239,7 +241,7 @@ public class KernelTests
             Assert.True(aid.ParseAIDDataString());
             configuration.GetType().GetField("m_AIDItems", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(configuration, new SortedList { { "A1", aid } });
             Set(kernel, "configuration", configuration);
-            Run(kernel, "ConfigureAid", "A0000000031010");
+            RunOnKernel(kernel, "ConfigureAid", "A0000000031010");
             Itos itos = Get<Itos>(kernel, "device");
             itos.EMVGetTagData(Itos.EMVTag.TagTerminalFloorLimit, false);
             Assert.Equal(new byte[] { 0, 0, 0x07, 0xD0 }, itos.TagValueBinary);
@@ -255,7 +257,7 @@ public class KernelTests
         {
             object kernel = KernelOnPad(pad, out TransactionData transaction);
             Get<Itos>(kernel, "device").CommStream.Close();
-            Thread wait = new Thread(() => Run(kernel, "ListenForKeys")) { IsBackground = true };
+            Thread wait = new Thread(() => RunOnKernel(kernel, "ListenForKeys")) { IsBackground = true };
             wait.Start();
             Assert.True(wait.Join(5000));
             Assert.True(Get<bool>(kernel, "transactionAborted"));
