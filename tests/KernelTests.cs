@@ -178,6 +178,92 @@ public class KernelTests
         Assert.Empty(storage.GetHotcards("4111111111111111000").Rows);
     }
 
+    // The kernel reading the card on the Itos stand-in: lacking tags, the PIN try counter, the AID's
+    // amounts, and the wait for a key.
+    static void RunOnKernel(object kernel, string method, params object[] args)
+    {
+        Array.Find(kernel.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic), x => x.Name == method && x.GetParameters().Length == args.Length).Invoke(kernel, args);
+    }
+
+    // The kernel on the Itos stand-in (its card's tags less those given), reading into a new transaction.
+    static object KernelOnPad(StandIn pad, out TransactionData transaction)
+    {
+        object kernel = NewKernel(out DataStorage storage);
+        Itos itos = new Itos(true);
+        itos.CommStream = new TcpClient("127.0.0.1", int.Parse(pad.FirstLine)).GetStream();
+        Set(kernel, "device", itos);
+        transaction = new TransactionData();
+        Set(kernel, "transaction", transaction);
+        return kernel;
+    }
+
+    [Fact]
+    public void CardTagTheCardLacksLeavesTheTransactionsValue()
+    {
+        using (StandIn pad = new StandIn("itos_pinpad.py", "0 --without 9F27"))
+        {
+            object kernel = KernelOnPad(pad, out TransactionData transaction);
+            RunOnKernel(kernel, "ReadCardholderData");
+            Assert.Equal("A0000000031010", transaction.la());
+            Assert.Equal("1122334455667788", transaction.GetApplicationCryptogram());
+            Assert.Equal(string.Empty, transaction.GetCryptogramInformation());
+            Assert.Equal("0001", transaction.GetAtc());
+
+            // Without cryptogram information the card's answer is of no known type.
+            object[] type = { Itos.EMVCertificateType.TC };
+            RunOnKernel(kernel, "ResolveCertificateType", type);
+            Assert.Equal(Itos.EMVCertificateType.NONE, type[0]);
+        }
+    }
+
+    [Fact]
+    public void CardWithoutPinTryCounterIsNotTakenAsPinLocked()
+    {
+        using (StandIn pad = new StandIn("itos_pinpad.py", "0 --without 9F17"))
+        {
+            object kernel = KernelOnPad(pad, out TransactionData transaction);
+            // The run stops at the kernel's first hidden text, after the PIN try counter is judged.
+            Assert.Throws<TargetInvocationException>(() => RunOnKernel(kernel, "RunCardholderVerification"));
+            Assert.NotEqual(Terminal.TransactionState.PinLocked, Get<Terminal.TransactionState>(kernel, "transactionState"));
+        }
+    }
+
+    [Fact]
+    public void ThresholdGoesToTheKernelBigEndianAsTheFloorLimit()
+    {
+        using (StandIn pad = new StandIn("itos_pinpad.py", "0"))
+        {
+            object kernel = KernelOnPad(pad, out TransactionData transaction);
+            DataStorage storage = new DataStorage(NewFolder());
+            Configuration configuration = new Configuration(ref storage);
+            AidEntry aid = new AidEntry();
+            aid.SetAIDDataString("A1;A0000000031010;VISA;V;008C;0001;YNYNYNYYNN;100000;5000;100;0;2000;5000;10;50;0;0000000000;0000000000;0000000000;9F3704;9F0802;00");
+            Assert.True(aid.ParseAIDDataString());
+            configuration.GetType().GetField("m_AIDItems", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(configuration, new SortedList { { "A1", aid } });
+            Set(kernel, "configuration", configuration);
+            RunOnKernel(kernel, "ConfigureAid", "A0000000031010");
+            Itos itos = Get<Itos>(kernel, "device");
+            itos.EMVGetTagData(Itos.EMVTag.TagTerminalFloorLimit, false);
+            Assert.Equal(new byte[] { 0, 0, 0x07, 0xD0 }, itos.TagValueBinary);
+            itos.EMVGetTagData(Itos.EMVTag.TagThresholdValue, false);
+            Assert.Equal(new byte[] { 0, 0, 0x13, 0x88 }, itos.TagValueBinary);
+        }
+    }
+
+    [Fact]
+    public void KeyWaitEndsWhenThePadIsDisconnected()
+    {
+        using (StandIn pad = new StandIn("itos_pinpad.py", "0"))
+        {
+            object kernel = KernelOnPad(pad, out TransactionData transaction);
+            Get<Itos>(kernel, "device").CommStream.Close();
+            Thread wait = new Thread(() => RunOnKernel(kernel, "ListenForKeys")) { IsBackground = true };
+            wait.Start();
+            Assert.True(wait.Join(5000));
+            Assert.True(Get<bool>(kernel, "transactionAborted"));
+        }
+    }
+
     [Fact]
     public void PurchaseOverTheItosPinPadStopsAtTheHiddenTexts()
     {

@@ -225,11 +225,11 @@ internal sealed partial class ApplicationSelector
 			Itos.ItosKeyCode itosKeyCode = default(Itos.ItosKeyCode);
 			do
 			{
-				// Only Enter ends this wait; timeouts return the default key and reading simply
-				// resumes.
+				// Enter, an abort request or a lost device ends this wait; timeouts return the
+				// default key and reading simply resumes.
 				itosKeyCode = ReadKeyWithTimeout(150, 0);
 			}
-			while (itosKeyCode != Itos.ItosKeyCode.KEY_ENTER);
+			while (itosKeyCode != Itos.ItosKeyCode.KEY_ENTER && !isAbortRequested && !transactionAborted);
 		}
 		catch (Exception ex)
 		{
@@ -463,10 +463,18 @@ internal sealed partial class ApplicationSelector
 				}
 				int num = 0;
 				// The fallback wait ends on a swipe or after three polls with no card in the chip
-				// reader. Either way flag is false, so the outer loop ends too.
-				while (flag)
+				// reader, with flag false, so the outer loop ends too. The Cancel key or an abort
+				// ends it as well, and the outer loop then stops on transactionAborted.
+				while (flag && !transactionAborted)
 				{
 					Thread.Sleep(500);
+					if (device.ReadKeyStroke() == Itos.ItosStatus.ITOS_STATUS_SUCCESS && device.KeyStrokeCode == Itos.ItosKeyCode.KEY_CANCEL)
+					{
+						OnStatusUpdate(1, StringResolver.nf(1586957835) + Debugging.DebugPrintTrace());
+						RecordFailure(FailureCodes.CANCEL_ON_TERMINAL);
+						transactionAborted = true;
+						break;
+					}
 					if (device.MSRCheckForCardRead() == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 					{
 						result = 2;
@@ -723,7 +731,7 @@ internal sealed partial class ApplicationSelector
 				num = Convert.ToInt32(currentMessage.tc("3B53"));
 				string text = ApplyResponseFields(currentMessage.tc("3C35"));
 				// The cancel amount may not exceed the original. With an original of 1000, 400
-				// gives a partial cancel and 1000 a full cancel.
+				// gives a partial cancel, 1000 a full cancel and 1200 a rejection.
 				if (Amount <= num && text != string.Empty)
 				{
 					result = true;
@@ -748,6 +756,12 @@ internal sealed partial class ApplicationSelector
 						transaction.la(currentAid.cq());
 						transaction.ky(currentAid.cr());
 					}
+				}
+				else
+				{
+					transaction.kx(TransactionData.DecisionCode.Rejected);
+					result = false;
+					currentMessage = null;
 				}
 			}
 			else

@@ -125,6 +125,7 @@ internal sealed partial class ApplicationSelector
 		Array.Reverse(data);
 		device.EMVSetTagData(EMVTag.TagTerminalFloorLimit, data);
 		data = BitConverter.GetBytes(currentAid.getThresholdValue());
+		Array.Reverse(data);
 		device.EMVSetTagData(EMVTag.TagThresholdValue, data);
 		data = new byte[]
 		{
@@ -256,26 +257,31 @@ internal sealed partial class ApplicationSelector
 			transaction.SetAid(device.TagValueString);
 		}
 		device.EMVGetTagData(EMVTag.TagIssuerApplicationData, true);
+		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
 		{
 			transaction.SetIssuerApplicationData(device.TagValueString ?? string.Empty);
 		}
 		device.EMVGetTagData(EMVTag.TagApplicationCryptogram, true);
+		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
 		{
 			transaction.SetApplicationCryptogram(device.TagValueString ?? string.Empty);
 		}
 		device.EMVGetTagData(EMVTag.TagCryptogramInformationData, true);
+		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
 		{
 			transaction.SetCryptogramInformationData(device.TagValueString);
 		}
 		device.EMVGetTagData(EMVTag.TagATC, true);
+		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
 		{
 			transaction.SetAtc(device.TagValueString);
 		}
 		device.EMVGetTagData(EMVTag.TagUnpredictableNumber, true);
+		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
 		{
 			transaction.SetUnpredictableNumber(device.TagValueString);
@@ -285,10 +291,10 @@ internal sealed partial class ApplicationSelector
 	private EMVCertificateType ParseCertificateType(byte[] data)
 	{
 		EMVCertificateType result = (EMVCertificateType)255;
-		if (data.Length == 1)
+		if (data != null && data.Length == 1)
 		{
 			// Only the top two bits of the single byte are kept. For example, 0xC5 gives
-			// "11000101", then "11", then 3. Any length other than 1 gives 255.
+			// "11000101", then "11", then 3. No data or any length other than 1 gives 255.
 			result = (EMVCertificateType)Convert.ToByte(Convert.ToString(data[0], 2).PadLeft(8, '0').Substring(0, 2), 2);
 		}
 		return result;
@@ -525,9 +531,8 @@ internal sealed partial class ApplicationSelector
 		itosKernelReturnCode = device.KernelResponseCode;
 		ReadTransactionFlags(true, false);
 		int num = ReadPinTryCounter();
-		// The try counter reads 0 both when the card reports no tries left and when the tag is
-		// absent or empty. Either way, the cardholder gets the locked prompt and must accept
-		// bypass or the transaction aborts.
+		// With no tries left the cardholder gets the locked prompt and must accept bypass or the
+		// transaction aborts. An absent or empty try counter tag (-1) is no lock.
 		if (num == 0)
 		{
 			DisplayPinPrompt(2);
@@ -726,9 +731,9 @@ internal sealed partial class ApplicationSelector
 			{
 				break;
 			}
-			// An unreadable or empty counter tag also returns 0, so it starts the last-try pass
-			// just as a real 0 does.
-			if (ReadPinTryCounter() == 0)
+			// An unreadable or empty counter tag (-1) starts the last-try pass just as a real 0
+			// does.
+			if (ReadPinTryCounter() <= 0)
 			{
 				flag = true;
 			}
@@ -817,13 +822,12 @@ internal sealed partial class ApplicationSelector
 
 	private int ReadPinTryCounter()
 	{
-		int result = 0;
+		int result = -1;
 		device.EMVGetTagData(EMVTag.TagPINTryCounter, false);
 		byte[] tagValueBinary = device.TagValueBinary;
 		if (tagValueBinary != null && tagValueBinary.Length > 0)
 		{
-			// Only the first byte counts. A missing or empty tag gives 0, the same as a locked
-			// PIN.
+			// Only the first byte counts. A missing or empty tag gives -1.
 			result = (int)tagValueBinary[0];
 		}
 		return result;
