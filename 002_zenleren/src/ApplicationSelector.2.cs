@@ -530,7 +530,14 @@ internal sealed partial class ApplicationSelector
 		// instance.
 		netPakHTTP.HasErrorMessage += ReportFault;
 		string pszData = GetServerUrl(EndpointKind.ErrorReport, "{\"staseErrors\":[");
-		netPakHTTP.SendHTTPOnlineRequest(pszData, "netpakpal", "sasupitotoken", "PosRegisterErrors", BuildDeviceSerialKey(), string.Empty, ParseBuildNumber());
+		// The error report service's account comes from the settings, the built-in one when none is stored.
+		string reportUser = "netpakpal", reportToken = "sasupitotoken";
+		if (storage != null)
+		{
+			storage.GetSettingString("EMVLumoMerDevice_ErrorReportUser", ref reportUser);
+			storage.GetSettingString("EMVLumoMerDevice_ErrorReportToken", ref reportToken);
+		}
+		netPakHTTP.SendHTTPOnlineRequest(pszData, reportUser, reportToken, "PosRegisterErrors", BuildDeviceSerialKey(), string.Empty, ParseBuildNumber());
 		netPakHTTP.HasErrorMessage -= ReportFault;
 		netPakHTTP = null;
 	}
