@@ -35,14 +35,14 @@ namespace fi.zenleren
 				settings.ValidationType = ValidationType.None;
 				settings.ValidationEventHandler += new System.Xml.Schema.ValidationEventHandler(EMVValidationEventHandler);
 			
-				MemoryStream m_msOperation = new MemoryStream();
+				MemoryStream msOperation = new MemoryStream();
 				Encoding encUTF8 = new UTF8Encoding();
 			
 				// Convert response string to byte[]
-				m_msOperation.Write(encUTF8.GetBytes(message),0,encUTF8.GetByteCount(message));
-				m_msOperation.Seek(0, System.IO.SeekOrigin.Begin);
+				msOperation.Write(encUTF8.GetBytes(message),0,encUTF8.GetByteCount(message));
+				msOperation.Seek(0, System.IO.SeekOrigin.Begin);
 
-				XmlReader readerOperation = XmlReader.Create(m_msOperation, settings);
+				XmlReader readerOperation = XmlReader.Create(msOperation, settings);
 				m_XMLDocument = new XmlDocument();
 				m_XMLDocument.Load(readerOperation);
 
@@ -118,7 +118,7 @@ namespace fi.zenleren
 		}
 
 		/// <param name="tempNode">XmlNode, which temp.ChildPropertyNodes are processed</param>
-		private void ProcessChildNodes(XmlNode tempNode, ref DoDisplay dp, ref string m_tempTag, ref string m_tempValue)
+		private void ProcessChildNodes(XmlNode tempNode, ref DoDisplay dp, ref string tempTag, ref string tempValue)
 		{
 			XmlNodeList childPropertyNodes = tempNode.ChildNodes;
 			DisplayRow dr;
@@ -151,18 +151,18 @@ namespace fi.zenleren
 				if (temp.NodeType == XmlNodeType.Text)
 				{
 				
-					// m_tempTag is never set, so it stays "" from GetParameters and neither branch
-					// matches; text nodes directly under the root only land in m_tempValue.
-					if(m_tempTag.Equals("Clear"))
+					// tempTag is never set, so it stays "" from GetParameters and neither branch
+					// matches; text nodes directly under the root only land in tempValue.
+					if(tempTag.Equals("Clear"))
 					{
 						dp.ClearScreen = Convert.ToBoolean(temp.Value);
 					}
-					else if(m_tempTag.Equals("Active"))
+					else if(tempTag.Equals("Active"))
 					{
 						dp.Active = Convert.ToBoolean(temp.Value);
 					}
 				
-					m_tempValue = temp.Value;
+					tempValue = temp.Value;
 				}
 
 			}
@@ -179,10 +179,10 @@ namespace fi.zenleren
 						
 			try
 			{
-				string m_tempTag = "";
-				string m_tempValue = "";
+				string tempTag = "";
+				string tempValue = "";
 				XmlNode xNode = m_XMLDocument.DocumentElement;
-				ProcessChildNodes(xNode, ref dp, ref m_tempTag, ref m_tempValue);
+				ProcessChildNodes(xNode, ref dp, ref tempTag, ref tempValue);
 
 				return dp;
 			}
