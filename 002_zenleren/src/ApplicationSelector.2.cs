@@ -234,7 +234,7 @@ internal sealed partial class ApplicationSelector
 		catch (Exception ex)
 		{
 			ReportError("ERROR", ex.Message);
-			logger.Log(TxtLogger.LogLevel.Notsure, TxtLogger.LogType.app_log, "Nayttonapin painallus. Virhe " + ex.Message + " " + ex.StackTrace);
+			logger.Log(TxtLogger.LogLevel.Info, TxtLogger.LogType.app_log, "Nayttonapin painallus. Virhe " + ex.Message + " " + ex.StackTrace);
 		}
 	}
 

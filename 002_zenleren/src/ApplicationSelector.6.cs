@@ -564,7 +564,7 @@ internal sealed partial class ApplicationSelector
 			}
 			else
 			{
-				logger.Log(TxtLogger.LogLevel.LOG_ERROR, TxtLogger.LogType.LOG_EMV, StringResolver.Resolve(1586964332) + itosKernelReturnCode.ToString());
+				logger.Log(TxtLogger.LogLevel.Error, TxtLogger.LogType.LOG_EMV, StringResolver.Resolve(1586964332) + itosKernelReturnCode.ToString());
 				outcome = AuthOutcome.NoPINVerification;
 			}
 			ItosStatus itosStatus2 = unchecked((ItosStatus)(-255));
@@ -645,7 +645,7 @@ internal sealed partial class ApplicationSelector
 						else
 						{
 							TxtLogger txtLogger = logger;
-							TxtLogger.LogLevel level = TxtLogger.LogLevel.LOG_ERROR;
+							TxtLogger.LogLevel level = TxtLogger.LogLevel.Error;
 							TxtLogger.LogType type = TxtLogger.LogType.LOG_EMV;
 							string[] array = new string[5];
 							array[0] = StringResolver.Resolve(1586964411);

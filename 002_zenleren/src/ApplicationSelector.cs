@@ -558,7 +558,7 @@ internal sealed partial class ApplicationSelector
         // in.
         if (this.IsVoiceReferralAllowed(networkError) == false)
         {
-            this.logger.Log(TxtLogger.LogLevel.ERROR, TxtLogger.LogType.FILE, "Voice referral not allowed");
+            this.logger.Log(TxtLogger.LogLevel.Error, TxtLogger.LogType.FILE, "Voice referral not allowed");
             return;
         }
 

@@ -20,7 +20,7 @@ namespace fi.zenleren.EMVLumoUtil
     public class TxtLogger
     {
         [Flags]
-        public enum LogLevel { Error = 0x01, Info = 0x02, Transaction = 0x04, Serial = 0x08, ERROR = Error, LOG_ERROR = Error, Notsure = Info }
+        public enum LogLevel { Error = 0x01, Info = 0x02, Transaction = 0x04, Serial = 0x08 }
         public enum LogType { T21, Serial, Exception, FILE, LOG_EMV, app_log }
 
         public static readonly TxtLogger Instance = new TxtLogger();
