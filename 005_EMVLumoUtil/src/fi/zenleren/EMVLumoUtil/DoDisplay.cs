@@ -41,14 +41,14 @@ namespace fi.zenleren.EMVLumoUtil
         return null;
       }
 
-      DisplayRow[] mDisplayRows = new DisplayRow[Rows.Count];
+      DisplayRow[] displayRows = new DisplayRow[Rows.Count];
 
       for (int i = 0; i < Rows.Count; i++)
       {
         // Every element of Rows must be a DisplayRow, or this cast throws InvalidCastException.
-        mDisplayRows[i] = (DisplayRow)Rows[i];
+        displayRows[i] = (DisplayRow)Rows[i];
       }
-      return mDisplayRows;
+      return displayRows;
     }
   }
 }
