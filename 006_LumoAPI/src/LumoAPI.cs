@@ -686,7 +686,7 @@ namespace LumoAPI
                 xML.LoadXml(message);
                 // Only elements in this namespace are processed. A message under any other root
                 // element is ignored.
-                XmlNodeList rootNodes = xML.GetElementsByTagName("EMVLumo", Constant.NameSpace);
+                XmlNodeList rootNodes = xML.GetElementsByTagName(Constant.RootElement, Constant.NameSpace);
 
                 foreach (XmlNode rootNode in rootNodes)
                 {

@@ -9,19 +9,16 @@ namespace LumoAPI
     /// </summary>
     static class XmlFormatter
     {
-        const string EMVLUMO_TAG_NAME = "EMVLumo";
-        const string EMVLUMO_XMLNS = Constant.NameSpace;
-
         public static string GetSetPropertyMessage(LumoProperty property, object value)
         {
             XmlDocument message = new XmlDocument();
 
             // Every element carries the namespace explicitly; leaving it off a child would emit
             // xmlns="" and put that child in a different namespace.
-            XmlElement root = message.CreateElement(EMVLUMO_TAG_NAME, EMVLUMO_XMLNS);
+            XmlElement root = message.CreateElement(Constant.RootElement, Constant.NameSpace);
 
-            XmlElement propertyNode = message.CreateElement("Set" + property.ToString(), EMVLUMO_XMLNS);
-            XmlElement valueNode = message.CreateElement("Value", EMVLUMO_XMLNS);
+            XmlElement propertyNode = message.CreateElement("Set" + property.ToString(), Constant.NameSpace);
+            XmlElement valueNode = message.CreateElement("Value", Constant.NameSpace);
             // value must not be null, since ToString is called on it; booleans serialize as "True"
             // or "False".
             XmlText valueText = message.CreateTextNode(value.ToString());
@@ -40,8 +37,8 @@ namespace LumoAPI
         {
             XmlDocument message = new XmlDocument();
 
-            XmlElement root = message.CreateElement(EMVLUMO_TAG_NAME, EMVLUMO_XMLNS);
-            XmlElement propertyNode = message.CreateElement("Get" + property.ToString(), EMVLUMO_XMLNS);
+            XmlElement root = message.CreateElement(Constant.RootElement, Constant.NameSpace);
+            XmlElement propertyNode = message.CreateElement("Get" + property.ToString(), Constant.NameSpace);
 
             root.AppendChild(propertyNode);
             message.AppendChild(root);
@@ -57,14 +54,14 @@ namespace LumoAPI
         {
             XmlDocument message = new XmlDocument();
 
-            XmlElement root = message.CreateElement(EMVLUMO_TAG_NAME, EMVLUMO_XMLNS);
-            XmlElement methodNode = message.CreateElement(method.ToString(), EMVLUMO_XMLNS);
+            XmlElement root = message.CreateElement(Constant.RootElement, Constant.NameSpace);
+            XmlElement methodNode = message.CreateElement(method.ToString(), Constant.NameSpace);
 
             if (parameters != null)
             {
                 foreach (KeyValuePair<LumoParameter, string> param in parameters)
                 {
-                    XmlElement paramNode = message.CreateElement(param.Key.ToString(), EMVLUMO_XMLNS);
+                    XmlElement paramNode = message.CreateElement(param.Key.ToString(), Constant.NameSpace);
                     // Text nodes are escaped on output, so values containing < or & stay valid
                     // XML.
                     XmlText text = message.CreateTextNode(param.Value);
@@ -84,14 +81,14 @@ namespace LumoAPI
         {
             XmlDocument message = new XmlDocument();
 
-            XmlElement root = message.CreateElement(EMVLUMO_TAG_NAME, EMVLUMO_XMLNS);
-            XmlElement eventNode = message.CreateElement(lumoEvent.ToString(), EMVLUMO_XMLNS);
+            XmlElement root = message.CreateElement(Constant.RootElement, Constant.NameSpace);
+            XmlElement eventNode = message.CreateElement(lumoEvent.ToString(), Constant.NameSpace);
 
             if (parameters != null)
             {
                 foreach (KeyValuePair<LumoParameter, string> param in parameters)
                 {
-                    XmlElement paramNode = message.CreateElement(param.Key.ToString(), EMVLUMO_XMLNS);
+                    XmlElement paramNode = message.CreateElement(param.Key.ToString(), Constant.NameSpace);
                     XmlText text = message.CreateTextNode(param.Value);
 
                     paramNode.AppendChild(text);
