@@ -681,12 +681,12 @@ namespace LumoAPI
             {
                 Logger.Instance.WriteLog("Message received: " + MaskMessage(message));
                 
-                XmlDocument xML = new XmlDocument();
+                XmlDocument xml = new XmlDocument();
 
-                xML.LoadXml(message);
+                xml.LoadXml(message);
                 // Only elements in this namespace are processed. A message under any other root
                 // element is ignored.
-                XmlNodeList rootNodes = xML.GetElementsByTagName(Constant.RootElement, Constant.NameSpace);
+                XmlNodeList rootNodes = xml.GetElementsByTagName(Constant.RootElement, Constant.NameSpace);
 
                 foreach (XmlNode rootNode in rootNodes)
                 {
