@@ -44,7 +44,7 @@ namespace LumoAPI
                         // earlier lines of that day are kept.
                         using (var streamWriter = new StreamWriter(myLoggingFolder +
                                                                    "\\" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt",
-                                                                   true, Encoding.GetEncoding(65001)))
+                                                                   true, Encoding.UTF8))
                         {
                             // Timestamp is padded to 24 characters so messages line up in a
                             // column.
