@@ -63,7 +63,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
 
             // Restrict only debit cards for this transaction. DebitPurchaseOnly and CardEntryMode
             // stay on the emvLumo object, so both are set on every purchase.
-            emvLumo.DebitPurchaseOnly = restrictions.HasFlag(Transaction.PaymentMethodRestrictions.OnlyDebit);
+            emvLumo.DebitPurchaseOnly = restrictions.HasFlag(Transaction.PaymentMethodRestrictions.Debit);
             System.Threading.Thread.Sleep(10);
 
             // Start transaction manually without PIN-code (eg. Contactless card).
