@@ -287,8 +287,7 @@ namespace LumoAPI {
     public enum CardEntryModes {
         CombinedReader,
         ManualEntry,
-        Tap,
-        Manual = ManualEntry
+        Tap
     }
 
     /// <summary>
@@ -302,8 +301,7 @@ namespace LumoAPI {
         CashWithdrawal,
         Cashback,
         Bonus = 6,
-        SendTransactions = 8,
-        Refund = CancelOrRefund
+        SendTransactions = 8
     }
 
     [ComVisible(true)]

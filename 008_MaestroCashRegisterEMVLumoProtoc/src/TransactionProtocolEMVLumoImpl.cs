@@ -199,9 +199,9 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                 {
                     Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeRefundTransaction - Bonuskortti luettu", LogWriter.LogLevelType.MediumSaving);
 
-                    emvLumo.BonusTransactionType = LumoAPI.TransactionTypes.Refund;
+                    emvLumo.BonusTransactionType = LumoAPI.TransactionTypes.CancelOrRefund;
                     System.Threading.Thread.Sleep(10);
-                    emvLumo.CardEntryMode = LumoAPI.CardEntryModes.Manual;
+                    emvLumo.CardEntryMode = LumoAPI.CardEntryModes.ManualEntry;
                     System.Threading.Thread.Sleep(10);
                     emvLumo.ArchiveID = filingCode;
                     System.Threading.Thread.Sleep(10);
@@ -273,7 +273,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             }
             else
             {
-                emvLumo.TransactionType = LumoAPI.TransactionTypes.Refund;
+                emvLumo.TransactionType = LumoAPI.TransactionTypes.CancelOrRefund;
                 System.Threading.Thread.Sleep(10);
                 emvLumo.ArchiveID = filingCode;
                 System.Threading.Thread.Sleep(10);
@@ -282,7 +282,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
 
                 decimal amountInEur = (decimal)amount / 100;
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeRefundTransaction - MakeTransaction aloitus. Summa: " + amountInEur.ToString() + ", arkistoviite: " + filingCode, LogWriter.LogLevelType.MediumSaving);
-                retValue = emvLumo.MakeTransaction(LumoAPI.TransactionTypes.Refund);
+                retValue = emvLumo.MakeTransaction(LumoAPI.TransactionTypes.CancelOrRefund);
                 if (retValue == true) // Asynchronous call succeeded, wait for the results.
                 {
                     waitforIdle.WaitOne();
