@@ -61,7 +61,7 @@ public class SettingsTests
     {
         string path = WriteConfig("<EMVLumoSection EMVLumoDevice=\"Ingenico ML30\" waitingTime=\"1 min 30 s\" logLevel=\"Täydellinen loki\" requestFile=\"Transaction.xml\" />");
         EMVLumoSection section = EMVLumoSection.GetDefinedConfig(path);
-        Assert.Equal(TerminalDeviceTypes.ML30, section.GetDeviceType());
+        Assert.Equal(TerminalDeviceTypes.Ingenico_ML30, section.GetDeviceType());
         Assert.Equal(90000, section.GetWaitingTime());
         Assert.Equal(3, section.GetLogLevel());
 

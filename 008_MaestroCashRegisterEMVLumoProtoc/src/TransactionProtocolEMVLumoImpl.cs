@@ -439,7 +439,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeGetTransactionReceipt - Tapahtuman tiedot haettu", LogWriter.LogLevelType.MediumSaving);
                 // On ML30 devices the receipt comes through the print callback rather than the
                 // ReceiptMerchant property, so the code busy-waits up to 10 s for it.
-                if (emvLumoDevice == TerminalDeviceTypes.ML30)
+                if (emvLumoDevice == TerminalDeviceTypes.Ingenico_ML30)
                 {
                     bTimerElapsed = false;
                     System.Timers.Timer waitTimer = new System.Timers.Timer(10000); // counter 10s for ML30
@@ -1358,15 +1358,15 @@ namespace Maestro.CashRegister.EMVLumoProtocol
         {
             switch (terminalDevice)
             {
-                // Any other string, including letter-case variants, maps to None.
+                // Any other string, including letter-case variants, maps to none.
                 case "ML30":
-                    return TerminalDeviceTypes.ML30;
+                    return TerminalDeviceTypes.Ingenico_ML30;
                 case "930B":
                     return TerminalDeviceTypes.ID930B;
                 case "930":
                     return TerminalDeviceTypes.ID930;
                 default:
-                    return TerminalDeviceTypes.None;
+                    return TerminalDeviceTypes.none;
             }
         }
 
