@@ -267,7 +267,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                     // read is cancelled and a failed bonus result is returned.
                     emvLumo.CancelReadBonusInformation();
                     transactionArgs = this.SaveTransactionData(ref this.emvLumo, transactionArgs, true, false);
-                    Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Bonuksen hyvitys keskeytyi!", "Bonuskorttia ei tunnistettu.");
+                    Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Bonuksen hyvitys keskeytyi!", "Bonuskorttia ei tunnistettu.");
                     Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeRefundTransaction - CancelReadBonusInformation valmis", LogWriter.LogLevelType.MediumSaving);
                 }
             }
@@ -415,7 +415,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                     Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeBonusTransaction - CancelReadBonusInformation suoritus epäonnistui", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
                 }
                 transactionArgs = this.SaveTransactionData(ref this.emvLumo, transactionArgs, true, false, false, 0);
-                Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Bonuksen luku keskeytyi!", "Bonuskorttia ei tunnistettu");
+                Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Bonuksen luku keskeytyi!", "Bonuskorttia ei tunnistettu");
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeBonusTransaction - CancelReadBonusInformation valmis", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
             }
         }
@@ -479,7 +479,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             else
             {
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeGetTransactionReceipt - Kuitin tietoja ei pystytty hakemaan", LogWriter.LogLevelType.MediumSaving);
-                Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Edellisen tapahtuman kuitti", "Edellisen tapahtuman kuittia ei löytynyt päätteeltä");
+                Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Edellisen tapahtuman kuitti", "Edellisen tapahtuman kuittia ei löytynyt päätteeltä");
             }
 
             // No Results are attached to this outcome. It is an error exactly when
@@ -548,7 +548,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             else if (!string.IsNullOrEmpty(failureInfo))
             {
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeTransactionBatch - Lukituksessa tapahtui virheitä, raporttia ei saatu", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
-                Singleton<NotificationMessageService>.Instance.ShowMessageBox(2, "Erien lukitseminen", "Erien lukitsemisessa ilmeni virheitä!" + "\n" + "\n" + "Virheraportti:" + "\n" + failureInfo);
+                Singleton<NotificationMessageService>.Instance.ShowMessageBox(NotificationMessageService.MessageBoxIconType.Error, "Erien lukitseminen", "Erien lukitsemisessa ilmeni virheitä!" + "\n" + "\n" + "Virheraportti:" + "\n" + failureInfo);
             }
             else if (retValue)
             {
@@ -558,7 +558,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             else if (!retValue)
             {
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeTransactionBatch - Erien lukitus ei onnistunut", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
-                Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Erien lukitseminen", "Erien lukitus ei onnistunut!");
+                Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Erien lukitseminen", "Erien lukitus ei onnistunut!");
             }
             transactionArgs = new TransactionCompletedEventArgs(null, !(retValue));
             bShowReceipt = false;
@@ -605,7 +605,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             else if (!string.IsNullOrEmpty(failureInfo))
             {
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeTransactionBatchReport - Hakemisessa tapahtui virheitä, raporttia ei saatu", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
-                Singleton<NotificationMessageService>.Instance.ShowMessageBox(2, "Eräraportti", "Raportin hakemisessa ilmeni virheitä!" + "\n" + "\n" + "Virheraportti:" + "\n" + failureInfo);
+                Singleton<NotificationMessageService>.Instance.ShowMessageBox(NotificationMessageService.MessageBoxIconType.Error, "Eräraportti", "Raportin hakemisessa ilmeni virheitä!" + "\n" + "\n" + "Virheraportti:" + "\n" + failureInfo);
             }
             else if (retValue)
             {
@@ -615,7 +615,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             else if (!retValue)
             {
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeTransactionBatchReport - Raportin haku ei onnistunut", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
-                Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Eräraportti", "Raportin haku ei onnistunut!");
+                Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Eräraportti", "Raportin haku ei onnistunut!");
             }
 
             // As with the batch close, the event reports an error only when the agent call
@@ -671,11 +671,11 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             bBonusRead = true;
             if (string.IsNullOrEmpty(PAN))
             {
-                Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Bonuksen luku epäonnistui", "Asiakkuutta ei tunnistettu!");
+                Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Bonuksen luku epäonnistui", "Asiakkuutta ei tunnistettu!");
             }
             else
             {
-                Singleton<NotificationMessageService>.Instance.ShowToolTip(1, "Bonus luettu", "Bonuskortin voi poistaa!");
+                Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Info, "Bonus luettu", "Bonuskortin voi poistaa!");
             }
         }
 
@@ -1177,7 +1177,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                             bIsAliveTimerElapsed = false;
                             Telemetry.Instance.TrackEvent("LumoAgentti yhteys kadonnut, yhteys muodostettu uudestaan");
                             Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("Yhteys LumoAgenttiin kadotettiin, yhteys on nyt muodostettu uudestaan", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.OnlyExceptions);
-                            Singleton<NotificationMessageService>.Instance.ShowToolTip(1, "Yhteys LumoAgenttiin muodostettu", "Yhteys LumoAgenttiin katosi, yhteys muodostettiin uudestaan.");
+                            Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Info, "Yhteys LumoAgenttiin muodostettu", "Yhteys LumoAgenttiin katosi, yhteys muodostettiin uudestaan.");
                         }
                         // If no status 1000 message arrives within 90 s, the connection is treated
                         // as lost and a reconnect is forced.
@@ -1309,7 +1309,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             }
             bIsAliveTimerElapsed = true;
             Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("IsAlive viestiä ei ole saatu ajoissa. Katkaistaan yhteys LumoAgenttiin ja yritetään muodostaa yhteyttä uudestan", LogWriter.LogLevelType.OnlyExceptions);
-            Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Yhteys LumoAgenttiin kadonnut", "Yhteys LumoAgenttiin kadonnut, yritetään muodostaa yhteys uudestaan.");
+            Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Yhteys LumoAgenttiin kadonnut", "Yhteys LumoAgenttiin kadonnut, yritetään muodostaa yhteys uudestaan.");
             Telemetry.Instance.TrackEvent("Yhteys LumoAgenttiin kadonnut");
             // The timer is stopped before reconnecting. InitializeEmvLumo creates a new
             // isAliveTimer; if it cannot connect, the one stopped here is started again to retry.
