@@ -1290,7 +1290,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             // Terminal state 4 is treated as Idle. It is the only state that releases waitforIdle,
             // so every WaitOne on that handle in the Make methods blocks until the terminal
             // reports this state.
-            if (TerminalState == 4) // 4 = StateIdle
+            if (TerminalState == (int)LumoAPI.TerminalStates.TerminalInIdleState)
             {
                 waitforIdle.Set();
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("TerminalStateChanged - Idle status saatu", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving, true);
