@@ -512,7 +512,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                 // The file name is the date plus the base name, for example
                 // C:\EMVPOLLER\BATCH\2024-03-05_MaestroBatchLog.txt. All closes on the same day
                 // are appended to one file.
-                string filePath = batchDir + DateTime.Now.ToString("yyyy-MM-dd").ToString() + "_" + batchFile;
+                string filePath = batchDir + DateTime.Now.ToString("yyyy-MM-dd") + "_" + batchFile;
                 Singleton<NotificationMessageService>.Instance.ShowMessageBox(0, "Eräraportti", emvLumo.ReceiptTransmission);
                 // If the batch directory is missing, the report has been shown but is not saved.
                 if (!Directory.Exists(batchDir))
@@ -526,7 +526,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                     using (System.IO.FileStream fs = System.IO.File.Open(filePath, System.IO.FileMode.Append, System.IO.FileAccess.Write))
                     using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fs))
                     {
-                        sw.WriteLine(string.Format("{0}\t{1}", DateTime.Now.ToString("HH:mm:ss.fff").ToString(), emvLumo.ReceiptTransmission));
+                        sw.WriteLine(string.Format("{0}\t{1}", DateTime.Now.ToString("HH:mm:ss.fff"), emvLumo.ReceiptTransmission));
                         sw.WriteLine("");
                     }
                 }
@@ -831,7 +831,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             int startIndex = 0;
             int endIndex = 0;
             TransactionResult resultData = new TransactionResult();
-            XName pos = (XName)"POS";
+            XName pos = "POS";
             string archiveId = string.Empty;
             string failureInfo = string.Empty;
             string deviceInfo = string.Empty;
@@ -1262,7 +1262,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("emvLumo_OnPrintTransmissionReceipt()", LogWriter.LogLevelType.ExtendedSaving);
             if (bShowReceipt) //TransmissionReceipt
             {
-                string filePath = batchDir + DateTime.Now.ToString("yyyy-MM-dd").ToString() + "_" + batchFile;
+                string filePath = batchDir + DateTime.Now.ToString("yyyy-MM-dd") + "_" + batchFile;
                 Singleton<NotificationMessageService>.Instance.ShowMessageBox(0, "Eräraportti", ReceiptData);
 
                 if (!Directory.Exists(batchDir))
@@ -1274,7 +1274,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                 using (System.IO.FileStream fs = System.IO.File.Open(filePath, System.IO.FileMode.Append, System.IO.FileAccess.Write))
                 using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fs))
                 {
-                    sw.WriteLine(string.Format("{0}\t{1}", DateTime.Now.ToString("HH:mm:ss.fff").ToString(), ReceiptData));
+                    sw.WriteLine(string.Format("{0}\t{1}", DateTime.Now.ToString("HH:mm:ss.fff"), ReceiptData));
                     sw.WriteLine("");
                 }
             }
@@ -1526,8 +1526,8 @@ namespace Maestro.CashRegister.EMVLumoProtocol
         /// </summary>
         private string customerReceipt;
 
-        private XName merchant = (XName)"Merchant";
-        private XName terminal = (XName)"Terminal";
+        private XName merchant = "Merchant";
+        private XName terminal = "Terminal";
         private string merchantId = "";
         private string terminalId = "";
         private fi.zenleren.EMVLumo.TerminalDeviceTypes emvLumoDevice;
