@@ -691,44 +691,44 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             TransactionCompletedEventArgs transactionArgs = new TransactionCompletedEventArgs(null, true);
             // The tuple holds the type, amount in cents, archive id, bonus/report flag, options
             // and restrictions. Its layout must match the one built in DoTransactionAsync.
-            var options = eventArgs.Argument as Tuple<fi.zenleren.EMVLumo.TransactionTypes, ulong, string, bool, Transaction.TransactionOptions, Transaction.PaymentMethodRestrictions>;
+            var argument = eventArgs.Argument as Tuple<fi.zenleren.EMVLumo.TransactionTypes, ulong, string, bool, Transaction.TransactionOptions, Transaction.PaymentMethodRestrictions>;
             if (!worker.CancellationPending)
             {
                 try
                 {
                     this.customerReceipt = string.Empty;
                     this.merchantReceipt = string.Empty;
-                    if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Purchase)
+                    if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Purchase)
                     {
-                        MakePurchaseTransaction(options.Item2, options.Item5, options.Item6, ref transactionArgs);
+                        MakePurchaseTransaction(argument.Item2, argument.Item5, argument.Item6, ref transactionArgs);
                     }
-                    else if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Cashback)
+                    else if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Cashback)
                     {
-                        MakeCashbackTransaction(options.Item2, ref transactionArgs);
+                        MakeCashbackTransaction(argument.Item2, ref transactionArgs);
                     }
-                    else if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Refund)
+                    else if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Refund)
                     {
-                        MakeRefundTransaction(options.Item2, options.Item3, options.Item4, ref transactionArgs);
+                        MakeRefundTransaction(argument.Item2, argument.Item3, argument.Item4, ref transactionArgs);
                     }
-                    else if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Bonus)
+                    else if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Bonus)
                     {
-                        MakeBonusTransaction(options.Item2, options.Item4, ref transactionArgs);
+                        MakeBonusTransaction(argument.Item2, argument.Item4, ref transactionArgs);
                     }
-                    else if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Utils && options.Item2 > 0)
+                    else if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Utils && argument.Item2 > 0)
                     {
                         MakeTransactionReceipt(ref transactionArgs);
                     }
-                    else if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Utils && options.Item4 == true)
+                    else if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Utils && argument.Item4 == true)
                     {
                         MakeTransactionBatchReport(ref transactionArgs);
                     }
-                    else if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Utils)
+                    else if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Utils)
                     {
                         MakeTransactionBatch(ref transactionArgs);
                     }
                     else
                     {
-                        throw new InvalidOperationException("No function defined for this type of transaction type: " + options.Item1);
+                        throw new InvalidOperationException("No function defined for this type of transaction type: " + argument.Item1);
                     }
                     // The result is wrapped in a Tuple so bgWorker_RunWorkerCompleted can tell a
                     // produced result from a null one.
