@@ -63,7 +63,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
 
             // Restrict only debit cards for this transaction. DebitPurchaseOnly and CardEntryMode
             // stay on the emvLumo object, so both are set on every purchase.
-            emvLumo.DebitPurchaseOnly = restrictions.HasFlag(Transaction.PaymentMethodRestrictions.OnlyDebit);
+            emvLumo.DebitPurchaseOnly = restrictions.HasFlag(Transaction.PaymentMethodRestrictions.Debit);
             System.Threading.Thread.Sleep(10);
 
             // Start transaction manually without PIN-code (eg. Contactless card).
@@ -199,9 +199,9 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                 {
                     Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeRefundTransaction - Bonuskortti luettu", LogWriter.LogLevelType.MediumSaving);
 
-                    emvLumo.BonusTransactionType = LumoAPI.TransactionTypes.Refund;
+                    emvLumo.BonusTransactionType = LumoAPI.TransactionTypes.CancelOrRefund;
                     System.Threading.Thread.Sleep(10);
-                    emvLumo.CardEntryMode = LumoAPI.CardEntryModes.Manual;
+                    emvLumo.CardEntryMode = LumoAPI.CardEntryModes.ManualEntry;
                     System.Threading.Thread.Sleep(10);
                     emvLumo.ArchiveID = filingCode;
                     System.Threading.Thread.Sleep(10);
@@ -267,13 +267,13 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                     // read is cancelled and a failed bonus result is returned.
                     emvLumo.CancelReadBonusInformation();
                     transactionArgs = this.SaveTransactionData(ref this.emvLumo, transactionArgs, true, false);
-                    Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Bonuksen hyvitys keskeytyi!", "Bonuskorttia ei tunnistettu.");
+                    Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Bonuksen hyvitys keskeytyi!", "Bonuskorttia ei tunnistettu.");
                     Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeRefundTransaction - CancelReadBonusInformation valmis", LogWriter.LogLevelType.MediumSaving);
                 }
             }
             else
             {
-                emvLumo.TransactionType = LumoAPI.TransactionTypes.Refund;
+                emvLumo.TransactionType = LumoAPI.TransactionTypes.CancelOrRefund;
                 System.Threading.Thread.Sleep(10);
                 emvLumo.ArchiveID = filingCode;
                 System.Threading.Thread.Sleep(10);
@@ -282,7 +282,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
 
                 decimal amountInEur = (decimal)amount / 100;
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeRefundTransaction - MakeTransaction aloitus. Summa: " + amountInEur.ToString() + ", arkistoviite: " + filingCode, LogWriter.LogLevelType.MediumSaving);
-                retValue = emvLumo.MakeTransaction(LumoAPI.TransactionTypes.Refund);
+                retValue = emvLumo.MakeTransaction(LumoAPI.TransactionTypes.CancelOrRefund);
                 if (retValue == true) // Asynchronous call succeeded, wait for the results.
                 {
                     waitforIdle.WaitOne();
@@ -415,7 +415,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                     Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeBonusTransaction - CancelReadBonusInformation suoritus epäonnistui", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
                 }
                 transactionArgs = this.SaveTransactionData(ref this.emvLumo, transactionArgs, true, false, false, 0);
-                Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Bonuksen luku keskeytyi!", "Bonuskorttia ei tunnistettu");
+                Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Bonuksen luku keskeytyi!", "Bonuskorttia ei tunnistettu");
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeBonusTransaction - CancelReadBonusInformation valmis", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
             }
         }
@@ -479,7 +479,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             else
             {
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeGetTransactionReceipt - Kuitin tietoja ei pystytty hakemaan", LogWriter.LogLevelType.MediumSaving);
-                Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Edellisen tapahtuman kuitti", "Edellisen tapahtuman kuittia ei löytynyt päätteeltä");
+                Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Edellisen tapahtuman kuitti", "Edellisen tapahtuman kuittia ei löytynyt päätteeltä");
             }
 
             // No Results are attached to this outcome. It is an error exactly when
@@ -512,7 +512,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                 // The file name is the date plus the base name, for example
                 // C:\EMVPOLLER\BATCH\2024-03-05_MaestroBatchLog.txt. All closes on the same day
                 // are appended to one file.
-                string filePath = batchDir + DateTime.Now.ToString("yyyy-MM-dd").ToString() + "_" + batchFile;
+                string filePath = batchDir + DateTime.Now.ToString("yyyy-MM-dd") + "_" + batchFile;
                 Singleton<NotificationMessageService>.Instance.ShowMessageBox(0, "Eräraportti", emvLumo.ReceiptTransmission);
                 // If the batch directory is missing, the report has been shown but is not saved.
                 if (!Directory.Exists(batchDir))
@@ -526,7 +526,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                     using (System.IO.FileStream fs = System.IO.File.Open(filePath, System.IO.FileMode.Append, System.IO.FileAccess.Write))
                     using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fs))
                     {
-                        sw.WriteLine(string.Format("{0}\t{1}", DateTime.Now.ToString("HH:mm:ss.fff").ToString(), emvLumo.ReceiptTransmission));
+                        sw.WriteLine(string.Format("{0}\t{1}", DateTime.Now.ToString("HH:mm:ss.fff"), emvLumo.ReceiptTransmission));
                         sw.WriteLine("");
                     }
                 }
@@ -548,7 +548,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             else if (!string.IsNullOrEmpty(failureInfo))
             {
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeTransactionBatch - Lukituksessa tapahtui virheitä, raporttia ei saatu", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
-                Singleton<NotificationMessageService>.Instance.ShowMessageBox(2, "Erien lukitseminen", "Erien lukitsemisessa ilmeni virheitä!" + "\n" + "\n" + "Virheraportti:" + "\n" + failureInfo);
+                Singleton<NotificationMessageService>.Instance.ShowMessageBox(NotificationMessageService.MessageBoxIconType.Error, "Erien lukitseminen", "Erien lukitsemisessa ilmeni virheitä!" + "\n" + "\n" + "Virheraportti:" + "\n" + failureInfo);
             }
             else if (retValue)
             {
@@ -558,7 +558,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             else if (!retValue)
             {
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeTransactionBatch - Erien lukitus ei onnistunut", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
-                Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Erien lukitseminen", "Erien lukitus ei onnistunut!");
+                Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Erien lukitseminen", "Erien lukitus ei onnistunut!");
             }
             transactionArgs = new TransactionCompletedEventArgs(null, !(retValue));
             bShowReceipt = false;
@@ -605,7 +605,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             else if (!string.IsNullOrEmpty(failureInfo))
             {
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeTransactionBatchReport - Hakemisessa tapahtui virheitä, raporttia ei saatu", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
-                Singleton<NotificationMessageService>.Instance.ShowMessageBox(2, "Eräraportti", "Raportin hakemisessa ilmeni virheitä!" + "\n" + "\n" + "Virheraportti:" + "\n" + failureInfo);
+                Singleton<NotificationMessageService>.Instance.ShowMessageBox(NotificationMessageService.MessageBoxIconType.Error, "Eräraportti", "Raportin hakemisessa ilmeni virheitä!" + "\n" + "\n" + "Virheraportti:" + "\n" + failureInfo);
             }
             else if (retValue)
             {
@@ -615,7 +615,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             else if (!retValue)
             {
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("MakeTransactionBatchReport - Raportin haku ei onnistunut", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
-                Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Eräraportti", "Raportin haku ei onnistunut!");
+                Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Eräraportti", "Raportin haku ei onnistunut!");
             }
 
             // As with the batch close, the event reports an error only when the agent call
@@ -671,11 +671,11 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             bBonusRead = true;
             if (string.IsNullOrEmpty(PAN))
             {
-                Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Bonuksen luku epäonnistui", "Asiakkuutta ei tunnistettu!");
+                Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Bonuksen luku epäonnistui", "Asiakkuutta ei tunnistettu!");
             }
             else
             {
-                Singleton<NotificationMessageService>.Instance.ShowToolTip(1, "Bonus luettu", "Bonuskortin voi poistaa!");
+                Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Info, "Bonus luettu", "Bonuskortin voi poistaa!");
             }
         }
 
@@ -691,44 +691,44 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             TransactionCompletedEventArgs transactionArgs = new TransactionCompletedEventArgs(null, true);
             // The tuple holds the type, amount in cents, archive id, bonus/report flag, options
             // and restrictions. Its layout must match the one built in DoTransactionAsync.
-            var options = eventArgs.Argument as Tuple<fi.zenleren.EMVLumo.TransactionTypes, ulong, string, bool, Transaction.TransactionOptions, Transaction.PaymentMethodRestrictions>;
+            var argument = eventArgs.Argument as Tuple<fi.zenleren.EMVLumo.TransactionTypes, ulong, string, bool, Transaction.TransactionOptions, Transaction.PaymentMethodRestrictions>;
             if (!worker.CancellationPending)
             {
                 try
                 {
                     this.customerReceipt = string.Empty;
                     this.merchantReceipt = string.Empty;
-                    if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Purchase)
+                    if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Purchase)
                     {
-                        MakePurchaseTransaction(options.Item2, options.Item5, options.Item6, ref transactionArgs);
+                        MakePurchaseTransaction(argument.Item2, argument.Item5, argument.Item6, ref transactionArgs);
                     }
-                    else if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Cashback)
+                    else if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Cashback)
                     {
-                        MakeCashbackTransaction(options.Item2, ref transactionArgs);
+                        MakeCashbackTransaction(argument.Item2, ref transactionArgs);
                     }
-                    else if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Refund)
+                    else if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Refund)
                     {
-                        MakeRefundTransaction(options.Item2, options.Item3, options.Item4, ref transactionArgs);
+                        MakeRefundTransaction(argument.Item2, argument.Item3, argument.Item4, ref transactionArgs);
                     }
-                    else if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Bonus)
+                    else if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Bonus)
                     {
-                        MakeBonusTransaction(options.Item2, options.Item4, ref transactionArgs);
+                        MakeBonusTransaction(argument.Item2, argument.Item4, ref transactionArgs);
                     }
-                    else if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Utils && options.Item2 > 0)
+                    else if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Utils && argument.Item2 > 0)
                     {
                         MakeTransactionReceipt(ref transactionArgs);
                     }
-                    else if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Utils && options.Item4 == true)
+                    else if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Utils && argument.Item4 == true)
                     {
                         MakeTransactionBatchReport(ref transactionArgs);
                     }
-                    else if (options.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Utils)
+                    else if (argument.Item1 == fi.zenleren.EMVLumo.TransactionTypes.Utils)
                     {
                         MakeTransactionBatch(ref transactionArgs);
                     }
                     else
                     {
-                        throw new InvalidOperationException("No function defined for this type of transaction type: " + options.Item1);
+                        throw new InvalidOperationException("No function defined for this type of transaction type: " + argument.Item1);
                     }
                     // The result is wrapped in a Tuple so bgWorker_RunWorkerCompleted can tell a
                     // produced result from a null one.
@@ -831,7 +831,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             int startIndex = 0;
             int endIndex = 0;
             TransactionResult resultData = new TransactionResult();
-            XName pos = (XName)"POS";
+            XName pos = "POS";
             string archiveId = string.Empty;
             string failureInfo = string.Empty;
             string deviceInfo = string.Empty;
@@ -1177,7 +1177,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                             bIsAliveTimerElapsed = false;
                             Telemetry.Instance.TrackEvent("LumoAgentti yhteys kadonnut, yhteys muodostettu uudestaan");
                             Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("Yhteys LumoAgenttiin kadotettiin, yhteys on nyt muodostettu uudestaan", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.OnlyExceptions);
-                            Singleton<NotificationMessageService>.Instance.ShowToolTip(1, "Yhteys LumoAgenttiin muodostettu", "Yhteys LumoAgenttiin katosi, yhteys muodostettiin uudestaan.");
+                            Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Info, "Yhteys LumoAgenttiin muodostettu", "Yhteys LumoAgenttiin katosi, yhteys muodostettiin uudestaan.");
                         }
                         // If no status 1000 message arrives within 90 s, the connection is treated
                         // as lost and a reconnect is forced.
@@ -1262,7 +1262,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("emvLumo_OnPrintTransmissionReceipt()", LogWriter.LogLevelType.ExtendedSaving);
             if (bShowReceipt) //TransmissionReceipt
             {
-                string filePath = batchDir + DateTime.Now.ToString("yyyy-MM-dd").ToString() + "_" + batchFile;
+                string filePath = batchDir + DateTime.Now.ToString("yyyy-MM-dd") + "_" + batchFile;
                 Singleton<NotificationMessageService>.Instance.ShowMessageBox(0, "Eräraportti", ReceiptData);
 
                 if (!Directory.Exists(batchDir))
@@ -1274,7 +1274,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                 using (System.IO.FileStream fs = System.IO.File.Open(filePath, System.IO.FileMode.Append, System.IO.FileAccess.Write))
                 using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fs))
                 {
-                    sw.WriteLine(string.Format("{0}\t{1}", DateTime.Now.ToString("HH:mm:ss.fff").ToString(), ReceiptData));
+                    sw.WriteLine(string.Format("{0}\t{1}", DateTime.Now.ToString("HH:mm:ss.fff"), ReceiptData));
                     sw.WriteLine("");
                 }
             }
@@ -1290,7 +1290,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             // Terminal state 4 is treated as Idle. It is the only state that releases waitforIdle,
             // so every WaitOne on that handle in the Make methods blocks until the terminal
             // reports this state.
-            if (TerminalState == 4) // 4 = StateIdle
+            if (TerminalState == (int)LumoAPI.TerminalStates.TerminalInIdleState)
             {
                 waitforIdle.Set();
                 Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("TerminalStateChanged - Idle status saatu", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving, true);
@@ -1309,7 +1309,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
             }
             bIsAliveTimerElapsed = true;
             Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("IsAlive viestiä ei ole saatu ajoissa. Katkaistaan yhteys LumoAgenttiin ja yritetään muodostaa yhteyttä uudestan", LogWriter.LogLevelType.OnlyExceptions);
-            Singleton<NotificationMessageService>.Instance.ShowToolTip(2, "Yhteys LumoAgenttiin kadonnut", "Yhteys LumoAgenttiin kadonnut, yritetään muodostaa yhteys uudestaan.");
+            Singleton<NotificationMessageService>.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Yhteys LumoAgenttiin kadonnut", "Yhteys LumoAgenttiin kadonnut, yritetään muodostaa yhteys uudestaan.");
             Telemetry.Instance.TrackEvent("Yhteys LumoAgenttiin kadonnut");
             // The timer is stopped before reconnecting. InitializeEmvLumo creates a new
             // isAliveTimer; if it cannot connect, the one stopped here is started again to retry.
@@ -1526,8 +1526,8 @@ namespace Maestro.CashRegister.EMVLumoProtocol
         /// </summary>
         private string customerReceipt;
 
-        private XName merchant = (XName)"Merchant";
-        private XName terminal = (XName)"Terminal";
+        private XName merchant = "Merchant";
+        private XName terminal = "Terminal";
         private string merchantId = "";
         private string terminalId = "";
         private fi.zenleren.EMVLumo.TerminalDeviceTypes emvLumoDevice;
