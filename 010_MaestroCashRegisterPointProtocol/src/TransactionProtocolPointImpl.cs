@@ -467,7 +467,7 @@ namespace Maestro.CashRegister.PointProtocol
     private void HandleTransactionEnd(PointTransactionCompletedEventArgs e)
     {
       int index = 0;
-      int num = 0;
+      int lineEnd = 0;
       TransactionResult results = (TransactionResult) null;
       string transactionError = (string) null;
       LogWriter.Instance.WriteToLog("HandleTransactionEnd", LogWriter.LogLevelType.DEBUG, true);
@@ -477,56 +477,56 @@ namespace Maestro.CashRegister.PointProtocol
         LogWriter.Instance.WriteToLog("HandleTransactionEnd, endResult != null", LogWriter.LogLevelType.DEBUG, true);
         // -1 is the "no mapping" value. TryGetValue never throws KeyNotFoundException, and on a
         // miss it writes default, so -1 is set again when it returns false.
-        TransactionResult.PrintPayeeReceiptType mapper1 = (TransactionResult.PrintPayeeReceiptType)(-1);
-        TransactionResult.PaymentMethodType mapper2 = (TransactionResult.PaymentMethodType)(-1);
-        TransactionResult.TransactionUsageType mapper3 = (TransactionResult.TransactionUsageType)(-1);
+        TransactionResult.PrintPayeeReceiptType printPayeeReceipt = (TransactionResult.PrintPayeeReceiptType)(-1);
+        TransactionResult.PaymentMethodType paymentMethod = (TransactionResult.PaymentMethodType)(-1);
+        TransactionResult.TransactionUsageType transactionUsage = (TransactionResult.TransactionUsageType)(-1);
         try
         {
-          if (!TransactionProtocolPointImpl.printPayeeReceiptTypeMapper.TryGetValue(endResults.PrintPayeeReceipt, out mapper1))
-            mapper1 = (TransactionResult.PrintPayeeReceiptType)(-1);
+          if (!TransactionProtocolPointImpl.printPayeeReceiptTypeMapper.TryGetValue(endResults.PrintPayeeReceipt, out printPayeeReceipt))
+            printPayeeReceipt = (TransactionResult.PrintPayeeReceiptType)(-1);
         }
         catch (KeyNotFoundException ex)
         {
           LogWriter.Instance.WriteToLog("PrintPayeeReceiptType " + (object) endResults.PrintPayeeReceipt + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
-          mapper1 = (TransactionResult.PrintPayeeReceiptType)(-1);
+          printPayeeReceipt = (TransactionResult.PrintPayeeReceiptType)(-1);
         }
         try
         {
-          if (!TransactionProtocolPointImpl.paymentMethodMapper.TryGetValue(endResults.PaymentMethod, out mapper2))
-            mapper2 = (TransactionResult.PaymentMethodType)(-1);
+          if (!TransactionProtocolPointImpl.paymentMethodMapper.TryGetValue(endResults.PaymentMethod, out paymentMethod))
+            paymentMethod = (TransactionResult.PaymentMethodType)(-1);
         }
         catch (KeyNotFoundException ex)
         {
           LogWriter.Instance.WriteToLog("PaymentMethodType " + (object) endResults.PaymentMethod + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
-          mapper2 = (TransactionResult.PaymentMethodType)(-1);
+          paymentMethod = (TransactionResult.PaymentMethodType)(-1);
         }
         try
         {
-          if (!TransactionProtocolPointImpl.transactionUsageMapper.TryGetValue(endResults.TransactionUsage, out mapper3))
-            mapper3 = (TransactionResult.TransactionUsageType)(-1);
+          if (!TransactionProtocolPointImpl.transactionUsageMapper.TryGetValue(endResults.TransactionUsage, out transactionUsage))
+            transactionUsage = (TransactionResult.TransactionUsageType)(-1);
         }
         catch (KeyNotFoundException ex)
         {
           LogWriter.Instance.WriteToLog("TransactionUsageType " + (object) endResults.TransactionUsage + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
-          mapper3 = (TransactionResult.TransactionUsageType)(-1);
+          transactionUsage = (TransactionResult.TransactionUsageType)(-1);
         }
         LogWriter.Instance.WriteToLog("HandleTransactionEnd, result = new", LogWriter.LogLevelType.DEBUG, true);
         results = new TransactionResult()
         {
-          PrintPayeeReceipt = mapper1
+          PrintPayeeReceipt = printPayeeReceipt
         };
         results.PayersReceipt = endResults.PayersReceiptText != null ? endResults.PayersReceiptText : string.Empty;
         // The payee receipt is attached only when the mapped type is YesSigning or higher in enum
         // order, so both No and an unmapped value leave it empty.
-        results.PayeesReceipt = endResults.PayeesReceiptText != null && mapper1 >= TransactionResult.PrintPayeeReceiptType.YesSigning ? endResults.PayeesReceiptText : string.Empty;
+        results.PayeesReceipt = endResults.PayeesReceiptText != null && printPayeeReceipt >= TransactionResult.PrintPayeeReceiptType.YesSigning ? endResults.PayeesReceiptText : string.Empty;
         // Without a terminal timestamp, the local time is used.
         results.TimeStamp = !endResults.TimeStamp.HasValue ? new DateTime?(DateTime.Now) : endResults.TimeStamp;
         results.TransactionId = endResults.TransactionID.ToString();
         results.TransactionReference = endResults.FilingCode != null ? endResults.FilingCode : string.Empty;
         results.SettlementId = endResults.SettlementID != null ? endResults.SettlementID : string.Empty;
-        results.PaymentMethod = mapper2;
+        results.PaymentMethod = paymentMethod;
         results.TerminalSerialNumber = endResults.ReaderSerialNumber != null ? endResults.ReaderSerialNumber : string.Empty;
-        results.TransactionUsage = mapper3;
+        results.TransactionUsage = transactionUsage;
         results.ConfirmationId = endResults.TerminalVerificationResult != null ? endResults.TerminalVerificationResult : string.Empty;
         // The reader serial number fills both TerminalSerialNumber and TerminalId.
         results.TerminalId = endResults.ReaderSerialNumber != null ? endResults.ReaderSerialNumber : string.Empty;
@@ -539,9 +539,9 @@ namespace Maestro.CashRegister.PointProtocol
         // when the label is missing, so index is 6, and the test index >= 7 rejects it.
         index = results.PayersReceipt.IndexOf("Kortti:") + 7;
         if (index >= 7)
-          num = results.PayersReceipt.IndexOf("\n", index);
-        if (index >= 7 && num > index)
-          results.CardName = results.PayersReceipt.Substring(index, num - index).Trim();
+          lineEnd = results.PayersReceipt.IndexOf("\n", index);
+        if (index >= 7 && lineEnd > index)
+          results.CardName = results.PayersReceipt.Substring(index, lineEnd - index).Trim();
         else
           results.CardName = "";
       }
