@@ -156,7 +156,7 @@ namespace Maestro.CashRegister.PointProtocol
     /// </summary>
     private void Window_Closing(object sender, CancelEventArgs e)
     {
-      typeof (Window).GetField("_isClosing", BindingFlags.Instance | BindingFlags.NonPublic).SetValue((object) this, (object) false);
+      typeof (Window).GetField("_isClosing", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, false);
       e.Cancel = true;
       this.messageBox.Hide();
     }
@@ -192,10 +192,10 @@ namespace Maestro.CashRegister.PointProtocol
 
         // The last argument marks this as the first send. ContinuePurchaseTransaction sends false
         // instead.
-        this.pointTransaction.PurchaseTransactionAsync(amount, options, restrictions, (string) null, this.CashRegisterNumber, true);
+        this.pointTransaction.PurchaseTransactionAsync(amount, options, restrictions, null, this.CashRegisterNumber, true);
         // Assigned after the call has started. If the terminal call throws, continueTransaction
         // keeps the previous command.
-        this.continueTransaction = (ICommand) purchaseCommand;        
+        this.continueTransaction = purchaseCommand;        
       }
       catch (Exception ex)
       {
@@ -213,7 +213,7 @@ namespace Maestro.CashRegister.PointProtocol
       LogWriter.Instance.WriteToLog("ReversalTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
       try
       {
-        this.continueTransaction = (ICommand) new ContinuePurchaseTransaction()
+        this.continueTransaction = new ContinuePurchaseTransaction()
         {
           ContinueTransactionAction = (a, o, r, code) => this.ReversalTransactionAsync(timestamp, transactionId, amount)
         };
@@ -240,7 +240,7 @@ namespace Maestro.CashRegister.PointProtocol
       LogWriter.Instance.WriteToLog("RefundTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
       try
       {
-        this.continueTransaction = (ICommand) new ContinuePurchaseTransaction()
+        this.continueTransaction = new ContinuePurchaseTransaction()
         {
           ContinueTransactionAction = (a, o, r, code) => this.RefundTransactionAsync(amount, transactionId, bonus)
         };
@@ -303,7 +303,7 @@ namespace Maestro.CashRegister.PointProtocol
       this.statusViewStateHandler = new PointTransactionStateEventHandler(model.PointTransactionStateChanged);
       this.pointTransaction.TransactionStateChanged += this.statusViewStateHandler;
       LogWriter.Instance.WriteToLog("CreateCashRegisterView - Perform cancel transaction", LogWriter.LogLevelType.DEBUG, false);
-      model.CancelCommand = (ICommand) new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
+      model.CancelCommand = new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
       {
         CancelTransactionAction = new Action(this.pointTransaction.CancelTransaction)
       };
@@ -327,7 +327,7 @@ namespace Maestro.CashRegister.PointProtocol
       {
         window = new MaestroAuthorizationView();
         AuthorizationModel model = new AuthorizationModel();
-        model.CancelCommand = (ICommand) new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
+        model.CancelCommand = new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
         {
           CancelTransactionAction = new Action(this.pointTransaction.CancelTransaction)
         };
@@ -357,7 +357,7 @@ namespace Maestro.CashRegister.PointProtocol
       {
         window = new MaestroConfirmRequestView();
         ConfirmRequestModel model = new ConfirmRequestModel();
-        model.CancelCommand = (ICommand) new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
+        model.CancelCommand = new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
         {
           CancelTransactionAction = new Action(this.pointTransaction.CancelTransaction)
         };
@@ -365,7 +365,7 @@ namespace Maestro.CashRegister.PointProtocol
         model.RequestText = localizationHelper.Translate(translationKey);
         
         window.DataContext = model;
-        messageBox.Content = (window);
+        messageBox.Content = window;
         messageBox.Show();
       }
       catch (Exception ex)
@@ -414,11 +414,11 @@ namespace Maestro.CashRegister.PointProtocol
       }
       LogWriter.Instance.WriteToLog("HandleSuspendedMessage: NotSupportedException", LogWriter.LogLevelType.ERROR, true);
       this.CancelTransaction();
-      TransactionCompletedEventArgs args = new TransactionCompletedEventArgs((Exception) new NotSupportedException("Point terminal send unsupported suspended code:" + status.ResultCode), false, (object) null);
+      TransactionCompletedEventArgs args = new TransactionCompletedEventArgs(new NotSupportedException("Point terminal send unsupported suspended code:" + status.ResultCode), false, null);
       args.CashRegisterNumber = this.CashRegisterNumber.ToString();
       // Raised with no null check, unlike in HandleTransactionEnd, so it throws if nobody is
       // subscribed. PointTransactionCompleted then catches and logs that exception.
-      this.TransactionCompleted((object) this, args);
+      this.TransactionCompleted(this, args);
     }
 
     /// <summary>
@@ -433,20 +433,20 @@ namespace Maestro.CashRegister.PointProtocol
         TransactionErrorModel model = new TransactionErrorModel();
         // The first character of ResultCode is dropped. For example, "X123" becomes "123". An
         // empty ResultCode would throw here.
-        TransactionCompletedEventArgs args = new TransactionCompletedEventArgs((Exception) null, false, (object) null)
+        TransactionCompletedEventArgs args = new TransactionCompletedEventArgs(null, false, null)
         {
-          DeclinedAuthorizationResultCode = status.IsAuthorisationDeclined ? status.ResultCode.Remove(0, 1) : (string) null,
-          TransactionErrorCode = status.IsInterrupted ? status.ResultCode.Remove(0, 1) : (string) null,
+          DeclinedAuthorizationResultCode = status.IsAuthorisationDeclined ? status.ResultCode.Remove(0, 1) : null,
+          TransactionErrorCode = status.IsInterrupted ? status.ResultCode.Remove(0, 1) : null,
           CashRegisterNumber= this.CashRegisterNumber.ToString()
         };
         model.TransactionStatus = status;
-        model.CloseCommand = (ICommand) new CloseCommand()
+        model.CloseCommand = new CloseCommand()
         {
           CloseCommandAction = new Action<TransactionCompletedEventArgs>((obj => {
             // Overwrites the interrupt code set above with the text of the status object.
             obj.TransactionErrorCode = (string) new TransactionErrorConverter().Convert(model.TransactionStatus, typeof (string), null, null);
             LogWriter.Instance.WriteToLog("HandleTransactionErrorMessage: " + obj.TransactionErrorCode.ToString(), LogWriter.LogLevelType.INFO, false);
-            this.TransactionCompleted((object)this, obj);
+            this.TransactionCompleted(this, obj);
             // Close() only hides the dialog, because UserInteractionDialog cancels the close
             // unless shutdown has begun.
             this.messageBox.Close();
@@ -455,7 +455,7 @@ namespace Maestro.CashRegister.PointProtocol
         };
         
         window.DataContext = model;
-        messageBox.Content = (window);
+        messageBox.Content = window;
         messageBox.Show();
       }));
     }
@@ -468,8 +468,8 @@ namespace Maestro.CashRegister.PointProtocol
     {
       int index = 0;
       int lineEnd = 0;
-      TransactionResult results = (TransactionResult) null;
-      string transactionError = (string) null;
+      TransactionResult results = null;
+      string transactionError = null;
       LogWriter.Instance.WriteToLog("HandleTransactionEnd", LogWriter.LogLevelType.DEBUG, true);
       TransactionResultExMessage endResults = e.EndResults;
       if (endResults != null)
@@ -487,7 +487,7 @@ namespace Maestro.CashRegister.PointProtocol
         }
         catch (KeyNotFoundException ex)
         {
-          LogWriter.Instance.WriteToLog("PrintPayeeReceiptType " + (object) endResults.PrintPayeeReceipt + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
+          LogWriter.Instance.WriteToLog("PrintPayeeReceiptType " + endResults.PrintPayeeReceipt + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
           printPayeeReceipt = (TransactionResult.PrintPayeeReceiptType)(-1);
         }
         try
@@ -497,7 +497,7 @@ namespace Maestro.CashRegister.PointProtocol
         }
         catch (KeyNotFoundException ex)
         {
-          LogWriter.Instance.WriteToLog("PaymentMethodType " + (object) endResults.PaymentMethod + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
+          LogWriter.Instance.WriteToLog("PaymentMethodType " + endResults.PaymentMethod + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
           paymentMethod = (TransactionResult.PaymentMethodType)(-1);
         }
         try
@@ -507,7 +507,7 @@ namespace Maestro.CashRegister.PointProtocol
         }
         catch (KeyNotFoundException ex)
         {
-          LogWriter.Instance.WriteToLog("TransactionUsageType " + (object) endResults.TransactionUsage + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
+          LogWriter.Instance.WriteToLog("TransactionUsageType " + endResults.TransactionUsage + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
           transactionUsage = (TransactionResult.TransactionUsageType)(-1);
         }
         LogWriter.Instance.WriteToLog("HandleTransactionEnd, result = new", LogWriter.LogLevelType.DEBUG, true);
@@ -554,7 +554,7 @@ namespace Maestro.CashRegister.PointProtocol
       if (this.TransactionCompleted != null)
       {
         LogWriter.Instance.WriteToLog("HandleTransactionEnd, transactionCompleted != null", LogWriter.LogLevelType.DEBUG, true);
-        this.TransactionCompleted((object) this, args);
+        this.TransactionCompleted(this, args);
       }
     }
 
@@ -571,7 +571,7 @@ namespace Maestro.CashRegister.PointProtocol
       {
         // The current dialog is closed, which here means hidden, before any follow-up view is
         // opened. Both steps are queued on the Dispatcher, so they run in that order.
-        Application.Current.Dispatcher.BeginInvoke(new Action<Window>((window) => (window as Window).Close()), this.messageBox);
+        Application.Current.Dispatcher.BeginInvoke(new Action<Window>((window) => window.Close()), this.messageBox);
 
         TransactionStatusMessage endStatus = e.EndStatus;
         // Order matters: a suspended status waits for the till, a declined or interrupted status

@@ -34,7 +34,7 @@ namespace Maestro.CashRegister.PointProtocol
       {
         // The private WPF field is reset so that later Show calls are allowed after a cancelled
         // close.
-        typeof(Window).GetField("_isClosing", BindingFlags.Instance | BindingFlags.NonPublic).SetValue((object)this, (object)false);
+        typeof(Window).GetField("_isClosing", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, false);
         e.Cancel = true;
         this.Hide();
       }
