@@ -99,7 +99,7 @@ namespace Maestro.CashRegister.PointProtocol
     /// Read from configuration in the constructor and copied into every TransactionResult as
     /// MerchantId.
     /// </summary>
-    private string MerchantIdNumber = "";
+    private string merchantIdNumber = "";
     private UserInteractionDialog messageBox = new UserInteractionDialog();
     private Localization localizationHelper = new Localization("Maestro.CashRegister.PointProtocol.ViewControls.Resources.Translations");
     /// <summary>
@@ -140,7 +140,7 @@ namespace Maestro.CashRegister.PointProtocol
       config.SerialPortReadTimeout = int.Parse(pointSection.SerialPortReadTimeout);
       config.SerialPortWriteTimeout = int.Parse(pointSection.SerialPortWriteTimeout);
       config.CashRegisterNumber = uint.Parse(pointSection.CashRegisterNumber);
-      MerchantIdNumber = pointSection.MerchantIdNumber;
+      merchantIdNumber = pointSection.MerchantIdNumber;
       
       LogWriter.Instance.maxLogLevel = pointSection.GetLogLevel();
       
@@ -530,7 +530,7 @@ namespace Maestro.CashRegister.PointProtocol
         results.ConfirmationId = endResults.TerminalVerificationResult != null ? endResults.TerminalVerificationResult : string.Empty;
         // The reader serial number fills both TerminalSerialNumber and TerminalId.
         results.TerminalId = endResults.ReaderSerialNumber != null ? endResults.ReaderSerialNumber : string.Empty;
-        results.MerchantId = this.MerchantIdNumber != null ? this.MerchantIdNumber.ToString() : string.Empty;
+        results.MerchantId = this.merchantIdNumber != null ? this.merchantIdNumber : string.Empty;
         // Amount is cast to int, so values above int.MaxValue wrap.
         results.ChargedAmount = (int) endResults.Amount;
         results.PosId = this.CashRegisterNumber.ToString();
