@@ -5,6 +5,7 @@ using Maestro.CashRegister.PointProtocol.Commands;
 using Maestro.CashRegister.PointProtocol.Configuration;
 using Maestro.CashRegister.PointProtocol.PointProtocol;
 using Maestro.CashRegister.PointProtocol.ViewControls.Converters;
+using Maestro.CashRegister.PointProtocol.ViewControls.Resources;
 using Maestro.CashRegister.PointProtocol.ViewControls.Views;
 using Maestro.CashRegister.PointProtocol.ViewModels;
 using System;
@@ -101,7 +102,7 @@ namespace Maestro.CashRegister.PointProtocol
     /// </summary>
     private string merchantIdNumber = "";
     private UserInteractionDialog messageBox = new UserInteractionDialog();
-    private Localization localizationHelper = new Localization("Maestro.CashRegister.PointProtocol.ViewControls.Resources.Translations");
+    private Localization localizationHelper = new Localization(Resource.TranslationsBaseKey);
     /// <summary>
     /// Set by PurchaseTransactionAsync, RefundTransactionAsync and ReversalTransactionAsync. The
     /// authorisation and confirmation views bind their Continue button to it, so it sends the last

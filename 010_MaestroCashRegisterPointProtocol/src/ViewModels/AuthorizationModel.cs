@@ -4,6 +4,7 @@ namespace Maestro.CashRegister.PointProtocol.ViewModels
     using System.Collections;
     using System.ComponentModel;
     using System.Windows.Input;
+    using Maestro.CashRegister.PointProtocol.ViewControls.Resources;
 
     /// <summary>
     /// Classe que representa AuthorizationModel.
@@ -12,7 +13,7 @@ namespace Maestro.CashRegister.PointProtocol.ViewModels
     {
         private const Int32 AuthorizationCodeMinLenght = 4;
         private const Int32 AuthorizationCodeMaxLenght = 6;
-        private Localization localizationHelper = new Localization("Maestro.CashRegister.PointProtocol.ViewControls.Resources.Translations");
+        private Localization localizationHelper = new Localization(Resource.TranslationsBaseKey);
 
         private ICommand cancelCommand;
         private ICommand continueCommand;

@@ -6,6 +6,8 @@ namespace Maestro.CashRegister.PointProtocol.ViewControls.Converters
     using System.IO.Ports;
     using System.Windows.Data;
 
+    using Maestro.CashRegister.PointProtocol.ViewControls.Resources;
+
     /// <summary>
     /// Turns a Parity value into localised display text for bindings that only go one way.
     /// </summary>
@@ -31,7 +33,7 @@ namespace Maestro.CashRegister.PointProtocol.ViewControls.Converters
             var parity = value as Parity?;
             if (parity.HasValue && localizationKeyMapper.ContainsKey(parity.Value))
             {
-                return Localization.Translate("Maestro.CashRegister.PointProtocol.ViewControls.Resources.Translations", localizationKeyMapper[parity.Value]);
+                return Localization.Translate(Resource.TranslationsBaseKey, localizationKeyMapper[parity.Value]);
             }
 
             // An empty string rather than null makes the bound text show nothing instead of

@@ -6,6 +6,8 @@ namespace Maestro.CashRegister.PointProtocol.ViewControls.Converters
     using System.IO.Ports;
     using System.Windows.Data;
 
+    using Maestro.CashRegister.PointProtocol.ViewControls.Resources;
+
     /// <summary>
     /// Turns a StopBits value into localised display text for bindings that only go one way.
     /// </summary>
@@ -29,7 +31,7 @@ namespace Maestro.CashRegister.PointProtocol.ViewControls.Converters
             var stopBit = value as StopBits?;
             if (stopBit.HasValue && localizationKeyMapper.ContainsKey(stopBit.Value))
             {
-                return Localization.Translate("Maestro.CashRegister.PointProtocol.ViewControls.Resources.Translations", localizationKeyMapper[stopBit.Value]);
+                return Localization.Translate(Resource.TranslationsBaseKey, localizationKeyMapper[stopBit.Value]);
             }
 
             return string.Empty;

@@ -6,6 +6,7 @@ namespace Maestro.CashRegister.PointProtocol.ViewControls.Converters
     using System.Windows.Data;
 
     using Maestro.CashRegister.PointProtocol.PointProtocol;
+    using Maestro.CashRegister.PointProtocol.ViewControls.Resources;
 
     /// <summary>
     /// Builds the localised error text for a transaction status. A status that is neither
@@ -94,12 +95,12 @@ namespace Maestro.CashRegister.PointProtocol.ViewControls.Converters
         {
             if (errorCodeMapper.ContainsKey(interruptedCode))
             {
-                return Localization.Translate("Maestro.CashRegister.PointProtocol.ViewControls.Resources.Translations", errorCodeMapper[interruptedCode]);
+                return Localization.Translate(Resource.TranslationsBaseKey, errorCodeMapper[interruptedCode]);
             }
 
             // Any code not in the map, and any empty code, shows the generic unknown-error text
             // instead of an empty string.
-            return Localization.Translate("Maestro.CashRegister.PointProtocol.ViewControls.Resources.Translations", "PointCashRegisterUnknownErrorCode");
+            return Localization.Translate(Resource.TranslationsBaseKey, "PointCashRegisterUnknownErrorCode");
         }
 
         /// <summary>
@@ -122,7 +123,7 @@ namespace Maestro.CashRegister.PointProtocol.ViewControls.Converters
                     break;
             }
 
-            return Localization.Translate("Maestro.CashRegister.PointProtocol.ViewControls.Resources.Translations", errorDescriptor);
+            return Localization.Translate(Resource.TranslationsBaseKey, errorDescriptor);
         }
     }
 }
