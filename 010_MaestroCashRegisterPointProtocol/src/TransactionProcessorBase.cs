@@ -57,7 +57,7 @@ namespace Maestro.CashRegister.PointProtocol
 
                     // The returned id also indexes EventStates, so every id a step returns must
                     // lie between 0 and 5.
-                    LogWriter.Instance.WriteToLog("Event: " + EventStates[eventId].ToString(), LogWriter.LogLevelType.Debug);
+                    LogWriter.Instance.WriteToLog("Event: " + EventStates[eventId], LogWriter.LogLevelType.Debug);
                 } while (eventId != EndEventId);
             }
             catch (Exception ex)
@@ -179,8 +179,6 @@ namespace Maestro.CashRegister.PointProtocol
         /// <returns>true if CheckAck false or ACK was read, otherwise exception throwned</returns>
         protected bool ConnectionTest(bool CheckAck)
         {
-            bool ok = false;
-
             SerialPort.Write(PointMessages.ENQ, PointMessages.ENQ.Length);
 
             var ackBuffer = new byte[PointMessages.ACK.Length];
@@ -194,9 +192,7 @@ namespace Maestro.CashRegister.PointProtocol
 
             // When CheckAck is false, the bytes read are ignored and the method always returns
             // true.
-            ok = true;
-
-            return ok;
+            return true;
         }
         /// <summary>
         /// User cancel transaction
