@@ -166,17 +166,17 @@ namespace Maestro.CashRegister.PointProtocol.PointProtocol
 
       int offset = 0;
 
-      byte[] vmpData = new byte[amountOfDataToAllocate];
+      byte[] combinedData = new byte[amountOfDataToAllocate];
 
       if (this.InternalData != null)
       {
-        Array.Copy(this.InternalData, vmpData, this.InternalData.Length);
+        Array.Copy(this.InternalData, combinedData, this.InternalData.Length);
         offset = this.InternalData.Length;
       }
 
-      Array.Copy(pointMessageData, 1, vmpData, offset, lengthOfDataToBeAdded);
+      Array.Copy(pointMessageData, 1, combinedData, offset, lengthOfDataToBeAdded);
 
-      this.InternalData = vmpData;
+      this.InternalData = combinedData;
 
       if (!hasMoreSegments)
       {
