@@ -5,6 +5,7 @@ using Maestro.CashRegister.PointProtocol.Commands;
 using Maestro.CashRegister.PointProtocol.Configuration;
 using Maestro.CashRegister.PointProtocol.PointProtocol;
 using Maestro.CashRegister.PointProtocol.ViewControls.Converters;
+using Maestro.CashRegister.PointProtocol.ViewControls.Resources;
 using Maestro.CashRegister.PointProtocol.ViewControls.Views;
 using Maestro.CashRegister.PointProtocol.ViewModels;
 using System;
@@ -99,9 +100,9 @@ namespace Maestro.CashRegister.PointProtocol
     /// Read from configuration in the constructor and copied into every TransactionResult as
     /// MerchantId.
     /// </summary>
-    private string MerchantIdNumber = "";
+    private string merchantIdNumber = "";
     private UserInteractionDialog messageBox = new UserInteractionDialog();
-    private Localization localizationHelper = new Localization("Maestro.CashRegister.PointProtocol.ViewControls.Resources.Translations");
+    private Localization localizationHelper = new Localization(Resource.TranslationsBaseKey);
     /// <summary>
     /// Set by PurchaseTransactionAsync, RefundTransactionAsync and ReversalTransactionAsync. The
     /// authorisation and confirmation views bind their Continue button to it, so it sends the last
@@ -140,7 +141,7 @@ namespace Maestro.CashRegister.PointProtocol
       config.SerialPortReadTimeout = int.Parse(pointSection.SerialPortReadTimeout);
       config.SerialPortWriteTimeout = int.Parse(pointSection.SerialPortWriteTimeout);
       config.CashRegisterNumber = uint.Parse(pointSection.CashRegisterNumber);
-      MerchantIdNumber = pointSection.MerchantIdNumber;
+      merchantIdNumber = pointSection.MerchantIdNumber;
       
       LogWriter.Instance.maxLogLevel = pointSection.GetLogLevel();
       
@@ -156,7 +157,7 @@ namespace Maestro.CashRegister.PointProtocol
     /// </summary>
     private void Window_Closing(object sender, CancelEventArgs e)
     {
-      typeof (Window).GetField("_isClosing", BindingFlags.Instance | BindingFlags.NonPublic).SetValue((object) this, (object) false);
+      typeof (Window).GetField("_isClosing", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, false);
       e.Cancel = true;
       this.messageBox.Hide();
     }
@@ -192,10 +193,10 @@ namespace Maestro.CashRegister.PointProtocol
 
         // The last argument marks this as the first send. ContinuePurchaseTransaction sends false
         // instead.
-        this.pointTransaction.PurchaseTransactionAsync(amount, options, restrictions, (string) null, this.CashRegisterNumber, true);
+        this.pointTransaction.PurchaseTransactionAsync(amount, options, restrictions, null, this.CashRegisterNumber, true);
         // Assigned after the call has started. If the terminal call throws, continueTransaction
         // keeps the previous command.
-        this.continueTransaction = (ICommand) purchaseCommand;        
+        this.continueTransaction = purchaseCommand;        
       }
       catch (Exception ex)
       {
@@ -213,7 +214,7 @@ namespace Maestro.CashRegister.PointProtocol
       LogWriter.Instance.WriteToLog("ReversalTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
       try
       {
-        this.continueTransaction = (ICommand) new ContinuePurchaseTransaction()
+        this.continueTransaction = new ContinuePurchaseTransaction()
         {
           ContinueTransactionAction = (a, o, r, code) => this.ReversalTransactionAsync(timestamp, transactionId, amount)
         };
@@ -240,7 +241,7 @@ namespace Maestro.CashRegister.PointProtocol
       LogWriter.Instance.WriteToLog("RefundTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
       try
       {
-        this.continueTransaction = (ICommand) new ContinuePurchaseTransaction()
+        this.continueTransaction = new ContinuePurchaseTransaction()
         {
           ContinueTransactionAction = (a, o, r, code) => this.RefundTransactionAsync(amount, transactionId, bonus)
         };
@@ -303,7 +304,7 @@ namespace Maestro.CashRegister.PointProtocol
       this.statusViewStateHandler = new PointTransactionStateEventHandler(model.PointTransactionStateChanged);
       this.pointTransaction.TransactionStateChanged += this.statusViewStateHandler;
       LogWriter.Instance.WriteToLog("CreateCashRegisterView - Perform cancel transaction", LogWriter.LogLevelType.DEBUG, false);
-      model.CancelCommand = (ICommand) new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
+      model.CancelCommand = new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
       {
         CancelTransactionAction = new Action(this.pointTransaction.CancelTransaction)
       };
@@ -327,7 +328,7 @@ namespace Maestro.CashRegister.PointProtocol
       {
         window = new MaestroAuthorizationView();
         AuthorizationModel model = new AuthorizationModel();
-        model.CancelCommand = (ICommand) new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
+        model.CancelCommand = new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
         {
           CancelTransactionAction = new Action(this.pointTransaction.CancelTransaction)
         };
@@ -357,7 +358,7 @@ namespace Maestro.CashRegister.PointProtocol
       {
         window = new MaestroConfirmRequestView();
         ConfirmRequestModel model = new ConfirmRequestModel();
-        model.CancelCommand = (ICommand) new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
+        model.CancelCommand = new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
         {
           CancelTransactionAction = new Action(this.pointTransaction.CancelTransaction)
         };
@@ -365,7 +366,7 @@ namespace Maestro.CashRegister.PointProtocol
         model.RequestText = localizationHelper.Translate(translationKey);
         
         window.DataContext = model;
-        messageBox.Content = (window);
+        messageBox.Content = window;
         messageBox.Show();
       }
       catch (Exception ex)
@@ -414,11 +415,11 @@ namespace Maestro.CashRegister.PointProtocol
       }
       LogWriter.Instance.WriteToLog("HandleSuspendedMessage: NotSupportedException", LogWriter.LogLevelType.ERROR, true);
       this.CancelTransaction();
-      TransactionCompletedEventArgs args = new TransactionCompletedEventArgs((Exception) new NotSupportedException("Point terminal send unsupported suspended code:" + status.ResultCode), false, (object) null);
+      TransactionCompletedEventArgs args = new TransactionCompletedEventArgs(new NotSupportedException("Point terminal send unsupported suspended code:" + status.ResultCode), false, null);
       args.CashRegisterNumber = this.CashRegisterNumber.ToString();
       // Raised with no null check, unlike in HandleTransactionEnd, so it throws if nobody is
       // subscribed. PointTransactionCompleted then catches and logs that exception.
-      this.TransactionCompleted((object) this, args);
+      this.TransactionCompleted(this, args);
     }
 
     /// <summary>
@@ -433,20 +434,20 @@ namespace Maestro.CashRegister.PointProtocol
         TransactionErrorModel model = new TransactionErrorModel();
         // The first character of ResultCode is dropped. For example, "X123" becomes "123". An
         // empty ResultCode would throw here.
-        TransactionCompletedEventArgs args = new TransactionCompletedEventArgs((Exception) null, false, (object) null)
+        TransactionCompletedEventArgs args = new TransactionCompletedEventArgs(null, false, null)
         {
-          DeclinedAuthorizationResultCode = status.IsAuthorisationDeclined ? status.ResultCode.Remove(0, 1) : (string) null,
-          TransactionErrorCode = status.IsInterrupted ? status.ResultCode.Remove(0, 1) : (string) null,
+          DeclinedAuthorizationResultCode = status.IsAuthorisationDeclined ? status.ResultCode.Remove(0, 1) : null,
+          TransactionErrorCode = status.IsInterrupted ? status.ResultCode.Remove(0, 1) : null,
           CashRegisterNumber= this.CashRegisterNumber.ToString()
         };
         model.TransactionStatus = status;
-        model.CloseCommand = (ICommand) new CloseCommand()
+        model.CloseCommand = new CloseCommand()
         {
           CloseCommandAction = new Action<TransactionCompletedEventArgs>((obj => {
             // Overwrites the interrupt code set above with the text of the status object.
             obj.TransactionErrorCode = (string) new TransactionErrorConverter().Convert(model.TransactionStatus, typeof (string), null, null);
             LogWriter.Instance.WriteToLog("HandleTransactionErrorMessage: " + obj.TransactionErrorCode.ToString(), LogWriter.LogLevelType.INFO, false);
-            this.TransactionCompleted((object)this, obj);
+            this.TransactionCompleted(this, obj);
             // Close() only hides the dialog, because UserInteractionDialog cancels the close
             // unless shutdown has begun.
             this.messageBox.Close();
@@ -455,7 +456,7 @@ namespace Maestro.CashRegister.PointProtocol
         };
         
         window.DataContext = model;
-        messageBox.Content = (window);
+        messageBox.Content = window;
         messageBox.Show();
       }));
     }
@@ -467,9 +468,9 @@ namespace Maestro.CashRegister.PointProtocol
     private void HandleTransactionEnd(PointTransactionCompletedEventArgs e)
     {
       int index = 0;
-      int num = 0;
-      TransactionResult results = (TransactionResult) null;
-      string transactionError = (string) null;
+      int lineEnd = 0;
+      TransactionResult results = null;
+      string transactionError = null;
       LogWriter.Instance.WriteToLog("HandleTransactionEnd", LogWriter.LogLevelType.DEBUG, true);
       TransactionResultExMessage endResults = e.EndResults;
       if (endResults != null)
@@ -477,60 +478,60 @@ namespace Maestro.CashRegister.PointProtocol
         LogWriter.Instance.WriteToLog("HandleTransactionEnd, endResult != null", LogWriter.LogLevelType.DEBUG, true);
         // -1 is the "no mapping" value. TryGetValue never throws KeyNotFoundException, and on a
         // miss it writes default, so -1 is set again when it returns false.
-        TransactionResult.PrintPayeeReceiptType mapper1 = (TransactionResult.PrintPayeeReceiptType)(-1);
-        TransactionResult.PaymentMethodType mapper2 = (TransactionResult.PaymentMethodType)(-1);
-        TransactionResult.TransactionUsageType mapper3 = (TransactionResult.TransactionUsageType)(-1);
+        TransactionResult.PrintPayeeReceiptType printPayeeReceipt = (TransactionResult.PrintPayeeReceiptType)(-1);
+        TransactionResult.PaymentMethodType paymentMethod = (TransactionResult.PaymentMethodType)(-1);
+        TransactionResult.TransactionUsageType transactionUsage = (TransactionResult.TransactionUsageType)(-1);
         try
         {
-          if (!TransactionProtocolPointImpl.printPayeeReceiptTypeMapper.TryGetValue(endResults.PrintPayeeReceipt, out mapper1))
-            mapper1 = (TransactionResult.PrintPayeeReceiptType)(-1);
+          if (!TransactionProtocolPointImpl.printPayeeReceiptTypeMapper.TryGetValue(endResults.PrintPayeeReceipt, out printPayeeReceipt))
+            printPayeeReceipt = (TransactionResult.PrintPayeeReceiptType)(-1);
         }
         catch (KeyNotFoundException ex)
         {
-          LogWriter.Instance.WriteToLog("PrintPayeeReceiptType " + (object) endResults.PrintPayeeReceipt + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
-          mapper1 = (TransactionResult.PrintPayeeReceiptType)(-1);
+          LogWriter.Instance.WriteToLog("PrintPayeeReceiptType " + endResults.PrintPayeeReceipt + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
+          printPayeeReceipt = (TransactionResult.PrintPayeeReceiptType)(-1);
         }
         try
         {
-          if (!TransactionProtocolPointImpl.paymentMethodMapper.TryGetValue(endResults.PaymentMethod, out mapper2))
-            mapper2 = (TransactionResult.PaymentMethodType)(-1);
+          if (!TransactionProtocolPointImpl.paymentMethodMapper.TryGetValue(endResults.PaymentMethod, out paymentMethod))
+            paymentMethod = (TransactionResult.PaymentMethodType)(-1);
         }
         catch (KeyNotFoundException ex)
         {
-          LogWriter.Instance.WriteToLog("PaymentMethodType " + (object) endResults.PaymentMethod + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
-          mapper2 = (TransactionResult.PaymentMethodType)(-1);
+          LogWriter.Instance.WriteToLog("PaymentMethodType " + endResults.PaymentMethod + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
+          paymentMethod = (TransactionResult.PaymentMethodType)(-1);
         }
         try
         {
-          if (!TransactionProtocolPointImpl.transactionUsageMapper.TryGetValue(endResults.TransactionUsage, out mapper3))
-            mapper3 = (TransactionResult.TransactionUsageType)(-1);
+          if (!TransactionProtocolPointImpl.transactionUsageMapper.TryGetValue(endResults.TransactionUsage, out transactionUsage))
+            transactionUsage = (TransactionResult.TransactionUsageType)(-1);
         }
         catch (KeyNotFoundException ex)
         {
-          LogWriter.Instance.WriteToLog("TransactionUsageType " + (object) endResults.TransactionUsage + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
-          mapper3 = (TransactionResult.TransactionUsageType)(-1);
+          LogWriter.Instance.WriteToLog("TransactionUsageType " + endResults.TransactionUsage + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
+          transactionUsage = (TransactionResult.TransactionUsageType)(-1);
         }
         LogWriter.Instance.WriteToLog("HandleTransactionEnd, result = new", LogWriter.LogLevelType.DEBUG, true);
         results = new TransactionResult()
         {
-          PrintPayeeReceipt = mapper1
+          PrintPayeeReceipt = printPayeeReceipt
         };
         results.PayersReceipt = endResults.PayersReceiptText != null ? endResults.PayersReceiptText : string.Empty;
         // The payee receipt is attached only when the mapped type is YesSigning or higher in enum
         // order, so both No and an unmapped value leave it empty.
-        results.PayeesReceipt = endResults.PayeesReceiptText != null && mapper1 >= TransactionResult.PrintPayeeReceiptType.YesSigning ? endResults.PayeesReceiptText : string.Empty;
+        results.PayeesReceipt = endResults.PayeesReceiptText != null && printPayeeReceipt >= TransactionResult.PrintPayeeReceiptType.YesSigning ? endResults.PayeesReceiptText : string.Empty;
         // Without a terminal timestamp, the local time is used.
         results.TimeStamp = !endResults.TimeStamp.HasValue ? new DateTime?(DateTime.Now) : endResults.TimeStamp;
         results.TransactionId = endResults.TransactionID.ToString();
         results.TransactionReference = endResults.FilingCode != null ? endResults.FilingCode : string.Empty;
         results.SettlementId = endResults.SettlementID != null ? endResults.SettlementID : string.Empty;
-        results.PaymentMethod = mapper2;
+        results.PaymentMethod = paymentMethod;
         results.TerminalSerialNumber = endResults.ReaderSerialNumber != null ? endResults.ReaderSerialNumber : string.Empty;
-        results.TransactionUsage = mapper3;
+        results.TransactionUsage = transactionUsage;
         results.ConfirmationId = endResults.TerminalVerificationResult != null ? endResults.TerminalVerificationResult : string.Empty;
         // The reader serial number fills both TerminalSerialNumber and TerminalId.
         results.TerminalId = endResults.ReaderSerialNumber != null ? endResults.ReaderSerialNumber : string.Empty;
-        results.MerchantId = this.MerchantIdNumber != null ? this.MerchantIdNumber.ToString() : string.Empty;
+        results.MerchantId = this.merchantIdNumber != null ? this.merchantIdNumber : string.Empty;
         // Amount is cast to int, so values above int.MaxValue wrap.
         results.ChargedAmount = (int) endResults.Amount;
         results.PosId = this.CashRegisterNumber.ToString();
@@ -539,9 +540,9 @@ namespace Maestro.CashRegister.PointProtocol
         // when the label is missing, so index is 6, and the test index >= 7 rejects it.
         index = results.PayersReceipt.IndexOf("Kortti:") + 7;
         if (index >= 7)
-          num = results.PayersReceipt.IndexOf("\n", index);
-        if (index >= 7 && num > index)
-          results.CardName = results.PayersReceipt.Substring(index, num - index).Trim();
+          lineEnd = results.PayersReceipt.IndexOf("\n", index);
+        if (index >= 7 && lineEnd > index)
+          results.CardName = results.PayersReceipt.Substring(index, lineEnd - index).Trim();
         else
           results.CardName = "";
       }
@@ -554,7 +555,7 @@ namespace Maestro.CashRegister.PointProtocol
       if (this.TransactionCompleted != null)
       {
         LogWriter.Instance.WriteToLog("HandleTransactionEnd, transactionCompleted != null", LogWriter.LogLevelType.DEBUG, true);
-        this.TransactionCompleted((object) this, args);
+        this.TransactionCompleted(this, args);
       }
     }
 
@@ -571,7 +572,7 @@ namespace Maestro.CashRegister.PointProtocol
       {
         // The current dialog is closed, which here means hidden, before any follow-up view is
         // opened. Both steps are queued on the Dispatcher, so they run in that order.
-        Application.Current.Dispatcher.BeginInvoke(new Action<Window>((window) => (window as Window).Close()), this.messageBox);
+        Application.Current.Dispatcher.BeginInvoke(new Action<Window>((window) => window.Close()), this.messageBox);
 
         TransactionStatusMessage endStatus = e.EndStatus;
         // Order matters: a suspended status waits for the till, a declined or interrupted status
