@@ -1603,22 +1603,22 @@ namespace fi.zenleren
 			setAmount(((Button)sender).Tag.ToString());
 		}
 
-		private void bnt3_Click(object sender, EventArgs e)
+		private void btn3_Click(object sender, EventArgs e)
 		{
 			setAmount(((Button)sender).Tag.ToString());
 		}
 
-		private void bnt4_Click(object sender, EventArgs e)
+		private void btn4_Click(object sender, EventArgs e)
 		{
 			setAmount(((Button)sender).Tag.ToString());
 		}
 
-		private void bnt5_Click(object sender, EventArgs e)
+		private void btn5_Click(object sender, EventArgs e)
 		{
 			setAmount(((Button)sender).Tag.ToString());
 		}
 
-		private void bnt6_Click(object sender, EventArgs e)
+		private void btn6_Click(object sender, EventArgs e)
 		{
 			setAmount(((Button)sender).Tag.ToString());
 		}
