@@ -918,30 +918,30 @@ namespace fi.zenleren
 			else
 				setStatusLabel(m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CALL", "Soittovarmennus"));
 			
-			string emptyTab = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CALL_NUMBER", "Soita numeroon") + "                    ";
-			string emptyTab2 = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_MERCHANT_ID", "Anna liiketunnus") + "                    ";
-			string emptyTab3 = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CARD_NBR", "Anna kortin nro") + "                    ";
-			string emptyTab4 = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_AMOUNT", "Anna maksusumma") + "                    ";
-			string emptyTab5 = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CODE", "Anna saatu varmennustunnus") + "                    ";
+			string phoneNumberCaption = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CALL_NUMBER", "Soita numeroon") + "                    ";
+			string merchantIDCaption = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_MERCHANT_ID", "Anna liiketunnus") + "                    ";
+			string cardNumberCaption = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CARD_NBR", "Anna kortin nro") + "                    ";
+			string amountCaption = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_AMOUNT", "Anna maksusumma") + "                    ";
+			string authorizationCodeCaption = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CODE", "Anna saatu varmennustunnus") + "                    ";
 
 			// Each caption is padded with 20 spaces and cut to exactly 20 characters, so the
 			// values that follow start in one column in the monospaced notificationLabel font.
 			// Longer translations are truncated.
-			emptyTab = emptyTab.Substring(0, 20);
-			emptyTab2 = emptyTab2.Substring(0, 20);
-			emptyTab3 = emptyTab3.Substring(0, 20);
-			emptyTab4 = emptyTab4.Substring(0, 20);
-			emptyTab5 = emptyTab5.Substring(0, 20);
+			phoneNumberCaption = phoneNumberCaption.Substring(0, 20);
+			merchantIDCaption = merchantIDCaption.Substring(0, 20);
+			cardNumberCaption = cardNumberCaption.Substring(0, 20);
+			amountCaption = amountCaption.Substring(0, 20);
+			authorizationCodeCaption = authorizationCodeCaption.Substring(0, 20);
 
 			ManualAuthorizationCallback manualHandler = new ManualAuthorizationCallback(ManualAuthorizationCallbackFunction);
 			this.Invoke(manualHandler);
 
 			setNotificationLabelCallback delegater = new setNotificationLabelCallback(setNotificationLabel);
-			this.Invoke(delegater, new object[] { emptyTab + PhoneNumber + "\n" + 
-			                              	emptyTab2 + MerchantID + "\n" + 
-			                              	emptyTab3 + PAN + "\n" + 
-			                              	emptyTab4 + Amount + "\n\n" + 
-			                              	emptyTab5 });
+			this.Invoke(delegater, new object[] { phoneNumberCaption + PhoneNumber + "\n" + 
+			                              	merchantIDCaption + MerchantID + "\n" + 
+			                              	cardNumberCaption + PAN + "\n" + 
+			                              	amountCaption + Amount + "\n\n" + 
+			                              	authorizationCodeCaption });
 
 			waitForInput();
 
