@@ -867,20 +867,15 @@ namespace fi.zenleren
 			else
 				setStatusLabel(m_Lang.GetTranslation(m_LangID, "TransactionDialog", "ARCHIVE_ID", "Arkistoviite"));
 			
-			string emptyTab = "";
-			string emptyTab2 = "";
-			string emptyTab3 = "";
-			string emptyTab4 = "";
-
-			string AuthorizationCodeGiven = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "GET_ARCHIVE_ID", "Anna arkistoviite");
+			string archiveIDPrompt = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "GET_ARCHIVE_ID", "Anna arkistoviite");
 
 			ManualAuthorizationCallback manualHandler = new ManualAuthorizationCallback(ManualAuthorizationCallbackFunction);
 			this.Invoke(manualHandler);
 
 			setNotificationLabelCallback delegater = new setNotificationLabelCallback(setNotificationLabel);
-			// The four blank lines put the prompt on the same row as the last line of the manual
+			// The five line breaks put the prompt on the same row as the last line of the manual
 			// authorization prompt, which shares this layout.
-			this.Invoke(delegater, new object[] { emptyTab + "\n" + emptyTab2 + "\n" + emptyTab3 + "\n" + emptyTab4 + "\n\n" + AuthorizationCodeGiven });
+			this.Invoke(delegater, new object[] { "\n\n\n\n\n" + archiveIDPrompt });
 
 			waitForInput();
 
