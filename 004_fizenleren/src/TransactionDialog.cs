@@ -99,7 +99,7 @@ namespace fi.zenleren
 		private delegate void setNotificationLabelCallback(string text);
 		private delegate void hideElementsCallback();
 		private delegate void ManualAuthorizationCallback();
-		private delegate void ManualAuthorizationCallback2();
+		private delegate void ManualAuthorizationDoneCallback();
 		private delegate void CloseWindowCallback();
 		private delegate void SetYesNoButtonsCallback();
 		private delegate void SetControlBoxCallback(bool Enabled);
@@ -801,7 +801,7 @@ namespace fi.zenleren
 			
 			// This grows notificationLabel upward to the top of statusLabel. With the designer
 			// positions, 188 − 78 − 40 = 70, so the height goes from 53 to 123 and the top from
-			// 188 to 118. ManualAuthorizationCallbackFunction2 undoes exactly this amount, so the
+			// 188 to 118. ManualAuthorizationDoneCallbackFunction undoes exactly this amount, so the
 			// two must run in pairs.
 			m_NotificationResize = this.notificationLabel.Top - this.pnlStatus.Top - statusLabel.Top;
 			this.notificationLabel.Height = this.notificationLabel.Height + (m_NotificationResize);
@@ -823,7 +823,7 @@ namespace fi.zenleren
 			codeBox.Focus();
 		}
 
-		private void ManualAuthorizationCallbackFunction2()
+		private void ManualAuthorizationDoneCallbackFunction()
 		{
 			// The on-screen keypad is hidden first so its panel width and font are restored before
 			// the label is resized.
@@ -882,8 +882,8 @@ namespace fi.zenleren
 			if (pnlAmount.Visible)
 				ToggleVirtualKeyboard();
 
-			ManualAuthorizationCallback2 manualHandler2 = new ManualAuthorizationCallback2(ManualAuthorizationCallbackFunction2);
-			this.Invoke(manualHandler2);
+			ManualAuthorizationDoneCallback manualDoneHandler = new ManualAuthorizationDoneCallback(ManualAuthorizationDoneCallbackFunction);
+			this.Invoke(manualDoneHandler);
 			this.m_ArchiveID = m_AuthorizationCode;
 
 			hideElementsCallback hideElements = new hideElementsCallback(this.hideElements);
@@ -940,8 +940,8 @@ namespace fi.zenleren
 
 			waitForInput();
 
-			ManualAuthorizationCallback2 manualHandler2 = new ManualAuthorizationCallback2(ManualAuthorizationCallbackFunction2);
-			this.Invoke(manualHandler2);
+			ManualAuthorizationDoneCallback manualDoneHandler = new ManualAuthorizationDoneCallback(ManualAuthorizationDoneCallbackFunction);
+			this.Invoke(manualDoneHandler);
 			AuthorizationCode = this.m_AuthorizationCode ?? ""; // could be null -> if null, mustn't call Length
 			// The code is limited to 6 characters, the same as codeBox's default MaxLength.
 			if (AuthorizationCode.Length > 6)
