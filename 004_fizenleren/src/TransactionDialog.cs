@@ -1000,13 +1000,13 @@ namespace fi.zenleren
 				m_State = State;
 				// Any state other than 0xF0 and 0x80 clears m_Cancelled, which ends a running
 				// CancelTransaction wait loop.
-				if (State != 0xF0 && State != 0x80)
+				if (State != (byte)Terminal.TransactionState.TransactionInterrupted && State != (byte)Terminal.TransactionState.Completed)
 					m_Cancelled = false;
 				
 				// 0x00 (waiting for a card or card number) and 0xF1 (fallback) are the only states
 				// where the reader-mode choice, cancel button and control box are available.
 				// btnCancel_Click and Esc also act only in these two states.
-				if (State == 0x00 || State == 0xF1)
+				if (State == (byte)Terminal.TransactionState.InsertCard || State == (byte)Terminal.TransactionState.FallbackToMagStripe)
 				{
 					if (this.radioButtonHybrid.InvokeRequired)
 					{
@@ -1441,7 +1441,7 @@ namespace fi.zenleren
 			{
 				Application.DoEvents();
 				Thread.Sleep(100);
-				if (m_State == 0xf0)
+				if (m_State == (int)Terminal.TransactionState.TransactionInterrupted)
 					break;
 			}
 
@@ -1493,7 +1493,7 @@ namespace fi.zenleren
 					setStatusLabel(cancelling);
 			}
 
-			if (term.State == 0x00 || term.State == 0xF1)
+			if (term.State == (int)Terminal.TransactionState.InsertCard || term.State == (int)Terminal.TransactionState.FallbackToMagStripe)
 			{
 				CancelTransaction();
 				if ( ! m_Cancelled)
@@ -1520,7 +1520,7 @@ namespace fi.zenleren
 		{
 			// Cancelling from the dialog acts only while waiting for a card (0x00) or in fallback
 			// (0xF1); later states ignore the button.
-			if (term.State == 0x00 || term.State == 0xF1)
+			if (term.State == (int)Terminal.TransactionState.InsertCard || term.State == (int)Terminal.TransactionState.FallbackToMagStripe)
 			{
 				// m_EscPressed is shared with the Esc key handler, so Esc and this button together
 				// send at most one cancel.
@@ -1559,7 +1559,7 @@ namespace fi.zenleren
 				{
 					// This follows the same rule as btnCancel_Click: only states 0x00 and 0xF1,
 					// and only the first Esc or cancel press.
-					if (term.State == 0x00 || term.State == 0xF1)
+					if (term.State == (int)Terminal.TransactionState.InsertCard || term.State == (int)Terminal.TransactionState.FallbackToMagStripe)
 					{
 						if ( ! m_EscPressed)
 						{
