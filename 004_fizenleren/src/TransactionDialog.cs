@@ -1394,12 +1394,12 @@ namespace fi.zenleren
 			// Only the manual button has a CheckedChanged handler. The two radio buttons share a
 			// panel, so choosing hybrid unchecks manual and lands here too.
 			if (this.radioButtonManual.Checked)
-				changeReaderMode((int)Terminal.ReaderMode.READERMODE_MANUAL);
+				changeReaderMode(Terminal.ReaderMode.READERMODE_MANUAL);
 			else
-				changeReaderMode((int)Terminal.ReaderMode.READERMODE_EMV_LUMO_HYBRID);
+				changeReaderMode(Terminal.ReaderMode.READERMODE_EMV_LUMO_HYBRID);
 		}
 
-		private void changeReaderMode(int readerMode)
+		private void changeReaderMode(Terminal.ReaderMode readerMode)
 		{
 			btnCancel.Enabled = false;
 			// This must be set before CancelTransaction so the finish callback caused by this
@@ -1416,10 +1416,10 @@ namespace fi.zenleren
 			radioButtonManual.Enabled = true;
 			switch (readerMode)
 			{
-				case (int)Terminal.ReaderMode.READERMODE_EMV_LUMO_HYBRID:
+				case Terminal.ReaderMode.READERMODE_EMV_LUMO_HYBRID:
 					m_ManualInput = false;
 					break;
-				case (int)Terminal.ReaderMode.READERMODE_MANUAL:
+				case Terminal.ReaderMode.READERMODE_MANUAL:
 					m_ManualInput = true;
 					break;
 			}
