@@ -169,9 +169,7 @@ namespace fi.zenleren
 
 		private void setInitialLayout()
 		{
-			System.Drawing.Font f;
-			f = new System.Drawing.Font(lblInfo.Font.Name, 14, lblInfo.Font.Style);
-			lblInfo.Font = f;
+			lblInfo.Font = new System.Drawing.Font(lblInfo.Font.Name, 14, lblInfo.Font.Style);
 
 			codeBox.Top = pnlInputType.Top + 10;
 			codeBox.Left = this.Width / 2 - codeBox.Width / 2;
@@ -224,12 +222,9 @@ namespace fi.zenleren
 				lblAmount.Text = tmpAmount.Substring(0, tmpAmount.Length - 2) + "." + tmpAmount.Substring(tmpAmount.Length - 2, 2);
 			}
 
-			System.Drawing.Font rfont;
-			rfont = new System.Drawing.Font(lblReaderMode.Font.FontFamily, 11, lblReaderMode.Font.Style);
-			lblReaderMode.Font = rfont;
+			lblReaderMode.Font = new System.Drawing.Font(lblReaderMode.Font.FontFamily, 11, lblReaderMode.Font.Style);
 
-			Padding p = new Padding(0, 1, 0, 0);
-			this.notificationLabel.Padding = p;
+			this.notificationLabel.Padding = new Padding(0, 1, 0, 0);
 
 			// Normal info mode
 			setInfoMode(true);
@@ -956,9 +951,7 @@ namespace fi.zenleren
 			pnlYesNo.Visible = true;
 			this.noButton.Visible = true;
 			this.btnKeyb.Visible = true;
-			string ok = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "Button.OK", "OK");
-
-			this.noButton.Text = ok;
+			this.noButton.Text = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "Button.OK", "OK");
 			Application.DoEvents();
 			this.noButton.Focus();
 		}
