@@ -1583,52 +1583,52 @@ namespace fi.zenleren
 
 		private void btn1_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn2_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn3_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn4_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn5_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn6_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn7_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn8_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn9_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn0_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btnClear_Click(object sender, EventArgs e)
@@ -1637,7 +1637,7 @@ namespace fi.zenleren
 			if (codeBox.Text.Length > 0) this.codeBox.Text = this.codeBox.Text.Substring(0, this.codeBox.Text.Length - 1);
 		}
 
-		private void setAmount(string value)
+		private void addCodeBoxText(string value)
 		{
 			this.codeBox.Text += value;
 		}
