@@ -99,7 +99,7 @@ namespace fi.zenleren
 		private delegate void setNotificationLabelCallback(string text);
 		private delegate void hideElementsCallback();
 		private delegate void ManualAuthorizationCallback();
-		private delegate void ManualAuthorizationCallback2();
+		private delegate void ManualAuthorizationDoneCallback();
 		private delegate void CloseWindowCallback();
 		private delegate void SetYesNoButtonsCallback();
 		private delegate void SetControlBoxCallback(bool Enabled);
@@ -169,9 +169,7 @@ namespace fi.zenleren
 
 		private void setInitialLayout()
 		{
-			System.Drawing.Font f;
-			f = new System.Drawing.Font(lblInfo.Font.Name, 14, lblInfo.Font.Style);
-			lblInfo.Font = f;
+			lblInfo.Font = new System.Drawing.Font(lblInfo.Font.Name, 14, lblInfo.Font.Style);
 
 			codeBox.Top = pnlInputType.Top + 10;
 			codeBox.Left = this.Width / 2 - codeBox.Width / 2;
@@ -224,12 +222,9 @@ namespace fi.zenleren
 				lblAmount.Text = tmpAmount.Substring(0, tmpAmount.Length - 2) + "." + tmpAmount.Substring(tmpAmount.Length - 2, 2);
 			}
 
-			System.Drawing.Font rfont;
-			rfont = new System.Drawing.Font(lblReaderMode.Font.FontFamily, 11, lblReaderMode.Font.Style);
-			lblReaderMode.Font = rfont;
+			lblReaderMode.Font = new System.Drawing.Font(lblReaderMode.Font.FontFamily, 11, lblReaderMode.Font.Style);
 
-			Padding p = new Padding(0, 1, 0, 0);
-			this.notificationLabel.Padding = p;
+			this.notificationLabel.Padding = new Padding(0, 1, 0, 0);
 
 			// Normal info mode
 			setInfoMode(true);
@@ -801,7 +796,7 @@ namespace fi.zenleren
 			
 			// This grows notificationLabel upward to the top of statusLabel. With the designer
 			// positions, 188 − 78 − 40 = 70, so the height goes from 53 to 123 and the top from
-			// 188 to 118. ManualAuthorizationCallbackFunction2 undoes exactly this amount, so the
+			// 188 to 118. ManualAuthorizationDoneCallbackFunction undoes exactly this amount, so the
 			// two must run in pairs.
 			m_NotificationResize = this.notificationLabel.Top - this.pnlStatus.Top - statusLabel.Top;
 			this.notificationLabel.Height = this.notificationLabel.Height + (m_NotificationResize);
@@ -823,7 +818,7 @@ namespace fi.zenleren
 			codeBox.Focus();
 		}
 
-		private void ManualAuthorizationCallbackFunction2()
+		private void ManualAuthorizationDoneCallbackFunction()
 		{
 			// The on-screen keypad is hidden first so its panel width and font are restored before
 			// the label is resized.
@@ -867,28 +862,23 @@ namespace fi.zenleren
 			else
 				setStatusLabel(m_Lang.GetTranslation(m_LangID, "TransactionDialog", "ARCHIVE_ID", "Arkistoviite"));
 			
-			string emptyTab = "";
-			string emptyTab2 = "";
-			string emptyTab3 = "";
-			string emptyTab4 = "";
-
-			string AuthorizationCodeGiven = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "GET_ARCHIVE_ID", "Anna arkistoviite");
+			string archiveIDPrompt = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "GET_ARCHIVE_ID", "Anna arkistoviite");
 
 			ManualAuthorizationCallback manualHandler = new ManualAuthorizationCallback(ManualAuthorizationCallbackFunction);
 			this.Invoke(manualHandler);
 
 			setNotificationLabelCallback delegater = new setNotificationLabelCallback(setNotificationLabel);
-			// The four blank lines put the prompt on the same row as the last line of the manual
+			// The five line breaks put the prompt on the same row as the last line of the manual
 			// authorization prompt, which shares this layout.
-			this.Invoke(delegater, new object[] { emptyTab + "\n" + emptyTab2 + "\n" + emptyTab3 + "\n" + emptyTab4 + "\n\n" + AuthorizationCodeGiven });
+			this.Invoke(delegater, new object[] { "\n\n\n\n\n" + archiveIDPrompt });
 
 			waitForInput();
 
 			if (pnlAmount.Visible)
 				ToggleVirtualKeyboard();
 
-			ManualAuthorizationCallback2 manualHandler2 = new ManualAuthorizationCallback2(ManualAuthorizationCallbackFunction2);
-			this.Invoke(manualHandler2);
+			ManualAuthorizationDoneCallback manualDoneHandler = new ManualAuthorizationDoneCallback(ManualAuthorizationDoneCallbackFunction);
+			this.Invoke(manualDoneHandler);
 			this.m_ArchiveID = m_AuthorizationCode;
 
 			hideElementsCallback hideElements = new hideElementsCallback(this.hideElements);
@@ -918,35 +908,35 @@ namespace fi.zenleren
 			else
 				setStatusLabel(m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CALL", "Soittovarmennus"));
 			
-			string emptyTab = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CALL_NUMBER", "Soita numeroon") + "                    ";
-			string emptyTab2 = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_MERCHANT_ID", "Anna liiketunnus") + "                    ";
-			string emptyTab3 = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CARD_NBR", "Anna kortin nro") + "                    ";
-			string emptyTab4 = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_AMOUNT", "Anna maksusumma") + "                    ";
-			string emptyTab5 = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CODE", "Anna saatu varmennustunnus") + "                    ";
+			string phoneNumberCaption = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CALL_NUMBER", "Soita numeroon") + "                    ";
+			string merchantIDCaption = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_MERCHANT_ID", "Anna liiketunnus") + "                    ";
+			string cardNumberCaption = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CARD_NBR", "Anna kortin nro") + "                    ";
+			string amountCaption = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_AMOUNT", "Anna maksusumma") + "                    ";
+			string authorizationCodeCaption = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "MANUAL_AUTH_CODE", "Anna saatu varmennustunnus") + "                    ";
 
 			// Each caption is padded with 20 spaces and cut to exactly 20 characters, so the
 			// values that follow start in one column in the monospaced notificationLabel font.
 			// Longer translations are truncated.
-			emptyTab = emptyTab.Substring(0, 20);
-			emptyTab2 = emptyTab2.Substring(0, 20);
-			emptyTab3 = emptyTab3.Substring(0, 20);
-			emptyTab4 = emptyTab4.Substring(0, 20);
-			emptyTab5 = emptyTab5.Substring(0, 20);
+			phoneNumberCaption = phoneNumberCaption.Substring(0, 20);
+			merchantIDCaption = merchantIDCaption.Substring(0, 20);
+			cardNumberCaption = cardNumberCaption.Substring(0, 20);
+			amountCaption = amountCaption.Substring(0, 20);
+			authorizationCodeCaption = authorizationCodeCaption.Substring(0, 20);
 
 			ManualAuthorizationCallback manualHandler = new ManualAuthorizationCallback(ManualAuthorizationCallbackFunction);
 			this.Invoke(manualHandler);
 
 			setNotificationLabelCallback delegater = new setNotificationLabelCallback(setNotificationLabel);
-			this.Invoke(delegater, new object[] { emptyTab + PhoneNumber + "\n" + 
-			                              	emptyTab2 + MerchantID + "\n" + 
-			                              	emptyTab3 + PAN + "\n" + 
-			                              	emptyTab4 + Amount + "\n\n" + 
-			                              	emptyTab5 });
+			this.Invoke(delegater, new object[] { phoneNumberCaption + PhoneNumber + "\n" + 
+			                              	merchantIDCaption + MerchantID + "\n" + 
+			                              	cardNumberCaption + PAN + "\n" + 
+			                              	amountCaption + Amount + "\n\n" + 
+			                              	authorizationCodeCaption });
 
 			waitForInput();
 
-			ManualAuthorizationCallback2 manualHandler2 = new ManualAuthorizationCallback2(ManualAuthorizationCallbackFunction2);
-			this.Invoke(manualHandler2);
+			ManualAuthorizationDoneCallback manualDoneHandler = new ManualAuthorizationDoneCallback(ManualAuthorizationDoneCallbackFunction);
+			this.Invoke(manualDoneHandler);
 			AuthorizationCode = this.m_AuthorizationCode ?? ""; // could be null -> if null, mustn't call Length
 			// The code is limited to 6 characters, the same as codeBox's default MaxLength.
 			if (AuthorizationCode.Length > 6)
@@ -961,9 +951,7 @@ namespace fi.zenleren
 			pnlYesNo.Visible = true;
 			this.noButton.Visible = true;
 			this.btnKeyb.Visible = true;
-			string ok = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "Button.OK", "OK");
-
-			this.noButton.Text = ok;
+			this.noButton.Text = m_Lang.GetTranslation(m_LangID, "TransactionDialog", "Button.OK", "OK");
 			Application.DoEvents();
 			this.noButton.Focus();
 		}
@@ -1005,13 +993,13 @@ namespace fi.zenleren
 				m_State = State;
 				// Any state other than 0xF0 and 0x80 clears m_Cancelled, which ends a running
 				// CancelTransaction wait loop.
-				if (State != 0xF0 && State != 0x80)
+				if (State != (byte)Terminal.TransactionState.TransactionInterrupted && State != (byte)Terminal.TransactionState.Completed)
 					m_Cancelled = false;
 				
 				// 0x00 (waiting for a card or card number) and 0xF1 (fallback) are the only states
 				// where the reader-mode choice, cancel button and control box are available.
 				// btnCancel_Click and Esc also act only in these two states.
-				if (State == 0x00 || State == 0xF1)
+				if (State == (byte)Terminal.TransactionState.InsertCard || State == (byte)Terminal.TransactionState.FallbackToMagStripe)
 				{
 					if (this.radioButtonHybrid.InvokeRequired)
 					{
@@ -1399,12 +1387,12 @@ namespace fi.zenleren
 			// Only the manual button has a CheckedChanged handler. The two radio buttons share a
 			// panel, so choosing hybrid unchecks manual and lands here too.
 			if (this.radioButtonManual.Checked)
-				changeReaderMode((int)Terminal.ReaderMode.READERMODE_MANUAL);
+				changeReaderMode(Terminal.ReaderMode.READERMODE_MANUAL);
 			else
-				changeReaderMode((int)Terminal.ReaderMode.READERMODE_EMV_LUMO_HYBRID);
+				changeReaderMode(Terminal.ReaderMode.READERMODE_EMV_LUMO_HYBRID);
 		}
 
-		private void changeReaderMode(int readerMode)
+		private void changeReaderMode(Terminal.ReaderMode readerMode)
 		{
 			btnCancel.Enabled = false;
 			// This must be set before CancelTransaction so the finish callback caused by this
@@ -1421,10 +1409,10 @@ namespace fi.zenleren
 			radioButtonManual.Enabled = true;
 			switch (readerMode)
 			{
-				case (int)Terminal.ReaderMode.READERMODE_EMV_LUMO_HYBRID:
+				case Terminal.ReaderMode.READERMODE_EMV_LUMO_HYBRID:
 					m_ManualInput = false;
 					break;
-				case (int)Terminal.ReaderMode.READERMODE_MANUAL:
+				case Terminal.ReaderMode.READERMODE_MANUAL:
 					m_ManualInput = true;
 					break;
 			}
@@ -1446,7 +1434,7 @@ namespace fi.zenleren
 			{
 				Application.DoEvents();
 				Thread.Sleep(100);
-				if (m_State == 0xf0)
+				if (m_State == (int)Terminal.TransactionState.TransactionInterrupted)
 					break;
 			}
 
@@ -1498,7 +1486,7 @@ namespace fi.zenleren
 					setStatusLabel(cancelling);
 			}
 
-			if (term.State == 0x00 || term.State == 0xF1)
+			if (term.State == (int)Terminal.TransactionState.InsertCard || term.State == (int)Terminal.TransactionState.FallbackToMagStripe)
 			{
 				CancelTransaction();
 				if ( ! m_Cancelled)
@@ -1525,7 +1513,7 @@ namespace fi.zenleren
 		{
 			// Cancelling from the dialog acts only while waiting for a card (0x00) or in fallback
 			// (0xF1); later states ignore the button.
-			if (term.State == 0x00 || term.State == 0xF1)
+			if (term.State == (int)Terminal.TransactionState.InsertCard || term.State == (int)Terminal.TransactionState.FallbackToMagStripe)
 			{
 				// m_EscPressed is shared with the Esc key handler, so Esc and this button together
 				// send at most one cancel.
@@ -1564,7 +1552,7 @@ namespace fi.zenleren
 				{
 					// This follows the same rule as btnCancel_Click: only states 0x00 and 0xF1,
 					// and only the first Esc or cancel press.
-					if (term.State == 0x00 || term.State == 0xF1)
+					if (term.State == (int)Terminal.TransactionState.InsertCard || term.State == (int)Terminal.TransactionState.FallbackToMagStripe)
 					{
 						if ( ! m_EscPressed)
 						{
@@ -1595,52 +1583,52 @@ namespace fi.zenleren
 
 		private void btn1_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn2_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
-		private void bnt3_Click(object sender, EventArgs e)
+		private void btn3_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
-		private void bnt4_Click(object sender, EventArgs e)
+		private void btn4_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
-		private void bnt5_Click(object sender, EventArgs e)
+		private void btn5_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
-		private void bnt6_Click(object sender, EventArgs e)
+		private void btn6_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn7_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn8_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn9_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btn0_Click(object sender, EventArgs e)
 		{
-			setAmount(((Button)sender).Tag.ToString());
+			addCodeBoxText(((Button)sender).Tag.ToString());
 		}
 
 		private void btnClear_Click(object sender, EventArgs e)
@@ -1649,7 +1637,7 @@ namespace fi.zenleren
 			if (codeBox.Text.Length > 0) this.codeBox.Text = this.codeBox.Text.Substring(0, this.codeBox.Text.Length - 1);
 		}
 
-		private void setAmount(string value)
+		private void addCodeBoxText(string value)
 		{
 			this.codeBox.Text += value;
 		}
