@@ -16,7 +16,7 @@ internal sealed class TransactionData
 		FullCancel = Cancellation, PartialCancel = PartialCancellation, FullReversal = Cancellation, PartialReversal = PartialCancellation,
 		RefundAllowed = Refund, RefundDenied = PartialRefund, Rejected = Invalid
 	}
-	/// <summary>0 is the offline decline (ApplicationSelector.5.cs tests (int)xd() == 0).</summary>
+	/// <summary>0 is the offline decline (ApplicationSelector.ChipCard.cs tests (int)xd() == 0).</summary>
 	internal enum CardAction { DeclineOffline = 0, None, Offline, Accept, AcceptOffline, ApproveOffline, GoOnline, ForcedAcceptance, ManualAuthorization, Referenced }
 	internal enum TerminalMode
 	{
