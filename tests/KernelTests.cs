@@ -204,7 +204,7 @@ public class KernelTests
         {
             object kernel = KernelOnPad(pad, out TransactionData transaction);
             RunOnKernel(kernel, "ReadCardholderData");
-            Assert.Equal("A0000000031010", transaction.la());
+            Assert.Equal("A0000000031010", transaction.GetAid());
             Assert.Equal("1122334455667788", transaction.GetApplicationCryptogram());
             Assert.Equal(string.Empty, transaction.GetCryptogramInformation());
             Assert.Equal("0001", transaction.GetAtc());

@@ -13,7 +13,7 @@ internal sealed partial class ApplicationSelector
 	{
 		bool result = false;
 		IsoMessage message = new IsoMessage(IsoMessage.MessageFormat.Advice);
-		message.au(2, transaction.yc(false));
+		message.au(2, transaction.GetPan(false));
 		message.au(3, currentMessage.tg(3));
 		message.au(StringResolver.nf(1586961865), Amount);
 		message.au(StringResolver.nf(1586961857), systemTraceCounter);
@@ -55,11 +55,11 @@ internal sealed partial class ApplicationSelector
 		bool result = false;
 		IsoMessage.MessageFormat format = IsoMessage.MessageFormat.Advice;
 		IsoMessage message = new IsoMessage(format);
-		message.au(StringResolver.nf(1586961881), transaction.yc(false));
-		message.au(StringResolver.nf(1586961873), StringResolver.nf(1586968164) + transaction.ll() + StringResolver.nf(1586968164));
+		message.au(StringResolver.nf(1586961881), transaction.GetPan(false));
+		message.au(StringResolver.nf(1586961873), StringResolver.nf(1586968164) + transaction.GetEntryMode() + StringResolver.nf(1586968164));
 		message.au(StringResolver.nf(1586961865), Amount);
 		message.au(StringResolver.nf(1586961857), systemTraceCounter);
-		message.au(StringResolver.nf(1586961848), transaction.yb(true));
+		message.au(StringResolver.nf(1586961848), transaction.GetTransactionDate(true));
 		// The two expiry bytes, year then month, are formatted and joined in that order.
 		message.au(StringResolver.nf(1586961839), transaction.xu()[0].ToString(StringResolver.nf(1586960548)) + transaction.xu()[1].ToString(StringResolver.nf(1586960548)));
 		message.au(StringResolver.nf(1586961830), BuildStatusString());
@@ -72,7 +72,7 @@ internal sealed partial class ApplicationSelector
 		message.au(StringResolver.nf(1586961969), BuildMerchantHeader());
 		message.au(StringResolver.nf(1586961951), StringResolver.nf(1586968106));
 		message.au(StringResolver.nf(1586962171), EncodeTagFields());
-		message.au(StringResolver.nf(1586962162), transaction.ls());
+		message.au(StringResolver.nf(1586962162), transaction.GetSchemeCode());
 		message.sz();
 		string messageType = StringResolver.nf(1586970147);
 		result = SendMessageToHost(messageType, message.au(), configuration.MerchantID, configuration.EMVTerminalID);
@@ -85,73 +85,73 @@ internal sealed partial class ApplicationSelector
 	{
 		bool result = false;
 		IsoMessage message = new IsoMessage(IsoMessage.MessageFormat.FinancialRequest);
-		message.au(StringResolver.nf(1586961881), transaction.yc(false));
-		message.au(StringResolver.nf(1586961873), StringResolver.nf(1586968164) + transaction.ll() + StringResolver.nf(1586968164));
+		message.au(StringResolver.nf(1586961881), transaction.GetPan(false));
+		message.au(StringResolver.nf(1586961873), StringResolver.nf(1586968164) + transaction.GetEntryMode() + StringResolver.nf(1586968164));
 		message.au(StringResolver.nf(1586961865), Amount);
 		message.au(StringResolver.nf(1586961857), systemTraceCounter);
-		message.au(StringResolver.nf(1586961848), transaction.yb(true));
+		message.au(StringResolver.nf(1586961848), transaction.GetTransactionDate(true));
 		message.au(StringResolver.nf(1586961839), transaction.xu()[0].ToString(StringResolver.nf(1586960548)) + transaction.xu()[1].ToString(StringResolver.nf(1586960548)));
 		message.au(StringResolver.nf(1586961830), BuildStatusString());
-		if (transaction.xp())
+		if (transaction.HasOtherAmount())
 		{
-			message.au(StringResolver.nf(1586961821), transaction.xk().ToString(StringResolver.nf(1586968155)));
+			message.au(StringResolver.nf(1586961821), transaction.GetOtherAmount().ToString(StringResolver.nf(1586968155)));
 		}
 		message.au(StringResolver.nf(1586961812), 260);
 		// -1 means no value, and then the field is left out.
-		if (transaction.xy() != -1)
+		if (transaction.GetTransactionNumber() != -1)
 		{
-			message.au(StringResolver.nf(1586961803), transaction.xy().ToString().PadLeft(4, '0'));
+			message.au(StringResolver.nf(1586961803), transaction.GetTransactionNumber().ToString().PadLeft(4, '0'));
 		}
 		message.au(StringResolver.nf(1586961794), configuration.MerchantCategoryCode);
 		message.au(StringResolver.nf(1586962014), sessionId);
-		if (transaction.lq() != string.Empty)
+		if (transaction.GetApprovalCode() != string.Empty)
 		{
-			message.au(StringResolver.nf(1586962005), transaction.lq());
-			message.au(StringResolver.nf(1586961996), transaction.xs());
+			message.au(StringResolver.nf(1586962005), transaction.GetApprovalCode());
+			message.au(StringResolver.nf(1586961996), transaction.GetResponseCode());
 		}
 		message.au(StringResolver.nf(1586961987), configuration.EMVTerminalID);
 		message.au(StringResolver.nf(1586961978), configuration.MerchantBankID + configuration.MerchantID);
 		message.au(StringResolver.nf(1586961969), BuildMerchantHeader());
 		message.au(StringResolver.nf(1586961951), StringResolver.nf(1586968106));
-		if (transaction.kx() == TransactionData.AgreementSelection.Nordea)
+		if (transaction.GetAgreementSelection() == TransactionData.AgreementSelection.Nordea)
 		{
 			string tagGroup = StringResolver.nf(1586961942);
 			// Reads cardholder data first, because the tag values below are taken from the
 			// transaction.
 			ReadCardholderData();
-			message.au(tagGroup, 130, transaction.lx());
-			message.au(tagGroup, 132, transaction.kz());
-			message.au(tagGroup, 149, transaction.lb());
-			message.au(tagGroup, 154, transaction.yb(false));
+			message.au(tagGroup, 130, transaction.GetAip());
+			message.au(tagGroup, 132, transaction.GetDedicatedFileName());
+			message.au(tagGroup, 149, transaction.GetTvr());
+			message.au(tagGroup, 154, transaction.GetTransactionDate(false));
 			message.au(tagGroup, 156, StringResolver.nf(1586968164));
 			message.au(tagGroup, 24362, StringResolver.nf(1586968106));
 			message.au(tagGroup, 40706, Amount.ToString());
 			message.au(tagGroup, 40707, StringResolver.nf(1586959414));
 			message.au(tagGroup, 40713, currentAid.tm()[0].ToString(StringResolver.nf(1586960548)) + currentAid.tm()[1].ToString(StringResolver.nf(1586960548)));
-			message.au(tagGroup, 40720, transaction.ly());
+			message.au(tagGroup, 40720, transaction.GetIssuerApplicationData());
 			message.au(tagGroup, 40730, StringResolver.nf(1586968096));
 			message.au(tagGroup, 40734, device.DeviceSerialNumber);
-			message.au(tagGroup, 40742, transaction.lz());
-			message.au(tagGroup, 40743, transaction.ma());
+			message.au(tagGroup, 40742, transaction.GetApplicationCryptogram());
+			message.au(tagGroup, 40743, transaction.GetCryptogramInformation());
 			message.au(tagGroup, 40755, configuration.TerminalCapabilities[0].ToString(StringResolver.nf(1586960548)) + configuration.TerminalCapabilities[1].ToString(StringResolver.nf(1586960548)) + configuration.TerminalCapabilities[2].ToString(StringResolver.nf(1586960548)));
-			message.au(tagGroup, 40756, transaction.ld());
+			message.au(tagGroup, 40756, transaction.GetCvmResults());
 			message.au(tagGroup, 40757, StringResolver.nf(1586961830));
-			message.au(tagGroup, 40758, transaction.mb());
-			message.au(tagGroup, 40759, transaction.mc());
+			message.au(tagGroup, 40758, transaction.GetAtc());
+			message.au(tagGroup, 40759, transaction.GetUnpredictableNumber());
 			message.au(tagGroup, 40769, batchNumber.ToString());
 			message.au(tagGroup, 40787, StringResolver.nf(1586968086));
-			if (transaction.lq() != string.Empty)
+			if (transaction.GetApprovalCode() != string.Empty)
 			{
-				message.au(tagGroup, 138, transaction.lv());
+				message.au(tagGroup, 138, transaction.GetAuthorisationResponseCode());
 			}
 			message.au(tagGroup, string.Empty);
 		}
-		if (transaction.lq() != string.Empty)
+		if (transaction.GetApprovalCode() != string.Empty)
 		{
-			message.au(StringResolver.nf(1586961924), transaction.lp());
+			message.au(StringResolver.nf(1586961924), transaction.GetReferenceData());
 		}
 		message.au(StringResolver.nf(1586962171), EncodeTagFields());
-		message.au(StringResolver.nf(1586962162), transaction.ls());
+		message.au(StringResolver.nf(1586962162), transaction.GetSchemeCode());
 		message.sz();
 		// useTypeInKey false makes the password use the message data prefix.
 		result = SendMessage(StringResolver.nf(1586970136), message.au(), false, configuration.MerchantID, configuration.EMVTerminalID);
@@ -179,13 +179,13 @@ internal sealed partial class ApplicationSelector
 		{
 			// The plaintext is the card number set by ReadCardNumber. The password is an MD5 of
 			// the message type, session and salt.
-			payload = EncryptAes(transaction.lf(), payload, CryptoSecure.GetMD5Hash(messageType + sessionId + salt), StringResolver.nf(1586970125), 2, iv, 256);
+			payload = EncryptAes(transaction.GetCardNumber(), payload, CryptoSecure.GetMD5Hash(messageType + sessionId + salt), StringResolver.nf(1586970125), 2, iv, 256);
 		}
 		else
 		{
 			// The password uses the first four characters of the message data. This is the same
 			// input DecryptResponse takes.
-			payload = EncryptAes(transaction.lf(), payload, CryptoSecure.GetMD5Hash(messageData.Substring(0, 4) + sessionId + salt), StringResolver.nf(1586970125), 2, iv, 256);
+			payload = EncryptAes(transaction.GetCardNumber(), payload, CryptoSecure.GetMD5Hash(messageData.Substring(0, 4) + sessionId + salt), StringResolver.nf(1586970125), 2, iv, 256);
 		}
 		// Stored layout is one marker character, the 16-character IV, then the ciphertext.
 		// DecryptResponse strips that one marker and reads exactly 16 characters of IV, so this
@@ -763,7 +763,7 @@ internal sealed partial class ApplicationSelector
 		status = device.AllKeysReadMode(false, null, Itos.ItosLanguage.ENGLISH);
 		// The stored card number is cleared first, so it stays empty after a cancel or an invalid
 		// length.
-		transaction.lf(string.Empty);
+		transaction.SetCardNumber(string.Empty);
 		if (!transactionAborted)
 		{
 			string pan = string.Empty;
@@ -780,7 +780,7 @@ internal sealed partial class ApplicationSelector
 			}
 			else
 			{
-				transaction.lf(pan);
+				transaction.SetCardNumber(pan);
 				Array.Clear(transaction.xu(), 0, transaction.xu().Length);
 				string year = Convert.ToChar(expiryDigits[2]) + Convert.ToChar(expiryDigits[3]).ToString();
 				// The two year digits are parsed as hexadecimal, giving packed BCD. An entry of

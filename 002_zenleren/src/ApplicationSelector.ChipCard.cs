@@ -71,7 +71,7 @@ sealed partial class ApplicationSelector
 					SelectAgreement();
 					ConfigureAid(matchingApp.AID);
 
-					this.transaction.kx(matchingApp.PreferredName);
+					this.transaction.SetPreferredName(matchingApp.PreferredName);
 					// re-select matching application
 					status = this.device.EMVInitialApplicationProcessing(matchingApp.AID);
 					returnCode = this.device.KernelResponseCode;
@@ -145,10 +145,10 @@ sealed partial class ApplicationSelector
 		if (!transactionAborted && status == ItosStatus.Success)
 		{
 			// language support
-			if (this.transaction.lg() == string.Empty)
+			if (this.transaction.GetLanguagePreference() == string.Empty)
 			{
 				int langInd = this.SelectLanguage();
-				this.transaction.ln(this.configuration.SupportedLanguagesList[langInd].ToString());
+				this.transaction.SetLanguage(this.configuration.SupportedLanguagesList[langInd].ToString());
 			}
 			else
 			{
@@ -157,12 +157,12 @@ sealed partial class ApplicationSelector
 				// The card language string is read as two-character codes, and the first one the
 				// terminal supports is used. For example, "fisven" tries "fi", then "sv", then
 				// "en". A trailing odd character is ignored.
-				for (int i = 0; i < this.transaction.lg().Length / 2; i++)
+				for (int i = 0; i < this.transaction.GetLanguagePreference().Length / 2; i++)
 				{
-					cardLanaguage = this.transaction.lg().Substring(i * 2, 2);
+					cardLanaguage = this.transaction.GetLanguagePreference().Substring(i * 2, 2);
 					if (CommonFunctions.StringContains(configuration.SupportedLanguages, cardLanaguage))
 					{
-						this.transaction.ln(cardLanaguage);
+						this.transaction.SetLanguage(cardLanaguage);
 						foundMatchingLanguage = true;
 						break;
 					}
@@ -170,23 +170,23 @@ sealed partial class ApplicationSelector
 				if (!foundMatchingLanguage)
 				{
 					int langInd = this.SelectLanguage();
-					this.transaction.ln(this.configuration.SupportedLanguagesList[langInd].ToString());
+					this.transaction.SetLanguage(this.configuration.SupportedLanguagesList[langInd].ToString());
 				}
 			}
 		}
-		if (!transactionAborted && this.transaction.lf() != null && this.transaction.lf() != string.Empty && this.transaction.li() != null && this.transaction.li() != string.Empty)
+		if (!transactionAborted && this.transaction.GetCardNumber() != null && this.transaction.GetCardNumber() != string.Empty && this.transaction.GetTrackData() != null && this.transaction.GetTrackData() != string.Empty)
 		{
 			//Check match of tracks
-			int AccountSuffixIndex = this.transaction.li().IndexOfAny(new char[] { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' });
-			int AccountSuffix2Ending = this.transaction.li().IndexOfAny(new char[] { '=', 'D' }, AccountSuffixIndex);
+			int AccountSuffixIndex = this.transaction.GetTrackData().IndexOfAny(new char[] { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' });
+			int AccountSuffix2Ending = this.transaction.GetTrackData().IndexOfAny(new char[] { '=', 'D' }, AccountSuffixIndex);
 			string retT2Pan = string.Empty;
 
 			if (AccountSuffixIndex != -1 && AccountSuffix2Ending != -1)
 			{
-				retT2Pan = this.transaction.li().Substring(AccountSuffixIndex, AccountSuffix2Ending - (AccountSuffixIndex));
+				retT2Pan = this.transaction.GetTrackData().Substring(AccountSuffixIndex, AccountSuffix2Ending - (AccountSuffixIndex));
 			}
 
-			if (retT2Pan.CompareTo(this.transaction.lf()) != 0)
+			if (retT2Pan.CompareTo(this.transaction.GetCardNumber()) != 0)
 			{
 				transactionAborted = true;
 				RecordFailure(FailureCodes.DATA_NOT_READ);
@@ -282,7 +282,7 @@ sealed partial class ApplicationSelector
 				// RunCardholderVerification's code replaces returnCode. Only ReadApplicationData
 				// leads on to the transaction decision.
 				returnCode = this.RunCardholderVerification();
-				string causeStr = this.Translate(this.transaction.ln(), StringResolver.nf(1586963815), StringResolver.nf(1586963795));
+				string causeStr = this.Translate(this.transaction.GetLanguage(), StringResolver.nf(1586963815), StringResolver.nf(1586963795));
 				this.ShowMessage(true, causeStr);
 			}
 
@@ -353,8 +353,8 @@ sealed partial class ApplicationSelector
 					this.outcome = Outcome.Accepted;
 					break;
 				case ItosKernelReturnCode.Declined:
-					// xd() of zero marks the decline as made offline.
-					if ((int)this.transaction.xd() == 0)
+					// DeclineOffline marks the decline as made offline.
+					if (this.transaction.GetCardAction() == TransactionData.CardAction.DeclineOffline)
 					{
 						this.outcome = Outcome.DeclinedOffline;
 					}
@@ -372,16 +372,16 @@ sealed partial class ApplicationSelector
 					break;
 			}
 
-			// A reversal is sent for any result other than Accepted, but only when xw() is in
-			// 0..99 and xm() is set.
-			if (this.outcome != Outcome.Accepted && this.transaction.xw() >= 0 && this.transaction.xw() < 100 && this.transaction.xm() != null)
+			// A reversal is sent for any result other than Accepted, but only when the result code
+			// is in 0..99 and a pending message is set.
+			if (this.outcome != Outcome.Accepted && this.transaction.GetResultCode() >= 0 && this.transaction.GetResultCode() < 100 && this.transaction.GetPendingMessage() != null)
 			{
-				this.SendReversal(this.transaction.xm());
+				this.SendReversal(this.transaction.GetPendingMessage());
 			}
 		}
-		// The financial record is sent whenever xy() is not -1, even after an abort. A transaction
-		// ID is made first if none was built.
-		if (this.transaction.xy() != -1)
+		// The financial record is sent whenever the transaction number is not -1, even after an
+		// abort. A transaction ID is made first if none was built.
+		if (this.transaction.GetTransactionNumber() != -1)
 		{
 			if (this.sessionId == string.Empty)
 			{
@@ -425,7 +425,7 @@ sealed partial class ApplicationSelector
 						rtnCode = ItosKernelReturnCode.GoOnline;
 						// The recorded CardRequestedOnline lets the GoOnline pass skip its own
 						// first GENERATE AC.
-						this.transaction.kx(TransactionData.ErrorCode.CardRequestedOnline);
+						this.transaction.SetErrorCode(TransactionData.ErrorCode.CardRequestedOnline);
 						return;
 					case EMVCertificateType.None:
 						rtnCode = ItosKernelReturnCode.ExternalApplicationError;
@@ -437,13 +437,13 @@ sealed partial class ApplicationSelector
 
 			case ItosKernelReturnCode.GoOnline:
 				this.OnStatusUpdate(600, StringResolver.nf(1586963756));
-				this.transaction.kx(TransactionData.CardAction.GoOnline);
+				this.transaction.SetCardAction(TransactionData.CardAction.GoOnline);
 				this.ReadTransactionFlags(false, true);
 				reqType = EMVCertificateType.ARQC;
 				// When the first pass already got an ARQC from the card, CardRequestedOnline is
 				// set and a second first GENERATE AC is skipped. The card's certificate type is
 				// then read back directly.
-				if (this.transaction.xe() != TransactionData.ErrorCode.CardRequestedOnline)
+				if (this.transaction.GetErrorCode() != TransactionData.ErrorCode.CardRequestedOnline)
 				{
 					byte[] categoryCode = new byte[] { 0x52 };
 					status = this.device.EMVSetTagData(EMVTag.TransactionCategoryCode, categoryCode);
@@ -533,7 +533,7 @@ sealed partial class ApplicationSelector
 						// If tag 89 is present, its value replaces the tag 8A value from here on
 						// and is stored on the transaction.
 						authorizationCode = parsedTlvTags["89"].ToString();
-						this.transaction.lv(authorizationCode);
+						this.transaction.SetAuthorisationResponseCode(authorizationCode);
 					}
 					byte[] emvAuthCode = new byte[] { };
 
@@ -550,7 +550,7 @@ sealed partial class ApplicationSelector
 					if (authorizationCode == "8A01")
 					{
 						string authTLVString = string.Empty;
-						this.transaction.lq(string.Empty);
+						this.transaction.SetApprovalCode(string.Empty);
 						this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.fo(), ref authTLVString, i);
 						this.VerifyAuthorizationCode(authTLVString, ref reqType);
 					}
@@ -558,11 +558,11 @@ sealed partial class ApplicationSelector
 
 				if (!err && reqType > EMVCertificateType.AAC && status == ItosStatus.Success)
 				{
-					// When lv() is "8A01", reqType keeps the value VerifyAuthorizationCode set.
+					// When the response code is "8A01", reqType keeps the value VerifyAuthorizationCode set.
 					// "8A02" and "8A03" ask for TC, and any other value asks for AAC.
-					if (this.transaction.lv() != "8A01")
+					if (this.transaction.GetAuthorisationResponseCode() != "8A01")
 					{
-						if (this.transaction.lv() == "8A02" || this.transaction.lv() == "8A03")
+						if (this.transaction.GetAuthorisationResponseCode() == "8A02" || this.transaction.GetAuthorisationResponseCode() == "8A03")
 						{
 							reqType = EMVCertificateType.TC;
 						}
@@ -610,7 +610,7 @@ sealed partial class ApplicationSelector
 				if (reqType == EMVCertificateType.AAC && !err && i == 107)
 				{
 					string affTLVString = string.Empty;
-					this.transaction.lq(string.Empty);
+					this.transaction.SetApprovalCode(string.Empty);
 					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.fo(), ref affTLVString, i);
 					this.VerifyAuthorizationCode(affTLVString, ref reqType);
 
@@ -641,10 +641,10 @@ sealed partial class ApplicationSelector
 
 				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.nf(1586963869));
 				returnCode = this.device.KernelResponseCode;
-				if (!this.transaction.xv())
+				if (!this.transaction.IsAuthorized())
 				{
 					string voiceMsg = string.Empty;
-					this.transaction.lq(string.Empty);
+					this.transaction.SetApprovalCode(string.Empty);
 					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.fo(), ref voiceMsg, -999);
 					this.VerifyAuthorizationCode(voiceMsg, ref reqType);
 				}
@@ -708,7 +708,7 @@ sealed partial class ApplicationSelector
 			this.device.EMVGetTagData(EMVTag.IssuerScriptResults, false);
 			byte[] scriptResult = this.device.TagValueBinary;
 			string scriptResultHex = BitConverter.ToString(scriptResult).Replace(StringResolver.nf(1586960539), string.Empty);
-			this.transaction.lw(scriptResultHex);
+			this.transaction.SetScriptResults(scriptResultHex);
 		}
 		catch (Exception handlerException)
 		{
@@ -746,7 +746,7 @@ sealed partial class ApplicationSelector
 				this.transactionState = TransactionState.ReadingCard;
 				this.OnTransactionState();
 				CommonApplication matchingApp = (CommonApplication)this.device.CommonApplicationsList[numOfMatchingApplications];
-				this.transaction.kx(matchingApp.PreferredName);
+				this.transaction.SetPreferredName(matchingApp.PreferredName);
 
 				itosStatus = this.device.EMVInitialApplicationProcessing(matchingApp.AID);
 				emvKernelStatus = this.device.KernelResponseCode;

@@ -440,7 +440,7 @@ internal sealed partial class ApplicationSelector
 			}
 			OnStatusUpdate(1525, StringResolver.nf(1586963226) + KeyCode.ToString());
 
-			this.ShowMessage(true, device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW) + Translate(transaction.ln(), "Thank you!", "Kiitos"));
+			this.ShowMessage(true, device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW) + Translate(transaction.GetLanguage(), "Thank you!", "Kiitos"));
 		}
 		catch (Exception oException)
 		{

@@ -27,27 +27,27 @@ internal sealed partial class ApplicationSelector
 		BuildReceiptLines(true, maxWidth, ref sHeaderText, ref receiptBody);
 		string text = string.Empty;
 		string text2 = string.Empty;
-		if (transaction.ll() == StringResolver.nf(1586954931))
+		if (transaction.GetEntryMode() == StringResolver.nf(1586954931))
 		{
 			text = LocalizeMessage(true, "acquirer_receipt", "Asiakaskuitti");
 			text2 = LocalizeMessage(false, "acquirer_receipt", "Asiakaskuitti");
 		}
-		else if (transaction.ll() == StringResolver.nf(1586954881))
+		else if (transaction.GetEntryMode() == StringResolver.nf(1586954881))
 		{
 			text = LocalizeMessage(true, "cardholder_receipt", "Kauppiaskuitti");
 			text2 = LocalizeMessage(false, "cardholder_receipt", "Kauppiaskuitti");
 		}
 		else
 		{
-			text = transaction.ll();
-			text2 = transaction.ll();
+			text = transaction.GetEntryMode();
+			text2 = transaction.GetEntryMode();
 		}
 		// ToString("00") already pads to two digits, so PadLeft changes nothing. The year takes
-		// its first two digits from the clock and the last two from xi()[0].
-		datetime = transaction.xi()[2].ToString("00").PadLeft(2, '0') + "/" + transaction.xi()[1].ToString("00").PadLeft(2, '0') + "/";
+		// its first two digits from the clock and the last two from GetTransactionDate()[0].
+		datetime = transaction.GetTransactionDate()[2].ToString("00").PadLeft(2, '0') + "/" + transaction.GetTransactionDate()[1].ToString("00").PadLeft(2, '0') + "/";
 		DateTime now = DateTime.Now;
-		datetime = datetime + now.Year.ToString().Substring(0, 2) + transaction.xi()[0].ToString("00").PadLeft(2, '0');
-		datetime = datetime + " " + transaction.xo()[0].ToString("00").PadLeft(2, '0') + ":" + transaction.xo()[1].ToString("00").PadLeft(2, '0') + ":" + transaction.xo()[2].ToString("00").PadLeft(2, '0');
+		datetime = datetime + now.Year.ToString().Substring(0, 2) + transaction.GetTransactionDate()[0].ToString("00").PadLeft(2, '0');
+		datetime = datetime + " " + transaction.GetTransactionTime()[0].ToString("00").PadLeft(2, '0') + ":" + transaction.GetTransactionTime()[1].ToString("00").PadLeft(2, '0') + ":" + transaction.GetTransactionTime()[2].ToString("00").PadLeft(2, '0');
 		if (isChipEnabled)
 		{
 			StringBuilder stringBuilder = new StringBuilder("".PadLeft(40, ' '), 40);
@@ -67,29 +67,29 @@ internal sealed partial class ApplicationSelector
 		}
 		receipt += "\r\n";
 		receipt = receipt + sHeaderText + "\r\n";
-		receipt = receipt + (LocalizeMessage(true, "app_id", "Sovellusversio") + ":").PadRight(maxWidth) + transaction.xh() + "\r\n";
+		receipt = receipt + (LocalizeMessage(true, "app_id", "Sovellusversio") + ":").PadRight(maxWidth) + transaction.GetAppIdAndVersion() + "\r\n";
 		receipt = receipt + (LocalizeMessage(true, "transaction_type", "Maksutapa") + ":").PadRight(maxWidth) + text + "\r\n";
-		if (transaction.la() != string.Empty)
+		if (transaction.GetAid() != string.Empty)
 		{
-			receipt = receipt + (LocalizeMessage(true, "registration", "Rekisteri") + ":").PadRight(maxWidth) + transaction.la() + "\r\n";
+			receipt = receipt + (LocalizeMessage(true, "registration", "Rekisteri") + ":").PadRight(maxWidth) + transaction.GetAid() + "\r\n";
 		}
 		strPan = string.Empty;
-		strPan = (LocalizeMessage(true, "pan", "Kortti nro") + ":").PadRight(maxWidth) + transaction.yc(false);
-		formattedAmount = transaction.yc(false);
-		// Pushes me() to end at column 40. With a 30-character label and PAN, me() is padded to 10
+		strPan = (LocalizeMessage(true, "pan", "Kortti nro") + ":").PadRight(maxWidth) + transaction.GetPan(false);
+		formattedAmount = transaction.GetPan(false);
+		// Pushes the card brand to end at column 40. With a 30-character label and PAN, it is padded to 10
 		// characters.
-		strPan += transaction.me().PadLeft(40 - strPan.Length);
+		strPan += transaction.GetCardBrand().PadLeft(40 - strPan.Length);
 		receipt = receipt + strPan + "\r\n";
 		receipt = receipt + (LocalizeMessage(true, "app_name", "Sovellus") + ":").PadRight(maxWidth) + sessionId + "\r\n";
-		if (transaction.kx() == TransactionData.AgreementSelection.Chip && transactionType != TransactionTypes.Refund_Cancel)
+		if (transaction.GetAgreementSelection() == TransactionData.AgreementSelection.Chip && transactionType != TransactionTypes.Refund_Cancel)
 		{
-			receipt = receipt + (LocalizeMessage(true, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.lb() + " " + LocalizeMessage(true, StringResolver.nf(1586955195), StringResolver.nf(1586955195)) + "|" + transaction.lc() + " " + LocalizeMessage(true, StringResolver.nf(1586959113), StringResolver.nf(1586959113)) + "|" + transaction.ld() + "\r\n";
+			receipt = receipt + (LocalizeMessage(true, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.GetTvr() + " " + LocalizeMessage(true, StringResolver.nf(1586955195), StringResolver.nf(1586955195)) + "|" + transaction.GetTsi() + " " + LocalizeMessage(true, StringResolver.nf(1586959113), StringResolver.nf(1586959113)) + "|" + transaction.GetCvmResults() + "\r\n";
 		}
 		receipt = receipt + (LocalizeMessage(true, "merchant_id", "Kauppiastunnus") + ":").PadRight(maxWidth) + configuration.MerchantID + " " + LocalizeMessage(true, "terminal_id", "Pääteyksikkö - tunniste") + "|" + configuration.POS_ID + " " + LocalizeMessage(true, "terminal_mcc", "Luokittelu") + "|" + configuration.MerchantCategoryCode + "\r\n";
-		if (transaction.lq() != string.Empty && transaction.lq() != "NOT AVAILABLE")
+		if (transaction.GetApprovalCode() != string.Empty && transaction.GetApprovalCode() != "NOT AVAILABLE")
 		{
-			receipt = receipt + (LocalizeMessage(true, "transaction_appCrypt", "AppCrypt") + ":").PadRight(maxWidth) + transaction.lq();
-			if (transaction.xd() == TransactionData.CardAction.Offline)
+			receipt = receipt + (LocalizeMessage(true, "transaction_appCrypt", "AppCrypt") + ":").PadRight(maxWidth) + transaction.GetApprovalCode();
+			if (transaction.GetCardAction() == TransactionData.CardAction.Offline)
 			{
 				receipt += " (OFFLINE)";
 			}
@@ -101,14 +101,14 @@ internal sealed partial class ApplicationSelector
 		// Reset on every receipt. Only signature modes set it, and it alone raises
 		// OnCheckSignature below.
 		hasErrorBanner = false;
-		if (transaction.xc() == TransactionData.TerminalMode.Signature || transaction.xc() == TransactionData.TerminalMode.PinAndSignature)
+		if (transaction.GetVerificationAction() == TransactionData.TerminalMode.Signature || transaction.GetVerificationAction() == TransactionData.TerminalMode.PinAndSignature)
 		{
 			hasErrorBanner = true;
 			receipt += "\r\n";
 			receipt = receipt + "".PadLeft(40, '_') + "\r\n";
 			receipt = receipt + LocalizeMessage(true, "cardholder_agreement", "Asiakas hyväksyy") + "\r\n";
 		}
-		if (transaction.xt() && transactionType == TransactionTypes.Sale)
+		if (transaction.IsIdentificationRequired() && transactionType == TransactionTypes.Sale)
 		{
 			receipt += "\r\n";
 			string text3 = receipt;
@@ -122,7 +122,7 @@ internal sealed partial class ApplicationSelector
 		{
 			OnCheckSignature();
 		}
-		if (transaction.xt() && transactionType == TransactionTypes.Sale)
+		if (transaction.IsIdentificationRequired() && transactionType == TransactionTypes.Sale)
 		{
 			OnSignatureNotRequired();
 		}
@@ -150,26 +150,26 @@ internal sealed partial class ApplicationSelector
 		receiptBody = string.Empty;
 		BuildReceiptLines(false, maxWidth, ref sHeaderText, ref receiptBody);
 		extraReceipt = extraReceipt + sHeaderText + "\r\n";
-		extraReceipt = extraReceipt + (LocalizeMessage(false, "app_id", "Sovellusversio") + ":").PadRight(maxWidth) + transaction.xh() + "\r\n";
+		extraReceipt = extraReceipt + (LocalizeMessage(false, "app_id", "Sovellusversio") + ":").PadRight(maxWidth) + transaction.GetAppIdAndVersion() + "\r\n";
 		extraReceipt = extraReceipt + (LocalizeMessage(false, "transaction_type", "Maksutapa") + ":").PadRight(maxWidth) + text2 + "\r\n";
-		if (transaction.la() != string.Empty)
+		if (transaction.GetAid() != string.Empty)
 		{
-			extraReceipt = extraReceipt + (LocalizeMessage(false, "registration", "Rekisteri") + ":").PadRight(maxWidth) + transaction.la() + "\r\n";
+			extraReceipt = extraReceipt + (LocalizeMessage(false, "registration", "Rekisteri") + ":").PadRight(maxWidth) + transaction.GetAid() + "\r\n";
 		}
 		strPan = string.Empty;
-		strPan = (LocalizeMessage(false, "pan", "Kortti nro") + ":").PadRight(maxWidth) + transaction.yc(true);
-		strPan += transaction.me().PadLeft(40 - strPan.Length);
+		strPan = (LocalizeMessage(false, "pan", "Kortti nro") + ":").PadRight(maxWidth) + transaction.GetPan(true);
+		strPan += transaction.GetCardBrand().PadLeft(40 - strPan.Length);
 		extraReceipt = extraReceipt + strPan + "\r\n";
 		extraReceipt = extraReceipt + (LocalizeMessage(false, "app_name", "Sovellus") + ":").PadRight(maxWidth) + sessionId + "\r\n";
-		if (transaction.kx() == TransactionData.AgreementSelection.Chip && transactionType != TransactionTypes.Refund_Cancel)
+		if (transaction.GetAgreementSelection() == TransactionData.AgreementSelection.Chip && transactionType != TransactionTypes.Refund_Cancel)
 		{
-			extraReceipt = extraReceipt + (LocalizeMessage(false, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.lb() + " " + LocalizeMessage(false, StringResolver.nf(1586955195), StringResolver.nf(1586955195)) + "|" + transaction.lc() + " " + LocalizeMessage(false, StringResolver.nf(1586959113), StringResolver.nf(1586959113)) + "|" + transaction.ld() + "\r\n";
+			extraReceipt = extraReceipt + (LocalizeMessage(false, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.GetTvr() + " " + LocalizeMessage(false, StringResolver.nf(1586955195), StringResolver.nf(1586955195)) + "|" + transaction.GetTsi() + " " + LocalizeMessage(false, StringResolver.nf(1586959113), StringResolver.nf(1586959113)) + "|" + transaction.GetCvmResults() + "\r\n";
 		}
 		extraReceipt = extraReceipt + (LocalizeMessage(false, "merchant_id", "Kauppiastunnus") + ":").PadRight(maxWidth) + configuration.MerchantID + " " + LocalizeMessage(false, "terminal_id", "Pääteyksikkö - tunniste") + "|" + configuration.POS_ID + " " + LocalizeMessage(false, "terminal_mcc", "Luokittelu") + "|" + configuration.MerchantCategoryCode + "\r\n";
-		if (transaction.lq() != string.Empty && transaction.lq() != "NOT AVAILABLE")
+		if (transaction.GetApprovalCode() != string.Empty && transaction.GetApprovalCode() != "NOT AVAILABLE")
 		{
-			extraReceipt = extraReceipt + (LocalizeMessage(false, "transaction_appCrypt", "AppCrypt") + ":").PadRight(maxWidth) + transaction.lq();
-			if (transaction.xd() == TransactionData.CardAction.Offline)
+			extraReceipt = extraReceipt + (LocalizeMessage(false, "transaction_appCrypt", "AppCrypt") + ":").PadRight(maxWidth) + transaction.GetApprovalCode();
+			if (transaction.GetCardAction() == TransactionData.CardAction.Offline)
 			{
 				extraReceipt += " (OFFLINE)";
 			}
@@ -323,7 +323,7 @@ internal sealed partial class ApplicationSelector
 		{
 			if (transactionType == TransactionTypes.Refund_Cancel)
 			{
-				if (transaction.xf() == TransactionData.DecisionCode.FullCancel)
+				if (transaction.GetDecisionCode() == TransactionData.DecisionCode.FullCancel)
 				{
 					text += Translate(configuration.DefaultLanguage, "insert_or_wave_card_refund", "Työnnä tai läpivie kortti pääteyksikköön");
 				}
@@ -345,7 +345,7 @@ internal sealed partial class ApplicationSelector
 		// reading keys.
 		if (!TimerEnabled)
 		{
-			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + Translate(transaction.ln(), "cancel_transaction", "Paina keltaista painiketta perumaan tapahtuma"));
+			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + Translate(transaction.GetLanguage(), "cancel_transaction", "Paina keltaista painiketta perumaan tapahtuma"));
 			device.PlayAnimation(true, Itos.ItosAnimations.ANIM_DIRECTION_RIGHT_TO_LEFT, decAnimationTimerVal, 1, true);
 			return;
 		}
@@ -430,7 +430,7 @@ internal sealed partial class ApplicationSelector
 				// it is already held if the chip path fails.
 				if (device.MSRCheckForCardRead() == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 				{
-					transaction.lj(ReadMagstripeData());
+					transaction.SetTrackData(ReadMagstripeData());
 				}
 				Thread.Sleep(200);
 				itosStatus = device.SCR_ICCPower(true);
@@ -443,7 +443,7 @@ internal sealed partial class ApplicationSelector
 				{
 					OnStatusUpdate(1511, StringResolver.nf(1586958022));
 					flag = false;
-					transaction.kx(TransactionData.AgreementSelection.Chip);
+					transaction.SetAgreementSelection(TransactionData.AgreementSelection.Chip);
 					result = 1;
 					// flag is already false, so this ends the outer loop with result 1.
 					continue;
@@ -451,7 +451,7 @@ internal sealed partial class ApplicationSelector
 				itosStatus = device.PlayAnimation(false, Itos.ItosAnimations.ANIM_DIRECTION_RIGHT_TO_LEFT, decAnimationTimerVal, 1, true);
 				itosStatus = device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_FF));
 				OnStatusUpdate(1512, StringResolver.nf(1586957979));
-				transaction.kx(TransactionData.AgreementSelection.MagStripe);
+				transaction.SetAgreementSelection(TransactionData.AgreementSelection.MagStripe);
 				transactionState = TransactionState.FallbackToMagStripe;
 				OnTransactionState();
 				ShowCardPrompt(true);
@@ -695,7 +695,7 @@ internal sealed partial class ApplicationSelector
 		// Stays false unless a handler sets it through the ref argument.
 		bool enableSameBin = false;
 		OnIsCardPresent(ref enableSameBin);
-		transaction.lb(enableSameBin);
+		transaction.SetSameBin(enableSameBin);
 	}
 
 	private bool LoadCancellationTarget()
@@ -716,7 +716,7 @@ internal sealed partial class ApplicationSelector
 			}
 			else if (dataTable.Rows.Count > 1)
 			{
-				transaction.kx(TransactionData.DecisionCode.Rejected);
+				transaction.SetDecisionCode(TransactionData.DecisionCode.Rejected);
 				result = false;
 			}
 			else if (dataTable.Rows.Count == 1 && dataTable.Rows[0]["bApproved"].ToString() == "Y")
@@ -727,7 +727,7 @@ internal sealed partial class ApplicationSelector
 			}
 			else
 			{
-				transaction.kx(TransactionData.DecisionCode.Rejected);
+				transaction.SetDecisionCode(TransactionData.DecisionCode.Rejected);
 				result = false;
 			}
 			if (result)
@@ -744,11 +744,11 @@ internal sealed partial class ApplicationSelector
 					result = true;
 					if (Amount < num)
 					{
-						transaction.kx(TransactionData.DecisionCode.PartialCancel);
+						transaction.SetDecisionCode(TransactionData.DecisionCode.PartialCancel);
 					}
 					else
 					{
-						transaction.kx(TransactionData.DecisionCode.FullCancel);
+						transaction.SetDecisionCode(TransactionData.DecisionCode.FullCancel);
 					}
 					currentAid = (AidEntry)configuration.AIDItems[text];
 					// An AID missing from the configuration fails the lookup even when the amounts
@@ -760,13 +760,13 @@ internal sealed partial class ApplicationSelector
 					else
 					{
 						result = true;
-						transaction.la(currentAid.cq());
-						transaction.ky(currentAid.cr());
+						transaction.SetAid(currentAid.cq());
+						transaction.SetAidKey(currentAid.cr());
 					}
 				}
 				else
 				{
-					transaction.kx(TransactionData.DecisionCode.Rejected);
+					transaction.SetDecisionCode(TransactionData.DecisionCode.Rejected);
 					result = false;
 					currentMessage = null;
 				}

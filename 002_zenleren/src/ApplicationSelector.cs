@@ -504,7 +504,7 @@ internal sealed partial class ApplicationSelector
             bool isTimeManual = false;
             if (this.transaction != null)
             {
-                isTimeManual = this.transaction.xt();
+                isTimeManual = this.transaction.IsIdentificationRequired();
             }
 
             int duplicateFlag = 0;
@@ -515,8 +515,8 @@ internal sealed partial class ApplicationSelector
             {
                 // Null values from the transaction are passed on as empty strings, so the handler
                 // never receives null here.
-                issuerApplicationData = this.transaction.lb() == null ? String.Empty : this.transaction.lb();
-                rawIssuerApplicationData = this.transaction.lc() == null ? String.Empty : this.transaction.lc();
+                issuerApplicationData = this.transaction.GetTvr() == null ? String.Empty : this.transaction.GetTvr();
+                rawIssuerApplicationData = this.transaction.GetTsi() == null ? String.Empty : this.transaction.GetTsi();
             }
 
             if (this.isDuplicate == true)
@@ -574,7 +574,7 @@ internal sealed partial class ApplicationSelector
 
         // Characters are grouped in fours with a space, and a line break follows every twelfth
         // one. A 16-character value shows as "xxxx xxxx xxxx " and then "xxxx" on the next line.
-        for (int idx = 0; idx < this.transaction.lf().Length; idx++)
+        for (int idx = 0; idx < this.transaction.GetCardNumber().Length; idx++)
         {
             if (idx > 0 && idx % 4 == 0)
             {
@@ -584,14 +584,14 @@ internal sealed partial class ApplicationSelector
             {
                 message = message + this.device.GetControlCharStr(Itos.DisplayMessageControlChars.NewLine2);
             }
-            message = message + this.transaction.lf()[idx];
+            message = message + this.transaction.GetCardNumber()[idx];
             
         }
         device.DisplayMessage(message);
 
         if (this.manualAuthorizationHandler != null)
         {
-            this.manualAuthorizationHandler(title, this.transaction.yc(false), reference, details, ref authorizationCode);
+            this.manualAuthorizationHandler(title, this.transaction.GetPan(false), reference, details, ref authorizationCode);
         }
     }
 
@@ -712,7 +712,7 @@ internal sealed partial class ApplicationSelector
             }
             else
             {
-                return this.Translate(this.transaction.ln(), "PRINT_" + key, defaultText);
+                return this.Translate(this.transaction.GetLanguage(), "PRINT_" + key, defaultText);
             }
         }
         catch (Exception e)
@@ -731,7 +731,7 @@ internal sealed partial class ApplicationSelector
         }
         else
         {
-            language = this.transaction.ln();
+            language = this.transaction.GetLanguage();
         }
 
         // PadRight only pads. A translated label longer than labelWidth is not cut short.
@@ -752,7 +752,7 @@ internal sealed partial class ApplicationSelector
                 break;
             case TransactionTypes.Refund_Cancel:
                 amountLine = FormatSequenceNumber(Amount) + "€";
-                if (this.transaction.xf() == TransactionData.DecisionCode.MSD || this.transaction.xf() == TransactionData.DecisionCode.MSD_PIN)
+                if (this.transaction.GetDecisionCode() == TransactionData.DecisionCode.MSD || this.transaction.GetDecisionCode() == TransactionData.DecisionCode.MSD_PIN)
                 {
                     receiptText += this.Translate(language, "PRINT_MAG_REFUND", "MAGSTRIPE REFUND");
                     // The padding here ignores the label length, so the line is the label length

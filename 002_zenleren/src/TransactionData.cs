@@ -2,8 +2,7 @@ using System;
 using fi.zenleren.EMVLumoErrors;
 
 /// <summary>
-/// The record of one payment as the kernel reads it from the card and the host. The short names
-/// (kx, lq, yc...) are the same members seen under other names: each points at its clean name.
+/// The record of one payment as the kernel reads it from the card and the host.
 /// </summary>
 internal sealed class TransactionData
 {
@@ -16,7 +15,6 @@ internal sealed class TransactionData
 		FullCancel = Cancellation, PartialCancel = PartialCancellation, FullReversal = Cancellation, PartialReversal = PartialCancellation,
 		RefundAllowed = Refund, RefundDenied = PartialRefund, Rejected = Invalid
 	}
-	/// <summary>0 is the offline decline (ApplicationSelector.ChipCard.cs tests (int)xd() == 0).</summary>
 	internal enum CardAction { DeclineOffline = 0, None, Offline, Accept, AcceptOffline, ApproveOffline, GoOnline, ForcedAcceptance, ManualAuthorization, Referenced }
 	internal enum TerminalMode
 	{
@@ -69,11 +67,14 @@ internal sealed class TransactionData
 	// Getters
 	public string GetAdditionalData() { return additionalData; }
 	public string GetAgreementNumber() { return agreementNumber; }
+	public string GetAid() { return aid; }
 	public string GetAip() { return aip; }
+	public string GetAppIdAndVersion() { return appId + " " + appVersion; }
 	public string GetApplicationCryptogram() { return cryptogram; }
 	public string GetApprovalCode() { return approvalCode; }
 	public string GetAtc() { return atc; }
 	public string GetAuthorisationResponseCode() { return responseText; }
+	public string GetCardBrand() { return cardBrand; }
 	public string GetCardNumber() { return cardNumber; }
 	public string GetCardProduct() { return cardProduct; }
 	public string GetConditionCode() { return conditionCode; }
@@ -86,12 +87,14 @@ internal sealed class TransactionData
 	public string GetFullPan() { return pan; }
 	public string GetIssuerApplicationData() { return issuerApplicationData; }
 	public string GetLanguage() { return language; }
+	public string GetLanguagePreference() { return languagePreference; }
 	public string GetMessageType() { return messageType; }
 	public string GetReferenceData() { return referenceData; }
 	public string GetSchemeCode() { return schemeCode; }
 	public string GetSessionToken() { return sessionToken; }
 	public string GetTrack2() { return trackData; }
 	public string GetTrackData() { return trackData; }
+	public string GetTsi() { return tsi; }
 	public string GetTvr() { return tvr; }
 	public string GetUnpredictableNumber() { return unpredictableNumber; }
 	public string GetPan() { return pan; }
@@ -118,16 +121,20 @@ internal sealed class TransactionData
 	public int GetOtherAmount() { return otherAmount; }
 	public int GetReasonCode() { return reasonCode; }
 	public int GetResponseCode() { return responseCode; }
+	public int GetResultCode() { return resultCode; }
 	public int GetTransactionNumber() { return transactionNumber; }
 	public byte GetTransactionType() { return 0; }
 	public AgreementSelection GetAgreementSelection() { return agreementSelection; }
 	public CardAction GetCardAction() { return cardAction; }
 	public DecisionCode GetDecisionCode() { return decisionCode; }
+	public ErrorCode GetErrorCode() { return errorCode; }
+	public IsoMessage GetPendingMessage() { return pendingMessage; }
 	public TerminalMode GetTerminalMode() { return terminalMode; }
 	public TerminalMode GetVerificationAction() { return verificationAction; }
 	public bool HasOtherAmount() { return otherAmount > 0; }
 	public bool IsAuthorized() { return approvalCode != string.Empty; }
 	public bool IsChipRead() { return terminalMode == TerminalMode.Chip || terminalMode == TerminalMode.Contactless; }
+	public bool IsIdentificationRequired() { return identificationRequired; }
 	public bool IsFallback() { return agreementSelection == AgreementSelection.Fallback; }
 	public bool IsOnlineForced() { return forcedOnline; }
 	public bool IsSignatureForced() { return signatureRequired; }
@@ -138,12 +145,14 @@ internal sealed class TransactionData
 	public void SetAgreementNumber(string v) { agreementNumber = v; }
 	public void SetAgreementSelection(AgreementSelection v) { agreementSelection = v; }
 	public void SetAid(string v) { aid = v; }
+	public void SetAidKey(string v) { aidKey = v; }
 	public void SetAip(string v) { aip = v; }
 	public void SetAppId(string v) { appId = v; }
 	public void SetAppVersion(string v) { appVersion = v; }
 	public void SetApplicationCryptogram(string v) { cryptogram = v; }
 	public void SetApplicationUsageControl(string v) { usageControl = v; }
 	public void SetApprovalCode(string v) { approvalCode = v ?? string.Empty; }
+	public void SetAuthorisationResponseCode(string v) { responseText = v; }
 	public void SetAtc(string v) { atc = v; }
 	public void SetAuthorizationCode(string v) { SetApprovalCode(v); }
 	public void SetCardAction(CardAction v) { cardAction = v; }
@@ -157,6 +166,7 @@ internal sealed class TransactionData
 	public void SetDecisionCode(DecisionCode v) { decisionCode = v; }
 	public void SetEffectiveDate(byte[] v) { effectiveDate = v; }
 	public void SetEntryMode(string v) { entryMode = v; }
+	public void SetErrorCode(ErrorCode v) { errorCode = v; }
 	public void SetExpirationDate(byte[] v) { expiryDate = v; }
 	public void SetForcedAcceptance(bool v) { forcedAcceptance = v; }
 	public void SetForcedOnline(bool v) { forcedOnline = v; }
@@ -164,6 +174,7 @@ internal sealed class TransactionData
 	public void SetIssuerApplicationData(string v) { issuerApplicationData = v; }
 	public void SetIssuerCodeTableIndex(string v) { issuerCodeTableIndex = v; }
 	public void SetIssuerCountryCode(string v) { issuerCountryCode = v; }
+	public void SetLanguage(string v) { language = v; }
 	public void SetLanguagePreference(string v) { languagePreference = v; }
 	public void SetMessageType(string v) { messageType = v; }
 	public void SetPan(string v) { pan = v ?? string.Empty; }
@@ -171,10 +182,13 @@ internal sealed class TransactionData
 	public void SetPanSequenceNumberPresent(bool v) { panSequenceNumberPresent = v; }
 	public void SetPendingMessage(IsoMessage v) { pendingMessage = v; }
 	public void SetPinBypassed(bool v) { pinBypassed = v; }
+	public void SetPreferredName(string v) { preferredName = v; }
 	public void SetReferenceData(string v) { referenceData = v; }
 	public void SetResponseCode(int v) { responseCode = v; }
 	public void SetResultCode(int v) { resultCode = v; }
 	public void SetReversalPending(bool v) { reversalPending = v; }
+	public void SetSameBin(bool v) { sameBin = v; }
+	public void SetScriptResults(string v) { scriptResults = v; }
 	public void SetServiceCode(string v) { serviceCode = v; }
 	public void SetServiceCodeFlag(bool v) { serviceCodeFlag = v; }
 	public void SetSessionToken(string v) { sessionToken = v; }
@@ -193,59 +207,6 @@ internal sealed class TransactionData
 	public void SetUnpredictableNumber(string v) { unpredictableNumber = v; }
 	public void SetVerificationAction(TerminalMode v) { verificationAction = v; }
 
-	// The same members under their other names.
-	public AgreementSelection kx() { return GetAgreementSelection(); }
-	public void kx(AgreementSelection v) { SetAgreementSelection(v); }
-	public void kx(DecisionCode v) { SetDecisionCode(v); }
-	public void kx(CardAction v) { SetCardAction(v); }
-	public void kx(ErrorCode v) { errorCode = v; }
-	public void kx(string v) { preferredName = v; }
-	public void ky(string v) { aidKey = v; }
-	public string kz() { return GetDedicatedFileName(); }
-	public string la() { return aid; }
-	public void la(string v) { SetAid(v); }
-	public string lb() { return GetTvr(); }
-	public void lb(bool v) { sameBin = v; }
-	public string lc() { return tsi; }
-	public string ld() { return GetCvmResults(); }
-	public string lf() { return GetCardNumber(); }
-	public void lf(string v) { SetCardNumber(v); }
-	public string lg() { return languagePreference; }
-	public string li() { return GetTrack2(); }
-	public void lj(string v) { SetTrackData(v); }
-	public string ll() { return GetEntryMode(); }
-	public string ln() { return GetLanguage(); }
-	public void ln(string v) { language = v; }
-	public string lp() { return GetReferenceData(); }
-	public string lq() { return GetApprovalCode(); }
-	public void lq(string v) { SetAuthorizationCode(v); }
-	public string ls() { return GetSchemeCode(); }
-	public string lv() { return GetAuthorisationResponseCode(); }
-	public void lv(string v) { responseText = v; }
-	public void lw(string v) { scriptResults = v; }
-	public string lx() { return GetAip(); }
-	public string ly() { return GetIssuerApplicationData(); }
-	public string lz() { return GetCryptogram(); }
-	public string ma() { return GetCryptogramInformation(); }
-	public string mb() { return GetAtc(); }
-	public string mc() { return GetUnpredictableNumber(); }
-	public string me() { return cardBrand; }
-	public TerminalMode xc() { return GetVerificationAction(); }
-	public CardAction xd() { return GetCardAction(); }
-	public ErrorCode xe() { return errorCode; }
-	public DecisionCode xf() { return GetDecisionCode(); }
-	public string xh() { return appId + " " + appVersion; }
-	public byte[] xi() { return GetTransactionDate(); }
-	public int xk() { return GetOtherAmount(); }
-	public IsoMessage xm() { return pendingMessage; }
-	public byte[] xo() { return GetTransactionTime(); }
-	public bool xp() { return HasOtherAmount(); }
-	public int xs() { return GetResponseCode(); }
-	public bool xt() { return identificationRequired; }
+	/// <summary>The expiry date (tag 5F24) under a second name; the keyed-in path writes through it.</summary>
 	public byte[] xu() { return GetExpiryDate(); }
-	public bool xv() { return IsAuthorized(); }
-	public int xw() { return resultCode; }
-	public int xy() { return GetTransactionNumber(); }
-	public string yb(bool forMessage) { return GetTransactionDate(forMessage); }
-	public string yc(bool masked) { return GetPan(masked); }
 }
