@@ -67,8 +67,8 @@ public class KernelTests
         received.Unpack();
         Assert.Equal("4761739001010119", received.GetField(2));
         Assert.Equal("000000001250", received.GetField("4"));
-        Assert.Equal("012007", received.tc("11"));
-        Assert.Equal("4761739001010119=2512201", received.GetFieldByNumber(35));
+        Assert.Equal("012007", received.GetField("11"));
+        Assert.Equal("4761739001010119=2512201", received.GetField(35));
         Assert.Equal("T1", received.GetField(41));
         Assert.Equal(string.Empty, received.GetField(38));
         SortedList tags = CommonFunctions.BerTLVTags(received.GetField(IsoMessage.MessageField.IccData));

@@ -13,40 +13,40 @@ internal sealed partial class ApplicationSelector
 	{
 		bool result = false;
 		IsoMessage message = new IsoMessage(IsoMessage.MessageFormat.Advice);
-		message.au(2, transaction.GetPan(false));
-		message.au(3, currentMessage.tg(3));
-		message.au(StringResolver.nf(1586961865), Amount);
-		message.au(StringResolver.nf(1586961857), systemTraceCounter);
-		message.au(12, currentMessage.tg(12));
-		message.au(14, currentMessage.tg(14));
-		message.au(22, currentMessage.tg(22));
-		message.au(StringResolver.nf(1586961812), GetProcessingCode());
-		message.au(25, StringResolver.nf(1586970158));
-		message.au(26, currentMessage.tg(26));
-		message.au(37, currentMessage.tg(37));
+		message.SetField(2, transaction.GetPan(false));
+		message.SetField(3, currentMessage.GetField(3));
+		message.SetField(StringResolver.nf(1586961865), Amount);
+		message.SetField(StringResolver.nf(1586961857), systemTraceCounter);
+		message.SetField(12, currentMessage.GetField(12));
+		message.SetField(14, currentMessage.GetField(14));
+		message.SetField(22, currentMessage.GetField(22));
+		message.SetField(StringResolver.nf(1586961812), GetProcessingCode());
+		message.SetField(25, StringResolver.nf(1586970158));
+		message.SetField(26, currentMessage.GetField(26));
+		message.SetField(37, currentMessage.GetField(37));
 		// Fields 38 and 39 are copied together, and only when field 38 is present.
-		if (currentMessage.tg(38) != string.Empty)
+		if (currentMessage.GetField(38) != string.Empty)
 		{
-			message.au(38, currentMessage.tg(38));
-			message.au(39, currentMessage.tg(39));
+			message.SetField(38, currentMessage.GetField(38));
+			message.SetField(39, currentMessage.GetField(39));
 		}
-		message.au(41, currentMessage.tg(41));
-		message.au(42, currentMessage.tg(42));
-		message.au(43, currentMessage.tg(43));
-		message.au(49, currentMessage.tg(49));
+		message.SetField(41, currentMessage.GetField(41));
+		message.SetField(42, currentMessage.GetField(42));
+		message.SetField(43, currentMessage.GetField(43));
+		message.SetField(49, currentMessage.GetField(49));
 		string originalData = string.Empty;
-		originalData += currentMessage.tc(StringResolver.nf(1586962014));
-		originalData += currentMessage.tc(StringResolver.nf(1586961848));
+		originalData += currentMessage.GetField(StringResolver.nf(1586962014));
+		originalData += currentMessage.GetField(StringResolver.nf(1586961848));
 		// The third part is zero-padded to 11 characters, e.g. "123" becomes "00000000123".
-		originalData += currentMessage.tc(StringResolver.nf(1586961924)).PadLeft(11, '0');
-		message.au(StringResolver.nf(1586961933), originalData);
-		message.au(StringResolver.nf(1586962171), currentMessage.tg(61));
-		message.au(93, currentMessage.tg(93));
-		message.sz();
+		originalData += currentMessage.GetField(StringResolver.nf(1586961924)).PadLeft(11, '0');
+		message.SetField(StringResolver.nf(1586961933), originalData);
+		message.SetField(StringResolver.nf(1586962171), currentMessage.GetField(61));
+		message.SetField(93, currentMessage.GetField(93));
+		message.Pack();
 		string messageType = StringResolver.nf(1586970147);
 		// Merchant and terminal come from the current message fields, using the same 3+12 split
 		// that DecryptResponse applies.
-		result = SendMessageToHost(messageType, message.au(), currentMessage.tg(42).Substring(3, 12), currentMessage.tg(41));
+		result = SendMessageToHost(messageType, message.ToHexString(), currentMessage.GetField(42).Substring(3, 12), currentMessage.GetField(41));
 		return result;
 	}
 
@@ -55,27 +55,27 @@ internal sealed partial class ApplicationSelector
 		bool result = false;
 		IsoMessage.MessageFormat format = IsoMessage.MessageFormat.Advice;
 		IsoMessage message = new IsoMessage(format);
-		message.au(StringResolver.nf(1586961881), transaction.GetPan(false));
-		message.au(StringResolver.nf(1586961873), StringResolver.nf(1586968164) + transaction.GetEntryMode() + StringResolver.nf(1586968164));
-		message.au(StringResolver.nf(1586961865), Amount);
-		message.au(StringResolver.nf(1586961857), systemTraceCounter);
-		message.au(StringResolver.nf(1586961848), transaction.GetTransactionDate(true));
+		message.SetField(StringResolver.nf(1586961881), transaction.GetPan(false));
+		message.SetField(StringResolver.nf(1586961873), StringResolver.nf(1586968164) + transaction.GetEntryMode() + StringResolver.nf(1586968164));
+		message.SetField(StringResolver.nf(1586961865), Amount);
+		message.SetField(StringResolver.nf(1586961857), systemTraceCounter);
+		message.SetField(StringResolver.nf(1586961848), transaction.GetTransactionDate(true));
 		// The two expiry bytes, year then month, are formatted and joined in that order.
-		message.au(StringResolver.nf(1586961839), transaction.xu()[0].ToString(StringResolver.nf(1586960548)) + transaction.xu()[1].ToString(StringResolver.nf(1586960548)));
-		message.au(StringResolver.nf(1586961830), BuildStatusString());
-		message.au(StringResolver.nf(1586961812), GetProcessingCode());
-		message.au(StringResolver.nf(1586961803), StringResolver.nf(1586970158));
-		message.au(StringResolver.nf(1586961794), configuration.MerchantCategoryCode);
-		message.au(StringResolver.nf(1586962014), sessionId);
-		message.au(StringResolver.nf(1586961987), configuration.EMVTerminalID);
-		message.au(StringResolver.nf(1586961978), configuration.MerchantBankID + configuration.MerchantID);
-		message.au(StringResolver.nf(1586961969), BuildMerchantHeader());
-		message.au(StringResolver.nf(1586961951), StringResolver.nf(1586968106));
-		message.au(StringResolver.nf(1586962171), EncodeTagFields());
-		message.au(StringResolver.nf(1586962162), transaction.GetSchemeCode());
-		message.sz();
+		message.SetField(StringResolver.nf(1586961839), transaction.xu()[0].ToString(StringResolver.nf(1586960548)) + transaction.xu()[1].ToString(StringResolver.nf(1586960548)));
+		message.SetField(StringResolver.nf(1586961830), BuildStatusString());
+		message.SetField(StringResolver.nf(1586961812), GetProcessingCode());
+		message.SetField(StringResolver.nf(1586961803), StringResolver.nf(1586970158));
+		message.SetField(StringResolver.nf(1586961794), configuration.MerchantCategoryCode);
+		message.SetField(StringResolver.nf(1586962014), sessionId);
+		message.SetField(StringResolver.nf(1586961987), configuration.EMVTerminalID);
+		message.SetField(StringResolver.nf(1586961978), configuration.MerchantBankID + configuration.MerchantID);
+		message.SetField(StringResolver.nf(1586961969), BuildMerchantHeader());
+		message.SetField(StringResolver.nf(1586961951), StringResolver.nf(1586968106));
+		message.SetField(StringResolver.nf(1586962171), EncodeTagFields());
+		message.SetField(StringResolver.nf(1586962162), transaction.GetSchemeCode());
+		message.Pack();
 		string messageType = StringResolver.nf(1586970147);
-		result = SendMessageToHost(messageType, message.au(), configuration.MerchantID, configuration.EMVTerminalID);
+		result = SendMessageToHost(messageType, message.ToHexString(), configuration.MerchantID, configuration.EMVTerminalID);
 		// The current message is cleared whether or not it was stored.
 		currentMessage = null;
 		return result;
@@ -85,76 +85,76 @@ internal sealed partial class ApplicationSelector
 	{
 		bool result = false;
 		IsoMessage message = new IsoMessage(IsoMessage.MessageFormat.FinancialRequest);
-		message.au(StringResolver.nf(1586961881), transaction.GetPan(false));
-		message.au(StringResolver.nf(1586961873), StringResolver.nf(1586968164) + transaction.GetEntryMode() + StringResolver.nf(1586968164));
-		message.au(StringResolver.nf(1586961865), Amount);
-		message.au(StringResolver.nf(1586961857), systemTraceCounter);
-		message.au(StringResolver.nf(1586961848), transaction.GetTransactionDate(true));
-		message.au(StringResolver.nf(1586961839), transaction.xu()[0].ToString(StringResolver.nf(1586960548)) + transaction.xu()[1].ToString(StringResolver.nf(1586960548)));
-		message.au(StringResolver.nf(1586961830), BuildStatusString());
+		message.SetField(StringResolver.nf(1586961881), transaction.GetPan(false));
+		message.SetField(StringResolver.nf(1586961873), StringResolver.nf(1586968164) + transaction.GetEntryMode() + StringResolver.nf(1586968164));
+		message.SetField(StringResolver.nf(1586961865), Amount);
+		message.SetField(StringResolver.nf(1586961857), systemTraceCounter);
+		message.SetField(StringResolver.nf(1586961848), transaction.GetTransactionDate(true));
+		message.SetField(StringResolver.nf(1586961839), transaction.xu()[0].ToString(StringResolver.nf(1586960548)) + transaction.xu()[1].ToString(StringResolver.nf(1586960548)));
+		message.SetField(StringResolver.nf(1586961830), BuildStatusString());
 		if (transaction.HasOtherAmount())
 		{
-			message.au(StringResolver.nf(1586961821), transaction.GetOtherAmount().ToString(StringResolver.nf(1586968155)));
+			message.SetField(StringResolver.nf(1586961821), transaction.GetOtherAmount().ToString(StringResolver.nf(1586968155)));
 		}
-		message.au(StringResolver.nf(1586961812), 260);
+		message.SetField(StringResolver.nf(1586961812), 260);
 		// -1 means no value, and then the field is left out.
 		if (transaction.GetTransactionNumber() != -1)
 		{
-			message.au(StringResolver.nf(1586961803), transaction.GetTransactionNumber().ToString().PadLeft(4, '0'));
+			message.SetField(StringResolver.nf(1586961803), transaction.GetTransactionNumber().ToString().PadLeft(4, '0'));
 		}
-		message.au(StringResolver.nf(1586961794), configuration.MerchantCategoryCode);
-		message.au(StringResolver.nf(1586962014), sessionId);
+		message.SetField(StringResolver.nf(1586961794), configuration.MerchantCategoryCode);
+		message.SetField(StringResolver.nf(1586962014), sessionId);
 		if (transaction.GetApprovalCode() != string.Empty)
 		{
-			message.au(StringResolver.nf(1586962005), transaction.GetApprovalCode());
-			message.au(StringResolver.nf(1586961996), transaction.GetResponseCode());
+			message.SetField(StringResolver.nf(1586962005), transaction.GetApprovalCode());
+			message.SetField(StringResolver.nf(1586961996), transaction.GetResponseCode());
 		}
-		message.au(StringResolver.nf(1586961987), configuration.EMVTerminalID);
-		message.au(StringResolver.nf(1586961978), configuration.MerchantBankID + configuration.MerchantID);
-		message.au(StringResolver.nf(1586961969), BuildMerchantHeader());
-		message.au(StringResolver.nf(1586961951), StringResolver.nf(1586968106));
+		message.SetField(StringResolver.nf(1586961987), configuration.EMVTerminalID);
+		message.SetField(StringResolver.nf(1586961978), configuration.MerchantBankID + configuration.MerchantID);
+		message.SetField(StringResolver.nf(1586961969), BuildMerchantHeader());
+		message.SetField(StringResolver.nf(1586961951), StringResolver.nf(1586968106));
 		if (transaction.GetAgreementSelection() == TransactionData.AgreementSelection.Nordea)
 		{
 			string tagGroup = StringResolver.nf(1586961942);
 			// Reads cardholder data first, because the tag values below are taken from the
 			// transaction.
 			ReadCardholderData();
-			message.au(tagGroup, 130, transaction.GetAip());
-			message.au(tagGroup, 132, transaction.GetDedicatedFileName());
-			message.au(tagGroup, 149, transaction.GetTvr());
-			message.au(tagGroup, 154, transaction.GetTransactionDate(false));
-			message.au(tagGroup, 156, StringResolver.nf(1586968164));
-			message.au(tagGroup, 24362, StringResolver.nf(1586968106));
-			message.au(tagGroup, 40706, Amount.ToString());
-			message.au(tagGroup, 40707, StringResolver.nf(1586959414));
-			message.au(tagGroup, 40713, currentAid.tm()[0].ToString(StringResolver.nf(1586960548)) + currentAid.tm()[1].ToString(StringResolver.nf(1586960548)));
-			message.au(tagGroup, 40720, transaction.GetIssuerApplicationData());
-			message.au(tagGroup, 40730, StringResolver.nf(1586968096));
-			message.au(tagGroup, 40734, device.DeviceSerialNumber);
-			message.au(tagGroup, 40742, transaction.GetApplicationCryptogram());
-			message.au(tagGroup, 40743, transaction.GetCryptogramInformation());
-			message.au(tagGroup, 40755, configuration.TerminalCapabilities[0].ToString(StringResolver.nf(1586960548)) + configuration.TerminalCapabilities[1].ToString(StringResolver.nf(1586960548)) + configuration.TerminalCapabilities[2].ToString(StringResolver.nf(1586960548)));
-			message.au(tagGroup, 40756, transaction.GetCvmResults());
-			message.au(tagGroup, 40757, StringResolver.nf(1586961830));
-			message.au(tagGroup, 40758, transaction.GetAtc());
-			message.au(tagGroup, 40759, transaction.GetUnpredictableNumber());
-			message.au(tagGroup, 40769, batchNumber.ToString());
-			message.au(tagGroup, 40787, StringResolver.nf(1586968086));
+			message.AddTag(tagGroup, 130, transaction.GetAip());
+			message.AddTag(tagGroup, 132, transaction.GetDedicatedFileName());
+			message.AddTag(tagGroup, 149, transaction.GetTvr());
+			message.AddTag(tagGroup, 154, transaction.GetTransactionDate(false));
+			message.AddTag(tagGroup, 156, StringResolver.nf(1586968164));
+			message.AddTag(tagGroup, 24362, StringResolver.nf(1586968106));
+			message.AddTag(tagGroup, 40706, Amount.ToString());
+			message.AddTag(tagGroup, 40707, StringResolver.nf(1586959414));
+			message.AddTag(tagGroup, 40713, currentAid.tm()[0].ToString(StringResolver.nf(1586960548)) + currentAid.tm()[1].ToString(StringResolver.nf(1586960548)));
+			message.AddTag(tagGroup, 40720, transaction.GetIssuerApplicationData());
+			message.AddTag(tagGroup, 40730, StringResolver.nf(1586968096));
+			message.AddTag(tagGroup, 40734, device.DeviceSerialNumber);
+			message.AddTag(tagGroup, 40742, transaction.GetApplicationCryptogram());
+			message.AddTag(tagGroup, 40743, transaction.GetCryptogramInformation());
+			message.AddTag(tagGroup, 40755, configuration.TerminalCapabilities[0].ToString(StringResolver.nf(1586960548)) + configuration.TerminalCapabilities[1].ToString(StringResolver.nf(1586960548)) + configuration.TerminalCapabilities[2].ToString(StringResolver.nf(1586960548)));
+			message.AddTag(tagGroup, 40756, transaction.GetCvmResults());
+			message.AddTag(tagGroup, 40757, StringResolver.nf(1586961830));
+			message.AddTag(tagGroup, 40758, transaction.GetAtc());
+			message.AddTag(tagGroup, 40759, transaction.GetUnpredictableNumber());
+			message.AddTag(tagGroup, 40769, batchNumber.ToString());
+			message.AddTag(tagGroup, 40787, StringResolver.nf(1586968086));
 			if (transaction.GetApprovalCode() != string.Empty)
 			{
-				message.au(tagGroup, 138, transaction.GetAuthorisationResponseCode());
+				message.AddTag(tagGroup, 138, transaction.GetAuthorisationResponseCode());
 			}
-			message.au(tagGroup, string.Empty);
+			message.SetField(tagGroup, string.Empty);
 		}
 		if (transaction.GetApprovalCode() != string.Empty)
 		{
-			message.au(StringResolver.nf(1586961924), transaction.GetReferenceData());
+			message.SetField(StringResolver.nf(1586961924), transaction.GetReferenceData());
 		}
-		message.au(StringResolver.nf(1586962171), EncodeTagFields());
-		message.au(StringResolver.nf(1586962162), transaction.GetSchemeCode());
-		message.sz();
+		message.SetField(StringResolver.nf(1586962171), EncodeTagFields());
+		message.SetField(StringResolver.nf(1586962162), transaction.GetSchemeCode());
+		message.Pack();
 		// useTypeInKey false makes the password use the message data prefix.
-		result = SendMessage(StringResolver.nf(1586970136), message.au(), false, configuration.MerchantID, configuration.EMVTerminalID);
+		result = SendMessage(StringResolver.nf(1586970136), message.ToHexString(), false, configuration.MerchantID, configuration.EMVTerminalID);
 		return result;
 	}
 
@@ -204,16 +204,16 @@ internal sealed partial class ApplicationSelector
 	{
 		bool decrypted = false;
 		IsoMessage message = new IsoMessage((IsoMessage.MessageFormat)Convert.ToInt32(messageData.Substring(0, 4)));
-		message.au(messageData);
-		message.ta();
-		string traceNumber = message.tc(StringResolver.nf(1586961857)).PadLeft(12, '0');
-		string session = message.tc(StringResolver.nf(1586962014));
+		message.LoadHex(messageData);
+		message.Unpack();
+		string traceNumber = message.GetField(StringResolver.nf(1586961857)).PadLeft(12, '0');
+		string session = message.GetField(StringResolver.nf(1586962014));
 		// With this marker the trace number comes from a different field and is not padded to 12
 		// digits.
 		if (stored.StartsWith(StringResolver.nf(1586959414)))
 		{
 			stored = stored.Substring(1);
-			traceNumber = message.tc(StringResolver.nf(1586961848));
+			traceNumber = message.GetField(StringResolver.nf(1586961848));
 		}
 		if (stored.StartsWith(StringResolver.nf(1586960556)))
 		{
@@ -229,8 +229,8 @@ internal sealed partial class ApplicationSelector
 			// Skips the first three characters of the combined bank-and-merchant field. This
 			// recovers the 12-character merchant ID only when MerchantBankID is three characters
 			// long.
-			merchantId = message.tc(StringResolver.nf(1586961978)).Substring(3, 12);
-			terminalId = message.tc(StringResolver.nf(1586961987));
+			merchantId = message.GetField(StringResolver.nf(1586961978)).Substring(3, 12);
+			terminalId = message.GetField(StringResolver.nf(1586961987));
 			plain = DecryptAes(cipherText, ComputeSha1Digest(traceNumber, merchantId, terminalId), CryptoSecure.GetMD5Hash(messageData.Substring(0, 4) + session + salt), StringResolver.nf(1586970125), 2, iv, 256);
 			// Rebuilds the masked form of the card number: first six digits, dots, last four. A
 			// 16-digit number gives 6 digits, 6 dots and 4 digits. Plaintext shorter than 10

@@ -636,7 +636,7 @@ internal sealed partial class ApplicationSelector
 		advice.SetField(StringResolver.Get(1586961803), 4000);
 		advice.SetField(StringResolver.Get(1586961794), currentMessage.GetField(StringResolver.Get(1586961794)));
 		advice.SetField(StringResolver.Get(1586962014), currentMessage.GetField(StringResolver.Get(1586962014)));
-		advice.SetField(StringResolver.Get(1586962005), currentMessage.GetFieldByNumber(38));
+		advice.SetField(StringResolver.Get(1586962005), currentMessage.GetField(38));
 		advice.SetField(StringResolver.Get(1586961987), currentMessage.GetField(StringResolver.Get(1586961987)));
 		if (currentAid.GetName() == StringResolver.Get(1586968146))
 		{

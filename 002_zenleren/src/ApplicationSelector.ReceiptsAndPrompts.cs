@@ -733,10 +733,10 @@ internal sealed partial class ApplicationSelector
 			if (result)
 			{
 				currentMessage = new IsoMessage(IsoMessage.MessageFormat.Cancellation);
-				currentMessage.au(message);
-				currentMessage.ta();
-				num = Convert.ToInt32(currentMessage.tc("3B53"));
-				string text = ApplyResponseFields(currentMessage.tc("3C35"));
+				currentMessage.LoadHex(message);
+				currentMessage.Unpack();
+				num = Convert.ToInt32(currentMessage.GetField("3B53"));
+				string text = ApplyResponseFields(currentMessage.GetField("3C35"));
 				// The cancel amount may not exceed the original. With an original of 1000, 400
 				// gives a partial cancel, 1000 a full cancel and 1200 a rejection.
 				if (Amount <= num && text != string.Empty)

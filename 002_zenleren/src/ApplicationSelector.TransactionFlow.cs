@@ -85,7 +85,7 @@ internal sealed partial class ApplicationSelector
 				if (bRulesMet)
 				{
 					// A referenced cancellation is later sent as advice once it is approved.
-					if (currentMessage.GetValue(IsoMessage.MessageField.OriginalTransactionId) != StringResolver.Get(1586956449) && currentMessage.GetField(38) != string.Empty)
+					if (currentMessage.GetField(IsoMessage.MessageField.OriginalTransactionId) != StringResolver.Get(1586956449) && currentMessage.GetField(38) != string.Empty)
 					{
 						transaction.SetCardAction(TransactionData.CardAction.Referenced);
 					}

@@ -8,7 +8,6 @@ using fi.zenleren.EMVLumoUtil;
 /// (a second one when a field above 64 is present) and the fields. Numeric fields are BCD, text
 /// fields ASCII, field 55 holds the EMV tags as BER-TLV bytes. Variable fields carry their length
 /// in one (LL) or two (LLL) BCD bytes. Fields are named by their numbers ("2", "55"...).
-/// The short names (au, sz, ta, tc, tg) are the same members seen under other names.
 /// </summary>
 internal sealed class IsoMessage
 {
@@ -68,8 +67,6 @@ internal sealed class IsoMessage
 
 	public string GetField(string name) { return GetField(FieldNumber(name)); }
 	public string GetField(MessageField field) { return GetField((int)field); }
-	public string GetValue(MessageField field) { return GetField((int)field); }
-	public string GetFieldByNumber(int number) { return GetField(number); }
 
 	public string GetField(int number)
 	{
@@ -202,16 +199,4 @@ internal sealed class IsoMessage
 	private static byte[] Bcd(string digits) { return CommonFunctions.HexStringToByteArray(digits); }
 	private static string ToHex(byte[] data) { return ToHex(data, 0, data.Length); }
 	private static string ToHex(byte[] data, int offset, int count) { return BitConverter.ToString(data, offset, count).Replace("-", string.Empty); }
-
-	// The same members under their other names.
-	public void au(string hex) { LoadHex(hex); }
-	public string au() { return ToHexString(); }
-	public void au(int number, string value) { SetField(number, value); }
-	public void au(string name, int value) { SetField(name, value); }
-	public void au(string name, string value) { SetField(name, value); }
-	public void au(string field, int tag, string value) { AddTag(field, tag, value); }
-	public void sz() { Pack(); }
-	public void ta() { Unpack(); }
-	public string tc(string name) { return GetField(name); }
-	public string tg(int number) { return GetField(number); }
 }
