@@ -54,7 +54,5 @@ internal sealed class Agreement
 	public int GetMinimumAmount() { return fields[27] == string.Empty ? 0 : Convert.ToInt32(fields[27]); }
 
 	/// <summary>The label of a menu line.</summary>
-	public string ev() { return GetCardName().PadRight(15); }
-	/// <summary>The card label sent to the transaction state listeners.</summary>
-	public string ex() { return GetCardName(); }
+	public string GetMenuLabel() { return GetCardName().PadRight(15); }
 }

@@ -28,8 +28,4 @@ internal sealed class AgreementInfo
 	public string GetTerminalId() { return terminalId; }
 	public ArrayList GetAIDNumbers() { return aidNumbers; }
 	public Hashtable GetAgreements() { return agreements; }
-
-	// The same members under their other names.
-	public ArrayList getAIDlist() { return GetAIDNumbers(); }
-	public string fo() { return GetTerminalId(); }
 }

@@ -57,27 +57,16 @@ internal sealed class AidEntry
 	public int GetFloorLimit() { return Limit(10); }
 	public int getTerminalFloorLimit() { return Limit(11); }
 	public int getThresholdValue() { return Limit(12); }
-	public int GetRandomSelectionThreshold() { return Limit(12); }
 	public int getTargetPercentage() { return Limit(13); }
-	public int GetRandomSelectionPercentage() { return Limit(13); }
 	public int getMaxTargetPercentage() { return Limit(14); }
-	public int GetRandomSelectionMaxPercentage() { return Limit(14); }
 	public int getVelocity_Checking_Threshold() { return Limit(15); }
 	public byte[] getTAC_Default() { return CommonFunctions.HexStringToByteArray(fields[16]); }
 	public byte[] getTAC_Denial() { return CommonFunctions.HexStringToByteArray(fields[17]); }
 	public byte[] getTAC_Online() { return CommonFunctions.HexStringToByteArray(fields[18]); }
 	public byte[] getDDOL() { return CommonFunctions.HexStringToByteArray(fields[19]); }
 	public byte[] getTDOL() { return CommonFunctions.HexStringToByteArray(fields[20]); }
+	public byte GetApplicationSelectionIndicator() { return Convert.ToByte(fields[21], 16); }
 
 	/// <summary>Counts the transactions run under this entry since the table was loaded.</summary>
 	public void MarkUsed() { useCount++; }
-
-	// The same members under their other names.
-	public string getAID() { return GetAid(); }
-	public string cq() { return GetAid(); }
-	public string getAIDKey() { return GetClass(); }
-	public string cr() { return GetClass(); }
-	public byte[] getApplicationVersion() { return GetVersionNumber(); }
-	public byte[] tm() { return GetVersionNumber(); }
-	public byte to() { return Convert.ToByte(fields[21], 16); }
 }

@@ -127,7 +127,7 @@ internal sealed partial class ApplicationSelector
 			message.AddTag(tagGroup, 24362, StringResolver.nf(1586968106));
 			message.AddTag(tagGroup, 40706, Amount.ToString());
 			message.AddTag(tagGroup, 40707, StringResolver.nf(1586959414));
-			message.AddTag(tagGroup, 40713, currentAid.tm()[0].ToString(StringResolver.nf(1586960548)) + currentAid.tm()[1].ToString(StringResolver.nf(1586960548)));
+			message.AddTag(tagGroup, 40713, currentAid.GetVersionNumber()[0].ToString(StringResolver.nf(1586960548)) + currentAid.GetVersionNumber()[1].ToString(StringResolver.nf(1586960548)));
 			message.AddTag(tagGroup, 40720, transaction.GetIssuerApplicationData());
 			message.AddTag(tagGroup, 40730, StringResolver.nf(1586968096));
 			message.AddTag(tagGroup, 40734, device.DeviceSerialNumber);
@@ -484,25 +484,25 @@ internal sealed partial class ApplicationSelector
 			switch (endpoint)
 			{
 			case EndpointKind.DEVICE_CONFIGURATION:
-				url = ((ServerInfo)configuration.ServerInfoItemsDeviceConfig[0]).fd();
+				url = ((ServerInfo)configuration.ServerInfoItemsDeviceConfig[0]).GetServer();
 				break;
 			case EndpointKind.DLF:
-				url = ((ServerInfo)configuration.ServerInfoItemsDLF[0]).fd();
+				url = ((ServerInfo)configuration.ServerInfoItemsDLF[0]).GetServer();
 				break;
 			case EndpointKind.AUTHORIZATION:
-				url = ((ServerInfo)configuration.ServerInfoItemsAuthorization[0]).fd();
+				url = ((ServerInfo)configuration.ServerInfoItemsAuthorization[0]).GetServer();
 				break;
 			case EndpointKind.OFFLINE_REQUEST:
-				url = ((ServerInfo)configuration.ServerInfoItemsBatch[0]).fd();
+				url = ((ServerInfo)configuration.ServerInfoItemsBatch[0]).GetServer();
 				break;
 			case EndpointKind.ECHO:
-				url = ((ServerInfo)configuration.ServerInfoItemsGetReport[0]).fd();
+				url = ((ServerInfo)configuration.ServerInfoItemsGetReport[0]).GetServer();
 				break;
 			case EndpointKind.BATCH_LOCK:
-				url = ((ServerInfo)configuration.ServerInfoItemsLockBatches[0]).fd();
+				url = ((ServerInfo)configuration.ServerInfoItemsLockBatches[0]).GetServer();
 				break;
 			case EndpointKind.CHECK_TRANSACTION:
-				url = ((ServerInfo)configuration.ServerInfoItemsCheckTransaction[0]).fd();
+				url = ((ServerInfo)configuration.ServerInfoItemsCheckTransaction[0]).GetServer();
 				break;
 			}
 		}

@@ -62,7 +62,7 @@ sealed partial class ApplicationSelector
 					{
 						// The first AID entry whose prefix matches the card's AID wins. If none
 						// match, currentAid keeps its earlier value.
-						if (matchingApp.AID.StartsWith(((AidEntry)ce.Value).cq()))
+						if (matchingApp.AID.StartsWith(((AidEntry)ce.Value).GetAid()))
 						{
 							this.currentAid = (AidEntry)ce.Value;
 							break;
@@ -551,7 +551,7 @@ sealed partial class ApplicationSelector
 					{
 						string authTLVString = string.Empty;
 						this.transaction.SetApprovalCode(string.Empty);
-						this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.fo(), ref authTLVString, i);
+						this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.GetTerminalId(), ref authTLVString, i);
 						this.VerifyAuthorizationCode(authTLVString, ref reqType);
 					}
 				}
@@ -611,7 +611,7 @@ sealed partial class ApplicationSelector
 				{
 					string affTLVString = string.Empty;
 					this.transaction.SetApprovalCode(string.Empty);
-					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.fo(), ref affTLVString, i);
+					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.GetTerminalId(), ref affTLVString, i);
 					this.VerifyAuthorizationCode(affTLVString, ref reqType);
 
 					if (reqType == EMVCertificateType.TC)
@@ -645,7 +645,7 @@ sealed partial class ApplicationSelector
 				{
 					string voiceMsg = string.Empty;
 					this.transaction.SetApprovalCode(string.Empty);
-					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.fo(), ref voiceMsg, -999);
+					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.GetTerminalId(), ref voiceMsg, -999);
 					this.VerifyAuthorizationCode(voiceMsg, ref reqType);
 				}
 				else

@@ -76,7 +76,7 @@ internal sealed partial class ApplicationSelector
 		foreach (DictionaryEntry dictionaryEntry in configuration.AIDItems)
 		{
 			AidEntry aidItem = (AidEntry)dictionaryEntry.Value;
-			if (sTag84.StartsWith(aidItem.getAID()))
+			if (sTag84.StartsWith(aidItem.GetAid()))
 			{
 				currentAid = aidItem;
 				break;
@@ -98,7 +98,7 @@ internal sealed partial class ApplicationSelector
 			(byte)transaction.GetTransactionType()
 		};
 		device.EMVSetTagData(EMVTag.TagTransactionType, data);
-		data = currentAid.getApplicationVersion();
+		data = currentAid.GetVersionNumber();
 		device.EMVSetTagData(EMVTag.TagApplicationVersionNumber, data);
 		data = new byte[]
 		{
@@ -839,7 +839,7 @@ internal sealed partial class ApplicationSelector
 		// key, agreementInfo keeps whatever it held before.
 		foreach (DictionaryEntry dictionaryEntry in configuration.AgreementInfoItems)
 		{
-			if (((AgreementInfo)dictionaryEntry.Value).getAIDlist().Contains(currentAid.getAIDKey()))
+			if (((AgreementInfo)dictionaryEntry.Value).GetAIDNumbers().Contains(currentAid.GetClass()))
 			{
 				agreementInfo = (AgreementInfo)dictionaryEntry.Value;
 				break;

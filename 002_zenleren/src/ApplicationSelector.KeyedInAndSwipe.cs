@@ -736,7 +736,7 @@ using static fi.zenleren.EMVLumoCore.Terminal;
 					this.transaction.SetCardAction(TransactionData.CardAction.GoOnline);
 				}
 				// Random selection only applies to purchases that are not already going online.
-				if (((this.transactionType == TransactionTypes.Purchase) && status == Itos.ItosStatus.OK) && ((this.transaction.GetCardAction() != TransactionData.CardAction.GoOnline) && this.currentAid.IsRandomSelectionEnabled()) && (this.currentAid.IsRandomSelectionEnabled() && this.ShouldSample(this.Amount, this.currentAid.GetRandomSelectionThreshold(), this.currentAid.GetRandomSelectionPercentage(), this.currentAid.GetRandomSelectionMaxPercentage(), num4)))
+				if (((this.transactionType == TransactionTypes.Purchase) && status == Itos.ItosStatus.OK) && ((this.transaction.GetCardAction() != TransactionData.CardAction.GoOnline) && this.currentAid.IsRandomSelectionEnabled()) && (this.currentAid.IsRandomSelectionEnabled() && this.ShouldSample(this.Amount, this.currentAid.getThresholdValue(), this.currentAid.getTargetPercentage(), this.currentAid.getMaxTargetPercentage(), num4)))
 				{
 					this.transaction.SetCardAction(TransactionData.CardAction.GoOnline);
 				}

@@ -18,7 +18,7 @@ internal sealed partial class ApplicationSelector
 		if (ASingleApplication)   // Single application transaction
 		{
 			srtlst = new SortedList();
-			srtlst.Add(currentAid.cr(), currentAid);
+			srtlst.Add(currentAid.GetClass(), currentAid);
 		}
 		else
 		{
@@ -37,12 +37,12 @@ internal sealed partial class ApplicationSelector
 			{
 				TerminalApplication = new byte[0];
 				oAIDItem = (AidEntry)X.Value;
-				ArrayEx.Resize<byte>(ref TerminalApplication, oAIDItem.cq().Length / 2 + 7);
-				TerminalApplication[0] = (byte)(oAIDItem.cq().Length / 2);
+				ArrayEx.Resize<byte>(ref TerminalApplication, oAIDItem.GetAid().Length / 2 + 7);
+				TerminalApplication[0] = (byte)(oAIDItem.GetAid().Length / 2);
 				nAIDValueIndex = 0;
-				for (nIndex = 0; nIndex < oAIDItem.cq().Length; nIndex++)
+				for (nIndex = 0; nIndex < oAIDItem.GetAid().Length; nIndex++)
 				{
-					aidItem = oAIDItem.cq().Substring(nIndex, 2);
+					aidItem = oAIDItem.GetAid().Substring(nIndex, 2);
 					nAIDItem = Convert.ToInt32(aidItem, 16);
 					TerminalApplication[nAIDValueIndex + 1] = Convert.ToByte(nAIDItem);
 					nIndex++;
@@ -50,7 +50,7 @@ internal sealed partial class ApplicationSelector
 
 				}
 				nAIDValueIndex++;
-				TerminalApplication[nAIDValueIndex] = oAIDItem.to();
+				TerminalApplication[nAIDValueIndex] = oAIDItem.GetApplicationSelectionIndicator();
 				TerminalApplication[nAIDValueIndex + 1] = 0x56; //  V
 				TerminalApplication[nAIDValueIndex + 2] = 0x49; //  I
 				TerminalApplication[nAIDValueIndex + 3] = 0x53; //  S
@@ -463,7 +463,7 @@ internal sealed partial class ApplicationSelector
 			{
 				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION);
 			}
-			CustomerDisplayTextTitle = CustomerDisplayTextTitle + AFunctionIDItems[i].ev().Substring(0, 15) + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW);
+			CustomerDisplayTextTitle = CustomerDisplayTextTitle + AFunctionIDItems[i].GetMenuLabel().Substring(0, 15) + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW);
 		}
 		device.DisplayMessage(CustomerDisplayTextTitle + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION));
 		device.SetFunctionButtonCaption(1,"OK");

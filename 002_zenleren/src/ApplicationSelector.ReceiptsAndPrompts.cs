@@ -760,8 +760,8 @@ internal sealed partial class ApplicationSelector
 					else
 					{
 						result = true;
-						transaction.SetAid(currentAid.cq());
-						transaction.SetAidKey(currentAid.cr());
+						transaction.SetAid(currentAid.GetAid());
+						transaction.SetAidKey(currentAid.GetClass());
 					}
 				}
 				else

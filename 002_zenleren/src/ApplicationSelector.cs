@@ -496,7 +496,7 @@ internal sealed partial class ApplicationSelector
         string cardLabel = string.Empty;
         if (this.currentApplication != null)
         {
-            cardLabel = this.currentApplication.ex();
+            cardLabel = this.currentApplication.GetCardName();
         }
 
         if (this.transactionStateHandler != null)

@@ -13,5 +13,4 @@ internal sealed class ServerInfo
 	}
 
 	public string GetServer() { return server; }
-	public string fd() { return GetServer(); }
 }
