@@ -103,7 +103,7 @@ internal sealed partial class ApplicationSelector
 			request.AddTag(iccField, 40720, transaction.GetIssuerApplicationData());
 			request.AddTag(iccField, 40730, StringResolver.Get(1586968096));
 			request.AddTag(iccField, 40734, device.DeviceSerialNumber);
-			request.AddTag(iccField, 40742, transaction.GetCryptogram());
+			request.AddTag(iccField, 40742, transaction.GetApplicationCryptogram());
 			request.AddTag(iccField, 40743, transaction.GetCryptogramInformation());
 			request.AddTag(iccField, 40755, configuration.TerminalCapabilities[0].ToString(StringResolver.Get(1586960548)) + configuration.TerminalCapabilities[1].ToString(StringResolver.Get(1586960548)) + configuration.TerminalCapabilities[2].ToString(StringResolver.Get(1586960548)));
 			request.AddTag(iccField, 40756, transaction.GetCvmResults());
@@ -120,10 +120,10 @@ internal sealed partial class ApplicationSelector
 		// below those SetField calls would store both.
 		storage.SaveMessage(sessionId, StringResolver.Get(1586968077), request.ToHexString(), (string)null);
 
-		request.SetField(StringResolver.Get(1586961881), transaction.GetFullPan());
-		if (transaction.GetTrack2() != string.Empty)
+		request.SetField(StringResolver.Get(1586961881), transaction.GetPan());
+		if (transaction.GetTrackData() != string.Empty)
 		{
-			request.SetField(StringResolver.Get(1586962023), transaction.GetTrack2().Replace(StringResolver.Get(1586968066), StringResolver.Get(1586968314)));
+			request.SetField(StringResolver.Get(1586962023), transaction.GetTrackData().Replace(StringResolver.Get(1586968066), StringResolver.Get(1586968314)));
 		}
 		// Packed again, so the bytes sent, and the request later passed to SendReversal or
 		// SetPendingMessage, carry the full PAN and track 2.
@@ -943,7 +943,7 @@ internal sealed partial class ApplicationSelector
 			message.AddTag(iccField, 40720, transaction.GetIssuerApplicationData());
 			message.AddTag(iccField, 40730, StringResolver.Get(1586968096));
 			message.AddTag(iccField, 40734, device.DeviceSerialNumber);
-			message.AddTag(iccField, 40742, transaction.GetCryptogram());
+			message.AddTag(iccField, 40742, transaction.GetApplicationCryptogram());
 			message.AddTag(iccField, 40743, transaction.GetCryptogramInformation());
 			message.AddTag(iccField, 40755, configuration.TerminalCapabilities[0].ToString(StringResolver.Get(1586960548)) + configuration.TerminalCapabilities[1].ToString(StringResolver.Get(1586960548)) + configuration.TerminalCapabilities[2].ToString(StringResolver.Get(1586960548)));
 			message.AddTag(iccField, 40756, transaction.GetCvmResults());

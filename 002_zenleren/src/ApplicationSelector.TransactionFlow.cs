@@ -405,7 +405,7 @@ internal sealed partial class ApplicationSelector
 				AuthorizationRequest tRequest = new AuthorizationRequest();
 				tRequest.SetErrorHandler(new ErrorMessageEventHandler(ReportError));
 				tRequest.SetTrackData(sCardNumber);
-				sCardNumber = tRequest.GetCardNumber();
+				sCardNumber = tRequest.GetPan();
 				string sCardType = tRequest.GetCardType();
 				Agreement[] aAgreements = FindAgreements(TransactionData.AgreementSelection.Credit, sCardType);
 				// If several agreements match both the agreement number and the card product, the
@@ -462,7 +462,7 @@ internal sealed partial class ApplicationSelector
 			drSplitSale = recordTable.DefaultView[0].Row;
 		}
 		drSplitSale[StringResolver.Get(1586958892)] = Amount;
-		drSplitSale[StringResolver.Get(1586957307)] = transaction.GetCardReference(false);
+		drSplitSale[StringResolver.Get(1586957307)] = transaction.GetPan(false);
 		drSplitSale[StringResolver.Get(1586956511)] = DateTime.Now;
 		storage.SaveSplitSale();
 	}
@@ -473,7 +473,7 @@ internal sealed partial class ApplicationSelector
 	/// </summary>
 	private int SumSplitSaleAmount()
 	{
-		string sCardReference = transaction.GetCardReference(false);
+		string sCardReference = transaction.GetPan(false);
 		int iTotal = 0;
 		foreach (DataRow drSplitSale in recordTable.Rows)
 		{
@@ -869,7 +869,7 @@ internal sealed partial class ApplicationSelector
 		}
 		if (sCode != StringResolver.Get(1586967894))
 		{
-			transaction.SetAuthorizationCode(sCode);
+			transaction.SetApprovalCode(sCode);
 		}
 
 		bool bAccepted;
@@ -957,7 +957,7 @@ internal sealed partial class ApplicationSelector
 				string sAuthorizationCode = string.Empty;
 				// Clears any earlier code so a failed prompt cannot leave a stale one on the
 				// transaction.
-				transaction.SetAuthorizationCode(string.Empty);
+				transaction.SetApprovalCode(string.Empty);
 				RequestManualAuthorization(configuration.MerchantID, FormatSequenceNumber(Amount), agreementInfo.GetTerminalId(), ref sAuthorizationCode, iResultCode);
 				Itos.EMVCertificateType tCertificateType = Itos.EMVCertificateType.AAC;
 				bApproved = VerifyAuthorizationCode(sAuthorizationCode, ref tCertificateType);

@@ -38,7 +38,6 @@ internal sealed class AuthorizationRequest : IDisposable
 
 	public string GetTrackData() { return trackData; }
 	public string GetPan() { return pan; }
-	public string GetCardNumber() { return pan; }
 	public string GetPanPrefix() { return pan.Length >= 6 ? pan.Substring(0, 6) : pan; }
 	/// <summary>The major industry identifier: the PAN's first digit.</summary>
 	public string GetCardType() { return pan.Length > 0 ? pan.Substring(0, 1) : string.Empty; }

@@ -78,13 +78,11 @@ internal sealed class TransactionData
 	public string GetCardNumber() { return cardNumber; }
 	public string GetCardProduct() { return cardProduct; }
 	public string GetConditionCode() { return conditionCode; }
-	public string GetCryptogram() { return cryptogram; }
 	public string GetCryptogramInformation() { return cryptogramInformation; }
 	public string GetCustomerReference() { return customerReference; }
 	public string GetCvmResults() { return cvmResults; }
 	public string GetDedicatedFileName() { return dedicatedFileName != string.Empty ? dedicatedFileName : aid; }
 	public string GetEntryMode() { return entryMode; }
-	public string GetFullPan() { return pan; }
 	public string GetIssuerApplicationData() { return issuerApplicationData; }
 	public string GetLanguage() { return language; }
 	public string GetLanguagePreference() { return languagePreference; }
@@ -92,7 +90,6 @@ internal sealed class TransactionData
 	public string GetReferenceData() { return referenceData; }
 	public string GetSchemeCode() { return schemeCode; }
 	public string GetSessionToken() { return sessionToken; }
-	public string GetTrack2() { return trackData; }
 	public string GetTrackData() { return trackData; }
 	public string GetTsi() { return tsi; }
 	public string GetTvr() { return tvr; }
@@ -105,9 +102,6 @@ internal sealed class TransactionData
 		if (!masked || pan.Length <= 10) return pan;
 		return pan.Substring(0, 6) + new string('*', pan.Length - 10) + pan.Substring(pan.Length - 4);
 	}
-
-	/// <summary>The card as one split-sale row knows it: the PAN, masked or whole.</summary>
-	public string GetCardReference(bool masked) { return GetPan(masked); }
 
 	/// <summary>yyMMddHHmmss for a host message, else yyMMdd (tag 9A as hex).</summary>
 	public string GetTransactionDate(bool forMessage) { return created.ToString(forMessage ? "yyMMddHHmmss" : "yyMMdd"); }
@@ -154,7 +148,6 @@ internal sealed class TransactionData
 	public void SetApprovalCode(string v) { approvalCode = v ?? string.Empty; }
 	public void SetAuthorisationResponseCode(string v) { responseText = v; }
 	public void SetAtc(string v) { atc = v; }
-	public void SetAuthorizationCode(string v) { SetApprovalCode(v); }
 	public void SetCardAction(CardAction v) { cardAction = v; }
 	public void SetCardBrand(string v) { cardBrand = v; }
 	public void SetCardNumber(string v) { cardNumber = v; }
