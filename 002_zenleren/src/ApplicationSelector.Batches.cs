@@ -363,7 +363,7 @@ internal sealed partial class ApplicationSelector
 		string url = GetServerUrl(EndpointKind.OFFLINE_REQUEST, StringResolver.nf(1586970392));
 		NetPakHTTP client = new NetPakHTTP();
 		client.HasErrorMessage += ReportFault;
-		client.OnStatusUpdateReceived += OnStatusUpdate2;
+		client.OnStatusUpdateReceived += OnHttpStatusUpdate;
 		client.HTTPProxyAuthentication = proxyAuthentication;
 		string merchantId = configuration.MerchantID;
 		string deviceKey = string.Empty;
@@ -376,7 +376,7 @@ internal sealed partial class ApplicationSelector
 		{
 			response = client.SendHTTPOnlineRequest(url, merchantId, configuration.MerchantBankID, StringResolver.nf(1586970596), configuration.POS_ID, deviceKey, NetPakHTTP.NetPakBatchDataTypes.SETTLEMENT, batch);
 		}
-		client.OnStatusUpdateReceived -= OnStatusUpdate2;
+		client.OnStatusUpdateReceived -= OnHttpStatusUpdate;
 		if (response.ToLower() == StringResolver.nf(1586970583))
 		{
 			return true;
@@ -384,7 +384,7 @@ internal sealed partial class ApplicationSelector
 		return false;
 	}
 
-	private void OnStatusUpdate2(int code, string text)
+	private void OnHttpStatusUpdate(int code, string text)
 	{
 		OnStatusUpdate(code, text);
 	}

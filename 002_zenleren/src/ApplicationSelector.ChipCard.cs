@@ -551,7 +551,7 @@ sealed partial class ApplicationSelector
 					{
 						string authTLVString = string.Empty;
 						this.transaction.SetApprovalCode(string.Empty);
-						this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.GetTerminalId(), ref authTLVString, i);
+						this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatAmount(this.Amount), this.agreementInfo.GetTerminalId(), ref authTLVString, i);
 						this.VerifyAuthorizationCode(authTLVString, ref reqType);
 					}
 				}
@@ -611,7 +611,7 @@ sealed partial class ApplicationSelector
 				{
 					string affTLVString = string.Empty;
 					this.transaction.SetApprovalCode(string.Empty);
-					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.GetTerminalId(), ref affTLVString, i);
+					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatAmount(this.Amount), this.agreementInfo.GetTerminalId(), ref affTLVString, i);
 					this.VerifyAuthorizationCode(affTLVString, ref reqType);
 
 					if (reqType == EMVCertificateType.TC)
@@ -645,7 +645,7 @@ sealed partial class ApplicationSelector
 				{
 					string voiceMsg = string.Empty;
 					this.transaction.SetApprovalCode(string.Empty);
-					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.GetTerminalId(), ref voiceMsg, -999);
+					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatAmount(this.Amount), this.agreementInfo.GetTerminalId(), ref voiceMsg, -999);
 					this.VerifyAuthorizationCode(voiceMsg, ref reqType);
 				}
 				else

@@ -537,11 +537,11 @@ internal sealed partial class ApplicationSelector
 		{
 			DisplayPinPrompt(2);
 			ListenForKeys();
-			bool flag = false;
+			bool bypassAccepted = false;
 			transactionState = TransactionState.PinLocked;
 			OnTransactionState();
-			OnPinBypassRequest(ref flag);
-			if (!flag)
+			OnPinBypassRequest(ref bypassAccepted);
+			if (!bypassAccepted)
 			{
 				transactionAborted = true;
 			}
@@ -618,12 +618,12 @@ internal sealed partial class ApplicationSelector
 	{
 		AuthOutcome outcome = AuthOutcome.NoPINVerification;
 		ItosKernelReturnCode itosKernelReturnCode = (ItosKernelReturnCode)(-1);
-		bool flag = false;
+		bool retry = false;
 		while (true)
 		{
 			transactionState = TransactionState.EnterPin;
 			OnTransactionState();
-			int num = RequestPinBlock(flag);
+			int num = RequestPinBlock(retry);
 			if (num == 3)
 			{
 				transactionAborted = true;
@@ -662,12 +662,12 @@ internal sealed partial class ApplicationSelector
 					OnStatusUpdate(1593, StringResolver.Resolve(1586964435));
 					transaction.SetVerificationAction(TransactionData.TerminalMode.ACTION_SIGNATURE_PERFORMED);
 					DisplayPinPrompt(4);
-					bool flag2 = false;
+					bool bypassAccepted = false;
 					// Accepting bypass gives OnlinePINRequested, marks the transaction as
 					// signature-required and bypassed, and leaves the loop. Refusing it aborts the
 					// transaction.
-					OnPinBypassRequest(ref flag2);
-					if (flag2)
+					OnPinBypassRequest(ref bypassAccepted);
+					if (bypassAccepted)
 					{
 						outcome = AuthOutcome.OnlinePINRequested;
 						transaction.SetSignatureRequired(true);
@@ -690,7 +690,7 @@ internal sealed partial class ApplicationSelector
 				}
 				else if (itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Offline_Request_Online)
 				{
-					if (flag)
+					if (retry)
 					{
 						DisplayPinPrompt(2);
 					}
@@ -727,7 +727,7 @@ internal sealed partial class ApplicationSelector
 			// Once the counter has read 0, one more pass runs with retry set, and this check ends
 			// the loop after it. The loop also ends on abort, on offline success, or when the
 			// kernel waits for AID selection or reports the dual error.
-			if (flag || transactionAborted || itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Success || itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Waiting_Card_Setting_Selected_AID || itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Dual_Error_End_Application)
+			if (retry || transactionAborted || itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Success || itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Waiting_Card_Setting_Selected_AID || itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Dual_Error_End_Application)
 			{
 				break;
 			}
@@ -735,7 +735,7 @@ internal sealed partial class ApplicationSelector
 			// does.
 			if (ReadPinTryCounter() <= 0)
 			{
-				flag = true;
+				retry = true;
 			}
 		}
 		transactionState = TransactionState.PinEntryCompleted;
@@ -750,7 +750,7 @@ internal sealed partial class ApplicationSelector
 	private int RequestPinBlock(bool retry)
 	{
 		int num = 0;
-		string text = GetPanForPin() + FormatSequenceNumber(Amount) + StringResolver.Resolve(1586962514);
+		string text = GetPanForPin() + FormatAmount(Amount) + StringResolver.Resolve(1586962514);
 		text += Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962502), StringResolver.Resolve(1586962471));
 		byte b = 2;
 		byte b2 = 3;

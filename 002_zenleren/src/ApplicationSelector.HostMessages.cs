@@ -159,13 +159,13 @@ internal sealed partial class ApplicationSelector
 			}
 			device.DisplayMessage(displayText);
 
-			string ConnectionProtocol = GetServerUrl(EndpointKind.Authorization, StringResolver.Get(1586968231));
-			byte[] aa = null;
+			string serverUrl = GetServerUrl(EndpointKind.Authorization, StringResolver.Get(1586968231));
+			byte[] response = null;
 			if (onlineEnabled)
 			{
-				aa = msgHandler.SendHTTPOnlineRequest(ConnectionProtocol, transaction.GetSessionToken(), MAC_Key, configuration.POS_ID, MAC_DBA, messageType + request.ToHexString().Substring(4), ParseBuildNumber());
+				response = msgHandler.SendHTTPOnlineRequest(serverUrl, transaction.GetSessionToken(), MAC_Key, configuration.POS_ID, MAC_DBA, messageType + request.ToHexString().Substring(4), ParseBuildNumber());
 			}
-			if (aa == null)
+			if (response == null)
 			{
 				result = -1;
 				// Marked pending before the retry. It is cleared only when a response outside the
@@ -177,7 +177,7 @@ internal sealed partial class ApplicationSelector
 			batchRequested = true;
 			// ParseResponse must return an integer string. An empty or non-numeric value makes
 			// Convert.ToInt32 throw FormatException, which is not caught here.
-			result = Convert.ToInt32(ParseResponse(aa, ref issuerData));
+			result = Convert.ToInt32(ParseResponse(response, ref issuerData));
 			// These host codes get one more attempt. After the second attempt the last such code
 			// stays in result and falls to the error branches below: 1001, 1011 and 1015 to the ">
 			// 1000" branch, the 9xx codes to the final else.
@@ -456,7 +456,7 @@ internal sealed partial class ApplicationSelector
 		string MAC_Key = configuration.MerchantID;
 		// Same value BuildDeviceSerialKey returns; keep both in step.
 		string MAC_DBA = (StringResolver.Get(1586958541) + device.DeviceSerialNumber.PadLeft(13, '0')).PadLeft(32, '0');
-		string ConnectionProtocol = GetServerUrl(EndpointKind.Authorization, StringResolver.Get(1586968231));
+		string serverUrl = GetServerUrl(EndpointKind.Authorization, StringResolver.Get(1586968231));
 
 		for (int attempt = 0; attempt < 2; attempt++)
 		{
@@ -475,12 +475,12 @@ internal sealed partial class ApplicationSelector
 			}
 			device.DisplayMessage(displayText);
 
-			byte[] aa = null;
+			byte[] response = null;
 			if (onlineEnabled)
 			{
-				aa = msgHandler.SendHTTPOnlineRequest(ConnectionProtocol, transaction.GetSessionToken(), MAC_Key, configuration.POS_ID, MAC_DBA, messageType + reversal.ToHexString().Substring(4), ParseBuildNumber());
+				response = msgHandler.SendHTTPOnlineRequest(serverUrl, transaction.GetSessionToken(), MAC_Key, configuration.POS_ID, MAC_DBA, messageType + reversal.ToHexString().Substring(4), ParseBuildNumber());
 			}
-			if (aa == null)
+			if (response == null)
 			{
 				result = -1;
 				// Unlike Authorize, the reversal-pending flag is not touched here.
@@ -489,7 +489,7 @@ internal sealed partial class ApplicationSelector
 
 			batchRequested = true;
 			string issuerData = string.Empty;
-			result = Convert.ToInt32(ParseResponse(aa, ref issuerData));
+			result = Convert.ToInt32(ParseResponse(response, ref issuerData));
 			bool retry = result == 1001 || result == 1011 || result == 1015
 				|| result == 903 || result == 905 || result == 906 || result == 907
 				|| result == 909 || result == 910 || result == 911 || result == 912
@@ -667,7 +667,7 @@ internal sealed partial class ApplicationSelector
 		msgHandler.HTTPProxyAuthentication = proxyAuthentication;
 		string MAC_Key = configuration.MerchantID;
 		string MAC_DBA = (StringResolver.Get(1586958541) + device.DeviceSerialNumber.PadLeft(13, '0')).PadLeft(32, '0');
-		string ConnectionProtocol = GetServerUrl(EndpointKind.Authorization, StringResolver.Get(1586968231));
+		string serverUrl = GetServerUrl(EndpointKind.Authorization, StringResolver.Get(1586968231));
 
 		for (int attempt = 0; attempt < 2; attempt++)
 		{
@@ -686,12 +686,12 @@ internal sealed partial class ApplicationSelector
 			}
 			device.DisplayMessage(displayText);
 
-			byte[] aa = null;
+			byte[] response = null;
 			if (onlineEnabled)
 			{
-				aa = msgHandler.SendHTTPOnlineRequest(ConnectionProtocol, transaction.GetSessionToken(), MAC_Key, configuration.POS_ID, MAC_DBA, messageType + advice.ToHexString().Substring(4), ParseBuildNumber());
+				response = msgHandler.SendHTTPOnlineRequest(serverUrl, transaction.GetSessionToken(), MAC_Key, configuration.POS_ID, MAC_DBA, messageType + advice.ToHexString().Substring(4), ParseBuildNumber());
 			}
-			if (aa == null)
+			if (response == null)
 			{
 				result = -1;
 				continue;
@@ -699,7 +699,7 @@ internal sealed partial class ApplicationSelector
 
 			batchRequested = true;
 			string issuerData = string.Empty;
-			result = Convert.ToInt32(ParseResponse(aa, ref issuerData));
+			result = Convert.ToInt32(ParseResponse(response, ref issuerData));
 			bool retry = result == 1001 || result == 1011 || result == 1015
 				|| result == 903 || result == 905 || result == 906 || result == 907
 				|| result == 909 || result == 910 || result == 911 || result == 912

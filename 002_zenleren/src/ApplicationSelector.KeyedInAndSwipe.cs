@@ -6,7 +6,7 @@ using static fi.zenleren.EMVLumoCore.Terminal;
 
 	internal sealed partial class ApplicationSelector
 	{
-		private void RunTransaction2()
+		private void RunKeyedInTransaction()
 		{
 			Itos.ItosStatus status = Itos.ItosStatus.ERROR;
 			this.transaction.SetAgreementSelection(TransactionData.AgreementSelection.KeyedIn);

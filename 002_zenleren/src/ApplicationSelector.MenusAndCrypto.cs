@@ -498,13 +498,13 @@ internal sealed partial class ApplicationSelector
 		}
 		return br;
 	}
-	private string FormatSequenceNumber(int ATestNumber)
+	private string FormatAmount(int amount)
 	{
-		string TransactionCounter1 = String.Empty;
-		string TransNroDecimal = ATestNumber.ToString().PadLeft(3, '0');
-		TransactionCounter1 += TransNroDecimal.Substring(0, TransNroDecimal.Length - 2) + ".";
-		TransactionCounter1 += TransNroDecimal.Substring(TransNroDecimal.Length - 2);
-		return TransactionCounter1;
+		string formatted = String.Empty;
+		string digits = amount.ToString().PadLeft(3, '0');
+		formatted += digits.Substring(0, digits.Length - 2) + ".";
+		formatted += digits.Substring(digits.Length - 2);
+		return formatted;
 	}
 	private bool ShouldSample(int ASign1, int ALower, int ALink, int ASign2, int AHigher)
 	{

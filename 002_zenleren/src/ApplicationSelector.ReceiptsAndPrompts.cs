@@ -338,7 +338,7 @@ internal sealed partial class ApplicationSelector
 			}
 			text += device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF);
 		}
-		text += FormatSequenceNumber(Amount);
+		text += FormatAmount(Amount);
 		text += "|";
 		device.DisplayMessage(text);
 		// Without the timer the cancel hint and animation are shown and the method returns without

@@ -149,7 +149,7 @@ internal sealed partial class ApplicationSelector
 
 				if (isDuplicate)
 				{
-					RunTransaction2();
+					RunKeyedInTransaction();
 					ShowMessage(false, string.Empty);
 				}
 				else
@@ -958,7 +958,7 @@ internal sealed partial class ApplicationSelector
 				// Clears any earlier code so a failed prompt cannot leave a stale one on the
 				// transaction.
 				transaction.SetApprovalCode(string.Empty);
-				RequestManualAuthorization(configuration.MerchantID, FormatSequenceNumber(Amount), agreementInfo.GetTerminalId(), ref sAuthorizationCode, iResultCode);
+				RequestManualAuthorization(configuration.MerchantID, FormatAmount(Amount), agreementInfo.GetTerminalId(), ref sAuthorizationCode, iResultCode);
 				Itos.EMVCertificateType tCertificateType = Itos.EMVCertificateType.AAC;
 				bApproved = VerifyAuthorizationCode(sAuthorizationCode, ref tCertificateType);
 			}

@@ -501,22 +501,22 @@ internal sealed partial class ApplicationSelector
 
         if (this.transactionStateHandler != null)
         {
-            bool isTimeManual = false;
+            bool checkIdentity = false;
             if (this.transaction != null)
             {
-                isTimeManual = this.transaction.IsIdentificationRequired();
+                checkIdentity = this.transaction.IsIdentificationRequired();
             }
 
             int duplicateFlag = 0;
-            string issuerApplicationData = String.Empty;
-            string rawIssuerApplicationData = String.Empty;
+            string tvr = String.Empty;
+            string tsi = String.Empty;
 
             if (this.transaction != null)
             {
                 // Null values from the transaction are passed on as empty strings, so the handler
                 // never receives null here.
-                issuerApplicationData = this.transaction.GetTvr() == null ? String.Empty : this.transaction.GetTvr();
-                rawIssuerApplicationData = this.transaction.GetTsi() == null ? String.Empty : this.transaction.GetTsi();
+                tvr = this.transaction.GetTvr() == null ? String.Empty : this.transaction.GetTvr();
+                tsi = this.transaction.GetTsi() == null ? String.Empty : this.transaction.GetTsi();
             }
 
             if (this.isDuplicate == true)
@@ -525,7 +525,7 @@ internal sealed partial class ApplicationSelector
             }
 
             // The transaction state is sent as its byte value.
-            this.transactionStateHandler((int)this.transactionType, this.Amount, this.sessionId, status, duplicateFlag, issuerApplicationData, rawIssuerApplicationData, (byte)this.transactionState, cardLabel, isTimeManual, 0, String.Empty);
+            this.transactionStateHandler((int)this.transactionType, this.Amount, this.sessionId, status, duplicateFlag, tvr, tsi, (byte)this.transactionState, cardLabel, checkIdentity, 0, String.Empty);
         }
     }
 
@@ -743,7 +743,7 @@ internal sealed partial class ApplicationSelector
                 // These Translate calls add "PRINT_" themselves and do not go through
                 // LocalizeMessage, so an exception here is not caught.
                 receiptText += this.Translate(language, "PRINT_PURCHASE", "PURCHASE");
-                amountLine = FormatSequenceNumber(Amount) + "€";
+                amountLine = FormatAmount(Amount) + "€";
                 string totalLabel = this.LocalizeMessage(useDefaultLanguage, "TOTAL_AMOUNT", "TOTAL AMOUNT");
                 // The purchase line is exactly 40 characters: label, spaces, amount. With "TOTAL
                 // AMOUNT" (12) and a 6-character amount there are 22 spaces. If label and amount
@@ -751,7 +751,7 @@ internal sealed partial class ApplicationSelector
                 amountLine = totalLabel + String.Empty.PadLeft(40 - totalLabel.Length - amountLine.Length) + amountLine;
                 break;
             case TransactionTypes.Refund_Cancel:
-                amountLine = FormatSequenceNumber(Amount) + "€";
+                amountLine = FormatAmount(Amount) + "€";
                 if (this.transaction.GetDecisionCode() == TransactionData.DecisionCode.MSD || this.transaction.GetDecisionCode() == TransactionData.DecisionCode.MSD_PIN)
                 {
                     receiptText += this.Translate(language, "PRINT_MAG_REFUND", "MAGSTRIPE REFUND");
