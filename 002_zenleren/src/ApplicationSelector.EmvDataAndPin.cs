@@ -95,7 +95,7 @@ internal sealed partial class ApplicationSelector
 		device.EMVSetTagData(EMVTag.TagTransactionDate, data);
 		data = new byte[]
 		{
-			(byte)transaction.GetTransactionType()
+			transaction.GetTransactionType()
 		};
 		device.EMVSetTagData(EMVTag.TagTransactionType, data);
 		data = currentAid.GetVersionNumber();
@@ -158,7 +158,7 @@ internal sealed partial class ApplicationSelector
 
 	private void ReadPanTag()
 	{
-		ItosKernelReturnCode kernelResponseCode = (ItosKernelReturnCode)(-1);
+		ItosKernelReturnCode kernelResponseCode = ItosKernelReturnCode.NONE;
 		device.EMVGetTagData(EMVTag.TagPAN, true);
 		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
@@ -169,7 +169,7 @@ internal sealed partial class ApplicationSelector
 
 	private void ReadCardData()
 	{
-		ItosKernelReturnCode kernelResponseCode = (ItosKernelReturnCode)(-1);
+		ItosKernelReturnCode kernelResponseCode = ItosKernelReturnCode.NONE;
 		device.EMVGetTagData(EMVTag.TagLanguagePreference, true);
 		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
@@ -243,7 +243,7 @@ internal sealed partial class ApplicationSelector
 	/// </summary>
 	private void ReadCardholderData()
 	{
-		ItosKernelReturnCode kernelResponseCode = (ItosKernelReturnCode)(-1);
+		ItosKernelReturnCode kernelResponseCode = ItosKernelReturnCode.NONE;
 		device.EMVGetTagData(EMVTag.TagAIP, true);
 		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
@@ -290,7 +290,7 @@ internal sealed partial class ApplicationSelector
 
 	private EMVCertificateType ParseCertificateType(byte[] data)
 	{
-		EMVCertificateType result = (EMVCertificateType)255;
+		EMVCertificateType result = EMVCertificateType.NONE;
 		if (data != null && data.Length == 1)
 		{
 			// Only the top two bits of the single byte are kept. For example, 0xC5 gives
@@ -302,7 +302,7 @@ internal sealed partial class ApplicationSelector
 
 	private void ResolveCertificateType(ref EMVCertificateType certificateType)
 	{
-		ItosKernelReturnCode kernelResponseCode = (ItosKernelReturnCode)(-1);
+		ItosKernelReturnCode kernelResponseCode = ItosKernelReturnCode.NONE;
 		string value = string.Empty;
 		byte[] data = null;
 		// TVR and TSI are refreshed for every certificate type, before the early return below.
@@ -524,8 +524,8 @@ internal sealed partial class ApplicationSelector
 
 	private ItosKernelReturnCode RunCardholderVerification()
 	{
-		ItosStatus itosStatus = unchecked((ItosStatus)(-255));
-		ItosKernelReturnCode itosKernelReturnCode = (ItosKernelReturnCode)(-1);
+		ItosStatus itosStatus = ItosStatus.UNKNOWN_ERR;
+		ItosKernelReturnCode itosKernelReturnCode = ItosKernelReturnCode.NONE;
 		AuthOutcome outcome = AuthOutcome.Failed;
 		itosStatus = device.EMVGetAuthenticationMethod();
 		itosKernelReturnCode = device.KernelResponseCode;
@@ -567,7 +567,7 @@ internal sealed partial class ApplicationSelector
 				logger.Log(TxtLogger.LogLevel.LOG_ERROR, TxtLogger.LogType.LOG_EMV, StringResolver.Resolve(1586964332) + itosKernelReturnCode.ToString());
 				outcome = AuthOutcome.NoPINVerification;
 			}
-			ItosStatus itosStatus2 = unchecked((ItosStatus)(-255));
+			ItosStatus itosStatus2 = ItosStatus.UNKNOWN_ERR;
 			// This card check runs before the outcome is sent. If the card has been pulled, the
 			// failure is recorded as CARD_REMOVED and the result is never sent.
 			itosStatus2 = device.SCRCheckForCard();
@@ -588,7 +588,7 @@ internal sealed partial class ApplicationSelector
 			{
 				for (int i = 0; i < 5; i++)
 				{
-					itosStatus = device.EMVSetAuthenticationResult(4);
+					itosStatus = device.EMVSetAuthenticationResult((byte)AuthOutcome.OnlinePINRequested);
 					itosKernelReturnCode = device.KernelResponseCode;
 					itosStatus = device.EMVGetAuthenticationMethod();
 					itosKernelReturnCode = device.KernelResponseCode;
@@ -617,7 +617,7 @@ internal sealed partial class ApplicationSelector
 	private AuthOutcome RunPinEntry(ItosKernelReturnCode kernelCode)
 	{
 		AuthOutcome outcome = AuthOutcome.NoPINVerification;
-		ItosKernelReturnCode itosKernelReturnCode = (ItosKernelReturnCode)(-1);
+		ItosKernelReturnCode itosKernelReturnCode = ItosKernelReturnCode.NONE;
 		bool retry = false;
 		while (true)
 		{
@@ -828,7 +828,7 @@ internal sealed partial class ApplicationSelector
 		if (tagValueBinary != null && tagValueBinary.Length > 0)
 		{
 			// Only the first byte counts. A missing or empty tag gives -1.
-			result = (int)tagValueBinary[0];
+			result = tagValueBinary[0];
 		}
 		return result;
 	}

@@ -150,12 +150,12 @@ internal sealed partial class ApplicationSelector
 			transactionState = (TransactionState)(80 + attempt);
 			OnTransactionState();
 
-			string displayText = device.GetControlCharStr((Itos.DisplayMessageControlChars)1) + Translate(transaction.GetLanguage(), StringResolver.Get(1586968295), StringResolver.Get(1586968265));
+			string displayText = device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay) + Translate(transaction.GetLanguage(), StringResolver.Get(1586968295), StringResolver.Get(1586968265));
 			if (attempt > 0)
 			{
 				// On a retry the attempt number follows a control character, so the second attempt
 				// shows "2".
-				displayText = displayText + device.GetControlCharStr((Itos.DisplayMessageControlChars)10) + (attempt + 1).ToString();
+				displayText = displayText + device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine) + (attempt + 1).ToString();
 			}
 			device.DisplayMessage(displayText);
 
@@ -468,10 +468,10 @@ internal sealed partial class ApplicationSelector
 			transactionState = (TransactionState)(83 + attempt);
 			OnTransactionState();
 
-			string displayText = device.GetControlCharStr((Itos.DisplayMessageControlChars)1) + Translate(transaction.GetLanguage(), StringResolver.Get(1586970068), StringResolver.Get(1586970031));
+			string displayText = device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay) + Translate(transaction.GetLanguage(), StringResolver.Get(1586970068), StringResolver.Get(1586970031));
 			if (attempt > 0)
 			{
-				displayText = displayText + device.GetControlCharStr((Itos.DisplayMessageControlChars)10) + (attempt + 1).ToString();
+				displayText = displayText + device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine) + (attempt + 1).ToString();
 			}
 			device.DisplayMessage(displayText);
 
@@ -679,10 +679,10 @@ internal sealed partial class ApplicationSelector
 			transactionState = (TransactionState)(83 + attempt);
 			OnTransactionState();
 
-			string displayText = device.GetControlCharStr((Itos.DisplayMessageControlChars)1) + Translate(transaction.GetLanguage(), StringResolver.Get(1586970068), StringResolver.Get(1586970031));
+			string displayText = device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay) + Translate(transaction.GetLanguage(), StringResolver.Get(1586970068), StringResolver.Get(1586970031));
 			if (attempt > 0)
 			{
-				displayText = displayText + device.GetControlCharStr((Itos.DisplayMessageControlChars)10) + (attempt + 1).ToString();
+				displayText = displayText + device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine) + (attempt + 1).ToString();
 			}
 			device.DisplayMessage(displayText);
 

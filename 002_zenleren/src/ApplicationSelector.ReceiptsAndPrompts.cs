@@ -258,7 +258,7 @@ internal sealed partial class ApplicationSelector
 		// loop. The timeout is tested after each read, so one more read follows expiry.
 		while (itosStatus != Itos.ItosStatus.ITOS_STATUS_SUCCESS && !isAbortRequested)
 		{
-			if ((int)itosStatus == -4 || (int)itosStatus == -2)
+			if (itosStatus == Itos.ItosStatus.CommDataError || itosStatus == Itos.ItosStatus.CommPortNotOpen)
 			{
 				transactionAborted = true;
 				break;
@@ -497,18 +497,18 @@ internal sealed partial class ApplicationSelector
 			{
 				Thread.Sleep(500);
 			}
-			else if ((int)itosStatus == -4)
+			else if (itosStatus == Itos.ItosStatus.CommDataError)
 			{
 				transactionAborted = true;
 			}
-			else if ((int)itosStatus == -2)
+			else if (itosStatus == Itos.ItosStatus.CommPortNotOpen)
 			{
 				OnStatusUpdate(1, StringResolver.nf(1586958184) + Debugging.DebugPrintTrace());
 				RecordFailure(FailureCodes.NO_CONNECTION_TO_DEVICE);
 				transactionAborted = true;
 				break;
 			}
-			else if ((int)itosStatus != -3)
+			else if (itosStatus != Itos.ItosStatus.CommNoData)
 			{
 				flag = false;
 			}
