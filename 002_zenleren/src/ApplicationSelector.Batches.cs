@@ -15,13 +15,13 @@ internal sealed partial class ApplicationSelector
 		IsoMessage message = new IsoMessage(IsoMessage.MessageFormat.Advice);
 		message.SetField(2, transaction.GetPan(false));
 		message.SetField(3, currentMessage.GetField(3));
-		message.SetField(StringResolver.nf(1586961865), Amount);
-		message.SetField(StringResolver.nf(1586961857), systemTraceCounter);
+		message.SetField(StringResolver.Get(1586961865), Amount);
+		message.SetField(StringResolver.Get(1586961857), systemTraceCounter);
 		message.SetField(12, currentMessage.GetField(12));
 		message.SetField(14, currentMessage.GetField(14));
 		message.SetField(22, currentMessage.GetField(22));
-		message.SetField(StringResolver.nf(1586961812), GetProcessingCode());
-		message.SetField(25, StringResolver.nf(1586970158));
+		message.SetField(StringResolver.Get(1586961812), GetProcessingCode());
+		message.SetField(25, StringResolver.Get(1586970158));
 		message.SetField(26, currentMessage.GetField(26));
 		message.SetField(37, currentMessage.GetField(37));
 		// Fields 38 and 39 are copied together, and only when field 38 is present.
@@ -35,15 +35,15 @@ internal sealed partial class ApplicationSelector
 		message.SetField(43, currentMessage.GetField(43));
 		message.SetField(49, currentMessage.GetField(49));
 		string originalData = string.Empty;
-		originalData += currentMessage.GetField(StringResolver.nf(1586962014));
-		originalData += currentMessage.GetField(StringResolver.nf(1586961848));
+		originalData += currentMessage.GetField(StringResolver.Get(1586962014));
+		originalData += currentMessage.GetField(StringResolver.Get(1586961848));
 		// The third part is zero-padded to 11 characters, e.g. "123" becomes "00000000123".
-		originalData += currentMessage.GetField(StringResolver.nf(1586961924)).PadLeft(11, '0');
-		message.SetField(StringResolver.nf(1586961933), originalData);
-		message.SetField(StringResolver.nf(1586962171), currentMessage.GetField(61));
+		originalData += currentMessage.GetField(StringResolver.Get(1586961924)).PadLeft(11, '0');
+		message.SetField(StringResolver.Get(1586961933), originalData);
+		message.SetField(StringResolver.Get(1586962171), currentMessage.GetField(61));
 		message.SetField(93, currentMessage.GetField(93));
 		message.Pack();
-		string messageType = StringResolver.nf(1586970147);
+		string messageType = StringResolver.Get(1586970147);
 		// Merchant and terminal come from the current message fields, using the same 3+12 split
 		// that DecryptResponse applies.
 		result = SendMessageToHost(messageType, message.ToHexString(), currentMessage.GetField(42).Substring(3, 12), currentMessage.GetField(41));
@@ -55,26 +55,26 @@ internal sealed partial class ApplicationSelector
 		bool result = false;
 		IsoMessage.MessageFormat format = IsoMessage.MessageFormat.Advice;
 		IsoMessage message = new IsoMessage(format);
-		message.SetField(StringResolver.nf(1586961881), transaction.GetPan(false));
-		message.SetField(StringResolver.nf(1586961873), StringResolver.nf(1586968164) + transaction.GetEntryMode() + StringResolver.nf(1586968164));
-		message.SetField(StringResolver.nf(1586961865), Amount);
-		message.SetField(StringResolver.nf(1586961857), systemTraceCounter);
-		message.SetField(StringResolver.nf(1586961848), transaction.GetTransactionDate(true));
+		message.SetField(StringResolver.Get(1586961881), transaction.GetPan(false));
+		message.SetField(StringResolver.Get(1586961873), StringResolver.Get(1586968164) + transaction.GetEntryMode() + StringResolver.Get(1586968164));
+		message.SetField(StringResolver.Get(1586961865), Amount);
+		message.SetField(StringResolver.Get(1586961857), systemTraceCounter);
+		message.SetField(StringResolver.Get(1586961848), transaction.GetTransactionDate(true));
 		// The two expiry bytes, year then month, are formatted and joined in that order.
-		message.SetField(StringResolver.nf(1586961839), transaction.xu()[0].ToString(StringResolver.nf(1586960548)) + transaction.xu()[1].ToString(StringResolver.nf(1586960548)));
-		message.SetField(StringResolver.nf(1586961830), BuildStatusString());
-		message.SetField(StringResolver.nf(1586961812), GetProcessingCode());
-		message.SetField(StringResolver.nf(1586961803), StringResolver.nf(1586970158));
-		message.SetField(StringResolver.nf(1586961794), configuration.MerchantCategoryCode);
-		message.SetField(StringResolver.nf(1586962014), sessionId);
-		message.SetField(StringResolver.nf(1586961987), configuration.EMVTerminalID);
-		message.SetField(StringResolver.nf(1586961978), configuration.MerchantBankID + configuration.MerchantID);
-		message.SetField(StringResolver.nf(1586961969), BuildMerchantHeader());
-		message.SetField(StringResolver.nf(1586961951), StringResolver.nf(1586968106));
-		message.SetField(StringResolver.nf(1586962171), EncodeTagFields());
-		message.SetField(StringResolver.nf(1586962162), transaction.GetSchemeCode());
+		message.SetField(StringResolver.Get(1586961839), transaction.xu()[0].ToString(StringResolver.Get(1586960548)) + transaction.xu()[1].ToString(StringResolver.Get(1586960548)));
+		message.SetField(StringResolver.Get(1586961830), BuildStatusString());
+		message.SetField(StringResolver.Get(1586961812), GetProcessingCode());
+		message.SetField(StringResolver.Get(1586961803), StringResolver.Get(1586970158));
+		message.SetField(StringResolver.Get(1586961794), configuration.MerchantCategoryCode);
+		message.SetField(StringResolver.Get(1586962014), sessionId);
+		message.SetField(StringResolver.Get(1586961987), configuration.EMVTerminalID);
+		message.SetField(StringResolver.Get(1586961978), configuration.MerchantBankID + configuration.MerchantID);
+		message.SetField(StringResolver.Get(1586961969), BuildMerchantHeader());
+		message.SetField(StringResolver.Get(1586961951), StringResolver.Get(1586968106));
+		message.SetField(StringResolver.Get(1586962171), EncodeTagFields());
+		message.SetField(StringResolver.Get(1586962162), transaction.GetSchemeCode());
 		message.Pack();
-		string messageType = StringResolver.nf(1586970147);
+		string messageType = StringResolver.Get(1586970147);
 		result = SendMessageToHost(messageType, message.ToHexString(), configuration.MerchantID, configuration.EMVTerminalID);
 		// The current message is cleared whether or not it was stored.
 		currentMessage = null;
@@ -85,37 +85,37 @@ internal sealed partial class ApplicationSelector
 	{
 		bool result = false;
 		IsoMessage message = new IsoMessage(IsoMessage.MessageFormat.FinancialRequest);
-		message.SetField(StringResolver.nf(1586961881), transaction.GetPan(false));
-		message.SetField(StringResolver.nf(1586961873), StringResolver.nf(1586968164) + transaction.GetEntryMode() + StringResolver.nf(1586968164));
-		message.SetField(StringResolver.nf(1586961865), Amount);
-		message.SetField(StringResolver.nf(1586961857), systemTraceCounter);
-		message.SetField(StringResolver.nf(1586961848), transaction.GetTransactionDate(true));
-		message.SetField(StringResolver.nf(1586961839), transaction.xu()[0].ToString(StringResolver.nf(1586960548)) + transaction.xu()[1].ToString(StringResolver.nf(1586960548)));
-		message.SetField(StringResolver.nf(1586961830), BuildStatusString());
+		message.SetField(StringResolver.Get(1586961881), transaction.GetPan(false));
+		message.SetField(StringResolver.Get(1586961873), StringResolver.Get(1586968164) + transaction.GetEntryMode() + StringResolver.Get(1586968164));
+		message.SetField(StringResolver.Get(1586961865), Amount);
+		message.SetField(StringResolver.Get(1586961857), systemTraceCounter);
+		message.SetField(StringResolver.Get(1586961848), transaction.GetTransactionDate(true));
+		message.SetField(StringResolver.Get(1586961839), transaction.xu()[0].ToString(StringResolver.Get(1586960548)) + transaction.xu()[1].ToString(StringResolver.Get(1586960548)));
+		message.SetField(StringResolver.Get(1586961830), BuildStatusString());
 		if (transaction.HasOtherAmount())
 		{
-			message.SetField(StringResolver.nf(1586961821), transaction.GetOtherAmount().ToString(StringResolver.nf(1586968155)));
+			message.SetField(StringResolver.Get(1586961821), transaction.GetOtherAmount().ToString(StringResolver.Get(1586968155)));
 		}
-		message.SetField(StringResolver.nf(1586961812), 260);
+		message.SetField(StringResolver.Get(1586961812), 260);
 		// -1 means no value, and then the field is left out.
 		if (transaction.GetTransactionNumber() != -1)
 		{
-			message.SetField(StringResolver.nf(1586961803), transaction.GetTransactionNumber().ToString().PadLeft(4, '0'));
+			message.SetField(StringResolver.Get(1586961803), transaction.GetTransactionNumber().ToString().PadLeft(4, '0'));
 		}
-		message.SetField(StringResolver.nf(1586961794), configuration.MerchantCategoryCode);
-		message.SetField(StringResolver.nf(1586962014), sessionId);
+		message.SetField(StringResolver.Get(1586961794), configuration.MerchantCategoryCode);
+		message.SetField(StringResolver.Get(1586962014), sessionId);
 		if (transaction.GetApprovalCode() != string.Empty)
 		{
-			message.SetField(StringResolver.nf(1586962005), transaction.GetApprovalCode());
-			message.SetField(StringResolver.nf(1586961996), transaction.GetResponseCode());
+			message.SetField(StringResolver.Get(1586962005), transaction.GetApprovalCode());
+			message.SetField(StringResolver.Get(1586961996), transaction.GetResponseCode());
 		}
-		message.SetField(StringResolver.nf(1586961987), configuration.EMVTerminalID);
-		message.SetField(StringResolver.nf(1586961978), configuration.MerchantBankID + configuration.MerchantID);
-		message.SetField(StringResolver.nf(1586961969), BuildMerchantHeader());
-		message.SetField(StringResolver.nf(1586961951), StringResolver.nf(1586968106));
+		message.SetField(StringResolver.Get(1586961987), configuration.EMVTerminalID);
+		message.SetField(StringResolver.Get(1586961978), configuration.MerchantBankID + configuration.MerchantID);
+		message.SetField(StringResolver.Get(1586961969), BuildMerchantHeader());
+		message.SetField(StringResolver.Get(1586961951), StringResolver.Get(1586968106));
 		if (transaction.GetAgreementSelection() == TransactionData.AgreementSelection.Nordea)
 		{
-			string tagGroup = StringResolver.nf(1586961942);
+			string tagGroup = StringResolver.Get(1586961942);
 			// Reads cardholder data first, because the tag values below are taken from the
 			// transaction.
 			ReadCardholderData();
@@ -123,23 +123,23 @@ internal sealed partial class ApplicationSelector
 			message.AddTag(tagGroup, 132, transaction.GetDedicatedFileName());
 			message.AddTag(tagGroup, 149, transaction.GetTvr());
 			message.AddTag(tagGroup, 154, transaction.GetTransactionDate(false));
-			message.AddTag(tagGroup, 156, StringResolver.nf(1586968164));
-			message.AddTag(tagGroup, 24362, StringResolver.nf(1586968106));
+			message.AddTag(tagGroup, 156, StringResolver.Get(1586968164));
+			message.AddTag(tagGroup, 24362, StringResolver.Get(1586968106));
 			message.AddTag(tagGroup, 40706, Amount.ToString());
-			message.AddTag(tagGroup, 40707, StringResolver.nf(1586959414));
-			message.AddTag(tagGroup, 40713, currentAid.GetVersionNumber()[0].ToString(StringResolver.nf(1586960548)) + currentAid.GetVersionNumber()[1].ToString(StringResolver.nf(1586960548)));
+			message.AddTag(tagGroup, 40707, StringResolver.Get(1586959414));
+			message.AddTag(tagGroup, 40713, currentAid.GetVersionNumber()[0].ToString(StringResolver.Get(1586960548)) + currentAid.GetVersionNumber()[1].ToString(StringResolver.Get(1586960548)));
 			message.AddTag(tagGroup, 40720, transaction.GetIssuerApplicationData());
-			message.AddTag(tagGroup, 40730, StringResolver.nf(1586968096));
+			message.AddTag(tagGroup, 40730, StringResolver.Get(1586968096));
 			message.AddTag(tagGroup, 40734, device.DeviceSerialNumber);
 			message.AddTag(tagGroup, 40742, transaction.GetApplicationCryptogram());
 			message.AddTag(tagGroup, 40743, transaction.GetCryptogramInformation());
-			message.AddTag(tagGroup, 40755, configuration.TerminalCapabilities[0].ToString(StringResolver.nf(1586960548)) + configuration.TerminalCapabilities[1].ToString(StringResolver.nf(1586960548)) + configuration.TerminalCapabilities[2].ToString(StringResolver.nf(1586960548)));
+			message.AddTag(tagGroup, 40755, configuration.TerminalCapabilities[0].ToString(StringResolver.Get(1586960548)) + configuration.TerminalCapabilities[1].ToString(StringResolver.Get(1586960548)) + configuration.TerminalCapabilities[2].ToString(StringResolver.Get(1586960548)));
 			message.AddTag(tagGroup, 40756, transaction.GetCvmResults());
-			message.AddTag(tagGroup, 40757, StringResolver.nf(1586961830));
+			message.AddTag(tagGroup, 40757, StringResolver.Get(1586961830));
 			message.AddTag(tagGroup, 40758, transaction.GetAtc());
 			message.AddTag(tagGroup, 40759, transaction.GetUnpredictableNumber());
 			message.AddTag(tagGroup, 40769, batchNumber.ToString());
-			message.AddTag(tagGroup, 40787, StringResolver.nf(1586968086));
+			message.AddTag(tagGroup, 40787, StringResolver.Get(1586968086));
 			if (transaction.GetApprovalCode() != string.Empty)
 			{
 				message.AddTag(tagGroup, 138, transaction.GetAuthorisationResponseCode());
@@ -148,13 +148,13 @@ internal sealed partial class ApplicationSelector
 		}
 		if (transaction.GetApprovalCode() != string.Empty)
 		{
-			message.SetField(StringResolver.nf(1586961924), transaction.GetReferenceData());
+			message.SetField(StringResolver.Get(1586961924), transaction.GetReferenceData());
 		}
-		message.SetField(StringResolver.nf(1586962171), EncodeTagFields());
-		message.SetField(StringResolver.nf(1586962162), transaction.GetSchemeCode());
+		message.SetField(StringResolver.Get(1586962171), EncodeTagFields());
+		message.SetField(StringResolver.Get(1586962162), transaction.GetSchemeCode());
 		message.Pack();
 		// useTypeInKey false makes the password use the message data prefix.
-		result = SendMessage(StringResolver.nf(1586970136), message.ToHexString(), false, configuration.MerchantID, configuration.EMVTerminalID);
+		result = SendMessage(StringResolver.Get(1586970136), message.ToHexString(), false, configuration.MerchantID, configuration.EMVTerminalID);
 		return result;
 	}
 
@@ -179,18 +179,18 @@ internal sealed partial class ApplicationSelector
 		{
 			// The plaintext is the card number set by ReadCardNumber. The password is an MD5 of
 			// the message type, session and salt.
-			payload = EncryptAes(transaction.GetCardNumber(), payload, CryptoSecure.GetMD5Hash(messageType + sessionId + salt), StringResolver.nf(1586970125), 2, iv, 256);
+			payload = EncryptAes(transaction.GetCardNumber(), payload, CryptoSecure.GetMD5Hash(messageType + sessionId + salt), StringResolver.Get(1586970125), 2, iv, 256);
 		}
 		else
 		{
 			// The password uses the first four characters of the message data. This is the same
 			// input DecryptResponse takes.
-			payload = EncryptAes(transaction.GetCardNumber(), payload, CryptoSecure.GetMD5Hash(messageData.Substring(0, 4) + sessionId + salt), StringResolver.nf(1586970125), 2, iv, 256);
+			payload = EncryptAes(transaction.GetCardNumber(), payload, CryptoSecure.GetMD5Hash(messageData.Substring(0, 4) + sessionId + salt), StringResolver.Get(1586970125), 2, iv, 256);
 		}
 		// Stored layout is one marker character, the 16-character IV, then the ciphertext.
 		// DecryptResponse strips that one marker and reads exactly 16 characters of IV, so this
 		// layout and length must not change.
-		payload = StringResolver.nf(1586960556) + iv + payload;
+		payload = StringResolver.Get(1586960556) + iv + payload;
 		saved = storage.SaveMessage(sessionId, messageType, messageData, salt, payload);
 		return saved;
 	}
@@ -206,16 +206,16 @@ internal sealed partial class ApplicationSelector
 		IsoMessage message = new IsoMessage((IsoMessage.MessageFormat)Convert.ToInt32(messageData.Substring(0, 4)));
 		message.LoadHex(messageData);
 		message.Unpack();
-		string traceNumber = message.GetField(StringResolver.nf(1586961857)).PadLeft(12, '0');
-		string session = message.GetField(StringResolver.nf(1586962014));
+		string traceNumber = message.GetField(StringResolver.Get(1586961857)).PadLeft(12, '0');
+		string session = message.GetField(StringResolver.Get(1586962014));
 		// With this marker the trace number comes from a different field and is not padded to 12
 		// digits.
-		if (stored.StartsWith(StringResolver.nf(1586959414)))
+		if (stored.StartsWith(StringResolver.Get(1586959414)))
 		{
 			stored = stored.Substring(1);
-			traceNumber = message.GetField(StringResolver.nf(1586961848));
+			traceNumber = message.GetField(StringResolver.Get(1586961848));
 		}
-		if (stored.StartsWith(StringResolver.nf(1586960556)))
+		if (stored.StartsWith(StringResolver.Get(1586960556)))
 		{
 			stored = stored.Substring(1);
 		}
@@ -229,9 +229,9 @@ internal sealed partial class ApplicationSelector
 			// Skips the first three characters of the combined bank-and-merchant field. This
 			// recovers the 12-character merchant ID only when MerchantBankID is three characters
 			// long.
-			merchantId = message.GetField(StringResolver.nf(1586961978)).Substring(3, 12);
-			terminalId = message.GetField(StringResolver.nf(1586961987));
-			plain = DecryptAes(cipherText, ComputeSha1Digest(traceNumber, merchantId, terminalId), CryptoSecure.GetMD5Hash(messageData.Substring(0, 4) + session + salt), StringResolver.nf(1586970125), 2, iv, 256);
+			merchantId = message.GetField(StringResolver.Get(1586961978)).Substring(3, 12);
+			terminalId = message.GetField(StringResolver.Get(1586961987));
+			plain = DecryptAes(cipherText, ComputeSha1Digest(traceNumber, merchantId, terminalId), CryptoSecure.GetMD5Hash(messageData.Substring(0, 4) + session + salt), StringResolver.Get(1586970125), 2, iv, 256);
 			// Rebuilds the masked form of the card number: first six digits, dots, last four. A
 			// 16-digit number gives 6 digits, 6 dots and 4 digits. Plaintext shorter than 10
 			// characters makes PadLeft throw, which the catch below reports.
@@ -242,7 +242,7 @@ internal sealed partial class ApplicationSelector
 		}
 		catch (Exception ex)
 		{
-			ReportError(StringResolver.nf(1586970114), ex.Message);
+			ReportError(StringResolver.Get(1586970114), ex.Message);
 		}
 		message = null;
 		return decrypted;
@@ -274,9 +274,9 @@ internal sealed partial class ApplicationSelector
 		{
 			ApplicationSelector selector = this;
 			int statusCode = 198;
-			object[] parts = new object[5] { StringResolver.nf(1586970343), configuration.BatchSendingMethod, StringResolver.nf(1586956270), null, null };
+			object[] parts = new object[5] { StringResolver.Get(1586970343), configuration.BatchSendingMethod, StringResolver.Get(1586956270), null, null };
 			parts[3] = sentCount.ToString();
-			parts[4] = StringResolver.nf(1586955303);
+			parts[4] = StringResolver.Get(1586955303);
 			selector.OnStatusUpdate(statusCode, string.Concat(parts));
 		}
 	}
@@ -289,7 +289,7 @@ internal sealed partial class ApplicationSelector
 		}
 		catch (Exception ex)
 		{
-			ReportError(StringResolver.nf(1586970328), ex.Message);
+			ReportError(StringResolver.Get(1586970328), ex.Message);
 			// -1 means the count could not be read, which keeps it distinct from zero pending
 			// rows.
 			return -1;
@@ -312,18 +312,18 @@ internal sealed partial class ApplicationSelector
 			DataRow row = messages.Rows[index];
 			if (due)
 			{
-				rowIds[index] = Convert.ToInt32(row[StringResolver.nf(1586957060)]);
-				string messageData = row[StringResolver.nf(1586956320)].ToString();
+				rowIds[index] = Convert.ToInt32(row[StringResolver.Get(1586957060)]);
+				string messageData = row[StringResolver.Get(1586956320)].ToString();
 				// A row whose card number does not decrypt stays out of the batch and pending (id
 				// 0 marks nothing), so the masked form is never delivered in its place.
-				if (!DecryptResponse(row[StringResolver.nf(1586970298)].ToString(), ref messageData, row[StringResolver.nf(1586958892)].ToString()))
+				if (!DecryptResponse(row[StringResolver.Get(1586970298)].ToString(), ref messageData, row[StringResolver.Get(1586958892)].ToString()))
 				{
 					rowIds[index] = 0;
 					continue;
 				}
-				batch = batch + messageData + StringResolver.nf(1586954477);
+				batch = batch + messageData + StringResolver.Get(1586954477);
 			}
-			else if (Convert.ToDateTime(row[StringResolver.nf(1586970284)]).AddMinutes(intervalMinutes) <= DateTime.Now)
+			else if (Convert.ToDateTime(row[StringResolver.Get(1586970284)]).AddMinutes(intervalMinutes) <= DateTime.Now)
 			{
 				due = true;
 				// Set to -1 so the loop increment restarts the scan at row 0, this time collecting
@@ -342,16 +342,16 @@ internal sealed partial class ApplicationSelector
 					storage.SetSettlementRowStateDelivered(rowIds[index]);
 				}
 				sentCount = messages.Rows.Count;
-				OnStatusUpdate(1, sentCount + StringResolver.nf(1586970268));
+				OnStatusUpdate(1, sentCount + StringResolver.Get(1586970268));
 			}
 			else
 			{
-				OnStatusUpdate(1, StringResolver.nf(1586970242) + messages.Rows.Count + StringResolver.nf(1586970462));
+				OnStatusUpdate(1, StringResolver.Get(1586970242) + messages.Rows.Count + StringResolver.Get(1586970462));
 			}
 		}
 		else
 		{
-			OnStatusUpdate(1, StringResolver.nf(1586970432));
+			OnStatusUpdate(1, StringResolver.Get(1586970432));
 		}
 		transactionState = Terminal.TransactionState.SendingBatchesDone;
 		OnTransactionState();
@@ -360,7 +360,7 @@ internal sealed partial class ApplicationSelector
 
 	private bool SendBatchOnline(string batch)
 	{
-		string url = GetServerUrl(EndpointKind.OFFLINE_REQUEST, StringResolver.nf(1586970392));
+		string url = GetServerUrl(EndpointKind.OFFLINE_REQUEST, StringResolver.Get(1586970392));
 		NetPakHTTP client = new NetPakHTTP();
 		client.HasErrorMessage += ReportFault;
 		client.OnStatusUpdateReceived += OnHttpStatusUpdate;
@@ -369,15 +369,15 @@ internal sealed partial class ApplicationSelector
 		string deviceKey = string.Empty;
 		// The device key is a prefix plus the serial zero-padded to 13 digits, then zero-padded on
 		// the left to 32 characters. The configured serial is used when the device reports none.
-		deviceKey = ((device.DeviceSerialNumber != null && !(device.DeviceSerialNumber == string.Empty)) ? (StringResolver.nf(1586958541) + device.DeviceSerialNumber.PadLeft(13, '0')).PadLeft(32, '0') : (StringResolver.nf(1586958541) + configuration.DeviceSerialNumber.PadLeft(13, '0')).PadLeft(32, '0'));
+		deviceKey = ((device.DeviceSerialNumber != null && !(device.DeviceSerialNumber == string.Empty)) ? (StringResolver.Get(1586958541) + device.DeviceSerialNumber.PadLeft(13, '0')).PadLeft(32, '0') : (StringResolver.Get(1586958541) + configuration.DeviceSerialNumber.PadLeft(13, '0')).PadLeft(32, '0'));
 		string response = string.Empty;
 		// When offline, the response stays empty and the method returns false.
 		if (onlineEnabled)
 		{
-			response = client.SendHTTPOnlineRequest(url, merchantId, configuration.MerchantBankID, StringResolver.nf(1586970596), configuration.POS_ID, deviceKey, NetPakHTTP.NetPakBatchDataTypes.SETTLEMENT, batch);
+			response = client.SendHTTPOnlineRequest(url, merchantId, configuration.MerchantBankID, StringResolver.Get(1586970596), configuration.POS_ID, deviceKey, NetPakHTTP.NetPakBatchDataTypes.SETTLEMENT, batch);
 		}
 		client.OnStatusUpdateReceived -= OnHttpStatusUpdate;
-		if (response.ToLower() == StringResolver.nf(1586970583))
+		if (response.ToLower() == StringResolver.Get(1586970583))
 		{
 			return true;
 		}
@@ -391,14 +391,14 @@ internal sealed partial class ApplicationSelector
 
 	private bool SendLockBatches()
 	{
-		string url = GetServerUrl(EndpointKind.BATCH_LOCK, StringResolver.nf(1586970572));
+		string url = GetServerUrl(EndpointKind.BATCH_LOCK, StringResolver.Get(1586970572));
 		NetPakHTTP client = new NetPakHTTP();
 		client.HasErrorMessage += ReportFault;
 		client.HTTPProxyAuthentication = proxyAuthentication;
 		string merchantId = configuration.MerchantID;
-		string deviceKey = (StringResolver.nf(1586958541) + device.DeviceSerialNumber.PadLeft(13, '0')).PadLeft(32, '0');
+		string deviceKey = (StringResolver.Get(1586958541) + device.DeviceSerialNumber.PadLeft(13, '0')).PadLeft(32, '0');
 		// The timestamp is taken once and sent unchanged on every retry.
-		string timestamp = DateTime.Now.ToString(StringResolver.nf(1586960575));
+		string timestamp = DateTime.Now.ToString(StringResolver.Get(1586960575));
 		string response = string.Empty;
 		// Retries are limited to 120000 ms, two minutes. The timeout is checked only after a
 		// request, so at least one attempt is made.
@@ -409,29 +409,29 @@ internal sealed partial class ApplicationSelector
 			{
 				response = client.SendHTTPOnlineRequest(url, merchantId, configuration.POS_ID, deviceKey, timestamp, true);
 			}
-			if (!response.StartsWith(StringResolver.nf(1586970516)) || timeout.HasTimedOut())
+			if (!response.StartsWith(StringResolver.Get(1586970516)) || timeout.HasTimedOut())
 			{
 				break;
 			}
 			// Waits five seconds between retries while the host answers with the wait prefix.
 			Thread.Sleep(5000);
 		}
-		if (response.StartsWith(StringResolver.nf(1586970506)))
+		if (response.StartsWith(StringResolver.Get(1586970506)))
 		{
 			return true;
 		}
-		OnStatusUpdate(1, StringResolver.nf(1586970496) + response);
+		OnStatusUpdate(1, StringResolver.Get(1586970496) + response);
 		return false;
 	}
 
 	private bool GetReport()
 	{
-		string url = GetServerUrl(EndpointKind.ECHO, StringResolver.nf(1586968664));
+		string url = GetServerUrl(EndpointKind.ECHO, StringResolver.Get(1586968664));
 		NetPakHTTP client = new NetPakHTTP();
 		client.HasErrorMessage += ReportFault;
 		client.HTTPProxyAuthentication = proxyAuthentication;
 		string merchantId = configuration.MerchantID;
-		string deviceKey = (StringResolver.nf(1586958541) + device.DeviceSerialNumber.PadLeft(13, '0')).PadLeft(32, '0');
+		string deviceKey = (StringResolver.Get(1586958541) + device.DeviceSerialNumber.PadLeft(13, '0')).PadLeft(32, '0');
 		byte[] response = null;
 		if (onlineEnabled)
 		{
@@ -444,7 +444,7 @@ internal sealed partial class ApplicationSelector
 			// The response code is the first three bytes. Shorter responses leave the code empty.
 			responseCode = Encoding.ASCII.GetString(response, 0, 3);
 		}
-		if (responseCode.StartsWith(StringResolver.nf(1586970506)))
+		if (responseCode.StartsWith(StringResolver.Get(1586970506)))
 		{
 			try
 			{
@@ -460,14 +460,14 @@ internal sealed partial class ApplicationSelector
 			}
 			catch (Exception ex)
 			{
-				ReportError(StringResolver.nf(1586968610), ex.Message);
+				ReportError(StringResolver.Get(1586968610), ex.Message);
 			}
 			return true;
 		}
-		if (responseCode.StartsWith(StringResolver.nf(1586968589)))
+		if (responseCode.StartsWith(StringResolver.Get(1586968589)))
 		{
-			OnDisplayMessage(StringResolver.nf(1586968579));
-			OnStatusUpdate(0, StringResolver.nf(1586968790));
+			OnDisplayMessage(StringResolver.Get(1586968579));
+			OnStatusUpdate(0, StringResolver.Get(1586968790));
 			return false;
 		}
 		return false;
@@ -508,7 +508,7 @@ internal sealed partial class ApplicationSelector
 		}
 		catch (Exception ex)
 		{
-			ReportError(StringResolver.nf(1586968757), ex.Message);
+			ReportError(StringResolver.Get(1586968757), ex.Message);
 			url = defaultUrl;
 		}
 		return url;
@@ -520,7 +520,7 @@ internal sealed partial class ApplicationSelector
 		NetPakHTTP client = new NetPakHTTP();
 		client.HasErrorMessage += ReportFault;
 		client.HTTPProxyAuthentication = proxyAuthentication;
-		string url = GetServerUrl(EndpointKind.CHECK_TRANSACTION, StringResolver.nf(1586968720));
+		string url = GetServerUrl(EndpointKind.CHECK_TRANSACTION, StringResolver.Get(1586968720));
 		string response = string.Empty;
 		if (onlineEnabled)
 		{
@@ -535,27 +535,27 @@ internal sealed partial class ApplicationSelector
 		}
 		else
 		{
-			OnStatusUpdate(1, StringResolver.nf(1586968923));
+			OnStatusUpdate(1, StringResolver.Get(1586968923));
 			return false;
 		}
-		if (response.StartsWith(StringResolver.nf(1586970506)))
+		if (response.StartsWith(StringResolver.Get(1586970506)))
 		{
 			found = true;
 			// The result is the response after its four-character header.
 			result = response.Substring(4);
 		}
-		else if (response.StartsWith(StringResolver.nf(1586968589)))
+		else if (response.StartsWith(StringResolver.Get(1586968589)))
 		{
 			found = false;
 		}
-		else if (response.StartsWith(StringResolver.nf(1586968852)))
+		else if (response.StartsWith(StringResolver.Get(1586968852)))
 		{
-			OnStatusUpdate(1, StringResolver.nf(1586968842) + response);
+			OnStatusUpdate(1, StringResolver.Get(1586968842) + response);
 			found = false;
 		}
 		else
 		{
-			OnStatusUpdate(1, StringResolver.nf(1586969026) + response);
+			OnStatusUpdate(1, StringResolver.Get(1586969026) + response);
 			found = false;
 		}
 		return found;
@@ -671,7 +671,7 @@ internal sealed partial class ApplicationSelector
 			}
 			if (key == Itos.ItosKeyCode.CANCEL)
 			{
-				OnStatusUpdate(1, StringResolver.nf(1586957835) + Debugging.DebugPrintTrace());
+				OnStatusUpdate(1, StringResolver.Get(1586957835) + Debugging.DebugPrintTrace());
 				RecordFailure(Terminal.FailureCodes.CANCEL_ON_TERMINAL);
 				// The loop ends at the next pass, and the expiry entry is then skipped.
 				transactionAborted = true;
@@ -754,7 +754,7 @@ internal sealed partial class ApplicationSelector
 			}
 			if (key == Itos.ItosKeyCode.CANCEL)
 			{
-				OnStatusUpdate(1, StringResolver.nf(1586957835) + Debugging.DebugPrintTrace());
+				OnStatusUpdate(1, StringResolver.Get(1586957835) + Debugging.DebugPrintTrace());
 				RecordFailure(Terminal.FailureCodes.CANCEL_ON_TERMINAL);
 				transactionAborted = true;
 			}
@@ -775,7 +775,7 @@ internal sealed partial class ApplicationSelector
 			}
 			if (pan.Length < 13 || pan.Length > 19)
 			{
-				OnStatusUpdate(1, StringResolver.nf(1586968965) + Debugging.DebugPrintTrace());
+				OnStatusUpdate(1, StringResolver.Get(1586968965) + Debugging.DebugPrintTrace());
 				RecordFailure(Terminal.FailureCodes.INVALID_PAN_LENGTH);
 			}
 			else

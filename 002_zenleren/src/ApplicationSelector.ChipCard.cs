@@ -87,7 +87,7 @@ sealed partial class ApplicationSelector
 		}
 		catch (Exception handlerException)
 		{
-			this.ReportError(StringResolver.nf(1586963642), handlerException.Message);
+			this.ReportError(StringResolver.Get(1586963642), handlerException.Message);
 			status = ItosStatus.Failure;
 		}
 
@@ -95,7 +95,7 @@ sealed partial class ApplicationSelector
 			returnCode == ItosKernelReturnCode.ExternalApplicationError ||
 			returnCode == ItosKernelReturnCode.ExternalApplicationErrorNoDataFromRestarting)
 		{
-			this.ReportError(StringResolver.nf(1586963642), "Aid rejection - " + returnCode.ToString() + "!");
+			this.ReportError(StringResolver.Get(1586963642), "Aid rejection - " + returnCode.ToString() + "!");
 			status = ItosStatus.ExternalApplicationErrors;
 			transactionAborted = true;
 		}
@@ -282,7 +282,7 @@ sealed partial class ApplicationSelector
 				// RunCardholderVerification's code replaces returnCode. Only ReadApplicationData
 				// leads on to the transaction decision.
 				returnCode = this.RunCardholderVerification();
-				string causeStr = this.Translate(this.transaction.GetLanguage(), StringResolver.nf(1586963815), StringResolver.nf(1586963795));
+				string causeStr = this.Translate(this.transaction.GetLanguage(), StringResolver.Get(1586963815), StringResolver.Get(1586963795));
 				this.ShowMessage(true, causeStr);
 			}
 
@@ -403,7 +403,7 @@ sealed partial class ApplicationSelector
 			case ItosKernelReturnCode.Approved:
 				this.ReadTransactionFlags(false, true);
 				// First GENERATE AC with CDOL1 asking for TC. The card may answer AAC, TC or ARQC.
-				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.nf(1586963765));
+				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.Get(1586963765));
 				returnCode = this.device.KernelResponseCode;
 
 				//Request certificate
@@ -436,7 +436,7 @@ sealed partial class ApplicationSelector
 				}
 
 			case ItosKernelReturnCode.GoOnline:
-				this.OnStatusUpdate(600, StringResolver.nf(1586963756));
+				this.OnStatusUpdate(600, StringResolver.Get(1586963756));
 				this.transaction.SetCardAction(TransactionData.CardAction.GoOnline);
 				this.ReadTransactionFlags(false, true);
 				reqType = EMVCertificateType.ARQC;
@@ -501,7 +501,7 @@ sealed partial class ApplicationSelector
 
 				if (err)
 				{
-					status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.nf(1586963730));
+					status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.Get(1586963730));
 					returnCode = this.device.KernelResponseCode;
 				}
 				else
@@ -625,7 +625,7 @@ sealed partial class ApplicationSelector
 				break;
 
 			case ItosKernelReturnCode.Declined:
-				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.nf(1586963878));
+				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.Get(1586963878));
 				returnCode = this.device.KernelResponseCode;
 
 				// A decline asks the card for an AAC and leaves rtnCode as Declined, which ends
@@ -639,7 +639,7 @@ sealed partial class ApplicationSelector
 				status = this.device.EMVMakeDefaultDecision();
 				rtnCode = this.device.KernelResponseCode;
 
-				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.nf(1586963869));
+				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.Get(1586963869));
 				returnCode = this.device.KernelResponseCode;
 				if (!this.transaction.IsAuthorized())
 				{
@@ -700,19 +700,19 @@ sealed partial class ApplicationSelector
 		{
 			// The length byte counts bytes, so it is half the hex length. For example, a
 			// 10-character script gives length 5.
-			string scriptData = scriptTag.ToString(StringResolver.nf(1586960548)) + (script.Length / 2).ToString(StringResolver.nf(1586960548)) + script;
+			string scriptData = scriptTag.ToString(StringResolver.Get(1586960548)) + (script.Length / 2).ToString(StringResolver.Get(1586960548)) + script;
 			this.device.EMVSetTagData(EMVTag.IssuerScriptData, scriptData);
 			ItosKernelReturnCode returnCode = this.device.KernelResponseCode;
 			this.device.EMVProcessIssuerScript(scriptTag);
 			returnCode = this.device.KernelResponseCode;
 			this.device.EMVGetTagData(EMVTag.IssuerScriptResults, false);
 			byte[] scriptResult = this.device.TagValueBinary;
-			string scriptResultHex = BitConverter.ToString(scriptResult).Replace(StringResolver.nf(1586960539), string.Empty);
+			string scriptResultHex = BitConverter.ToString(scriptResult).Replace(StringResolver.Get(1586960539), string.Empty);
 			this.transaction.SetScriptResults(scriptResultHex);
 		}
 		catch (Exception handlerException)
 		{
-			this.ReportError(StringResolver.nf(1586964060), handlerException.Message);
+			this.ReportError(StringResolver.Get(1586964060), handlerException.Message);
 			result = false;
 		}
 		return result;
@@ -728,7 +728,7 @@ sealed partial class ApplicationSelector
 		ItosKernelReturnCode emvKernelStatus = ItosKernelReturnCode.ExternalAMError;
 		this.transactionState = TransactionState.ReadingCard;
 		this.OnTransactionState();
-		this.OnStatusUpdate(0x05f0, StringResolver.nf(1586964034));
+		this.OnStatusUpdate(0x05f0, StringResolver.Get(1586964034));
 		itosStatus = this.device.EMVValidateATR(this.device.ATR);
 		emvKernelStatus = this.device.KernelResponseCode;
 		if (itosStatus == ItosStatus.Success && emvKernelStatus == ItosKernelReturnCode.Normal)

@@ -163,7 +163,7 @@ internal sealed partial class ApplicationSelector
 		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
 		{
-			transaction.SetPan(device.TagValueString.ToUpper().Replace(StringResolver.Resolve(1586964015), string.Empty));
+			transaction.SetPan(device.TagValueString.ToUpper().Replace(StringResolver.Get(1586964015), string.Empty));
 		}
 	}
 
@@ -216,7 +216,7 @@ internal sealed partial class ApplicationSelector
 				transaction.SetTrackData(request.GetTrackData());
 				// The flag is only ever set here, never cleared, so a value from an earlier card
 				// stays.
-				if (request.GetServiceCode() == StringResolver.Resolve(1586961881) || request.GetServiceCode() == StringResolver.Resolve(1586961865))
+				if (request.GetServiceCode() == StringResolver.Get(1586961881) || request.GetServiceCode() == StringResolver.Get(1586961865))
 				{
 					transaction.SetServiceCodeFlag(true);
 				}
@@ -358,26 +358,26 @@ internal sealed partial class ApplicationSelector
 		string text = string.Empty;
 		if (readVerification && tagValueBinary != null && tagValueBinary.Length == 3)
 		{
-			text = tagValueBinary[0].ToString(StringResolver.Resolve(1586960548)) + tagValueBinary[1].ToString(StringResolver.Resolve(1586960548)) + tagValueBinary[2].ToString(StringResolver.Resolve(1586960548));
+			text = tagValueBinary[0].ToString(StringResolver.Get(1586960548)) + tagValueBinary[1].ToString(StringResolver.Get(1586960548)) + tagValueBinary[2].ToString(StringResolver.Get(1586960548));
 			transaction.SetCvmResults(text);
 			text = string.Empty;
 			// The top two bits of the first CVM byte are dropped before comparing. For example,
 			// 0x42 gives "01000010" and then "000010".
 			string text2 = Convert.ToString(tagValueBinary[0], 2).PadLeft(8, '0');
 			text2 = text2.Substring(2);
-			if (text2 == StringResolver.Resolve(1586964007))
+			if (text2 == StringResolver.Get(1586964007))
 			{
 				transaction.SetVerificationAction(TransactionData.TerminalMode.ACTION_SIGNATURE_PERFORMED);
 			}
-			else if (text2 == StringResolver.Resolve(1586963994))
+			else if (text2 == StringResolver.Get(1586963994))
 			{
 				transaction.SetVerificationAction(TransactionData.TerminalMode.ACTION_PIN_PERFORMED_ONLINE_OK);
 			}
-			else if (text2 == StringResolver.Resolve(1586963981) || text2 == StringResolver.Resolve(1586963968))
+			else if (text2 == StringResolver.Get(1586963981) || text2 == StringResolver.Get(1586963968))
 			{
 				transaction.SetVerificationAction(TransactionData.TerminalMode.ACTION_PIN_NOT_PERFORMED);
 			}
-			else if (text2 == StringResolver.Resolve(1586964211) || text2 == StringResolver.Resolve(1586964198))
+			else if (text2 == StringResolver.Get(1586964211) || text2 == StringResolver.Get(1586964198))
 			{
 				transaction.SetVerificationAction(TransactionData.TerminalMode.ACTION_PIN_PERFORMED_OFFLINE_OK);
 			}
@@ -409,11 +409,11 @@ internal sealed partial class ApplicationSelector
 			{
 				text = string.Concat(new string[]
 				{
-					tagValueBinary[0].ToString(StringResolver.Resolve(1586960548)),
-					tagValueBinary[1].ToString(StringResolver.Resolve(1586960548)),
-					tagValueBinary[2].ToString(StringResolver.Resolve(1586960548)),
-					tagValueBinary[3].ToString(StringResolver.Resolve(1586960548)),
-					tagValueBinary[4].ToString(StringResolver.Resolve(1586960548))
+					tagValueBinary[0].ToString(StringResolver.Get(1586960548)),
+					tagValueBinary[1].ToString(StringResolver.Get(1586960548)),
+					tagValueBinary[2].ToString(StringResolver.Get(1586960548)),
+					tagValueBinary[3].ToString(StringResolver.Get(1586960548)),
+					tagValueBinary[4].ToString(StringResolver.Get(1586960548))
 				});
 				transaction.SetTvr(text);
 				text = string.Empty;
@@ -422,7 +422,7 @@ internal sealed partial class ApplicationSelector
 			tagValueBinary = device.TagValueBinary;
 			if (tagValueBinary != null && tagValueBinary.Length == 2)
 			{
-				text = tagValueBinary[0].ToString(StringResolver.Resolve(1586960548)) + tagValueBinary[1].ToString(StringResolver.Resolve(1586960548));
+				text = tagValueBinary[0].ToString(StringResolver.Get(1586960548)) + tagValueBinary[1].ToString(StringResolver.Get(1586960548));
 				transaction.SetTsi(text);
 			}
 		}
@@ -492,7 +492,7 @@ internal sealed partial class ApplicationSelector
 		// keys uploaded, and 0 when the keys already match.
 		if (!PublicKeysMatch())
 		{
-			OnStatusUpdate(1401, StringResolver.Resolve(1586964185) + DateTime.Now.ToString() + StringResolver.Resolve(1586955303));
+			OnStatusUpdate(1401, StringResolver.Get(1586964185) + DateTime.Now.ToString() + StringResolver.Get(1586955303));
 			ClearPublicKeys();
 			foreach (object obj in configuration.PublicKeyItems)
 			{
@@ -513,11 +513,11 @@ internal sealed partial class ApplicationSelector
 					}
 					else
 					{
-						OnStatusUpdate(1403, StringResolver.Resolve(1586964141) + publicKeyItem.getRID() + StringResolver.Resolve(1586959886) + publicKeyItem.getCAPindex());
+						OnStatusUpdate(1403, StringResolver.Get(1586964141) + publicKeyItem.getRID() + StringResolver.Get(1586959886) + publicKeyItem.getCAPindex());
 					}
 				}
 			}
-			OnStatusUpdate(1402, StringResolver.Resolve(1586964110) + DateTime.Now.ToString() + StringResolver.Resolve(1586955303));
+			OnStatusUpdate(1402, StringResolver.Get(1586964110) + DateTime.Now.ToString() + StringResolver.Get(1586955303));
 		}
 		return result;
 	}
@@ -564,7 +564,7 @@ internal sealed partial class ApplicationSelector
 			}
 			else
 			{
-				logger.Log(TxtLogger.LogLevel.LOG_ERROR, TxtLogger.LogType.LOG_EMV, StringResolver.Resolve(1586964332) + itosKernelReturnCode.ToString());
+				logger.Log(TxtLogger.LogLevel.LOG_ERROR, TxtLogger.LogType.LOG_EMV, StringResolver.Get(1586964332) + itosKernelReturnCode.ToString());
 				outcome = AuthOutcome.NoPINVerification;
 			}
 			ItosStatus itosStatus2 = ItosStatus.UNKNOWN_ERR;
@@ -573,7 +573,7 @@ internal sealed partial class ApplicationSelector
 			itosStatus2 = device.SCRCheckForCard();
 			if (itosStatus2 != ItosStatus.ITOS_SUCCESS)
 			{
-				OnStatusUpdate(1, StringResolver.Resolve(1586964298) + Debugging.DebugPrintTrace());
+				OnStatusUpdate(1, StringResolver.Get(1586964298) + Debugging.DebugPrintTrace());
 				RecordFailure(FailureCodes.CARD_REMOVED);
 				transactionAborted = true;
 				break;
@@ -648,18 +648,18 @@ internal sealed partial class ApplicationSelector
 							TxtLogger.LogLevel level = TxtLogger.LogLevel.LOG_ERROR;
 							TxtLogger.LogType type = TxtLogger.LogType.LOG_EMV;
 							string[] array = new string[5];
-							array[0] = StringResolver.Resolve(1586964411);
+							array[0] = StringResolver.Get(1586964411);
 							array[1] = itosKernelReturnCode.ToString();
-							array[2] = StringResolver.Resolve(1586964370);
+							array[2] = StringResolver.Get(1586964370);
 							array[3] = num.ToString();
-							array[4] = StringResolver.Resolve(1586962559);
+							array[4] = StringResolver.Get(1586962559);
 							txtLogger.Log(level, type, string.Concat(array));
 						}
 					}
 				}
 				else
 				{
-					OnStatusUpdate(1593, StringResolver.Resolve(1586964435));
+					OnStatusUpdate(1593, StringResolver.Get(1586964435));
 					transaction.SetVerificationAction(TransactionData.TerminalMode.ACTION_SIGNATURE_PERFORMED);
 					DisplayPinPrompt(4);
 					bool bypassAccepted = false;
@@ -707,19 +707,19 @@ internal sealed partial class ApplicationSelector
 				}
 				else if (itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_PIN_Verification_Not_Supported)
 				{
-					OnStatusUpdate(1591, StringResolver.Resolve(1586964278));
+					OnStatusUpdate(1591, StringResolver.Get(1586964278));
 					outcome = AuthOutcome.NoPINVerification;
 					break;
 				}
 				else if (itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Dual_Error_End_Application)
 				{
-					OnStatusUpdate(1, StringResolver.Resolve(1586964253) + Debugging.DebugPrintTrace());
+					OnStatusUpdate(1, StringResolver.Get(1586964253) + Debugging.DebugPrintTrace());
 					RecordFailure(FailureCodes.CARD_REMOVED);
 					transactionAborted = true;
 				}
 				else
 				{
-					OnStatusUpdate(0, StringResolver.Resolve(1586964224) + itosKernelReturnCode.ToString() + StringResolver.Resolve(1586955295) + Debugging.DebugPrintTrace());
+					OnStatusUpdate(0, StringResolver.Get(1586964224) + itosKernelReturnCode.ToString() + StringResolver.Get(1586955295) + Debugging.DebugPrintTrace());
 					RecordFailure(FailureCodes.UNDEFINED);
 					transactionAborted = true;
 				}
@@ -750,8 +750,8 @@ internal sealed partial class ApplicationSelector
 	private int RequestPinBlock(bool retry)
 	{
 		int num = 0;
-		string text = GetPanForPin() + FormatAmount(Amount) + StringResolver.Resolve(1586962514);
-		text += Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962502), StringResolver.Resolve(1586962471));
+		string text = GetPanForPin() + FormatAmount(Amount) + StringResolver.Get(1586962514);
+		text += Translate(transaction.GetLanguage(), StringResolver.Get(1586962502), StringResolver.Get(1586962471));
 		byte b = 2;
 		byte b2 = 3;
 		ItosStatus itosStatus = device.GetPINData(text, b, b2, pinTimeout);
@@ -794,27 +794,27 @@ internal sealed partial class ApplicationSelector
 		{
 			transactionState = TransactionState.LastPinTry;
 			OnTransactionState();
-			message = Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962449), StringResolver.Resolve(1586962686));
+			message = Translate(transaction.GetLanguage(), StringResolver.Get(1586962449), StringResolver.Get(1586962686));
 		}
 		else if (promptKind == 2)
 		{
 			transactionState = TransactionState.PinLocked;
 			OnTransactionState();
-			message = Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962637), StringResolver.Resolve(1586962620));
+			message = Translate(transaction.GetLanguage(), StringResolver.Get(1586962637), StringResolver.Get(1586962620));
 		}
 		else if (promptKind == 3)
 		{
-			message = Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962588), StringResolver.Resolve(1586962564));
+			message = Translate(transaction.GetLanguage(), StringResolver.Get(1586962588), StringResolver.Get(1586962564));
 		}
 		else if (promptKind == 4)
 		{
-			message = Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962789), StringResolver.Resolve(1586962763));
+			message = Translate(transaction.GetLanguage(), StringResolver.Get(1586962789), StringResolver.Get(1586962763));
 		}
 		else
 		{
 			transactionState = TransactionState.IncorrectPIN;
 			OnTransactionState();
-			message = Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962588), StringResolver.Resolve(1586962564));
+			message = Translate(transaction.GetLanguage(), StringResolver.Get(1586962588), StringResolver.Get(1586962564));
 		}
 		// The form-feed prefix clears the display before the message is shown.
 		device.DisplayMessage(device.GetControlCharStr(DisplayMessageControlChars.ASCII_FF) + message);

@@ -87,26 +87,26 @@ internal sealed partial class ApplicationSelector
 
 					case Itos.ItosKernelReturnCode.RC_IO_ERROR:
 					case Itos.ItosKernelReturnCode.RC_RESET_FAILED:
-						OnStatusUpdate(500, StringResolver.nf(1586962734) + nReturnCode.ToString() + StringResolver.nf(1586955303));
+						OnStatusUpdate(500, StringResolver.Get(1586962734) + nReturnCode.ToString() + StringResolver.Get(1586955303));
 						this.RecordFailure(FailureCodes.DATA_NOT_READ);
 						outcome = Outcome.Aborted;
 						return -1;
 
 					case Itos.ItosKernelReturnCode.RC_PARAMETER_ERROR:
 					case Itos.ItosKernelReturnCode.RC_INTERNAL_ERROR:
-						OnStatusUpdate(500, StringResolver.nf(1586962712) + nReturnCode.ToString() + StringResolver.nf(1586955303));
+						OnStatusUpdate(500, StringResolver.Get(1586962712) + nReturnCode.ToString() + StringResolver.Get(1586955303));
 						this.RecordFailure(FailureCodes.UNDEFINED);
 						outcome = Outcome.Aborted;
 						return -1;
 
 					case Itos.ItosKernelReturnCode.RC_CARD_BLOCKED:
-						OnStatusUpdate(500, StringResolver.nf(1586962691));
+						OnStatusUpdate(500, StringResolver.Get(1586962691));
 						this.RecordFailure(FailureCodes.CARD_BLOCKED);
 						outcome = Outcome.Aborted;
 						return -1;
 
 					case Itos.ItosKernelReturnCode.RC_APPLICATION_BLOCKED:
-						OnStatusUpdate(501, StringResolver.nf(1586962928));
+						OnStatusUpdate(501, StringResolver.Get(1586962928));
 						this.RecordFailure(FailureCodes.BLOCKED_APPLICATION);
 						outcome = Outcome.Aborted;
 						return -1;
@@ -255,7 +255,7 @@ internal sealed partial class ApplicationSelector
 	}
 	private void ShowApplicationMenu(int ASelectedAppPosition)
 	{
-		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_SELECT_FONT) + StringResolver.nf(1586955295) + 1 + StringResolver.nf(1586955295);
+		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_SELECT_FONT) + StringResolver.Get(1586955295) + 1 + StringResolver.Get(1586955295);
 		int iLoopStart = 0;
 		if (ASelectedAppPosition - 2 > 0)
 		{
@@ -370,7 +370,7 @@ internal sealed partial class ApplicationSelector
 				longname = "Svenska";
 				break;
 			default:
-				Debugging.BreakHere(StringResolver.nf(1586954403), StringResolver.nf(1586963072), StringResolver.nf(1586963309) + AShortLangName);
+				Debugging.BreakHere(StringResolver.Get(1586954403), StringResolver.Get(1586963072), StringResolver.Get(1586963309) + AShortLangName);
 				longname = AShortLangName;
 				break;
 		}
@@ -391,7 +391,7 @@ internal sealed partial class ApplicationSelector
 			this.ShowMessage(false, String.Empty);
 
 			int FunctionCount = AFunctionIDItems.Length;
-			OnStatusUpdate(1525, StringResolver.nf(1586963250) + FunctionCount.ToString());
+			OnStatusUpdate(1525, StringResolver.Get(1586963250) + FunctionCount.ToString());
 			transactionState = TransactionState.SelectApplication;
 			OnTransactionState();
 
@@ -438,7 +438,7 @@ internal sealed partial class ApplicationSelector
 					position = FunctionCount - 1;
 				}
 			}
-			OnStatusUpdate(1525, StringResolver.nf(1586963226) + KeyCode.ToString());
+			OnStatusUpdate(1525, StringResolver.Get(1586963226) + KeyCode.ToString());
 
 			this.ShowMessage(true, device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW) + Translate(transaction.GetLanguage(), "Thank you!", "Kiitos"));
 		}

@@ -27,12 +27,12 @@ internal sealed partial class ApplicationSelector
 		BuildReceiptLines(true, maxWidth, ref sHeaderText, ref receiptBody);
 		string text = string.Empty;
 		string text2 = string.Empty;
-		if (transaction.GetEntryMode() == StringResolver.nf(1586954931))
+		if (transaction.GetEntryMode() == StringResolver.Get(1586954931))
 		{
 			text = LocalizeMessage(true, "acquirer_receipt", "Asiakaskuitti");
 			text2 = LocalizeMessage(false, "acquirer_receipt", "Asiakaskuitti");
 		}
-		else if (transaction.GetEntryMode() == StringResolver.nf(1586954881))
+		else if (transaction.GetEntryMode() == StringResolver.Get(1586954881))
 		{
 			text = LocalizeMessage(true, "cardholder_receipt", "Kauppiaskuitti");
 			text2 = LocalizeMessage(false, "cardholder_receipt", "Kauppiaskuitti");
@@ -83,7 +83,7 @@ internal sealed partial class ApplicationSelector
 		receipt = receipt + (LocalizeMessage(true, "app_name", "Sovellus") + ":").PadRight(maxWidth) + sessionId + "\r\n";
 		if (transaction.GetAgreementSelection() == TransactionData.AgreementSelection.Chip && transactionType != TransactionTypes.Refund_Cancel)
 		{
-			receipt = receipt + (LocalizeMessage(true, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.GetTvr() + " " + LocalizeMessage(true, StringResolver.nf(1586955195), StringResolver.nf(1586955195)) + "|" + transaction.GetTsi() + " " + LocalizeMessage(true, StringResolver.nf(1586959113), StringResolver.nf(1586959113)) + "|" + transaction.GetCvmResults() + "\r\n";
+			receipt = receipt + (LocalizeMessage(true, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.GetTvr() + " " + LocalizeMessage(true, StringResolver.Get(1586955195), StringResolver.Get(1586955195)) + "|" + transaction.GetTsi() + " " + LocalizeMessage(true, StringResolver.Get(1586959113), StringResolver.Get(1586959113)) + "|" + transaction.GetCvmResults() + "\r\n";
 		}
 		receipt = receipt + (LocalizeMessage(true, "merchant_id", "Kauppiastunnus") + ":").PadRight(maxWidth) + configuration.MerchantID + " " + LocalizeMessage(true, "terminal_id", "Pääteyksikkö - tunniste") + "|" + configuration.POS_ID + " " + LocalizeMessage(true, "terminal_mcc", "Luokittelu") + "|" + configuration.MerchantCategoryCode + "\r\n";
 		if (transaction.GetApprovalCode() != string.Empty && transaction.GetApprovalCode() != "NOT AVAILABLE")
@@ -115,7 +115,7 @@ internal sealed partial class ApplicationSelector
 			// PadRight never truncates, so the whole underscored text is printed.
 			receipt = text3 + LocalizeMessage(true, "payee_name", "Kauppias").PadRight(14) + " " + LocalizeMessage(true, "signature", "Allekirjoitus").PadRight(15) + " " + "_based on PayPass reader verification results, signature is not required_".PadRight(9, '_') + "\r\n";
 			string text4 = receipt;
-			receipt = text4 + LocalizeMessage(true, "cardholder_reply", "Asiakkaan vastine") + " " + LocalizeMessage(true, "I_agree", "Hyväksyn") + " " + LocalizeMessage(true, StringResolver.nf(1586957644), StringResolver.nf(1586957622)) + " ** **" + "\r\n";
+			receipt = text4 + LocalizeMessage(true, "cardholder_reply", "Asiakkaan vastine") + " " + LocalizeMessage(true, "I_agree", "Hyväksyn") + " " + LocalizeMessage(true, StringResolver.Get(1586957644), StringResolver.Get(1586957622)) + " ** **" + "\r\n";
 		}
 		receipt = receipt + LocalizeMessage(true, "datetime", "Päiväys aika").PadRight(21) + datetime + "\r\n";
 		if (hasErrorBanner)
@@ -163,7 +163,7 @@ internal sealed partial class ApplicationSelector
 		extraReceipt = extraReceipt + (LocalizeMessage(false, "app_name", "Sovellus") + ":").PadRight(maxWidth) + sessionId + "\r\n";
 		if (transaction.GetAgreementSelection() == TransactionData.AgreementSelection.Chip && transactionType != TransactionTypes.Refund_Cancel)
 		{
-			extraReceipt = extraReceipt + (LocalizeMessage(false, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.GetTvr() + " " + LocalizeMessage(false, StringResolver.nf(1586955195), StringResolver.nf(1586955195)) + "|" + transaction.GetTsi() + " " + LocalizeMessage(false, StringResolver.nf(1586959113), StringResolver.nf(1586959113)) + "|" + transaction.GetCvmResults() + "\r\n";
+			extraReceipt = extraReceipt + (LocalizeMessage(false, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.GetTvr() + " " + LocalizeMessage(false, StringResolver.Get(1586955195), StringResolver.Get(1586955195)) + "|" + transaction.GetTsi() + " " + LocalizeMessage(false, StringResolver.Get(1586959113), StringResolver.Get(1586959113)) + "|" + transaction.GetCvmResults() + "\r\n";
 		}
 		extraReceipt = extraReceipt + (LocalizeMessage(false, "merchant_id", "Kauppiastunnus") + ":").PadRight(maxWidth) + configuration.MerchantID + " " + LocalizeMessage(false, "terminal_id", "Pääteyksikkö - tunniste") + "|" + configuration.POS_ID + " " + LocalizeMessage(false, "terminal_mcc", "Luokittelu") + "|" + configuration.MerchantCategoryCode + "\r\n";
 		if (transaction.GetApprovalCode() != string.Empty && transaction.GetApprovalCode() != "NOT AVAILABLE")
@@ -273,7 +273,7 @@ internal sealed partial class ApplicationSelector
 		if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 		{
 			itosKeyCode = device.KeyStrokeCode;
-			OnStatusUpdate(2900, StringResolver.nf(1586957702) + itosKeyCode.ToString());
+			OnStatusUpdate(2900, StringResolver.Get(1586957702) + itosKeyCode.ToString());
 		}
 		else
 		{
@@ -417,7 +417,7 @@ internal sealed partial class ApplicationSelector
 			itosStatus = device.ReadKeyStroke();
 			if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS && device.KeyStrokeCode == Itos.ItosKeyCode.KEY_CANCEL)
 			{
-				OnStatusUpdate(1, StringResolver.nf(1586957835) + Debugging.DebugPrintTrace());
+				OnStatusUpdate(1, StringResolver.Get(1586957835) + Debugging.DebugPrintTrace());
 				RecordFailure(FailureCodes.CANCEL_ON_TERMINAL);
 				transactionAborted = true;
 				break;
@@ -425,7 +425,7 @@ internal sealed partial class ApplicationSelector
 			itosStatus = device.SCRCheckForCard();
 			if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 			{
-				OnStatusUpdate(1504, StringResolver.nf(1586958064));
+				OnStatusUpdate(1504, StringResolver.Get(1586958064));
 				// Stripe data read during the insertion is stored before the chip is powered, so
 				// it is already held if the chip path fails.
 				if (device.MSRCheckForCardRead() == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
@@ -441,7 +441,7 @@ internal sealed partial class ApplicationSelector
 				}
 				if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 				{
-					OnStatusUpdate(1511, StringResolver.nf(1586958022));
+					OnStatusUpdate(1511, StringResolver.Get(1586958022));
 					flag = false;
 					transaction.SetAgreementSelection(TransactionData.AgreementSelection.Chip);
 					result = 1;
@@ -450,7 +450,7 @@ internal sealed partial class ApplicationSelector
 				}
 				itosStatus = device.PlayAnimation(false, Itos.ItosAnimations.ANIM_DIRECTION_RIGHT_TO_LEFT, decAnimationTimerVal, 1, true);
 				itosStatus = device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_FF));
-				OnStatusUpdate(1512, StringResolver.nf(1586957979));
+				OnStatusUpdate(1512, StringResolver.Get(1586957979));
 				transaction.SetAgreementSelection(TransactionData.AgreementSelection.MagStripe);
 				transactionState = TransactionState.FallbackToMagStripe;
 				OnTransactionState();
@@ -459,7 +459,7 @@ internal sealed partial class ApplicationSelector
 				if (itosStatus != Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 				{
 					flag = false;
-					OnStatusUpdate(1513, StringResolver.nf(1586958207));
+					OnStatusUpdate(1513, StringResolver.Get(1586958207));
 				}
 				int num = 0;
 				// The fallback wait ends on a swipe or after three polls with no card in the chip
@@ -470,7 +470,7 @@ internal sealed partial class ApplicationSelector
 					Thread.Sleep(500);
 					if (device.ReadKeyStroke() == Itos.ItosStatus.ITOS_STATUS_SUCCESS && device.KeyStrokeCode == Itos.ItosKeyCode.KEY_CANCEL)
 					{
-						OnStatusUpdate(1, StringResolver.nf(1586957835) + Debugging.DebugPrintTrace());
+						OnStatusUpdate(1, StringResolver.Get(1586957835) + Debugging.DebugPrintTrace());
 						RecordFailure(FailureCodes.CANCEL_ON_TERMINAL);
 						transactionAborted = true;
 						break;
@@ -503,7 +503,7 @@ internal sealed partial class ApplicationSelector
 			}
 			else if (itosStatus == Itos.ItosStatus.CommPortNotOpen)
 			{
-				OnStatusUpdate(1, StringResolver.nf(1586958184) + Debugging.DebugPrintTrace());
+				OnStatusUpdate(1, StringResolver.Get(1586958184) + Debugging.DebugPrintTrace());
 				RecordFailure(FailureCodes.NO_CONNECTION_TO_DEVICE);
 				transactionAborted = true;
 				break;
@@ -670,7 +670,7 @@ internal sealed partial class ApplicationSelector
 			text = text + "Tags: " + logFooter;
 			// The file name carries a 14-digit stamp, so runs within the same second append to one
 			// file.
-			File.AppendAllText(StringResolver.nf(1586956365) + BuildTimestamp(0) + StringResolver.nf(1586959659), text);
+			File.AppendAllText(StringResolver.Get(1586956365) + BuildTimestamp(0) + StringResolver.Get(1586959659), text);
 		}
 	}
 

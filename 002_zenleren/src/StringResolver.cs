@@ -10,8 +10,4 @@ internal static class StringResolver
 	{
 		throw new NotSupportedException("The text table is not available (id " + id + ").");
 	}
-
-	public static string nf(int id) { return Get(id); }
-	public static string Resolve(int id) { return Get(id); }
-	public static string GetString(int id) { return Get(id); }
 }

@@ -15,7 +15,7 @@ namespace fi.zenleren.EMVLumoCore
 
         private void ReceiveError(String stacktrace, String dispmessage)
         {
-            ReceiveError(StringResolver.GetString(1586959483), stacktrace, dispmessage);
+            ReceiveError(StringResolver.Get(1586959483), stacktrace, dispmessage);
         }
 
         private void ReceiveError(String message, String stacktrace, String dispmessage)
@@ -141,7 +141,7 @@ namespace fi.zenleren.EMVLumoCore
 			ParameterEntry p1 = ( ParameterEntry ) configTHash[PT];
             if (PT == EMVLumoParameterType.LumoTranslation)
             {
-                p1.SetParameter(StringResolver.GetString(1586959722));
+                p1.SetParameter(StringResolver.Get(1586959722));
             }
 
 			//Load file from server
@@ -508,7 +508,7 @@ namespace fi.zenleren.EMVLumoCore
         {
             get
             {
-                return GetConfigurationTagValue(StringResolver.GetString(1586959564));
+                return GetConfigurationTagValue(StringResolver.Get(1586959564));
             }
         }
         /// <summary>
@@ -518,7 +518,7 @@ namespace fi.zenleren.EMVLumoCore
         {
             get
             {
-                return GetConfigurationTagValue(StringResolver.GetString(1586959553));
+                return GetConfigurationTagValue(StringResolver.Get(1586959553));
             }
         }
         /// <summary>
@@ -528,7 +528,7 @@ namespace fi.zenleren.EMVLumoCore
         {
             get
             {
-                return GetConfigurationTagValue(StringResolver.GetString(1586959542));
+                return GetConfigurationTagValue(StringResolver.Get(1586959542));
             }
         }
         /// <summary>
@@ -782,7 +782,7 @@ namespace fi.zenleren.EMVLumoCore
             }
             catch (Exception ex)
             {
-                ReceiveError(StringResolver.GetString(1586959648), ex.Message);
+                ReceiveError(StringResolver.Get(1586959648), ex.Message);
                 ReceiveError(Terminal.FailureCodes.CONFIG_INVALID_OR_NOT_FOUND);
             }
             return _returnState;
@@ -1195,7 +1195,7 @@ namespace fi.zenleren.EMVLumoCore
             }
             catch (Exception error)
             {
-                ReceiveError(StringResolver.GetString(1586960349), error.Message);
+                ReceiveError(StringResolver.Get(1586960349), error.Message);
                 state = false;
             }
             return state;
@@ -1324,7 +1324,7 @@ namespace fi.zenleren.EMVLumoCore
                 }
                 catch (Exception ex)
                 {
-                    ReceiveError(StringResolver.GetString(1586958451), ex.Message);
+                    ReceiveError(StringResolver.Get(1586958451), ex.Message);
                 }
 
                 caseString = caseString.ToUpper();
