@@ -25,22 +25,22 @@ internal sealed partial class ApplicationSelector
 		transactionState = TransactionState.PrintingReceipts;
 		OnTransactionState();
 		BuildReceiptLines(true, maxWidth, ref sHeaderText, ref receiptBody);
-		string text = string.Empty;
-		string text2 = string.Empty;
+		string transactionTypeText = string.Empty;
+		string cardholderTransactionTypeText = string.Empty;
 		if (transaction.GetEntryMode() == StringResolver.Get(1586954931))
 		{
-			text = LocalizeMessage(true, "acquirer_receipt", "Asiakaskuitti");
-			text2 = LocalizeMessage(false, "acquirer_receipt", "Asiakaskuitti");
+			transactionTypeText = LocalizeMessage(true, "acquirer_receipt", "Asiakaskuitti");
+			cardholderTransactionTypeText = LocalizeMessage(false, "acquirer_receipt", "Asiakaskuitti");
 		}
 		else if (transaction.GetEntryMode() == StringResolver.Get(1586954881))
 		{
-			text = LocalizeMessage(true, "cardholder_receipt", "Kauppiaskuitti");
-			text2 = LocalizeMessage(false, "cardholder_receipt", "Kauppiaskuitti");
+			transactionTypeText = LocalizeMessage(true, "cardholder_receipt", "Kauppiaskuitti");
+			cardholderTransactionTypeText = LocalizeMessage(false, "cardholder_receipt", "Kauppiaskuitti");
 		}
 		else
 		{
-			text = transaction.GetEntryMode();
-			text2 = transaction.GetEntryMode();
+			transactionTypeText = transaction.GetEntryMode();
+			cardholderTransactionTypeText = transaction.GetEntryMode();
 		}
 		// ToString("00") already pads to two digits, so PadLeft changes nothing. The year takes
 		// its first two digits from the clock and the last two from GetTransactionDate()[0].
@@ -68,7 +68,7 @@ internal sealed partial class ApplicationSelector
 		receipt += "\r\n";
 		receipt = receipt + sHeaderText + "\r\n";
 		receipt = receipt + (LocalizeMessage(true, "app_id", "Sovellusversio") + ":").PadRight(maxWidth) + transaction.GetAppIdAndVersion() + "\r\n";
-		receipt = receipt + (LocalizeMessage(true, "transaction_type", "Maksutapa") + ":").PadRight(maxWidth) + text + "\r\n";
+		receipt = receipt + (LocalizeMessage(true, "transaction_type", "Maksutapa") + ":").PadRight(maxWidth) + transactionTypeText + "\r\n";
 		if (transaction.GetAid() != string.Empty)
 		{
 			receipt = receipt + (LocalizeMessage(true, "registration", "Rekisteri") + ":").PadRight(maxWidth) + transaction.GetAid() + "\r\n";
@@ -111,11 +111,9 @@ internal sealed partial class ApplicationSelector
 		if (transaction.IsIdentificationRequired() && transactionType == TransactionTypes.Sale)
 		{
 			receipt += "\r\n";
-			string text3 = receipt;
 			// PadRight never truncates, so the whole underscored text is printed.
-			receipt = text3 + LocalizeMessage(true, "payee_name", "Kauppias").PadRight(14) + " " + LocalizeMessage(true, "signature", "Allekirjoitus").PadRight(15) + " " + "_based on PayPass reader verification results, signature is not required_".PadRight(9, '_') + "\r\n";
-			string text4 = receipt;
-			receipt = text4 + LocalizeMessage(true, "cardholder_reply", "Asiakkaan vastine") + " " + LocalizeMessage(true, "I_agree", "Hyväksyn") + " " + LocalizeMessage(true, StringResolver.Get(1586957644), StringResolver.Get(1586957622)) + " ** **" + "\r\n";
+			receipt = receipt + LocalizeMessage(true, "payee_name", "Kauppias").PadRight(14) + " " + LocalizeMessage(true, "signature", "Allekirjoitus").PadRight(15) + " " + "_based on PayPass reader verification results, signature is not required_".PadRight(9, '_') + "\r\n";
+			receipt = receipt + LocalizeMessage(true, "cardholder_reply", "Asiakkaan vastine") + " " + LocalizeMessage(true, "I_agree", "Hyväksyn") + " " + LocalizeMessage(true, StringResolver.Get(1586957644), StringResolver.Get(1586957622)) + " ** **" + "\r\n";
 		}
 		receipt = receipt + LocalizeMessage(true, "datetime", "Päiväys aika").PadRight(21) + datetime + "\r\n";
 		if (hasErrorBanner)
@@ -151,7 +149,7 @@ internal sealed partial class ApplicationSelector
 		BuildReceiptLines(false, maxWidth, ref sHeaderText, ref receiptBody);
 		extraReceipt = extraReceipt + sHeaderText + "\r\n";
 		extraReceipt = extraReceipt + (LocalizeMessage(false, "app_id", "Sovellusversio") + ":").PadRight(maxWidth) + transaction.GetAppIdAndVersion() + "\r\n";
-		extraReceipt = extraReceipt + (LocalizeMessage(false, "transaction_type", "Maksutapa") + ":").PadRight(maxWidth) + text2 + "\r\n";
+		extraReceipt = extraReceipt + (LocalizeMessage(false, "transaction_type", "Maksutapa") + ":").PadRight(maxWidth) + cardholderTransactionTypeText + "\r\n";
 		if (transaction.GetAid() != string.Empty)
 		{
 			extraReceipt = extraReceipt + (LocalizeMessage(false, "registration", "Rekisteri") + ":").PadRight(maxWidth) + transaction.GetAid() + "\r\n";
@@ -645,17 +643,16 @@ internal sealed partial class ApplicationSelector
 		string text = string.Empty;
 		// Each tag the device returns adds "XXXX Name|hex-bytes|". An enum value of 0x5A gives
 		// "005A". Returns empty when logging is off.
-		foreach (Itos.EMVTag value2 in Enum.GetValues(typeof(Itos.EMVTag)))
+		foreach (Itos.EMVTag tag in Enum.GetValues(typeof(Itos.EMVTag)))
 		{
 			Itos.ItosStatus itosStatus = Itos.ItosStatus.ITOS_STATUS_INVALID_STATE;
-			itosStatus = device.EMVGetTagData(value2, false);
+			itosStatus = device.EMVGetTagData(tag, false);
 			if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 			{
 				byte[] tagValueBinary = device.TagValueBinary;
-				int num = (int)value2;
+				int num = (int)tag;
 				string newValue = num.ToString("X4").PadLeft(4, '0');
-				string text2 = text;
-				text = text2 + newValue + " " + value2.ToString() + "|" + BitConverter.ToString(device.TagValueBinary) + "|";
+				text = text + newValue + " " + tag.ToString() + "|" + BitConverter.ToString(device.TagValueBinary) + "|";
 			}
 		}
 		return text;
@@ -707,7 +704,7 @@ internal sealed partial class ApplicationSelector
 			DataTable dataTable;
 			string message = string.Empty;
 			dataTable = storage.TransactionMessageForCancellation(sessionId);
-			int num = 0;
+			int originalAmount = 0;
 			// No stored rows falls back to CheckTransaction. Several rows are rejected as
 			// ambiguous. A single row counts only when it was approved.
 			if (dataTable == null || dataTable.Rows.Count == 0)
@@ -735,14 +732,14 @@ internal sealed partial class ApplicationSelector
 				currentMessage = new IsoMessage(IsoMessage.MessageFormat.Cancellation);
 				currentMessage.LoadHex(message);
 				currentMessage.Unpack();
-				num = Convert.ToInt32(currentMessage.GetField("3B53"));
-				string text = ApplyResponseFields(currentMessage.GetField("3C35"));
+				originalAmount = Convert.ToInt32(currentMessage.GetField("3B53"));
+				string aidKey = ApplyResponseFields(currentMessage.GetField("3C35"));
 				// The cancel amount may not exceed the original. With an original of 1000, 400
 				// gives a partial cancel, 1000 a full cancel and 1200 a rejection.
-				if (Amount <= num && text != string.Empty)
+				if (Amount <= originalAmount && aidKey != string.Empty)
 				{
 					result = true;
-					if (Amount < num)
+					if (Amount < originalAmount)
 					{
 						transaction.SetDecisionCode(TransactionData.DecisionCode.PartialCancel);
 					}
@@ -750,7 +747,7 @@ internal sealed partial class ApplicationSelector
 					{
 						transaction.SetDecisionCode(TransactionData.DecisionCode.FullCancel);
 					}
-					currentAid = (AidEntry)configuration.AIDItems[text];
+					currentAid = (AidEntry)configuration.AIDItems[aidKey];
 					// An AID missing from the configuration fails the lookup even when the amounts
 					// match.
 					if (currentAid == null)
