@@ -138,7 +138,7 @@ using static fi.zenleren.EMVLumoCore.Terminal;
 				}
 				// This stays -1 for Refund_Cancel, since no online check runs for it. -1 is below
 				// 100, so refunds end as MOVE_SELECT_ONLINE_AUTHORIZED.
-				int num2 = -1;
+				int resultCode = -1;
 				if (!this.transactionAborted && status == Itos.ItosStatus.OK)
 				{
 					// A session id is built only after the sequence number was advanced
@@ -159,7 +159,7 @@ using static fi.zenleren.EMVLumoCore.Terminal;
 					}
 					if (status == Itos.ItosStatus.OK && this.transactionType != TransactionTypes.Refund_Cancel)
 					{
-						if (this.CheckOnlineAuthorization(ref num2))
+						if (this.CheckOnlineAuthorization(ref resultCode))
 						{
 							status = Itos.ItosStatus.OK;
 						}
@@ -172,7 +172,7 @@ using static fi.zenleren.EMVLumoCore.Terminal;
 				}
 				if (!this.transactionAborted && status == Itos.ItosStatus.OK)
 				{
-					if (num2 >= 100 && this.transaction.GetCardAction() != TransactionData.CardAction.DeclineOffline && this.transaction.GetCardAction() != TransactionData.CardAction.ApproveOffline)
+					if (resultCode >= 100 && this.transaction.GetCardAction() != TransactionData.CardAction.DeclineOffline && this.transaction.GetCardAction() != TransactionData.CardAction.ApproveOffline)
 					{
 						this.outcome = ApplicationSelector.Outcome.MOVE_SELECT_SOFT_ERROR_OFFLINE;
 						return;
@@ -588,9 +588,9 @@ using static fi.zenleren.EMVLumoCore.Terminal;
 					{
 						this.transaction.SetTpsFlag(true);
 					}
-					string os = request.GetPanPrefix();
+					string panPrefix = request.GetPanPrefix();
 					request = null;
-					Agreement[] array = this.FindAgreements(TransactionData.AgreementSelection.Magstripe, os);
+					Agreement[] array = this.FindAgreements(TransactionData.AgreementSelection.Magstripe, panPrefix);
 					int num2 = 0;
 					if (array == null)
 					{
@@ -708,7 +708,7 @@ using static fi.zenleren.EMVLumoCore.Terminal;
 				// outcome.
 				status = Itos.ItosStatus.ERROR;
 			}
-			int num3 = -1;
+			int resultCode = -1;
 			if (!this.transactionAborted && status == Itos.ItosStatus.OK)
 			{
 				if (!this.UpdateSequenceNumber())
@@ -721,28 +721,28 @@ using static fi.zenleren.EMVLumoCore.Terminal;
 					this.sessionId = this.BuildTransactionId();
 					status = Itos.ItosStatus.OK;
 				}
-				int num4 = 0;
-				int num5 = 0;
+				int floorLimit = 0;
+				int splitSaleTotal = 0;
 				if (this.currentAid != null)
 				{
 					// With no AID entry the floor limit stays 0, so any amount is at or above it.
 					// Split-sale amounts count toward the limit: 3000 plus 2500 against 5000 goes
 					// online.
-					num4 = this.currentAid.GetFloorLimit();
+					floorLimit = this.currentAid.GetFloorLimit();
 				}
-				num5 = this.SumSplitSaleAmount();
+				splitSaleTotal = this.SumSplitSaleAmount();
 				if (this.transaction.GetAgreementSelection() == TransactionData.AgreementSelection.Fallback || this.transaction.IsOnlineForced())
 				{
 					this.transaction.SetCardAction(TransactionData.CardAction.GoOnline);
 				}
 				// Random selection only applies to purchases that are not already going online.
-				if (((this.transactionType == TransactionTypes.Purchase) && status == Itos.ItosStatus.OK) && ((this.transaction.GetCardAction() != TransactionData.CardAction.GoOnline) && this.currentAid.IsRandomSelectionEnabled()) && (this.currentAid.IsRandomSelectionEnabled() && this.ShouldSample(this.Amount, this.currentAid.getThresholdValue(), this.currentAid.getTargetPercentage(), this.currentAid.getMaxTargetPercentage(), num4)))
+				if (((this.transactionType == TransactionTypes.Purchase) && status == Itos.ItosStatus.OK) && ((this.transaction.GetCardAction() != TransactionData.CardAction.GoOnline) && this.currentAid.IsRandomSelectionEnabled()) && (this.currentAid.IsRandomSelectionEnabled() && this.ShouldSample(this.Amount, this.currentAid.getThresholdValue(), this.currentAid.getTargetPercentage(), this.currentAid.getMaxTargetPercentage(), floorLimit)))
 				{
 					this.transaction.SetCardAction(TransactionData.CardAction.GoOnline);
 				}
-				if ((status == Itos.ItosStatus.OK) && (this.transactionType != TransactionTypes.Refund_Cancel) && ((this.transaction.GetCardAction() == TransactionData.CardAction.GoOnline) || this.Amount + num5 >= num4))
+				if ((status == Itos.ItosStatus.OK) && (this.transactionType != TransactionTypes.Refund_Cancel) && ((this.transaction.GetCardAction() == TransactionData.CardAction.GoOnline) || this.Amount + splitSaleTotal >= floorLimit))
 				{
-					if (this.CheckOnlineAuthorization(ref num3))
+					if (this.CheckOnlineAuthorization(ref resultCode))
 					{
 						status = Itos.ItosStatus.OK;
 					}
@@ -754,7 +754,7 @@ using static fi.zenleren.EMVLumoCore.Terminal;
 				}
 				else if (status == Itos.ItosStatus.OK)
 				{
-					num3 = 0;
+					resultCode = 0;
 					this.transaction.SetCardAction(TransactionData.CardAction.None);
 				}
 			}
@@ -762,7 +762,7 @@ using static fi.zenleren.EMVLumoCore.Terminal;
 			{
 				// Unlike the keyed-in path, a negative result here also leads to the offline soft
 				// error.
-				if ((num3 >= 100 || num3 < 0) && this.transaction.GetCardAction() != TransactionData.CardAction.DeclineOffline && this.transaction.GetCardAction() != TransactionData.CardAction.ApproveOffline)
+				if ((resultCode >= 100 || resultCode < 0) && this.transaction.GetCardAction() != TransactionData.CardAction.DeclineOffline && this.transaction.GetCardAction() != TransactionData.CardAction.ApproveOffline)
 				{
 					this.outcome = ApplicationSelector.Outcome.MOVE_SELECT_SOFT_ERROR_OFFLINE;
 				}
