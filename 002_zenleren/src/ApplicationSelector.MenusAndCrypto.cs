@@ -10,12 +10,12 @@ using fi.zenleren.EMVLumoUtil;
 
 internal sealed partial class ApplicationSelector
 {
-	private SortedList BuildApplicationList(bool ASingleApplication)
+	private SortedList BuildApplicationList(bool singleApplication)
 	{
 		//  build up the applicationlist
 		SortedList oApplicationList = new SortedList();
 		SortedList srtlst;
-		if (ASingleApplication)   // Single application transaction
+		if (singleApplication)   // Single application transaction
 		{
 			srtlst = new SortedList();
 			srtlst.Add(currentAid.GetClass(), currentAid);
@@ -61,7 +61,7 @@ internal sealed partial class ApplicationSelector
 		}
 		return oApplicationList;
 	}
-	private int SelectApplication(bool ASingleApplication)
+	private int SelectApplication(bool singleApplication)
 	{
 		Itos.ItosStatus Status = Itos.ItosStatus.ITOS_STATUS_COMMAND_FAILED;
 		Itos.ItosKernelReturnCode nReturnCode = Itos.ItosKernelReturnCode.RC_NOT_SET;
@@ -69,7 +69,7 @@ internal sealed partial class ApplicationSelector
 
 		try
 		{
-			SortedList oApplicationList = this.BuildApplicationList(ASingleApplication);
+			SortedList oApplicationList = this.BuildApplicationList(singleApplication);
 
 			Status = device.EMVLoadTerminalApplicationList(oApplicationList);
 			nReturnCode = device.KernelResponseCode;
@@ -253,18 +253,18 @@ internal sealed partial class ApplicationSelector
 		}
 		return position;
 	}
-	private void ShowApplicationMenu(int ASelectedAppPosition)
+	private void ShowApplicationMenu(int selectedPosition)
 	{
 		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_SELECT_FONT) + StringResolver.Get(1586955295) + 1 + StringResolver.Get(1586955295);
 		int iLoopStart = 0;
-		if (ASelectedAppPosition - 2 > 0)
+		if (selectedPosition - 2 > 0)
 		{
-			iLoopStart = ASelectedAppPosition - 2;
+			iLoopStart = selectedPosition - 2;
 		}
 		for (int i = iLoopStart; i < device.CommonApplicationsList.Count; i++)
 		{
 			Itos.CommonApplication oCommonApp = (Itos.CommonApplication)device.CommonApplicationsList[i];
-			if (i == ASelectedAppPosition)
+			if (i == selectedPosition)
 			{
 				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_SELECTED_NORMAL_POSITION);
 			}
@@ -335,13 +335,13 @@ internal sealed partial class ApplicationSelector
 		}
 		return position;
 	}
-	private void ShowLanguageMenu(int ASelectedLanguagePosition)
+	private void ShowLanguageMenu(int selectedPosition)
 	{
 		SortedList allowedLanguages = configuration.SupportedLanguagesList;
 		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_MESSAGE_CLEAR_DISPLAY);
 		for (int i = 0; i < allowedLanguages.Count; i++)
 		{
-			if (i == ASelectedLanguagePosition)
+			if (i == selectedPosition)
 			{
 				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_SELECTED_NORMAL_POSITION);
 			}
@@ -355,10 +355,10 @@ internal sealed partial class ApplicationSelector
 		device.SetFunctionButtonCaption(1,"OK");
 		device.SetFunctionButtonCaption(2,"Peru"); // Cancel
 	}
-	private string LanguageName(string AShortLangName)
+	private string LanguageName(string languageCode)
 	{
 		string longname = String.Empty;
-		switch (AShortLangName.ToLower())
+		switch (languageCode.ToLower())
 		{
 			case "en":
 				longname = "English";
@@ -370,13 +370,13 @@ internal sealed partial class ApplicationSelector
 				longname = "Svenska";
 				break;
 			default:
-				Debugging.BreakHere(StringResolver.Get(1586954403), StringResolver.Get(1586963072), StringResolver.Get(1586963309) + AShortLangName);
-				longname = AShortLangName;
+				Debugging.BreakHere(StringResolver.Get(1586954403), StringResolver.Get(1586963072), StringResolver.Get(1586963309) + languageCode);
+				longname = languageCode;
 				break;
 		}
 		return longname;
 	}
-	private int SelectMenuItem(Agreement[] AFunctionIDItems)
+	private int SelectMenuItem(Agreement[] agreements)
 	{
 		int position = 0;
 		try
@@ -390,7 +390,7 @@ internal sealed partial class ApplicationSelector
 
 			this.ShowMessage(false, String.Empty);
 
-			int FunctionCount = AFunctionIDItems.Length;
+			int FunctionCount = agreements.Length;
 			OnStatusUpdate(1525, StringResolver.Get(1586963250) + FunctionCount.ToString());
 			transactionState = TransactionState.SelectApplication;
 			OnTransactionState();
@@ -407,7 +407,7 @@ internal sealed partial class ApplicationSelector
 			}
 			while (bCheckKeys)
 			{
-				ShowMenu(position, AFunctionIDItems);
+				ShowMenu(position, agreements);
 				KeyCode = this.ReadKeyWithTimeout(150, 30);
 				if (KeyCode == Itos.ItosKeyCode.ITOS_KEY_CANCEL || timeout.HasTimedOut())
 				{
@@ -449,13 +449,13 @@ internal sealed partial class ApplicationSelector
 		}
 		return position;
 	}
-	private void ShowMenu(int ASelectedFunctionPosition, Agreement[] AFunctionIDItems)
+	private void ShowMenu(int selectedPosition, Agreement[] agreements)
 	{
 		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_MESSAGE_CLEAR_DISPLAY);
 
-		for (int i = 0; i < AFunctionIDItems.Length; i++)
+		for (int i = 0; i < agreements.Length; i++)
 		{
-			if (i == ASelectedFunctionPosition)
+			if (i == selectedPosition)
 			{
 				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_SELECTED_NORMAL_POSITION);
 			}
@@ -463,7 +463,7 @@ internal sealed partial class ApplicationSelector
 			{
 				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION);
 			}
-			CustomerDisplayTextTitle = CustomerDisplayTextTitle + AFunctionIDItems[i].GetMenuLabel().Substring(0, 15) + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW);
+			CustomerDisplayTextTitle = CustomerDisplayTextTitle + agreements[i].GetMenuLabel().Substring(0, 15) + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW);
 		}
 		device.DisplayMessage(CustomerDisplayTextTitle + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION));
 		device.SetFunctionButtonCaption(1,"OK");
@@ -473,14 +473,14 @@ internal sealed partial class ApplicationSelector
 	{
 		formattedAmount = String.Empty;
 	}
-	private byte[] EncodeNumber(NumberEncoding AStringConversion, int AIntegerValue, int AByteArrayLength)
+	private byte[] EncodeNumber(NumberEncoding encoding, int value, int length)
 	{
-		byte[] br = new byte[AByteArrayLength];
-		switch (AStringConversion)
+		byte[] br = new byte[length];
+		switch (encoding)
 		{
 			case NumberEncoding.ASCIIDigitToByteBCD:
-				string sTemp = AIntegerValue.ToString().PadLeft((2 * AByteArrayLength), '0');
-				int nByteArrayIndex = AByteArrayLength;
+				string sTemp = value.ToString().PadLeft((2 * length), '0');
+				int nByteArrayIndex = length;
 				for (int nIndex = sTemp.Length; nIndex > 0; nIndex--)
 				{
 					if (nByteArrayIndex == 0)
@@ -531,10 +531,10 @@ internal sealed partial class ApplicationSelector
 		}
 		return false;
 	}
-	private string ComputeSha1Digest(string ACheckValue, string ACheckValue1, string ch2)
+	private string ComputeSha1Digest(string traceNumber, string merchantId, string terminalId)
 	{
 		System.Text.Encoding AE = System.Text.Encoding.UTF8;
-		return fi.zenleren.EMVLumoUtil.CryptoSecure.GetSHA1Hash(AE.GetBytes(ACheckValue1.Substring(0, 9) + "32" + ACheckValue1.Substring(9, 3) + "00" + ACheckValue.ToString().Substring(6, 3) + ch2 + ACheckValue));
+		return fi.zenleren.EMVLumoUtil.CryptoSecure.GetSHA1Hash(AE.GetBytes(merchantId.Substring(0, 9) + "32" + merchantId.Substring(9, 3) + "00" + traceNumber.Substring(6, 3) + terminalId + traceNumber));
 	}
 	public static string EncryptAes(string toEncrypt, string useHashing, string saltValue, string aes, int pm, string initVector, int bs)
 	{
