@@ -272,12 +272,10 @@ internal sealed partial class ApplicationSelector
 		// No status is reported when nothing was sent.
 		if (sentCount > 0)
 		{
-			ApplicationSelector selector = this;
-			int statusCode = 198;
 			object[] parts = new object[5] { StringResolver.Get(1586970343), configuration.BatchSendingMethod, StringResolver.Get(1586956270), null, null };
 			parts[3] = sentCount.ToString();
 			parts[4] = StringResolver.Get(1586955303);
-			selector.OnStatusUpdate(statusCode, string.Concat(parts));
+			OnStatusUpdate(198, string.Concat(parts));
 		}
 	}
 

@@ -644,16 +644,13 @@ internal sealed partial class ApplicationSelector
 						}
 						else
 						{
-							TxtLogger txtLogger = logger;
-							TxtLogger.LogLevel level = TxtLogger.LogLevel.LOG_ERROR;
-							TxtLogger.LogType type = TxtLogger.LogType.LOG_EMV;
 							string[] array = new string[5];
 							array[0] = StringResolver.Get(1586964411);
 							array[1] = itosKernelReturnCode.ToString();
 							array[2] = StringResolver.Get(1586964370);
 							array[3] = num.ToString();
 							array[4] = StringResolver.Get(1586962559);
-							txtLogger.Log(level, type, string.Concat(array));
+							logger.Log(TxtLogger.LogLevel.LOG_ERROR, TxtLogger.LogType.LOG_EMV, string.Concat(array));
 						}
 					}
 				}
@@ -752,9 +749,7 @@ internal sealed partial class ApplicationSelector
 		int num = 0;
 		string text = GetPanForPin() + FormatAmount(Amount) + StringResolver.Get(1586962514);
 		text += Translate(transaction.GetLanguage(), StringResolver.Get(1586962502), StringResolver.Get(1586962471));
-		byte b = 2;
-		byte b2 = 3;
-		ItosStatus itosStatus = device.GetPINData(text, b, b2, pinTimeout);
+		ItosStatus itosStatus = device.GetPINData(text, 2, 3, pinTimeout);
 		if (itosStatus == ItosStatus.ITOS_SUCCESS)
 		{
 			num = 1;
