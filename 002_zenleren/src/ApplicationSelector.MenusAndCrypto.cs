@@ -536,33 +536,32 @@ internal sealed partial class ApplicationSelector
 		System.Text.Encoding AE = System.Text.Encoding.UTF8;
 		return fi.zenleren.EMVLumoUtil.CryptoSecure.GetSHA1Hash(AE.GetBytes(merchantId.Substring(0, 9) + "32" + merchantId.Substring(9, 3) + "00" + traceNumber.Substring(6, 3) + terminalId + traceNumber));
 	}
-	public static string EncryptAes(string toEncrypt, string useHashing, string saltValue, string aes, int pm, string initVector, int bs)
+	public static string EncryptAes(string toEncrypt, string passPhrase, string saltValue, string hashAlgorithm, int passwordIterations, string initVector, int keySize)
 	{
 		byte[] initVectorBytes = System.Text.Encoding.ASCII.GetBytes(initVector);
 		byte[] saltValueBytes = System.Text.Encoding.ASCII.GetBytes(saltValue);
-		byte[] myKey = System.Text.Encoding.UTF8.GetBytes(toEncrypt);
-		PasswordDeriveBytes pwd = new PasswordDeriveBytes(useHashing, saltValueBytes, aes, pm);
-		byte[] keyBytes = pwd.GetBytes(bs / 8);
+		byte[] plainTextBytes = System.Text.Encoding.UTF8.GetBytes(toEncrypt);
+		PasswordDeriveBytes pwd = new PasswordDeriveBytes(passPhrase, saltValueBytes, hashAlgorithm, passwordIterations);
+		byte[] keyBytes = pwd.GetBytes(keySize / 8);
 		RijndaelManaged crp = new RijndaelManaged();
 		crp.Mode = CipherMode.CBC;
 		ICryptoTransform SPIkeysource = crp.CreateEncryptor(keyBytes, initVectorBytes);
 		MemoryStream spiEncr = new MemoryStream();
 		CryptoStream spiData = new CryptoStream(spiEncr, SPIkeysource, CryptoStreamMode.Write);
-		spiData.Write(myKey, 0, myKey.Length);
+		spiData.Write(plainTextBytes, 0, plainTextBytes.Length);
 		spiData.FlushFinalBlock();
-		byte[] encryptedKey = spiEncr.ToArray();
+		byte[] cipherTextBytes = spiEncr.ToArray();
 		spiEncr.Close();
 		spiData.Close();
-		string cyptedString =  System.Convert.ToBase64String(encryptedKey);
-		return cyptedString;
+		return System.Convert.ToBase64String(cipherTextBytes);
 	}
-	public static string DecryptAes(string toDecrypt, string useHashing, string saltValue, string aes, int pm, string initVector, int bs)
+	public static string DecryptAes(string toDecrypt, string passPhrase, string saltValue, string hashAlgorithm, int passwordIterations, string initVector, int keySize)
 	{
 		byte[] initVectorBytes = System.Text.Encoding.ASCII.GetBytes(initVector);
 		byte[] saltValueBytes = System.Text.Encoding.ASCII.GetBytes(saltValue);
 		byte[] toDecryptArray = Convert.FromBase64String(toDecrypt);
-		PasswordDeriveBytes pwd = new PasswordDeriveBytes(useHashing, saltValueBytes, aes, pm);
-		byte[] keyBytes = pwd.GetBytes(bs / 8);
+		PasswordDeriveBytes pwd = new PasswordDeriveBytes(passPhrase, saltValueBytes, hashAlgorithm, passwordIterations);
+		byte[] keyBytes = pwd.GetBytes(keySize / 8);
 		RijndaelManaged crp = new RijndaelManaged();
 		crp.Mode = CipherMode.CBC;
 		ICryptoTransform SPIkeysource = crp.CreateDecryptor(keyBytes, initVectorBytes);
@@ -572,7 +571,6 @@ internal sealed partial class ApplicationSelector
 		int decryptedByteCount = spiData.Read(plainTextBytes, 0, plainTextBytes.Length);
 		spiEncr.Close();
 		spiData.Close();
-		string decryptedString =  System.Text.Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);
-		return decryptedString;
+		return System.Text.Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);
 	}
 }
