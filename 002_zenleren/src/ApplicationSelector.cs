@@ -496,27 +496,27 @@ internal sealed partial class ApplicationSelector
         string cardLabel = string.Empty;
         if (this.currentApplication != null)
         {
-            cardLabel = this.currentApplication.ex();
+            cardLabel = this.currentApplication.GetCardName();
         }
 
         if (this.transactionStateHandler != null)
         {
-            bool isTimeManual = false;
+            bool checkIdentity = false;
             if (this.transaction != null)
             {
-                isTimeManual = this.transaction.xt();
+                checkIdentity = this.transaction.IsIdentificationRequired();
             }
 
             int duplicateFlag = 0;
-            string issuerApplicationData = String.Empty;
-            string rawIssuerApplicationData = String.Empty;
+            string tvr = String.Empty;
+            string tsi = String.Empty;
 
             if (this.transaction != null)
             {
                 // Null values from the transaction are passed on as empty strings, so the handler
                 // never receives null here.
-                issuerApplicationData = this.transaction.lb() == null ? String.Empty : this.transaction.lb();
-                rawIssuerApplicationData = this.transaction.lc() == null ? String.Empty : this.transaction.lc();
+                tvr = this.transaction.GetTvr() == null ? String.Empty : this.transaction.GetTvr();
+                tsi = this.transaction.GetTsi() == null ? String.Empty : this.transaction.GetTsi();
             }
 
             if (this.isDuplicate == true)
@@ -525,7 +525,7 @@ internal sealed partial class ApplicationSelector
             }
 
             // The transaction state is sent as its byte value.
-            this.transactionStateHandler((int)this.transactionType, this.Amount, this.sessionId, status, duplicateFlag, issuerApplicationData, rawIssuerApplicationData, (byte)this.transactionState, cardLabel, isTimeManual, 0, String.Empty);
+            this.transactionStateHandler((int)this.transactionType, this.Amount, this.sessionId, status, duplicateFlag, tvr, tsi, (byte)this.transactionState, cardLabel, checkIdentity, 0, String.Empty);
         }
     }
 
@@ -574,7 +574,7 @@ internal sealed partial class ApplicationSelector
 
         // Characters are grouped in fours with a space, and a line break follows every twelfth
         // one. A 16-character value shows as "xxxx xxxx xxxx " and then "xxxx" on the next line.
-        for (int idx = 0; idx < this.transaction.lf().Length; idx++)
+        for (int idx = 0; idx < this.transaction.GetCardNumber().Length; idx++)
         {
             if (idx > 0 && idx % 4 == 0)
             {
@@ -584,14 +584,14 @@ internal sealed partial class ApplicationSelector
             {
                 message = message + this.device.GetControlCharStr(Itos.DisplayMessageControlChars.NewLine2);
             }
-            message = message + this.transaction.lf()[idx];
+            message = message + this.transaction.GetCardNumber()[idx];
             
         }
         device.DisplayMessage(message);
 
         if (this.manualAuthorizationHandler != null)
         {
-            this.manualAuthorizationHandler(title, this.transaction.yc(false), reference, details, ref authorizationCode);
+            this.manualAuthorizationHandler(title, this.transaction.GetPan(false), reference, details, ref authorizationCode);
         }
     }
 
@@ -712,7 +712,7 @@ internal sealed partial class ApplicationSelector
             }
             else
             {
-                return this.Translate(this.transaction.ln(), "PRINT_" + key, defaultText);
+                return this.Translate(this.transaction.GetLanguage(), "PRINT_" + key, defaultText);
             }
         }
         catch (Exception e)
@@ -731,7 +731,7 @@ internal sealed partial class ApplicationSelector
         }
         else
         {
-            language = this.transaction.ln();
+            language = this.transaction.GetLanguage();
         }
 
         // PadRight only pads. A translated label longer than labelWidth is not cut short.
@@ -743,7 +743,7 @@ internal sealed partial class ApplicationSelector
                 // These Translate calls add "PRINT_" themselves and do not go through
                 // LocalizeMessage, so an exception here is not caught.
                 receiptText += this.Translate(language, "PRINT_PURCHASE", "PURCHASE");
-                amountLine = FormatSequenceNumber(Amount) + "€";
+                amountLine = FormatAmount(Amount) + "€";
                 string totalLabel = this.LocalizeMessage(useDefaultLanguage, "TOTAL_AMOUNT", "TOTAL AMOUNT");
                 // The purchase line is exactly 40 characters: label, spaces, amount. With "TOTAL
                 // AMOUNT" (12) and a 6-character amount there are 22 spaces. If label and amount
@@ -751,8 +751,8 @@ internal sealed partial class ApplicationSelector
                 amountLine = totalLabel + String.Empty.PadLeft(40 - totalLabel.Length - amountLine.Length) + amountLine;
                 break;
             case TransactionTypes.Refund_Cancel:
-                amountLine = FormatSequenceNumber(Amount) + "€";
-                if (this.transaction.xf() == TransactionData.DecisionCode.MSD || this.transaction.xf() == TransactionData.DecisionCode.MSD_PIN)
+                amountLine = FormatAmount(Amount) + "€";
+                if (this.transaction.GetDecisionCode() == TransactionData.DecisionCode.MSD || this.transaction.GetDecisionCode() == TransactionData.DecisionCode.MSD_PIN)
                 {
                     receiptText += this.Translate(language, "PRINT_MAG_REFUND", "MAGSTRIPE REFUND");
                     // The padding here ignores the label length, so the line is the label length

@@ -10,15 +10,15 @@ using fi.zenleren.EMVLumoUtil;
 
 internal sealed partial class ApplicationSelector
 {
-	private SortedList BuildApplicationList(bool ASingleApplication)
+	private SortedList BuildApplicationList(bool singleApplication)
 	{
 		//  build up the applicationlist
 		SortedList oApplicationList = new SortedList();
 		SortedList srtlst;
-		if (ASingleApplication)   // Single application transaction
+		if (singleApplication)   // Single application transaction
 		{
 			srtlst = new SortedList();
-			srtlst.Add(currentAid.cr(), currentAid);
+			srtlst.Add(currentAid.GetClass(), currentAid);
 		}
 		else
 		{
@@ -37,12 +37,12 @@ internal sealed partial class ApplicationSelector
 			{
 				TerminalApplication = new byte[0];
 				oAIDItem = (AidEntry)X.Value;
-				ArrayEx.Resize<byte>(ref TerminalApplication, oAIDItem.cq().Length / 2 + 7);
-				TerminalApplication[0] = (byte)(oAIDItem.cq().Length / 2);
+				ArrayEx.Resize<byte>(ref TerminalApplication, oAIDItem.GetAid().Length / 2 + 7);
+				TerminalApplication[0] = (byte)(oAIDItem.GetAid().Length / 2);
 				nAIDValueIndex = 0;
-				for (nIndex = 0; nIndex < oAIDItem.cq().Length; nIndex++)
+				for (nIndex = 0; nIndex < oAIDItem.GetAid().Length; nIndex++)
 				{
-					aidItem = oAIDItem.cq().Substring(nIndex, 2);
+					aidItem = oAIDItem.GetAid().Substring(nIndex, 2);
 					nAIDItem = Convert.ToInt32(aidItem, 16);
 					TerminalApplication[nAIDValueIndex + 1] = Convert.ToByte(nAIDItem);
 					nIndex++;
@@ -50,7 +50,7 @@ internal sealed partial class ApplicationSelector
 
 				}
 				nAIDValueIndex++;
-				TerminalApplication[nAIDValueIndex] = oAIDItem.to();
+				TerminalApplication[nAIDValueIndex] = oAIDItem.GetApplicationSelectionIndicator();
 				TerminalApplication[nAIDValueIndex + 1] = 0x56; //  V
 				TerminalApplication[nAIDValueIndex + 2] = 0x49; //  I
 				TerminalApplication[nAIDValueIndex + 3] = 0x53; //  S
@@ -61,7 +61,7 @@ internal sealed partial class ApplicationSelector
 		}
 		return oApplicationList;
 	}
-	private int SelectApplication(bool ASingleApplication)
+	private int SelectApplication(bool singleApplication)
 	{
 		Itos.ItosStatus Status = Itos.ItosStatus.ITOS_STATUS_COMMAND_FAILED;
 		Itos.ItosKernelReturnCode nReturnCode = Itos.ItosKernelReturnCode.RC_NOT_SET;
@@ -69,7 +69,7 @@ internal sealed partial class ApplicationSelector
 
 		try
 		{
-			SortedList oApplicationList = this.BuildApplicationList(ASingleApplication);
+			SortedList oApplicationList = this.BuildApplicationList(singleApplication);
 
 			Status = device.EMVLoadTerminalApplicationList(oApplicationList);
 			nReturnCode = device.KernelResponseCode;
@@ -87,26 +87,26 @@ internal sealed partial class ApplicationSelector
 
 					case Itos.ItosKernelReturnCode.RC_IO_ERROR:
 					case Itos.ItosKernelReturnCode.RC_RESET_FAILED:
-						OnStatusUpdate(500, StringResolver.nf(1586962734) + nReturnCode.ToString() + StringResolver.nf(1586955303));
+						OnStatusUpdate(500, StringResolver.Get(1586962734) + nReturnCode.ToString() + StringResolver.Get(1586955303));
 						this.RecordFailure(FailureCodes.DATA_NOT_READ);
 						outcome = Outcome.Aborted;
 						return -1;
 
 					case Itos.ItosKernelReturnCode.RC_PARAMETER_ERROR:
 					case Itos.ItosKernelReturnCode.RC_INTERNAL_ERROR:
-						OnStatusUpdate(500, StringResolver.nf(1586962712) + nReturnCode.ToString() + StringResolver.nf(1586955303));
+						OnStatusUpdate(500, StringResolver.Get(1586962712) + nReturnCode.ToString() + StringResolver.Get(1586955303));
 						this.RecordFailure(FailureCodes.UNDEFINED);
 						outcome = Outcome.Aborted;
 						return -1;
 
 					case Itos.ItosKernelReturnCode.RC_CARD_BLOCKED:
-						OnStatusUpdate(500, StringResolver.nf(1586962691));
+						OnStatusUpdate(500, StringResolver.Get(1586962691));
 						this.RecordFailure(FailureCodes.CARD_BLOCKED);
 						outcome = Outcome.Aborted;
 						return -1;
 
 					case Itos.ItosKernelReturnCode.RC_APPLICATION_BLOCKED:
-						OnStatusUpdate(501, StringResolver.nf(1586962928));
+						OnStatusUpdate(501, StringResolver.Get(1586962928));
 						this.RecordFailure(FailureCodes.BLOCKED_APPLICATION);
 						outcome = Outcome.Aborted;
 						return -1;
@@ -253,18 +253,18 @@ internal sealed partial class ApplicationSelector
 		}
 		return position;
 	}
-	private void ShowApplicationMenu(int ASelectedAppPosition)
+	private void ShowApplicationMenu(int selectedPosition)
 	{
-		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_SELECT_FONT) + StringResolver.nf(1586955295) + 1 + StringResolver.nf(1586955295);
+		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_SELECT_FONT) + StringResolver.Get(1586955295) + 1 + StringResolver.Get(1586955295);
 		int iLoopStart = 0;
-		if (ASelectedAppPosition - 2 > 0)
+		if (selectedPosition - 2 > 0)
 		{
-			iLoopStart = ASelectedAppPosition - 2;
+			iLoopStart = selectedPosition - 2;
 		}
 		for (int i = iLoopStart; i < device.CommonApplicationsList.Count; i++)
 		{
 			Itos.CommonApplication oCommonApp = (Itos.CommonApplication)device.CommonApplicationsList[i];
-			if (i == ASelectedAppPosition)
+			if (i == selectedPosition)
 			{
 				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_SELECTED_NORMAL_POSITION);
 			}
@@ -335,13 +335,13 @@ internal sealed partial class ApplicationSelector
 		}
 		return position;
 	}
-	private void ShowLanguageMenu(int ASelectedLanguagePosition)
+	private void ShowLanguageMenu(int selectedPosition)
 	{
 		SortedList allowedLanguages = configuration.SupportedLanguagesList;
 		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_MESSAGE_CLEAR_DISPLAY);
 		for (int i = 0; i < allowedLanguages.Count; i++)
 		{
-			if (i == ASelectedLanguagePosition)
+			if (i == selectedPosition)
 			{
 				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_SELECTED_NORMAL_POSITION);
 			}
@@ -355,10 +355,10 @@ internal sealed partial class ApplicationSelector
 		device.SetFunctionButtonCaption(1,"OK");
 		device.SetFunctionButtonCaption(2,"Peru"); // Cancel
 	}
-	private string LanguageName(string AShortLangName)
+	private string LanguageName(string languageCode)
 	{
 		string longname = String.Empty;
-		switch (AShortLangName.ToLower())
+		switch (languageCode.ToLower())
 		{
 			case "en":
 				longname = "English";
@@ -370,13 +370,13 @@ internal sealed partial class ApplicationSelector
 				longname = "Svenska";
 				break;
 			default:
-				Debugging.BreakHere(StringResolver.nf(1586954403), StringResolver.nf(1586963072), StringResolver.nf(1586963309) + AShortLangName);
-				longname = AShortLangName;
+				Debugging.BreakHere(StringResolver.Get(1586954403), StringResolver.Get(1586963072), StringResolver.Get(1586963309) + languageCode);
+				longname = languageCode;
 				break;
 		}
 		return longname;
 	}
-	private int SelectMenuItem(Agreement[] AFunctionIDItems)
+	private int SelectMenuItem(Agreement[] agreements)
 	{
 		int position = 0;
 		try
@@ -390,8 +390,8 @@ internal sealed partial class ApplicationSelector
 
 			this.ShowMessage(false, String.Empty);
 
-			int FunctionCount = AFunctionIDItems.Length;
-			OnStatusUpdate(1525, StringResolver.nf(1586963250) + FunctionCount.ToString());
+			int FunctionCount = agreements.Length;
+			OnStatusUpdate(1525, StringResolver.Get(1586963250) + FunctionCount.ToString());
 			transactionState = TransactionState.SelectApplication;
 			OnTransactionState();
 
@@ -407,7 +407,7 @@ internal sealed partial class ApplicationSelector
 			}
 			while (bCheckKeys)
 			{
-				ShowMenu(position, AFunctionIDItems);
+				ShowMenu(position, agreements);
 				KeyCode = this.ReadKeyWithTimeout(150, 30);
 				if (KeyCode == Itos.ItosKeyCode.ITOS_KEY_CANCEL || timeout.HasTimedOut())
 				{
@@ -438,9 +438,9 @@ internal sealed partial class ApplicationSelector
 					position = FunctionCount - 1;
 				}
 			}
-			OnStatusUpdate(1525, StringResolver.nf(1586963226) + KeyCode.ToString());
+			OnStatusUpdate(1525, StringResolver.Get(1586963226) + KeyCode.ToString());
 
-			this.ShowMessage(true, device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW) + Translate(transaction.ln(), "Thank you!", "Kiitos"));
+			this.ShowMessage(true, device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW) + Translate(transaction.GetLanguage(), "Thank you!", "Kiitos"));
 		}
 		catch (Exception oException)
 		{
@@ -449,13 +449,13 @@ internal sealed partial class ApplicationSelector
 		}
 		return position;
 	}
-	private void ShowMenu(int ASelectedFunctionPosition, Agreement[] AFunctionIDItems)
+	private void ShowMenu(int selectedPosition, Agreement[] agreements)
 	{
 		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_MESSAGE_CLEAR_DISPLAY);
 
-		for (int i = 0; i < AFunctionIDItems.Length; i++)
+		for (int i = 0; i < agreements.Length; i++)
 		{
-			if (i == ASelectedFunctionPosition)
+			if (i == selectedPosition)
 			{
 				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_SELECTED_NORMAL_POSITION);
 			}
@@ -463,7 +463,7 @@ internal sealed partial class ApplicationSelector
 			{
 				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION);
 			}
-			CustomerDisplayTextTitle = CustomerDisplayTextTitle + AFunctionIDItems[i].ev().Substring(0, 15) + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW);
+			CustomerDisplayTextTitle = CustomerDisplayTextTitle + agreements[i].GetMenuLabel().Substring(0, 15) + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW);
 		}
 		device.DisplayMessage(CustomerDisplayTextTitle + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION));
 		device.SetFunctionButtonCaption(1,"OK");
@@ -473,14 +473,14 @@ internal sealed partial class ApplicationSelector
 	{
 		formattedAmount = String.Empty;
 	}
-	private byte[] EncodeNumber(NumberEncoding AStringConversion, int AIntegerValue, int AByteArrayLength)
+	private byte[] EncodeNumber(NumberEncoding encoding, int value, int length)
 	{
-		byte[] br = new byte[AByteArrayLength];
-		switch (AStringConversion)
+		byte[] br = new byte[length];
+		switch (encoding)
 		{
 			case NumberEncoding.ASCIIDigitToByteBCD:
-				string sTemp = AIntegerValue.ToString().PadLeft((2 * AByteArrayLength), '0');
-				int nByteArrayIndex = AByteArrayLength;
+				string sTemp = value.ToString().PadLeft((2 * length), '0');
+				int nByteArrayIndex = length;
 				for (int nIndex = sTemp.Length; nIndex > 0; nIndex--)
 				{
 					if (nByteArrayIndex == 0)
@@ -498,13 +498,13 @@ internal sealed partial class ApplicationSelector
 		}
 		return br;
 	}
-	private string FormatSequenceNumber(int ATestNumber)
+	private string FormatAmount(int amount)
 	{
-		string TransactionCounter1 = String.Empty;
-		string TransNroDecimal = ATestNumber.ToString().PadLeft(3, '0');
-		TransactionCounter1 += TransNroDecimal.Substring(0, TransNroDecimal.Length - 2) + ".";
-		TransactionCounter1 += TransNroDecimal.Substring(TransNroDecimal.Length - 2);
-		return TransactionCounter1;
+		string formatted = String.Empty;
+		string digits = amount.ToString().PadLeft(3, '0');
+		formatted += digits.Substring(0, digits.Length - 2) + ".";
+		formatted += digits.Substring(digits.Length - 2);
+		return formatted;
 	}
 	private bool ShouldSample(int ASign1, int ALower, int ALink, int ASign2, int AHigher)
 	{
@@ -531,38 +531,37 @@ internal sealed partial class ApplicationSelector
 		}
 		return false;
 	}
-	private string ComputeSha1Digest(string ACheckValue, string ACheckValue1, string ch2)
+	private string ComputeSha1Digest(string traceNumber, string merchantId, string terminalId)
 	{
 		System.Text.Encoding AE = System.Text.Encoding.UTF8;
-		return fi.zenleren.EMVLumoUtil.CryptoSecure.GetSHA1Hash(AE.GetBytes(ACheckValue1.Substring(0, 9) + "32" + ACheckValue1.Substring(9, 3) + "00" + ACheckValue.ToString().Substring(6, 3) + ch2 + ACheckValue));
+		return fi.zenleren.EMVLumoUtil.CryptoSecure.GetSHA1Hash(AE.GetBytes(merchantId.Substring(0, 9) + "32" + merchantId.Substring(9, 3) + "00" + traceNumber.Substring(6, 3) + terminalId + traceNumber));
 	}
-	public static string EncryptAes(string toEncrypt, string useHashing, string saltValue, string aes, int pm, string initVector, int bs)
+	public static string EncryptAes(string toEncrypt, string passPhrase, string saltValue, string hashAlgorithm, int passwordIterations, string initVector, int keySize)
 	{
 		byte[] initVectorBytes = System.Text.Encoding.ASCII.GetBytes(initVector);
 		byte[] saltValueBytes = System.Text.Encoding.ASCII.GetBytes(saltValue);
-		byte[] myKey = System.Text.Encoding.UTF8.GetBytes(toEncrypt);
-		PasswordDeriveBytes pwd = new PasswordDeriveBytes(useHashing, saltValueBytes, aes, pm);
-		byte[] keyBytes = pwd.GetBytes(bs / 8);
+		byte[] plainTextBytes = System.Text.Encoding.UTF8.GetBytes(toEncrypt);
+		PasswordDeriveBytes pwd = new PasswordDeriveBytes(passPhrase, saltValueBytes, hashAlgorithm, passwordIterations);
+		byte[] keyBytes = pwd.GetBytes(keySize / 8);
 		RijndaelManaged crp = new RijndaelManaged();
 		crp.Mode = CipherMode.CBC;
 		ICryptoTransform SPIkeysource = crp.CreateEncryptor(keyBytes, initVectorBytes);
 		MemoryStream spiEncr = new MemoryStream();
 		CryptoStream spiData = new CryptoStream(spiEncr, SPIkeysource, CryptoStreamMode.Write);
-		spiData.Write(myKey, 0, myKey.Length);
+		spiData.Write(plainTextBytes, 0, plainTextBytes.Length);
 		spiData.FlushFinalBlock();
-		byte[] encryptedKey = spiEncr.ToArray();
+		byte[] cipherTextBytes = spiEncr.ToArray();
 		spiEncr.Close();
 		spiData.Close();
-		string cyptedString =  System.Convert.ToBase64String(encryptedKey);
-		return cyptedString;
+		return System.Convert.ToBase64String(cipherTextBytes);
 	}
-	public static string DecryptAes(string toDecrypt, string useHashing, string saltValue, string aes, int pm, string initVector, int bs)
+	public static string DecryptAes(string toDecrypt, string passPhrase, string saltValue, string hashAlgorithm, int passwordIterations, string initVector, int keySize)
 	{
 		byte[] initVectorBytes = System.Text.Encoding.ASCII.GetBytes(initVector);
 		byte[] saltValueBytes = System.Text.Encoding.ASCII.GetBytes(saltValue);
 		byte[] toDecryptArray = Convert.FromBase64String(toDecrypt);
-		PasswordDeriveBytes pwd = new PasswordDeriveBytes(useHashing, saltValueBytes, aes, pm);
-		byte[] keyBytes = pwd.GetBytes(bs / 8);
+		PasswordDeriveBytes pwd = new PasswordDeriveBytes(passPhrase, saltValueBytes, hashAlgorithm, passwordIterations);
+		byte[] keyBytes = pwd.GetBytes(keySize / 8);
 		RijndaelManaged crp = new RijndaelManaged();
 		crp.Mode = CipherMode.CBC;
 		ICryptoTransform SPIkeysource = crp.CreateDecryptor(keyBytes, initVectorBytes);
@@ -572,7 +571,6 @@ internal sealed partial class ApplicationSelector
 		int decryptedByteCount = spiData.Read(plainTextBytes, 0, plainTextBytes.Length);
 		spiEncr.Close();
 		spiData.Close();
-		string decryptedString =  System.Text.Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);
-		return decryptedString;
+		return System.Text.Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);
 	}
 }

@@ -103,7 +103,7 @@ internal sealed partial class ApplicationSelector
 			request.AddTag(iccField, 40720, transaction.GetIssuerApplicationData());
 			request.AddTag(iccField, 40730, StringResolver.Get(1586968096));
 			request.AddTag(iccField, 40734, device.DeviceSerialNumber);
-			request.AddTag(iccField, 40742, transaction.GetCryptogram());
+			request.AddTag(iccField, 40742, transaction.GetApplicationCryptogram());
 			request.AddTag(iccField, 40743, transaction.GetCryptogramInformation());
 			request.AddTag(iccField, 40755, configuration.TerminalCapabilities[0].ToString(StringResolver.Get(1586960548)) + configuration.TerminalCapabilities[1].ToString(StringResolver.Get(1586960548)) + configuration.TerminalCapabilities[2].ToString(StringResolver.Get(1586960548)));
 			request.AddTag(iccField, 40756, transaction.GetCvmResults());
@@ -120,10 +120,10 @@ internal sealed partial class ApplicationSelector
 		// below those SetField calls would store both.
 		storage.SaveMessage(sessionId, StringResolver.Get(1586968077), request.ToHexString(), (string)null);
 
-		request.SetField(StringResolver.Get(1586961881), transaction.GetFullPan());
-		if (transaction.GetTrack2() != string.Empty)
+		request.SetField(StringResolver.Get(1586961881), transaction.GetPan());
+		if (transaction.GetTrackData() != string.Empty)
 		{
-			request.SetField(StringResolver.Get(1586962023), transaction.GetTrack2().Replace(StringResolver.Get(1586968066), StringResolver.Get(1586968314)));
+			request.SetField(StringResolver.Get(1586962023), transaction.GetTrackData().Replace(StringResolver.Get(1586968066), StringResolver.Get(1586968314)));
 		}
 		// Packed again, so the bytes sent, and the request later passed to SendReversal or
 		// SetPendingMessage, carry the full PAN and track 2.
@@ -150,22 +150,22 @@ internal sealed partial class ApplicationSelector
 			transactionState = (TransactionState)(80 + attempt);
 			OnTransactionState();
 
-			string displayText = device.GetControlCharStr((Itos.DisplayMessageControlChars)1) + Translate(transaction.GetLanguage(), StringResolver.Get(1586968295), StringResolver.Get(1586968265));
+			string displayText = device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay) + Translate(transaction.GetLanguage(), StringResolver.Get(1586968295), StringResolver.Get(1586968265));
 			if (attempt > 0)
 			{
 				// On a retry the attempt number follows a control character, so the second attempt
 				// shows "2".
-				displayText = displayText + device.GetControlCharStr((Itos.DisplayMessageControlChars)10) + (attempt + 1).ToString();
+				displayText = displayText + device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine) + (attempt + 1).ToString();
 			}
 			device.DisplayMessage(displayText);
 
-			string ConnectionProtocol = GetServerUrl(EndpointKind.Authorization, StringResolver.Get(1586968231));
-			byte[] aa = null;
+			string serverUrl = GetServerUrl(EndpointKind.Authorization, StringResolver.Get(1586968231));
+			byte[] response = null;
 			if (onlineEnabled)
 			{
-				aa = msgHandler.SendHTTPOnlineRequest(ConnectionProtocol, transaction.GetSessionToken(), MAC_Key, configuration.POS_ID, MAC_DBA, messageType + request.ToHexString().Substring(4), ParseBuildNumber());
+				response = msgHandler.SendHTTPOnlineRequest(serverUrl, transaction.GetSessionToken(), MAC_Key, configuration.POS_ID, MAC_DBA, messageType + request.ToHexString().Substring(4), ParseBuildNumber());
 			}
-			if (aa == null)
+			if (response == null)
 			{
 				result = -1;
 				// Marked pending before the retry. It is cleared only when a response outside the
@@ -177,7 +177,7 @@ internal sealed partial class ApplicationSelector
 			batchRequested = true;
 			// ParseResponse must return an integer string. An empty or non-numeric value makes
 			// Convert.ToInt32 throw FormatException, which is not caught here.
-			result = Convert.ToInt32(ParseResponse(aa, ref issuerData));
+			result = Convert.ToInt32(ParseResponse(response, ref issuerData));
 			// These host codes get one more attempt. After the second attempt the last such code
 			// stays in result and falls to the error branches below: 1001, 1011 and 1015 to the ">
 			// 1000" branch, the 9xx codes to the final else.
@@ -456,7 +456,7 @@ internal sealed partial class ApplicationSelector
 		string MAC_Key = configuration.MerchantID;
 		// Same value BuildDeviceSerialKey returns; keep both in step.
 		string MAC_DBA = (StringResolver.Get(1586958541) + device.DeviceSerialNumber.PadLeft(13, '0')).PadLeft(32, '0');
-		string ConnectionProtocol = GetServerUrl(EndpointKind.Authorization, StringResolver.Get(1586968231));
+		string serverUrl = GetServerUrl(EndpointKind.Authorization, StringResolver.Get(1586968231));
 
 		for (int attempt = 0; attempt < 2; attempt++)
 		{
@@ -468,19 +468,19 @@ internal sealed partial class ApplicationSelector
 			transactionState = (TransactionState)(83 + attempt);
 			OnTransactionState();
 
-			string displayText = device.GetControlCharStr((Itos.DisplayMessageControlChars)1) + Translate(transaction.GetLanguage(), StringResolver.Get(1586970068), StringResolver.Get(1586970031));
+			string displayText = device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay) + Translate(transaction.GetLanguage(), StringResolver.Get(1586970068), StringResolver.Get(1586970031));
 			if (attempt > 0)
 			{
-				displayText = displayText + device.GetControlCharStr((Itos.DisplayMessageControlChars)10) + (attempt + 1).ToString();
+				displayText = displayText + device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine) + (attempt + 1).ToString();
 			}
 			device.DisplayMessage(displayText);
 
-			byte[] aa = null;
+			byte[] response = null;
 			if (onlineEnabled)
 			{
-				aa = msgHandler.SendHTTPOnlineRequest(ConnectionProtocol, transaction.GetSessionToken(), MAC_Key, configuration.POS_ID, MAC_DBA, messageType + reversal.ToHexString().Substring(4), ParseBuildNumber());
+				response = msgHandler.SendHTTPOnlineRequest(serverUrl, transaction.GetSessionToken(), MAC_Key, configuration.POS_ID, MAC_DBA, messageType + reversal.ToHexString().Substring(4), ParseBuildNumber());
 			}
-			if (aa == null)
+			if (response == null)
 			{
 				result = -1;
 				// Unlike Authorize, the reversal-pending flag is not touched here.
@@ -489,7 +489,7 @@ internal sealed partial class ApplicationSelector
 
 			batchRequested = true;
 			string issuerData = string.Empty;
-			result = Convert.ToInt32(ParseResponse(aa, ref issuerData));
+			result = Convert.ToInt32(ParseResponse(response, ref issuerData));
 			bool retry = result == 1001 || result == 1011 || result == 1015
 				|| result == 903 || result == 905 || result == 906 || result == 907
 				|| result == 909 || result == 910 || result == 911 || result == 912
@@ -636,7 +636,7 @@ internal sealed partial class ApplicationSelector
 		advice.SetField(StringResolver.Get(1586961803), 4000);
 		advice.SetField(StringResolver.Get(1586961794), currentMessage.GetField(StringResolver.Get(1586961794)));
 		advice.SetField(StringResolver.Get(1586962014), currentMessage.GetField(StringResolver.Get(1586962014)));
-		advice.SetField(StringResolver.Get(1586962005), currentMessage.GetFieldByNumber(38));
+		advice.SetField(StringResolver.Get(1586962005), currentMessage.GetField(38));
 		advice.SetField(StringResolver.Get(1586961987), currentMessage.GetField(StringResolver.Get(1586961987)));
 		if (currentAid.GetName() == StringResolver.Get(1586968146))
 		{
@@ -667,7 +667,7 @@ internal sealed partial class ApplicationSelector
 		msgHandler.HTTPProxyAuthentication = proxyAuthentication;
 		string MAC_Key = configuration.MerchantID;
 		string MAC_DBA = (StringResolver.Get(1586958541) + device.DeviceSerialNumber.PadLeft(13, '0')).PadLeft(32, '0');
-		string ConnectionProtocol = GetServerUrl(EndpointKind.Authorization, StringResolver.Get(1586968231));
+		string serverUrl = GetServerUrl(EndpointKind.Authorization, StringResolver.Get(1586968231));
 
 		for (int attempt = 0; attempt < 2; attempt++)
 		{
@@ -679,19 +679,19 @@ internal sealed partial class ApplicationSelector
 			transactionState = (TransactionState)(83 + attempt);
 			OnTransactionState();
 
-			string displayText = device.GetControlCharStr((Itos.DisplayMessageControlChars)1) + Translate(transaction.GetLanguage(), StringResolver.Get(1586970068), StringResolver.Get(1586970031));
+			string displayText = device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay) + Translate(transaction.GetLanguage(), StringResolver.Get(1586970068), StringResolver.Get(1586970031));
 			if (attempt > 0)
 			{
-				displayText = displayText + device.GetControlCharStr((Itos.DisplayMessageControlChars)10) + (attempt + 1).ToString();
+				displayText = displayText + device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine) + (attempt + 1).ToString();
 			}
 			device.DisplayMessage(displayText);
 
-			byte[] aa = null;
+			byte[] response = null;
 			if (onlineEnabled)
 			{
-				aa = msgHandler.SendHTTPOnlineRequest(ConnectionProtocol, transaction.GetSessionToken(), MAC_Key, configuration.POS_ID, MAC_DBA, messageType + advice.ToHexString().Substring(4), ParseBuildNumber());
+				response = msgHandler.SendHTTPOnlineRequest(serverUrl, transaction.GetSessionToken(), MAC_Key, configuration.POS_ID, MAC_DBA, messageType + advice.ToHexString().Substring(4), ParseBuildNumber());
 			}
-			if (aa == null)
+			if (response == null)
 			{
 				result = -1;
 				continue;
@@ -699,7 +699,7 @@ internal sealed partial class ApplicationSelector
 
 			batchRequested = true;
 			string issuerData = string.Empty;
-			result = Convert.ToInt32(ParseResponse(aa, ref issuerData));
+			result = Convert.ToInt32(ParseResponse(response, ref issuerData));
 			bool retry = result == 1001 || result == 1011 || result == 1015
 				|| result == 903 || result == 905 || result == 906 || result == 907
 				|| result == 909 || result == 910 || result == 911 || result == 912
@@ -943,7 +943,7 @@ internal sealed partial class ApplicationSelector
 			message.AddTag(iccField, 40720, transaction.GetIssuerApplicationData());
 			message.AddTag(iccField, 40730, StringResolver.Get(1586968096));
 			message.AddTag(iccField, 40734, device.DeviceSerialNumber);
-			message.AddTag(iccField, 40742, transaction.GetCryptogram());
+			message.AddTag(iccField, 40742, transaction.GetApplicationCryptogram());
 			message.AddTag(iccField, 40743, transaction.GetCryptogramInformation());
 			message.AddTag(iccField, 40755, configuration.TerminalCapabilities[0].ToString(StringResolver.Get(1586960548)) + configuration.TerminalCapabilities[1].ToString(StringResolver.Get(1586960548)) + configuration.TerminalCapabilities[2].ToString(StringResolver.Get(1586960548)));
 			message.AddTag(iccField, 40756, transaction.GetCvmResults());

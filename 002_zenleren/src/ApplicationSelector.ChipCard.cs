@@ -62,7 +62,7 @@ sealed partial class ApplicationSelector
 					{
 						// The first AID entry whose prefix matches the card's AID wins. If none
 						// match, currentAid keeps its earlier value.
-						if (matchingApp.AID.StartsWith(((AidEntry)ce.Value).cq()))
+						if (matchingApp.AID.StartsWith(((AidEntry)ce.Value).GetAid()))
 						{
 							this.currentAid = (AidEntry)ce.Value;
 							break;
@@ -71,7 +71,7 @@ sealed partial class ApplicationSelector
 					SelectAgreement();
 					ConfigureAid(matchingApp.AID);
 
-					this.transaction.kx(matchingApp.PreferredName);
+					this.transaction.SetPreferredName(matchingApp.PreferredName);
 					// re-select matching application
 					status = this.device.EMVInitialApplicationProcessing(matchingApp.AID);
 					returnCode = this.device.KernelResponseCode;
@@ -87,7 +87,7 @@ sealed partial class ApplicationSelector
 		}
 		catch (Exception handlerException)
 		{
-			this.ReportError(StringResolver.nf(1586963642), handlerException.Message);
+			this.ReportError(StringResolver.Get(1586963642), handlerException.Message);
 			status = ItosStatus.Failure;
 		}
 
@@ -95,7 +95,7 @@ sealed partial class ApplicationSelector
 			returnCode == ItosKernelReturnCode.ExternalApplicationError ||
 			returnCode == ItosKernelReturnCode.ExternalApplicationErrorNoDataFromRestarting)
 		{
-			this.ReportError(StringResolver.nf(1586963642), "Aid rejection - " + returnCode.ToString() + "!");
+			this.ReportError(StringResolver.Get(1586963642), "Aid rejection - " + returnCode.ToString() + "!");
 			status = ItosStatus.ExternalApplicationErrors;
 			transactionAborted = true;
 		}
@@ -145,10 +145,10 @@ sealed partial class ApplicationSelector
 		if (!transactionAborted && status == ItosStatus.Success)
 		{
 			// language support
-			if (this.transaction.lg() == string.Empty)
+			if (this.transaction.GetLanguagePreference() == string.Empty)
 			{
 				int langInd = this.SelectLanguage();
-				this.transaction.ln(this.configuration.SupportedLanguagesList[langInd].ToString());
+				this.transaction.SetLanguage(this.configuration.SupportedLanguagesList[langInd].ToString());
 			}
 			else
 			{
@@ -157,12 +157,12 @@ sealed partial class ApplicationSelector
 				// The card language string is read as two-character codes, and the first one the
 				// terminal supports is used. For example, "fisven" tries "fi", then "sv", then
 				// "en". A trailing odd character is ignored.
-				for (int i = 0; i < this.transaction.lg().Length / 2; i++)
+				for (int i = 0; i < this.transaction.GetLanguagePreference().Length / 2; i++)
 				{
-					cardLanaguage = this.transaction.lg().Substring(i * 2, 2);
+					cardLanaguage = this.transaction.GetLanguagePreference().Substring(i * 2, 2);
 					if (CommonFunctions.StringContains(configuration.SupportedLanguages, cardLanaguage))
 					{
-						this.transaction.ln(cardLanaguage);
+						this.transaction.SetLanguage(cardLanaguage);
 						foundMatchingLanguage = true;
 						break;
 					}
@@ -170,23 +170,23 @@ sealed partial class ApplicationSelector
 				if (!foundMatchingLanguage)
 				{
 					int langInd = this.SelectLanguage();
-					this.transaction.ln(this.configuration.SupportedLanguagesList[langInd].ToString());
+					this.transaction.SetLanguage(this.configuration.SupportedLanguagesList[langInd].ToString());
 				}
 			}
 		}
-		if (!transactionAborted && this.transaction.lf() != null && this.transaction.lf() != string.Empty && this.transaction.li() != null && this.transaction.li() != string.Empty)
+		if (!transactionAborted && this.transaction.GetCardNumber() != null && this.transaction.GetCardNumber() != string.Empty && this.transaction.GetTrackData() != null && this.transaction.GetTrackData() != string.Empty)
 		{
 			//Check match of tracks
-			int AccountSuffixIndex = this.transaction.li().IndexOfAny(new char[] { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' });
-			int AccountSuffix2Ending = this.transaction.li().IndexOfAny(new char[] { '=', 'D' }, AccountSuffixIndex);
+			int AccountSuffixIndex = this.transaction.GetTrackData().IndexOfAny(new char[] { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' });
+			int AccountSuffix2Ending = this.transaction.GetTrackData().IndexOfAny(new char[] { '=', 'D' }, AccountSuffixIndex);
 			string retT2Pan = string.Empty;
 
 			if (AccountSuffixIndex != -1 && AccountSuffix2Ending != -1)
 			{
-				retT2Pan = this.transaction.li().Substring(AccountSuffixIndex, AccountSuffix2Ending - (AccountSuffixIndex));
+				retT2Pan = this.transaction.GetTrackData().Substring(AccountSuffixIndex, AccountSuffix2Ending - (AccountSuffixIndex));
 			}
 
-			if (retT2Pan.CompareTo(this.transaction.lf()) != 0)
+			if (retT2Pan.CompareTo(this.transaction.GetCardNumber()) != 0)
 			{
 				transactionAborted = true;
 				RecordFailure(FailureCodes.DATA_NOT_READ);
@@ -282,7 +282,7 @@ sealed partial class ApplicationSelector
 				// RunCardholderVerification's code replaces returnCode. Only ReadApplicationData
 				// leads on to the transaction decision.
 				returnCode = this.RunCardholderVerification();
-				string causeStr = this.Translate(this.transaction.ln(), StringResolver.nf(1586963815), StringResolver.nf(1586963795));
+				string causeStr = this.Translate(this.transaction.GetLanguage(), StringResolver.Get(1586963815), StringResolver.Get(1586963795));
 				this.ShowMessage(true, causeStr);
 			}
 
@@ -353,8 +353,8 @@ sealed partial class ApplicationSelector
 					this.outcome = Outcome.Accepted;
 					break;
 				case ItosKernelReturnCode.Declined:
-					// xd() of zero marks the decline as made offline.
-					if ((int)this.transaction.xd() == 0)
+					// DeclineOffline marks the decline as made offline.
+					if (this.transaction.GetCardAction() == TransactionData.CardAction.DeclineOffline)
 					{
 						this.outcome = Outcome.DeclinedOffline;
 					}
@@ -372,16 +372,16 @@ sealed partial class ApplicationSelector
 					break;
 			}
 
-			// A reversal is sent for any result other than Accepted, but only when xw() is in
-			// 0..99 and xm() is set.
-			if (this.outcome != Outcome.Accepted && this.transaction.xw() >= 0 && this.transaction.xw() < 100 && this.transaction.xm() != null)
+			// A reversal is sent for any result other than Accepted, but only when the result code
+			// is in 0..99 and a pending message is set.
+			if (this.outcome != Outcome.Accepted && this.transaction.GetResultCode() >= 0 && this.transaction.GetResultCode() < 100 && this.transaction.GetPendingMessage() != null)
 			{
-				this.SendReversal(this.transaction.xm());
+				this.SendReversal(this.transaction.GetPendingMessage());
 			}
 		}
-		// The financial record is sent whenever xy() is not -1, even after an abort. A transaction
-		// ID is made first if none was built.
-		if (this.transaction.xy() != -1)
+		// The financial record is sent whenever the transaction number is not -1, even after an
+		// abort. A transaction ID is made first if none was built.
+		if (this.transaction.GetTransactionNumber() != -1)
 		{
 			if (this.sessionId == string.Empty)
 			{
@@ -403,7 +403,7 @@ sealed partial class ApplicationSelector
 			case ItosKernelReturnCode.Approved:
 				this.ReadTransactionFlags(false, true);
 				// First GENERATE AC with CDOL1 asking for TC. The card may answer AAC, TC or ARQC.
-				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.nf(1586963765));
+				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.Get(1586963765));
 				returnCode = this.device.KernelResponseCode;
 
 				//Request certificate
@@ -425,7 +425,7 @@ sealed partial class ApplicationSelector
 						rtnCode = ItosKernelReturnCode.GoOnline;
 						// The recorded CardRequestedOnline lets the GoOnline pass skip its own
 						// first GENERATE AC.
-						this.transaction.kx(TransactionData.ErrorCode.CardRequestedOnline);
+						this.transaction.SetErrorCode(TransactionData.ErrorCode.CardRequestedOnline);
 						return;
 					case EMVCertificateType.None:
 						rtnCode = ItosKernelReturnCode.ExternalApplicationError;
@@ -436,14 +436,14 @@ sealed partial class ApplicationSelector
 				}
 
 			case ItosKernelReturnCode.GoOnline:
-				this.OnStatusUpdate(600, StringResolver.nf(1586963756));
-				this.transaction.kx(TransactionData.CardAction.GoOnline);
+				this.OnStatusUpdate(600, StringResolver.Get(1586963756));
+				this.transaction.SetCardAction(TransactionData.CardAction.GoOnline);
 				this.ReadTransactionFlags(false, true);
 				reqType = EMVCertificateType.ARQC;
 				// When the first pass already got an ARQC from the card, CardRequestedOnline is
 				// set and a second first GENERATE AC is skipped. The card's certificate type is
 				// then read back directly.
-				if (this.transaction.xe() != TransactionData.ErrorCode.CardRequestedOnline)
+				if (this.transaction.GetErrorCode() != TransactionData.ErrorCode.CardRequestedOnline)
 				{
 					byte[] categoryCode = new byte[] { 0x52 };
 					status = this.device.EMVSetTagData(EMVTag.TransactionCategoryCode, categoryCode);
@@ -501,7 +501,7 @@ sealed partial class ApplicationSelector
 
 				if (err)
 				{
-					status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.nf(1586963730));
+					status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.Get(1586963730));
 					returnCode = this.device.KernelResponseCode;
 				}
 				else
@@ -533,7 +533,7 @@ sealed partial class ApplicationSelector
 						// If tag 89 is present, its value replaces the tag 8A value from here on
 						// and is stored on the transaction.
 						authorizationCode = parsedTlvTags["89"].ToString();
-						this.transaction.lv(authorizationCode);
+						this.transaction.SetAuthorisationResponseCode(authorizationCode);
 					}
 					byte[] emvAuthCode = new byte[] { };
 
@@ -550,19 +550,19 @@ sealed partial class ApplicationSelector
 					if (authorizationCode == "8A01")
 					{
 						string authTLVString = string.Empty;
-						this.transaction.lq(string.Empty);
-						this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.fo(), ref authTLVString, i);
+						this.transaction.SetApprovalCode(string.Empty);
+						this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatAmount(this.Amount), this.agreementInfo.GetTerminalId(), ref authTLVString, i);
 						this.VerifyAuthorizationCode(authTLVString, ref reqType);
 					}
 				}
 
 				if (!err && reqType > EMVCertificateType.AAC && status == ItosStatus.Success)
 				{
-					// When lv() is "8A01", reqType keeps the value VerifyAuthorizationCode set.
+					// When the response code is "8A01", reqType keeps the value VerifyAuthorizationCode set.
 					// "8A02" and "8A03" ask for TC, and any other value asks for AAC.
-					if (this.transaction.lv() != "8A01")
+					if (this.transaction.GetAuthorisationResponseCode() != "8A01")
 					{
-						if (this.transaction.lv() == "8A02" || this.transaction.lv() == "8A03")
+						if (this.transaction.GetAuthorisationResponseCode() == "8A02" || this.transaction.GetAuthorisationResponseCode() == "8A03")
 						{
 							reqType = EMVCertificateType.TC;
 						}
@@ -610,8 +610,8 @@ sealed partial class ApplicationSelector
 				if (reqType == EMVCertificateType.AAC && !err && i == 107)
 				{
 					string affTLVString = string.Empty;
-					this.transaction.lq(string.Empty);
-					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.fo(), ref affTLVString, i);
+					this.transaction.SetApprovalCode(string.Empty);
+					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatAmount(this.Amount), this.agreementInfo.GetTerminalId(), ref affTLVString, i);
 					this.VerifyAuthorizationCode(affTLVString, ref reqType);
 
 					if (reqType == EMVCertificateType.TC)
@@ -625,7 +625,7 @@ sealed partial class ApplicationSelector
 				break;
 
 			case ItosKernelReturnCode.Declined:
-				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.nf(1586963878));
+				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.Get(1586963878));
 				returnCode = this.device.KernelResponseCode;
 
 				// A decline asks the card for an AAC and leaves rtnCode as Declined, which ends
@@ -639,13 +639,13 @@ sealed partial class ApplicationSelector
 				status = this.device.EMVMakeDefaultDecision();
 				rtnCode = this.device.KernelResponseCode;
 
-				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.nf(1586963869));
+				status = this.device.EMVSetTagData(EMVTag.EMVResponseCode, StringResolver.Get(1586963869));
 				returnCode = this.device.KernelResponseCode;
-				if (!this.transaction.xv())
+				if (!this.transaction.IsAuthorized())
 				{
 					string voiceMsg = string.Empty;
-					this.transaction.lq(string.Empty);
-					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatSequenceNumber(this.Amount), this.agreementInfo.fo(), ref voiceMsg, -999);
+					this.transaction.SetApprovalCode(string.Empty);
+					this.RequestManualAuthorization(this.configuration.MerchantID, this.FormatAmount(this.Amount), this.agreementInfo.GetTerminalId(), ref voiceMsg, -999);
 					this.VerifyAuthorizationCode(voiceMsg, ref reqType);
 				}
 				else
@@ -700,19 +700,19 @@ sealed partial class ApplicationSelector
 		{
 			// The length byte counts bytes, so it is half the hex length. For example, a
 			// 10-character script gives length 5.
-			string scriptData = scriptTag.ToString(StringResolver.nf(1586960548)) + (script.Length / 2).ToString(StringResolver.nf(1586960548)) + script;
+			string scriptData = scriptTag.ToString(StringResolver.Get(1586960548)) + (script.Length / 2).ToString(StringResolver.Get(1586960548)) + script;
 			this.device.EMVSetTagData(EMVTag.IssuerScriptData, scriptData);
 			ItosKernelReturnCode returnCode = this.device.KernelResponseCode;
 			this.device.EMVProcessIssuerScript(scriptTag);
 			returnCode = this.device.KernelResponseCode;
 			this.device.EMVGetTagData(EMVTag.IssuerScriptResults, false);
 			byte[] scriptResult = this.device.TagValueBinary;
-			string scriptResultHex = BitConverter.ToString(scriptResult).Replace(StringResolver.nf(1586960539), string.Empty);
-			this.transaction.lw(scriptResultHex);
+			string scriptResultHex = BitConverter.ToString(scriptResult).Replace(StringResolver.Get(1586960539), string.Empty);
+			this.transaction.SetScriptResults(scriptResultHex);
 		}
 		catch (Exception handlerException)
 		{
-			this.ReportError(StringResolver.nf(1586964060), handlerException.Message);
+			this.ReportError(StringResolver.Get(1586964060), handlerException.Message);
 			result = false;
 		}
 		return result;
@@ -728,7 +728,7 @@ sealed partial class ApplicationSelector
 		ItosKernelReturnCode emvKernelStatus = ItosKernelReturnCode.ExternalAMError;
 		this.transactionState = TransactionState.ReadingCard;
 		this.OnTransactionState();
-		this.OnStatusUpdate(0x05f0, StringResolver.nf(1586964034));
+		this.OnStatusUpdate(0x05f0, StringResolver.Get(1586964034));
 		itosStatus = this.device.EMVValidateATR(this.device.ATR);
 		emvKernelStatus = this.device.KernelResponseCode;
 		if (itosStatus == ItosStatus.Success && emvKernelStatus == ItosKernelReturnCode.Normal)
@@ -746,7 +746,7 @@ sealed partial class ApplicationSelector
 				this.transactionState = TransactionState.ReadingCard;
 				this.OnTransactionState();
 				CommonApplication matchingApp = (CommonApplication)this.device.CommonApplicationsList[numOfMatchingApplications];
-				this.transaction.kx(matchingApp.PreferredName);
+				this.transaction.SetPreferredName(matchingApp.PreferredName);
 
 				itosStatus = this.device.EMVInitialApplicationProcessing(matchingApp.AID);
 				emvKernelStatus = this.device.KernelResponseCode;

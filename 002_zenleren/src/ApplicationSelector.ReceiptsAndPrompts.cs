@@ -25,29 +25,29 @@ internal sealed partial class ApplicationSelector
 		transactionState = TransactionState.PrintingReceipts;
 		OnTransactionState();
 		BuildReceiptLines(true, maxWidth, ref sHeaderText, ref receiptBody);
-		string text = string.Empty;
-		string text2 = string.Empty;
-		if (transaction.ll() == StringResolver.nf(1586954931))
+		string transactionTypeText = string.Empty;
+		string cardholderTransactionTypeText = string.Empty;
+		if (transaction.GetEntryMode() == StringResolver.Get(1586954931))
 		{
-			text = LocalizeMessage(true, "acquirer_receipt", "Asiakaskuitti");
-			text2 = LocalizeMessage(false, "acquirer_receipt", "Asiakaskuitti");
+			transactionTypeText = LocalizeMessage(true, "acquirer_receipt", "Asiakaskuitti");
+			cardholderTransactionTypeText = LocalizeMessage(false, "acquirer_receipt", "Asiakaskuitti");
 		}
-		else if (transaction.ll() == StringResolver.nf(1586954881))
+		else if (transaction.GetEntryMode() == StringResolver.Get(1586954881))
 		{
-			text = LocalizeMessage(true, "cardholder_receipt", "Kauppiaskuitti");
-			text2 = LocalizeMessage(false, "cardholder_receipt", "Kauppiaskuitti");
+			transactionTypeText = LocalizeMessage(true, "cardholder_receipt", "Kauppiaskuitti");
+			cardholderTransactionTypeText = LocalizeMessage(false, "cardholder_receipt", "Kauppiaskuitti");
 		}
 		else
 		{
-			text = transaction.ll();
-			text2 = transaction.ll();
+			transactionTypeText = transaction.GetEntryMode();
+			cardholderTransactionTypeText = transaction.GetEntryMode();
 		}
 		// ToString("00") already pads to two digits, so PadLeft changes nothing. The year takes
-		// its first two digits from the clock and the last two from xi()[0].
-		datetime = transaction.xi()[2].ToString("00").PadLeft(2, '0') + "/" + transaction.xi()[1].ToString("00").PadLeft(2, '0') + "/";
+		// its first two digits from the clock and the last two from GetTransactionDate()[0].
+		datetime = transaction.GetTransactionDate()[2].ToString("00").PadLeft(2, '0') + "/" + transaction.GetTransactionDate()[1].ToString("00").PadLeft(2, '0') + "/";
 		DateTime now = DateTime.Now;
-		datetime = datetime + now.Year.ToString().Substring(0, 2) + transaction.xi()[0].ToString("00").PadLeft(2, '0');
-		datetime = datetime + " " + transaction.xo()[0].ToString("00").PadLeft(2, '0') + ":" + transaction.xo()[1].ToString("00").PadLeft(2, '0') + ":" + transaction.xo()[2].ToString("00").PadLeft(2, '0');
+		datetime = datetime + now.Year.ToString().Substring(0, 2) + transaction.GetTransactionDate()[0].ToString("00").PadLeft(2, '0');
+		datetime = datetime + " " + transaction.GetTransactionTime()[0].ToString("00").PadLeft(2, '0') + ":" + transaction.GetTransactionTime()[1].ToString("00").PadLeft(2, '0') + ":" + transaction.GetTransactionTime()[2].ToString("00").PadLeft(2, '0');
 		if (isChipEnabled)
 		{
 			StringBuilder stringBuilder = new StringBuilder("".PadLeft(40, ' '), 40);
@@ -67,29 +67,29 @@ internal sealed partial class ApplicationSelector
 		}
 		receipt += "\r\n";
 		receipt = receipt + sHeaderText + "\r\n";
-		receipt = receipt + (LocalizeMessage(true, "app_id", "Sovellusversio") + ":").PadRight(maxWidth) + transaction.xh() + "\r\n";
-		receipt = receipt + (LocalizeMessage(true, "transaction_type", "Maksutapa") + ":").PadRight(maxWidth) + text + "\r\n";
-		if (transaction.la() != string.Empty)
+		receipt = receipt + (LocalizeMessage(true, "app_id", "Sovellusversio") + ":").PadRight(maxWidth) + transaction.GetAppIdAndVersion() + "\r\n";
+		receipt = receipt + (LocalizeMessage(true, "transaction_type", "Maksutapa") + ":").PadRight(maxWidth) + transactionTypeText + "\r\n";
+		if (transaction.GetAid() != string.Empty)
 		{
-			receipt = receipt + (LocalizeMessage(true, "registration", "Rekisteri") + ":").PadRight(maxWidth) + transaction.la() + "\r\n";
+			receipt = receipt + (LocalizeMessage(true, "registration", "Rekisteri") + ":").PadRight(maxWidth) + transaction.GetAid() + "\r\n";
 		}
 		strPan = string.Empty;
-		strPan = (LocalizeMessage(true, "pan", "Kortti nro") + ":").PadRight(maxWidth) + transaction.yc(false);
-		formattedAmount = transaction.yc(false);
-		// Pushes me() to end at column 40. With a 30-character label and PAN, me() is padded to 10
+		strPan = (LocalizeMessage(true, "pan", "Kortti nro") + ":").PadRight(maxWidth) + transaction.GetPan(false);
+		formattedAmount = transaction.GetPan(false);
+		// Pushes the card brand to end at column 40. With a 30-character label and PAN, it is padded to 10
 		// characters.
-		strPan += transaction.me().PadLeft(40 - strPan.Length);
+		strPan += transaction.GetCardBrand().PadLeft(40 - strPan.Length);
 		receipt = receipt + strPan + "\r\n";
 		receipt = receipt + (LocalizeMessage(true, "app_name", "Sovellus") + ":").PadRight(maxWidth) + sessionId + "\r\n";
-		if (transaction.kx() == TransactionData.AgreementSelection.Chip && transactionType != TransactionTypes.Refund_Cancel)
+		if (transaction.GetAgreementSelection() == TransactionData.AgreementSelection.Chip && transactionType != TransactionTypes.Refund_Cancel)
 		{
-			receipt = receipt + (LocalizeMessage(true, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.lb() + " " + LocalizeMessage(true, StringResolver.nf(1586955195), StringResolver.nf(1586955195)) + "|" + transaction.lc() + " " + LocalizeMessage(true, StringResolver.nf(1586959113), StringResolver.nf(1586959113)) + "|" + transaction.ld() + "\r\n";
+			receipt = receipt + (LocalizeMessage(true, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.GetTvr() + " " + LocalizeMessage(true, StringResolver.Get(1586955195), StringResolver.Get(1586955195)) + "|" + transaction.GetTsi() + " " + LocalizeMessage(true, StringResolver.Get(1586959113), StringResolver.Get(1586959113)) + "|" + transaction.GetCvmResults() + "\r\n";
 		}
 		receipt = receipt + (LocalizeMessage(true, "merchant_id", "Kauppiastunnus") + ":").PadRight(maxWidth) + configuration.MerchantID + " " + LocalizeMessage(true, "terminal_id", "Pääteyksikkö - tunniste") + "|" + configuration.POS_ID + " " + LocalizeMessage(true, "terminal_mcc", "Luokittelu") + "|" + configuration.MerchantCategoryCode + "\r\n";
-		if (transaction.lq() != string.Empty && transaction.lq() != "NOT AVAILABLE")
+		if (transaction.GetApprovalCode() != string.Empty && transaction.GetApprovalCode() != "NOT AVAILABLE")
 		{
-			receipt = receipt + (LocalizeMessage(true, "transaction_appCrypt", "AppCrypt") + ":").PadRight(maxWidth) + transaction.lq();
-			if (transaction.xd() == TransactionData.CardAction.Offline)
+			receipt = receipt + (LocalizeMessage(true, "transaction_appCrypt", "AppCrypt") + ":").PadRight(maxWidth) + transaction.GetApprovalCode();
+			if (transaction.GetCardAction() == TransactionData.CardAction.Offline)
 			{
 				receipt += " (OFFLINE)";
 			}
@@ -101,28 +101,26 @@ internal sealed partial class ApplicationSelector
 		// Reset on every receipt. Only signature modes set it, and it alone raises
 		// OnCheckSignature below.
 		hasErrorBanner = false;
-		if (transaction.xc() == TransactionData.TerminalMode.Signature || transaction.xc() == TransactionData.TerminalMode.PinAndSignature)
+		if (transaction.GetVerificationAction() == TransactionData.TerminalMode.Signature || transaction.GetVerificationAction() == TransactionData.TerminalMode.PinAndSignature)
 		{
 			hasErrorBanner = true;
 			receipt += "\r\n";
 			receipt = receipt + "".PadLeft(40, '_') + "\r\n";
 			receipt = receipt + LocalizeMessage(true, "cardholder_agreement", "Asiakas hyväksyy") + "\r\n";
 		}
-		if (transaction.xt() && transactionType == TransactionTypes.Sale)
+		if (transaction.IsIdentificationRequired() && transactionType == TransactionTypes.Sale)
 		{
 			receipt += "\r\n";
-			string text3 = receipt;
 			// PadRight never truncates, so the whole underscored text is printed.
-			receipt = text3 + LocalizeMessage(true, "payee_name", "Kauppias").PadRight(14) + " " + LocalizeMessage(true, "signature", "Allekirjoitus").PadRight(15) + " " + "_based on PayPass reader verification results, signature is not required_".PadRight(9, '_') + "\r\n";
-			string text4 = receipt;
-			receipt = text4 + LocalizeMessage(true, "cardholder_reply", "Asiakkaan vastine") + " " + LocalizeMessage(true, "I_agree", "Hyväksyn") + " " + LocalizeMessage(true, StringResolver.nf(1586957644), StringResolver.nf(1586957622)) + " ** **" + "\r\n";
+			receipt = receipt + LocalizeMessage(true, "payee_name", "Kauppias").PadRight(14) + " " + LocalizeMessage(true, "signature", "Allekirjoitus").PadRight(15) + " " + "_based on PayPass reader verification results, signature is not required_".PadRight(9, '_') + "\r\n";
+			receipt = receipt + LocalizeMessage(true, "cardholder_reply", "Asiakkaan vastine") + " " + LocalizeMessage(true, "I_agree", "Hyväksyn") + " " + LocalizeMessage(true, StringResolver.Get(1586957644), StringResolver.Get(1586957622)) + " ** **" + "\r\n";
 		}
 		receipt = receipt + LocalizeMessage(true, "datetime", "Päiväys aika").PadRight(21) + datetime + "\r\n";
 		if (hasErrorBanner)
 		{
 			OnCheckSignature();
 		}
-		if (transaction.xt() && transactionType == TransactionTypes.Sale)
+		if (transaction.IsIdentificationRequired() && transactionType == TransactionTypes.Sale)
 		{
 			OnSignatureNotRequired();
 		}
@@ -150,26 +148,26 @@ internal sealed partial class ApplicationSelector
 		receiptBody = string.Empty;
 		BuildReceiptLines(false, maxWidth, ref sHeaderText, ref receiptBody);
 		extraReceipt = extraReceipt + sHeaderText + "\r\n";
-		extraReceipt = extraReceipt + (LocalizeMessage(false, "app_id", "Sovellusversio") + ":").PadRight(maxWidth) + transaction.xh() + "\r\n";
-		extraReceipt = extraReceipt + (LocalizeMessage(false, "transaction_type", "Maksutapa") + ":").PadRight(maxWidth) + text2 + "\r\n";
-		if (transaction.la() != string.Empty)
+		extraReceipt = extraReceipt + (LocalizeMessage(false, "app_id", "Sovellusversio") + ":").PadRight(maxWidth) + transaction.GetAppIdAndVersion() + "\r\n";
+		extraReceipt = extraReceipt + (LocalizeMessage(false, "transaction_type", "Maksutapa") + ":").PadRight(maxWidth) + cardholderTransactionTypeText + "\r\n";
+		if (transaction.GetAid() != string.Empty)
 		{
-			extraReceipt = extraReceipt + (LocalizeMessage(false, "registration", "Rekisteri") + ":").PadRight(maxWidth) + transaction.la() + "\r\n";
+			extraReceipt = extraReceipt + (LocalizeMessage(false, "registration", "Rekisteri") + ":").PadRight(maxWidth) + transaction.GetAid() + "\r\n";
 		}
 		strPan = string.Empty;
-		strPan = (LocalizeMessage(false, "pan", "Kortti nro") + ":").PadRight(maxWidth) + transaction.yc(true);
-		strPan += transaction.me().PadLeft(40 - strPan.Length);
+		strPan = (LocalizeMessage(false, "pan", "Kortti nro") + ":").PadRight(maxWidth) + transaction.GetPan(true);
+		strPan += transaction.GetCardBrand().PadLeft(40 - strPan.Length);
 		extraReceipt = extraReceipt + strPan + "\r\n";
 		extraReceipt = extraReceipt + (LocalizeMessage(false, "app_name", "Sovellus") + ":").PadRight(maxWidth) + sessionId + "\r\n";
-		if (transaction.kx() == TransactionData.AgreementSelection.Chip && transactionType != TransactionTypes.Refund_Cancel)
+		if (transaction.GetAgreementSelection() == TransactionData.AgreementSelection.Chip && transactionType != TransactionTypes.Refund_Cancel)
 		{
-			extraReceipt = extraReceipt + (LocalizeMessage(false, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.lb() + " " + LocalizeMessage(false, StringResolver.nf(1586955195), StringResolver.nf(1586955195)) + "|" + transaction.lc() + " " + LocalizeMessage(false, StringResolver.nf(1586959113), StringResolver.nf(1586959113)) + "|" + transaction.ld() + "\r\n";
+			extraReceipt = extraReceipt + (LocalizeMessage(false, "card_issuer_country", "card_issuer_country") + ":").PadRight(maxWidth) + transaction.GetTvr() + " " + LocalizeMessage(false, StringResolver.Get(1586955195), StringResolver.Get(1586955195)) + "|" + transaction.GetTsi() + " " + LocalizeMessage(false, StringResolver.Get(1586959113), StringResolver.Get(1586959113)) + "|" + transaction.GetCvmResults() + "\r\n";
 		}
 		extraReceipt = extraReceipt + (LocalizeMessage(false, "merchant_id", "Kauppiastunnus") + ":").PadRight(maxWidth) + configuration.MerchantID + " " + LocalizeMessage(false, "terminal_id", "Pääteyksikkö - tunniste") + "|" + configuration.POS_ID + " " + LocalizeMessage(false, "terminal_mcc", "Luokittelu") + "|" + configuration.MerchantCategoryCode + "\r\n";
-		if (transaction.lq() != string.Empty && transaction.lq() != "NOT AVAILABLE")
+		if (transaction.GetApprovalCode() != string.Empty && transaction.GetApprovalCode() != "NOT AVAILABLE")
 		{
-			extraReceipt = extraReceipt + (LocalizeMessage(false, "transaction_appCrypt", "AppCrypt") + ":").PadRight(maxWidth) + transaction.lq();
-			if (transaction.xd() == TransactionData.CardAction.Offline)
+			extraReceipt = extraReceipt + (LocalizeMessage(false, "transaction_appCrypt", "AppCrypt") + ":").PadRight(maxWidth) + transaction.GetApprovalCode();
+			if (transaction.GetCardAction() == TransactionData.CardAction.Offline)
 			{
 				extraReceipt += " (OFFLINE)";
 			}
@@ -258,7 +256,7 @@ internal sealed partial class ApplicationSelector
 		// loop. The timeout is tested after each read, so one more read follows expiry.
 		while (itosStatus != Itos.ItosStatus.ITOS_STATUS_SUCCESS && !isAbortRequested)
 		{
-			if ((int)itosStatus == -4 || (int)itosStatus == -2)
+			if (itosStatus == Itos.ItosStatus.CommDataError || itosStatus == Itos.ItosStatus.CommPortNotOpen)
 			{
 				transactionAborted = true;
 				break;
@@ -273,7 +271,7 @@ internal sealed partial class ApplicationSelector
 		if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 		{
 			itosKeyCode = device.KeyStrokeCode;
-			OnStatusUpdate(2900, StringResolver.nf(1586957702) + itosKeyCode.ToString());
+			OnStatusUpdate(2900, StringResolver.Get(1586957702) + itosKeyCode.ToString());
 		}
 		else
 		{
@@ -323,7 +321,7 @@ internal sealed partial class ApplicationSelector
 		{
 			if (transactionType == TransactionTypes.Refund_Cancel)
 			{
-				if (transaction.xf() == TransactionData.DecisionCode.FullCancel)
+				if (transaction.GetDecisionCode() == TransactionData.DecisionCode.FullCancel)
 				{
 					text += Translate(configuration.DefaultLanguage, "insert_or_wave_card_refund", "Työnnä tai läpivie kortti pääteyksikköön");
 				}
@@ -338,14 +336,14 @@ internal sealed partial class ApplicationSelector
 			}
 			text += device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF);
 		}
-		text += FormatSequenceNumber(Amount);
+		text += FormatAmount(Amount);
 		text += "|";
 		device.DisplayMessage(text);
 		// Without the timer the cancel hint and animation are shown and the method returns without
 		// reading keys.
 		if (!TimerEnabled)
 		{
-			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + Translate(transaction.ln(), "cancel_transaction", "Paina keltaista painiketta perumaan tapahtuma"));
+			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + Translate(transaction.GetLanguage(), "cancel_transaction", "Paina keltaista painiketta perumaan tapahtuma"));
 			device.PlayAnimation(true, Itos.ItosAnimations.ANIM_DIRECTION_RIGHT_TO_LEFT, decAnimationTimerVal, 1, true);
 			return;
 		}
@@ -417,7 +415,7 @@ internal sealed partial class ApplicationSelector
 			itosStatus = device.ReadKeyStroke();
 			if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS && device.KeyStrokeCode == Itos.ItosKeyCode.KEY_CANCEL)
 			{
-				OnStatusUpdate(1, StringResolver.nf(1586957835) + Debugging.DebugPrintTrace());
+				OnStatusUpdate(1, StringResolver.Get(1586957835) + Debugging.DebugPrintTrace());
 				RecordFailure(FailureCodes.CANCEL_ON_TERMINAL);
 				transactionAborted = true;
 				break;
@@ -425,12 +423,12 @@ internal sealed partial class ApplicationSelector
 			itosStatus = device.SCRCheckForCard();
 			if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 			{
-				OnStatusUpdate(1504, StringResolver.nf(1586958064));
+				OnStatusUpdate(1504, StringResolver.Get(1586958064));
 				// Stripe data read during the insertion is stored before the chip is powered, so
 				// it is already held if the chip path fails.
 				if (device.MSRCheckForCardRead() == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 				{
-					transaction.lj(ReadMagstripeData());
+					transaction.SetTrackData(ReadMagstripeData());
 				}
 				Thread.Sleep(200);
 				itosStatus = device.SCR_ICCPower(true);
@@ -441,17 +439,17 @@ internal sealed partial class ApplicationSelector
 				}
 				if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 				{
-					OnStatusUpdate(1511, StringResolver.nf(1586958022));
+					OnStatusUpdate(1511, StringResolver.Get(1586958022));
 					flag = false;
-					transaction.kx(TransactionData.AgreementSelection.Chip);
+					transaction.SetAgreementSelection(TransactionData.AgreementSelection.Chip);
 					result = 1;
 					// flag is already false, so this ends the outer loop with result 1.
 					continue;
 				}
 				itosStatus = device.PlayAnimation(false, Itos.ItosAnimations.ANIM_DIRECTION_RIGHT_TO_LEFT, decAnimationTimerVal, 1, true);
 				itosStatus = device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_FF));
-				OnStatusUpdate(1512, StringResolver.nf(1586957979));
-				transaction.kx(TransactionData.AgreementSelection.MagStripe);
+				OnStatusUpdate(1512, StringResolver.Get(1586957979));
+				transaction.SetAgreementSelection(TransactionData.AgreementSelection.MagStripe);
 				transactionState = TransactionState.FallbackToMagStripe;
 				OnTransactionState();
 				ShowCardPrompt(true);
@@ -459,7 +457,7 @@ internal sealed partial class ApplicationSelector
 				if (itosStatus != Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 				{
 					flag = false;
-					OnStatusUpdate(1513, StringResolver.nf(1586958207));
+					OnStatusUpdate(1513, StringResolver.Get(1586958207));
 				}
 				int num = 0;
 				// The fallback wait ends on a swipe or after three polls with no card in the chip
@@ -470,7 +468,7 @@ internal sealed partial class ApplicationSelector
 					Thread.Sleep(500);
 					if (device.ReadKeyStroke() == Itos.ItosStatus.ITOS_STATUS_SUCCESS && device.KeyStrokeCode == Itos.ItosKeyCode.KEY_CANCEL)
 					{
-						OnStatusUpdate(1, StringResolver.nf(1586957835) + Debugging.DebugPrintTrace());
+						OnStatusUpdate(1, StringResolver.Get(1586957835) + Debugging.DebugPrintTrace());
 						RecordFailure(FailureCodes.CANCEL_ON_TERMINAL);
 						transactionAborted = true;
 						break;
@@ -497,18 +495,18 @@ internal sealed partial class ApplicationSelector
 			{
 				Thread.Sleep(500);
 			}
-			else if ((int)itosStatus == -4)
+			else if (itosStatus == Itos.ItosStatus.CommDataError)
 			{
 				transactionAborted = true;
 			}
-			else if ((int)itosStatus == -2)
+			else if (itosStatus == Itos.ItosStatus.CommPortNotOpen)
 			{
-				OnStatusUpdate(1, StringResolver.nf(1586958184) + Debugging.DebugPrintTrace());
+				OnStatusUpdate(1, StringResolver.Get(1586958184) + Debugging.DebugPrintTrace());
 				RecordFailure(FailureCodes.NO_CONNECTION_TO_DEVICE);
 				transactionAborted = true;
 				break;
 			}
-			else if ((int)itosStatus != -3)
+			else if (itosStatus != Itos.ItosStatus.CommNoData)
 			{
 				flag = false;
 			}
@@ -645,17 +643,16 @@ internal sealed partial class ApplicationSelector
 		string text = string.Empty;
 		// Each tag the device returns adds "XXXX Name|hex-bytes|". An enum value of 0x5A gives
 		// "005A". Returns empty when logging is off.
-		foreach (Itos.EMVTag value2 in Enum.GetValues(typeof(Itos.EMVTag)))
+		foreach (Itos.EMVTag tag in Enum.GetValues(typeof(Itos.EMVTag)))
 		{
 			Itos.ItosStatus itosStatus = Itos.ItosStatus.ITOS_STATUS_INVALID_STATE;
-			itosStatus = device.EMVGetTagData(value2, false);
+			itosStatus = device.EMVGetTagData(tag, false);
 			if (itosStatus == Itos.ItosStatus.ITOS_STATUS_SUCCESS)
 			{
 				byte[] tagValueBinary = device.TagValueBinary;
-				int num = (int)value2;
+				int num = (int)tag;
 				string newValue = num.ToString("X4").PadLeft(4, '0');
-				string text2 = text;
-				text = text2 + newValue + " " + value2.ToString() + "|" + BitConverter.ToString(device.TagValueBinary) + "|";
+				text = text + newValue + " " + tag.ToString() + "|" + BitConverter.ToString(device.TagValueBinary) + "|";
 			}
 		}
 		return text;
@@ -670,7 +667,7 @@ internal sealed partial class ApplicationSelector
 			text = text + "Tags: " + logFooter;
 			// The file name carries a 14-digit stamp, so runs within the same second append to one
 			// file.
-			File.AppendAllText(StringResolver.nf(1586956365) + BuildTimestamp(0) + StringResolver.nf(1586959659), text);
+			File.AppendAllText(StringResolver.Get(1586956365) + BuildTimestamp(0) + StringResolver.Get(1586959659), text);
 		}
 	}
 
@@ -695,7 +692,7 @@ internal sealed partial class ApplicationSelector
 		// Stays false unless a handler sets it through the ref argument.
 		bool enableSameBin = false;
 		OnIsCardPresent(ref enableSameBin);
-		transaction.lb(enableSameBin);
+		transaction.SetSameBin(enableSameBin);
 	}
 
 	private bool LoadCancellationTarget()
@@ -707,7 +704,7 @@ internal sealed partial class ApplicationSelector
 			DataTable dataTable;
 			string message = string.Empty;
 			dataTable = storage.TransactionMessageForCancellation(sessionId);
-			int num = 0;
+			int originalAmount = 0;
 			// No stored rows falls back to CheckTransaction. Several rows are rejected as
 			// ambiguous. A single row counts only when it was approved.
 			if (dataTable == null || dataTable.Rows.Count == 0)
@@ -716,7 +713,7 @@ internal sealed partial class ApplicationSelector
 			}
 			else if (dataTable.Rows.Count > 1)
 			{
-				transaction.kx(TransactionData.DecisionCode.Rejected);
+				transaction.SetDecisionCode(TransactionData.DecisionCode.Rejected);
 				result = false;
 			}
 			else if (dataTable.Rows.Count == 1 && dataTable.Rows[0]["bApproved"].ToString() == "Y")
@@ -727,30 +724,30 @@ internal sealed partial class ApplicationSelector
 			}
 			else
 			{
-				transaction.kx(TransactionData.DecisionCode.Rejected);
+				transaction.SetDecisionCode(TransactionData.DecisionCode.Rejected);
 				result = false;
 			}
 			if (result)
 			{
 				currentMessage = new IsoMessage(IsoMessage.MessageFormat.Cancellation);
-				currentMessage.au(message);
-				currentMessage.ta();
-				num = Convert.ToInt32(currentMessage.tc("3B53"));
-				string text = ApplyResponseFields(currentMessage.tc("3C35"));
+				currentMessage.LoadHex(message);
+				currentMessage.Unpack();
+				originalAmount = Convert.ToInt32(currentMessage.GetField("3B53"));
+				string aidKey = ApplyResponseFields(currentMessage.GetField("3C35"));
 				// The cancel amount may not exceed the original. With an original of 1000, 400
 				// gives a partial cancel, 1000 a full cancel and 1200 a rejection.
-				if (Amount <= num && text != string.Empty)
+				if (Amount <= originalAmount && aidKey != string.Empty)
 				{
 					result = true;
-					if (Amount < num)
+					if (Amount < originalAmount)
 					{
-						transaction.kx(TransactionData.DecisionCode.PartialCancel);
+						transaction.SetDecisionCode(TransactionData.DecisionCode.PartialCancel);
 					}
 					else
 					{
-						transaction.kx(TransactionData.DecisionCode.FullCancel);
+						transaction.SetDecisionCode(TransactionData.DecisionCode.FullCancel);
 					}
-					currentAid = (AidEntry)configuration.AIDItems[text];
+					currentAid = (AidEntry)configuration.AIDItems[aidKey];
 					// An AID missing from the configuration fails the lookup even when the amounts
 					// match.
 					if (currentAid == null)
@@ -760,13 +757,13 @@ internal sealed partial class ApplicationSelector
 					else
 					{
 						result = true;
-						transaction.la(currentAid.cq());
-						transaction.ky(currentAid.cr());
+						transaction.SetAid(currentAid.GetAid());
+						transaction.SetAidKey(currentAid.GetClass());
 					}
 				}
 				else
 				{
-					transaction.kx(TransactionData.DecisionCode.Rejected);
+					transaction.SetDecisionCode(TransactionData.DecisionCode.Rejected);
 					result = false;
 					currentMessage = null;
 				}

@@ -76,7 +76,7 @@ internal sealed partial class ApplicationSelector
 		foreach (DictionaryEntry dictionaryEntry in configuration.AIDItems)
 		{
 			AidEntry aidItem = (AidEntry)dictionaryEntry.Value;
-			if (sTag84.StartsWith(aidItem.getAID()))
+			if (sTag84.StartsWith(aidItem.GetAid()))
 			{
 				currentAid = aidItem;
 				break;
@@ -95,10 +95,10 @@ internal sealed partial class ApplicationSelector
 		device.EMVSetTagData(EMVTag.TagTransactionDate, data);
 		data = new byte[]
 		{
-			(byte)transaction.GetTransactionType()
+			transaction.GetTransactionType()
 		};
 		device.EMVSetTagData(EMVTag.TagTransactionType, data);
-		data = currentAid.getApplicationVersion();
+		data = currentAid.GetVersionNumber();
 		device.EMVSetTagData(EMVTag.TagApplicationVersionNumber, data);
 		data = new byte[]
 		{
@@ -158,18 +158,18 @@ internal sealed partial class ApplicationSelector
 
 	private void ReadPanTag()
 	{
-		ItosKernelReturnCode kernelResponseCode = (ItosKernelReturnCode)(-1);
+		ItosKernelReturnCode kernelResponseCode = ItosKernelReturnCode.NONE;
 		device.EMVGetTagData(EMVTag.TagPAN, true);
 		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
 		{
-			transaction.SetPan(device.TagValueString.ToUpper().Replace(StringResolver.Resolve(1586964015), string.Empty));
+			transaction.SetPan(device.TagValueString.ToUpper().Replace(StringResolver.Get(1586964015), string.Empty));
 		}
 	}
 
 	private void ReadCardData()
 	{
-		ItosKernelReturnCode kernelResponseCode = (ItosKernelReturnCode)(-1);
+		ItosKernelReturnCode kernelResponseCode = ItosKernelReturnCode.NONE;
 		device.EMVGetTagData(EMVTag.TagLanguagePreference, true);
 		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
@@ -216,7 +216,7 @@ internal sealed partial class ApplicationSelector
 				transaction.SetTrackData(request.GetTrackData());
 				// The flag is only ever set here, never cleared, so a value from an earlier card
 				// stays.
-				if (request.GetServiceCode() == StringResolver.Resolve(1586961881) || request.GetServiceCode() == StringResolver.Resolve(1586961865))
+				if (request.GetServiceCode() == StringResolver.Get(1586961881) || request.GetServiceCode() == StringResolver.Get(1586961865))
 				{
 					transaction.SetServiceCodeFlag(true);
 				}
@@ -243,7 +243,7 @@ internal sealed partial class ApplicationSelector
 	/// </summary>
 	private void ReadCardholderData()
 	{
-		ItosKernelReturnCode kernelResponseCode = (ItosKernelReturnCode)(-1);
+		ItosKernelReturnCode kernelResponseCode = ItosKernelReturnCode.NONE;
 		device.EMVGetTagData(EMVTag.TagAIP, true);
 		kernelResponseCode = device.KernelResponseCode;
 		if (kernelResponseCode == ItosKernelReturnCode.EMVKernel_Success)
@@ -290,7 +290,7 @@ internal sealed partial class ApplicationSelector
 
 	private EMVCertificateType ParseCertificateType(byte[] data)
 	{
-		EMVCertificateType result = (EMVCertificateType)255;
+		EMVCertificateType result = EMVCertificateType.NONE;
 		if (data != null && data.Length == 1)
 		{
 			// Only the top two bits of the single byte are kept. For example, 0xC5 gives
@@ -302,7 +302,7 @@ internal sealed partial class ApplicationSelector
 
 	private void ResolveCertificateType(ref EMVCertificateType certificateType)
 	{
-		ItosKernelReturnCode kernelResponseCode = (ItosKernelReturnCode)(-1);
+		ItosKernelReturnCode kernelResponseCode = ItosKernelReturnCode.NONE;
 		string value = string.Empty;
 		byte[] data = null;
 		// TVR and TSI are refreshed for every certificate type, before the early return below.
@@ -358,26 +358,26 @@ internal sealed partial class ApplicationSelector
 		string text = string.Empty;
 		if (readVerification && tagValueBinary != null && tagValueBinary.Length == 3)
 		{
-			text = tagValueBinary[0].ToString(StringResolver.Resolve(1586960548)) + tagValueBinary[1].ToString(StringResolver.Resolve(1586960548)) + tagValueBinary[2].ToString(StringResolver.Resolve(1586960548));
+			text = tagValueBinary[0].ToString(StringResolver.Get(1586960548)) + tagValueBinary[1].ToString(StringResolver.Get(1586960548)) + tagValueBinary[2].ToString(StringResolver.Get(1586960548));
 			transaction.SetCvmResults(text);
 			text = string.Empty;
 			// The top two bits of the first CVM byte are dropped before comparing. For example,
 			// 0x42 gives "01000010" and then "000010".
 			string text2 = Convert.ToString(tagValueBinary[0], 2).PadLeft(8, '0');
 			text2 = text2.Substring(2);
-			if (text2 == StringResolver.Resolve(1586964007))
+			if (text2 == StringResolver.Get(1586964007))
 			{
 				transaction.SetVerificationAction(TransactionData.TerminalMode.ACTION_SIGNATURE_PERFORMED);
 			}
-			else if (text2 == StringResolver.Resolve(1586963994))
+			else if (text2 == StringResolver.Get(1586963994))
 			{
 				transaction.SetVerificationAction(TransactionData.TerminalMode.ACTION_PIN_PERFORMED_ONLINE_OK);
 			}
-			else if (text2 == StringResolver.Resolve(1586963981) || text2 == StringResolver.Resolve(1586963968))
+			else if (text2 == StringResolver.Get(1586963981) || text2 == StringResolver.Get(1586963968))
 			{
 				transaction.SetVerificationAction(TransactionData.TerminalMode.ACTION_PIN_NOT_PERFORMED);
 			}
-			else if (text2 == StringResolver.Resolve(1586964211) || text2 == StringResolver.Resolve(1586964198))
+			else if (text2 == StringResolver.Get(1586964211) || text2 == StringResolver.Get(1586964198))
 			{
 				transaction.SetVerificationAction(TransactionData.TerminalMode.ACTION_PIN_PERFORMED_OFFLINE_OK);
 			}
@@ -409,11 +409,11 @@ internal sealed partial class ApplicationSelector
 			{
 				text = string.Concat(new string[]
 				{
-					tagValueBinary[0].ToString(StringResolver.Resolve(1586960548)),
-					tagValueBinary[1].ToString(StringResolver.Resolve(1586960548)),
-					tagValueBinary[2].ToString(StringResolver.Resolve(1586960548)),
-					tagValueBinary[3].ToString(StringResolver.Resolve(1586960548)),
-					tagValueBinary[4].ToString(StringResolver.Resolve(1586960548))
+					tagValueBinary[0].ToString(StringResolver.Get(1586960548)),
+					tagValueBinary[1].ToString(StringResolver.Get(1586960548)),
+					tagValueBinary[2].ToString(StringResolver.Get(1586960548)),
+					tagValueBinary[3].ToString(StringResolver.Get(1586960548)),
+					tagValueBinary[4].ToString(StringResolver.Get(1586960548))
 				});
 				transaction.SetTvr(text);
 				text = string.Empty;
@@ -422,7 +422,7 @@ internal sealed partial class ApplicationSelector
 			tagValueBinary = device.TagValueBinary;
 			if (tagValueBinary != null && tagValueBinary.Length == 2)
 			{
-				text = tagValueBinary[0].ToString(StringResolver.Resolve(1586960548)) + tagValueBinary[1].ToString(StringResolver.Resolve(1586960548));
+				text = tagValueBinary[0].ToString(StringResolver.Get(1586960548)) + tagValueBinary[1].ToString(StringResolver.Get(1586960548));
 				transaction.SetTsi(text);
 			}
 		}
@@ -492,7 +492,7 @@ internal sealed partial class ApplicationSelector
 		// keys uploaded, and 0 when the keys already match.
 		if (!PublicKeysMatch())
 		{
-			OnStatusUpdate(1401, StringResolver.Resolve(1586964185) + DateTime.Now.ToString() + StringResolver.Resolve(1586955303));
+			OnStatusUpdate(1401, StringResolver.Get(1586964185) + DateTime.Now.ToString() + StringResolver.Get(1586955303));
 			ClearPublicKeys();
 			foreach (object obj in configuration.PublicKeyItems)
 			{
@@ -513,19 +513,19 @@ internal sealed partial class ApplicationSelector
 					}
 					else
 					{
-						OnStatusUpdate(1403, StringResolver.Resolve(1586964141) + publicKeyItem.getRID() + StringResolver.Resolve(1586959886) + publicKeyItem.getCAPindex());
+						OnStatusUpdate(1403, StringResolver.Get(1586964141) + publicKeyItem.getRID() + StringResolver.Get(1586959886) + publicKeyItem.getCAPindex());
 					}
 				}
 			}
-			OnStatusUpdate(1402, StringResolver.Resolve(1586964110) + DateTime.Now.ToString() + StringResolver.Resolve(1586955303));
+			OnStatusUpdate(1402, StringResolver.Get(1586964110) + DateTime.Now.ToString() + StringResolver.Get(1586955303));
 		}
 		return result;
 	}
 
 	private ItosKernelReturnCode RunCardholderVerification()
 	{
-		ItosStatus itosStatus = unchecked((ItosStatus)(-255));
-		ItosKernelReturnCode itosKernelReturnCode = (ItosKernelReturnCode)(-1);
+		ItosStatus itosStatus = ItosStatus.UNKNOWN_ERR;
+		ItosKernelReturnCode itosKernelReturnCode = ItosKernelReturnCode.NONE;
 		AuthOutcome outcome = AuthOutcome.Failed;
 		itosStatus = device.EMVGetAuthenticationMethod();
 		itosKernelReturnCode = device.KernelResponseCode;
@@ -537,11 +537,11 @@ internal sealed partial class ApplicationSelector
 		{
 			DisplayPinPrompt(2);
 			ListenForKeys();
-			bool flag = false;
+			bool bypassAccepted = false;
 			transactionState = TransactionState.PinLocked;
 			OnTransactionState();
-			OnPinBypassRequest(ref flag);
-			if (!flag)
+			OnPinBypassRequest(ref bypassAccepted);
+			if (!bypassAccepted)
 			{
 				transactionAborted = true;
 			}
@@ -564,16 +564,16 @@ internal sealed partial class ApplicationSelector
 			}
 			else
 			{
-				logger.Log(TxtLogger.LogLevel.Error, TxtLogger.LogType.LOG_EMV, StringResolver.Resolve(1586964332) + itosKernelReturnCode.ToString());
+				logger.Log(TxtLogger.LogLevel.Error, TxtLogger.LogType.LOG_EMV, StringResolver.Get(1586964332) + itosKernelReturnCode.ToString());
 				outcome = AuthOutcome.NoPINVerification;
 			}
-			ItosStatus itosStatus2 = unchecked((ItosStatus)(-255));
+			ItosStatus itosStatus2 = ItosStatus.UNKNOWN_ERR;
 			// This card check runs before the outcome is sent. If the card has been pulled, the
 			// failure is recorded as CARD_REMOVED and the result is never sent.
 			itosStatus2 = device.SCRCheckForCard();
 			if (itosStatus2 != ItosStatus.ITOS_SUCCESS)
 			{
-				OnStatusUpdate(1, StringResolver.Resolve(1586964298) + Debugging.DebugPrintTrace());
+				OnStatusUpdate(1, StringResolver.Get(1586964298) + Debugging.DebugPrintTrace());
 				RecordFailure(FailureCodes.CARD_REMOVED);
 				transactionAborted = true;
 				break;
@@ -588,7 +588,7 @@ internal sealed partial class ApplicationSelector
 			{
 				for (int i = 0; i < 5; i++)
 				{
-					itosStatus = device.EMVSetAuthenticationResult(4);
+					itosStatus = device.EMVSetAuthenticationResult((byte)AuthOutcome.OnlinePINRequested);
 					itosKernelReturnCode = device.KernelResponseCode;
 					itosStatus = device.EMVGetAuthenticationMethod();
 					itosKernelReturnCode = device.KernelResponseCode;
@@ -617,13 +617,13 @@ internal sealed partial class ApplicationSelector
 	private AuthOutcome RunPinEntry(ItosKernelReturnCode kernelCode)
 	{
 		AuthOutcome outcome = AuthOutcome.NoPINVerification;
-		ItosKernelReturnCode itosKernelReturnCode = (ItosKernelReturnCode)(-1);
-		bool flag = false;
+		ItosKernelReturnCode itosKernelReturnCode = ItosKernelReturnCode.NONE;
+		bool retry = false;
 		while (true)
 		{
 			transactionState = TransactionState.EnterPin;
 			OnTransactionState();
-			int num = RequestPinBlock(flag);
+			int num = RequestPinBlock(retry);
 			if (num == 3)
 			{
 				transactionAborted = true;
@@ -644,30 +644,27 @@ internal sealed partial class ApplicationSelector
 						}
 						else
 						{
-							TxtLogger txtLogger = logger;
-							TxtLogger.LogLevel level = TxtLogger.LogLevel.Error;
-							TxtLogger.LogType type = TxtLogger.LogType.LOG_EMV;
 							string[] array = new string[5];
-							array[0] = StringResolver.Resolve(1586964411);
+							array[0] = StringResolver.Get(1586964411);
 							array[1] = itosKernelReturnCode.ToString();
-							array[2] = StringResolver.Resolve(1586964370);
+							array[2] = StringResolver.Get(1586964370);
 							array[3] = num.ToString();
-							array[4] = StringResolver.Resolve(1586962559);
-							txtLogger.Log(level, type, string.Concat(array));
+							array[4] = StringResolver.Get(1586962559);
+							logger.Log(TxtLogger.LogLevel.Error, TxtLogger.LogType.LOG_EMV, string.Concat(array));
 						}
 					}
 				}
 				else
 				{
-					OnStatusUpdate(1593, StringResolver.Resolve(1586964435));
+					OnStatusUpdate(1593, StringResolver.Get(1586964435));
 					transaction.SetVerificationAction(TransactionData.TerminalMode.ACTION_SIGNATURE_PERFORMED);
 					DisplayPinPrompt(4);
-					bool flag2 = false;
+					bool bypassAccepted = false;
 					// Accepting bypass gives OnlinePINRequested, marks the transaction as
 					// signature-required and bypassed, and leaves the loop. Refusing it aborts the
 					// transaction.
-					OnPinBypassRequest(ref flag2);
-					if (flag2)
+					OnPinBypassRequest(ref bypassAccepted);
+					if (bypassAccepted)
 					{
 						outcome = AuthOutcome.OnlinePINRequested;
 						transaction.SetSignatureRequired(true);
@@ -690,7 +687,7 @@ internal sealed partial class ApplicationSelector
 				}
 				else if (itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Offline_Request_Online)
 				{
-					if (flag)
+					if (retry)
 					{
 						DisplayPinPrompt(2);
 					}
@@ -707,19 +704,19 @@ internal sealed partial class ApplicationSelector
 				}
 				else if (itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_PIN_Verification_Not_Supported)
 				{
-					OnStatusUpdate(1591, StringResolver.Resolve(1586964278));
+					OnStatusUpdate(1591, StringResolver.Get(1586964278));
 					outcome = AuthOutcome.NoPINVerification;
 					break;
 				}
 				else if (itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Dual_Error_End_Application)
 				{
-					OnStatusUpdate(1, StringResolver.Resolve(1586964253) + Debugging.DebugPrintTrace());
+					OnStatusUpdate(1, StringResolver.Get(1586964253) + Debugging.DebugPrintTrace());
 					RecordFailure(FailureCodes.CARD_REMOVED);
 					transactionAborted = true;
 				}
 				else
 				{
-					OnStatusUpdate(0, StringResolver.Resolve(1586964224) + itosKernelReturnCode.ToString() + StringResolver.Resolve(1586955295) + Debugging.DebugPrintTrace());
+					OnStatusUpdate(0, StringResolver.Get(1586964224) + itosKernelReturnCode.ToString() + StringResolver.Get(1586955295) + Debugging.DebugPrintTrace());
 					RecordFailure(FailureCodes.UNDEFINED);
 					transactionAborted = true;
 				}
@@ -727,7 +724,7 @@ internal sealed partial class ApplicationSelector
 			// Once the counter has read 0, one more pass runs with retry set, and this check ends
 			// the loop after it. The loop also ends on abort, on offline success, or when the
 			// kernel waits for AID selection or reports the dual error.
-			if (flag || transactionAborted || itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Success || itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Waiting_Card_Setting_Selected_AID || itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Dual_Error_End_Application)
+			if (retry || transactionAborted || itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Success || itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Waiting_Card_Setting_Selected_AID || itosKernelReturnCode == ItosKernelReturnCode.EMVKernel_Dual_Error_End_Application)
 			{
 				break;
 			}
@@ -735,7 +732,7 @@ internal sealed partial class ApplicationSelector
 			// does.
 			if (ReadPinTryCounter() <= 0)
 			{
-				flag = true;
+				retry = true;
 			}
 		}
 		transactionState = TransactionState.PinEntryCompleted;
@@ -750,11 +747,9 @@ internal sealed partial class ApplicationSelector
 	private int RequestPinBlock(bool retry)
 	{
 		int num = 0;
-		string text = GetPanForPin() + FormatSequenceNumber(Amount) + StringResolver.Resolve(1586962514);
-		text += Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962502), StringResolver.Resolve(1586962471));
-		byte b = 2;
-		byte b2 = 3;
-		ItosStatus itosStatus = device.GetPINData(text, b, b2, pinTimeout);
+		string text = GetPanForPin() + FormatAmount(Amount) + StringResolver.Get(1586962514);
+		text += Translate(transaction.GetLanguage(), StringResolver.Get(1586962502), StringResolver.Get(1586962471));
+		ItosStatus itosStatus = device.GetPINData(text, 2, 3, pinTimeout);
 		if (itosStatus == ItosStatus.ITOS_SUCCESS)
 		{
 			num = 1;
@@ -794,27 +789,27 @@ internal sealed partial class ApplicationSelector
 		{
 			transactionState = TransactionState.LastPinTry;
 			OnTransactionState();
-			message = Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962449), StringResolver.Resolve(1586962686));
+			message = Translate(transaction.GetLanguage(), StringResolver.Get(1586962449), StringResolver.Get(1586962686));
 		}
 		else if (promptKind == 2)
 		{
 			transactionState = TransactionState.PinLocked;
 			OnTransactionState();
-			message = Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962637), StringResolver.Resolve(1586962620));
+			message = Translate(transaction.GetLanguage(), StringResolver.Get(1586962637), StringResolver.Get(1586962620));
 		}
 		else if (promptKind == 3)
 		{
-			message = Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962588), StringResolver.Resolve(1586962564));
+			message = Translate(transaction.GetLanguage(), StringResolver.Get(1586962588), StringResolver.Get(1586962564));
 		}
 		else if (promptKind == 4)
 		{
-			message = Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962789), StringResolver.Resolve(1586962763));
+			message = Translate(transaction.GetLanguage(), StringResolver.Get(1586962789), StringResolver.Get(1586962763));
 		}
 		else
 		{
 			transactionState = TransactionState.IncorrectPIN;
 			OnTransactionState();
-			message = Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962588), StringResolver.Resolve(1586962564));
+			message = Translate(transaction.GetLanguage(), StringResolver.Get(1586962588), StringResolver.Get(1586962564));
 		}
 		// The form-feed prefix clears the display before the message is shown.
 		device.DisplayMessage(device.GetControlCharStr(DisplayMessageControlChars.ASCII_FF) + message);
@@ -828,7 +823,7 @@ internal sealed partial class ApplicationSelector
 		if (tagValueBinary != null && tagValueBinary.Length > 0)
 		{
 			// Only the first byte counts. A missing or empty tag gives -1.
-			result = (int)tagValueBinary[0];
+			result = tagValueBinary[0];
 		}
 		return result;
 	}
@@ -839,7 +834,7 @@ internal sealed partial class ApplicationSelector
 		// key, agreementInfo keeps whatever it held before.
 		foreach (DictionaryEntry dictionaryEntry in configuration.AgreementInfoItems)
 		{
-			if (((AgreementInfo)dictionaryEntry.Value).getAIDlist().Contains(currentAid.getAIDKey()))
+			if (((AgreementInfo)dictionaryEntry.Value).GetAIDNumbers().Contains(currentAid.GetClass()))
 			{
 				agreementInfo = (AgreementInfo)dictionaryEntry.Value;
 				break;
