@@ -186,7 +186,7 @@ internal sealed partial class ApplicationSelector
 	{
 		string translation = translator.GetTranslation(LanguageCode, "emvlumomerchant", text_id, defaultValue);
 		// A "|" in a translation becomes a display line feed.
-		translation = translation.Replace("|", device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF));
+		translation = translation.Replace("|", device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine));
 		return translation;
 	}
 
@@ -196,12 +196,12 @@ internal sealed partial class ApplicationSelector
 		// different size arguments than with no text.
 		if (sHeaderText.Length > 0)
 		{
-			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_FF) + sHeaderText);
-			device.PlayAnimation(merchant, Itos.ItosAnimations.ANIM_TYPE_3, 96, 16, true);
+			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay) + sHeaderText);
+			device.PlayAnimation(merchant, Itos.ItosAnimations.FallingDrop, 96, 16, true);
 		}
 		else
 		{
-			device.PlayAnimation(merchant, Itos.ItosAnimations.ANIM_TYPE_3, 48, 16, true);
+			device.PlayAnimation(merchant, Itos.ItosAnimations.FallingDrop, 48, 16, true);
 		}
 	}
 
@@ -209,7 +209,7 @@ internal sealed partial class ApplicationSelector
 	{
 		if (sHeaderText.Length > 0)
 		{
-			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_FF) + sHeaderText);
+			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay) + sHeaderText);
 			device.PlayAnimation(merchant, Itos.ItosAnimations.ANIM_TYPE_4, 96, 16, true);
 		}
 		else
@@ -313,7 +313,7 @@ internal sealed partial class ApplicationSelector
 	private void ShowTransactionPrompt(bool TimerEnabled)
 	{
 		byte decAnimationTimerVal = 105;
-		string text = device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_FF);
+		string text = device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay);
 		// A duplicate shows no insert-card text, only the amount line.
 		if (isDuplicate)
 		{
@@ -336,7 +336,7 @@ internal sealed partial class ApplicationSelector
 			{
 				text += Translate(configuration.DefaultLanguage, "insert_or_wave_card_sale", "Työnnä tai läpivie kortti");
 			}
-			text += device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF);
+			text += device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine);
 		}
 		text += FormatSequenceNumber(Amount);
 		text += "|";
@@ -345,11 +345,11 @@ internal sealed partial class ApplicationSelector
 		// reading keys.
 		if (!TimerEnabled)
 		{
-			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + Translate(transaction.ln(), "cancel_transaction", "Paina keltaista painiketta perumaan tapahtuma"));
+			device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine) + device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine) + Translate(transaction.ln(), "cancel_transaction", "Paina keltaista painiketta perumaan tapahtuma"));
 			device.PlayAnimation(true, Itos.ItosAnimations.ANIM_DIRECTION_RIGHT_TO_LEFT, decAnimationTimerVal, 1, true);
 			return;
 		}
-		device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + Translate(configuration.DefaultLanguage, "cancel_transaction", "Paina keltaista painiketta perumaan tapahtuma"));
+		device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine) + Translate(configuration.DefaultLanguage, "cancel_transaction", "Paina keltaista painiketta perumaan tapahtuma"));
 		// Each pass may wait up to 1 s for a key plus 100 ms, so the 20 s timer or 40 passes ends
 		// the wait. Enter ends it early without aborting; Cancel aborts.
 		TimeOuts timeOuts = new TimeOuts(20000);
@@ -449,7 +449,7 @@ internal sealed partial class ApplicationSelector
 					continue;
 				}
 				itosStatus = device.PlayAnimation(false, Itos.ItosAnimations.ANIM_DIRECTION_RIGHT_TO_LEFT, decAnimationTimerVal, 1, true);
-				itosStatus = device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_FF));
+				itosStatus = device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay));
 				OnStatusUpdate(1512, StringResolver.nf(1586957979));
 				transaction.kx(TransactionData.AgreementSelection.MagStripe);
 				transactionState = TransactionState.FallbackToMagStripe;
@@ -515,7 +515,7 @@ internal sealed partial class ApplicationSelector
 		}
 		device.PlayAnimation(false, Itos.ItosAnimations.ANIM_DIRECTION_RIGHT_TO_LEFT, decAnimationTimerVal, 1, true);
 		device.PlayAnimation(false, Itos.ItosAnimations.ANIM_DIRECTION_LEFT_TO_RIGHT, decAnimationTimerVal, 1, true);
-		ShowMessage(true, device.GetControlCharStr(Itos.DisplayMessageControlChars.CHAR_LF) + Translate(configuration.DefaultLanguage, "remove_card", "Ota kortti pois, jos kortti on asetettu pääteyksikköön"));
+		ShowMessage(true, device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine) + Translate(configuration.DefaultLanguage, "remove_card", "Ota kortti pois, jos kortti on asetettu pääteyksikköön"));
 		return result;
 	}
 

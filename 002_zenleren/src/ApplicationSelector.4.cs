@@ -575,7 +575,7 @@ internal sealed partial class ApplicationSelector
 		while (status != Itos.ItosStatus.ACCEPTED);
 		Itos.ItosKeyCode key = 0;
 		byte[] allowedKeys = new byte[2] { 27, 21 };
-		status = device.AllKeysReadMode(true, allowedKeys, Itos.ItosLanguage.ENGLISH);
+		status = device.AllKeysReadMode(true, allowedKeys, Itos.ItosLanguage.English);
 		status = device.DisplayMessage(new byte[2] { 32, 32 });
 		byte[] panDigits = new byte[0];
 		byte digitCount = 0;
@@ -677,12 +677,12 @@ internal sealed partial class ApplicationSelector
 				transactionAborted = true;
 			}
 		}
-		status = device.AllKeysReadMode(false, null, Itos.ItosLanguage.ENGLISH);
+		status = device.AllKeysReadMode(false, null, Itos.ItosLanguage.English);
 		byte[] expiryDigits = new byte[0];
 		allowedKeys = new byte[3] { 27, 47, 10 };
 		if (!transactionAborted)
 		{
-			status = device.AllKeysReadMode(true, allowedKeys, Itos.ItosLanguage.ENGLISH);
+			status = device.AllKeysReadMode(true, allowedKeys, Itos.ItosLanguage.English);
 			status = device.DisplayMessage(new byte[2] { 32, 32 });
 			do
 			{
@@ -760,7 +760,7 @@ internal sealed partial class ApplicationSelector
 			}
 		}
 		Thread.Sleep(500);
-		status = device.AllKeysReadMode(false, null, Itos.ItosLanguage.ENGLISH);
+		status = device.AllKeysReadMode(false, null, Itos.ItosLanguage.English);
 		// The stored card number is cleared first, so it stays empty after a cancel or an invalid
 		// length.
 		transaction.lf(string.Empty);

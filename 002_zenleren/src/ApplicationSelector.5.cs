@@ -396,7 +396,7 @@ sealed partial class ApplicationSelector
 	{
 		ItosStatus status = ItosStatus.ExternalApplicationErrors;
 		ItosKernelReturnCode returnCode = ItosKernelReturnCode.ExternalAMError;
-		EMVCertificateType reqType = EMVCertificateType.None;
+		EMVCertificateType reqType = EMVCertificateType.NONE;
 
 		switch (rtnCode)
 		{
@@ -408,7 +408,7 @@ sealed partial class ApplicationSelector
 
 				//Request certificate
 				reqType = EMVCertificateType.TC;
-				status = this.device.EMVGenerateCertificate(reqType, EMVCDOLType.CDOL1);
+				status = this.device.EMVGenerateCertificate(reqType, EMVCDOLType.CDOL_1);
 				returnCode = this.device.KernelResponseCode;
 
 				//GetCertificateType
@@ -427,7 +427,7 @@ sealed partial class ApplicationSelector
 						// first GENERATE AC.
 						this.transaction.kx(TransactionData.ErrorCode.CardRequestedOnline);
 						return;
-					case EMVCertificateType.None:
+					case EMVCertificateType.NONE:
 						rtnCode = ItosKernelReturnCode.ExternalApplicationError;
 						return;
 					default:
@@ -450,7 +450,7 @@ sealed partial class ApplicationSelector
 					returnCode = this.device.KernelResponseCode;
 
 					//Request online certificate
-					status = this.device.EMVGenerateCertificate(reqType, EMVCDOLType.CDOL1);
+					status = this.device.EMVGenerateCertificate(reqType, EMVCDOLType.CDOL_1);
 					returnCode = this.device.KernelResponseCode;
 					// A blocked card ends the transaction as declined by the card and aborted.
 					if (returnCode == ItosKernelReturnCode.CardBlockedTryLater)
@@ -471,7 +471,7 @@ sealed partial class ApplicationSelector
 					case EMVCertificateType.ARQC:
 						rtnCode = ItosKernelReturnCode.GoOnline;
 						break;
-					case EMVCertificateType.None:
+					case EMVCertificateType.NONE:
 						rtnCode = ItosKernelReturnCode.ExternalApplicationError;
 						break;
 					default:
@@ -484,7 +484,7 @@ sealed partial class ApplicationSelector
 				string strRspData = string.Empty;
 				// This test depends on the enum order of EMVCertificateType, so only types after
 				// AAC, other than None, go to the issuer.
-				if (reqType > EMVCertificateType.AAC && reqType != EMVCertificateType.None)
+				if (reqType > EMVCertificateType.AAC && reqType != EMVCertificateType.NONE)
 				{
 					i = this.Authorize(ref strRspData);
 				}
@@ -574,7 +574,7 @@ sealed partial class ApplicationSelector
 
 					// Second GENERATE AC with CDOL2. The card may answer differently than asked,
 					// so the actual type is read back.
-					status = this.device.EMVGenerateCertificate(reqType, EMVCDOLType.CDOL2);
+					status = this.device.EMVGenerateCertificate(reqType, EMVCDOLType.CDOL_2);
 					this.ResolveCertificateType(ref reqType);
 				}
 				else if (status == ItosStatus.CommunicationError)
@@ -631,7 +631,7 @@ sealed partial class ApplicationSelector
 				// A decline asks the card for an AAC and leaves rtnCode as Declined, which ends
 				// the loop.
 				reqType = EMVCertificateType.AAC;
-				status = this.device.EMVGenerateCertificate(reqType, EMVCDOLType.CDOL1);
+				status = this.device.EMVGenerateCertificate(reqType, EMVCDOLType.CDOL_1);
 				return;
 
 			case ItosKernelReturnCode.Error:
@@ -652,7 +652,7 @@ sealed partial class ApplicationSelector
 				{
 					reqType = EMVCertificateType.AAC;
 				}
-				status = this.device.EMVGenerateCertificate(reqType, EMVCDOLType.CDOL2);
+				status = this.device.EMVGenerateCertificate(reqType, EMVCDOLType.CDOL_2);
 				returnCode = this.device.KernelResponseCode;
 
 				switch (reqType)
@@ -666,7 +666,7 @@ sealed partial class ApplicationSelector
 					case EMVCertificateType.ARQC:
 						rtnCode = ItosKernelReturnCode.GoOnline;
 						return;
-					case EMVCertificateType.None:
+					case EMVCertificateType.NONE:
 						rtnCode = ItosKernelReturnCode.ExternalApplicationError;
 						return;
 					default:

@@ -307,7 +307,7 @@ internal sealed partial class ApplicationSelector
 		byte[] data = null;
 		// TVR and TSI are refreshed for every certificate type, before the early return below.
 		ReadTransactionFlags(false, true);
-		if (certificateType != EMVCertificateType.CERTIFICATE_TYPE_TC && certificateType != EMVCertificateType.CERTIFICATE_TYPE_ARQC)
+		if (certificateType != EMVCertificateType.TC && certificateType != EMVCertificateType.ARQC)
 		{
 			return;
 		}
@@ -333,7 +333,7 @@ internal sealed partial class ApplicationSelector
 			value = device.TagValueString;
 			transaction.SetApplicationCryptogram(value);
 		}
-		if (certificateType == EMVCertificateType.CERTIFICATE_TYPE_TC)
+		if (certificateType == EMVCertificateType.TC)
 		{
 			// This uses the cryptogram stored on the transaction. If the read just above failed,
 			// that is the value from an earlier read.
@@ -817,7 +817,7 @@ internal sealed partial class ApplicationSelector
 			message = Translate(transaction.GetLanguage(), StringResolver.Resolve(1586962588), StringResolver.Resolve(1586962564));
 		}
 		// The form-feed prefix clears the display before the message is shown.
-		device.DisplayMessage(device.GetControlCharStr(DisplayMessageControlChars.ASCII_FF) + message);
+		device.DisplayMessage(device.GetControlCharStr(DisplayMessageControlChars.ClearDisplay) + message);
 	}
 
 	private int ReadPinTryCounter()

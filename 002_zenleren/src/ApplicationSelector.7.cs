@@ -155,7 +155,7 @@ internal sealed partial class ApplicationSelector
 
 			if (bCheckKeys)
 			{
-				device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_MESSAGE_CLEAR_DISPLAY));
+				device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay));
 
 				device.SetFunctionButtonCaption(1, "OK");
 				device.SetFunctionButtonCaption(2, "Peru"); // Cancel
@@ -266,11 +266,11 @@ internal sealed partial class ApplicationSelector
 			Itos.CommonApplication oCommonApp = (Itos.CommonApplication)device.CommonApplicationsList[i];
 			if (i == ASelectedAppPosition)
 			{
-				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_SELECTED_NORMAL_POSITION);
+				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.TurnOnInverse);
 			}
 			else
 			{
-				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION);
+				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.TurnOffInverse);
 			}
 			CustomerDisplayTextTitle += oCommonApp.PreferredName + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ADD_EMPTY_CHAR) + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW);
 			if (i-iLoopStart >= 2)
@@ -278,7 +278,7 @@ internal sealed partial class ApplicationSelector
 				break;
 			}
 		}
-		device.DisplayMessage(CustomerDisplayTextTitle + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION));
+		device.DisplayMessage(CustomerDisplayTextTitle + device.GetControlCharStr(Itos.DisplayMessageControlChars.TurnOffInverse));
 	}
 
 	private int SelectLanguage()
@@ -338,20 +338,20 @@ internal sealed partial class ApplicationSelector
 	private void ShowLanguageMenu(int ASelectedLanguagePosition)
 	{
 		SortedList allowedLanguages = configuration.SupportedLanguagesList;
-		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_MESSAGE_CLEAR_DISPLAY);
+		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay);
 		for (int i = 0; i < allowedLanguages.Count; i++)
 		{
 			if (i == ASelectedLanguagePosition)
 			{
-				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_SELECTED_NORMAL_POSITION);
+				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.TurnOnInverse);
 			}
 			else
 			{
-				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION);
+				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.TurnOffInverse);
 			}
 			CustomerDisplayTextTitle = CustomerDisplayTextTitle + LanguageName(allowedLanguages[i].ToString()) + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW);
 		}
-		device.DisplayMessage(CustomerDisplayTextTitle + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION));
+		device.DisplayMessage(CustomerDisplayTextTitle + device.GetControlCharStr(Itos.DisplayMessageControlChars.TurnOffInverse));
 		device.SetFunctionButtonCaption(1,"OK");
 		device.SetFunctionButtonCaption(2,"Peru"); // Cancel
 	}
@@ -451,21 +451,21 @@ internal sealed partial class ApplicationSelector
 	}
 	private void ShowMenu(int ASelectedFunctionPosition, Agreement[] AFunctionIDItems)
 	{
-		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_MESSAGE_CLEAR_DISPLAY);
+		string CustomerDisplayTextTitle = device.GetControlCharStr(Itos.DisplayMessageControlChars.ClearDisplay);
 
 		for (int i = 0; i < AFunctionIDItems.Length; i++)
 		{
 			if (i == ASelectedFunctionPosition)
 			{
-				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_SELECTED_NORMAL_POSITION);
+				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.TurnOnInverse);
 			}
 			else
 			{
-				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION);
+				CustomerDisplayTextTitle += device.GetControlCharStr(Itos.DisplayMessageControlChars.TurnOffInverse);
 			}
 			CustomerDisplayTextTitle = CustomerDisplayTextTitle + AFunctionIDItems[i].ev().Substring(0, 15) + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_POSITION_4th_ROW);
 		}
-		device.DisplayMessage(CustomerDisplayTextTitle + device.GetControlCharStr(Itos.DisplayMessageControlChars.ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION));
+		device.DisplayMessage(CustomerDisplayTextTitle + device.GetControlCharStr(Itos.DisplayMessageControlChars.TurnOffInverse));
 		device.SetFunctionButtonCaption(1,"OK");
 		device.SetFunctionButtonCaption(2,"Peru");	// Cancel
 	}

@@ -569,8 +569,8 @@ internal sealed partial class ApplicationSelector
 
         string message = device.GetControlCharStr(fi.zenleren.EMVLumoDevice.Itos.DisplayMessageControlChars.EnableMessageDisplaying) +
             Translate(configuration.DefaultLanguage, "call_center_voice_referral_1", "Call our") +
-            device.GetControlCharStr(fi.zenleren.EMVLumoDevice.Itos.DisplayMessageControlChars.NewLine2) +
-            device.GetControlCharStr(fi.zenleren.EMVLumoDevice.Itos.DisplayMessageControlChars.NewLine2);
+            device.GetControlCharStr(fi.zenleren.EMVLumoDevice.Itos.DisplayMessageControlChars.NextLine) +
+            device.GetControlCharStr(fi.zenleren.EMVLumoDevice.Itos.DisplayMessageControlChars.NextLine);
 
         // Characters are grouped in fours with a space, and a line break follows every twelfth
         // one. A 16-character value shows as "xxxx xxxx xxxx " and then "xxxx" on the next line.
@@ -582,7 +582,7 @@ internal sealed partial class ApplicationSelector
             }
             if (idx > 0 && idx % 12 == 0)
             {
-                message = message + this.device.GetControlCharStr(Itos.DisplayMessageControlChars.NewLine2);
+                message = message + this.device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine);
             }
             message = message + this.transaction.lf()[idx];
             

@@ -264,7 +264,7 @@ internal sealed partial class ApplicationSelector
 			}
 		}
 
-		string sResultTrailer = device.GetControlCharStr(Itos.DisplayMessageControlChars.CarriageReturn) + device.GetControlCharStr(Itos.DisplayMessageControlChars.LineFeed);
+		string sResultTrailer = device.GetControlCharStr(Itos.DisplayMessageControlChars.MoveToBeginning) + device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine);
 
 		switch (outcome)
 		{
@@ -310,7 +310,7 @@ internal sealed partial class ApplicationSelector
 
 		ReadKeyWithTimeout(100, 10);
 
-		tReaderStatus = device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CarriageReturn));
+		tReaderStatus = device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.MoveToBeginning));
 		device.ShowStatusLine(true);
 		OnStatusUpdate(1, StringResolver.Get(1586957173) + fi.zenleren.EMVLumoUtil.Debugging.DebugPrintTrace());
 	}
@@ -330,7 +330,7 @@ internal sealed partial class ApplicationSelector
 			tReaderStatus = device.SCRCheckForCard();
 			if (tReaderStatus == Itos.ItosStatus.SUCCESS)
 			{
-				tReaderStatus = device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.CarriageReturn) + device.GetControlCharStr(Itos.DisplayMessageControlChars.LineFeed) + Translate(transaction.GetLanguage(), StringResolver.Get(1586957148), StringResolver.Get(1586957120)));
+				tReaderStatus = device.DisplayMessage(device.GetControlCharStr(Itos.DisplayMessageControlChars.MoveToBeginning) + device.GetControlCharStr(Itos.DisplayMessageControlChars.NextLine) + Translate(transaction.GetLanguage(), StringResolver.Get(1586957148), StringResolver.Get(1586957120)));
 				tReaderStatus = device.PlayAnimation(true, Itos.ItosAnimations.YellowLed, bLedDuration, 1, true);
 			}
 		}

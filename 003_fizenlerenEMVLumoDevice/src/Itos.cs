@@ -30,9 +30,6 @@ namespace fi.zenleren.EMVLumoDevice
 			TurnOnInverse = 11,
 			TurnOffInverse = 12,
 			// The names 002 uses for these values.
-			CHAR_FF = ClearDisplay, ASCII_FF = ClearDisplay, ITOS_FORMAT_MESSAGE_CLEAR_DISPLAY = ClearDisplay,
-			CHAR_LF = NextLine, LineFeed = NextLine, NewLine2 = NextLine, CarriageReturn = MoveToBeginning,
-			ITOS_FORMAT_ITEM_SELECTED_NORMAL_POSITION = TurnOnInverse, ITOS_FORMAT_ITEM_NOT_SELECTED_NORMAL_POSITION = TurnOffInverse,
 			EnableMessageDisplaying = 14, ITOS_FORMAT_POSITION_4th_ROW = 15, ITOS_FORMAT_SELECT_FONT = 16, ITOS_FORMAT_ADD_EMPTY_CHAR = 17
 		}
 
@@ -270,7 +267,7 @@ namespace fi.zenleren.EMVLumoDevice
 			SandClock = 2,
 			FallingDrop = 3,
 			// The names 002 uses for these values.
-			ANIM_TYPE_3 = FallingDrop, ANIM_TYPE_4 = 4, RedLed = 5, YellowLed = 6, ANIM_DIRECTION_LEFT_TO_RIGHT = 7, ANIM_DIRECTION_RIGHT_TO_LEFT = 8
+			ANIM_TYPE_4 = 4, RedLed = 5, YellowLed = 6, ANIM_DIRECTION_LEFT_TO_RIGHT = 7, ANIM_DIRECTION_RIGHT_TO_LEFT = 8
 		}
 		#endregion
 
@@ -309,9 +306,7 @@ namespace fi.zenleren.EMVLumoDevice
 			Romanian = 4,
 			French = 5,
 			Finnish = 6,
-			Swedish = 7,
-			// The names 002 uses for these values.
-			ENGLISH = English
+			Swedish = 7
 		}
 
 		public enum ItosSecureMessage : int
@@ -392,17 +387,13 @@ namespace fi.zenleren.EMVLumoDevice
 			AAC = 0x00,			//	0x41	‘A’	CH Declined the transaction, challenges the issuer
 			TC = 0x01,			//	0x54	‘T’	CH Transaction approved locally
 			ARQC = 0x02,		//	0x52	‘R’	CH Sent a request to the Issuer
-			NONE = 0xff,
-			// The names 002 uses for these values.
-			None = NONE, CERTIFICATE_TYPE_TC = TC, CERTIFICATE_TYPE_ARQC = ARQC
+			NONE = 0xff
 		}
 
 		public enum EMVCDOLType : int
 		{
 			CDOL_1 = 0x01,
-			CDOL_2 = 0x02,
-			// The names 002 uses for these values.
-			CDOL1 = CDOL_1, CDOL2 = CDOL_2
+			CDOL_2 = 0x02
 		}
 
 		public enum ItosLED : int
