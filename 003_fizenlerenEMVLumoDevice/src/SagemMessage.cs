@@ -97,10 +97,10 @@ namespace fi.zenleren.EMVLumoDevice
 			// byte after this point would make it stale.
 			ushort Value = CRC.CalcCRCITT(Message);
 			CRC = null;
-			byte[] A = BitConverter.GetBytes(Value);
+			byte[] crcBytes = BitConverter.GetBytes(Value);
 			ArrayEx.Resize(ref Message, Message.Length + 2);
 			// The CRC bytes are also kept in m_CRC. m_CRC is overwritten on each call.
-			Array.Copy(A, this.m_CRC, 2);
+			Array.Copy(crcBytes, this.m_CRC, 2);
 
 			// GetBytes gives the low byte first, so index 1 is the high byte. The checksum goes on
 			// the wire high byte first, matching the big-endian lengths elsewhere.
@@ -319,7 +319,7 @@ namespace fi.zenleren.EMVLumoDevice
 					// 6 is 0x04 and the expected status is RESPONSE_ASYNC_OK.
 					m_Message[6] = 0x04;
 					m_CmdStatus = fi.zenleren.EMVLumoDevice.Sagem.SagemStatus.RESPONSE_ASYNC_OK;
-					Acc5 = BitConverter.GetBytes(System.Convert.ToInt32(1));
+					Acc5 = BitConverter.GetBytes(1);
 					Array.Reverse(Acc5);
 
 					byte[] TagID6 = new byte[4];
@@ -423,7 +423,7 @@ namespace fi.zenleren.EMVLumoDevice
 			m_Message[4] = 0x00;
 			m_Message[5] = 0x01;
 
-			byte[] value = BitConverter.GetBytes((int)0);
+			byte[] value = BitConverter.GetBytes(0);
 			byte[] bytes = new byte[0];
 			// In this overload Pos is an absolute offset into m_Message and starts at 11. Other
 			// overloads count from 0 and add 11, so the two styles must not be mixed within one
@@ -446,7 +446,7 @@ namespace fi.zenleren.EMVLumoDevice
 						NewTag = GetTLVTag(TagID01, value);
 						ArrayEx.Resize(ref m_Message, m_Message.Length + NewTag.Length);
 						Array.Copy(NewTag, 0, m_Message, Pos, NewTag.Length);
-						Pos += (int) NewTag.Length;
+						Pos += NewTag.Length;
 					}
 
 					if (Cancelled == true)
@@ -459,7 +459,7 @@ namespace fi.zenleren.EMVLumoDevice
 						NewTag = GetTLVTag(TagID02, value);
 						ArrayEx.Resize(ref m_Message, m_Message.Length + NewTag.Length);
 						Array.Copy(NewTag, 0, m_Message, Pos, NewTag.Length);
-						Pos += (int) NewTag.Length;
+						Pos += NewTag.Length;
 					}
 
 					// The texts passed here always use TryToRead and never prepare mode. Only the
@@ -469,7 +469,7 @@ namespace fi.zenleren.EMVLumoDevice
 					{
 						ArrayEx.Resize(ref m_Message, m_Message.Length + bytes.Length);
 						Array.Copy(bytes, 0, m_Message, Pos, bytes.Length);
-						Pos += (int) bytes.Length;
+						Pos += bytes.Length;
 					}
 
 					TempLength = BitConverter.GetBytes(m_Message.Length - 11);
@@ -502,14 +502,14 @@ namespace fi.zenleren.EMVLumoDevice
 						NewTag = GetTLVTag(TagID04, value);
 						ArrayEx.Resize(ref m_Message, m_Message.Length + NewTag.Length);
 						Array.Copy(NewTag, 0, m_Message, Pos, NewTag.Length);
-						Pos += (int) NewTag.Length;
+						Pos += NewTag.Length;
 					}
 					bytes = MakeChangeableTextsPacket(ref ct, ReadBonusState.TryToRead, false);
 					if (bytes.Length > 0)
 					{
 						ArrayEx.Resize(ref m_Message, m_Message.Length + bytes.Length);
 						Array.Copy(bytes, 0, m_Message, Pos, bytes.Length);
-						Pos += (int) bytes.Length;
+						Pos += bytes.Length;
 					}
 
 					TempLength = BitConverter.GetBytes(m_Message.Length - 11);
@@ -610,8 +610,7 @@ namespace fi.zenleren.EMVLumoDevice
 			int Pos = 0;
 
 			byte[] Packet = new byte[0];
-			byte[] Packet1 = new byte[0];
-			byte[] TempLength = new byte[0];
+			byte[] TextTag = new byte[0];
 
 			// NewTag is still empty at this point, so a null Texts yields zero bytes.
 			if (Texts == null) return NewTag;
@@ -631,10 +630,10 @@ namespace fi.zenleren.EMVLumoDevice
 						{
 							byte[] TagID20 = new byte[4];
 							TagID20[3] = 0x20;
-							Packet1 = GetTLVTag(TagID20, Packet);
-							ArrayEx.Resize(ref NewTag, NewTag.Length + Packet1.Length);
-							Array.Copy(Packet1, 0, NewTag, Pos, Packet1.Length);
-							Pos += Packet1.Length;
+							TextTag = GetTLVTag(TagID20, Packet);
+							ArrayEx.Resize(ref NewTag, NewTag.Length + TextTag.Length);
+							Array.Copy(TextTag, 0, NewTag, Pos, TextTag.Length);
+							Pos += TextTag.Length;
 						}
 					}
 				}
@@ -648,10 +647,10 @@ namespace fi.zenleren.EMVLumoDevice
 						{
 							byte[] TagID21 = new byte[4];
 							TagID21[3] = 0x21;
-							Packet1 = GetTLVTag(TagID21, Packet);
-							ArrayEx.Resize(ref NewTag, NewTag.Length + Packet1.Length);
-							Array.Copy(Packet1, 0, NewTag, Pos, Packet1.Length);
-							Pos += Packet1.Length;
+							TextTag = GetTLVTag(TagID21, Packet);
+							ArrayEx.Resize(ref NewTag, NewTag.Length + TextTag.Length);
+							Array.Copy(TextTag, 0, NewTag, Pos, TextTag.Length);
+							Pos += TextTag.Length;
 						}
 					}
 				}
@@ -665,10 +664,10 @@ namespace fi.zenleren.EMVLumoDevice
 						{
 							byte[] TagID22 = new byte[4];
 							TagID22[3] = 0x22;
-							Packet1 = GetTLVTag(TagID22, Packet);
-							ArrayEx.Resize(ref NewTag, NewTag.Length + Packet1.Length);
-							Array.Copy(Packet1, 0, NewTag, Pos, Packet1.Length);
-							Pos += Packet1.Length;
+							TextTag = GetTLVTag(TagID22, Packet);
+							ArrayEx.Resize(ref NewTag, NewTag.Length + TextTag.Length);
+							Array.Copy(TextTag, 0, NewTag, Pos, TextTag.Length);
+							Pos += TextTag.Length;
 						}
 					}
 				}
@@ -686,10 +685,10 @@ namespace fi.zenleren.EMVLumoDevice
 						{
 							byte[] TagID23 = new byte[4];
 							TagID23[3] = 0x23;
-							Packet1 = GetTLVTag(TagID23, Packet);
-							ArrayEx.Resize(ref NewTag, NewTag.Length + Packet1.Length);
-							Array.Copy(Packet1, 0, NewTag, Pos, Packet1.Length);
-							Pos += Packet1.Length;
+							TextTag = GetTLVTag(TagID23, Packet);
+							ArrayEx.Resize(ref NewTag, NewTag.Length + TextTag.Length);
+							Array.Copy(TextTag, 0, NewTag, Pos, TextTag.Length);
+							Pos += TextTag.Length;
 						}
 					}
 				}
@@ -703,10 +702,10 @@ namespace fi.zenleren.EMVLumoDevice
 						{
 							byte[] TagID24 = new byte[4];
 							TagID24[3] = 0x24;
-							Packet1 = GetTLVTag(TagID24, Packet);
-							ArrayEx.Resize(ref NewTag, NewTag.Length + Packet1.Length);
-							Array.Copy(Packet1, 0, NewTag, Pos, Packet1.Length);
-							Pos += Packet1.Length;
+							TextTag = GetTLVTag(TagID24, Packet);
+							ArrayEx.Resize(ref NewTag, NewTag.Length + TextTag.Length);
+							Array.Copy(TextTag, 0, NewTag, Pos, TextTag.Length);
+							Pos += TextTag.Length;
 						}
 					}
 				}
@@ -720,10 +719,10 @@ namespace fi.zenleren.EMVLumoDevice
 						{
 							byte[] TagID25 = new byte[4];
 							TagID25[3] = 0x25;
-							Packet1 = GetTLVTag(TagID25, Packet);
-							ArrayEx.Resize(ref NewTag, NewTag.Length + Packet1.Length);
-							Array.Copy(Packet1, 0, NewTag, Pos, Packet1.Length);
-							Pos += Packet1.Length;
+							TextTag = GetTLVTag(TagID25, Packet);
+							ArrayEx.Resize(ref NewTag, NewTag.Length + TextTag.Length);
+							Array.Copy(TextTag, 0, NewTag, Pos, TextTag.Length);
+							Pos += TextTag.Length;
 						}
 					}
 				}
@@ -794,7 +793,7 @@ namespace fi.zenleren.EMVLumoDevice
 			byte[] RowPacket = BitConverter.GetBytes(!ClearScreen);
 			ArrayEx.Resize(ref RowPacket, (Pos + 5));
 
-			byte[] TagLen = BitConverter.GetBytes(System.Convert.ToInt32(Pos));
+			byte[] TagLen = BitConverter.GetBytes(Pos);
 			Array.Reverse(TagLen);
 			Array.Copy(TagLen, 0, RowPacket, 1, 4);
 			
@@ -1722,7 +1721,7 @@ namespace fi.zenleren.EMVLumoDevice
 					Array.Copy(NewTag, 0, m_Message, (11 + Pos), NewTag.Length);
 
 					// BonusType
-					byte[] TagType = BitConverter.GetBytes(System.Convert.ToInt32(BonusType));
+					byte[] TagType = BitConverter.GetBytes(BonusType);
 					Array.Reverse(TagType);
 					// Pos is advanced by the previous tag's length just before each new copy.
 					// NewTag must still hold the last appended tag at that point, so reordering
@@ -1846,7 +1845,7 @@ namespace fi.zenleren.EMVLumoDevice
 					Array.Copy(NewTag, 0, m_Message, 11 + Pos, NewTag.Length);
 
 					// Bonus type
-					byte[] TagType = BitConverter.GetBytes(System.Convert.ToInt32(BonusType));
+					byte[] TagType = BitConverter.GetBytes(BonusType);
 					Array.Reverse(TagType);
 					Pos += NewTag.Length;
 					byte[] Taggi = new byte[4];
@@ -1856,7 +1855,7 @@ namespace fi.zenleren.EMVLumoDevice
 					Array.Copy(NewTag, 0, m_Message, 11 + Pos, NewTag.Length);
 
 					// BonusAmount
-					byte[] TagAmount = BitConverter.GetBytes(System.Convert.ToInt32(BonusAmount));
+					byte[] TagAmount = BitConverter.GetBytes(BonusAmount);
 					Array.Reverse(TagAmount);
 					Pos += NewTag.Length;
 					byte[] Taggi2 = new byte[4];
@@ -1890,7 +1889,7 @@ namespace fi.zenleren.EMVLumoDevice
 					}
 
 					// TransactionType
-					byte[] TransType = BitConverter.GetBytes(System.Convert.ToInt32(TransactionType));
+					byte[] TransType = BitConverter.GetBytes(TransactionType);
 					Array.Reverse(TransType);
 					Pos += NewTag.Length;
 					byte[] Taggi7 = new byte[4];
@@ -1901,7 +1900,7 @@ namespace fi.zenleren.EMVLumoDevice
 					
 
 					// ManualEntry
-					byte[] Entry = BitConverter.GetBytes(System.Convert.ToInt32(ManualEntry));
+					byte[] Entry = BitConverter.GetBytes(ManualEntry);
 					Array.Reverse(Entry);
 					Pos += NewTag.Length;
 					byte[] Taggi8 = new byte[4];
