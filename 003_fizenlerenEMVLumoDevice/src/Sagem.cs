@@ -946,7 +946,7 @@ namespace fi.zenleren.EMVLumoDevice
             int remaining = Data.Length;
             int part;
 
-            TimeOuts th = new TimeOuts(4000);
+            TimeOuts timeOuts = new TimeOuts(4000);
             try
             {
                 while (m_Port.BytesToWrite > 0)
@@ -976,7 +976,7 @@ namespace fi.zenleren.EMVLumoDevice
                     m_Port.Write(Data, Data.Length - remaining, part);
 
                     // monitor rx port and wait for ack/can to arrive
-                    th.SetMilliSeconds(m_SerialRecTimeout);
+                    timeOuts.SetMilliSeconds(m_SerialRecTimeout);
                     while (m_SerTxState == SerialStates.SerialChannelAckPending)
                     {
                         Thread.Sleep(10);
@@ -989,7 +989,7 @@ namespace fi.zenleren.EMVLumoDevice
                             m_SerRxState = SerialStates.SerialChannelAckReady;
                         }
                         // received ack?
-                        if (th.HasTimedOut())
+                        if (timeOuts.HasTimedOut())
                         {
                             OnErrors("SendActuallyDataToPort", "ACK timeout");
                             m_Port.DiscardOutBuffer();
@@ -2055,7 +2055,6 @@ namespace fi.zenleren.EMVLumoDevice
             string CardName = "";
             foreach (DictionaryEntry de in Tags)
             {
-                string s = de.Key.ToString();
                 Byte[] Content = (Byte[])de.Value;
                 string result = "";
                 for (int i = 0; i < Content.Length; i++)
@@ -2084,7 +2083,6 @@ namespace fi.zenleren.EMVLumoDevice
 
             foreach (DictionaryEntry de in Tags)
             {
-                string s = de.Key.ToString();
                 Byte[] Content = (Byte[])de.Value;
                 string result = "";
                 for (int i = 0; i < Content.Length; i++)
@@ -2141,7 +2139,6 @@ namespace fi.zenleren.EMVLumoDevice
 
             foreach (DictionaryEntry de in Tags)
             {
-                string s = de.Key.ToString();
                 Byte[] Content = (Byte[])de.Value;
                 string result = "";
                 for (int i = 0; i < Content.Length; i++)
@@ -2794,7 +2791,6 @@ namespace fi.zenleren.EMVLumoDevice
             ASCIIEncoding Ae = new ASCIIEncoding();
             foreach (DictionaryEntry de in Tags)
             {
-                string s = de.Key.ToString();
                 byte[] Content = (Byte[])de.Value;
                 switch (de.Key.ToString())
                 {
@@ -2955,7 +2951,7 @@ namespace fi.zenleren.EMVLumoDevice
         #region Special data handling functions
         private SortedList TLVTagsForReceipt(byte[] Data)
         {
-            SortedList HT = new SortedList();
+            SortedList Tags = new SortedList();
             int CurrentPosition = 0;
 
             try
@@ -2981,7 +2977,6 @@ namespace fi.zenleren.EMVLumoDevice
                 Content = new byte[TagLength];
                 
                 System.Array.Copy(Data, 8, Content, 0, TagLength);
-                int i = 1;
                 int j = 0;
                 
                 do
@@ -3026,15 +3021,13 @@ namespace fi.zenleren.EMVLumoDevice
                             j++;
                         }
 
-                        HT.Add(tagKey, contentParam);
+                        Tags.Add(tagKey, contentParam);
                     }
                     catch (Exception ex)
                     {
                         OnErrors("TLVTagsForReceipt(A)", ex.Message);
                         Console.WriteLine("TLVTagsForReceipt add error: " + ex.Message);
                     }
-
-                    i++;
 
                 } while (CurrentPosition < Content.Length);
             }
@@ -3043,12 +3036,12 @@ namespace fi.zenleren.EMVLumoDevice
                 OnErrors("TLVTagsForReceipt(B)", ex.Message);
                 throw;
             }
-            return HT;
+            return Tags;
         }
 
         private SortedList TLVTagsForGenericPrint(byte[] Data)
         {
-            SortedList HT = new SortedList();
+            SortedList Tags = new SortedList();
             int CurrentPosition = 0;
 
             try
@@ -3084,7 +3077,7 @@ namespace fi.zenleren.EMVLumoDevice
                         contentParam += Convert.ToString(Convert.ToChar(b));    //Container reading
                     }
 
-                    HT.Add(TagKeyByte, contentParam);
+                    Tags.Add(TagKeyByte, contentParam);
                 }
                 catch (Exception ex)
                 {
@@ -3096,7 +3089,7 @@ namespace fi.zenleren.EMVLumoDevice
                 OnErrors("TLVTagsForGenericPrint(B)", ex.Message);
                 throw;
             }
-            return HT;
+            return Tags;
         }
 
         private void ParseSerialNbrFromHTTPRequest(String Req)
@@ -3348,7 +3341,7 @@ namespace fi.zenleren.EMVLumoDevice
             bool AddMessage = false;
             bool FrameReceived = false;
             SagemRsp = new SagemResponse();
-            int spcnt = 0;
+            int headerErrorReported = 0;
             int count = 0;
 
             if (m_Port == null)
@@ -3362,7 +3355,7 @@ namespace fi.zenleren.EMVLumoDevice
             }
 
             m_Port.ReadTimeout = 4000;
-            TimeOuts th = new TimeOuts(4000);
+            TimeOuts timeOuts = new TimeOuts(4000);
 
             try
             {
@@ -3375,7 +3368,7 @@ namespace fi.zenleren.EMVLumoDevice
 
                         if (count > 0)
                         {
-                            th.SetMilliSeconds(m_SerialRecTimeout);
+                            timeOuts.SetMilliSeconds(m_SerialRecTimeout);
 
                             switch (m_rxIndex)
                             {
@@ -3384,10 +3377,10 @@ namespace fi.zenleren.EMVLumoDevice
                                     {
                                         m_rxIndex++;
                                     }
-                                    else if (spcnt == 0)
+                                    else if (headerErrorReported == 0)
                                     {
                                         OnErrors("GetSagemResponse", "error in header 1st byte:" + RxByte[0]);
-                                        spcnt = 1;
+                                        headerErrorReported = 1;
                                         while (m_Port.BytesToRead > 0)
                                         {
                                             count = m_Port.Read(RxByte, 0, 1);
@@ -3407,10 +3400,10 @@ namespace fi.zenleren.EMVLumoDevice
                                     }
                                     else
                                     {
-                                        if (spcnt == 0)
+                                        if (headerErrorReported == 0)
                                         {
                                             OnErrors("GetSagemResponse", "error in header 2nd byte:" + RxByte[0]);
-                                            spcnt = 1;
+                                            headerErrorReported = 1;
                                         }
                                         m_rxIndex = 0;
                                     }
@@ -3422,10 +3415,10 @@ namespace fi.zenleren.EMVLumoDevice
                                     }
                                     else
                                     {
-                                        if (spcnt == 0)
+                                        if (headerErrorReported == 0)
                                         {
                                             OnErrors("GetSagemResponse", "error in version:" + RxByte[0]);
-                                            spcnt = 1;
+                                            headerErrorReported = 1;
                                         }
                                         m_rxIndex = 0;
                                     }
@@ -3456,7 +3449,7 @@ namespace fi.zenleren.EMVLumoDevice
 
                             if (FrameReceived)
                             {
-                                spcnt = 0;
+                                headerErrorReported = 0;
                                 m_rxIndex = 0;  //the header is complete; whatever follows, the next frame starts at its first byte
                                 if (BitConverter.IsLittleEndian)
                                 {
@@ -3482,7 +3475,7 @@ namespace fi.zenleren.EMVLumoDevice
                     {
                         Thread.Sleep(20);
                     }
-                } while (!th.HasTimedOut());
+                } while (!timeOuts.HasTimedOut());
 
                 if (!FrameReceived)
                 {
@@ -3517,7 +3510,7 @@ namespace fi.zenleren.EMVLumoDevice
 
                             if (count > 0)
                             {
-                                th.SetMilliSeconds(m_SerialRecTimeout);
+                                timeOuts.SetMilliSeconds(m_SerialRecTimeout);
                                 iteration -= count;
                                 chunk -= count;
 
@@ -3543,7 +3536,7 @@ namespace fi.zenleren.EMVLumoDevice
                         Thread.Sleep(20);
                     }
 
-                    if (th.HasTimedOut())
+                    if (timeOuts.HasTimedOut())
                     {
                         OnErrors("GetSagemResponse", "Reading timeout in DATA");
                         m_Port.DiscardInBuffer();
@@ -3578,7 +3571,7 @@ namespace fi.zenleren.EMVLumoDevice
 
                             if (count > 0)
                             {
-                                th.SetMilliSeconds(m_SerialRecTimeout);
+                                timeOuts.SetMilliSeconds(m_SerialRecTimeout);
 
                                 iteration -= count;
                                 chunk -= count;
@@ -3605,7 +3598,7 @@ namespace fi.zenleren.EMVLumoDevice
                     {
                         Thread.Sleep(50);
                     }
-                    if (th.HasTimedOut())
+                    if (timeOuts.HasTimedOut())
                     {
                         OnErrors("GetSagemResponse", "Reading timeout in CRC");
                         m_Port.DiscardInBuffer();
@@ -3663,7 +3656,7 @@ namespace fi.zenleren.EMVLumoDevice
                         rxCrc = System.BitConverter.ToUInt16(Crc, 0);
                     }
 
-                    if (System.Convert.ToUInt16(computedCrc) != rxCrc)
+                    if (computedCrc != rxCrc)
                     {
                         OnErrors("GetSagemResponse(F)", "bad CRC");
                         StatusUpdateReceived(-456, "Rx BAD CRC ");
@@ -3683,9 +3676,9 @@ namespace fi.zenleren.EMVLumoDevice
                     }
 
                     SagemRsp.Data = sagemData;
-                    byte[] nData = new byte[sagemData.Length - 11];
-                    Array.Copy(sagemData, 11, nData, 0, sagemData.Length - 11);
-                    SagemRsp.CommandData = nData;
+                    byte[] commandData = new byte[sagemData.Length - 11];
+                    Array.Copy(sagemData, 11, commandData, 0, sagemData.Length - 11);
+                    SagemRsp.CommandData = commandData;
                     SagemRsp.ParseMessage();
                     AddMessage = true;
                 }
@@ -3717,7 +3710,7 @@ namespace fi.zenleren.EMVLumoDevice
 
         private bool SendSerialAck(SerialAckChars ack)
         {
-            TimeOuts th = new TimeOuts(m_SerialAckTimeout);
+            TimeOuts timeOuts = new TimeOuts(m_SerialAckTimeout);
             do
             {
                 if (m_SerRxState == SerialStates.SerialChannelNoAck)
@@ -3736,7 +3729,7 @@ namespace fi.zenleren.EMVLumoDevice
                     m_SerRxState = SerialStates.SerialChannelNoAck;
                     return true;
                 }
-            } while (!th.HasTimedOut());
+            } while (!timeOuts.HasTimedOut());
 
             OnErrors("SendSerialAck", "Ack sending timeout");
             return false;
