@@ -855,7 +855,6 @@ namespace fi.zenleren.EMVLumoDevice
 				// The buffer grows by three bytes to six: 0x1B and the message code fill indexes 3
 				// and 4, and index 5 is left as a zero end byte.
 				ArrayEx.Resize<byte>(ref msgData, msgData.Length+3);
-				byte[] temp = BitConverter.GetBytes((int)Message);
 				msgData[3] = 0x1B;
 				msgData[4] = (byte)Message;
 				itosMessage.MessageData = msgData;
@@ -899,7 +898,6 @@ namespace fi.zenleren.EMVLumoDevice
 			{
 				byte[] msgData = new byte[3]{X,Y,(byte)LanguageCode};
 				ArrayEx.Resize<byte>(ref msgData, msgData.Length+3);
-				byte[] temp = BitConverter.GetBytes((int)Message);
 				msgData[3] = 0x1B;
 				msgData[4] = (byte)Message;
 				itosMessage.MessageData = msgData;
@@ -1021,8 +1019,7 @@ namespace fi.zenleren.EMVLumoDevice
 		//-----------------------------------------------------------------
 		public string GetControlCharStr(DisplayMessageControlChars code)
 		{
-			Char temp = Convert.ToChar((int)code);
-			return temp.ToString();
+			return Convert.ToChar((int)code).ToString();
 		}
 		//-----------------------------------------------------------------
 		public ItosStatus EMVGetVersionInfo()
@@ -1431,7 +1428,7 @@ namespace fi.zenleren.EMVLumoDevice
 					// a raw pointer; it is freed right after the call.
 					IntPtr ptr = Marshal.AllocHGlobal(Data.Length);
 					Marshal.Copy(Data, 0, ptr, Data.Length);
-					retCode = SendToSocket(m_btSocket, ptr, Data.Length, (int)0);
+					retCode = SendToSocket(m_btSocket, ptr, Data.Length, 0);
 					Marshal.FreeHGlobal(ptr);
 					// Winsock send returns the number of bytes sent, or a negative value on error;
 					// a positive count is mapped to 0 (success) and anything else to -3.
@@ -1699,13 +1696,13 @@ namespace fi.zenleren.EMVLumoDevice
 				fds.fd_array = new IntPtr[1];
 				fds.fd_array[0] = m_btSocket;
 
-				timeval t;
-				t = new timeval();
-				t.tv_sec = 0;
-				t.tv_usec = 1;
+				timeval timeout;
+				timeout = new timeval();
+				timeout.tv_sec = 0;
+				timeout.tv_usec = 1;
 				// The select timeout is one microsecond, so this check returns almost at once; the
 				// same set is passed for read and error, so an error state also counts as ready.
-				int signaled = PollSocket(1, ref fds, new fd_set(), ref fds, ref t);
+				int signaled = PollSocket(1, ref fds, new fd_set(), ref fds, ref timeout);
 				if (signaled == 1)
 				{
 					ready = true;

@@ -190,9 +190,9 @@ namespace fi.zenleren.EMVLumoDevice
 
             // Header bytes 3 and 4 hold the length high byte first. For example, 11 is written as
             // 0x00 then 0x0B.
-            byte[] t = BitConverter.GetBytes(m_DataLen);
-            m_MsgHeader[3] = t[1];
-            m_MsgHeader[4] = t[0];
+            byte[] lengthBytes = BitConverter.GetBytes(m_DataLen);
+            m_MsgHeader[3] = lengthBytes[1];
+            m_MsgHeader[4] = lengthBytes[0];
 
             // The five-byte GetSystemInfo header has no index 5, so writing it there would throw.
             if (Cmd != MPEDCommand.GetSystemInfo)
