@@ -121,7 +121,7 @@ namespace fi.zenleren.EMVLumoDevice
 
         #endregion
 
-        #region Cefinition
+        #region Definition
 
         //Constructor
         public ItosMessage()
