@@ -24,8 +24,7 @@ namespace Maestro.CashRegister
         private static DateTime LastFlushed = DateTime.Now;
         public int maxLogLevel;
 
-        public enum LogLevelType : int { NoLogSaving = -1, OnlyExceptions = 0, MinimumSaving = 1, MediumSaving = 2, ExtendedSaving = 3,
-            Error = OnlyExceptions, ERROR = OnlyExceptions, Informative = MinimumSaving, INFO = MinimumSaving, Debug = MediumSaving, DEBUG = MediumSaving, Verbose = ExtendedSaving }
+        public enum LogLevelType : int { NoLogSaving = -1, OnlyExceptions = 0, MinimumSaving = 1, MediumSaving = 2, ExtendedSaving = 3 }
 
         public static LogWriter Instance
         {
@@ -46,7 +45,7 @@ namespace Maestro.CashRegister
         {
             
         }
-        public void WriteToLog(string message, LogLevelType logLevelType = LogLevelType.Verbose, bool flush = false)
+        public void WriteToLog(string message, LogLevelType logLevelType = LogLevelType.ExtendedSaving, bool flush = false)
         {
             // NoLogSaving (-1) is never written. An entry is kept only when its level is between
             // OnlyExceptions and maxLogLevel, so with maxLogLevel 1 the levels 0 and 1 are

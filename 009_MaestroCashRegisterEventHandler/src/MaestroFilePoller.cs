@@ -110,7 +110,7 @@ namespace Maestro.CashRegister.EventHandler
         /// <param name="e"></param>
         private void fileWatcher_Renamed(object sender, RenamedEventArgs e)
         {
-            LogWriter.Instance.WriteToLog("FileWatcher renamed event", LogWriter.LogLevelType.Verbose, false);
+            LogWriter.Instance.WriteToLog("FileWatcher renamed event", LogWriter.LogLevelType.ExtendedSaving, false);
             // A rename into the watched name is treated exactly like a new file.
             fileWatcher_Created(sender, e);
         }
@@ -138,7 +138,7 @@ namespace Maestro.CashRegister.EventHandler
         public void StartFileWatcher()
         {
             fileWatcher.EnableRaisingEvents = true;
-            LogWriter.Instance.WriteToLog("Tiedostojen pollaus aloitettu", LogWriter.LogLevelType.Informative, false);
+            LogWriter.Instance.WriteToLog("Tiedostojen pollaus aloitettu", LogWriter.LogLevelType.MinimumSaving, false);
         }
 
 
@@ -146,7 +146,7 @@ namespace Maestro.CashRegister.EventHandler
 
         private void fileWatcher_Error(object sender, ErrorEventArgs e)
         {
-            LogWriter.Instance.WriteToLog("fileWatcher_Error!", LogWriter.LogLevelType.Error, true);
+            LogWriter.Instance.WriteToLog("fileWatcher_Error!", LogWriter.LogLevelType.OnlyExceptions, true);
         }
 
 
@@ -190,7 +190,7 @@ namespace Maestro.CashRegister.EventHandler
                 }
                 #endregion
 
-                LogWriter.Instance.WriteToLog("FileWatcher created: Tiedosto on olemassa.", LogWriter.LogLevelType.Verbose, false);
+                LogWriter.Instance.WriteToLog("FileWatcher created: Tiedosto on olemassa.", LogWriter.LogLevelType.ExtendedSaving, false);
                 #region Start a timer for file request file reading
                 // bFileTimerElapsed is a single field shared by all handler calls; a second file
                 // arriving while one is being waited on resets the flag and both waits then depend
@@ -223,7 +223,7 @@ namespace Maestro.CashRegister.EventHandler
                 if (!bFileTimerElapsed)
                 {
 
-                    LogWriter.Instance.WriteToLog("FileWatcher created: Tiedoston " + e.FullPath + " ajastin ei mennyt umpeen.", LogWriter.LogLevelType.Verbose, false);
+                    LogWriter.Instance.WriteToLog("FileWatcher created: Tiedoston " + e.FullPath + " ajastin ei mennyt umpeen.", LogWriter.LogLevelType.ExtendedSaving, false);
 
                     XDocument xml = new XDocument();
                     // A load failure is logged and thrown on to the handler below, which answers
@@ -234,13 +234,13 @@ namespace Maestro.CashRegister.EventHandler
                     }
                     catch (Exception ex)
                     {
-                        LogWriter.Instance.WriteToLog("ERROR: FileWatcher created: XDocument.Load Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.Error, true);
+                        LogWriter.Instance.WriteToLog("ERROR: FileWatcher created: XDocument.Load Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
 
                         Telemetry.Instance.TrackException(ex, null, null);
                         Telemetry.Instance.Flush();
                         throw;
                     }
-                    LogWriter.Instance.WriteToLog("FileWatcher created: XDocument.Load() ok.", LogWriter.LogLevelType.Verbose, false);
+                    LogWriter.Instance.WriteToLog("FileWatcher created: XDocument.Load() ok.", LogWriter.LogLevelType.ExtendedSaving, false);
 
                     #region Loop as long as contents is read
                     // If the file holds several Transaction elements, every field ends up with the
@@ -294,7 +294,7 @@ namespace Maestro.CashRegister.EventHandler
                     // The request file is deleted before the terminal operation starts, so a crash
                     // after this point does not replay the same request on the next poll.
                     File.Delete(e.FullPath);
-                    LogWriter.Instance.WriteToLog("FileWatcher created: Request-tiedoston poisto ok", LogWriter.LogLevelType.Verbose, false);
+                    LogWriter.Instance.WriteToLog("FileWatcher created: Request-tiedoston poisto ok", LogWriter.LogLevelType.ExtendedSaving, false);
                     #endregion
 
                     Transaction transaction = new Transaction();
@@ -385,11 +385,11 @@ namespace Maestro.CashRegister.EventHandler
                         transaction.ReadBonusInformation(amount, true);
                     }
 
-                    LogWriter.Instance.WriteToLog("FileWatcher created: Transaction ok", LogWriter.LogLevelType.Verbose, false);
+                    LogWriter.Instance.WriteToLog("FileWatcher created: Transaction ok", LogWriter.LogLevelType.ExtendedSaving, false);
                 }
                 else
                 {
-                    LogWriter.Instance.WriteToLog("ERROR: FileWatcher created: Tiedostoajastin laukesi", LogWriter.LogLevelType.Verbose, false);
+                    LogWriter.Instance.WriteToLog("ERROR: FileWatcher created: Tiedostoajastin laukesi", LogWriter.LogLevelType.ExtendedSaving, false);
 
                     // The completion handler is called directly with null Results and cancelled
                     // set, so it writes a failure response through its error branches.
@@ -404,7 +404,7 @@ namespace Maestro.CashRegister.EventHandler
                     }
                     catch (Exception ex)
                     {
-                        LogWriter.Instance.WriteToLog("ERROR: Maestron luoman tiedoston poistaminen epäonnistui! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.Error, true);
+                        LogWriter.Instance.WriteToLog("ERROR: Maestron luoman tiedoston poistaminen epäonnistui! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
 
                         Telemetry.Instance.TrackException(ex, null, null);
                         Telemetry.Instance.Flush();
@@ -413,7 +413,7 @@ namespace Maestro.CashRegister.EventHandler
             }
             catch (Exception ex)
             {
-                LogWriter.Instance.WriteToLog("ERROR: FileWatcher created - Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.Error, true);
+                LogWriter.Instance.WriteToLog("ERROR: FileWatcher created - Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
 
                 Telemetry.Instance.TrackException(ex, null, null);
                 Telemetry.Instance.Flush();
@@ -431,7 +431,7 @@ namespace Maestro.CashRegister.EventHandler
                 }
                 catch (Exception ex1)
                 {
-                    LogWriter.Instance.WriteToLog("ERROR: Maestron luoman tiedoston poistaminen epäonnistui! Exception: " + ex1.ToString() + ", InnerException: " + ex1.GetBaseException().ToString(), LogWriter.LogLevelType.Error, true);
+                    LogWriter.Instance.WriteToLog("ERROR: Maestron luoman tiedoston poistaminen epäonnistui! Exception: " + ex1.ToString() + ", InnerException: " + ex1.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
 
                     Telemetry.Instance.TrackException(ex1, null, null);
                     Telemetry.Instance.Flush();
@@ -467,17 +467,17 @@ namespace Maestro.CashRegister.EventHandler
         /// </summary>
         public void TestConnection()
         {
-            LogWriter.Instance.WriteToLog("Tehdään yhteystesti", LogWriter.LogLevelType.Verbose, false);
+            LogWriter.Instance.WriteToLog("Tehdään yhteystesti", LogWriter.LogLevelType.ExtendedSaving, false);
 
             if (ConnectionTest())
             {
                 NotificationMessageService.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Info, "Yhteystesti", "Yhteys maksupäätteeseen on kunnossa");
-                LogWriter.Instance.WriteToLog("Yhteys OK", LogWriter.LogLevelType.Verbose, false);
+                LogWriter.Instance.WriteToLog("Yhteys OK", LogWriter.LogLevelType.ExtendedSaving, false);
             }
             else
             {
                 NotificationMessageService.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Yhteystesti", "Yhteys maksupäätteeseen ei onnistu!");
-                LogWriter.Instance.WriteToLog("Yhteys ei ole kunnossa", LogWriter.LogLevelType.Verbose, false);
+                LogWriter.Instance.WriteToLog("Yhteys ei ole kunnossa", LogWriter.LogLevelType.ExtendedSaving, false);
             }
         }
         /// <summary>
@@ -550,7 +550,7 @@ namespace Maestro.CashRegister.EventHandler
         /// </summary>
         private void transaction_GetTransactionReceiptCompleted(object sender, TransactionCompletedEventArgs e)
         {
-            LogWriter.Instance.WriteToLog("Viimeisimmän tapahtuman kuitti haettu", LogWriter.LogLevelType.Verbose, false);
+            LogWriter.Instance.WriteToLog("Viimeisimmän tapahtuman kuitti haettu", LogWriter.LogLevelType.ExtendedSaving, false);
 
             if (e.Results != null)
             {
@@ -672,7 +672,7 @@ namespace Maestro.CashRegister.EventHandler
             }
 
 
-            LogWriter.Instance.WriteToLog("Suoritus valmis, kirjoitetaan paluutiedosto", LogWriter.LogLevelType.Verbose, true);
+            LogWriter.Instance.WriteToLog("Suoritus valmis, kirjoitetaan paluutiedosto", LogWriter.LogLevelType.ExtendedSaving, true);
 
             try
             {
@@ -703,11 +703,11 @@ namespace Maestro.CashRegister.EventHandler
                     }
                     #endregion
 
-                    LogWriter.Instance.WriteToLog("Suoritus valmis, haetaan kuittitiedot", LogWriter.LogLevelType.Verbose, true);
+                    LogWriter.Instance.WriteToLog("Suoritus valmis, haetaan kuittitiedot", LogWriter.LogLevelType.ExtendedSaving, true);
                     #region Receipts
                     string payersReceipt = ((e.Results.PayersReceipt != null) ? e.Results.PayersReceipt : String.Empty);
                     string payeesReceipt = ((e.Results.PayeesReceipt != null) ? e.Results.PayeesReceipt : String.Empty);
-                    LogWriter.Instance.WriteToLog("Suoritus valmis, kuittitiedot haettu ", LogWriter.LogLevelType.Verbose, true);
+                    LogWriter.Instance.WriteToLog("Suoritus valmis, kuittitiedot haettu ", LogWriter.LogLevelType.ExtendedSaving, true);
 
                     if (GlobalVariables.ProtocolType == ProtocolTypes.Point)
                     {
@@ -757,46 +757,46 @@ namespace Maestro.CashRegister.EventHandler
                     #endregion
 
                     #region Debugging failing transaction (empty parameters)
-                    LogWriter.Instance.WriteToLog("Suoritus valmis, tarkistetaan että tiedot löytyy", LogWriter.LogLevelType.Verbose, true);
+                    LogWriter.Instance.WriteToLog("Suoritus valmis, tarkistetaan että tiedot löytyy", LogWriter.LogLevelType.ExtendedSaving, true);
                     if (e.Results.TimeStamp == null)
                     {
-                        LogWriter.Instance.WriteToLog("Timestamp tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("Timestamp tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.PosId == null)
                     {
-                        LogWriter.Instance.WriteToLog("PosId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("PosId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.TerminalId == null)
                     {
-                        LogWriter.Instance.WriteToLog("TerminalId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("TerminalId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.MerchantId == null)
                     {
-                        LogWriter.Instance.WriteToLog("MerchantId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("MerchantId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.SettlementId == null)
                     {
-                        LogWriter.Instance.WriteToLog("SettlementId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("SettlementId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.CardName == null)
                     {
-                        LogWriter.Instance.WriteToLog("CardName tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("CardName tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.ConfirmationId == null)
                     {
-                        LogWriter.Instance.WriteToLog("ConfirmationId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("ConfirmationId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.TransactionReference == null)
                     {
-                        LogWriter.Instance.WriteToLog("TransactionReference tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("TransactionReference tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (String.IsNullOrEmpty(payeesReceipt))
                     {
-                        LogWriter.Instance.WriteToLog("Kauppiaan kuittitieto tyhjä palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("Kauppiaan kuittitieto tyhjä palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (String.IsNullOrEmpty(payersReceipt))
                     {
-                        LogWriter.Instance.WriteToLog("Asiakkaan kuittitieto tyhjä palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("Asiakkaan kuittitieto tyhjä palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     #endregion
 
@@ -884,7 +884,7 @@ namespace Maestro.CashRegister.EventHandler
                         File.Copy(path_maestro_temp_resp, path_maestro_resp);
                         File.Delete(path_maestro_temp_resp);
 
-                        LogWriter.Instance.WriteToLog("Tapahtuma keskeytetty!", LogWriter.LogLevelType.Informative, false);
+                        LogWriter.Instance.WriteToLog("Tapahtuma keskeytetty!", LogWriter.LogLevelType.MinimumSaving, false);
 
                         #region Analytics - Send an event if the transaction was cancelled
                         Telemetry.Instance.TrackEvent(tapahtumaTyyppi + "tapahtuma keskeytetty", null, null);
@@ -907,7 +907,7 @@ namespace Maestro.CashRegister.EventHandler
                         response += "</Description>";
                         response += "</FailureInfo>";
 
-                        LogWriter.Instance.WriteToLog(e.TransactionErrorCode.ToString(), LogWriter.LogLevelType.Error, false);
+                        LogWriter.Instance.WriteToLog(e.TransactionErrorCode.ToString(), LogWriter.LogLevelType.OnlyExceptions, false);
 
                         // Create response XML
                         XDocument xmlDoc = new XDocument(
@@ -957,11 +957,11 @@ namespace Maestro.CashRegister.EventHandler
 
                         if (e.TransactionErrorCode != null && e.Error != null)
                         {
-                            LogWriter.Instance.WriteToLog((e.TransactionErrorCode != null) ? e.TransactionErrorCode.ToString() : e.Error.ToString(), LogWriter.LogLevelType.Error, false);
+                            LogWriter.Instance.WriteToLog((e.TransactionErrorCode != null) ? e.TransactionErrorCode.ToString() : e.Error.ToString(), LogWriter.LogLevelType.OnlyExceptions, false);
                         }
                         else
                         {
-                            LogWriter.Instance.WriteToLog(response, LogWriter.LogLevelType.Error, false);
+                            LogWriter.Instance.WriteToLog(response, LogWriter.LogLevelType.OnlyExceptions, false);
                         }
 
                         // Create response XML
@@ -987,11 +987,11 @@ namespace Maestro.CashRegister.EventHandler
                     }
                     #endregion
                 }
-                LogWriter.Instance.WriteToLog("Paluutiedosto tallennettu onnistuneesti!", LogWriter.LogLevelType.Verbose, true);
+                LogWriter.Instance.WriteToLog("Paluutiedosto tallennettu onnistuneesti!", LogWriter.LogLevelType.ExtendedSaving, true);
             }
             catch (Exception ex)
             {
-                LogWriter.Instance.WriteToLog("Ohjelman suorituksessa tapahtui virhe! transaction_TransactionCompleted() - Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.Error, true);
+                LogWriter.Instance.WriteToLog("Ohjelman suorituksessa tapahtui virhe! transaction_TransactionCompleted() - Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
 
                 Telemetry.Instance.TrackException(ex, null, null);
                 Telemetry.Instance.Flush();

@@ -234,7 +234,7 @@ namespace Maestro.CashRegister.PointProtocol
                 }
                 catch (ArgumentException)
                 {
-                    LogWriter.Instance.WriteToLog("Virheellinen sanoma: " + BitConverter.ToString(buffer, 0, length), LogWriter.LogLevelType.Debug);
+                    LogWriter.Instance.WriteToLog("Virheellinen sanoma: " + BitConverter.ToString(buffer, 0, length), LogWriter.LogLevelType.MediumSaving);
                     SerialPort.Write(PointMessages.NAK, PointMessages.NAK.Length);
                     return ReceiveTransactionMessagesEvent;
                 }

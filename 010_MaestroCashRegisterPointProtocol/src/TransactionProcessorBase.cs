@@ -57,7 +57,7 @@ namespace Maestro.CashRegister.PointProtocol
 
                     // The returned id also indexes EventStates, so every id a step returns must
                     // lie between 0 and 5.
-                    LogWriter.Instance.WriteToLog("Event: " + EventStates[eventId].ToString(), LogWriter.LogLevelType.Debug);
+                    LogWriter.Instance.WriteToLog("Event: " + EventStates[eventId].ToString(), LogWriter.LogLevelType.MediumSaving);
                 } while (eventId != EndEventId);
             }
             catch (Exception ex)
@@ -67,7 +67,7 @@ namespace Maestro.CashRegister.PointProtocol
                 Telemetry.Instance.TrackException(ex);
                 Telemetry.Instance.Flush();
 
-                LogWriter.Instance.WriteToLog("BackgroundOperation reading events exception: " + ex.Message + ", stacktrace: " + ex.StackTrace, LogWriter.LogLevelType.Error, true);
+                LogWriter.Instance.WriteToLog("BackgroundOperation reading events exception: " + ex.Message + ", stacktrace: " + ex.StackTrace, LogWriter.LogLevelType.OnlyExceptions, true);
             }
             finally
             {
@@ -157,14 +157,14 @@ namespace Maestro.CashRegister.PointProtocol
             int len = PointMessages.TransactionAborted.Length;
             var receivedMessage = new byte[len];
 
-            LogWriter.Instance.WriteToLog("Luetaan TransactionAborted", LogWriter.LogLevelType.Debug);
+            LogWriter.Instance.WriteToLog("Luetaan TransactionAborted", LogWriter.LogLevelType.MediumSaving);
             SerialPort.Read(receivedMessage, len, true);
 
             if (receivedMessage.SequenceEqual(PointMessages.TransactionAborted))
                 aborted = true;
 
             // Send ACK
-            LogWriter.Instance.WriteToLog("Kirjoitetaan ACK", LogWriter.LogLevelType.Debug);
+            LogWriter.Instance.WriteToLog("Kirjoitetaan ACK", LogWriter.LogLevelType.MediumSaving);
             // The ACK is sent whether or not the reply matched, so the terminal does not keep
             // resending it.
             SerialPort.Write(PointMessages.ACK, PointMessages.ACK.Length);

@@ -199,7 +199,7 @@ namespace Maestro.CashRegister.PointProtocol
       }
       catch (Exception ex)
       {
-        LogWriter.Instance.WriteToLog("ERROR: Virhe maksutapahtumassa (Async)! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        LogWriter.Instance.WriteToLog("ERROR: Virhe maksutapahtumassa (Async)! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
         // The till gets the failure as the end of the transaction, and the status view is closed.
@@ -210,7 +210,7 @@ namespace Maestro.CashRegister.PointProtocol
 
     public override void ReversalTransactionAsync(DateTime timestamp, string transactionId, ulong amount)
     {
-      LogWriter.Instance.WriteToLog("ReversalTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("ReversalTransactionAsync", LogWriter.LogLevelType.MediumSaving, false);
       try
       {
         this.continueTransaction = (ICommand) new ContinuePurchaseTransaction()
@@ -223,7 +223,7 @@ namespace Maestro.CashRegister.PointProtocol
       }
       catch (Exception ex)
       {
-        LogWriter.Instance.WriteToLog("ERROR: Virhe peruutuksessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        LogWriter.Instance.WriteToLog("ERROR: Virhe peruutuksessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
         Application.Current?.Dispatcher.BeginInvoke(new Action(this.CloseCashregisterWindow));
@@ -237,7 +237,7 @@ namespace Maestro.CashRegister.PointProtocol
     /// </summary>
     public override void RefundTransactionAsync(ulong amount, string transactionId, bool bonus)
     {
-      LogWriter.Instance.WriteToLog("RefundTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("RefundTransactionAsync", LogWriter.LogLevelType.MediumSaving, false);
       try
       {
         this.continueTransaction = (ICommand) new ContinuePurchaseTransaction()
@@ -250,7 +250,7 @@ namespace Maestro.CashRegister.PointProtocol
       }
       catch (Exception ex)
       {
-        LogWriter.Instance.WriteToLog("ERROR: Virhe hyvityksessä! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        LogWriter.Instance.WriteToLog("ERROR: Virhe hyvityksessä! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
         Application.Current?.Dispatcher.BeginInvoke(new Action(this.CloseCashregisterWindow));
@@ -260,7 +260,7 @@ namespace Maestro.CashRegister.PointProtocol
 
     public override void RetrieveTransactionAsync(DateTime timestamp, string transactionId)
     {
-      LogWriter.Instance.WriteToLog("RetrieveTransactionAsync", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("RetrieveTransactionAsync", LogWriter.LogLevelType.MediumSaving, false);
       try
       {
         Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ShowStatusView()));
@@ -269,7 +269,7 @@ namespace Maestro.CashRegister.PointProtocol
       }
       catch (Exception ex)
       {
-        LogWriter.Instance.WriteToLog("ERROR: Virhe viimeisimmän tapahtuman hakemisessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        LogWriter.Instance.WriteToLog("ERROR: Virhe viimeisimmän tapahtuman hakemisessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
         Application.Current?.Dispatcher.BeginInvoke(new Action(this.CloseCashregisterWindow));
@@ -294,25 +294,25 @@ namespace Maestro.CashRegister.PointProtocol
     /// </summary>
     private void ShowStatusView()
     {
-      LogWriter.Instance.WriteToLog("CreateCashRegisterView", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView", LogWriter.LogLevelType.MediumSaving, false);
       MaestroPaymentStatusView cashRegisterWindow = new MaestroPaymentStatusView();
-      LogWriter.Instance.WriteToLog("CreateCashRegisterView - View initialized", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView - View initialized", LogWriter.LogLevelType.MediumSaving, false);
       PaymentStatusModel model = new PaymentStatusModel();
-      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Model initialized", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Model initialized", LogWriter.LogLevelType.MediumSaving, false);
       this.pointTransaction.TransactionStateChanged -= this.statusViewStateHandler;
       this.statusViewStateHandler = new PointTransactionStateEventHandler(model.PointTransactionStateChanged);
       this.pointTransaction.TransactionStateChanged += this.statusViewStateHandler;
-      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Perform cancel transaction", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Perform cancel transaction", LogWriter.LogLevelType.MediumSaving, false);
       model.CancelCommand = (ICommand) new Maestro.CashRegister.PointProtocol.Commands.CancelTransaction()
       {
         CancelTransactionAction = new Action(this.pointTransaction.CancelTransaction)
       };
       cashRegisterWindow.DataContext = model;
-      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Set datacontext for the view", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Set datacontext for the view", LogWriter.LogLevelType.MediumSaving, false);
       messageBox.Content = cashRegisterWindow;
-      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Set view as content", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Set view as content", LogWriter.LogLevelType.MediumSaving, false);
       messageBox.Show();
-      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Show the window", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("CreateCashRegisterView - Show the window", LogWriter.LogLevelType.MediumSaving, false);
     }
 
     /// <summary>
@@ -322,7 +322,7 @@ namespace Maestro.CashRegister.PointProtocol
     private void AuthorizationView(string authorizerPhoneNumber)
     {
       MaestroAuthorizationView window = null;
-      LogWriter.Instance.WriteToLog("AuthorizationView", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("AuthorizationView", LogWriter.LogLevelType.MediumSaving, false);
       try
       {
         window = new MaestroAuthorizationView();
@@ -339,7 +339,7 @@ namespace Maestro.CashRegister.PointProtocol
       }
       catch (Exception ex)
       {
-        LogWriter.Instance.WriteToLog("ERROR: Virhe hyväksymisnäkymässä! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        LogWriter.Instance.WriteToLog("ERROR: Virhe hyväksymisnäkymässä! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
       }
@@ -352,7 +352,7 @@ namespace Maestro.CashRegister.PointProtocol
     private void ConfirmRequestView(string translationKey)
     {
       MaestroConfirmRequestView window = null;
-      LogWriter.Instance.WriteToLog("ConfirmRequestView", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("ConfirmRequestView", LogWriter.LogLevelType.MediumSaving, false);
       try
       {
         window = new MaestroConfirmRequestView();
@@ -370,7 +370,7 @@ namespace Maestro.CashRegister.PointProtocol
       }
       catch (Exception ex)
       {
-        LogWriter.Instance.WriteToLog("ERROR: Virhe varmistusnäkymässä! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        LogWriter.Instance.WriteToLog("ERROR: Virhe varmistusnäkymässä! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
       }
@@ -383,36 +383,36 @@ namespace Maestro.CashRegister.PointProtocol
     /// </summary>
     private void HandleSuspendedMessage(TransactionStatusMessage status)
     {
-      LogWriter.Instance.WriteToLog("HandleSuspendedMessage", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("HandleSuspendedMessage", LogWriter.LogLevelType.MediumSaving, false);
       string resultCode = status.ResultCode;
       if (resultCode != null)
       {
         switch (resultCode)
         {
           case "2003":
-            LogWriter.Instance.WriteToLog("PerformManualAuthorization", LogWriter.LogLevelType.DEBUG, false);
+            LogWriter.Instance.WriteToLog("PerformManualAuthorization", LogWriter.LogLevelType.MediumSaving, false);
             // ExtraInfo carries the authoriser's phone number shown in the view.
             Application.Current.Dispatcher.BeginInvoke(new Action(() => this.AuthorizationView(status.ExtraInfo)));
             return;
           case "2004":
-            LogWriter.Instance.WriteToLog("PinBypass", LogWriter.LogLevelType.DEBUG, false);
+            LogWriter.Instance.WriteToLog("PinBypass", LogWriter.LogLevelType.MediumSaving, false);
             Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ConfirmRequestView("PointCashRegisterPINBypass")));
             return;
           case "2006":
-            LogWriter.Instance.WriteToLog("MagStripeFallback", LogWriter.LogLevelType.DEBUG, false);
+            LogWriter.Instance.WriteToLog("MagStripeFallback", LogWriter.LogLevelType.MediumSaving, false);
             Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ConfirmRequestView("PointCashRegisterMagStripeFallback")));
             return;
           case "2005":
-            LogWriter.Instance.WriteToLog("IdCheck", LogWriter.LogLevelType.DEBUG, false);
+            LogWriter.Instance.WriteToLog("IdCheck", LogWriter.LogLevelType.MediumSaving, false);
             Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ConfirmRequestView("PointCashRegisterIDCheck")));
             return;
           case "2012":
-            LogWriter.Instance.WriteToLog("VerifyId", LogWriter.LogLevelType.DEBUG, false);
+            LogWriter.Instance.WriteToLog("VerifyId", LogWriter.LogLevelType.MediumSaving, false);
             Application.Current.Dispatcher.BeginInvoke(new Action(() => this.ConfirmRequestView("PointCashRegisterVerifyId")));
             return;
         }
       }
-      LogWriter.Instance.WriteToLog("HandleSuspendedMessage: NotSupportedException", LogWriter.LogLevelType.ERROR, true);
+      LogWriter.Instance.WriteToLog("HandleSuspendedMessage: NotSupportedException", LogWriter.LogLevelType.OnlyExceptions, true);
       this.CancelTransaction();
       TransactionCompletedEventArgs args = new TransactionCompletedEventArgs((Exception) new NotSupportedException("Point terminal send unsupported suspended code:" + status.ResultCode), false, (object) null);
       args.CashRegisterNumber = this.CashRegisterNumber.ToString();
@@ -427,7 +427,7 @@ namespace Maestro.CashRegister.PointProtocol
     /// </summary>
     private void HandleTransactionErrorMessage(TransactionStatusMessage status)
     {
-      LogWriter.Instance.WriteToLog("HandleTransactionErrorMessage", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("HandleTransactionErrorMessage", LogWriter.LogLevelType.MediumSaving, false);
       Application.Current.Dispatcher.BeginInvoke(new Action(() => {
         MaestroTransactionErrorView window = new MaestroTransactionErrorView();
         TransactionErrorModel model = new TransactionErrorModel();
@@ -445,7 +445,7 @@ namespace Maestro.CashRegister.PointProtocol
           CloseCommandAction = new Action<TransactionCompletedEventArgs>((obj => {
             // Overwrites the interrupt code set above with the text of the status object.
             obj.TransactionErrorCode = (string) new TransactionErrorConverter().Convert(model.TransactionStatus, typeof (string), null, null);
-            LogWriter.Instance.WriteToLog("HandleTransactionErrorMessage: " + obj.TransactionErrorCode.ToString(), LogWriter.LogLevelType.INFO, false);
+            LogWriter.Instance.WriteToLog("HandleTransactionErrorMessage: " + obj.TransactionErrorCode.ToString(), LogWriter.LogLevelType.MinimumSaving, false);
             this.TransactionCompleted((object)this, obj);
             // Close() only hides the dialog, because UserInteractionDialog cancels the close
             // unless shutdown has begun.
@@ -470,11 +470,11 @@ namespace Maestro.CashRegister.PointProtocol
       int num = 0;
       TransactionResult results = (TransactionResult) null;
       string transactionError = (string) null;
-      LogWriter.Instance.WriteToLog("HandleTransactionEnd", LogWriter.LogLevelType.DEBUG, true);
+      LogWriter.Instance.WriteToLog("HandleTransactionEnd", LogWriter.LogLevelType.MediumSaving, true);
       TransactionResultExMessage endResults = e.EndResults;
       if (endResults != null)
       {
-        LogWriter.Instance.WriteToLog("HandleTransactionEnd, endResult != null", LogWriter.LogLevelType.DEBUG, true);
+        LogWriter.Instance.WriteToLog("HandleTransactionEnd, endResult != null", LogWriter.LogLevelType.MediumSaving, true);
         // -1 is the "no mapping" value. TryGetValue never throws KeyNotFoundException, and on a
         // miss it writes default, so -1 is set again when it returns false.
         TransactionResult.PrintPayeeReceiptType mapper1 = (TransactionResult.PrintPayeeReceiptType)(-1);
@@ -487,7 +487,7 @@ namespace Maestro.CashRegister.PointProtocol
         }
         catch (KeyNotFoundException ex)
         {
-          LogWriter.Instance.WriteToLog("PrintPayeeReceiptType " + (object) endResults.PrintPayeeReceipt + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
+          LogWriter.Instance.WriteToLog("PrintPayeeReceiptType " + (object) endResults.PrintPayeeReceipt + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.OnlyExceptions, false);
           mapper1 = (TransactionResult.PrintPayeeReceiptType)(-1);
         }
         try
@@ -497,7 +497,7 @@ namespace Maestro.CashRegister.PointProtocol
         }
         catch (KeyNotFoundException ex)
         {
-          LogWriter.Instance.WriteToLog("PaymentMethodType " + (object) endResults.PaymentMethod + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
+          LogWriter.Instance.WriteToLog("PaymentMethodType " + (object) endResults.PaymentMethod + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.OnlyExceptions, false);
           mapper2 = (TransactionResult.PaymentMethodType)(-1);
         }
         try
@@ -507,10 +507,10 @@ namespace Maestro.CashRegister.PointProtocol
         }
         catch (KeyNotFoundException ex)
         {
-          LogWriter.Instance.WriteToLog("TransactionUsageType " + (object) endResults.TransactionUsage + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.ERROR, false);
+          LogWriter.Instance.WriteToLog("TransactionUsageType " + (object) endResults.TransactionUsage + " tyyppiä ei löydy pollerista!", LogWriter.LogLevelType.OnlyExceptions, false);
           mapper3 = (TransactionResult.TransactionUsageType)(-1);
         }
-        LogWriter.Instance.WriteToLog("HandleTransactionEnd, result = new", LogWriter.LogLevelType.DEBUG, true);
+        LogWriter.Instance.WriteToLog("HandleTransactionEnd, result = new", LogWriter.LogLevelType.MediumSaving, true);
         results = new TransactionResult()
         {
           PrintPayeeReceipt = mapper1
@@ -534,7 +534,7 @@ namespace Maestro.CashRegister.PointProtocol
         // Amount is cast to int, so values above int.MaxValue wrap.
         results.ChargedAmount = (int) endResults.Amount;
         results.PosId = this.CashRegisterNumber.ToString();
-        LogWriter.Instance.WriteToLog("HandleTransactionEnd, startIndex", LogWriter.LogLevelType.DEBUG, true);
+        LogWriter.Instance.WriteToLog("HandleTransactionEnd, startIndex", LogWriter.LogLevelType.MediumSaving, true);
         // The card name is the text after "Kortti:" up to the end of that line. IndexOf returns -1
         // when the label is missing, so index is 6, and the test index >= 7 rejects it.
         index = results.PayersReceipt.IndexOf("Kortti:") + 7;
@@ -545,28 +545,28 @@ namespace Maestro.CashRegister.PointProtocol
         else
           results.CardName = "";
       }
-      LogWriter.Instance.WriteToLog("HandleTransactionEnd, args = new", LogWriter.LogLevelType.DEBUG, true);
+      LogWriter.Instance.WriteToLog("HandleTransactionEnd, args = new", LogWriter.LogLevelType.MediumSaving, true);
       TransactionCompletedEventArgs args = new TransactionCompletedEventArgs(e.Error, e.Cancelled, e.UserState);
       args.Results = results;
       args.TransactionErrorCode = transactionError;
       args.CashRegisterNumber = this.CashRegisterNumber.ToString();
-      LogWriter.Instance.WriteToLog("HandleTransactionEnd, transactionCompleted", LogWriter.LogLevelType.DEBUG, true);
+      LogWriter.Instance.WriteToLog("HandleTransactionEnd, transactionCompleted", LogWriter.LogLevelType.MediumSaving, true);
       if (this.TransactionCompleted != null)
       {
-        LogWriter.Instance.WriteToLog("HandleTransactionEnd, transactionCompleted != null", LogWriter.LogLevelType.DEBUG, true);
+        LogWriter.Instance.WriteToLog("HandleTransactionEnd, transactionCompleted != null", LogWriter.LogLevelType.MediumSaving, true);
         this.TransactionCompleted((object) this, args);
       }
     }
 
     private void CloseCashregisterWindow()
     {
-      LogWriter.Instance.WriteToLog("CloseCashregisterWindow", LogWriter.LogLevelType.DEBUG, false);
+      LogWriter.Instance.WriteToLog("CloseCashregisterWindow", LogWriter.LogLevelType.MediumSaving, false);
       messageBox.Close();
     }
 
     private void PointTransactionCompleted(object sender, PointTransactionCompletedEventArgs e)
     {
-      LogWriter.Instance.WriteToLog("PointTransactionCompleted", LogWriter.LogLevelType.DEBUG, true);
+      LogWriter.Instance.WriteToLog("PointTransactionCompleted", LogWriter.LogLevelType.MediumSaving, true);
       try
       {
         // The current dialog is closed, which here means hidden, before any follow-up view is
@@ -586,7 +586,7 @@ namespace Maestro.CashRegister.PointProtocol
       }
       catch (Exception ex)
       {
-        LogWriter.Instance.WriteToLog("ERROR: Virhe tapahtuman lopetuksessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.ERROR, true);
+        LogWriter.Instance.WriteToLog("ERROR: Virhe tapahtuman lopetuksessa! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
         Telemetry.Instance.TrackException(ex, null, null);
         Telemetry.Instance.Flush();
       }
