@@ -89,7 +89,7 @@ public class EMVLumoLibraryTests
             run.StartAgent();
             OnProtocol(run, () =>
             {
-                Complete(t => t.PurchaseTransactionAsync(1500, Transaction.TransactionOptions.ManualTransaction, Transaction.PaymentMethodRestrictions.OnlyDebit));
+                Complete(t => t.PurchaseTransactionAsync(1500, Transaction.TransactionOptions.ManualTransaction, Transaction.PaymentMethodRestrictions.Debit));
                 int mark = run.Mark(run.AgentOutput);
                 Assert.False(Complete(t => t.PurchaseTransactionAsync(1600)).Cancelled);
                 string second = run.AgentOutput.ToString(mark, run.AgentOutput.Length - mark);

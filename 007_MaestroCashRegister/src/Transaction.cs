@@ -34,8 +34,7 @@ namespace Maestro.CashRegister
 			/// <summary>Ateriakortit</summary>
 			LunchCard = (1 << 2),
 			/// <summary>Tankkauskortit</summary>
-			FleetCard = (1 << 3),
-			OnlyDebit = Debit
+			FleetCard = (1 << 3)
 		}
         
 		#region Protocol operations

@@ -22,8 +22,7 @@ namespace Maestro.CashRegister
 			/// <summary>Käteisnosto</summary>
 			CashWithdrawal = 4,
 			/// <summary>Hyvitys</summary>
-			Refund = 5,
-			Unknown = UnknownCard, Debit = BankCard, Credit = CreditCard, Bonus = BonusCard
+			Refund = 5
 		}
 
 		/// <summary>Maksupäätteen tunnistama transaktion käyttötapa.</summary>
@@ -62,8 +61,7 @@ namespace Maestro.CashRegister
 			/// </summary>
 			YesSigning,
 			YesSigningCheckIdentity,
-			YesCashbackSigningCheckIdentity,
-			ReceiptPrinted = No, ReceiptAndSignatureCheckPrinted = YesSigning, ReceiptAndIdPrinted = YesSigningCheckIdentity, PrintPayeeReceiptYes = YesSigning
+			YesCashbackSigningCheckIdentity
 		}
 
 		/// <summary>Tapahtuman päättäneen kortin nimi, muodossa (esim.) VISA.</summary>

@@ -63,7 +63,7 @@ namespace Maestro.CashRegister.EMVLumoProtocol
 
             // Restrict only debit cards for this transaction. DebitPurchaseOnly and CardEntryMode
             // stay on the emvLumo object, so both are set on every purchase.
-            emvLumo.DebitPurchaseOnly = restrictions.HasFlag(Transaction.PaymentMethodRestrictions.OnlyDebit);
+            emvLumo.DebitPurchaseOnly = restrictions.HasFlag(Transaction.PaymentMethodRestrictions.Debit);
             System.Threading.Thread.Sleep(10);
 
             // Start transaction manually without PIN-code (eg. Contactless card).
@@ -914,24 +914,24 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                         // This value is overwritten two lines below by archiveId, so the
                         // settlement info never reaches the result.
                         resultData.TransactionReference = this.bonusInformation.settlementInfo;
-                        resultData.PaymentMethod = TransactionResult.PaymentMethodType.Bonus;
+                        resultData.PaymentMethod = TransactionResult.PaymentMethodType.BonusCard;
                         resultData.ChargedAmount = (int)amount;
                         resultData.ConfirmationId = this.bonusInformation.customerSegment;
                         resultData.SettlementId = settlementId;
                         resultData.TransactionReference = archiveId;
                         resultData.TimeStamp = DateTime.Now;
-                        resultData.PrintPayeeReceipt = TransactionResult.PrintPayeeReceiptType.ReceiptPrinted;
+                        resultData.PrintPayeeReceipt = TransactionResult.PrintPayeeReceiptType.No;
                         Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("Tapahtuman arkistoviite: " + archiveId, LogWriter.LogLevelType.MediumSaving);
                     }
                     else
                     {
                         resultData.CardName = "";
                         resultData.TransactionReference = "";
-                        resultData.PaymentMethod = TransactionResult.PaymentMethodType.Bonus;
+                        resultData.PaymentMethod = TransactionResult.PaymentMethodType.BonusCard;
                         resultData.ChargedAmount = 0;
                         resultData.ConfirmationId = "";
                         resultData.TimeStamp = DateTime.Now;
-                        resultData.PrintPayeeReceipt = TransactionResult.PrintPayeeReceiptType.ReceiptPrinted;
+                        resultData.PrintPayeeReceipt = TransactionResult.PrintPayeeReceiptType.No;
                         Maestro.CashRegister.EMVLumoProtocol.LogWriter.Instance.WriteToLog("Bonustapahtuman palautus oletustiedoilla, koska kortin luku ei onnistunut", Maestro.CashRegister.EMVLumoProtocol.LogWriter.LogLevelType.MediumSaving);
                     }
                 }
@@ -987,20 +987,20 @@ namespace Maestro.CashRegister.EMVLumoProtocol
 
                             if (sTemp.ToUpper().Equals("PANKKIKORTTI"))
                             {
-                                resultData.PaymentMethod = TransactionResult.PaymentMethodType.Debit;
+                                resultData.PaymentMethod = TransactionResult.PaymentMethodType.BankCard;
                             }
                             else if (sTemp.ToUpper().Equals("LUOTTOKORTTI"))
                             {
-                                resultData.PaymentMethod = TransactionResult.PaymentMethodType.Credit;
+                                resultData.PaymentMethod = TransactionResult.PaymentMethodType.CreditCard;
                             }
                             else
                             {
-                                resultData.PaymentMethod = TransactionResult.PaymentMethodType.Unknown;
+                                resultData.PaymentMethod = TransactionResult.PaymentMethodType.UnknownCard;
                             }
                         }
                         else
                         {
-                            resultData.PaymentMethod = TransactionResult.PaymentMethodType.Unknown;
+                            resultData.PaymentMethod = TransactionResult.PaymentMethodType.UnknownCard;
                         }
                         startIndex = resultData.PayeesReceipt.IndexOf("TOSITE:") + 7;
                         if (startIndex > 7)
@@ -1030,26 +1030,26 @@ namespace Maestro.CashRegister.EMVLumoProtocol
                         System.Threading.Thread.Sleep(20);
                         if (checkIdentity)
                         {
-                            resultData.PrintPayeeReceipt = TransactionResult.PrintPayeeReceiptType.ReceiptAndIdPrinted;
+                            resultData.PrintPayeeReceipt = TransactionResult.PrintPayeeReceiptType.YesSigningCheckIdentity;
                         }
                         else if (checkReceiptSignature)
                         {
-                            resultData.PrintPayeeReceipt = TransactionResult.PrintPayeeReceiptType.ReceiptAndSignatureCheckPrinted;
+                            resultData.PrintPayeeReceipt = TransactionResult.PrintPayeeReceiptType.YesSigning;
                         }
                         else
                         {
-                            resultData.PrintPayeeReceipt = TransactionResult.PrintPayeeReceiptType.ReceiptPrinted;
+                            resultData.PrintPayeeReceipt = TransactionResult.PrintPayeeReceiptType.No;
                         }
                     }
                     else
                     {
                         resultData.CardName = string.Empty;
                         resultData.ConfirmationId = string.Empty;
-                        resultData.PaymentMethod = TransactionResult.PaymentMethodType.Unknown;
+                        resultData.PaymentMethod = TransactionResult.PaymentMethodType.UnknownCard;
                         resultData.TimeStamp = DateTime.Now;
                         resultData.SettlementId = string.Empty;
                         resultData.ChargedAmount = 0;
-                        resultData.PrintPayeeReceipt = TransactionResult.PrintPayeeReceiptType.ReceiptPrinted;
+                        resultData.PrintPayeeReceipt = TransactionResult.PrintPayeeReceiptType.No;
                     }
                 }
 

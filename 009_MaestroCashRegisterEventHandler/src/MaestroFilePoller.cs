@@ -681,11 +681,11 @@ namespace Maestro.CashRegister.EventHandler
                     #region Payment method
                     // Codes sent to the register: 1 credit, 2 debit or cash withdrawal, 3 refund,
                     // 0 anything else.
-                    if (e.Results.PaymentMethod == TransactionResult.PaymentMethodType.Credit)
+                    if (e.Results.PaymentMethod == TransactionResult.PaymentMethodType.CreditCard)
                     {
                         paymentMethod = "1";
                     }
-                    else if (e.Results.PaymentMethod == TransactionResult.PaymentMethodType.Debit)
+                    else if (e.Results.PaymentMethod == TransactionResult.PaymentMethodType.BankCard)
                     {
                         paymentMethod = "2";
                     }
@@ -816,7 +816,7 @@ namespace Maestro.CashRegister.EventHandler
                                 new XElement("ConfirmationId", (e.Results.ConfirmationId != null) ? e.Results.ConfirmationId.ToString() : String.Empty),
                                 new XElement("PaymentMethod", paymentMethod),
                                 new XElement("FilingCode", (e.Results.TransactionReference != null) ? e.Results.TransactionReference : String.Empty),
-                                new XElement("ChipUsed", (e.Results.PrintPayeeReceipt == TransactionResult.PrintPayeeReceiptType.PrintPayeeReceiptYes) ? "Yes" : "No"),
+                                new XElement("ChipUsed", (e.Results.PrintPayeeReceipt == TransactionResult.PrintPayeeReceiptType.YesSigning) ? "Yes" : "No"),
                                 new XElement("Definition", cardName),
                                 new XElement("Info", (e.TransactionErrorCode != null && e.TransactionErrorCode.Length > 0) ? XElement.Parse(e.TransactionErrorCode) : new XElement("FailureInfo")),
                                 new XElement("PayeesReceipt", payeesReceipt),
