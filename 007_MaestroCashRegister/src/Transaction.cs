@@ -188,7 +188,7 @@ namespace Maestro.CashRegister
         /// <param name="amount">Summa senteissä</param>
         /// <param name="options">Erilaiset tapahtumavalitsimet</param>
         /// <param name="restrictions">Maksutapojen rajaukset.</param>
-        public void PurchaseTransactionAsync(ulong amount, Transaction.TransactionOptions options = 0, Transaction.PaymentMethodRestrictions restrictions = 0)
+        public void PurchaseTransactionAsync(ulong amount, Transaction.TransactionOptions options = Transaction.TransactionOptions.None, Transaction.PaymentMethodRestrictions restrictions = Transaction.PaymentMethodRestrictions.None)
         {
             // Conversion to decimal is done only for the log message. For example, 1250 cents is
             // logged as 12.5, while the terminal still receives 1250.

@@ -42,7 +42,7 @@ namespace Maestro.CashRegister.Configuration
             EventHandlerSection parameters = config.GetSection(configurationSection) as EventHandlerSection;
 
             // The path is stored exactly as given, and Save writes it to the mapped file.
-            parameters.MaestroFilePath = (string)MaestroFilePath;
+            parameters.MaestroFilePath = MaestroFilePath;
 
             config.Save();
         }

@@ -40,7 +40,7 @@ namespace Maestro.CashRegister.Configuration
 
             // The section has to exist in the file; the chosen name is written as it is given,
             // without checking it against protocolNames.
-            parameters.Current = (string)ProtocolName;
+            parameters.Current = ProtocolName;
 
             config.Save();
         }
