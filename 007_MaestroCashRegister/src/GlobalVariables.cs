@@ -1,9 +1,5 @@
 namespace Maestro.CashRegister
 {
-    /// <summary>
-    /// Telemetry.instance is public and writable, so a client assigned there replaces the lazily
-    /// created one.
-    /// </summary>
     public enum ProtocolTypes
     {
         EmvLumo,

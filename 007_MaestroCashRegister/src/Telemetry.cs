@@ -4,6 +4,10 @@ namespace Maestro.CashRegister
 {
     public class Telemetry
     {
+        /// <summary>
+        /// Telemetry.instance is public and writable, so a client assigned there replaces the lazily
+        /// created one.
+        /// </summary>
         public static TelemetryClient instance;
 
         public static TelemetryClient Instance
