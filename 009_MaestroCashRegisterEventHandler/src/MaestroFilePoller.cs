@@ -125,9 +125,9 @@ namespace Maestro.CashRegister.EventHandler
             // Only the leading folder path is removed. If the configured path lacks a trailing
             // separator the name keeps a leading separator; Path.Combine inside the event args
             // then treats it as rooted, so the full path may differ from the file.
-            string tmpFile = file.Remove(0, ehSection.MaestroFilePath.Length);
+            string fileName = file.Remove(0, ehSection.MaestroFilePath.Length);
             //Explicitly call file created
-            FileSystemEventArgs fe = new FileSystemEventArgs(WatcherChangeTypes.Created, ehSection.MaestroFilePath, tmpFile);
+            FileSystemEventArgs fe = new FileSystemEventArgs(WatcherChangeTypes.Created, ehSection.MaestroFilePath, fileName);
             fileWatcher_Created(this, fe);
         }
 
@@ -246,9 +246,9 @@ namespace Maestro.CashRegister.EventHandler
                     // If the file holds several Transaction elements, every field ends up with the
                     // value from the last one that contains it; missing elements keep the value
                     // from earlier elements or the defaults.
-                    foreach (XElement el in xml.Descendants("Transaction"))
+                    foreach (XElement transactionElement in xml.Descendants("Transaction"))
                     {
-                        XElement element = el.Element("Amount");
+                        XElement element = transactionElement.Element("Amount");
                         if (element != null && element.Value != null)
                         {
                             // A missing or unparsable Amount leaves amount at 0. The value is in
@@ -256,19 +256,19 @@ namespace Maestro.CashRegister.EventHandler
                             UInt64.TryParse(element.Value, out amount);
                         }
 
-                        element = el.Element("TransactionType");
+                        element = transactionElement.Element("TransactionType");
                         if (element != null && element.Value != null)
                         {
                             type = element.Value.Trim();
                         }
 
-                        element = el.Element("ChipReaderUsed");
+                        element = transactionElement.Element("ChipReaderUsed");
                         if (element != null && element.Value != null)
                         {
                             chipUsed = element.Value.Trim();
                         }
 
-                        element = el.Element("FilingCode");
+                        element = transactionElement.Element("FilingCode");
                         if (element != null && element.Value != null)
                         {
                             filingCode = element.Value.Trim();
@@ -276,12 +276,12 @@ namespace Maestro.CashRegister.EventHandler
 
                         // companyId and companyCode are fields, not locals, so a request without
                         // these elements keeps the values from an earlier request.
-                        element = el.Element("CompanyId");
+                        element = transactionElement.Element("CompanyId");
                         if (element != null && element.Value != null)
                         {
                             companyId = element.Value.Trim();
                         }
-                        element = el.Element("CompanyCode");
+                        element = transactionElement.Element("CompanyCode");
                         if (element != null && element.Value != null)
                         {
                             companyCode = element.Value.Trim();
@@ -429,11 +429,11 @@ namespace Maestro.CashRegister.EventHandler
                 {
                     File.Delete(e.FullPath);
                 }
-                catch (Exception ex1)
+                catch (Exception deleteEx)
                 {
-                    LogWriter.Instance.WriteToLog("ERROR: Maestron luoman tiedoston poistaminen epäonnistui! Exception: " + ex1.ToString() + ", InnerException: " + ex1.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
+                    LogWriter.Instance.WriteToLog("ERROR: Maestron luoman tiedoston poistaminen epäonnistui! Exception: " + deleteEx.ToString() + ", InnerException: " + deleteEx.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
 
-                    Telemetry.Instance.TrackException(ex1, null, null);
+                    Telemetry.Instance.TrackException(deleteEx, null, null);
                     Telemetry.Instance.Flush();
                 }
             }
@@ -923,11 +923,11 @@ namespace Maestro.CashRegister.EventHandler
                         File.Delete(path_maestro_temp_resp);
 
                         #region Analytics - Send an event if the transaction failed
-                        var eventProps1 = new Dictionary<string, string>
+                        var eventProps = new Dictionary<string, string>
                         {
                             { "Virhekoodi", errorCode }
                         };
-                        Telemetry.Instance.TrackEvent(tapahtumaTyyppi + "tapahtuma virhe", eventProps1, null);
+                        Telemetry.Instance.TrackEvent(tapahtumaTyyppi + "tapahtuma virhe", eventProps, null);
                         #endregion
                     }
                     #endregion
@@ -978,11 +978,11 @@ namespace Maestro.CashRegister.EventHandler
                         File.Delete(path_maestro_temp_resp);
 
                         #region Analytics - Send an event if the transaction failed
-                        var eventProps1 = new Dictionary<string, string>
+                        var eventProps = new Dictionary<string, string>
                         {
                             { "Virhekoodi", errorCode }
                         };
-                        Telemetry.Instance.TrackEvent(tapahtumaTyyppi + "tapahtuma 9999 virhe", eventProps1, null);
+                        Telemetry.Instance.TrackEvent(tapahtumaTyyppi + "tapahtuma 9999 virhe", eventProps, null);
                         #endregion
                     }
                     #endregion
