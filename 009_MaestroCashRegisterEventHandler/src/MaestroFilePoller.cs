@@ -110,7 +110,7 @@ namespace Maestro.CashRegister.EventHandler
         /// <param name="e"></param>
         private void fileWatcher_Renamed(object sender, RenamedEventArgs e)
         {
-            LogWriter.Instance.WriteToLog("FileWatcher renamed event", LogWriter.LogLevelType.Verbose, false);
+            LogWriter.Instance.WriteToLog("FileWatcher renamed event", LogWriter.LogLevelType.ExtendedSaving, false);
             // A rename into the watched name is treated exactly like a new file.
             fileWatcher_Created(sender, e);
         }
@@ -125,9 +125,9 @@ namespace Maestro.CashRegister.EventHandler
             // Only the leading folder path is removed. If the configured path lacks a trailing
             // separator the name keeps a leading separator; Path.Combine inside the event args
             // then treats it as rooted, so the full path may differ from the file.
-            string tmpFile = file.Remove(0, ehSection.MaestroFilePath.Length);
+            string fileName = file.Remove(0, ehSection.MaestroFilePath.Length);
             //Explicitly call file created
-            FileSystemEventArgs fe = new FileSystemEventArgs(WatcherChangeTypes.Created, ehSection.MaestroFilePath, tmpFile);
+            FileSystemEventArgs fe = new FileSystemEventArgs(WatcherChangeTypes.Created, ehSection.MaestroFilePath, fileName);
             fileWatcher_Created(this, fe);
         }
 
@@ -138,7 +138,7 @@ namespace Maestro.CashRegister.EventHandler
         public void StartFileWatcher()
         {
             fileWatcher.EnableRaisingEvents = true;
-            LogWriter.Instance.WriteToLog("Tiedostojen pollaus aloitettu", LogWriter.LogLevelType.Informative, false);
+            LogWriter.Instance.WriteToLog("Tiedostojen pollaus aloitettu", LogWriter.LogLevelType.MinimumSaving, false);
         }
 
 
@@ -146,7 +146,7 @@ namespace Maestro.CashRegister.EventHandler
 
         private void fileWatcher_Error(object sender, ErrorEventArgs e)
         {
-            LogWriter.Instance.WriteToLog("fileWatcher_Error!", LogWriter.LogLevelType.Error, true);
+            LogWriter.Instance.WriteToLog("fileWatcher_Error!", LogWriter.LogLevelType.OnlyExceptions, true);
         }
 
 
@@ -190,7 +190,7 @@ namespace Maestro.CashRegister.EventHandler
                 }
                 #endregion
 
-                LogWriter.Instance.WriteToLog("FileWatcher created: Tiedosto on olemassa.", LogWriter.LogLevelType.Verbose, false);
+                LogWriter.Instance.WriteToLog("FileWatcher created: Tiedosto on olemassa.", LogWriter.LogLevelType.ExtendedSaving, false);
                 #region Start a timer for file request file reading
                 // bFileTimerElapsed is a single field shared by all handler calls; a second file
                 // arriving while one is being waited on resets the flag and both waits then depend
@@ -223,7 +223,7 @@ namespace Maestro.CashRegister.EventHandler
                 if (!bFileTimerElapsed)
                 {
 
-                    LogWriter.Instance.WriteToLog("FileWatcher created: Tiedoston " + e.FullPath + " ajastin ei mennyt umpeen.", LogWriter.LogLevelType.Verbose, false);
+                    LogWriter.Instance.WriteToLog("FileWatcher created: Tiedoston " + e.FullPath + " ajastin ei mennyt umpeen.", LogWriter.LogLevelType.ExtendedSaving, false);
 
                     XDocument xml = new XDocument();
                     // A load failure is logged and thrown on to the handler below, which answers
@@ -234,21 +234,21 @@ namespace Maestro.CashRegister.EventHandler
                     }
                     catch (Exception ex)
                     {
-                        LogWriter.Instance.WriteToLog("ERROR: FileWatcher created: XDocument.Load Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.Error, true);
+                        LogWriter.Instance.WriteToLog("ERROR: FileWatcher created: XDocument.Load Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
 
                         Telemetry.Instance.TrackException(ex, null, null);
                         Telemetry.Instance.Flush();
                         throw;
                     }
-                    LogWriter.Instance.WriteToLog("FileWatcher created: XDocument.Load() ok.", LogWriter.LogLevelType.Verbose, false);
+                    LogWriter.Instance.WriteToLog("FileWatcher created: XDocument.Load() ok.", LogWriter.LogLevelType.ExtendedSaving, false);
 
                     #region Loop as long as contents is read
                     // If the file holds several Transaction elements, every field ends up with the
                     // value from the last one that contains it; missing elements keep the value
                     // from earlier elements or the defaults.
-                    foreach (XElement el in xml.Descendants("Transaction"))
+                    foreach (XElement transactionElement in xml.Descendants("Transaction"))
                     {
-                        XElement element = el.Element("Amount");
+                        XElement element = transactionElement.Element("Amount");
                         if (element != null && element.Value != null)
                         {
                             // A missing or unparsable Amount leaves amount at 0. The value is in
@@ -256,19 +256,19 @@ namespace Maestro.CashRegister.EventHandler
                             UInt64.TryParse(element.Value, out amount);
                         }
 
-                        element = el.Element("TransactionType");
+                        element = transactionElement.Element("TransactionType");
                         if (element != null && element.Value != null)
                         {
                             type = element.Value.Trim();
                         }
 
-                        element = el.Element("ChipReaderUsed");
+                        element = transactionElement.Element("ChipReaderUsed");
                         if (element != null && element.Value != null)
                         {
                             chipUsed = element.Value.Trim();
                         }
 
-                        element = el.Element("FilingCode");
+                        element = transactionElement.Element("FilingCode");
                         if (element != null && element.Value != null)
                         {
                             filingCode = element.Value.Trim();
@@ -276,12 +276,12 @@ namespace Maestro.CashRegister.EventHandler
 
                         // companyId and companyCode are fields, not locals, so a request without
                         // these elements keeps the values from an earlier request.
-                        element = el.Element("CompanyId");
+                        element = transactionElement.Element("CompanyId");
                         if (element != null && element.Value != null)
                         {
                             companyId = element.Value.Trim();
                         }
-                        element = el.Element("CompanyCode");
+                        element = transactionElement.Element("CompanyCode");
                         if (element != null && element.Value != null)
                         {
                             companyCode = element.Value.Trim();
@@ -294,7 +294,7 @@ namespace Maestro.CashRegister.EventHandler
                     // The request file is deleted before the terminal operation starts, so a crash
                     // after this point does not replay the same request on the next poll.
                     File.Delete(e.FullPath);
-                    LogWriter.Instance.WriteToLog("FileWatcher created: Request-tiedoston poisto ok", LogWriter.LogLevelType.Verbose, false);
+                    LogWriter.Instance.WriteToLog("FileWatcher created: Request-tiedoston poisto ok", LogWriter.LogLevelType.ExtendedSaving, false);
                     #endregion
 
                     Transaction transaction = new Transaction();
@@ -385,11 +385,11 @@ namespace Maestro.CashRegister.EventHandler
                         transaction.ReadBonusInformation(amount, true);
                     }
 
-                    LogWriter.Instance.WriteToLog("FileWatcher created: Transaction ok", LogWriter.LogLevelType.Verbose, false);
+                    LogWriter.Instance.WriteToLog("FileWatcher created: Transaction ok", LogWriter.LogLevelType.ExtendedSaving, false);
                 }
                 else
                 {
-                    LogWriter.Instance.WriteToLog("ERROR: FileWatcher created: Tiedostoajastin laukesi", LogWriter.LogLevelType.Verbose, false);
+                    LogWriter.Instance.WriteToLog("ERROR: FileWatcher created: Tiedostoajastin laukesi", LogWriter.LogLevelType.ExtendedSaving, false);
 
                     // The completion handler is called directly with null Results and cancelled
                     // set, so it writes a failure response through its error branches.
@@ -404,7 +404,7 @@ namespace Maestro.CashRegister.EventHandler
                     }
                     catch (Exception ex)
                     {
-                        LogWriter.Instance.WriteToLog("ERROR: Maestron luoman tiedoston poistaminen epäonnistui! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.Error, true);
+                        LogWriter.Instance.WriteToLog("ERROR: Maestron luoman tiedoston poistaminen epäonnistui! Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
 
                         Telemetry.Instance.TrackException(ex, null, null);
                         Telemetry.Instance.Flush();
@@ -413,7 +413,7 @@ namespace Maestro.CashRegister.EventHandler
             }
             catch (Exception ex)
             {
-                LogWriter.Instance.WriteToLog("ERROR: FileWatcher created - Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.Error, true);
+                LogWriter.Instance.WriteToLog("ERROR: FileWatcher created - Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
 
                 Telemetry.Instance.TrackException(ex, null, null);
                 Telemetry.Instance.Flush();
@@ -429,11 +429,11 @@ namespace Maestro.CashRegister.EventHandler
                 {
                     File.Delete(e.FullPath);
                 }
-                catch (Exception ex1)
+                catch (Exception deleteEx)
                 {
-                    LogWriter.Instance.WriteToLog("ERROR: Maestron luoman tiedoston poistaminen epäonnistui! Exception: " + ex1.ToString() + ", InnerException: " + ex1.GetBaseException().ToString(), LogWriter.LogLevelType.Error, true);
+                    LogWriter.Instance.WriteToLog("ERROR: Maestron luoman tiedoston poistaminen epäonnistui! Exception: " + deleteEx.ToString() + ", InnerException: " + deleteEx.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
 
-                    Telemetry.Instance.TrackException(ex1, null, null);
+                    Telemetry.Instance.TrackException(deleteEx, null, null);
                     Telemetry.Instance.Flush();
                 }
             }
@@ -467,17 +467,17 @@ namespace Maestro.CashRegister.EventHandler
         /// </summary>
         public void TestConnection()
         {
-            LogWriter.Instance.WriteToLog("Tehdään yhteystesti", LogWriter.LogLevelType.Verbose, false);
+            LogWriter.Instance.WriteToLog("Tehdään yhteystesti", LogWriter.LogLevelType.ExtendedSaving, false);
 
             if (ConnectionTest())
             {
                 NotificationMessageService.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Info, "Yhteystesti", "Yhteys maksupäätteeseen on kunnossa");
-                LogWriter.Instance.WriteToLog("Yhteys OK", LogWriter.LogLevelType.Verbose, false);
+                LogWriter.Instance.WriteToLog("Yhteys OK", LogWriter.LogLevelType.ExtendedSaving, false);
             }
             else
             {
                 NotificationMessageService.Instance.ShowToolTip(NotificationMessageService.ToolTipIconType.Error, "Yhteystesti", "Yhteys maksupäätteeseen ei onnistu!");
-                LogWriter.Instance.WriteToLog("Yhteys ei ole kunnossa", LogWriter.LogLevelType.Verbose, false);
+                LogWriter.Instance.WriteToLog("Yhteys ei ole kunnossa", LogWriter.LogLevelType.ExtendedSaving, false);
             }
         }
         /// <summary>
@@ -550,7 +550,7 @@ namespace Maestro.CashRegister.EventHandler
         /// </summary>
         private void transaction_GetTransactionReceiptCompleted(object sender, TransactionCompletedEventArgs e)
         {
-            LogWriter.Instance.WriteToLog("Viimeisimmän tapahtuman kuitti haettu", LogWriter.LogLevelType.Verbose, false);
+            LogWriter.Instance.WriteToLog("Viimeisimmän tapahtuman kuitti haettu", LogWriter.LogLevelType.ExtendedSaving, false);
 
             if (e.Results != null)
             {
@@ -672,7 +672,7 @@ namespace Maestro.CashRegister.EventHandler
             }
 
 
-            LogWriter.Instance.WriteToLog("Suoritus valmis, kirjoitetaan paluutiedosto", LogWriter.LogLevelType.Verbose, true);
+            LogWriter.Instance.WriteToLog("Suoritus valmis, kirjoitetaan paluutiedosto", LogWriter.LogLevelType.ExtendedSaving, true);
 
             try
             {
@@ -681,11 +681,11 @@ namespace Maestro.CashRegister.EventHandler
                     #region Payment method
                     // Codes sent to the register: 1 credit, 2 debit or cash withdrawal, 3 refund,
                     // 0 anything else.
-                    if (e.Results.PaymentMethod == TransactionResult.PaymentMethodType.Credit)
+                    if (e.Results.PaymentMethod == TransactionResult.PaymentMethodType.CreditCard)
                     {
                         paymentMethod = "1";
                     }
-                    else if (e.Results.PaymentMethod == TransactionResult.PaymentMethodType.Debit)
+                    else if (e.Results.PaymentMethod == TransactionResult.PaymentMethodType.BankCard)
                     {
                         paymentMethod = "2";
                     }
@@ -703,11 +703,11 @@ namespace Maestro.CashRegister.EventHandler
                     }
                     #endregion
 
-                    LogWriter.Instance.WriteToLog("Suoritus valmis, haetaan kuittitiedot", LogWriter.LogLevelType.Verbose, true);
+                    LogWriter.Instance.WriteToLog("Suoritus valmis, haetaan kuittitiedot", LogWriter.LogLevelType.ExtendedSaving, true);
                     #region Receipts
                     string payersReceipt = ((e.Results.PayersReceipt != null) ? e.Results.PayersReceipt : String.Empty);
                     string payeesReceipt = ((e.Results.PayeesReceipt != null) ? e.Results.PayeesReceipt : String.Empty);
-                    LogWriter.Instance.WriteToLog("Suoritus valmis, kuittitiedot haettu ", LogWriter.LogLevelType.Verbose, true);
+                    LogWriter.Instance.WriteToLog("Suoritus valmis, kuittitiedot haettu ", LogWriter.LogLevelType.ExtendedSaving, true);
 
                     if (GlobalVariables.ProtocolType == ProtocolTypes.Point)
                     {
@@ -757,46 +757,46 @@ namespace Maestro.CashRegister.EventHandler
                     #endregion
 
                     #region Debugging failing transaction (empty parameters)
-                    LogWriter.Instance.WriteToLog("Suoritus valmis, tarkistetaan että tiedot löytyy", LogWriter.LogLevelType.Verbose, true);
+                    LogWriter.Instance.WriteToLog("Suoritus valmis, tarkistetaan että tiedot löytyy", LogWriter.LogLevelType.ExtendedSaving, true);
                     if (e.Results.TimeStamp == null)
                     {
-                        LogWriter.Instance.WriteToLog("Timestamp tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("Timestamp tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.PosId == null)
                     {
-                        LogWriter.Instance.WriteToLog("PosId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("PosId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.TerminalId == null)
                     {
-                        LogWriter.Instance.WriteToLog("TerminalId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("TerminalId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.MerchantId == null)
                     {
-                        LogWriter.Instance.WriteToLog("MerchantId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("MerchantId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.SettlementId == null)
                     {
-                        LogWriter.Instance.WriteToLog("SettlementId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("SettlementId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.CardName == null)
                     {
-                        LogWriter.Instance.WriteToLog("CardName tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("CardName tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.ConfirmationId == null)
                     {
-                        LogWriter.Instance.WriteToLog("ConfirmationId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("ConfirmationId tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (e.Results.TransactionReference == null)
                     {
-                        LogWriter.Instance.WriteToLog("TransactionReference tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("TransactionReference tieto puutteellinen palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (String.IsNullOrEmpty(payeesReceipt))
                     {
-                        LogWriter.Instance.WriteToLog("Kauppiaan kuittitieto tyhjä palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("Kauppiaan kuittitieto tyhjä palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     if (String.IsNullOrEmpty(payersReceipt))
                     {
-                        LogWriter.Instance.WriteToLog("Asiakkaan kuittitieto tyhjä palautussanomassa", LogWriter.LogLevelType.Verbose, false);
+                        LogWriter.Instance.WriteToLog("Asiakkaan kuittitieto tyhjä palautussanomassa", LogWriter.LogLevelType.ExtendedSaving, false);
                     }
                     #endregion
 
@@ -816,7 +816,7 @@ namespace Maestro.CashRegister.EventHandler
                                 new XElement("ConfirmationId", (e.Results.ConfirmationId != null) ? e.Results.ConfirmationId.ToString() : String.Empty),
                                 new XElement("PaymentMethod", paymentMethod),
                                 new XElement("FilingCode", (e.Results.TransactionReference != null) ? e.Results.TransactionReference : String.Empty),
-                                new XElement("ChipUsed", (e.Results.PrintPayeeReceipt == TransactionResult.PrintPayeeReceiptType.PrintPayeeReceiptYes) ? "Yes" : "No"),
+                                new XElement("ChipUsed", (e.Results.PrintPayeeReceipt == TransactionResult.PrintPayeeReceiptType.YesSigning) ? "Yes" : "No"),
                                 new XElement("Definition", cardName),
                                 new XElement("Info", (e.TransactionErrorCode != null && e.TransactionErrorCode.Length > 0) ? XElement.Parse(e.TransactionErrorCode) : new XElement("FailureInfo")),
                                 new XElement("PayeesReceipt", payeesReceipt),
@@ -884,7 +884,7 @@ namespace Maestro.CashRegister.EventHandler
                         File.Copy(path_maestro_temp_resp, path_maestro_resp);
                         File.Delete(path_maestro_temp_resp);
 
-                        LogWriter.Instance.WriteToLog("Tapahtuma keskeytetty!", LogWriter.LogLevelType.Informative, false);
+                        LogWriter.Instance.WriteToLog("Tapahtuma keskeytetty!", LogWriter.LogLevelType.MinimumSaving, false);
 
                         #region Analytics - Send an event if the transaction was cancelled
                         Telemetry.Instance.TrackEvent(tapahtumaTyyppi + "tapahtuma keskeytetty", null, null);
@@ -907,7 +907,7 @@ namespace Maestro.CashRegister.EventHandler
                         response += "</Description>";
                         response += "</FailureInfo>";
 
-                        LogWriter.Instance.WriteToLog(e.TransactionErrorCode.ToString(), LogWriter.LogLevelType.Error, false);
+                        LogWriter.Instance.WriteToLog(e.TransactionErrorCode.ToString(), LogWriter.LogLevelType.OnlyExceptions, false);
 
                         // Create response XML
                         XDocument xmlDoc = new XDocument(
@@ -923,11 +923,11 @@ namespace Maestro.CashRegister.EventHandler
                         File.Delete(path_maestro_temp_resp);
 
                         #region Analytics - Send an event if the transaction failed
-                        var eventProps1 = new Dictionary<string, string>
+                        var eventProps = new Dictionary<string, string>
                         {
                             { "Virhekoodi", errorCode }
                         };
-                        Telemetry.Instance.TrackEvent(tapahtumaTyyppi + "tapahtuma virhe", eventProps1, null);
+                        Telemetry.Instance.TrackEvent(tapahtumaTyyppi + "tapahtuma virhe", eventProps, null);
                         #endregion
                     }
                     #endregion
@@ -957,11 +957,11 @@ namespace Maestro.CashRegister.EventHandler
 
                         if (e.TransactionErrorCode != null && e.Error != null)
                         {
-                            LogWriter.Instance.WriteToLog((e.TransactionErrorCode != null) ? e.TransactionErrorCode.ToString() : e.Error.ToString(), LogWriter.LogLevelType.Error, false);
+                            LogWriter.Instance.WriteToLog((e.TransactionErrorCode != null) ? e.TransactionErrorCode.ToString() : e.Error.ToString(), LogWriter.LogLevelType.OnlyExceptions, false);
                         }
                         else
                         {
-                            LogWriter.Instance.WriteToLog(response, LogWriter.LogLevelType.Error, false);
+                            LogWriter.Instance.WriteToLog(response, LogWriter.LogLevelType.OnlyExceptions, false);
                         }
 
                         // Create response XML
@@ -978,20 +978,20 @@ namespace Maestro.CashRegister.EventHandler
                         File.Delete(path_maestro_temp_resp);
 
                         #region Analytics - Send an event if the transaction failed
-                        var eventProps1 = new Dictionary<string, string>
+                        var eventProps = new Dictionary<string, string>
                         {
                             { "Virhekoodi", errorCode }
                         };
-                        Telemetry.Instance.TrackEvent(tapahtumaTyyppi + "tapahtuma 9999 virhe", eventProps1, null);
+                        Telemetry.Instance.TrackEvent(tapahtumaTyyppi + "tapahtuma 9999 virhe", eventProps, null);
                         #endregion
                     }
                     #endregion
                 }
-                LogWriter.Instance.WriteToLog("Paluutiedosto tallennettu onnistuneesti!", LogWriter.LogLevelType.Verbose, true);
+                LogWriter.Instance.WriteToLog("Paluutiedosto tallennettu onnistuneesti!", LogWriter.LogLevelType.ExtendedSaving, true);
             }
             catch (Exception ex)
             {
-                LogWriter.Instance.WriteToLog("Ohjelman suorituksessa tapahtui virhe! transaction_TransactionCompleted() - Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.Error, true);
+                LogWriter.Instance.WriteToLog("Ohjelman suorituksessa tapahtui virhe! transaction_TransactionCompleted() - Exception: " + ex.ToString() + ", InnerException: " + ex.GetBaseException().ToString(), LogWriter.LogLevelType.OnlyExceptions, true);
 
                 Telemetry.Instance.TrackException(ex, null, null);
                 Telemetry.Instance.Flush();
