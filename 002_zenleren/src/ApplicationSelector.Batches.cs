@@ -153,7 +153,7 @@ internal sealed partial class ApplicationSelector
 		message.SetField(StringResolver.Get(1586962171), EncodeTagFields());
 		message.SetField(StringResolver.Get(1586962162), transaction.GetSchemeCode());
 		message.Pack();
-		// useTypeInKey false makes the password use the message data prefix.
+		// useTypeInKey false makes the key's salt use the message data prefix.
 		result = SendMessage(StringResolver.Get(1586970136), message.ToHexString(), false, configuration.MerchantID, configuration.EMVTerminalID);
 		return result;
 	}
@@ -166,7 +166,7 @@ internal sealed partial class ApplicationSelector
 		// stored message, e.g. trace 42 becomes "000000000042".
 		string payload = ComputeSha1Digest(systemTraceCounter.ToString().PadLeft(12, '0'), merchantId, terminalId);
 		// Four random bytes masked with int.MaxValue so the salt is never negative. It is stored
-		// with the row and reused in the decryption password.
+		// with the row and reused in the decryption key.
 		int salt = BitConverter.ToInt32(CryptoSecure.RandomNumber(4), 0) & int.MaxValue;
 		byte[] ivBytes = CryptoSecure.RandomNumber(8);
 		// IV bytes are 8 random bytes followed by the 4 salt bytes, 12 in all. Base64 of 12 bytes
@@ -177,13 +177,13 @@ internal sealed partial class ApplicationSelector
 		string iv = Convert.ToBase64String(ivBytes).PadLeft(16).Substring(0, 16);
 		if (useTypeInKey)
 		{
-			// The plaintext is the card number set by ReadCardNumber. The password is an MD5 of
+			// The plaintext is the card number set by ReadCardNumber. The key's salt is an MD5 of
 			// the message type, session and salt.
 			payload = EncryptAes(transaction.GetCardNumber(), payload, CryptoSecure.GetMD5Hash(messageType + sessionId + salt), StringResolver.Get(1586970125), 2, iv, 256);
 		}
 		else
 		{
-			// The password uses the first four characters of the message data. This is the same
+			// The key's salt uses the first four characters of the message data. This is the same
 			// input DecryptResponse takes.
 			payload = EncryptAes(transaction.GetCardNumber(), payload, CryptoSecure.GetMD5Hash(messageData.Substring(0, 4) + sessionId + salt), StringResolver.Get(1586970125), 2, iv, 256);
 		}

@@ -483,7 +483,7 @@ sealed partial class ApplicationSelector
 				bool err = false;
 				string strRspData = string.Empty;
 				// This test depends on the enum order of EMVCertificateType, so only types after
-				// AAC, other than None, go to the issuer.
+				// AAC, other than NONE, go to the issuer.
 				if (reqType > EMVCertificateType.AAC && reqType != EMVCertificateType.NONE)
 				{
 					i = this.Authorize(ref strRspData);
